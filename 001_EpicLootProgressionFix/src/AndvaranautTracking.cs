@@ -1,0 +1,13 @@
+using System;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using EpicLoot;
+using EpicLoot.Adventure;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using BepInEx.Configuration;
+using BepInEx.Bootstrap;
+using Debug = UnityEngine.Debug;
+using Object = UnityEngine.Object;
+using Jotunn.Entities;

@@ -1,0 +1,20 @@
+/*
+ * Sets the light range of snow lantern pieces from config as their LightLod wakes; the lights of
+ * other fireplaces are left unchanged.
+ */
+using HarmonyLib;
+using UnityEngine;
+
+namespace EpicLootProgressionFix;
+
+[HarmonyPatch(typeof(LightLod), nameof(LightLod.Awake))]
+internal static class SnowLanternLight
+{
+    private static void Prefix(LightLod __instance)
+    {
+        if (__instance.GetComponentInParent<Fireplace>()?.m_name == "$piece_snowlantern")
+        {
+            __instance.GetComponent<Light>().range = Plugin.SnowLanternLightRadius.Value;
+        }
+    }
+}

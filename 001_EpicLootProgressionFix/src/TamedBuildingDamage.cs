@@ -1,0 +1,500 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
+using EpicLoot.Crafting;
+using EpicLoot.MagicItemEffects;
+using HarmonyLib;
+using UnityEngine;
+
+namespace EpicLootProgressionFix
+{
+    internal static class TamedBuildingDamage
+    {
+        private sealed class Origin
+        {
+            internal readonly ZDOID Creature;
+            internal Origin(ZDOID creature) { Creature = creature; }
+        }
+
+        private const string OriginKey = "valheim.epiclootprogressionfix.tame-origin";
+        private static readonly ConditionalWeakTable<Component, Origin> Origins = new();
+        private static Origin current;
+        private static ZNetView EffectView(Component effect)
+        {
+            ZNetView view = effect is Aoe area ? GameFields.AoeView(area) : effect.GetComponent<ZNetView>();
+            return view && !view.GetComponent<Character>() ? view : null;
+        }
+
+        private static Origin Capture(Character owner)
+        {
+            if (!owner) return current;
+            ZNetView view = GameFields.CharacterView(owner);
+            return owner.IsPlayer() || !view || !view.IsValid() || !owner.IsTamed()
+                ? null
+                : new Origin(view.GetZDO().m_uid);
+        }
+
+        private static void Remember(Component effect, Origin origin)
+        {
+            Origins.Remove(effect);
+            if (origin != null) Origins.Add(effect, origin);
+            ZNetView view = EffectView(effect);
+            if (view && view.IsValid() && view.IsOwner())
+                view.GetZDO().Set(OriginKey, origin != null ? origin.Creature : ZDOID.None);
+        }
+
+        private static Origin Read(Component effect)
+        {
+            if (Origins.TryGetValue(effect, out Origin origin)) return origin;
+            ZNetView view = EffectView(effect);
+            ZDOID creature = view && view.IsValid() ? view.GetZDO().GetZDOID(OriginKey) : ZDOID.None;
+            return creature == ZDOID.None ? null : new Origin(creature);
+        }
+
+        internal static void Remember(GameObject effect, Character owner)
+        {
+            if (!effect) return;
+            Origin origin = Capture(owner);
+            foreach (Aoe aoe in effect.GetComponentsInChildren<Aoe>(true)) Remember(aoe, origin);
+            foreach (Projectile projectile in effect.GetComponentsInChildren<Projectile>(true)) Remember(projectile, origin);
+        }
+
+        private static bool FromTame(HitData hit)
+        {
+            if (hit.m_attacker == ZDOID.None) return current != null;
+            if (current != null && hit.m_attacker == current.Creature) return true;
+            Character attacker = hit.GetAttacker();
+            if (attacker) return !attacker.IsPlayer() && attacker.IsTamed();
+            ZDOMan manager = ZDOMan.instance;
+            return manager != null && (manager.GetZDO(hit.m_attacker)?.GetBool(ZDOVars.s_tamed) ?? false);
+        }
+
+        [HarmonyPatch]
+        private static class BuildingHits
+        {
+            private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            {
+                foreach (System.Type type in new[] { typeof(WearNTear), typeof(Destructible) })
+                {
+                    yield return AccessTools.Method(type, "Damage", new[] { typeof(HitData) });
+                    yield return AccessTools.Method(type, "RPC_Damage", new[] { typeof(long), typeof(HitData) });
+                }
+            }
+
+            private static bool Prefix(Component __instance, HitData hit)
+            {
+                Piece piece = __instance.GetComponent<Piece>();
+                if (!piece || piece.GetCreator() == 0) return true;
+                if (__instance is Destructible crop && (__instance.GetComponent<Plant>() || __instance.GetComponent<Pickable>()
+                    || (crop.GetDestructibleType() & DestructibleType.Tree) != 0)) return true;
+                return !FromTame(hit);
+            }
+        }
+
+        [HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
+        private static class ProjectileSetup
+        {
+            private static void Postfix(Projectile __instance, Character owner) => Remember(__instance, Capture(owner));
+        }
+
+        [HarmonyPatch(typeof(Aoe), nameof(Aoe.Setup))]
+        private static class AreaSetup
+        {
+            private static void Postfix(Aoe __instance, Character owner) => Remember(__instance, Capture(owner));
+        }
+
+        [HarmonyPatch(typeof(Aoe), nameof(Aoe.Awake))]
+        private static class AreaAwake
+        {
+            private static void Postfix(Aoe __instance)
+            {
+                if (current != null) Remember(__instance, current);
+            }
+        }
+
+        [HarmonyPatch(typeof(Projectile), nameof(Projectile.OnHit))]
+        private static class ProjectileImpact
+        {
+            private static void Prefix(Projectile __instance, out Origin __state)
+            {
+                __state = current;
+                current = Read(__instance) ?? Capture(GameFields.ProjectileOwner(__instance));
+            }
+
+            private static void Finalizer(Origin __state) => current = __state;
+        }
+
+        [HarmonyPatch(typeof(Aoe), nameof(Aoe.OnHit))]
+        private static class AreaImpact
+        {
+            private static void Prefix(Aoe __instance, out Origin __state)
+            {
+                __state = current;
+                Character owner = GameFields.AoeOwner(__instance);
+                current = Read(__instance) ?? Capture(owner ? owner : __instance.GetComponentInParent<Character>());
+            }
+
+            private static void Finalizer(Origin __state) => current = __state;
+        }
+
+        [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
+        private static class DeathEffects
+        {
+            [HarmonyPriority(Priority.First)]
+            private static void Prefix(Character __instance, out Origin __state)
+            {
+                __state = current;
+                current = Capture(__instance);
+            }
+
+            private static void Finalizer(Origin __state) => current = __state;
+        }
+
+        [HarmonyPatch(typeof(Attack), "DoAreaAttack")]
+        private static class AreaAttack
+        {
+            [HarmonyPriority(Priority.First)]
+            private static void Prefix(Attack __instance, out Origin __state)
+            {
+                __state = current;
+                current = Capture(GameFields.AttackCharacter(__instance));
+            }
+
+            private static void Finalizer(Origin __state) => current = __state;
+        }
+    }
+
+    [HarmonyPatch(typeof(Aoe), nameof(Aoe.OnHit))]
+    internal static class TamedCropTrampling
+    {
+        private static readonly HashSet<string> CultivatorPieces = new();
+        private static ObjectDB cultivatorSource;
+
+        private static bool Prefix(Aoe __instance, Collider collider, ref bool __result)
+        {
+            Character owner = GameFields.AoeOwner(__instance);
+            if (!owner || !owner.IsTamed()) return true;
+            MovementDamage movement = owner.GetComponent<MovementDamage>();
+            if (!movement || movement.m_runDamageObject != __instance.gameObject) return true;
+            GameObject target = Projectile.FindHitObject(collider);
+            if (!target || target.GetComponent<IDestructible>() is { } destructible
+                && (destructible.GetDestructibleType() & DestructibleType.Tree) != 0) return true;
+            Plant plant = target.GetComponent<Plant>();
+            Pickable pickable = target.GetComponent<Pickable>();
+            Piece piece = target.GetComponent<Piece>();
+            if (!plant && !pickable && (!piece || !CultivatorPlant(target))) return true;
+            if (plant)
+                foreach (GameObject grown in plant.m_grownPrefabs)
+                    if (grown.GetComponent<TreeBase>()) return true;
+            ZNetView view = target.GetComponent<ZNetView>();
+            long creator = piece ? piece.GetCreator() : view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
+            if (creator == 0 && (!pickable || !pickable.m_harvestable)) return true;
+            if (creator == 0)
+            {
+                Heightmap heightMap = Heightmap.FindHeightmap(target.transform.position);
+                if (!heightMap || !heightMap.IsCultivated(target.transform.position)) return true;
+            }
+            __result = false;
+            return false;
+        }
+
+        private static bool CultivatorPlant(GameObject target)
+        {
+            if (cultivatorSource != ObjectDB.instance)
+            {
+                cultivatorSource = ObjectDB.instance;
+                CultivatorPieces.Clear();
+                GameObject tool = cultivatorSource ? cultivatorSource.GetItemPrefab("Cultivator") : null;
+                ItemDrop item = tool ? tool.GetComponent<ItemDrop>() : null;
+                PieceTable pieces = item ? item.m_itemData.m_shared.m_buildPieces : null;
+                if (pieces)
+                    foreach (GameObject piece in pieces.m_pieces)
+                        if (piece) CultivatorPieces.Add(piece.name);
+            }
+            return CultivatorPieces.Contains(Utils.GetPrefabName(target));
+        }
+    }
+
+    [HarmonyPatch(typeof(Plant), nameof(Plant.Grow))]
+    internal static class GrownPlantCreator
+    {
+        private static void Prefix(Plant __instance, out long __state)
+        {
+            Piece piece = __instance.GetComponent<Piece>();
+            __state = piece ? piece.GetCreator() : 0;
+        }
+
+        private static void Postfix(GameObject __result, long __state)
+        {
+            if (!__result || __state == 0 || __result.GetComponent<TreeBase>()) return;
+            ZNetView view = __result.GetComponent<ZNetView>();
+            if (view && view.IsValid()) view.GetZDO().Set(ZDOVars.s_creator, __state);
+        }
+    }
+
+    [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.UpdateRegeneration))]
+    internal static class TamedRegeneration
+    {
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
+            Transpilers.CallInstead(instructions,
+                instruction => instruction.Calls(AccessTools.Method(
+                    typeof(Character), nameof(Character.Heal), new[] { typeof(float), typeof(bool) })),
+                AccessTools.Method(typeof(TamedRegeneration), nameof(Heal)), 1,
+                "BaseAI.UpdateRegeneration no longer heals once");
+
+        private static void Heal(Character creature, float amount, bool showText) =>
+            creature.Heal(amount * (creature.IsTamed() ? 10f : 1f), showText);
+    }
+
+    [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.InTar))]
+    internal static class TarPickup
+    {
+        private static readonly int LiquidLayers = LayerMask.GetMask("WaterVolume");
+        private static readonly AccessTools.FieldRef<LiquidSurface, LiquidVolume> VolumeOf =
+            AccessTools.FieldRefAccess<LiquidSurface, LiquidVolume>("m_liquid");
+        private static readonly System.Func<LiquidVolume, Vector3, Vector2> WorldToLocal =
+            AccessTools.MethodDelegate<System.Func<LiquidVolume, Vector3, Vector2>>(AccessTools.Method(typeof(LiquidVolume), "WorldToLocal"));
+        private static readonly System.Func<LiquidVolume, float, float, float> GetDepth =
+            AccessTools.MethodDelegate<System.Func<LiquidVolume, float, float, float>>(AccessTools.Method(typeof(LiquidVolume), "GetDepth", new[] { typeof(float), typeof(float) }));
+
+        private static void Postfix(Rigidbody ___m_body, ref bool __result)
+        {
+            if (!__result) return;
+            Vector3 position = ___m_body.worldCenterOfMass;
+            foreach (Collider collider in Physics.OverlapSphere(position, 0f, LiquidLayers, QueryTriggerInteraction.Collide))
+            {
+                if (collider.GetComponent<WaterVolume>() is { } water)
+                {
+                    if (water.GetLiquidType() == LiquidType.Tar && position.y < water.GetWaterSurface(position)) return;
+                }
+                else if (collider.GetComponent<LiquidSurface>() is { } surface
+                    && surface.GetLiquidType() == LiquidType.Tar)
+                {
+                    LiquidVolume volume = VolumeOf(surface);
+                    Vector2 local = WorldToLocal(volume, position);
+                    if (GetDepth(volume, local.x, local.y) > 0.001f && position.y < surface.GetSurface(position))
+                        return;
+                }
+            }
+            __result = false;
+        }
+    }
+
+    [HarmonyPatch(typeof(EpicLoot.TemperData), "RollOutcome")]
+    internal static class TemperingOutcomes
+    {
+        private static readonly System.Action<EpicLoot.TemperData, bool> SetSuccess =
+            AccessTools.MethodDelegate<System.Action<EpicLoot.TemperData, bool>>(
+                AccessTools.PropertySetter(typeof(EpicLoot.TemperData), nameof(EpicLoot.TemperData.success)));
+        private static readonly AccessTools.FieldRef<EpicLoot.TemperData, bool> Critical =
+            AccessTools.FieldRefAccess<EpicLoot.TemperData, bool>("critical");
+
+        private static bool Succeeds(float draw, float chance) => chance > 0 && (chance >= 1 || draw < chance);
+
+        private static bool Prefix(EpicLoot.TemperData __instance)
+        {
+            if (__instance.selectedValues == null || __instance.GetUpdatedMagicItem() == null)
+            {
+                SetSuccess(__instance, false);
+                Critical(__instance) = false;
+                return false;
+            }
+            SetSuccess(__instance, Succeeds(Random.value, __instance.probability));
+            Critical(__instance) = Succeeds(Random.value, __instance.GetCriticalSuccessChance());
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(EpicLoot.TemperPanel), nameof(EpicLoot.TemperPanel.CanTemper))]
+    internal static class TemperingChanceButton
+    {
+        private static readonly AccessTools.FieldRef<EpicLoot.TemperPanel, EpicLoot.TemperData> Data =
+            AccessTools.FieldRefAccess<EpicLoot.TemperPanel, EpicLoot.TemperData>("temperData");
+
+        private static void Postfix(EpicLoot.TemperPanel __instance, ref bool __result) =>
+            __result &= Data(__instance)?.probability > 0;
+    }
+
+    [HarmonyPatch(typeof(EpicLoot.TemperPanel), "UpdateInfo")]
+    internal static class TemperingStoredValue
+    {
+        private static readonly AccessTools.FieldRef<EpicLoot.TemperData, EpicLoot.MagicItemEffect> Effect =
+            AccessTools.FieldRefAccess<EpicLoot.TemperData, EpicLoot.MagicItemEffect>("selectedEffect");
+
+        private static string Append(string text, EpicLoot.TemperData data)
+        {
+            if (data == null) return text;
+            EpicLoot.MagicItemEffect effect = Effect(data);
+            return AffixDisplayValues.IsDropCount(effect.EffectType) && effect.EffectValue != (int)effect.EffectValue
+                ? text + "\nStored value for tempering chance: " + AffixDisplayValues.Format(effect.EffectValue,
+                    culture: System.Globalization.CultureInfo.CurrentCulture)
+                : text;
+        }
+
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            List<CodeInstruction> code = instructions.ToList();
+            int replaced = 0;
+            for (int index = 0; index < code.Count; index++)
+            {
+                if (!(code[index].operand is System.Reflection.MethodInfo method)
+                    || method.Name != nameof(TMPro.TMP_Text.SetText)
+                    || method.DeclaringType.Name != "TextSizeFitter") continue;
+                CodeInstruction[] inserted =
+                {
+                    new CodeInstruction(OpCodes.Ldarg_0),
+                    new CodeInstruction(OpCodes.Ldfld, AccessTools.Field(typeof(EpicLoot.TemperPanel), "temperData")),
+                    new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(TemperingStoredValue), nameof(Append)))
+                };
+                inserted[0].labels.AddRange(code[index].labels);
+                code[index].labels.Clear();
+                code.InsertRange(index, inserted);
+                index += inserted.Length;
+                replaced++;
+            }
+            if (replaced != 2) throw new System.InvalidOperationException("EpicLoot's tempering information display changed.");
+            return code;
+        }
+    }
+
+    [HarmonyPatch(typeof(EpicLoot.TemperMan), nameof(EpicLoot.TemperMan.ApplyConfig))]
+    internal static class InvalidTemperRecipes
+    {
+        internal static void Initialize()
+        {
+            Postfix(EpicLoot.Adventure.AdventureDataManager.Config?.Tempering);
+        }
+
+        private static void Postfix(EpicLoot.Adventure.TemperingConfig config)
+        {
+            if (config?.CostsByRarity == null) return;
+            foreach (var rarity in config.CostsByRarity)
+            {
+                if (rarity.Value != null
+                    && !rarity.Value.Any(cost => cost == null || string.IsNullOrWhiteSpace(cost.Item) || cost.Amount <= 0)) continue;
+                EpicLoot.TemperMan.costMap.Remove(rarity.Key);
+                EpicLoot.EpicLoot.LogError($"Tempering recipe for {rarity.Key} is invalid; correct its material costs.");
+            }
+        }
+    }
+
+    [HarmonyPatch(typeof(EpicLoot.TemperMan), nameof(EpicLoot.TemperMan.IsTemperableRarity))]
+    internal static class MissingTemperMaterials
+    {
+        private static readonly HashSet<string> Reported = new();
+
+        private static void Postfix(EpicLoot.ItemRarity rarity, ref bool __result)
+        {
+            if (!__result) return;
+            foreach (EpicLoot.TemperRequirement requirement in EpicLoot.TemperMan.GetRequirements(rarity))
+            {
+                if (requirement.isValid) continue;
+                __result = false;
+                if (Reported.Add($"{rarity}:{requirement.prefab}"))
+                    EpicLoot.EpicLoot.LogError($"Tempering requires missing material {requirement.prefab}; {rarity} recipe is unavailable.");
+            }
+        }
+    }
+
+    internal static class ThrownWeaponToolTier
+    {
+        private static readonly AccessTools.FieldRef<Projectile, HitData> OriginalHit =
+            AccessTools.FieldRefAccess<Projectile, HitData>("m_originalHitData");
+
+        internal static void Initialize(Harmony harmony)
+        {
+            HarmonyMethod transpiler = new HarmonyMethod(typeof(ThrownWeaponToolTier), nameof(CarryToolTier));
+            harmony.Patch(AccessTools.Method(typeof(Projectile), nameof(Projectile.OnHit)), transpiler: transpiler);
+            harmony.Patch(AccessTools.Method(typeof(Projectile), "DoAOE"), transpiler: transpiler);
+        }
+
+        private static IEnumerable<CodeInstruction> CarryToolTier(IEnumerable<CodeInstruction> instructions)
+        {
+            List<CodeInstruction> code = instructions.ToList();
+            System.Reflection.ConstructorInfo constructor = AccessTools.Constructor(typeof(HitData));
+            int[] hits = System.Linq.Enumerable.Range(0, code.Count)
+                .Where(index => code[index].opcode == OpCodes.Newobj && object.Equals(code[index].operand, constructor)).ToArray();
+            if (hits.Length != 1) throw new System.InvalidOperationException("The game's projectile hit construction changed.");
+            code.InsertRange(hits[0] + 1, new[]
+            {
+                new CodeInstruction(OpCodes.Ldarg_0),
+                new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ThrownWeaponToolTier), nameof(WithToolTier)))
+            });
+            return code;
+        }
+
+        private static HitData WithToolTier(HitData hit, Projectile projectile)
+        {
+            HitData original = OriginalHit(projectile);
+            if (original != null && projectile.m_respawnItemOnHit && projectile.m_spawnItem != null
+                && projectile.m_spawnItem.HasMagicEffect(EpicLoot.MagicEffectType.Throwable))
+                hit.m_toolTier = original.m_toolTier;
+            return hit;
+        }
+    }
+
+    internal static class TorchFogGlow
+    {
+        private static readonly HashSet<string> Torches = new()
+        {
+            "piece_groundtorch", "piece_groundtorch_blue", "piece_groundtorch_green", "piece_groundtorch_wood", "piece_walltorch"
+        };
+        private static readonly Dictionary<Material, Material> Materials = new();
+
+        internal static void Apply(Fireplace fire)
+        {
+            if (!Torches.Contains(Utils.GetPrefabName(fire.gameObject))) return;
+            foreach (ParticleSystemRenderer renderer in fire.GetComponentsInChildren<ParticleSystemRenderer>(true))
+            {
+                Material[] materials = renderer.sharedMaterials;
+                bool changed = false;
+                for (int index = 0; index < materials.Length; index++)
+                {
+                    Material material = materials[index];
+                    if (!material || material.shader.name != "Legacy Shaders/Particles/Alpha Blended") continue;
+                    if (renderer.name.IndexOf("glow", System.StringComparison.OrdinalIgnoreCase) >= 0
+                        || renderer.name.IndexOf("flare", System.StringComparison.OrdinalIgnoreCase) >= 0
+                        || material.name.IndexOf("glow", System.StringComparison.OrdinalIgnoreCase) >= 0
+                        || material.name.IndexOf("flare", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        if (!Materials.TryGetValue(material, out Material replacement))
+                        {
+                            Color baseColour = material.HasProperty("_TintColor") ? material.GetColor("_TintColor") * 2f : Color.white;
+                            replacement = new Material(material)
+                            {
+                                name = material.name + " torch glow", shader = Shader.Find("Sprites/Default"), renderQueue = 4000
+                            };
+                            replacement.SetColor("_Color", baseColour);
+                            Materials.Add(material, replacement);
+                        }
+                        materials[index] = replacement;
+                        changed = true;
+                    }
+                }
+                if (changed) renderer.sharedMaterials = materials;
+            }
+        }
+    }
+
+    internal static class TotalArmor
+    {
+        internal static void Initialize(Harmony harmony)
+        {
+            System.Reflection.MethodInfo patch = AccessTools.Method(typeof(EpicLoot.MagicItemEffects.ModifyArmor_ItemData_GetArmor_Patch), "Postfix");
+            if (patch == null) throw new System.InvalidOperationException("EpicLoot's Armor calculation moved.");
+            harmony.Patch(patch, new HarmonyMethod(typeof(TotalArmor), nameof(WornTotal)));
+        }
+
+        private static bool WornTotal(ItemDrop.ItemData __0, ref float __1)
+        {
+            Player player = __0.GetPlayerWithEquippedItem();
+            if (player == null) return true;
+            float increase = player.GetTotalActiveMagicEffectValue(EpicLoot.MagicEffectType.ModifyArmor);
+            if (EpicLoot.MagicItemEffects.ModifyWithLowHealth.PlayerHasLowHealth(player))
+                increase += player.GetTotalActiveMagicEffectValue(EpicLoot.MagicItemEffects.ModifyWithLowHealth.EffectNameWithLowHealth(EpicLoot.MagicEffectType.ModifyArmor));
+            __1 *= 1f + increase;
+            return false;
+        }
+    }
+}
