@@ -6,19 +6,6 @@ using UnityEngine;
 
 namespace EpicLootProgressionFix
 {
-    // One shared bar keeps slow damage readable instead of opening a health pool.
-    [HarmonyPatch(typeof(BountyTarget), nameof(BountyTarget.Reinitialize))]
-    static class BountyHealthBars
-    {
-        static void Postfix(BountyTarget __instance)
-        {
-            if (ZNet.instance != null && ZNet.instance.IsDedicated()) return;
-            if (__instance.GetComponent<Character>().m_boss &&
-                !__instance.GetComponent<BountyHealthBar>())
-                __instance.gameObject.AddComponent<BountyHealthBar>();
-        }
-    }
-
     sealed class BountyHealthBar : MonoBehaviour
     {
         Character character;

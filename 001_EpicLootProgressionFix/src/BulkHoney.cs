@@ -268,15 +268,3 @@ internal static class BulkPickup
         }
     }
 }
-
-[HarmonyPatch(typeof(EpicLoot.MagicItemEffects.BulkupEffect), nameof(
-    EpicLoot.MagicItemEffects.BulkupEffect.GetHealthRegenWithBulkUp))]
-internal static class BulkUpRegen
-{
-    private static bool Prefix(float regen, ref float __result)
-    {
-        __result = Player.m_localPlayer!.HasActiveMagicEffect(EpicLoot.MagicEffectType.BulkUp,
-            out float reduction, 0.01f) ? regen * (1f - Mathf.Clamp01(reduction)) : regen;
-        return false;
-    }
-}

@@ -153,7 +153,6 @@ internal sealed class IntegrationPatches
                     case HarmonyPatchType.Postfix: Patch(original, null, info); break;
                     case HarmonyPatchType.Transpiler: Patch(original, null, null, info); break;
                     case HarmonyPatchType.Finalizer: Patch(original, null, null, null, info); break;
-                    case HarmonyPatchType.ILManipulator: Patch(original, null, null, null, null, info); break;
                     default:
                         throw new NotSupportedException(
                             "Unsupported optional integration patch kind: " +

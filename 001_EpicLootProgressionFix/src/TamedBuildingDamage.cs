@@ -165,122 +165,6 @@ namespace EpicLootProgressionFix
         }
     }
 
-    [HarmonyPatch(typeof(Aoe), nameof(Aoe.OnHit))]
-    internal static class TamedCropTrampling
-    {
-        private static readonly HashSet<string> CultivatorPieces = new();
-        private static ObjectDB cultivatorSource;
-
-        private static bool Prefix(Aoe __instance, Collider collider, ref bool __result)
-        {
-            Character owner = GameFields.AoeOwner(__instance);
-            if (!owner || !owner.IsTamed()) return true;
-            MovementDamage movement = owner.GetComponent<MovementDamage>();
-            if (!movement || movement.m_runDamageObject != __instance.gameObject) return true;
-            GameObject target = Projectile.FindHitObject(collider);
-            if (!target || target.GetComponent<IDestructible>() is { } destructible
-                && (destructible.GetDestructibleType() & DestructibleType.Tree) != 0) return true;
-            Plant plant = target.GetComponent<Plant>();
-            Pickable pickable = target.GetComponent<Pickable>();
-            Piece piece = target.GetComponent<Piece>();
-            if (!plant && !pickable && (!piece || !CultivatorPlant(target))) return true;
-            if (plant)
-                foreach (GameObject grown in plant.m_grownPrefabs)
-                    if (grown.GetComponent<TreeBase>()) return true;
-            ZNetView view = target.GetComponent<ZNetView>();
-            long creator = piece ? piece.GetCreator() : view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
-            if (creator == 0 && (!pickable || !pickable.m_harvestable)) return true;
-            if (creator == 0)
-            {
-                Heightmap heightMap = Heightmap.FindHeightmap(target.transform.position);
-                if (!heightMap || !heightMap.IsCultivated(target.transform.position)) return true;
-            }
-            __result = false;
-            return false;
-        }
-
-        private static bool CultivatorPlant(GameObject target)
-        {
-            if (cultivatorSource != ObjectDB.instance)
-            {
-                cultivatorSource = ObjectDB.instance;
-                CultivatorPieces.Clear();
-                GameObject tool = cultivatorSource ? cultivatorSource.GetItemPrefab("Cultivator") : null;
-                ItemDrop item = tool ? tool.GetComponent<ItemDrop>() : null;
-                PieceTable pieces = item ? item.m_itemData.m_shared.m_buildPieces : null;
-                if (pieces)
-                    foreach (GameObject piece in pieces.m_pieces)
-                        if (piece) CultivatorPieces.Add(piece.name);
-            }
-            return CultivatorPieces.Contains(Utils.GetPrefabName(target));
-        }
-    }
-
-    [HarmonyPatch(typeof(Plant), nameof(Plant.Grow))]
-    internal static class GrownPlantCreator
-    {
-        private static void Prefix(Plant __instance, out long __state)
-        {
-            Piece piece = __instance.GetComponent<Piece>();
-            __state = piece ? piece.GetCreator() : 0;
-        }
-
-        private static void Postfix(GameObject __result, long __state)
-        {
-            if (!__result || __state == 0 || __result.GetComponent<TreeBase>()) return;
-            ZNetView view = __result.GetComponent<ZNetView>();
-            if (view && view.IsValid()) view.GetZDO().Set(ZDOVars.s_creator, __state);
-        }
-    }
-
-    [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.UpdateRegeneration))]
-    internal static class TamedRegeneration
-    {
-        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            Transpilers.CallInstead(instructions,
-                instruction => instruction.Calls(AccessTools.Method(
-                    typeof(Character), nameof(Character.Heal), new[] { typeof(float), typeof(bool) })),
-                AccessTools.Method(typeof(TamedRegeneration), nameof(Heal)), 1,
-                "BaseAI.UpdateRegeneration no longer heals once");
-
-        private static void Heal(Character creature, float amount, bool showText) =>
-            creature.Heal(amount * (creature.IsTamed() ? 10f : 1f), showText);
-    }
-
-    [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.InTar))]
-    internal static class TarPickup
-    {
-        private static readonly int LiquidLayers = LayerMask.GetMask("WaterVolume");
-        private static readonly AccessTools.FieldRef<LiquidSurface, LiquidVolume> VolumeOf =
-            AccessTools.FieldRefAccess<LiquidSurface, LiquidVolume>("m_liquid");
-        private static readonly System.Func<LiquidVolume, Vector3, Vector2> WorldToLocal =
-            AccessTools.MethodDelegate<System.Func<LiquidVolume, Vector3, Vector2>>(AccessTools.Method(typeof(LiquidVolume), "WorldToLocal"));
-        private static readonly System.Func<LiquidVolume, float, float, float> GetDepth =
-            AccessTools.MethodDelegate<System.Func<LiquidVolume, float, float, float>>(AccessTools.Method(typeof(LiquidVolume), "GetDepth", new[] { typeof(float), typeof(float) }));
-
-        private static void Postfix(Rigidbody ___m_body, ref bool __result)
-        {
-            if (!__result) return;
-            Vector3 position = ___m_body.worldCenterOfMass;
-            foreach (Collider collider in Physics.OverlapSphere(position, 0f, LiquidLayers, QueryTriggerInteraction.Collide))
-            {
-                if (collider.GetComponent<WaterVolume>() is { } water)
-                {
-                    if (water.GetLiquidType() == LiquidType.Tar && position.y < water.GetWaterSurface(position)) return;
-                }
-                else if (collider.GetComponent<LiquidSurface>() is { } surface
-                    && surface.GetLiquidType() == LiquidType.Tar)
-                {
-                    LiquidVolume volume = VolumeOf(surface);
-                    Vector2 local = WorldToLocal(volume, position);
-                    if (GetDepth(volume, local.x, local.y) > 0.001f && position.y < surface.GetSurface(position))
-                        return;
-                }
-            }
-            __result = false;
-        }
-    }
-
     [HarmonyPatch(typeof(EpicLoot.TemperData), "RollOutcome")]
     internal static class TemperingOutcomes
     {
@@ -304,16 +188,6 @@ namespace EpicLootProgressionFix
             Critical(__instance) = Succeeds(Random.value, __instance.GetCriticalSuccessChance());
             return false;
         }
-    }
-
-    [HarmonyPatch(typeof(EpicLoot.TemperPanel), nameof(EpicLoot.TemperPanel.CanTemper))]
-    internal static class TemperingChanceButton
-    {
-        private static readonly AccessTools.FieldRef<EpicLoot.TemperPanel, EpicLoot.TemperData> Data =
-            AccessTools.FieldRefAccess<EpicLoot.TemperPanel, EpicLoot.TemperData>("temperData");
-
-        private static void Postfix(EpicLoot.TemperPanel __instance, ref bool __result) =>
-            __result &= Data(__instance)?.probability > 0;
     }
 
     [HarmonyPatch(typeof(EpicLoot.TemperPanel), "UpdateInfo")]
@@ -355,45 +229,6 @@ namespace EpicLootProgressionFix
             }
             if (replaced != 2) throw new System.InvalidOperationException("EpicLoot's tempering information display changed.");
             return code;
-        }
-    }
-
-    [HarmonyPatch(typeof(EpicLoot.TemperMan), nameof(EpicLoot.TemperMan.ApplyConfig))]
-    internal static class InvalidTemperRecipes
-    {
-        internal static void Initialize()
-        {
-            Postfix(EpicLoot.Adventure.AdventureDataManager.Config?.Tempering);
-        }
-
-        private static void Postfix(EpicLoot.Adventure.TemperingConfig config)
-        {
-            if (config?.CostsByRarity == null) return;
-            foreach (var rarity in config.CostsByRarity)
-            {
-                if (rarity.Value != null
-                    && !rarity.Value.Any(cost => cost == null || string.IsNullOrWhiteSpace(cost.Item) || cost.Amount <= 0)) continue;
-                EpicLoot.TemperMan.costMap.Remove(rarity.Key);
-                EpicLoot.EpicLoot.LogError($"Tempering recipe for {rarity.Key} is invalid; correct its material costs.");
-            }
-        }
-    }
-
-    [HarmonyPatch(typeof(EpicLoot.TemperMan), nameof(EpicLoot.TemperMan.IsTemperableRarity))]
-    internal static class MissingTemperMaterials
-    {
-        private static readonly HashSet<string> Reported = new();
-
-        private static void Postfix(EpicLoot.ItemRarity rarity, ref bool __result)
-        {
-            if (!__result) return;
-            foreach (EpicLoot.TemperRequirement requirement in EpicLoot.TemperMan.GetRequirements(rarity))
-            {
-                if (requirement.isValid) continue;
-                __result = false;
-                if (Reported.Add($"{rarity}:{requirement.prefab}"))
-                    EpicLoot.EpicLoot.LogError($"Tempering requires missing material {requirement.prefab}; {rarity} recipe is unavailable.");
-            }
         }
     }
 
@@ -474,27 +309,6 @@ namespace EpicLootProgressionFix
                 }
                 if (changed) renderer.sharedMaterials = materials;
             }
-        }
-    }
-
-    internal static class TotalArmor
-    {
-        internal static void Initialize(Harmony harmony)
-        {
-            System.Reflection.MethodInfo patch = AccessTools.Method(typeof(EpicLoot.MagicItemEffects.ModifyArmor_ItemData_GetArmor_Patch), "Postfix");
-            if (patch == null) throw new System.InvalidOperationException("EpicLoot's Armor calculation moved.");
-            harmony.Patch(patch, new HarmonyMethod(typeof(TotalArmor), nameof(WornTotal)));
-        }
-
-        private static bool WornTotal(ItemDrop.ItemData __0, ref float __1)
-        {
-            Player player = __0.GetPlayerWithEquippedItem();
-            if (player == null) return true;
-            float increase = player.GetTotalActiveMagicEffectValue(EpicLoot.MagicEffectType.ModifyArmor);
-            if (EpicLoot.MagicItemEffects.ModifyWithLowHealth.PlayerHasLowHealth(player))
-                increase += player.GetTotalActiveMagicEffectValue(EpicLoot.MagicItemEffects.ModifyWithLowHealth.EffectNameWithLowHealth(EpicLoot.MagicEffectType.ModifyArmor));
-            __1 *= 1f + increase;
-            return false;
         }
     }
 }
