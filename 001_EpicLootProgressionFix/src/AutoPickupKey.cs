@@ -25,7 +25,7 @@ namespace EpicLootProgressionFix
         /// </summary>
         internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
         {
-            if (!PluginIds.TryGet("modmaker.mods.equipmentandquickslots", out PluginInfo plugin))
+            if (!PluginIds.TryGet("randyknapp.mods.equipmentandquickslots", out PluginInfo plugin))
             {
                 return;
             }

@@ -72,7 +72,7 @@ internal static class ChestSearch
   /// </summary>
   private static int keyLeftFrame = -10;
 
-  internal static TMP_InputField Field => field;
+  internal static TMP_InputField Field => @field;
 
   internal static bool Typing
   {
@@ -81,7 +81,7 @@ internal static class ChestSearch
     // left the field is held back from the game.
     get
     {
-      return ((UnityEngine.Object)field != (UnityEngine.Object)null && (field.isFocused || !(Time.frameCount - keyLeftFrame > 1)));
+      return ((UnityEngine.Object)@field != (UnityEngine.Object)null && (@field.isFocused || !(Time.frameCount - keyLeftFrame > 1)));
     }
   }
 

@@ -16,10 +16,9 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using EpicLoot;
 using EpicLoot.MagicItemEffects;
-using EpicLootProgressionFix.IL;
 using HarmonyLib;
 using UnityEngine;
-using static EpicLootProgressionFix.IL.Transpilers;
+using static EpicLootProgressionFix.Transpilers;
 
 namespace EpicLootProgressionFix;
 

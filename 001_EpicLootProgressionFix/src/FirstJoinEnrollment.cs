@@ -103,6 +103,14 @@ internal static partial class FirstJoinEnrollment
   /// </summary>
   private static string InitialCopy(string account) => Path.Combine(FirstJoinEnrollment.characterDirectory!(), "initial-imports", account + ".fch");
   /// <summary>
+  /// The owner enrolls an account by listing its id, one per line, in enrollments.txt beside the character saves.
+  /// </summary>
+  private static bool IsEnrolled(string account)
+  {
+    string list = Path.Combine(FirstJoinEnrollment.characterDirectory!(), "enrollments.txt");
+    return File.Exists(list) && File.ReadLines(list).Any(line => line.Trim() == account);
+  }
+  /// <summary>
   /// Runs for every new connection. The server registers the upload handler, and a client registers
   /// the request handler only on its connection to the server.
   /// </summary>

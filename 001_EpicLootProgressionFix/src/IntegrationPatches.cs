@@ -39,7 +39,7 @@ internal static class CookingTooltips
             throw new InvalidOperationException("BetterUI's cooking tooltip moved.");
         }
 
-        _ = harmony.Patch(patch, transpiler: new HarmonyMethod(typeof(CookingTooltips), nameof(ReadSyncedSlots)));
+        harmony.Patch(patch, transpiler: new HarmonyMethod(typeof(CookingTooltips), nameof(ReadSyncedSlots)));
     }
 
     [HarmonyPatch(typeof(CookingStation), nameof(CookingStation.Awake))]
@@ -119,7 +119,7 @@ internal static class FedoHudCooking
             throw new InvalidOperationException("FedoHud's cooking tooltip moved.");
         }
 
-        _ = harmony.Patch(patch, transpiler: new HarmonyMethod(typeof(FedoHudCooking), nameof(ProjectSlots)));
+        harmony.Patch(patch, transpiler: new HarmonyMethod(typeof(FedoHudCooking), nameof(ProjectSlots)));
     }
 
     private static IEnumerable<CodeInstruction> ProjectSlots(IEnumerable<CodeInstruction> instructions)

@@ -27,8 +27,8 @@ internal static class IntricateKeyConsumption
                 typeof(IntricateKeyConsumption),
                 nameof(Consume)
             ),
-            expectedReplacements: 1,
-            reason: "Door.UseItem no longer removes one inventory entry"
+            occurrences: 1,
+            fallback: "Door.UseItem no longer removes one inventory entry"
         );
 
     /// <summary>

@@ -72,7 +72,7 @@ internal static class NativeControlRows
         grid.constraintCount = Rows(settings);
         // Height is padding plus cells plus the gaps between them. For example, 20 vertical
         // padding, 13 rows of 40 and 5 spacing give 20 + 520 + 60 = 600.
-        grid.transform.SetSizeWithCurrentAnchors(
+        ((RectTransform)grid.transform).SetSizeWithCurrentAnchors(
             RectTransform.Axis.Vertical,
             grid.padding.vertical + grid.constraintCount * grid.cellSize.y +
             (grid.constraintCount - 1) * grid.spacing.y);

@@ -130,6 +130,7 @@ namespace EpicLootProgressionFix
         internal static ConfigEntry<int> BountyExtraEquipmentCopies;
         internal static ConfigEntry<int> RuneStackSize;
         internal static ConfigEntry<int> DeathLeaderboardHour;
+        internal static ConfigEntry<int> ServerSendRate;
         internal static ConfigEntry<float> BuffRefreshWindowPercent;
         internal static ConfigEntry<float> DroppedItemLifetimeHours;
         internal static ConfigEntry<float> MeleeDamageMultiplier;
@@ -346,6 +347,8 @@ namespace EpicLootProgressionFix
             // An integer hour from 0 to 23, so a saved 24 loads as 23.
             DeathLeaderboardHour = Config.Bind("Death leaderboard", "Report hour", 6,
                 new ConfigDescription("Dedicated server only: daily report hour in Report time zone. Restart after changing.", new AcceptableValueRange<int>(0, 23)));
+            ServerSendRate = Config.Bind("Network", "Server send rate", 256,
+                new ConfigDescription("Dedicated server only: KiB per second sent to each player, instead of the game's 150 KB/s. Steam's connections have no bandwidth estimation, so keep the total for every player within the server's upload. Restart after changing.", new AcceptableValueRange<int>(64, 4096)));
             // The camera, damage text and sound entries below use plain ConfigDescription without
             // Synced, so every client keeps its own value.
             ShipZoomDistance = Config.Bind("Camera", "Ship zoom distance", 24f,

@@ -113,6 +113,9 @@ internal static class PluginIds
 	/// </summary>
 	internal static bool TryGet(string id, out PluginInfo plugin) => Chainloader.PluginInfos.TryGetValue(id, out plugin) && available.Contains(id);
 
+	/// <summary>For mods outside the tested list: true only when the plugin initialized at exactly this version.</summary>
+	internal static bool TryGetExact(string id, string version, out PluginInfo plugin) => Chainloader.PluginInfos.TryGetValue(id, out plugin) && plugin.Instance != null && plugin.Metadata.Version == new Version(version);
+
 	/// <summary>
 	/// Maps each plugin id to every version accepted for it. Some keys are literal strings equal to
 	/// the constants above.

@@ -62,6 +62,6 @@ internal static class ServerWideChat
     // Feed shouts to their display lines as typed instead of upper-cased.
     private static IEnumerable<CodeInstruction> KeepShoutCase(IEnumerable<CodeInstruction> instructions) =>
         Transpilers.CallInstead(instructions, x => x.Calls(AccessTools.Method(typeof(string), nameof(string.ToUpper), Type.EmptyTypes)),
-            AccessTools.Method(typeof(ServerWideChat), nameof(AsTyped)), expectedReplacements: 1,
-            failure: "Valheim's shout display changed; expected one capitalization.");
+            AccessTools.Method(typeof(ServerWideChat), nameof(AsTyped)), occurrences: 1,
+            fallback: "Valheim's shout display changed; expected one capitalization.");
 }

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using static EpicLootProgressionFix.Configuration;
+using static EpicLootProgressionFix.Plugin;
 using EpicLoot.CraftingV2;
 using EpicLoot;
 using EpicLoot_UnityLib;

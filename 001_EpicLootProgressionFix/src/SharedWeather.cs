@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using BepInEx.Configuration;
 using UnityEngine;
-using static EpicLootProgressionFix.Configuration;
+using static EpicLootProgressionFix.Plugin;
 
 namespace EpicLootProgressionFix;
 

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using static EpicLootProgressionFix.Configuration;
+using static EpicLootProgressionFix.Plugin;
 
 namespace EpicLootProgressionFix;
 

@@ -8,7 +8,7 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using static EpicLootProgressionFix.Configuration;
+using static EpicLootProgressionFix.Plugin;
 
 namespace EpicLootProgressionFix;
 

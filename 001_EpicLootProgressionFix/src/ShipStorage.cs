@@ -4,7 +4,7 @@
  */
 using HarmonyLib;
 using UnityEngine;
-using static EpicLootProgressionFix.Configuration;
+using static EpicLootProgressionFix.Plugin;
 
 namespace EpicLootProgressionFix;
 

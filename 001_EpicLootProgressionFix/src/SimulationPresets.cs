@@ -14,7 +14,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Valheim.SettingsGui;
-using static EpicLootProgressionFix.Configuration;
+using static EpicLootProgressionFix.Plugin;
 
 namespace EpicLootProgressionFix;
 

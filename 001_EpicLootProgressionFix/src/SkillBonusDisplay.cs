@@ -8,7 +8,7 @@ using System.Globalization;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using static EpicLootProgressionFix.Configuration;
+using static EpicLootProgressionFix.Plugin;
 
 namespace EpicLootProgressionFix;
 

@@ -136,12 +136,12 @@ internal static class Transpilers {
     /// <summary>
     /// Every match becomes a static call to the replacement, so the replacement must take exactly
     /// what the old call had on the stack, including the instance. If the count of matches differs
-    /// from the expected count, the changed message is thrown.
+    /// from the expected occurrences, the fallback message is thrown.
     /// </summary>
-    internal static List<CodeInstruction> CallInstead(IEnumerable<CodeInstruction> instructions, Func<CodeInstruction, bool> match, MethodInfo replacement, int expected, string changed) {
+    internal static List<CodeInstruction> CallInstead(this IEnumerable<CodeInstruction> instructions, Func<CodeInstruction, bool> match, MethodInfo replacement, int occurrences, string fallback) {
         List<CodeInstruction> ordered = instructions.ToList();
         List<CodeInstruction> matches = ordered.Where(match).ToList();
-        if (matches.Count != expected) throw new InvalidOperationException(changed);
+        if (matches.Count != occurrences) throw new InvalidOperationException(fallback);
         foreach (CodeInstruction instruction in matches) {
             instruction.opcode = OpCodes.Call;
             instruction.operand = replacement;

@@ -201,7 +201,7 @@ namespace EpicLootProgressionFix
             if (data == null) return text;
             EpicLoot.MagicItemEffect effect = Effect(data);
             return AffixDisplayValues.IsDropCount(effect.EffectType) && effect.EffectValue != (int)effect.EffectValue
-                ? text + "\nStored value for tempering chance: " + AffixDisplayValues.Format(effect.EffectValue,
+                ? text + "\nStored value for tempering chance: " + AffixDisplayValues.Format(effect.EffectValue, null,
                     culture: System.Globalization.CultureInfo.CurrentCulture)
                 : text;
         }

@@ -39,7 +39,7 @@ internal static class WholeFile
             .Where(line => !string.IsNullOrWhiteSpace(line));
     }
 
-    internal static void Replace(string path, byte[] bytes, bool flush = true)
+    internal static void Replace(string path, byte[] bytes, bool dataDurable = true)
     {
         var staging = path + ".tmp";
         // FileShare.None keeps others from opening the staging file while it is written.
@@ -47,7 +47,7 @@ internal static class WholeFile
         {
             stream.Write(bytes, 0, bytes.Length);
             // Flush(true) also flushes to disk, so the bytes are durable before the swap.
-            stream.Flush(flush);
+            stream.Flush(dataDurable);
         }
         // File.Replace swaps the staging file in; a missing target is simply moved into place.
         if (File.Exists(path)) File.Replace(staging, path, null);

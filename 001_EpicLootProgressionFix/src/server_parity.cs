@@ -19,7 +19,7 @@ namespace EpicLootProgressionFix
     static Func<bool> pullingPrevented;
     static Func<string, string, bool> canPull;
 
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
       if (!PluginIds.TryGet("Azumatt.AzuCraftyBoxes", out var info)) return;
 
