@@ -203,6 +203,35 @@ internal static class BuildMaterialPull
         return total;
     }
 
+    /// <summary>AzuCraftyBoxes' chest slack rule for a player-owned amount.</summary>
+    internal static int RetainedAmount(int available) => leaveOne != null ? leaveOne(available) : available;
+
+    /// <summary>AzuCraftyBoxes' source inventory filtering, including quality and world level.</summary>
+    internal static IEnumerable<(Container Container, ItemDrop.ItemData Item, int Amount)> PaymentSources(Player player, string prefab, int quality)
+    {
+        if (pullingPrevented == null || pullingPrevented())
+            yield break;
+        foreach (object candidate in Chests(player))
+        {
+            if (!vanillaContainer.IsInstanceOfType(candidate) || !canBePulled((string)containerPrefab.Invoke(candidate, null), prefab))
+                continue;
+            Container container = (Container)vanillaChest.GetValue(candidate);
+            Inventory inventory = container.GetInventory();
+            ItemDrop.ItemData material = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
+            int available = leaveOne(inventory.CountItems(material.m_shared.m_name, quality));
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            {
+                if (available <= 0)
+                    break;
+                if (item.m_dropPrefab?.name != prefab || quality >= 0 && item.m_quality != quality || item.m_worldLevel < Game.m_worldLevel)
+                    continue;
+                int amount = Math.Min(available, item.m_stack);
+                available -= amount;
+                yield return (container, item, amount);
+            }
+        }
+    }
+
     // Vanilla containers whose chest has been destroyed are left out.
     private static List<object> Chests(Player player)
         => ((IEnumerable)nearbyContainers.Invoke(null, new object[] { player, range.Value }))

@@ -61,7 +61,7 @@ internal static class BulkHoney
     private static IEnumerable<CodeInstruction> CollectIntoInventory(
         IEnumerable<CodeInstruction> instructions) => Transpilers.CallInstead(instructions,
         instruction => instruction.Calls(InvokeRpc), AccessTools.Method(typeof(BulkHoney), nameof(SendCollection)),
-        "Beehive's harvest RPC changed.");
+        1, "Beehive's harvest RPC changed.");
 
     private static void SendCollection(ZNetView view, string method, object[] arguments)
     {
@@ -208,8 +208,14 @@ internal static class BulkPickup
             typeof(BulkPickup), nameof(PickupRangeBonus)));
         harmony.Patch(prefix, transpiler: new HarmonyMethod(typeof(BulkPickup), nameof(IncludeLootTargets)));
         harmony.Patch(scanner, postfix: new HarmonyMethod(typeof(BulkPickup), nameof(AddNearbyLoot)));
-        BulkCooking.Initialize();
     }
+
+    // PlantEasily's bulk-harvest modifier key; none while PlantEasily is absent.
+    internal static KeyCode Modifier => config == null ? default : (KeyCode)harvestModifier!.GetValue(config);
+
+    // A hover line for an area action: the modifier held with the use key.
+    internal static string Hint(string action) =>
+        Localization.instance.Localize("\n[<color=yellow><b>" + Modifier + " + $KEY_Use</b></color>] " + action);
 
     internal static bool TryGetHarvestRadius(out float radius, bool alternate = false)
     {
@@ -240,7 +246,7 @@ internal static class BulkPickup
         Transpilers.CallInstead(instructions, instruction => instruction.opcode == OpCodes.Isinst &&
             Equals(instruction.operand, typeof(Beehive)),
             AccessTools.Method(typeof(BulkPickup), nameof(IsAdditionalTarget)),
-            "PlantEasily's bulk-harvest target check changed.");
+            1, "PlantEasily's bulk-harvest target check changed.");
 
     private static bool IsAdditionalTarget(Interactable? target) => target is Beehive or PickableItem ||
         target is ItemDrop item && !item.IsPiece();

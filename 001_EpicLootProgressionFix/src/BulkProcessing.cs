@@ -350,7 +350,7 @@ namespace EpicLootProgressionFix
         /// <summary>
         /// Single-prefab form, with favourites protected.
         /// </summary>
-        internal static (Inventory, ItemDrop.ItemData, object) ChestSupply(Component origin, string prefab)
+        internal static (Inventory Inventory, ItemDrop.ItemData Item, object Chest) ChestSupply(Component origin, string prefab)
         {
             return ChestSupply(origin, new[] { prefab }, true);
         }
@@ -360,7 +360,7 @@ namespace EpicLootProgressionFix
         /// prefab, with its first matching stack; default means none. During hover previews the
         /// per-frame chest cache is read instead of querying chests.
         /// </summary>
-        internal static (Inventory, ItemDrop.ItemData, object) ChestSupply(Component origin, string[] prefabs,
+        internal static (Inventory Inventory, ItemDrop.ItemData Item, object Chest) ChestSupply(Component origin, string[] prefabs,
             bool protectFavorites)
         {
             if (query == null || pullingPrevented()) return default;

@@ -91,6 +91,9 @@ namespace EpicLootProgressionFix
             patches.Patch(AccessTools.Method(muc.GetType("MultiUserChest.InventoryHandler", true), "RPC_RequestItemRemoveResponse", new[] { typeof(Inventory), muc.GetType("MultiUserChest.RequestChestRemoveResponse", true) }), postfix: new HarmonyMethod(typeof(ChestHotbarTransfer), nameof(Delivered)));
         }
 
+        // The target cell of an in-flight withdrawal stays free for its delivery.
+        internal static bool Reserves(Inventory inventory, Vector2i cell) => Waiting && pending.Cell == cell && inventory == Player.m_localPlayer?.GetInventory();
+
         private static bool Free(Inventory inventory, Vector2i cell)
         {
             // A cell is free only if it is empty, not reserved by RecallRecovery and not blocked

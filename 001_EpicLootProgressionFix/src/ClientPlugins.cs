@@ -48,6 +48,29 @@ internal static partial class ClientPlugins
         return Compare(new[] { self.GUID + "|" + self.Version + "|" + self.Name }, report, new Dictionary<string, string>());
     }
 
+    /// <summary>
+    /// Null when the report holds every expected GUID|version line and every server-only GUID;
+    /// otherwise the refusal with each difference. Other client plugins are not compared. Blank
+    /// lines and '#' comments in the expected list are skipped, and a third field names the plugin.
+    /// </summary>
+    internal static string Compare(string[] expectedLines, string report, Dictionary<string, string> serverOnly)
+    {
+        if (report == null || report.Length > LongestReport) return Refusal + " The client's plugin report is missing or too long.";
+        Dictionary<string, string> client = new Dictionary<string, string>();
+        foreach (string[] fields in report.Split('\n').Select(line => line.Trim().Split('|')).Where(fields => fields[0].Length > 0))
+            client[fields[0]] = fields.Length > 1 ? fields[1] : "";
+        Dictionary<string, (string Version, string Name)> expected = new Dictionary<string, (string, string)>();
+        foreach (string[] fields in expectedLines.Select(line => line.Split('#')[0].Trim().Split('|')).Where(fields => fields[0].Length > 0))
+            expected[fields[0]] = (fields.Length > 1 ? fields[1] : "", fields.Length > 2 ? fields[2] : serverOnly.TryGetValue(fields[0], out string name) ? name : fields[0]);
+        List<string> missing = expected.Where(plugin => !client.ContainsKey(plugin.Key)).Select(plugin => plugin.Value.Name + " " + plugin.Value.Version)
+            .Concat(serverOnly.Where(plugin => !expected.ContainsKey(plugin.Key) && !client.ContainsKey(plugin.Key)).Select(plugin => plugin.Value)).ToList();
+        List<string> versions = expected.Where(plugin => client.TryGetValue(plugin.Key, out string version) && version != plugin.Value.Version)
+            .Select(plugin => $"{plugin.Value.Name} {client[plugin.Key]} (server {plugin.Value.Version})").ToList();
+        if (missing.Count + versions.Count == 0) return null;
+        return Refusal + (missing.Count > 0 ? " Missing: " + string.Join(", ", missing) + "." : "")
+            + (versions.Count > 0 ? " Different versions: " + string.Join(", ", versions) + "." : "");
+    }
+
     // Server plugins named in jalsalin-mods.txt are left out; anything after '#' is ignored.
     internal static Dictionary<string, string> ServerOnly(IDictionary<string, string> serverPlugins, string[] jalsalinLines)
     {

@@ -123,14 +123,14 @@ internal static class ConfirmedMaterials
         var operation = current;
 
         var inventory = player.GetInventory();
-        var income = CoinIncome.Begin(inventory);
+        var income = CoinIncome.Begin(inventory, null);
         foreach (var cost in normalized)
         {
             int remaining = cost.Amount;
             foreach (var stack in inventory.GetAllItems().ToArray())
             {
                 if (remaining == 0) break;
-                if (Matches(stack, cost) && (!cost.Unprotected || SalvageJunkProtection.CanUse(inventory, stack, null, cost.Quality)))
+                if (Matches(stack, cost) && (!cost.Unprotected || SalvageJunkProtection.CanUse(inventory, stack, null, cost.Quality, true)))
                 {
                     int used = Math.Min(remaining, stack.m_stack);
                     var moved = stack.Clone(); moved.m_stack = used;
@@ -256,7 +256,7 @@ internal static class ConfirmedMaterials
                 return;
             }
             var source = BuildMaterialPull.PaymentSources(operation.player, shortage.Cost.Prefab, shortage.Cost.Quality)
-                .FirstOrDefault(candidate => !operation.usedSources.Contains(SourceKey(candidate.Container, candidate.Item)) && (!shortage.Cost.Unprotected || SalvageJunkProtection.CanUse(candidate.Container.GetInventory(), candidate.Item, null, shortage.Cost.Quality)));
+                .FirstOrDefault(candidate => !operation.usedSources.Contains(SourceKey(candidate.Container, candidate.Item)) && (!shortage.Cost.Unprotected || SalvageJunkProtection.CanUse(candidate.Container.GetInventory(), candidate.Item, null, shortage.Cost.Quality, true)));
             if (!source.Container)
             {
                 operation.Refund();
@@ -346,8 +346,8 @@ internal static class ConfirmedMaterials
             if (__instance.IsDead() || Game.instance.WaitingForRespawn()) return;
             var inventory = __instance.GetInventory();
             bool changed = false;
-            using var income = CoinIncome.Enter("refund");
-            var incomeTracking = CoinIncome.Begin(inventory);
+            using var income = CoinIncome.Enter("refund", false);
+            var incomeTracking = CoinIncome.Begin(inventory, null);
             foreach (var item in operation.items.ToArray())
             {
                 foreach (var stack in inventory.GetAllItems().Where(stack => ChestWithdrawal.SameItem(stack, item)))

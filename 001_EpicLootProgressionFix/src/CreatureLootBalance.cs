@@ -158,7 +158,7 @@ static class CreatureLootBalance {
   static void CapRarity(Dictionary<ItemRarity, float> __result) {
     if (creatureName is null || !ceilings!.TryGetValue(creatureName, out var ceiling)) return;
     var above = 0f;
-    foreach (var rarity in Rarities.All) {
+    foreach (var rarity in (ItemRarity[])Enum.GetValues(typeof(ItemRarity))) {
       if (rarity <= ceiling) continue;
       above += __result[rarity];
       __result[rarity] = 0f;

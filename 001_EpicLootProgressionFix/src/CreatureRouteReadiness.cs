@@ -125,7 +125,7 @@ internal static class CreatureRouteReadiness {
     int tiles = Mathf.CeilToInt(Utils.DistanceXZ(__instance.transform.position, target) / tileSize);
     for (int tile = 1; tile < tiles; ++tile) {
       Vector3 point = Vector3.Lerp(__instance.transform.position, target, tile / (float)tiles);
-      int zone = ZoneSystem.GetZone(point);
+      Vector2s zone = ZoneSystem.GetZone(point);
       if (ZoneSystem.instance.IsZoneLoaded(zone)) {
         Poke(Pathfinding.instance, point, __instance.m_pathAgentType);
       }

@@ -478,6 +478,54 @@ namespace EpicLootProgressionFix
     });
 
     /// <summary>
+    /// The account and position of a peer, or of the host's own player for its own session (its
+    /// player id stands for the account). False for an unknown or not yet ready peer.
+    /// </summary>
+    static bool Collector(long sender, out string account, out Vector3 place)
+    {
+      account = null;
+      place = default;
+      if (sender == ZDOMan.GetSessionID())
+      {
+        if (!Player.m_localPlayer) return false;
+        account = Player.m_localPlayer.GetPlayerID().ToString(CultureInfo.InvariantCulture);
+        place = Player.m_localPlayer.transform.position;
+        return true;
+      }
+      ZNetPeer peer = ZNet.instance.GetPeer(sender);
+      if (peer == null || !peer.IsReady()) return false;
+      // The account is the one ServerCharacters saves under, when it is installed.
+      account = CharacterCheckpoints.PrivatePeerIdentity(peer.m_rpc, out string saved, out _, out _) ? saved : peer.m_socket.GetHostName();
+      place = peer.m_refPos;
+      return true;
+    }
+
+    /// <summary>
+    /// Client side: an offer for this character puts the fragment in the bag and records its key in
+    /// the character, saves and reports it; a full bag asks the server to drop it instead. An offer
+    /// with no key means another character of the account holds the reservation.
+    /// </summary>
+    static void ReceiveOffer(long sender, string fragment, string key, long actor)
+    {
+      Player player = Player.m_localPlayer;
+      if (!FromServer(sender) || !player || player.GetPlayerID() != actor || !Personal(fragment)) return;
+      if (key.Length == 0) { player.Message(MessageHud.MessageType.Center, "Another of your characters holds this fragment."); return; }
+      // A repeated offer after an unconfirmed delivery only saves and reports again.
+      if (!player.m_customData.ContainsKey(key))
+      {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(fragment);
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = 1;
+        item.m_worldLevel = Game.m_worldLevel;
+        if (!player.GetInventory().AddItem(item)) { ToServer(OverflowRpc, fragment); return; }
+        player.m_customData[key] = fragment;
+        player.ShowPickupMessage(item, 1);
+      }
+      CharacterCheckpoints.SaveBeforeAction(_ => ToServer(SavedRpc, fragment));
+    }
+
+    /// <summary>
     /// Client side: messages not from the server are ignored. A None drop shows the already-taken
     /// text; otherwise the dropped item is picked up.
     /// </summary>

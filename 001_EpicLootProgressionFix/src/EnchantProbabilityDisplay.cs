@@ -126,7 +126,7 @@ internal static class EnchantProbabilityDisplay
                      }))
         {
             if (Harmony.GetPatchInfo(method) is { } patches &&
-                patches.Owners.Where(owner => owner != Plugin.ModID).ToArray() is { Length: > 0 } owners)
+                patches.Owners.Where(owner => owner != Plugin.Id).ToArray() is { Length: > 0 } owners)
             {
                 // The assignment caches the reason and returns it in one step, for example
                 // "someMod changes RollMagicItem".

@@ -330,7 +330,7 @@ namespace EpicLootProgressionFix
         }
 
         internal bool Overlaps(ProtectionShape shape) =>
-            shape.Kind != ProtectionShape.ShapeKind.Unresolved &&
+            shape.Kind != ProtectionShape.ShapeKind.Inactive &&
             shape.Bounds.min.x <= StartX + Cells && shape.Bounds.max.x >= StartX &&
             shape.Bounds.min.z <= StartZ + Cells && shape.Bounds.max.z >= StartZ;
 

@@ -26,5 +26,5 @@ internal static class EpicLootSetMarkers
     private static List<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) => Transpilers.CallInstead(
         instructions, instruction => instruction.Calls(AccessTools.Method(typeof(ItemDataExtensions), nameof(ItemDataExtensions.IsSetItem))),
         AccessTools.Method(typeof(ItemDataExtensions), nameof(ItemDataExtensions.IsMagicSetItem)),
-        expectedReplacements: 1, failure: "EpicLoot's set marker check changed.");
+        occurrences: 1, fallback: "EpicLoot's set marker check changed.");
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
+using Unity.Collections;
 using UnityEngine;
 
 namespace EpicLootProgressionFix
@@ -147,6 +148,40 @@ namespace EpicLootProgressionFix
             return result;
         }
 
+        // For each pair of an ice collider and an item's body, the item brakes on the ice, or
+        // leaves it when the ice is no floor to it.
+        private static void Contacts(PhysicsScene scene, NativeArray<ContactPairHeader>.ReadOnly headerArray)
+        {
+            for (var header = 0; header < headerArray.Length; header++)
+            {
+                var pairs = headerArray[header];
+                for (var index = 0; index < pairs.PairCount; index++)
+                {
+                    ref readonly var pair = ref pairs.GetContactPair(index);
+                    var firstIce = IsIce(pair.ColliderInstanceID, pair, true);
+                    if (firstIce == IsIce(pair.OtherColliderInstanceID, pair, false))
+                    {
+                        continue;
+                    }
+
+                    var ice = firstIce ? pair.Collider : pair.OtherCollider;
+                    var body = (firstIce ? pair.OtherCollider : pair.Collider)?.attachedRigidbody;
+                    var item = body ? ItemOf(body.GetInstanceID(), body) : null;
+                    if (item == null || !item.Usable())
+                    {
+                        continue;
+                    }
+
+                    // The normal points from the nearest point of the ice to the body.
+                    var normal = (body.position - ice.ClosestPoint(body.position)).normalized;
+                    if (!item.Contact(ice, normal))
+                    {
+                        item.Leave(ice);
+                    }
+                }
+            }
+        }
+
         internal static void Forget(int body)
         {
             Items.Remove(body);
@@ -185,7 +220,7 @@ namespace EpicLootProgressionFix
             ItemIceDrag.Forget(bodyId);
         }
 
-        private void Leave(Collider collider)
+        internal void Leave(Collider collider)
         {
             if (supports == null)
             {
@@ -259,10 +294,10 @@ namespace EpicLootProgressionFix
             enabled = true;
         }
 
-        private bool Usable() =>
+        internal bool Usable() =>
             Body && !Body.isKinematic && View && View.IsValid() && View.IsOwner() && !Item.IsPiece();
 
-        private bool Contact(Collider other, Vector3 normal)
+        internal bool Contact(Collider other, Vector3 normal)
         {
             if (normal.y < 0.5f || !HasIceMaterial(other))
             {

@@ -355,7 +355,7 @@ namespace EpicLootProgressionFix
         /// Adds one event to the outbox, stamped with the cached world and character and with its
         /// text fields clipped; the position defaults to the local player's.
         /// </summary>
-        internal static void Record(string action, string item, int count, int quality, string tracking, bool begins, string source, string origin, string detail, Vector3? at = null)
+        internal static void Record(string action, string item, int count, int quality, string tracking, bool begins, string source, string origin = null, string detail = null, Vector3? at = null)
         {
             if (!Active && action != "session-start") return;
             Vector3 position = at ?? Player.m_localPlayer.transform.position;

@@ -336,7 +336,7 @@ static class PersistentFavorites {
     static IEnumerable<CodeInstruction> LockedBorderColors(IEnumerable<CodeInstruction> instructions) {
         var code = instructions.ToList();
         var Value = AccessTools.PropertyGetter(typeof(ConfigEntry<Color>), "Value");
-        var SlotColor = AccessTools.Method(typeof(PersistentFavorites), nameof(SlotColor));
+        var SlotColor = AccessTools.Method(typeof(PersistentFavorites), nameof(PersistentFavorites.SlotColor));
         var replaced = 0;
         for (var i = 1; i + 1 < code.Count; ++i) {
             if (code[i].opcode != OpCodes.Ldsfld || !Equals(code[i].operand, slotColor)) continue;

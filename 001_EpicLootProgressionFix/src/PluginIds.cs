@@ -15,6 +15,8 @@ using BepInEx.Bootstrap;
 
 namespace EpicLootProgressionFix;
 
+using Version = System.Version;
+
 /// <summary>Plugin IDs of known mods and the versions they were tested with.</summary>
 internal static class PluginIds
 {

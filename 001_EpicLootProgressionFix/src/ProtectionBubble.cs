@@ -155,8 +155,8 @@ namespace EpicLootProgressionFix
             return Transpilers.CallInstead(instructions,
                 instruction => instruction.Calls(AccessTools.Method(typeof(Character), nameof(Character.ApplyDamage))),
                 AccessTools.Method(typeof(ProtectionBubble), nameof(ApplyTick)),
-                expected: 1,
-                missing: "A protection-eligible status tick's direct damage call changed.");
+                occurrences: 1,
+                fallback: "A protection-eligible status tick's direct damage call changed.");
         }
 
         /// <summary>
@@ -252,8 +252,8 @@ namespace EpicLootProgressionFix
             return Transpilers.CallInstead(instructions,
                 instruction => instruction.Calls(AccessTools.Method(typeof(StatusEffect), nameof(StatusEffect.SetLevel))),
                 AccessTools.Method(typeof(ProtectionBubble), nameof(ApplyLevel)),
-                expected: 1,
-                missing: "The actual status-effect reapplication path changed.");
+                occurrences: 1,
+                fallback: "The actual status-effect reapplication path changed.");
         }
 
         /// <summary>
@@ -291,8 +291,8 @@ namespace EpicLootProgressionFix
             return Transpilers.CallInstead(instructions,
                 instruction => instruction.LoadsField(AccessTools.Field(typeof(HitData), nameof(HitData.m_hitType))),
                 AccessTools.Method(typeof(ProtectionBubble), nameof(SerializedCause)),
-                expected: 1,
-                missing: "HitData's serialized damage cause changed.");
+                occurrences: 1,
+                fallback: "HitData's serialized damage cause changed.");
         }
 
         /// <summary>

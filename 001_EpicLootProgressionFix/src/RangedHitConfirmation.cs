@@ -412,7 +412,7 @@ internal static class RangedHitConfirmation
     /// out, the local player's gain is summed into the shot for ReceiveResult; otherwise it is
     /// raised now. Only the last skill type is kept, which fits because OnHit holds one such call.
     /// </summary>
-    private static void RaiseSkill(Character owner, Skills.SkillType skill, float amount)
+    internal static void RaiseSkill(Character owner, Skills.SkillType skill, float amount)
     {
         if (Current?.Request > 0 && owner == Player.m_localPlayer)
         {

@@ -9,7 +9,7 @@ internal static class SoulEaterCap
     private static string damageMultiplierKey;
     private static string soulsKey;
 
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         if (!StarLevelSystem.Installed) return;
         Type data = StarLevelSystem.Assembly.GetType("StarLevelSystem.common.DataObjects");

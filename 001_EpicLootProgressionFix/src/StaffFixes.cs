@@ -51,6 +51,8 @@ namespace EpicLootProgressionFix {
     // Every quality level past the first adds two lightning bolts.
     internal static int DundrBolts(int bolts, int quality) => bolts + 2 * Upgrades(quality);
 
+    internal static string GetPrefabName(this GameObject gameObject) => Utils.GetPrefabName(gameObject);
+
     internal static bool IsRoots(SpawnAbility spawn) => spawn && spawn.gameObject.GetPrefabName() == "staff_greenroots_spawn";
 
     /// <summary>

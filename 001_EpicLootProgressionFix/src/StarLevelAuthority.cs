@@ -23,7 +23,7 @@ internal static class StarLootScaling
     private static bool smooth;
     private static float multiplier;
 
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         if (!StarLevelSystem.Installed) return;
         Assembly assembly = StarLevelSystem.Assembly;
@@ -117,7 +117,7 @@ internal static class StarLootScaling
 
 internal static class StarLevelWorldBalance
 {
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         if (!StarLevelSystem.Installed) return;
         Type rates = StarLevelSystem.Assembly.GetType("StarLevelSystem.common.WorldRates", true);

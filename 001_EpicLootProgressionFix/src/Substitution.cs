@@ -149,7 +149,7 @@ internal static class Transpilers {
         return ordered;
     }
 
-    internal static IEnumerable<CodeInstruction> ReplaceOwnerCheck(IEnumerable<CodeInstruction> instructions, Type type, MethodInfo check, bool passInstance) {
+    internal static IEnumerable<CodeInstruction> ReplaceOwnerCheck(IEnumerable<CodeInstruction> instructions, Type type, MethodInfo check, bool passInstance = true) {
         List<CodeInstruction> ordered = instructions.ToList();
         MethodInfo isOwner = AccessTools.Method(typeof(ZNetView), nameof(ZNetView.IsOwner));
         int index = ordered.FindIndex(x => x.Calls(isOwner));

@@ -1,6 +1,6 @@
 /*
- * Patches that let ships and carts be removed, make a mounted smelter drop its queue, and clear a
- * cart's pull mass when the cart is destroyed.
+ * Patches that make a mounted smelter drop its queue and clear a cart's pull mass when the cart is
+ * destroyed.
  */
 using System;
 using System.Collections.Generic;
@@ -10,30 +10,6 @@ using Random = UnityEngine.Random;
 
 namespace EpicLootProgressionFix
 {
-  // Ships and carts may be removed while a control key is held.
-  [HarmonyPatch(typeof(Player), "RemovePiece")]
-  internal static class VehicleRemoval
-  {
-    /// <summary>
-    /// The replacement takes the piece reference that the field load would have consumed and leaves
-    /// the flag in its place.
-    /// </summary>
-    static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-      Transpilers.CallInstead(instructions,
-        x => x.LoadsField(AccessTools.Field(typeof(Piece), nameof(Piece.m_canBeRemoved))),
-        AccessTools.Method(typeof(VehicleRemoval), nameof(CanBeRemoved)), 1, "The game's piece removal check changed.");
-
-    static bool CanBeRemoved(Piece piece)
-    {
-      if (piece.m_canBeRemoved) return true;
-
-      var vehicle = piece.GetComponent<Ship>() != null || piece.GetComponent<Vagon>() != null;
-      // A ship or cart that isn't otherwise removable passes only while either control key is
-      // held. Other pieces keep their own flag.
-      return vehicle && (ZInput.GetKey(KeyCode.LeftControl, true) || ZInput.GetKey(KeyCode.RightControl, true));
-    }
-  }
-
   // A smelter mounted on another piece drops its queued items when that piece is destroyed.
   [HarmonyPatch(typeof(Smelter), "Awake")]
   internal static class SiegeEngineWood
