@@ -16,8 +16,8 @@ namespace EpicLootProgressionFix.Tests
         public async Task DiscordConnectorFileWritesAreQueuedInOrderAndFailuresReported()
         {
             StringWriter console = new StringWriter();
-            TextWriter previous = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(console));
+            TextWriter previous = System.Console.Out;
+            System.Console.SetOut(TextWriter.Synchronized(console));
             try
             {
                 Program.Preload();
@@ -53,7 +53,7 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
-                Console.SetOut(previous);
+                System.Console.SetOut(previous);
             }
         }
 

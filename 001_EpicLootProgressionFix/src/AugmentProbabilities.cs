@@ -97,6 +97,6 @@ internal static class AugmentProbabilities
 
         var exact = AugmentProbabilityExact.Calculate(weights, removable, choices, cancellation);
         // Each exact probability is rounded against the shared denominator.
-        return exact.Probabilities.Select(value => AugmentProbabilityExact.Round(value, exact.Denominator)).ToArray();
+        return exact.Masses.Select(value => AugmentProbabilityExact.Round(value, exact.Work)).ToArray();
     }
 }

@@ -172,7 +172,7 @@ internal static class BulkPickup
     private static PropertyInfo? harvestModifier;
     private static int collisionMask;
 
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         if (!PluginIds.TryGet("advize.PlantEasily", out BepInEx.PluginInfo plantEasily))
             return;

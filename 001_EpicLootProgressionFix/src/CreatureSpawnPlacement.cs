@@ -1148,10 +1148,10 @@ namespace EpicLootProgressionFix
             // initialization instead of being silently skipped.
             if (StarLevelSystem.Installed)
             {
-                var loot = StarLevelSystem.Assembly.GetType(
+                var drops = StarLevelSystem.Assembly.GetType(
                     "StarLevelSystem.modules.Loot.LootPerformanceChanges", true);
-                var immediate = AccessTools.Method(loot, "DropItemsImmediate");
-                var asynchronous = AccessTools.Method(loot, "DropItemsAsync");
+                var immediate = AccessTools.Method(drops, "DropItemsImmediate");
+                var asynchronous = AccessTools.Method(drops, "DropItemsAsync");
                 if (immediate == null || asynchronous?.ReturnType != typeof(IEnumerator))
                     throw new InvalidOperationException("StarLevelSystem's loot drops changed.");
                 patches.Patch(immediate,

@@ -60,7 +60,7 @@ internal static class EpicLootSkillLevels
   internal static void Initialize(IntegrationPatches harmony)
   {
     Add(AccessTools.Method(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip), [typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool)]), reads: 1);
-    Add(AccessTools.PropertyGetter(MagicTooltipContext.Renderer, nameof(MagicTooltipContext.Renderer.SkillLevel)), reads: 1);
+    Add(AccessTools.PropertyGetter(MagicTooltipContext.Renderer, "SkillLevel"), reads: 1);
     if (PluginIds.TryGet("Searica.Valheim.SkilledCarryWeight", out var skilledCarryWeight))
     {
       var assembly = skilledCarryWeight!.Instance.GetType().Assembly;

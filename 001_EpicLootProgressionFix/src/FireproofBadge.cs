@@ -98,7 +98,7 @@ internal static class FireproofBadge
         // and sx = 0, u = 10.125 / 64 ≈ 0.158.
         Color c = Paint((x + (sx + 0.5f) / 4f) / 64f, (y + (sy + 0.5f) / 4f) / 64f);
         // Premultiplying keeps transparent samples from pulling edge colours toward black.
-        sum += new(c.r * c.a, c.g * c.a, c.b * c.a, c.a);
+        sum += new Color(c.r * c.a, c.g * c.a, c.b * c.a, c.a);
       }
       sum /= 16f;
       // For example, 4 of 16 samples opaque cream give sum.a = 0.25, and dividing rgb by 0.25

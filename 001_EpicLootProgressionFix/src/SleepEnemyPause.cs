@@ -2014,7 +2014,7 @@ namespace EpicLootProgressionFix
             internal static void Clear()
             {
                 world = null;
-                longs = floats = null;
+                longs = null; floats = null;
                 floatSeed = longSeed = null;
                 catalog.Clear();
                 watched.Clear();

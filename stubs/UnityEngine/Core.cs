@@ -247,6 +247,8 @@ namespace UnityEngine
     {
         internal bool started;
 
+        public bool useGUILayout { get; set; } = true;
+
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var coroutine = new Coroutine(this, routine);

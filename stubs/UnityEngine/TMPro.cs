@@ -28,6 +28,7 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
+        public float characterSpacing { get; set; }
         public FontStyles fontStyle { get; set; }
         public bool enableAutoSizing { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
@@ -47,6 +48,9 @@ namespace TMPro
 
         public float preferredWidth => GetPreferredValues(text).x;
         public float preferredHeight => GetPreferredValues(text).y;
+
+        // The text's box, centred in its rect.
+        public Bounds textBounds => new(rectTransform != null ? rectTransform.rect.center : Vector2.zero, GetPreferredValues(text));
 
         public void SetText(string sourceText)
         {

@@ -403,6 +403,7 @@ namespace UnityEngine
 
     public class Joint : Component
     {
+        public Vector3 axis { get; set; } = Vector3.right;
         public Rigidbody connectedBody { get; set; }
         public Vector3 connectedAnchor { get; set; }
     }
@@ -416,6 +417,20 @@ namespace UnityEngine
     public class ConfigurableJoint : Joint
     {
         public SoftJointLimitSpring linearLimitSpring { get; set; }
+        public Vector3 secondaryAxis { get; set; } = Vector3.up;
+        public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
+    }
+
+    public enum ConfigurableJointMotion
+    {
+        Locked = 0,
+        Limited = 1,
+        Free = 2
     }
 
     public class Collision
@@ -463,10 +478,11 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, object> parameters = new();
+        private readonly Dictionary<int, object> values = new();
 
         public float speed { get; set; } = 1f;
         public bool keepAnimatorStateOnDisable { get; set; }
+        public AnimatorControllerParameter[] parameters { get; set; } = Array.Empty<AnimatorControllerParameter>();
         public int layerCount { get; set; } = 1;
 
         public static int StringToHash(string name) => name.Aggregate(17, (h, c) => unchecked(h * 31 + c));
@@ -475,19 +491,19 @@ namespace UnityEngine
 
         public void ResetTrigger(int id)
         {
-            parameters.Remove(id);
+            values.Remove(id);
         }
 
-        public bool GetBool(string name) => parameters.TryGetValue(StringToHash(name), out object v) && v is true;
+        public bool GetBool(string name) => values.TryGetValue(StringToHash(name), out object v) && v is true;
 
         public void SetBool(string name, bool value)
         {
-            parameters[StringToHash(name)] = value;
+            values[StringToHash(name)] = value;
         }
 
         public void SetInteger(int id, int value)
         {
-            parameters[id] = value;
+            values[id] = value;
         }
 
         public bool HasState(int layerIndex, int stateID) => false;
@@ -498,6 +514,21 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer)
         {
         }
+    }
+
+    public class AnimatorControllerParameter
+    {
+        public string name { get; set; } = "";
+        public AnimatorControllerParameterType type { get; set; }
+        public int nameHash => Animator.StringToHash(name);
+    }
+
+    public enum AnimatorControllerParameterType
+    {
+        Float = 1,
+        Int = 3,
+        Bool = 4,
+        Trigger = 9
     }
 
     public struct AnimatorStateInfo
@@ -516,6 +547,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float spatialBlend { get; set; }
+        public int priority { get; set; } = 128;
 
         public void Play()
         {
@@ -787,10 +819,26 @@ namespace UnityEngine
     {
         public struct MainModule
         {
+            internal ParticleSystem system;
+
+            public ParticleSystemCullingMode cullingMode
+            {
+                get => system.culling;
+                set => system.culling = value;
+            }
         }
 
+        public struct MinMaxCurve
+        {
+            public float constant { get; set; }
+
+            public static implicit operator MinMaxCurve(float constant) => new() { constant = constant };
+        }
+
+        private ParticleSystemCullingMode culling;
+
         public bool isPlaying { get; private set; }
-        public MainModule main => default;
+        public MainModule main => new() { system = this };
 
         public void Play(bool withChildren = true)
         {
@@ -803,9 +851,17 @@ namespace UnityEngine
         }
     }
 
+    public enum ParticleSystemCullingMode
+    {
+        Automatic = 0,
+        PauseAndCatchup = 1,
+        Pause = 2,
+        AlwaysSimulate = 3
+    }
+
     public class ParticleSystemForceField : Behaviour
     {
-        public float gravity { get; set; }
+        public ParticleSystem.MinMaxCurve gravity { get; set; }
         public float endRange { get; set; } = 2f;
     }
 
@@ -901,6 +957,41 @@ namespace UnityEngine
         UpperLeft = 0,
         MiddleLeft = 3,
         MiddleCenter = 4
+    }
+
+    public static class RectTransformUtility
+    {
+        // The box around the corners of child's rects (child and below), in root's space.
+        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
+        {
+            var corners = new Vector3[4];
+            Bounds? bounds = null;
+            foreach (RectTransform rect in child.GetComponentsInChildren<RectTransform>())
+            {
+                rect.GetWorldCorners(corners);
+                foreach (Vector3 corner in corners)
+                {
+                    Vector3 point = root.InverseTransformPoint(corner);
+                    if (bounds is { } b)
+                    {
+                        b.Encapsulate(point);
+                        bounds = b;
+                    }
+                    else bounds = new Bounds(point, Vector3.zero);
+                }
+            }
+            return bounds ?? new Bounds(Vector3.zero, Vector3.zero);
+        }
+    }
+
+    public sealed class TextAsset : Object
+    {
+        public TextAsset(string text)
+        {
+            this.text = text;
+        }
+
+        public string text { get; }
     }
 
     public class Resources
@@ -1063,7 +1154,7 @@ namespace UnityEngine.AI
         private static readonly HashSet<int> Links = new();
         private static int next;
 
-        public static NavMeshLinkInstance AddLink(NavMeshLinkData link, Vector3 position, Quaternion rotation)
+        public static NavMeshLinkInstance AddLink(NavMeshLinkData link)
         {
             Links.Add(++next);
             return new NavMeshLinkInstance { id = next };

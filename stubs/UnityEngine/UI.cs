@@ -65,6 +65,7 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
+        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public class EventSystem : UIBehaviour
@@ -233,6 +234,11 @@ namespace UnityEngine.UI
         }
     }
 
+    public class Scrollbar : Selectable
+    {
+        public float value { get; set; }
+    }
+
     public class InputField : Selectable
     {
         public bool isFocused => EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
@@ -288,6 +294,7 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
     }
@@ -313,6 +320,8 @@ namespace UnityEngine.UI
 
     public abstract class BaseMeshEffect : UIBehaviour
     {
+        public Graphic graphic => GetComponent<Graphic>();
+
         public abstract void ModifyMesh(VertexHelper vh);
     }
 

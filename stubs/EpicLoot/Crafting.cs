@@ -1,0 +1,254 @@
+// Stand-in for the EpicLoot plug-in: enchanting costs, augments and crafting helpers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using EpicLoot.Crafting;
+using EpicLoot_UnityLib;
+using Newtonsoft.Json;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace EpicLoot.Crafting
+{
+    public static class AugmentHelper
+    {
+        public class AugmentRecipe
+        {
+            public int EffectIndex;
+        }
+
+        public static List<MagicItemEffectDefinition> GetAvailableAugments(AugmentRecipe recipe, ItemDrop.ItemData item, MagicItem magicItem)
+        {
+            var available = MagicItemEffectDefinitions.GetAvailableEffects(item, magicItem, recipe.EffectIndex, false, true, false);
+            return available;
+        }
+
+        public static void ConvertLabelToTmp(Button button)
+        {
+        }
+    }
+
+    public static class EnchantHelper
+    {
+        public static Heightmap.Biome GetBiomeFromUnidentifiedItem(ItemDrop.ItemData item) =>
+            Enum.TryParse(item.m_dropPrefab.name.Split('_')[0], out Heightmap.Biome biome) ? biome : Heightmap.Biome.None;
+    }
+
+    public static class EnchantCostsHelper
+    {
+        public static bool EffectIsDeprecated(string effectType) => false;
+
+        public static bool EffectIsDeprecated(MagicItemEffectDefinition effectDef) => EffectIsDeprecated(effectDef.Type);
+
+        public static List<ItemAmountConfig> GetSacrificeProducts(ItemDrop.ItemData item) => new();
+    }
+
+    public class ItemAmountConfig
+    {
+        public string Item;
+        public int Amount;
+    }
+
+    public class IdentifyTypeConfig
+    {
+    }
+
+    public static class CraftingItemExtensions
+    {
+        public static bool IsSetRune(this ItemDrop.ItemData item) => item.m_shared.m_name.Contains("setrune");
+    }
+
+    public static class TransferMagicalEffects
+    {
+        public static void TransferMagicToCraftedItem(ItemDrop.ItemData source, ItemDrop.ItemData crafted)
+        {
+            var magic = source.GetMagicItem();
+            if (magic == null)
+            {
+                return;
+            }
+            var copy = new MagicItem { Rarity = magic.Rarity, LegendaryID = magic.LegendaryID, SetID = magic.SetID, SocketCount = magic.SocketCount };
+            foreach (var effect in magic.Effects)
+            {
+                copy.Effects.Add(new MagicItemEffect(effect.EffectType, effect.EffectValue));
+            }
+            foreach (var socket in magic.Sockets)
+            {
+                copy.Sockets.Add(socket?.Effect == null ? socket : new SocketedEffect(new MagicItemEffect(socket.Effect.EffectType, socket.Effect.EffectValue), socket.SourcePrefab, socket.SourceRarity));
+            }
+            crafted.SaveMagicItem(copy);
+        }
+    }
+
+    public static class ItemDrop_Awake_Patch
+    {
+        public static void InitializeItemData(ItemDrop.ItemData itemData)
+        {
+        }
+    }
+
+    public class AugmentChoiceDialog : MonoBehaviour
+    {
+        private Action<ItemDrop.ItemData, int, MagicItemEffect> _onComplete;
+
+        public void Show(ItemDrop.ItemData fromItem, int effectIndex, Action<ItemDrop.ItemData, int, MagicItemEffect> onCompleteCallback)
+        {
+            _onComplete = onCompleteCallback;
+            gameObject.SetActive(true);
+        }
+
+        public void OnClose()
+        {
+            _onComplete = null;
+            gameObject.SetActive(false);
+        }
+    }
+}
+
+namespace EpicLoot.CraftingV2
+{
+    public enum MaterialConversionType
+    {
+        Upgrade,
+        Junk,
+        Shard,
+        ShardstoneUpgrade
+    }
+
+    public enum SacrificeCategory
+    {
+        Inventory,
+        TableStorage
+    }
+
+    public static class EnchantingUIController
+    {
+        private static readonly SacrificeCategory[] SacrificeCategoryOptions = { SacrificeCategory.Inventory, SacrificeCategory.TableStorage };
+        private static readonly Dictionary<string, IdentifyTypeConfig> IdentifyStyles = new();
+        private static readonly Dictionary<EnchantingFeature, bool> EnabledUpgrades = new();
+
+        private static List<ItemDrop.ItemData> Items => InventoryManagement.Instance.GetAllItems();
+
+        private static List<InventoryItemListElement> ToList(IEnumerable<ItemDrop.ItemData> items) => items.Select(item => new InventoryItemListElement { Item = item }).ToList();
+
+        private static List<InventoryItemListElement> MagicItems() => ToList(Items.Where(item => item.IsMagic()));
+
+        private static bool UpgradesActive(EnchantingFeature feature, out bool enabled) => EnabledUpgrades.TryGetValue(feature, out enabled);
+
+        public static void SetItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
+        {
+            if (item.IsMagic(out var magicItem))
+            {
+                SetMagicItem(magicItem, item, tooltip);
+            }
+        }
+
+        private static void SetMagicItem(MagicItem magicItem, ItemDrop.ItemData item, UITooltip tooltip) =>
+            tooltip.Set(item.GetDecoratedName() ?? item.m_shared.m_name, string.Join("\n", magicItem.Effects.Select(effect => MagicItem.GetEffectText(effect, magicItem.Rarity))));
+
+        public static void SetEtchedEffect(MagicItem magicItem, int index) => magicItem.AugmentedEffectIndex = index;
+
+        public static List<ConversionRecipeUnity> GetConversionRecipes(MaterialConversionType mode) => new();
+
+        public static List<InventoryItemListElement> GetSacrificeItems() => ToList(Items.Where(item => EnchantCostsHelper.GetSacrificeProducts(item).Count > 0));
+
+        public static List<InventoryItemListElement> GetEnchantableItems() => ToList(Items.Where(item => EpicLoot.CanBeMagicItem(item) && !item.IsMagic()));
+
+        public static List<InventoryItemListElement> GetAugmentableItems() => MagicItems();
+
+        public static List<InventoryItemListElement> GetDisenchantItems() => MagicItems();
+
+        public static List<InventoryItemListElement> GetRuneModifyableItems() => MagicItems();
+
+        public static List<InventoryItemListElement> GetRuneExtractItems() => MagicItems();
+
+        public static List<InventoryItemListElement> GetRuneSetExtractItems() => ToList(Items.Where(item => item.IsMagicSetItem()));
+
+        public static List<InventoryItemListElement> GetRuneEtchItems() => MagicItems();
+
+        public static List<InventoryItemListElement> GetRuneSetEtchItems() => MagicItems();
+
+        public static List<InventoryItemListElement> GetApplyableRunesforItem(ItemDrop.ItemData item, string selectedEffect)
+        {
+            var magicItem = item.GetMagicItem();
+            int index = magicItem.Effects.FindIndex(effect => effect.EffectType == selectedEffect);
+            var available = MagicItemEffectDefinitions.GetAvailableEffects(item, magicItem, index, false, false, true);
+            return ToList(Items.Where(rune => rune != item && rune.GetMagicItem()?.Effects.Count == 1 && available.Any(definition => definition.Type == rune.GetMagicItem().Effects[0].EffectType)));
+        }
+
+        public static List<InventoryItemListElement> GetApplyableSetRunesForItem(ItemDrop.ItemData item) => ToList(Items.Where(rune => rune != item && rune.IsMagicSetItem()));
+
+        private static string GetAvailableAugmentEffects(ItemDrop.ItemData item, int augmentindex)
+        {
+            var recipe = new AugmentHelper.AugmentRecipe { EffectIndex = augmentindex };
+            var effects = AugmentHelper.GetAvailableAugments(recipe, item, item.GetMagicItem());
+            return string.Join("\n", effects.Select(definition => definition.DisplayText));
+        }
+
+        private static string GetEnchantInfo(ItemDrop.ItemData item, ItemRarity _rarity) =>
+            EpicLoot.GetRarityDisplayName(_rarity) + "\n" + string.Join("\n", LootRoller.GetEffectCountsPerRarity(_rarity, true).Select(pair => pair.Key + ": " + (pair.Value * 100).ToString("0.#") + "%"));
+
+        private static ItemDrop.ItemData BuildEnchantedRune(ItemDrop.ItemData selectedItem, int targetEnchant, float powerModifier)
+        {
+            var magicItem = selectedItem.GetMagicItem();
+            var effect = magicItem.Effects[targetEnchant];
+            var rune = new ItemDrop.ItemData();
+            rune.SaveMagicItem(new MagicItem { Rarity = magicItem.Rarity, Effects = { new MagicItemEffect(effect.EffectType, effect.EffectValue * powerModifier) } });
+            return rune;
+        }
+
+        private static void ReduceItemAfterRuneExtract(ItemDrop.ItemData item, int targetEnchant, bool reduceRarity)
+        {
+            var magicItem = item.GetMagicItem();
+            magicItem.RemoveEffectAt(targetEnchant);
+            if (reduceRarity && magicItem.Rarity > ItemRarity.Magic)
+            {
+                magicItem.Rarity--;
+            }
+            item.SaveMagicItem(magicItem);
+        }
+
+        private static MagicItem BuildRuneEtchResult(ItemDrop.ItemData item, ItemDrop.ItemData rune, int effectIndex)
+        {
+            var magicItem = JsonConvert.DeserializeObject<MagicItem>(JsonConvert.SerializeObject(item.GetMagicItem()));
+            var runeEffect = rune.GetMagicItem().Effects[0];
+            var etched = new MagicItemEffect(runeEffect.EffectType, runeEffect.EffectValue);
+            if (effectIndex >= 0 && effectIndex < magicItem.Effects.Count)
+            {
+                magicItem.Effects[effectIndex] = etched;
+                SetEtchedEffect(magicItem, effectIndex);
+            }
+            else
+            {
+                magicItem.Effects.Add(etched);
+            }
+            return magicItem;
+        }
+
+        private static MagicItem BuildSetEtchResult(ItemDrop.ItemData item, ItemDrop.ItemData setRune)
+        {
+            var magicItem = JsonConvert.DeserializeObject<MagicItem>(JsonConvert.SerializeObject(item.GetMagicItem()));
+            magicItem.SetID = setRune.GetMagicItem()?.SetID;
+            return magicItem;
+        }
+
+        private static IdentifyTypeConfig SelectLootIdentifyDetails(string filter) => filter != null && IdentifyStyles.TryGetValue(filter, out var config) ? config : null;
+
+        private static List<LootTable> GetLootTablesForIdentifyStyle(IdentifyTypeConfig config, Heightmap.Biome biome) => LootRoller.GetLootTable(config + "_" + biome);
+
+        public static List<InventoryItemListElement> GetPotentialItemRollsByCategory(string filter, List<ItemDrop.ItemData> itemsSelected, out bool hasLoot)
+        {
+            var config = SelectLootIdentifyDetails(filter);
+            var tables = config == null ? new List<LootTable>() : itemsSelected.SelectMany(item => GetLootTablesForIdentifyStyle(config, Heightmap.Biome.Meadows)).ToList();
+            hasLoot = tables.Count > 0;
+            return new List<InventoryItemListElement>();
+        }
+    }
+
+    public static class Piece_DropResources_Patch
+    {
+        public static void Postfix(Piece __instance)
+        {
+        }
+    }
+}

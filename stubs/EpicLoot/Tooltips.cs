@@ -1,0 +1,173 @@
+// Stand-in for the EpicLoot plug-in: item tooltips.
+using System.Collections.Generic;
+using System.Text;
+using global::EpicLoot.LegendarySystem;
+using global::EpicLoot.MagicItemEffects.Shards;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace EpicLoot
+{
+    public static class ItemTooltip
+    {
+        public static void InvalidateCache()
+        {
+        }
+    }
+
+    public class ItemTooltipData
+    {
+        public List<TooltipStat> Stats = new();
+        public List<TooltipSet> Sets = new();
+        public int MaterialRarity;
+
+        public TooltipStat GetStat(string label) => Stats.Find(stat => stat.Label == label);
+    }
+
+    public class MagicTooltip
+    {
+        private readonly StringBuilder _text = new();
+
+        public void AddStackSizeAndWeight(ItemDrop.ItemData item)
+        {
+            if (item.m_shared.m_maxStackSize > 1)
+            {
+                _text.Append("\n$item_stacksize: " + item.m_stack + "/" + item.m_shared.m_maxStackSize);
+            }
+            _text.Append("\n$item_weight: " + item.GetWeight(item.m_shared.m_maxStackSize).ToString("0.0"));
+        }
+    }
+
+    public class TooltipStat
+    {
+        public string Label;
+        public float Value;
+        public bool Modified;
+    }
+
+    public class TooltipGatherer
+    {
+        private readonly ItemDrop.ItemData item;
+        private readonly ItemTooltipData data = new();
+        private readonly MagicItem magicItem;
+        private readonly StringBuilder text = new();
+
+        public TooltipGatherer(ItemDrop.ItemData item)
+        {
+            this.item = item;
+            magicItem = item.GetMagicItem();
+        }
+
+        private void AddStat(string label, float value) => data.Stats.Add(new TooltipStat { Label = label, Value = value });
+
+        private void GatherHeader() => text.AppendLine(item.GetDecoratedName());
+
+        private void GatherDamages()
+        {
+            float damage = item.m_shared.m_damages.GetTotalDamage();
+            float spirit = EitrImbueAttack.GetSpiritBonus(magicItem, damage);
+            AddStat("$inventory_damage", damage + spirit);
+        }
+
+        private void GatherBlockArmor() => AddStat("$item_blockarmor", item.m_shared.m_blockPower);
+
+        private void GatherBlockForceAndParry() => AddStat("$item_blockforce", item.m_shared.m_deflectionForce);
+
+        private void GatherKnockback() => AddStat("$item_knockback", item.m_shared.m_attackForce);
+
+        private void GatherBackstab() => AddStat("$item_backstab", item.m_shared.m_backstabBonus);
+
+        private void GatherLegendarySet()
+        {
+            if (item.IsSetItem())
+            {
+                data.Sets.Add(new TooltipSet());
+            }
+        }
+
+        private void GatherSockets()
+        {
+            for (int index = 0; index < magicItem.Sockets.Count; index++)
+            {
+                var effect = magicItem.GetSocketEffect(index);
+                if (effect == null)
+                {
+                    text.AppendLine(GetSocketOpenHint());
+                    continue;
+                }
+                text.AppendLine(MagicItem.GetEffectText(effect, magicItem.Rarity, false, null));
+                text.Append(MagicItem.GetEffectDetailBlock(effect, magicItem.Rarity, null, null, "  "));
+            }
+        }
+
+        private string GetShardSlot(MagicItemEffectDefinition effectDef, float value)
+        {
+            string effectText = MagicItem.GetEffectText(effectDef, value);
+            string detail = MagicItem.GetEffectDetailBlock(new MagicItemEffect(effectDef.Type, value), magicItem?.Rarity ?? ItemRarity.Magic, null, null, "  ");
+            return effectText + "\n" + detail;
+        }
+
+        private string GetSocketOpenHint() => "$mod_epicloot_socket_open";
+    }
+
+    public class TooltipRenderer
+    {
+        private readonly ItemDrop.ItemData item;
+
+        public TooltipRenderer(ItemDrop.ItemData item) => this.item = item;
+
+        public float SkillLevel => Player.m_localPlayer.GetSkillLevel(item.m_shared.m_skillType);
+    }
+
+    public class TooltipBox : MonoBehaviour
+    {
+        public bool Fit(Vector2 maxSize, out Vector2 size)
+        {
+            size = maxSize;
+            return true;
+        }
+    }
+
+    public static class ItemBackgroundHelper
+    {
+        public static void UpdateIconSetMarker(Image icon, ItemDrop.ItemData item) => icon.enabled = item != null && item.IsSetItem();
+    }
+
+    public static class TooltipBoxPatches
+    {
+        public static float MaxWidth = 400;
+        public static float MaxHeight = 800;
+
+        public static void AddScrollbar(GameObject tooltip) => tooltip.AddComponent<ScrollRect>();
+
+        public static void EnsureShimmer(GameObject tooltip)
+        {
+        }
+
+        public static TooltipBox GetMainBox(GameObject tooltip) => tooltip.GetComponent<TooltipBox>() ?? tooltip.AddComponent<TooltipBox>();
+    }
+
+    public class TooltipSet
+    {
+        public List<TooltipSetBonus> Bonuses = new();
+    }
+
+    public class TooltipSetBonus
+    {
+        public string EffectType;
+        public float Value;
+        public string Text;
+        public string Detail;
+    }
+
+    public static class SetDescriptions
+    {
+        public static string DescribeSetBonus(MagicItemEffectDefinition definition, SetBonusInfo bonus, List<ItemRarity> rarities) =>
+            MagicItem.GetEffectText(definition, bonus.Effect?.Values?.MinValue ?? 0);
+
+        public static string DescribeSetBonusDetail(MagicItemEffectDefinition definition, float value) => null;
+
+        public static string DescribeSetBonusDetail(MagicItemEffectDefinition definition, SetBonusInfo bonus, List<ItemRarity> rarities) =>
+            DescribeSetBonusDetail(definition, bonus.Effect?.Values?.MinValue ?? 0);
+    }
+}

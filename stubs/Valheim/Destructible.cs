@@ -1,0 +1,29 @@
+// Stand-in for the game (assembly_valheim): a destructible object.
+using UnityEngine;
+
+public class Destructible : MonoBehaviour, IDestructible
+{
+    public float m_health = 1f;
+    public bool m_destroyed;
+    public DestructibleType m_destructibleType = DestructibleType.None;
+
+    public void Damage(HitData hit)
+    {
+        RPC_Damage(0L, hit);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (m_destroyed)
+        {
+            return;
+        }
+        m_health -= hit.GetTotalDamage();
+        m_destroyed = m_health <= 0f;
+    }
+
+    public DestructibleType GetDestructibleType()
+    {
+        return m_destructibleType;
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the game (assembly_valheim): an egg that hatches.
+using UnityEngine;
+
+public class EggHatch : MonoBehaviour
+{
+    public GameObject m_spawnPrefab;
+
+    public void Start()
+    {
+    }
+
+    public void CheckSpawn()
+    {
+    }
+
+    public void Hatch()
+    {
+    }
+}

@@ -1,0 +1,166 @@
+// Stand-in for the game (assembly_valheim): a character that holds items.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Humanoid : Character
+{
+    public Inventory m_inventory;
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_hiddenRightItem;
+    public ItemDrop.ItemData m_hiddenLeftItem;
+    public Attack m_currentAttack;
+    public Attack m_previousAttack;
+    public float m_attackDrawTime;
+    public float m_blockTimer = 9999f;
+    public ItemDrop m_unarmedWeapon;
+
+    public virtual void Start()
+    {
+    }
+
+    public Inventory GetInventory()
+    {
+        return m_inventory;
+    }
+
+    public ItemDrop.ItemData GetRightItem()
+    {
+        return m_rightItem;
+    }
+
+    public ItemDrop.ItemData GetCurrentWeapon()
+    {
+        return m_rightItem ?? m_leftItem;
+    }
+
+    public ItemDrop.ItemData GetCurrentBlocker()
+    {
+        return m_leftItem ?? GetCurrentWeapon();
+    }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item)
+    {
+        return item != null && (item == m_rightItem || item == m_leftItem);
+    }
+
+    public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        m_rightItem = item;
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == m_rightItem)
+        {
+            m_rightItem = null;
+        }
+        if (item == m_leftItem)
+        {
+            m_leftItem = null;
+        }
+    }
+
+    public bool HideHandItems(bool onlyRightHand = false, bool animation = true)
+    {
+        m_hiddenRightItem = m_rightItem;
+        m_rightItem = null;
+        if (!onlyRightHand)
+        {
+            m_hiddenLeftItem = m_leftItem;
+            m_leftItem = null;
+        }
+        return true;
+    }
+
+    public bool EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
+    {
+        float distance = targetCreature != null ? Vector3.Distance(targetCreature.transform.position, transform.position) : 0f;
+        ItemDrop.ItemData best = null;
+        foreach (ItemDrop.ItemData item in m_inventory != null ? m_inventory.GetAllItems() : new List<ItemDrop.ItemData>())
+        {
+            if (item.IsWeapon() && (best == null || item.m_shared.m_aiAttackRange >= distance))
+            {
+                best = item;
+            }
+        }
+        if (best != null && best != m_rightItem)
+        {
+            EquipItem(best);
+        }
+        return GetCurrentWeapon() != null;
+    }
+
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        return item != null && amount > 0;
+    }
+
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        return go != null;
+    }
+
+    public virtual void ClearActionQueue()
+    {
+    }
+
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || InAttack())
+        {
+            return false;
+        }
+        m_previousAttack = m_currentAttack;
+        m_currentAttack = new Attack();
+        return m_currentAttack.Start(this, null, m_zanim, null, weapon, m_previousAttack, 0f, 0f);
+    }
+
+    public void OnAttackTrigger()
+    {
+        m_currentAttack?.OnAttackTrigger();
+    }
+
+    public float GetAttackDrawPercentage()
+    {
+        return m_attackDrawTime > 0f ? 1f : 0f;
+    }
+
+    public float GetAttackSpeedFactorMovement()
+    {
+        return 1f;
+    }
+
+    public override bool BlockAttack(HitData hit, Character attacker)
+    {
+        ItemDrop.ItemData blocker = GetCurrentBlocker();
+        if (blocker == null || !IsBlocking() || !hit.m_blockable)
+        {
+            return false;
+        }
+        bool parry = m_blockTimer != -1f && m_blockTimer < 0.25f;
+        float power = blocker.GetBlockPower(GetSkillFactor(Skills.SkillType.Blocking));
+        if (parry)
+        {
+            power *= blocker.m_shared.m_timedBlockBonus;
+        }
+        HitData.DamageTypes damage = hit.m_damage.Clone();
+        damage.ApplyArmor(power);
+        float blocked = hit.GetTotalBlockableDamage() - damage.GetTotalBlockableDamage();
+        hit.BlockDamage(blocked);
+        AddStaggerDamage(parry ? 0f : blocked, hit.m_dir, hit);
+        return true;
+    }
+
+    public override bool InAttack()
+    {
+        return m_currentAttack != null && !m_currentAttack.IsDone();
+    }
+
+    public void UseIemBlockkMessage()
+    {
+        Message(MessageHud.MessageType.Center, "$msg_blocked");
+    }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game (assembly_valheim): a controllable object.
+using UnityEngine;
+
+public interface IDoodadController
+{
+}

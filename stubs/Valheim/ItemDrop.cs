@@ -1,0 +1,553 @@
+// Stand-in for the game (assembly_valheim): an item lying in the world, and its data.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using UnityEngine;
+
+public class ItemDrop : MonoBehaviour, Interactable
+{
+    public class ItemData
+    {
+        public enum ItemType
+        {
+            None,
+            Material,
+            Consumable,
+            OneHandedWeapon,
+            Bow,
+            Shield,
+            Helmet,
+            Chest,
+            Ammo,
+            Legs,
+            Trophy,
+            TwoHandedWeapon,
+            Torch,
+            Shoulder,
+            Utility,
+            Tool,
+            AmmoNonEquipable,
+            TwoHandedWeaponLeft,
+            Trinket
+        }
+
+        public enum AiTarget
+        {
+            Enemy
+        }
+
+        public class SharedData
+        {
+            public string m_name = "";
+            public string m_description = "";
+            public string m_dlc = "";
+            public ItemType m_itemType = ItemType.Material;
+            public ItemType m_attachOverride;
+            public Sprite[] m_icons = new Sprite[0];
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public int m_variants;
+            public float m_weight = 1f;
+            public bool m_useDurability;
+            public float m_useDurabilityDrain = 1f;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
+            public float m_upgradeChance;
+            public float m_breakChance;
+            public float m_equipDuration = 1f;
+            public float m_movementModifier;
+            public float m_food;
+            public float m_foodRegen;
+            public bool m_tamedOnly;
+            public Skills.SkillType m_skillType;
+            public Skills.SkillType m_placementDurabilitySkill;
+            public float m_placementDurabilityMax;
+            public string m_ammoType = "";
+            public PieceTable m_buildPieces;
+            public HitData.DamageTypes m_damages;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public float m_attackForce = 30f;
+            public float m_backstabBonus = 4f;
+            public float m_blockPower = 10f;
+            public float m_blockPowerPerLevel;
+            public float m_deflectionForce;
+            public float m_deflectionForcePerLevel;
+            public float m_timedBlockBonus = 1.5f;
+            public float m_aiAttackRange = 2f;
+            public float m_aiAttackRangeMin;
+            public AiTarget m_aiTargetType;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
+            public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_setStatusEffect;
+            public StatusEffect m_consumeStatusEffect;
+            public StatusEffect m_attackStatusEffect;
+            public float m_attackStatusEffectChance = 1f;
+        }
+
+        public SharedData m_shared = new SharedData();
+        public int m_stack = 1;
+        public float m_durability = 100f;
+        public int m_quality = 1;
+        public int m_variant;
+        public int m_worldLevel;
+        public bool m_equipped;
+        public bool m_pickedUp;
+        public bool m_cheated;
+        public long m_crafterID;
+        public string m_crafterName = "";
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+        public Vector2i m_gridPos;
+        public GameObject m_dropPrefab;
+        public float m_lastAttackTime;
+        public GameObject m_lastProjectile;
+
+        public ItemData Clone()
+        {
+            ItemData clone = (ItemData)MemberwiseClone();
+            clone.m_customData = new Dictionary<string, string>(m_customData);
+            return clone;
+        }
+
+        public bool IsEquipable()
+        {
+            return m_shared.m_itemType != ItemType.None && m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable
+                && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.AmmoNonEquipable;
+        }
+
+        public bool IsWeapon()
+        {
+            return m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.TwoHandedWeapon
+                || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Torch;
+        }
+
+        public bool IsTwoHanded()
+        {
+            return m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
+        }
+
+        public Piece GetSelectedPiece()
+        {
+            return m_shared.m_buildPieces && m_shared.m_buildPieces.m_pieces.Count > 0 ? m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>() : null;
+        }
+
+        public bool IsSameType(ItemData other)
+        {
+            return other != null && m_shared.m_name == other.m_shared.m_name;
+        }
+
+        public float GetWeight(int stackOverride = -1)
+        {
+            return m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
+        }
+
+        public float GetMaxDurability()
+        {
+            return GetMaxDurability(m_quality);
+        }
+
+        public float GetMaxDurability(int quality)
+        {
+            return m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
+        }
+
+        public Sprite GetIcon()
+        {
+            return m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+        }
+
+        public HitData.DamageTypes GetDamage()
+        {
+            return GetDamage(m_quality, m_worldLevel);
+        }
+
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        {
+            HitData.DamageTypes damages = m_shared.m_damages.Clone();
+            damages.Add(m_shared.m_damagesPerLevel, Mathf.Max(0, quality - 1));
+            return damages;
+        }
+
+        public float GetBaseBlockPower(int quality)
+        {
+            return m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
+        }
+
+        public float GetBlockPower(float skillFactor)
+        {
+            return GetBlockPower(m_quality, skillFactor);
+        }
+
+        public float GetBlockPower(int quality, float skillFactor)
+        {
+            return GetBaseBlockPower(quality) * (1f + skillFactor * 0.5f);
+        }
+
+        public string GetBlockPowerTooltip(int quality)
+        {
+            return GetBaseBlockPower(quality).ToString("0");
+        }
+
+        public float GetDeflectionForce()
+        {
+            return GetDeflectionForce(m_quality);
+        }
+
+        public float GetDeflectionForce(int quality)
+        {
+            return m_shared.m_deflectionForce + Mathf.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
+        }
+
+        public float GetWeaponLoadingTime()
+        {
+            return m_shared.m_attack.m_reloadTime;
+        }
+
+        public float GetDrawStaminaDrain()
+        {
+            return m_shared.m_attack.m_drawStaminaDrain;
+        }
+
+        public float GetDrawEitrDrain()
+        {
+            return m_shared.m_attack.m_drawEitrDrain;
+        }
+
+        public Player GetPlayerWithEquippedItem()
+        {
+            foreach (Player player in Player.GetAllPlayers())
+            {
+                if (player.IsItemEquiped(this))
+                {
+                    return player;
+                }
+            }
+            return null;
+        }
+
+        public string GetStatusEffectTooltip(int quality, float skillLevel)
+        {
+            StatusEffect effect = m_shared.m_attackStatusEffect ?? m_shared.m_consumeStatusEffect ?? m_shared.m_equipStatusEffect;
+            return effect ? effect.m_tooltip : "";
+        }
+
+        public string GetEquipStatusEffectTooltip(int quality, float skillLevel)
+        {
+            return m_shared.m_equipStatusEffect ? m_shared.m_equipStatusEffect.m_tooltip : "";
+        }
+
+        public string GetSetStatusEffectTooltip(int quality, float skillLevel)
+        {
+            return m_shared.m_setStatusEffect ? m_shared.m_setStatusEffect.m_tooltip : "";
+        }
+
+        public string GetTooltip(int stackOverride = -1)
+        {
+            return GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
+        }
+
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool summary)
+        {
+            StringBuilder text = new StringBuilder(item.m_shared.m_description);
+            text.Append("\n$item_weight: " + item.GetWeight(stackOverride).ToString("0.0"));
+            if (item.m_shared.m_useDurability)
+            {
+                text.Append("\n$item_durability: " + item.m_durability.ToString("0") + "/" + item.GetMaxDurability(qualityLevel).ToString("0"));
+            }
+            if (item.m_shared.m_blockPower > 0f)
+            {
+                float skill = Player.m_localPlayer ? Player.m_localPlayer.GetSkillLevel(item.m_shared.m_skillType) : 0f;
+                text.Append("\n$item_blockarmor: " + item.GetBlockPower(qualityLevel, skill / 100f).ToString("0"));
+                text.Append("\n$item_parrybonus: " + item.m_shared.m_timedBlockBonus + "x");
+            }
+            string status = item.GetStatusEffectTooltip(qualityLevel, 0f);
+            if (status.Length > 0)
+            {
+                text.Append("\n\n" + status);
+            }
+            return text.ToString();
+        }
+
+        public void Save(ZPackage pkg)
+        {
+            pkg.Write(m_dropPrefab ? m_dropPrefab.name : "");
+            pkg.Write(m_stack);
+            pkg.Write(m_durability);
+            pkg.Write(m_gridPos);
+            pkg.Write(m_equipped);
+            pkg.Write(m_quality);
+            pkg.Write(m_variant);
+            pkg.Write(m_crafterID);
+            pkg.Write(m_crafterName);
+            pkg.Write(m_customData.Count);
+            foreach (KeyValuePair<string, string> entry in m_customData)
+            {
+                pkg.Write(entry.Key);
+                pkg.Write(entry.Value);
+            }
+            pkg.Write(m_worldLevel);
+            pkg.Write(m_pickedUp);
+        }
+
+        public static int Load(ZPackage pkg, ItemData item, Version.Item version)
+        {
+            int prefabHash = pkg.ReadString().GetStableHashCode();
+            item.m_stack = pkg.ReadInt();
+            item.m_durability = pkg.ReadSingle();
+            item.m_gridPos = pkg.ReadVector2i();
+            item.m_equipped = pkg.ReadBool();
+            item.m_quality = pkg.ReadInt();
+            item.m_variant = pkg.ReadInt();
+            item.m_crafterID = pkg.ReadLong();
+            item.m_crafterName = pkg.ReadString();
+            item.m_customData = new Dictionary<string, string>();
+            int entries = pkg.ReadInt();
+            for (int i = 0; i < entries; i++)
+            {
+                item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            }
+            item.m_worldLevel = pkg.ReadInt();
+            item.m_pickedUp = pkg.ReadBool();
+            return prefabHash;
+        }
+    }
+
+    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+    public ItemData m_itemData = new ItemData();
+    public bool m_autoDestroy = true;
+    private ZNetView m_nview;
+    private Rigidbody m_body;
+    private float m_lastOwnerRequest;
+    private float m_ownerRetryTimeout;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+        m_itemData.m_dropPrefab = gameObject;
+        s_instances.Add(this);
+        if (m_nview && m_nview.IsValid())
+        {
+            m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
+            if (m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0L)
+            {
+                m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+            }
+            Load();
+        }
+    }
+
+    private void Start()
+    {
+        Save();
+    }
+
+    private void OnDestroy()
+    {
+        s_instances.Remove(this);
+    }
+
+    public void SlowUpdate()
+    {
+        if (m_nview.IsValid() && m_nview.IsOwner())
+        {
+            TimedDestruction();
+            AutoStackItems();
+        }
+    }
+
+    private double GetTimeSinceSpawned()
+    {
+        return TimeSpan.FromTicks(ZNet.instance.GetTime().Ticks - m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime)).TotalSeconds;
+    }
+
+    private bool IsInsideBase()
+    {
+        return EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.PlayerBase) != null;
+    }
+
+    public bool InTar()
+    {
+        return false;
+    }
+
+    public bool IsPiece()
+    {
+        return GetComponent<Piece>() != null;
+    }
+
+    public void TimedDestruction()
+    {
+        if (!m_autoDestroy || GetTimeSinceSpawned() < 3600.0)
+        {
+            return;
+        }
+        if (IsInsideBase() || Player.IsPlayerInRange(transform.position, 25f) || InTar() || IsPiece())
+        {
+            return;
+        }
+        m_nview.Destroy();
+    }
+
+    public void AutoStackItems()
+    {
+        if (m_itemData.m_shared.m_maxStackSize <= 1 || m_itemData.m_stack >= m_itemData.m_shared.m_maxStackSize)
+        {
+            return;
+        }
+        foreach (ItemDrop other in s_instances.ToArray())
+        {
+            if (other == this || !other.m_nview.IsOwner() || other.m_itemData.m_shared.m_name != m_itemData.m_shared.m_name
+                || other.m_itemData.m_quality != m_itemData.m_quality || Vector3.Distance(transform.position, other.transform.position) > 4f)
+            {
+                continue;
+            }
+            int moved = Mathf.Min(other.m_itemData.m_stack, m_itemData.m_shared.m_maxStackSize - m_itemData.m_stack);
+            m_itemData.m_stack += moved;
+            other.m_itemData.m_stack -= moved;
+            if (other.m_itemData.m_stack <= 0)
+            {
+                other.m_nview.Destroy();
+            }
+            else
+            {
+                other.Save();
+            }
+        }
+        Save();
+    }
+
+    public void Save()
+    {
+        if (m_nview && m_nview.IsValid() && m_nview.IsOwner())
+        {
+            SaveToZDO(m_itemData, m_nview.GetZDO());
+        }
+    }
+
+    public void Load()
+    {
+        LoadFromZDO(m_itemData, m_nview.GetZDO());
+    }
+
+    public void SetQuality(int quality)
+    {
+        m_itemData.m_quality = quality;
+        Save();
+    }
+
+    public bool CanPickup(bool autoPickupDelay = true)
+    {
+        return m_nview && m_nview.IsValid();
+    }
+
+    public bool RemoveOne()
+    {
+        if (!CanPickup())
+        {
+            return false;
+        }
+        if (m_itemData.m_stack <= 1)
+        {
+            m_nview.Destroy();
+            return true;
+        }
+        m_itemData.m_stack--;
+        Save();
+        return true;
+    }
+
+    public void RequestOwn()
+    {
+        if (!m_nview.IsOwner() && Time.time - m_lastOwnerRequest >= m_ownerRetryTimeout)
+        {
+            m_lastOwnerRequest = Time.time;
+            m_ownerRetryTimeout = Mathf.Min(m_ownerRetryTimeout * 2f + 0.2f, 30f);
+            m_nview.InvokeRPC("RPC_RequestOwn");
+        }
+    }
+
+    private void RPC_RequestOwn(long uid)
+    {
+        if (m_nview.IsOwner())
+        {
+            m_nview.GetZDO().SetOwner(uid);
+        }
+    }
+
+    public void Pickup(Humanoid character)
+    {
+        if (m_nview.IsValid() && CanPickup())
+        {
+            m_nview.Destroy();
+        }
+    }
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || !CanPickup())
+        {
+            return false;
+        }
+        character.Pickup(gameObject);
+        return true;
+    }
+
+    public static void OnCreateNew(ItemDrop item, bool pickedUp)
+    {
+        item.m_itemData.m_worldLevel = Game.m_worldLevel;
+        item.m_itemData.m_pickedUp = pickedUp;
+        item.Save();
+    }
+
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
+        if (amount > 0)
+        {
+            drop.m_itemData.m_stack = amount;
+        }
+        drop.Save();
+        return drop;
+    }
+
+    public static void SaveToZDO(ItemData itemData, ZDO zdo, int index = -1)
+    {
+        string prefix = index < 0 ? "" : index + "_";
+        zdo.Set(prefix + "durability", itemData.m_durability);
+        zdo.Set(prefix + "stack", itemData.m_stack);
+        zdo.Set(prefix + "quality", itemData.m_quality);
+        zdo.Set(prefix + "variant", itemData.m_variant);
+        zdo.Set(prefix + "crafterID", itemData.m_crafterID);
+        zdo.Set(prefix + "crafterName", itemData.m_crafterName);
+        zdo.Set(prefix + "worldLevel", itemData.m_worldLevel);
+        zdo.Set(prefix + "pickedUp", itemData.m_pickedUp);
+        zdo.Set(prefix + "dataCount", itemData.m_customData.Count);
+        int i = 0;
+        foreach (KeyValuePair<string, string> entry in itemData.m_customData)
+        {
+            zdo.Set(prefix + "data_" + i, entry.Key);
+            zdo.Set(prefix + "data__" + i++, entry.Value);
+        }
+    }
+
+    public static void LoadFromZDO(ItemData itemData, ZDO zdo, int index = -1)
+    {
+        string prefix = index < 0 ? "" : index + "_";
+        itemData.m_durability = zdo.GetFloat(prefix + "durability", itemData.m_durability);
+        itemData.m_stack = zdo.GetInt(prefix + "stack", itemData.m_stack);
+        itemData.m_quality = zdo.GetInt(prefix + "quality", itemData.m_quality);
+        itemData.m_variant = zdo.GetInt(prefix + "variant", itemData.m_variant);
+        itemData.m_crafterID = zdo.GetLong(prefix + "crafterID", itemData.m_crafterID);
+        itemData.m_crafterName = zdo.GetString(prefix + "crafterName", itemData.m_crafterName);
+        itemData.m_worldLevel = zdo.GetInt(prefix + "worldLevel", itemData.m_worldLevel);
+        itemData.m_pickedUp = zdo.GetBool(prefix + "pickedUp", itemData.m_pickedUp);
+        int count = zdo.GetInt(prefix + "dataCount");
+        for (int i = 0; i < count; i++)
+        {
+            itemData.m_customData[zdo.GetString(prefix + "data_" + i)] = zdo.GetString(prefix + "data__" + i);
+        }
+    }
+}

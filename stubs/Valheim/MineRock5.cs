@@ -1,0 +1,73 @@
+// Stand-in for the game (assembly_valheim): a mineable rock of many parts.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class MineRock5 : MonoBehaviour, IDestructible
+{
+    public class HitArea
+    {
+        public Collider m_collider;
+        public float m_health = 2f;
+        public bool m_supported = true;
+    }
+
+    public List<HitArea> m_hitAreas = new List<HitArea>();
+    public int m_minToolTier;
+    public DestructibleType m_destructibleType = DestructibleType.None;
+
+    public void Damage(HitData hit)
+    {
+        RPC_Damage(0L, hit);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        DamageArea(GetAreaIndex(hit.m_hitCollider), hit);
+    }
+
+    public int GetAreaIndex(Collider area)
+    {
+        return m_hitAreas.FindIndex(hitArea => hitArea.m_collider == area);
+    }
+
+    public bool DamageArea(int hitAreaIndex, HitData hit)
+    {
+        if (hitAreaIndex < 0 || hitAreaIndex >= m_hitAreas.Count)
+        {
+            return false;
+        }
+        m_hitAreas[hitAreaIndex].m_health -= hit.GetTotalDamage();
+        UpdateSupport();
+        return true;
+    }
+
+    public void UpdateSupport()
+    {
+        float ground = transform.position.y + 0.5f;
+        int pass = 0;
+        bool changed;
+        // A living area is supported on the ground or next to a supported area; at most three passes.
+        do
+        {
+            changed = false;
+            foreach (HitArea area in m_hitAreas)
+            {
+                bool supported = area.m_health > 0f && (area.m_collider == null || area.m_collider.transform.position.y <= ground
+                    || m_hitAreas.Exists(other => other != area && other.m_supported && other.m_collider != null
+                        && Vector3.Distance(other.m_collider.transform.position, area.m_collider.transform.position) < 1.5f));
+                if (supported != area.m_supported)
+                {
+                    area.m_supported = supported;
+                    changed = true;
+                }
+            }
+            pass++;
+        }
+        while (pass < 3 ? changed : false);
+    }
+
+    public DestructibleType GetDestructibleType()
+    {
+        return m_destructibleType;
+    }
+}

@@ -1,0 +1,118 @@
+// Stand-in for the game (assembly_valheim): a projectile.
+using UnityEngine;
+
+public class Projectile : MonoBehaviour
+{
+    public Character m_owner;
+    public ItemDrop.ItemData m_weapon;
+    public ItemDrop.ItemData m_ammo;
+    public HitData m_originalHitData;
+    public HitData.DamageTypes m_damage;
+    public Skills.SkillType m_skill;
+    public float m_aoe;
+    public bool m_didHit;
+    public ZNetView m_nview;
+    public Vector3 m_vel;
+    public bool m_onlyStopOnTerrain;
+    public bool m_respawnItemOnHit;
+    public ItemDrop.ItemData m_spawnItem;
+    public GameObject m_spawnOnHit;
+
+    public void Awake()
+    {
+    }
+
+    public void FixedUpdate()
+    {
+    }
+
+    public void LateUpdate()
+    {
+    }
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_originalHitData = hitData;
+        m_weapon = item;
+        m_ammo = ammo;
+        if (hitData != null)
+        {
+            m_damage = hitData.m_damage;
+            m_skill = hitData.m_skill;
+        }
+    }
+
+    public static GameObject FindHitObject(Collider collider)
+    {
+        return null;
+    }
+
+    public bool IsValidTarget(IDestructible destr)
+    {
+        Character character = destr as Character;
+        if (character == null)
+        {
+            return destr != null;
+        }
+        if (character == m_owner)
+        {
+            return false;
+        }
+        if (m_owner != null && !BaseAI.IsEnemy(m_owner, character) && (!m_owner.IsPlayer() || !m_owner.IsPVPEnabled()))
+        {
+            return false;
+        }
+        return true;
+    }
+
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+        m_didHit = true;
+        IDestructible destructible = FindHitObject(collider)?.GetComponent<IDestructible>();
+        if (destructible != null && IsValidTarget(destructible))
+        {
+            HitData hit = new HitData { m_damage = m_damage, m_skill = m_skill, m_point = hitPoint, m_ranged = true };
+            hit.SetAttacker(m_owner);
+            destructible.Damage(hit);
+            if (m_owner != null)
+            {
+                m_owner.RaiseSkill(m_skill);
+                m_owner.AddAdrenaline(1f);
+                if (destructible is Character && m_weapon != null && m_weapon.m_shared.m_attack.m_attackHealthPercentage < 0f)
+                {
+                    m_owner.Heal(-m_weapon.m_shared.m_attack.m_attackHealthPercentage * hit.GetTotalDamage() / 100f);
+                }
+            }
+        }
+        if (m_aoe > 0f)
+        {
+            bool hitCharacter = false;
+            bool didDamage = false;
+            DoAOE(hitPoint, ref hitCharacter, ref didDamage);
+        }
+    }
+
+    public void DoAOE(Vector3 hitPoint, ref bool hitCharacter, ref bool didDamage)
+    {
+        foreach (Collider collider in Physics.OverlapSphere(hitPoint, m_aoe))
+        {
+            GameObject target = FindHitObject(collider);
+            IDestructible destructible = target != null ? target.GetComponent<IDestructible>() : null;
+            if (destructible == null || !IsValidTarget(destructible))
+            {
+                continue;
+            }
+            HitData hit = new HitData { m_damage = m_damage, m_skill = m_skill, m_point = collider.transform.position, m_ranged = true };
+            hit.SetAttacker(m_owner);
+            destructible.Damage(hit);
+            didDamage = true;
+            hitCharacter |= destructible is Character;
+        }
+    }
+
+    public void SpawnOnHit(GameObject go, Collider collider, Vector3 normal)
+    {
+    }
+}

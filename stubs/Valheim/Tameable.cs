@@ -1,0 +1,113 @@
+// Stand-in for the game (assembly_valheim): taming of a creature.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Tameable : MonoBehaviour
+{
+    public string m_maxSummonReached = "$hud_maxsummonsreached";
+    public Character m_character;
+    public ZNetView m_nview;
+    public float m_tameness;
+    public bool m_saddled;
+    public float m_tamingTime = 1800f;
+    public float m_fedDuration = 30f;
+    public float m_unsummonDistance;
+    public bool m_startsTamed;
+    public bool m_dropSaddleOnDeath = true;
+    public Skills.SkillType m_levelUpOwnerSkill;
+    public float m_levelUpFactor = 1f;
+    public EffectList m_unSummonEffect = new EffectList();
+    public Sadle m_saddle;
+    public ItemDrop m_saddleItem;
+
+    public void Awake()
+    {
+    }
+
+    public void Update()
+    {
+        TamingUpdate();
+        UpdateSummon();
+    }
+
+    public void TamingUpdate()
+    {
+    }
+
+    public void UpdateSummon()
+    {
+    }
+
+    public void UnSummon()
+    {
+    }
+
+    public void UnsummonMaxInstances(int maxInstances)
+    {
+        if (m_character == null)
+        {
+            return;
+        }
+        List<Character> summons = new List<Character>();
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character.m_name == m_character.m_name && character.IsTamed())
+            {
+                summons.Add(character);
+            }
+        }
+        ZLog.DevLog(string.Format("Summon Name: {0} Count: {1} Limit: {2}", m_character.m_name, summons.Count, maxInstances));
+        if (summons.Count <= maxInstances)
+        {
+            return;
+        }
+        Tameable oldest = summons[0].GetComponent<Tameable>();
+        if (oldest != null)
+        {
+            oldest.UnSummon();
+        }
+        m_character.Message(MessageHud.MessageType.Center, m_maxSummonReached);
+    }
+
+    public float GetTameness()
+    {
+        return m_tameness;
+    }
+
+    public bool HaveSaddle()
+    {
+        return m_saddled;
+    }
+
+    public bool DropSaddle(Vector3 userPoint)
+    {
+        bool had = m_saddled;
+        m_saddled = false;
+        return had;
+    }
+
+    public string GetStatusString()
+    {
+        return m_character.IsTamed() ? "$hud_tame" : "";
+    }
+
+    public string GetHoverText()
+    {
+        return m_character.m_name + " ( " + GetStatusString() + " )";
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return !hold && m_character.IsTamed();
+    }
+
+    public string GetName()
+    {
+        return m_character.m_name;
+    }
+
+    public bool IsTamed()
+    {
+        return m_character.IsTamed();
+    }
+}

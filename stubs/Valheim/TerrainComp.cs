@@ -1,0 +1,6 @@
+// Stand-in for the game (assembly_valheim): a zone's terrain edits.
+using UnityEngine;
+
+public class TerrainComp : MonoBehaviour
+{
+}

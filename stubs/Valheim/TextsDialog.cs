@@ -1,0 +1,25 @@
+// Stand-in for the game (assembly_valheim): the compendium screen.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class TextsDialog : MonoBehaviour
+{
+    public class TextInfo
+    {
+        public string m_topic;
+        public string m_text;
+
+        public TextInfo(string topic, string text)
+        {
+            m_topic = topic;
+            m_text = text;
+        }
+    }
+
+    private List<TextInfo> m_texts = new List<TextInfo>();
+
+    public void UpdateTextsList()
+    {
+        m_texts.Clear();
+    }
+}
