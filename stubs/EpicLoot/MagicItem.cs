@@ -276,6 +276,39 @@ namespace EpicLoot
     public static class MagicItemNames
     {
         public static string TranslateAndCapitalize(string baseName) => baseName;
+
+        public static string GetNameForItem(ItemDrop.ItemData item, MagicItem magicItem)
+        {
+            var baseName = TranslateAndCapitalize(item.m_shared.m_name);
+            switch (magicItem.Rarity)
+            {
+                case ItemRarity.Magic:
+                    return string.Format(global::Localization.instance.Localize("$mod_epicloot_basicmagicnameformat"), baseName);
+                case ItemRarity.Rare:
+                    return string.Format(global::Localization.instance.Localize("$mod_epicloot_fullnameformat"), GetPrefix(magicItem), baseName, GetSuffix(magicItem));
+                case ItemRarity.Epic:
+                    return BuildEpicName(magicItem, baseName);
+                case ItemRarity.Legendary:
+                    return GetLegendaryName(magicItem, baseName);
+                default:
+                    return GetTopTierName(magicItem, baseName);
+            }
+        }
+
+        public static string GetPrefix(MagicItem magicItem) =>
+            magicItem.Effects.Count == 0 ? "" : global::Localization.instance.Localize($"$mod_epicloot_me_{magicItem.Effects[0].EffectType.ToLowerInvariant()}_prefix1");
+
+        public static string GetSuffix(MagicItem magicItem) =>
+            magicItem.Effects.Count < 2 ? "" : global::Localization.instance.Localize($"$mod_epicloot_me_{magicItem.Effects[1].EffectType.ToLowerInvariant()}_suffix1");
+
+        public static string BuildEpicName(MagicItem magicItem, string baseName) =>
+            string.Format(global::Localization.instance.Localize("$mod_epicloot_epicnameformat"), GetPrefix(magicItem), baseName, GetSuffix(magicItem));
+
+        public static string GetLegendaryName(MagicItem magicItem, string baseName) =>
+            string.Format(global::Localization.instance.Localize("$mod_epicloot_basiclegendarynameformat"), baseName);
+
+        public static string GetTopTierName(MagicItem magicItem, string baseName) =>
+            string.Format(global::Localization.instance.Localize(magicItem.Rarity == ItemRarity.Mythic ? "$mod_epicloot_basicmythicnameformat" : "$mod_epicloot_basicancientnameformat"), baseName);
     }
 
     public static class EquipmentEffectCache

@@ -1,6 +1,7 @@
 // Stand-in for the EpicLoot plug-in: the magic effects' patches on the game.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using EpicLoot.Config;
 using EpicLoot.src.Magic.MagicItemEffects.Helpers;
@@ -63,27 +64,28 @@ namespace EpicLoot.MagicItemEffects
 
     public static class Indestructible
     {
-        private static readonly Dictionary<ItemDrop.ItemData, ItemDrop.ItemData.SharedData> originalShared = new();
+        private static readonly ConditionalWeakTable<ItemDrop.ItemData, ItemDrop.ItemData.SharedData> originalShared = new();
 
         public static bool OriginallyUsesDurability(ItemDrop.ItemData item) => (originalShared.TryGetValue(item, out var shared) ? shared : item.m_shared).m_useDurability;
 
         public static void Sync(ItemDrop.ItemData item)
         {
-            if (item.HasMagicEffect(MagicEffectType.Indestructible) && !originalShared.ContainsKey(item))
+            if (item.HasMagicEffect(MagicEffectType.Indestructible) && !originalShared.TryGetValue(item, out _))
             {
-                originalShared[item] = item.m_shared;
+                originalShared.Add(item, item.m_shared);
             }
         }
 
         public static void Revert(ItemDrop.ItemData item)
         {
-            if (originalShared.Remove(item, out var shared))
+            if (originalShared.TryGetValue(item, out var shared))
             {
+                originalShared.Remove(item);
                 item.m_shared = shared;
             }
         }
 
-        public static MagicItem Clone(ItemDrop.ItemData itemData, MagicItem magicItem, int ignoreEffectIndex) => magicItem;
+        public static ItemDrop.ItemData.SharedData Clone(ItemDrop.ItemData.SharedData shared) => (ItemDrop.ItemData.SharedData)AccessTools.Method(typeof(object), "MemberwiseClone").Invoke(shared, null);
     }
 
     public static class AddSkillLevel_Skills_GetSkillFactor_Patch
@@ -1069,7 +1071,8 @@ namespace EpicLoot.MagicItemEffects.Shards
 
     public static class EitrImbueAttack
     {
-        public static float GetSpiritBonus(MagicItem magicItem, float damage) => 0;
+        public static float GetSpiritBonus(MagicItem magicItem, HitData.DamageTypes damage) =>
+            magicItem == null ? 0 : damage.GetTotalDamage() * magicItem.GetTotalEffectValue(MagicEffectType.EitrImbueAttack, 0.01f);
     }
 
     public static class BountifulHarvest

@@ -35,14 +35,23 @@ namespace EpicLoot
 
     public static class Container_Interact_Patch
     {
+        public static void Prefix(Container __instance)
+        {
+        }
     }
 
     public static class Container_GetHoverText_Patch
     {
+        public static void Prefix(Container __instance)
+        {
+        }
     }
 
     public static class Container_GetInventory_Patch
     {
+        public static void Prefix(Container __instance)
+        {
+        }
     }
 
     public static class Container_Load_Patch
@@ -58,10 +67,16 @@ namespace EpicLoot
 
     public static class Container_OnDestroyed_Patch
     {
+        public static void Prefix(Container __instance)
+        {
+        }
     }
 
     public static class Container_RPC_TakeAllRespons_Patch
     {
+        public static void Prefix(Container __instance)
+        {
+        }
     }
 
     public static class ContainerCapacity

@@ -64,9 +64,9 @@ namespace EpicLoot
 
         private void GatherDamages()
         {
-            float damage = item.m_shared.m_damages.GetTotalDamage();
-            float spirit = EitrImbueAttack.GetSpiritBonus(magicItem, damage);
-            AddStat("$inventory_damage", damage + spirit);
+            HitData.DamageTypes damages = item.m_shared.m_damages;
+            float spirit = EitrImbueAttack.GetSpiritBonus(magicItem, damages);
+            AddStat("$inventory_damage", damages.GetTotalDamage() + spirit);
         }
 
         private void GatherBlockArmor() => AddStat("$item_blockarmor", item.m_shared.m_blockPower);

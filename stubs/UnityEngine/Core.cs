@@ -12,11 +12,18 @@ namespace UnityEngine
         internal static readonly HashSet<Object> Live = new();
         private static int nextId;
         private int id = ++nextId;
+        private IntPtr m_CachedPtr;
         private string objectName = "";
-        internal bool destroyed;
+
+        internal bool destroyed
+        {
+            get => m_CachedPtr == IntPtr.Zero;
+            set => m_CachedPtr = value ? IntPtr.Zero : id;
+        }
 
         public Object()
         {
+            destroyed = false;
             Live.Add(this);
         }
 

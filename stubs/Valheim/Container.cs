@@ -66,6 +66,11 @@ public class Container : MonoBehaviour, Interactable
         return PrivateArea.CheckAccess(transform.position, 0f, false);
     }
 
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize(m_name);
+    }
+
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !(character is Player player) || !CheckAccess(player.GetPlayerID()))

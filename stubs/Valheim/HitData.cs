@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum HitType
+    public enum HitType : byte
     {
         Undefined,
         EnemyHit,

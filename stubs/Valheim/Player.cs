@@ -610,11 +610,10 @@ public class Player : Humanoid
         return true;
     }
 
-    public GameObject FindHoverObject(out GameObject hover, out Character hoverCreature)
+    public void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
         hover = null;
         hoverCreature = null;
-        return null;
     }
 
     public Character GetHoverCreature()

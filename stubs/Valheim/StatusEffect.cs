@@ -65,6 +65,10 @@ public class StatusEffect : ScriptableObject
         m_startEffectInstances = null;
     }
 
+    public void OnDestroy()
+    {
+    }
+
     public virtual string GetIconText()
     {
         return m_ttl > 0f ? ((int)(m_ttl - m_time)).ToString() : "";

@@ -7,7 +7,6 @@ public class Tameable : MonoBehaviour
     public string m_maxSummonReached = "$hud_maxsummonsreached";
     public Character m_character;
     public ZNetView m_nview;
-    public float m_tameness;
     public bool m_saddled;
     public float m_tamingTime = 1800f;
     public float m_fedDuration = 30f;
@@ -69,9 +68,11 @@ public class Tameable : MonoBehaviour
         m_character.Message(MessageHud.MessageType.Center, m_maxSummonReached);
     }
 
-    public float GetTameness()
+    public int GetTameness()
     {
-        return m_tameness;
+        ZNetView view = GetComponent<ZNetView>();
+        float left = view && view.IsValid() ? view.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime) : m_tamingTime;
+        return (int)((1f - Mathf.Clamp01(left / m_tamingTime)) * 100f);
     }
 
     public bool HaveSaddle()
