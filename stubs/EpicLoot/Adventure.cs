@@ -116,7 +116,7 @@ namespace EpicLoot.Adventure
 
         public int GetTargetLevel(BountyInfo bounty, bool isAdd) => isAdd ? 1 : 2;
 
-        public static float GetMaxHealthModifier(Character character, BountyInfo bounty) => bounty == null ? 1 : 2;
+        public static float GetMaxHealthModifier(BountyInfo bounty, bool isAdd) => bounty == null || isAdd ? 1 : 2;
     }
 
     public class BountyListElement : MonoBehaviour

@@ -147,7 +147,7 @@ namespace EpicLoot
 
     public static class MagicItemData
     {
-        private static bool _adding;
+        private static ItemDrop.ItemData _adding;
 
         public static bool HasMagicData(ItemDrop.ItemData item) => item.IsMagic();
 
