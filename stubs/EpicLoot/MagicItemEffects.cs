@@ -392,7 +392,8 @@ namespace EpicLoot.MagicItemEffects
             return weapon.HasMagicEffect(MagicEffectType.ConjuredArrows);
         }
 
-        private static HitData.DamageTypes GetFrostDamage(ItemDrop.ItemData weapon) => new();
+        private static float GetFrostDamage() => frostDamage;
+        private static float frostDamage;
     }
 
     public static class Riches_CharacterDrop_GenerateDropList_Patch

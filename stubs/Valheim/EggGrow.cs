@@ -9,6 +9,7 @@ public class EggGrow : MonoBehaviour
 
     public void Start()
     {
+        InvokeRepeating("GrowUpdate", 1f, 1f);
     }
 
     public void GrowUpdate()

@@ -7,6 +7,7 @@ public class EggHatch : MonoBehaviour
 
     public void Start()
     {
+        InvokeRepeating("CheckSpawn", 1f, 1f);
     }
 
     public void CheckSpawn()

@@ -16,6 +16,7 @@ public class Growup : MonoBehaviour
 
     public void Start()
     {
+        InvokeRepeating("GrowUpdate", 1f, 1f);
     }
 
     public void GrowUpdate()

@@ -31,6 +31,7 @@ public class Heightmap : MonoBehaviour
     public Biome m_biome = Biome.Meadows;
     public float m_cultivationMask;
     public bool m_isLava;
+    public List<float> m_heights = new List<float>();
     private int m_pokes;
 
     public bool IsDistantLod { get; set; }

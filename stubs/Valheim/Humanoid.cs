@@ -9,6 +9,12 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_hiddenRightItem;
     public ItemDrop.ItemData m_hiddenLeftItem;
+    private ItemDrop.ItemData m_helmetItem;
+    private ItemDrop.ItemData m_chestItem;
+    private ItemDrop.ItemData m_legItem;
+    private ItemDrop.ItemData m_shoulderItem;
+    private ItemDrop.ItemData m_utilityItem;
+    private ItemDrop.ItemData m_trinketItem;
     public Attack m_currentAttack;
     public Attack m_previousAttack;
     public float m_attackDrawTime;
@@ -17,6 +23,11 @@ public class Humanoid : Character
 
     public virtual void Start()
     {
+    }
+
+    public override void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        base.CustomFixedUpdate(fixedDeltaTime);
     }
 
     public Inventory GetInventory()

@@ -100,6 +100,7 @@ public class InventoryGrid : MonoBehaviour
                     m_elements.Add(added);
                 }
             }
+            m_gridRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height * m_elementSpace);
         }
         foreach (InventoryElement element in m_elements)
         {

@@ -123,6 +123,11 @@ public class InventoryGui : MonoBehaviour
         {
             return;
         }
+        if (m_craftTimer < 0f && (ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape)))
+        {
+            Hide();
+            return;
+        }
         if (m_currentContainer)
         {
             m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);

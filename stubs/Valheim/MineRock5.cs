@@ -17,12 +17,12 @@ public class MineRock5 : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        RPC_Damage(0L, hit);
+        RPC_Damage(0L, hit, GetAreaIndex(hit.m_hitCollider));
     }
 
-    public void RPC_Damage(long sender, HitData hit)
+    public void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
     {
-        DamageArea(GetAreaIndex(hit.m_hitCollider), hit);
+        DamageArea(hitAreaIndex, hit);
     }
 
     public int GetAreaIndex(Collider area)

@@ -9,7 +9,7 @@ public class SpawnPrefab : MonoBehaviour
     private void Start()
     {
         m_nview = GetComponentInParent<ZNetView>();
-        TrySpawn();
+        Invoke("TrySpawn", 0f);
     }
 
     private void TrySpawn()

@@ -21,11 +21,11 @@ public class Tameable : MonoBehaviour
 
     public void Awake()
     {
+        InvokeRepeating("TamingUpdate", 3f, 3f);
     }
 
     public void Update()
     {
-        TamingUpdate();
         UpdateSummon();
     }
 

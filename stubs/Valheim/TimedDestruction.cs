@@ -16,12 +16,12 @@ public class TimedDestruction : MonoBehaviour
 
     public void Trigger()
     {
-        Trigger(m_timeout);
+        Invoke("DestroyNow", m_timeout);
     }
 
     public void Trigger(float timeout)
     {
-        m_timeout = timeout;
+        Invoke("DestroyNow", timeout);
     }
 
     public void DestroyNow()

@@ -7,6 +7,28 @@ public class Turret : MonoBehaviour
     public int m_ammo;
     public string m_ammoType = "";
     public bool m_targetEnemies = true;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return false;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (!IsItemAllowed(item.m_dropPrefab.name) || m_ammo >= m_maxAmmo || !user.GetInventory().RemoveItem(item, 1))
+        {
+            return false;
+        }
+        m_ammoType = item.m_dropPrefab.name;
+        m_ammo++;
+        return true;
+    }
 
     public int GetAmmo()
     {
