@@ -30,6 +30,8 @@ internal static class BowVolleySound
         source = plugin.gameObject.GetComponent<AudioSource>() ?? plugin.gameObject.AddComponent<AudioSource>();
         source.playOnAwake = false;
         source.spatialBlend = 0f;
+        // A blank placeholder: the plugin ships no sound of its own.
+        source.clip = AudioClip.Create("Volley kill", 4410, 1, 44100, false);
     }
 
     /// <summary>

@@ -88,12 +88,14 @@ internal static class CharacterCheckpoints
     }
 
     /// <summary>
-    /// Saves the local character and calls done with true once the server has stored it, or with
-    /// false when that cannot happen or takes too long.
+    /// Saves the local character and calls done with true once it is stored: at once where the
+    /// character is kept in the local save (without ServerCharacters, or on the server itself),
+    /// else when the server confirms it. False when that cannot happen or takes too long.
     /// </summary>
     internal static void SaveBeforeAction(Action<bool> done)
     {
-        if (!Available || !Game.instance || !ZNet.instance || ZNet.instance.IsServer()) { done(false); return; }
+        if (!Game.instance || !ZNet.instance) { done(false); return; }
+        if (!Available || ZNet.instance.IsServer()) { Game.instance.SavePlayerProfile(false, false); done(true); return; }
         Waiting.Add((done, Time.realtimeSinceStartup + 30f));
         Game.instance.SavePlayerProfile(false, false);
     }

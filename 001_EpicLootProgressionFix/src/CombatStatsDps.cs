@@ -33,7 +33,7 @@ internal static class CombatStatsDps {
 	// How far the compact row's name and value give way to the dps text.
 	private const float CompactShift = 60f;
 
-	internal static void Initialize(Harmony harmony, ManualLogSource log) {
+	internal static void Initialize(IntegrationPatches harmony, ManualLogSource log) {
 		if (!Chainloader.PluginInfos.TryGetValue("obsatia.CombatStats", out var info)) {
 			return;
 		}

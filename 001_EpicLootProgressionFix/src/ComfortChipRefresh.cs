@@ -12,7 +12,7 @@ internal static class ComfortChipRefresh
     private static object? drawnSnapshot;
     private static Hud? drawnHud;
 
-    internal static void Initialize(Harmony harmony, ManualLogSource log)
+    internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
     {
         if (!PluginIds.TryGet("evdano.comfortme", out PluginInfo? comfortMe))
         {

@@ -11,7 +11,7 @@ namespace EpicLootProgressionFix
     private static readonly HashSet<WearNTear> PiecesWithChests = new();
     private static readonly List<WearNTear> Found = new();
 
-    internal static void Initialize(Harmony harmony, ManualLogSource log)
+    internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
     {
       if (!PluginIds.TryGet("Azumatt.AzuCraftyBoxes", out BepInEx.PluginInfo info)) return;
 

@@ -8,7 +8,7 @@ namespace EpicLootProgressionFix
     /// </summary>
     static class DiscordBotHeartbeat
     {
-        internal static void Initialize(Harmony harmony)
+        internal static void Initialize(IntegrationPatches harmony)
         {
             if (!PluginIds.TryGet("RustyMods.DiscordBot", out var plugin))
                 return;

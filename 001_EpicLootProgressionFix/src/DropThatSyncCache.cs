@@ -14,7 +14,7 @@ namespace EpicLootProgressionFix
         private static readonly Dictionary<Type, KeyValuePair<object, byte[]>> Packed = new();
         private static readonly Dictionary<Type, Func<object, object>> TablesOf = new();
 
-        internal static void Initialize(Harmony harmony, ManualLogSource log)
+        internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
         {
             if (!PluginIds.TryGet("asharppen.valheim.drop_that", out var plugin)) return;
 

@@ -13,7 +13,7 @@ namespace EpicLootProgressionFix
         private static readonly ConditionalWeakTable<ItemData, object> Prepared = new();
         private static readonly object Mark = new();
 
-        internal static void Initialize(Harmony harmony)
+        internal static void Initialize(IntegrationPatches harmony)
         {
             var invite = AccessTools.Method(typeof(EpicLoot.Inventory_Load_Patch), "Postfix", [typeof(Inventory)])
                 ?? throw new InvalidOperationException("EpicLoot's chest item passes changed.");

@@ -18,7 +18,7 @@ namespace EpicLootProgressionFix;
 
 internal static class BountifulHarvestPicks
 {
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         MethodInfo postfix = AccessTools.Method(
             AccessTools.Inner(typeof(BountifulHarvest), "Pickable_Interact_Patch"), "Postfix")

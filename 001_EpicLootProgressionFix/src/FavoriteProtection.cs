@@ -23,7 +23,7 @@ internal static class FavoriteProtection
         log.LogInfo("Favorited items are kept out of sacrifice, disenchanting, rune extraction and Salvage junk.");
     }
 
-    private static bool Favorites => OptionalIntegrations.Enabled(typeof(PersistentFavorites));
+    private static bool Favorites => PluginIds.TryGet(PluginIds.QuickStack, out _) && OptionalIntegrations.Enabled(typeof(PersistentFavorites));
 
     internal static bool InInventory(ItemDrop.ItemData item) =>
         item != null && Player.m_localPlayer != null && Player.m_localPlayer.GetInventory().ContainsItem(item);

@@ -9,7 +9,7 @@ namespace EpicLootProgressionFix;
 
 internal static class MeadCooldown
 {
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         var modify = AccessTools.Method(typeof(EpicLoot.Magic.MagicItemEffects.ModifyMeads), nameof(EpicLoot.Magic.MagicItemEffects.ModifyMeads.ModifyMead));
         var drink = AccessTools.Method(AccessTools.Inner(AccessTools.Inner(

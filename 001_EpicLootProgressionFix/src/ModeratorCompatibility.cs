@@ -119,7 +119,7 @@ internal static class DiscordConnectorCheckpoint
 /// </summary>
 internal static class NightLevelUpChances
 {
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         if (!Chainloader.PluginInfos.TryGetValue("modauthor_c.StarLevelSystem", out BepInEx.PluginInfo info)) return;
         Type age = typeof(SortedDictionary<int, float>);
@@ -148,7 +148,7 @@ internal static class BeehiveQueenBees
 {
     private static ConfigEntry<string> hives;
 
-    internal static void Initialize(Harmony harmony, ManualLogSource log)
+    internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
     {
         if (!Chainloader.PluginInfos.TryGetValue("modauthor_d.betterbeehives", out BepInEx.PluginInfo info)) return;
         Assembly assembly = info.Instance.GetType().Assembly;

@@ -22,7 +22,7 @@ internal static class SendWindow
 	private static ManualLogSource logger = null!;
 	private static bool rateSet;
 
-	internal static void Initialize(Harmony harmony, ManualLogSource log)
+	internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
 	{
 		logger = log;
 		connection = AccessTools.FieldRefAccess<ZSteamSocket, HSteamNetConnection>("m_con");

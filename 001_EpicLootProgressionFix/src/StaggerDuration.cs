@@ -11,7 +11,7 @@ namespace EpicLootProgressionFix;
 /// </summary>
 internal static class StaggerDuration
 {
-  internal static void Initialize(Harmony harmony)
+  internal static void Initialize(IntegrationPatches harmony)
   {
     MethodInfo prefix = AccessTools.Method(
         typeof(ModifyStaggerDuration_CharacterAnimEvent_FixedUpdate_Patch), "Prefix");

@@ -81,7 +81,7 @@ namespace EpicLootProgressionFix
         private static readonly AccessTools.FieldRef<Projectile, HitData> OriginalHit =
             AccessTools.FieldRefAccess<Projectile, HitData>("m_originalHitData");
 
-        internal static void Initialize(Harmony harmony)
+        internal static void Initialize(IntegrationPatches harmony)
         {
             HarmonyMethod transpiler = new HarmonyMethod(typeof(ThrownWeaponToolTier), nameof(CarryToolTier));
             harmony.Patch(AccessTools.Method(typeof(Projectile), nameof(Projectile.OnHit)), transpiler: transpiler);

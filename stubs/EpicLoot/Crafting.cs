@@ -40,7 +40,10 @@ namespace EpicLoot.Crafting
 
         public static bool EffectIsDeprecated(MagicItemEffectDefinition effectDef) => EffectIsDeprecated(effectDef.Type);
 
-        public static List<ItemAmountConfig> GetSacrificeProducts(ItemDrop.ItemData item) => new();
+        public static readonly Dictionary<string, List<ItemAmountConfig>> SacrificeProducts = new();
+
+        public static List<ItemAmountConfig> GetSacrificeProducts(ItemDrop.ItemData item) =>
+            SacrificeProducts.TryGetValue(item.m_shared.m_name, out var products) ? products : new();
     }
 
     public class ItemAmountConfig
@@ -129,6 +132,8 @@ namespace EpicLoot.CraftingV2
 
         private static List<ItemDrop.ItemData> Items => InventoryManagement.Instance.GetAllItems();
 
+        public static readonly List<ItemDrop.ItemData> TableStorageItems = new();
+
         private static List<InventoryItemListElement> ToList(IEnumerable<ItemDrop.ItemData> items) => items.Select(item => new InventoryItemListElement { Item = item }).ToList();
 
         private static List<InventoryItemListElement> MagicItems() => ToList(Items.Where(item => item.IsMagic()));
@@ -150,7 +155,7 @@ namespace EpicLoot.CraftingV2
 
         public static List<ConversionRecipeUnity> GetConversionRecipes(MaterialConversionType mode) => new();
 
-        public static List<InventoryItemListElement> GetSacrificeItems() => ToList(Items.Where(item => EnchantCostsHelper.GetSacrificeProducts(item).Count > 0));
+        public static List<InventoryItemListElement> GetSacrificeItems() => ToList(Items.Concat(TableStorageItems).Where(item => EnchantCostsHelper.GetSacrificeProducts(item)?.Count > 0));
 
         public static List<InventoryItemListElement> GetEnchantableItems() => ToList(Items.Where(item => EpicLoot.CanBeMagicItem(item) && !item.IsMagic()));
 

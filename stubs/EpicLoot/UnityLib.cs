@@ -225,10 +225,12 @@ namespace EpicLoot_UnityLib
 
         public void SetItems(IEnumerable<IListElement> items)
         {
+            _elements.ForEach(element => Destroy(element.gameObject));
             _elements.Clear();
             foreach (var item in items)
             {
                 var element = new GameObject("Element").AddComponent<MultiSelectItemListElement>();
+                element.transform.SetParent(ListContainer);
                 element.SetItem(item);
                 _elements.Add(element);
             }

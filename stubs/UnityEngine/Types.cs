@@ -548,9 +548,12 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public int priority { get; set; } = 128;
+        // Every Play call, counted whatever clip is set: the stand-in has no sound assets.
+        public int playCalls;
 
         public void Play()
         {
+            playCalls++;
             isPlaying = clip != null;
         }
 
@@ -562,6 +565,9 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public float length { get; set; }
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, length = (float)lengthSamples / frequency };
     }
 
     public class Light : Behaviour

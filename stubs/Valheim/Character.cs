@@ -271,7 +271,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public ZDOID GetZDOID()
     {
-        return default;
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     }
 
     public Vector3 GetCenterPoint()
