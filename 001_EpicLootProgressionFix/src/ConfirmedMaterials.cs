@@ -82,6 +82,7 @@ internal static class ConfirmedMaterials
         }
         internal void Refund()
         {
+            if (current != this) return; // Already spent or given back: nothing is held to return.
             bool first = !state.Returning;
             state.Returning = true;
             state.AwaitingOutcome = state.PlacementSpent = false;

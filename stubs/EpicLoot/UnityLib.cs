@@ -116,7 +116,7 @@ namespace EpicLoot_UnityLib
 
     public static class EnchantingTableUpgrades
     {
-        private static readonly Dictionary<(EnchantingFeature, int), List<InventoryItemListElement>> Costs = new();
+        public static readonly Dictionary<(EnchantingFeature, int), List<InventoryItemListElement>> Costs = new();
 
         public static int GetFeatureMaxLevel(EnchantingFeature feature) => 5;
 
@@ -131,13 +131,14 @@ namespace EpicLoot_UnityLib
         public class PendingUpgrade
         {
             public EnchantingFeatureUpgradeRequest Request;
-            public long Requester;
+            public Player Requester;
             public float SentTime;
             public Action<bool> Callback;
         }
 
+        private const float UpgradeRequestTimeout = 20f;
         private static readonly List<PendingUpgrade> _upgradeRequests = new();
-        private static readonly Dictionary<(ZDOID, EnchantingFeature), int> _levels = new();
+        public static readonly Dictionary<(ZDOID, EnchantingFeature), int> _levels = new();
         public Action<EnchantingFeature, int> OnFeatureLevelChanged;
         public float UseDistance = 2;
         private ZNetView _nview;
@@ -169,8 +170,12 @@ namespace EpicLoot_UnityLib
         public void RequestTableUpgrade(EnchantingFeature feature, int toLevel, Action<bool> responseCallback)
         {
             var request = new EnchantingFeatureUpgradeRequest { TableZDO = TableZDO, Feature = feature, ToLevel = toLevel };
-            _upgradeRequests.Add(new PendingUpgrade { Request = request, Requester = Player.m_localPlayer.GetPlayerID(), SentTime = Time.time, Callback = responseCallback });
-            RPC_TableUpgradeRequest(0, request.TableZDO, (int)feature, toLevel);
+            _upgradeRequests.Add(new PendingUpgrade { Request = request, Requester = Player.m_localPlayer, SentTime = Time.time, Callback = responseCallback });
+            // A server answers its own request at once; otherwise the reply arrives later through RPC_TableUpgradeResponse.
+            if (ZNet.instance && ZNet.instance.IsServer())
+            {
+                RPC_TableUpgradeRequest(0, request.TableZDO, (int)feature, toLevel);
+            }
         }
 
         private void RPC_TableUpgradeRequest(long sender, ZDOID tableZDO, int featureI, int toLevel)
@@ -208,7 +213,7 @@ namespace EpicLoot_UnityLib
 
         private static void ExpireUpgradeRequests()
         {
-            foreach (var pending in _upgradeRequests.Where(entry => Time.time - entry.SentTime > 30).ToList())
+            foreach (var pending in _upgradeRequests.Where(entry => Time.time - entry.SentTime > UpgradeRequestTimeout).ToList())
             {
                 SettleUpgradeRequest(pending.Request, false);
             }

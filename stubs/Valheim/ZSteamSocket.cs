@@ -5,6 +5,7 @@ public class ZSteamSocket : ISocket
 {
     private HSteamNetConnection m_con;
     private string m_hostName;
+    public int m_sendQueueSize;
 
     public ZSteamSocket(string hostName) => m_hostName = hostName;
 
@@ -20,5 +21,5 @@ public class ZSteamSocket : ISocket
 
     public string GetHostName() => m_hostName;
 
-    public int GetSendQueueSize() => 0;
+    public int GetSendQueueSize() => m_sendQueueSize;
 }
