@@ -18,7 +18,7 @@ namespace EpicLootProgressionFix
         /// </summary>
         internal static void Initialize(IntegrationPatches harmony)
         {
-            if (!PluginIds.TryGet("examplemodder.comfortme", out var plugin))
+            if (!PluginIds.TryGet(PluginIds.ComfortMe, out var plugin))
                 return;
             var type = plugin.Instance.GetType().Assembly.GetType("ComfortMe.ComfortUsageTag");
             var fill = type == null

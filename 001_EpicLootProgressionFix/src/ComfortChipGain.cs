@@ -27,7 +27,7 @@ namespace EpicLootProgressionFix
 
         internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
         {
-            if (!PluginIds.TryGet("examplemodder.comfortme", out var plugin))
+            if (!PluginIds.TryGet(PluginIds.ComfortMe, out var plugin))
                 return;
             var loaded = plugin.Instance.GetType().Assembly;
             var badge = loaded.GetType("ComfortMe.BuildHudBadge");

@@ -19,7 +19,7 @@ namespace EpicLootProgressionFix
 
         internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
         {
-            if (!PluginIds.TryGet("examplemodder.comfortme", out var plugin))
+            if (!PluginIds.TryGet(PluginIds.ComfortMe, out var plugin))
                 return;
             var type = plugin.Instance.GetType().Assembly.GetType("ComfortMe.HudUi");
             var method = type == null ? null : AccessTools.Method(type, "HoldingPlaceTool", Type.EmptyTypes);

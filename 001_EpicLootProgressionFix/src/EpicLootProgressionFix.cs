@@ -556,7 +556,7 @@ internal static class ShardstoneMigration
         }
 
         watchingSettings = true;
-        BepInEx.Bootstrap.Chainloader.PluginInfos["example.mods.epicloot"].Instance.Config.SettingChanged += SettingChanged;
+        BepInEx.Bootstrap.Chainloader.PluginInfos[PluginIds.EpicLoot].Instance.Config.SettingChanged += SettingChanged;
     }
 
     private sealed class CheckedDrop

@@ -20,7 +20,7 @@ internal static class LogoutRestedComfort
     /// Harmony skips every patch in this class when this returns false.
     /// </summary>
     private static bool Prepare() => PluginIds.TryGet(
-        "com.example.mod.LogoutTweaks", out _);
+        PluginIds.LogoutTweaks, out _);
 
     private const string ComfortKey =
         "valheim.epiclootprogressionfix.rested-comfort";
@@ -64,7 +64,7 @@ internal static class LogoutRestedComfort
 
     [HarmonyPostfix]
     [HarmonyPatch(typeof(Player), nameof(Player.Load))]
-    [HarmonyAfter("com.example.mod.LogoutTweaks")]
+    [HarmonyAfter(PluginIds.LogoutTweaks)]
     [HarmonyPriority(Priority.Last)]
     private static void Restore(Player __instance)
     {

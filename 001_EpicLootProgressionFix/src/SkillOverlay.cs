@@ -37,7 +37,7 @@ static class SkillNotifications
         AccessTools.Method(AccessTools.Inner(typeof(EpicLoot.MagicItemEffects.Shards.Inspiration), "RaiseSkill_Patch"), "Postfix"),
         transpiler: route);
 
-    if (PluginIds.TryGet("modauthor.Valheim.FortifySkillsReborn", out var fortify))
+    if (PluginIds.TryGet(PluginIds.FortifySkills, out var fortify))
       harmony.Patch(
           AccessTools.Method(fortify.Instance.GetType().Assembly.GetType("FortifySkillsReborn.Patches.SkillPatch"), "LevelUpFortifySkill"),
           transpiler: route);

@@ -426,7 +426,7 @@ namespace EpicLootProgressionFix
                 AddRow(rows, "Enchantment level bonus", enchanted);
                 // Optional plugin read by reflection; when it is not loaded, or its static
                 // dictionary has no entry for this skill, no fortified row appears.
-                Type fortify = PluginIds.TryGet("modauthor.Valheim.FortifySkillsReborn", out BepInEx.PluginInfo plugin)
+                Type fortify = PluginIds.TryGet(PluginIds.FortifySkills, out BepInEx.PluginInfo plugin)
                     ? plugin.Instance.GetType().Assembly.GetType("FortifySkillsReborn.FortifySkillData") : null;
                 if (fortify != null && AccessTools.Field(fortify, "s_FortifySkills")?.GetValue(null) is System.Collections.IDictionary bonuses
                     && bonuses.Contains(type))
