@@ -86,7 +86,10 @@ namespace EpicLoot.ShardStones
         public static ItemDrop.ItemData ReconstructShardItem(SocketedEffect socketed)
         {
             if (socketed?.Effect == null) return null;
-            var item = new ItemDrop.ItemData();
+            // Built from the stone's own item prefab when the database holds it.
+            var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(socketed.SourcePrefab ?? "") : null;
+            var item = prefab ? prefab.GetComponent<ItemDrop>().m_itemData.Clone() : new ItemDrop.ItemData();
+            item.m_dropPrefab = prefab;
             item.SaveMagicItem(new MagicItem { Rarity = socketed.SourceRarity, Effects = { new MagicItemEffect(socketed.Effect.EffectType, socketed.Effect.EffectValue) } });
             return item;
         }

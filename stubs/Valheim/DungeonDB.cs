@@ -17,6 +17,11 @@ public class DungeonDB : MonoBehaviour
     public List<RoomData> m_rooms = new List<RoomData>();
     private readonly Dictionary<int, RoomData> m_roomByHash = new Dictionary<int, RoomData>();
 
+    private void Awake()
+    {
+        instance = this;
+    }
+
     public static List<RoomData> GetRooms()
     {
         return instance != null ? instance.m_rooms : new List<RoomData>();

@@ -204,9 +204,17 @@ public class InventoryGui : MonoBehaviour
         string crafterName = player.GetPlayerName();
         if (m_craftUpgradeItem != null)
         {
-            Vector2i position = m_craftUpgradeItem.m_gridPos;
-            inventory.RemoveItem(m_craftUpgradeItem);
-            inventory.AddItem(name, 1, quality, m_craftUpgradeItem.m_variant, crafterID, crafterName, position, cheated, m_craftUpgradeItem.m_pickedUp, true);
+            CraftingStation station = player.GetCurrentCraftingStation();
+            Piece.Requirement idol = station && station.m_upgrader ? System.Array.Find(m_craftRecipe.m_resources, resource => resource.m_upgraderResource) : null;
+            // At an upgrade station the item rises only when the player's roll falls below the
+            // upgrader idol's upgrade chance; a failed attempt still pays its cost below.
+            if (idol == null || player.GetItemUpgradeChance() < idol.m_resItem.m_itemData.m_shared.m_upgradeChance)
+            {
+                Vector2i position = m_craftUpgradeItem.m_gridPos;
+                inventory.RemoveItem(m_craftUpgradeItem);
+                inventory.AddItem(name, 1, quality, m_craftUpgradeItem.m_variant, crafterID, crafterName, position, cheated, m_craftUpgradeItem.m_pickedUp, true);
+                Game.instance?.IncrementPlayerStat(PlayerStatType.Upgrades);
+            }
         }
         else if (singleReqItem != null)
         {

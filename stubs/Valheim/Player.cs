@@ -102,6 +102,7 @@ public class Player : Humanoid
     public List<Food> m_foods = new List<Food>();
     public HashSet<string> m_shownTutorials = new HashSet<string>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public CraftingStation m_currentStation;
 
     public override void Awake()
     {
@@ -484,12 +485,13 @@ public class Player : Humanoid
 
     public CraftingStation GetCurrentCraftingStation()
     {
-        return null;
+        return m_currentStation;
     }
 
+    // The roll of a refinement attempt, from 0 to 1.
     public float GetItemUpgradeChance()
     {
-        return 0f;
+        return Random.value;
     }
 
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
