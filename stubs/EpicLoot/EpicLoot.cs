@@ -1,6 +1,7 @@
 // Stand-in for the EpicLoot plug-in: the plug-in class and its assets.
 using BepInEx;
 using BepInEx.Logging;
+using HarmonyLib;
 using global::EpicLoot.GatedItemType;
 using UnityEngine;
 
@@ -13,6 +14,8 @@ namespace EpicLoot
 
         public static bool HasAuga;
         public static GatedItemTypeMode GatedItemTypeMode = GatedItemTypeMode.PlayerMustHaveCraftedItem;
+
+        public void Awake() => new Harmony("randyknapp.mods.epicloot").PatchAll(typeof(EpicLoot).Assembly);
 
         public static void LogWarning(string message) => Log.LogWarning(message);
 

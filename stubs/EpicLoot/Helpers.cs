@@ -106,6 +106,12 @@ namespace EpicLoot.src.Magic.MagicItemEffects.Shards
             {
                 public static void Postfix(Player __instance, ItemDrop.ItemData item)
                 {
+                    StatusEffect drink = item?.m_shared.m_consumeStatusEffect;
+                    StatusEffect active = drink != null ? __instance.GetSEMan().GetStatusEffect(drink.NameHash()) : null;
+                    if (active != null && __instance.HasActiveMagicEffect(MagicEffectType.PotionEfficacy, out float efficacy, 0.01f))
+                    {
+                        active.m_ttl *= 1f + efficacy;
+                    }
                 }
             }
         }

@@ -693,7 +693,7 @@ namespace EpicLoot.MagicItemEffects
 
     public static class ModifyStaggerDuration_CharacterAnimEvent_FixedUpdate_Patch
     {
-        public static bool Prefix(Character ___m_character, ref Animator ___m_animator) => true;
+        public static void Prefix(Character ___m_character, ref Animator ___m_animator) { }
     }
 
     public static class ModifySummonHealth
@@ -1082,6 +1082,10 @@ namespace EpicLoot.MagicItemEffects.Shards
         {
             public static void Postfix(Pickable __instance)
             {
+                Player player = Player.m_localPlayer;
+                if (player != null && __instance.m_itemPrefab != null
+                    && UnityEngine.Random.value < player.GetTotalActiveMagicEffectValue(MagicEffectType.BountifulHarvest, 0.01f))
+                    UnityEngine.Object.Instantiate(__instance.m_itemPrefab, __instance.transform.position + Vector3.up, Quaternion.identity);
             }
         }
     }

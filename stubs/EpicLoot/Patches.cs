@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
@@ -17,6 +18,7 @@ namespace EpicLoot
         }
     }
 
+    [HarmonyPatch(typeof(Inventory), nameof(Inventory.Load))]
     public static class Inventory_Load_Patch
     {
         public static void Postfix(Inventory __instance)
@@ -54,6 +56,7 @@ namespace EpicLoot
         }
     }
 
+    [HarmonyPatch(typeof(Container), nameof(Container.Load))]
     public static class Container_Load_Patch
     {
         public static void Postfix(Container __instance)

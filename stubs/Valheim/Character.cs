@@ -631,9 +631,12 @@ public class Character : MonoBehaviour, IDestructible
         return m_blocking;
     }
 
+    // The game reads the animator's stagger state; the stand-in holds it here.
+    public bool m_staggering;
+
     public virtual bool IsStaggering()
     {
-        return false;
+        return m_staggering;
     }
 
     public bool InWater()

@@ -46,7 +46,15 @@ public class Projectile : MonoBehaviour
 
     public static GameObject FindHitObject(Collider collider)
     {
-        return null;
+        if (collider == null)
+        {
+            return null;
+        }
+        if (collider.GetComponentInParent<IDestructible>() is Component destructible)
+        {
+            return destructible.gameObject;
+        }
+        return collider.attachedRigidbody != null ? collider.attachedRigidbody.gameObject : collider.gameObject;
     }
 
     public bool IsValidTarget(IDestructible destr)
