@@ -1,8 +1,6 @@
 // Stand-in for the EpicLoot plug-in: its patches on the game's inventory, hotkey bar and containers.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -183,8 +181,7 @@ namespace EpicLoot.Config
     public static class ELConfig
     {
         // EpicLoot binds its settings in its own plug-in's configuration file.
-        private static readonly ConfigFile Settings = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("randyknapp.mods.epicloot", out var info) && info.Instance
-            ? info.Instance.Config : new(Path.Combine(Paths.ConfigPath, "randyknapp.mods.epicloot.cfg"), false);
+        private static readonly ConfigFile Settings = BepInEx.Bootstrap.Chainloader.PluginInfos["randyknapp.mods.epicloot"].Instance.Config;
         public static ConfigEntry<bool> ShowEnchantSelectionChance = Settings.Bind("Enchanting", "Show Enchant Selection Chance", true, "Shows the chance of each enchant.");
         public static ConfigEntry<float> SetItemDropChance = Settings.Bind("Loot", "Set Item Drop Chance", 0.15f, "Chance that a legendary roll is a set item.");
         public static ConfigEntry<float> GlobalDropRateModifier = Settings.Bind("Loot", "Global Drop Rate Modifier", 1f, "Scales every magic drop chance.");
