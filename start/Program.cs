@@ -3,6 +3,8 @@
 // Chainloader.PluginInfos and adds each plug-in to one manager GameObject (Unity then calls
 // Awake); Unity runs frames. The BepInEx log goes to the console.
 using System;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -29,12 +31,32 @@ namespace EpicLootProgressionFix.Start
             GameObject manager = new GameObject("BepInEx_Manager");
             Load(manager, typeof(EpicLoot.EpicLoot));
             Load(manager, typeof(Jotunn.Main));
+            // The companion plug-ins installed beside this one, as BepInEx finds them in its folder.
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").OrderBy(file => file))
+                foreach (Type type in Companions(file))
+                    Load(manager, type);
             return (Plugin)Load(manager, typeof(Plugin));
         }
 
         public static void Preload()
         {
             DiscordConnectorFileLog.Initialize();
+        }
+
+        private static Type[] Companions(string file)
+        {
+            try
+            {
+                Assembly assembly = Assembly.LoadFrom(file);
+                if (assembly == typeof(Plugin).Assembly || !assembly.GetReferencedAssemblies().Any(reference => reference.Name == "BepInEx"))
+                    return Type.EmptyTypes;
+                return assembly.GetTypes().Where(type => type.GetCustomAttribute<BepInPlugin>() != null
+                    && !Chainloader.PluginInfos.ContainsKey(type.GetCustomAttribute<BepInPlugin>().GUID)).ToArray();
+            }
+            catch (Exception exception) when (exception is BadImageFormatException or ReflectionTypeLoadException or FileLoadException)
+            {
+                return Type.EmptyTypes;
+            }
         }
 
         private static BaseUnityPlugin Load(GameObject manager, Type type)
