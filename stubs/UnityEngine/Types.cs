@@ -181,7 +181,7 @@ namespace UnityEngine
         Collide = 2
     }
 
-    // No physics simulation: queries find nothing, ignore pairs are remembered.
+    // No physics simulation: queries test the scene's colliders (Shapes.cs), ignore pairs are remembered.
     public class Physics
     {
         public delegate void ContactEventDelegate(PhysicsScene scene, NativeArray<ContactPairHeader>.ReadOnly headerArray);
@@ -212,70 +212,99 @@ namespace UnityEngine
             IgnoredPairs.Contains((collider1, collider2)) || IgnoredPairs.Contains((collider2, collider1));
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
-        }
+            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Shape.CastAll(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction);
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Shape.Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Linecast(start, end, out _, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = -5,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
-        }
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default;
-            return false;
+            RaycastHit[] hits = Shape.CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction);
+            hitInfo = hits.FirstOrDefault();
+            return hits.Length > 0;
         }
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
             float maxDistance = float.PositiveInfinity, int layerMask = -5,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Shape.Fill(Shape.CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction), results);
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            OverlapCapsule(position, position, radius, layerMask, queryTriggerInteraction);
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) =>
             OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction) => 0;
+            QueryTriggerInteraction queryTriggerInteraction) =>
+            Shape.Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Overlap(Shape.Box(center, halfExtents, orientation == default ? Quaternion.identity : orientation), layerMask, queryTriggerInteraction);
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Overlap(Shape.Segment(point0, point1, radius), layerMask, queryTriggerInteraction);
 
+        private static Collider[] Overlap(Shape query, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Shape.Scene(layerMask, queryTriggerInteraction).Where(found => found.shape.Overlaps(query)).Select(found => found.collider).ToArray();
+
+        // How far, and which way, A must move out of B; a box against a box is measured on their bounds.
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB,
             Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         {
-            direction = Vector3.zero;
-            distance = 0f;
-            return false;
+            (direction, distance) = (Vector3.zero, 0f);
+            if (Shape.Of(colliderA, positionA, rotationA) is not Shape a || Shape.Of(colliderB, positionB, rotationB) is not Shape b)
+                return false;
+            if (a.box && b.box)
+            {
+                Bounds boundsA = a.Bounds(), boundsB = b.Bounds();
+                if (!boundsA.Intersects(boundsB)) return false;
+                Vector3 push = Vector3.Min(boundsB.max - boundsA.min, boundsA.max - boundsB.min);
+                int axis = push.x <= push.y && push.x <= push.z ? 0 : push.y <= push.z ? 1 : 2;
+                float sign = boundsA.center[axis] >= boundsB.center[axis] ? 1f : -1f;
+                direction = axis == 0 ? Vector3.right * sign : axis == 1 ? Vector3.up * sign : Vector3.forward * sign;
+                distance = push[axis];
+                return distance > 0f;
+            }
+            bool flipped = a.box;
+            if (flipped) (a, b) = (b, a);
+            Vector3 core = b.Nearest(a.a, a.b), surface = b.Closest(core);
+            float gap = (core - surface).magnitude;
+            if (gap >= a.radius) return false;
+            direction = gap > 1e-5f ? (core - surface) / gap : (core - b.center).normalized;
+            distance = a.radius - gap;
+            if (flipped) direction = -direction;
+            return true;
         }
     }
 
@@ -316,14 +345,14 @@ namespace UnityEngine
         public LayerMask includeLayers { get; set; }
         public int layerOverridePriority { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-        public Bounds bounds => new(transform.position, Vector3.zero);
+        public Bounds bounds => Shape.Of(this) is Shape shape ? shape.Bounds() : new(transform.position, Vector3.zero);
 
-        public Vector3 ClosestPoint(Vector3 position) => bounds.center;
+        public Vector3 ClosestPoint(Vector3 position) => Shape.Of(this) is Shape shape ? shape.Closest(position) : transform.position;
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            return Shape.Of(this) is Shape shape && shape.Cast(this, ray.origin, ray.direction, maxDistance, 0f, out hitInfo);
         }
     }
 
