@@ -131,8 +131,9 @@ namespace EpicLoot
         public static string GetEffectTextGeneric(MagicItemEffectDefinition effectDef, string valueToken) =>
             FormatDisplayText(effectDef.DisplayText, GetGenericArgs(effectDef.Type, valueToken));
 
+        // The description shows the raw value highlighted, with one decimal at most.
         public static string GetEffectDescription(MagicItemEffectDefinition effectDef, float value) =>
-            FormatDisplayText(effectDef.Description, GetDisplayArgs(effectDef.Type, value));
+            FormatDisplayText(effectDef.Description, new object[] { "<b><color=yellow>" + value.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) + "</color></b>" });
 
         public static string GetEffectDescriptionGeneric(MagicItemEffectDefinition effectDef, string valueToken) =>
             FormatDisplayText(effectDef.Description, GetGenericArgs(effectDef.Type, valueToken));

@@ -234,6 +234,7 @@ namespace EpicLoot.MagicItemEffects
         public static bool GamepadButtonHeld(Player player, KeyCode button) => ZInput.GetKey(button);
     }
 
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetWeaponLoadingTime))]
     public static class Quickdraw_Player_GetWeaponLoadingTime
     {
         public static void Postfix(ItemDrop.ItemData __instance, ref float __result)
@@ -963,6 +964,7 @@ namespace EpicLoot.MagicItemEffects.Shards
 
     public static class LuckyLoot
     {
+        [HarmonyPatch(typeof(CharacterDrop), nameof(CharacterDrop.GenerateDropList))]
         public static class LuckyLoot_CharacterDrop_GenerateDropList_Patch
         {
             public static void Postfix(CharacterDrop __instance, List<KeyValuePair<GameObject, int>> __result) => MultiplyDropList(__instance, __result, Multiplier(BestNearbyValue(__instance.transform.position)));
