@@ -23,7 +23,15 @@ namespace EpicLoot
 
         public static GatedItemTypeMode GetGatedItemTypeMode() => GatedItemTypeMode;
 
-        public static bool IsAllowedMagicItemType(ItemDrop.ItemData itemData) => itemData != null;
+        // Equipment alone can be made magic: weapons, shields, armour, utility items, torches and tools.
+        public static bool IsAllowedMagicItemType(ItemDrop.ItemData itemData) => itemData != null && itemData.m_shared.m_itemType switch
+        {
+            ItemDrop.ItemData.ItemType.OneHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft
+                or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.Shield or ItemDrop.ItemData.ItemType.Helmet or ItemDrop.ItemData.ItemType.Chest
+                or ItemDrop.ItemData.ItemType.Legs or ItemDrop.ItemData.ItemType.Shoulder or ItemDrop.ItemData.ItemType.Utility or ItemDrop.ItemData.ItemType.Trinket
+                or ItemDrop.ItemData.ItemType.Torch or ItemDrop.ItemData.ItemType.Tool => true,
+            _ => false
+        };
 
         public static bool CanBeMagicItem(ItemDrop.ItemData itemData) => IsAllowedMagicItemType(itemData) && !Nonstackable(itemData);
 

@@ -212,7 +212,7 @@ namespace EpicLoot
         public static bool HasMagicEffect(this ItemDrop.ItemData itemData, string effectType, bool includeSocketed = true) =>
             itemData.GetMagicItem()?.HasEffect(effectType, includeSocketed) == true;
 
-        public static string GetDisplayName(this ItemDrop.ItemData itemData) => itemData.GetMagicItem()?.DisplayName;
+        public static string GetDisplayName(this ItemDrop.ItemData itemData) => itemData.GetMagicItem()?.DisplayName ?? itemData.m_shared.m_name;
 
         public static string GetDecoratedName(this ItemDrop.ItemData itemData) => itemData.GetDisplayName();
 

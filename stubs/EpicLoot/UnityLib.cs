@@ -281,6 +281,11 @@ namespace EpicLoot_UnityLib
         {
             _item = item;
             _selectedQuantity = 0;
+            var shown = item?.GetItem();
+            if (shown != null && ItemName != null)
+            {
+                ItemName.text = global::Localization.instance.Localize(shown.GetDecoratedName() ?? shown.m_shared.m_name);
+            }
             Refresh();
         }
 
