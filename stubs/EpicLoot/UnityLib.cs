@@ -517,7 +517,17 @@ namespace EpicLoot_UnityLib
     {
         private TMP_Dropdown _sacrificeCategory;
 
-        private void CreateSacrificeCategoryPanel() => _sacrificeCategory = gameObject.AddComponent<TMP_Dropdown>();
+        public void Awake() => CreateSacrificeCategoryPanel();
+
+        // One option a sacrifice category, in the order of the enchanting controller's options.
+        private void CreateSacrificeCategoryPanel()
+        {
+            _sacrificeCategory = gameObject.AddComponent<TMP_Dropdown>();
+            foreach (var category in Enum.GetNames(typeof(EpicLoot.CraftingV2.SacrificeCategory)))
+            {
+                _sacrificeCategory.options.Add(new TMP_Dropdown.OptionData { text = category });
+            }
+        }
 
         private void RefreshAvailableItems() => AvailableItems?.SetItems(EpicLoot.CraftingV2.EnchantingUIController.GetSacrificeItems());
 
