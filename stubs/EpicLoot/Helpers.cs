@@ -1,5 +1,6 @@
 // Stand-in for the EpicLoot plug-in: the shared damage patches and effect helpers.
 using System.Collections.Generic;
+using HarmonyLib;
 using EpicLoot.MagicItemEffects;
 using UnityEngine;
 
@@ -20,6 +21,7 @@ namespace EpicLoot.src.Magic.MagicItemEffects.Helpers
         }
     }
 
+    [HarmonyPatch(typeof(Player), nameof(Player.DamageArmorDurability))]
     public static class SharedPlayerPostArmorDamagePatch
     {
         public static void Postfix(Player __instance, HitData hit) => EitrBarrier.Absorb(__instance, hit);
@@ -36,6 +38,7 @@ namespace EpicLoot.src.Magic.MagicItemEffects.Helpers
         }
     }
 
+    [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
     public static class SharedCharacterRpcDamagePatch
     {
         public static bool Prefix(Character __instance, HitData hit) => hit != null;

@@ -271,7 +271,19 @@ namespace EpicLoot.MagicItemEffects
 
     public static class EitrBarrier
     {
-        public static bool Absorb(Player player, HitData hit) => false;
+        // Eitr soaks up the hit's damage while it lasts; true when the whole hit was absorbed.
+        public static bool Absorb(Player player, HitData hit)
+        {
+            float damage = hit.GetTotalDamage();
+            if (damage <= 0 || !player.HasActiveMagicEffect("EitrBarrier"))
+            {
+                return false;
+            }
+            float absorbed = Mathf.Min(damage, player.m_eitr);
+            player.m_eitr -= absorbed;
+            hit.m_damage.Modify((damage - absorbed) / damage);
+            return absorbed >= damage;
+        }
     }
 
     public static class DoubleJump
