@@ -666,6 +666,7 @@ namespace EpicLootProgressionFix
             Initialize(typeof(EpicLootStarRewards), patches => EpicLootStarRewards.Initialize(patches));
             Initialize(typeof(BossLoot), patches => BossLoot.Initialize(patches));
             Initialize(typeof(BountyLoot), patches => BountyLoot.Initialize(patches, Logger));
+            Initialize(typeof(EliteRunestones), patches => EliteRunestones.Initialize(patches));
             Initialize(typeof(BossRewardStacks), patches => BossRewardStacks.Initialize(patches));
             Initialize(typeof(ServingTrayStacks), patches => ServingTrayStacks.Initialize(patches));
             Initialize(typeof(RuneStacks), patches => RuneStacks.Initialize(patches));

@@ -193,12 +193,33 @@ namespace EpicLoot.Config
 
     public static class EliteRunestoneTables
     {
+        // EpicLoot's own elite tables: each elite loot object drops a runestone of its tier.
+        private static readonly string[] Tiers = { "Magic", "Rare", "Epic", "Legendary", "Mythic" };
+
+        private static string TableName(string tier) => "EliteRunestone" + tier;
+
         public static void AddTables()
         {
+            foreach (var tier in Tiers)
+            {
+                LootRoller.LootTables[TableName(tier)] = new List<LootTable>
+                {
+                    LootTable.Simple(TableName(tier), new[] { new[] { 0f, 1 - ELConfig.EliteRunestoneDropChance.Value }, new[] { 1f, ELConfig.EliteRunestoneDropChance.Value } },
+                        new[] { new LootDrop { Item = "Runestone" + tier } })
+                };
+            }
         }
 
         public static void Refresh()
         {
+            foreach (var tier in Tiers)
+            {
+                LootRoller.LootTables.Remove(TableName(tier));
+            }
+            if (ELConfig.EliteRunestoneDrops.Value)
+            {
+                AddTables();
+            }
         }
     }
 }
