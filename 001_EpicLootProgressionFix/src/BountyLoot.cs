@@ -66,7 +66,13 @@ internal static class BountyLoot
             AccessTools.Method(typeof(LootRoller), "SpawnNormalItem"),
             prefix: new HarmonyMethod(owner, nameof(BeforeEquipment)),
             postfix: new HarmonyMethod(owner, nameof(DoubleEquipment)));
+        harmony.Patch(
+            AccessTools.Method(typeof(LootRoller), nameof(LootRoller.RollLootTableAndSpawnObjects)),
+            postfix: new HarmonyMethod(owner, nameof(AfterRoll)));
     }
+
+    static void AfterRoll(List<LootTable> lootTables, int level, string objectName, Vector3 dropPoint, List<GameObject> __result) =>
+        EnsureEquipment(lootTables, level, objectName, dropPoint, __result);
 
     /// <summary>
     /// Walks from the drop to its Character, ZNetView and ZDO, stopping at any missing or invalid

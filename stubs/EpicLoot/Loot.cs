@@ -185,8 +185,11 @@ namespace EpicLoot
             return results;
         }
 
+        public static List<GameObject> RollLootTableAndSpawnObjects(List<LootTable> lootTables, int level, string objectName, Vector3 dropPoint) =>
+            lootTables.SelectMany(table => RollLootTableInternal(table, level, objectName, dropPoint, true)).ToList();
+
         public static List<ItemDrop.ItemData> RollLootTable(List<LootTable> lootTables, int level, string objectName, Vector3 dropPoint) =>
-            lootTables.SelectMany(table => RollLootTableInternal(table, level, objectName, dropPoint, true)).Select(spawned => spawned.GetComponent<ItemDrop>().m_itemData).ToList();
+            RollLootTableAndSpawnObjects(lootTables, level, objectName, dropPoint).Select(spawned => spawned.GetComponent<ItemDrop>().m_itemData).ToList();
 
         public static List<ItemDrop.ItemData> RollLootNoTableWithSpecifics(Vector3 dropPoint, List<LootTable> lootTables, int level, ItemRarity rarity, bool forceEffects, int count = 1)
         {
@@ -212,14 +215,26 @@ namespace EpicLoot
 
         public static void SpawnNormalItem(LootDrop lootDrop, string objectName, Vector3 dropPoint, float luckFactor, LootOutput output)
         {
-            var prefab = ObjectDB.instance.GetItemPrefab(lootDrop.Item);
+            // None leaves the choice to the caller's guarantee: the item drops enchanted.
+            var dropType = SelectDropType(lootDrop, false, luckFactor);
+            var itemName = lootDrop.Item;
+            // A gated item or item type resolves to the item the gating mode allows; null drops nothing.
+            if (GatedItemType.GatedItemTypeHelper.AllItemsWithDetails.ContainsKey(itemName) || GatedItemType.GatedItemTypeHelper.ItemsByTypeAndBoss.ContainsKey(itemName))
+            {
+                itemName = GatedItemType.GatedItemTypeHelper.GetGatedItemNameFromItemOrType(itemName, EpicLoot.GetGatedItemTypeMode());
+                if (itemName == null)
+                {
+                    return;
+                }
+            }
+            var prefab = ObjectDB.instance.GetItemPrefab(itemName);
             if (prefab == null)
             {
-                EpicLoot.LogError("Tried to spawn loot (" + lootDrop.Item + ") for " + objectName + ", but the item does not exist.");
+                EpicLoot.LogError("Tried to spawn loot (" + itemName + ") for " + objectName + ", but the item does not exist.");
                 return;
             }
             var item = output.Create(prefab, dropPoint, out _);
-            if (SelectDropType(lootDrop, false, luckFactor) == LootDropType.Magic && EpicLoot.CanBeMagicItem(item))
+            if (dropType != LootDropType.Mundane && EpicLoot.CanBeMagicItem(item))
             {
                 item.SaveMagicItem(RollMagicItem(lootDrop, item, luckFactor));
             }
@@ -264,7 +279,7 @@ namespace EpicLoot
         public static void OnCharacterDeath(string characterName, int level, Vector3 dropPoint) => OnCharacterDeath(characterName, level, dropPoint, false);
 
         public static void OnCharacterDeath(string characterName, int level, Vector3 dropPoint, bool isBoss) =>
-            LootRoller.RollLootTable(LootRoller.GetLootTable(characterName), level, characterName, dropPoint);
+            LootRoller.RollLootTableAndSpawnObjects(LootRoller.GetLootTable(characterName), level, characterName, dropPoint);
     }
 
     public class ChestLootPending

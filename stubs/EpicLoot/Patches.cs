@@ -123,6 +123,7 @@ namespace EpicLoot
         }
     }
 
+    [HarmonyPatch(typeof(CharacterDrop), nameof(CharacterDrop.OnDeath))]
     public static class CharacterDrop_OnDeath_Patch
     {
         public static void Postfix(CharacterDrop __instance)
