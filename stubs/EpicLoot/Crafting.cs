@@ -190,8 +190,12 @@ namespace EpicLoot.CraftingV2
             return string.Join("\n", effects.Select(definition => definition.DisplayText));
         }
 
+        // The effect counts for the rarity, then the available effects heading and the effects the item can roll.
         private static string GetEnchantInfo(ItemDrop.ItemData item, ItemRarity _rarity) =>
-            EpicLoot.GetRarityDisplayName(_rarity) + "\n" + string.Join("\n", LootRoller.GetEffectCountsPerRarity(_rarity, true).Select(pair => pair.Key + ": " + (pair.Value * 100).ToString("0.#") + "%"));
+            EpicLoot.GetRarityDisplayName(_rarity) + "\n" + string.Join("\n", LootRoller.GetEffectCountsPerRarity(_rarity, true).Select(pair => pair.Key + ": " + (pair.Value * 100).ToString("0.#") + "%"))
+            + "\n\n" + global::Localization.instance.Localize("$mod_epicloot_augment_availableeffects") + "\n"
+            + string.Join("\n", MagicItemEffectDefinitions.GetAvailableEffects(item, new MagicItem { Rarity = _rarity })
+                .Select(definition => "‣ " + definition.DisplayText + " " + MagicItem.GetEffectTextRange(definition, definition.GetValuesForRarity(_rarity))));
 
         private static ItemDrop.ItemData BuildEnchantedRune(ItemDrop.ItemData selectedItem, int targetEnchant, float powerModifier)
         {
