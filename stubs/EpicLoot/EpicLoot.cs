@@ -15,7 +15,11 @@ namespace EpicLoot
         public static bool HasAuga;
         public static GatedItemTypeMode GatedItemTypeMode = GatedItemTypeMode.PlayerMustHaveCraftedItem;
 
-        public void Awake() => new Harmony("randyknapp.mods.epicloot").PatchAll(typeof(EpicLoot).Assembly);
+        public void Awake()
+        {
+            EpicAssets.AssetBundle = EpicAssets.Build();
+            new Harmony("randyknapp.mods.epicloot").PatchAll(typeof(EpicLoot).Assembly);
+        }
 
         public static void LogWarning(string message) => Log.LogWarning(message);
 
@@ -53,13 +57,50 @@ namespace EpicLoot
 
         public static string GetSetItemColor() => "#26ffff";
 
+        // The Andvaranaut ring carries its enchantment and its finder as its equip effect.
         public static void SetupAndvaranaut()
         {
+            var ring = EpicAssets.AssetBundle?.LoadAsset<GameObject>("Andvaranaut")?.GetComponent<ItemDrop>()?.m_itemData;
+            if (ring == null)
+            {
+                return;
+            }
+            ring.SaveMagicItem(new MagicItem { Rarity = ItemRarity.Legendary, TypeNameOverride = "$mod_epicloot_andvaranaut_type", Effects = { new MagicItemEffect(MagicEffectType.Andvaranaut) } });
+            var finder = ScriptableObject.CreateInstance<Adventure.SE_CustomFinder>();
+            finder.name = "Andvaranaut";
+            ring.m_shared.m_equipStatusEffect = finder;
+        }
+
+        // The world's items are set up when the object database wakes.
+        [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))]
+        public static class ObjectDB_Awake_Patch
+        {
+            public static void Postfix() => SetupAndvaranaut();
         }
     }
 
     public static class EpicAssets
     {
         public static AssetBundle AssetBundle;
+
+        private sealed class Bundle : AssetBundle
+        {
+            internal void Add(Object asset) => assets[asset.name] = asset;
+        }
+
+        // The plug-in's own item prefabs, kept under an inactive root as prefabs are.
+        internal static AssetBundle Build()
+        {
+            var root = new GameObject("EpicLootAssets");
+            root.SetActive(false);
+            Object.DontDestroyOnLoad(root);
+            var ring = new GameObject("Andvaranaut");
+            ring.transform.SetParent(root.transform);
+            var item = ring.AddComponent<ItemDrop>();
+            (item.m_itemData.m_shared.m_name, item.m_itemData.m_shared.m_itemType) = ("$mod_epicloot_assets_andvaranaut", ItemDrop.ItemData.ItemType.Utility);
+            var bundle = new Bundle();
+            bundle.Add(ring);
+            return bundle;
+        }
     }
 }

@@ -1037,7 +1037,7 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
-        private readonly Dictionary<string, Object> assets = new(StringComparer.OrdinalIgnoreCase);
+        protected readonly Dictionary<string, Object> assets = new(StringComparer.OrdinalIgnoreCase);
 
         public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out Object asset) ? asset as T : null;
     }
