@@ -27,7 +27,7 @@ namespace EpicLootProgressionFix.Tests
                 // Wearing the enchantment grants the finder; taking it off removes it.
                 Player.m_localPlayer = player;
                 EquipmentEffectCache.Store(player, MagicEffectType.Andvaranaut, 1f);
-                Frames.Step();
+                for (int frame = 0; frame < 30; frame++) Frames.Step();
                 Assert.True(player.GetSEMan().HaveStatusEffect(AndvaranautEnchantment.Finder.NameHash()));
                 EquipmentEffectCache.Store(player, MagicEffectType.Andvaranaut, 0f);
                 for (int frame = 0; frame < 30; frame++) Frames.Step();
