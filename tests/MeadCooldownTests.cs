@@ -15,13 +15,12 @@ namespace EpicLootProgressionFix.Tests
             return mead;
         }
 
-        // Drinks the mead as Player.ConsumeItem does, with EpicLoot's potion efficacy postfix after it.
+        // Drinks the mead; EpicLoot's potion efficacy postfix runs after Player.ConsumeItem.
         private static float Drink(Player player, StatusEffect mead)
         {
             ItemDrop.ItemData item = new ItemDrop.ItemData();
             item.m_shared.m_consumeStatusEffect = mead;
             player.ConsumeItem(null, item);
-            PotionEfficiencies.PotionEfficacy.Player_ConsumeItem_Patch.Postfix(player, item);
             return player.GetSEMan().GetStatusEffect(mead.NameHash()).m_ttl;
         }
 

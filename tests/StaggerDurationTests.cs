@@ -6,13 +6,14 @@ namespace EpicLootProgressionFix.Tests
 {
     public class StaggerDurationTests
     {
-        // EpicLoot's prefix of CharacterAnimEvent.CustomFixedUpdate for one character and its animator.
+        // One fixed update of the character's animation events, which EpicLoot's prefix runs before.
         private static float FixedUpdate(Character character, float speed)
         {
-            Animator animator = character.m_animator;
-            animator.speed = speed;
-            ModifyStaggerDuration_CharacterAnimEvent_FixedUpdate_Patch.Prefix(character, ref animator);
-            return animator.speed;
+            CharacterAnimEvent events = character.GetComponent<CharacterAnimEvent>() ?? character.gameObject.AddComponent<CharacterAnimEvent>();
+            (events.m_character, events.m_animator) = (character, character.m_animator);
+            character.m_animator.speed = speed;
+            events.CustomFixedUpdate(0.02f);
+            return character.m_animator.speed;
         }
 
         [Fact]

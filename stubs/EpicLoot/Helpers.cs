@@ -105,6 +105,7 @@ namespace EpicLoot.src.Magic.MagicItemEffects.Shards
     {
         public static class PotionEfficacy
         {
+            [HarmonyPatch(typeof(Player), nameof(Player.ConsumeItem))]
             public static class Player_ConsumeItem_Patch
             {
                 public static void Postfix(Player __instance, ItemDrop.ItemData item)

@@ -704,6 +704,7 @@ namespace EpicLoot.MagicItemEffects
         private static void RPC_TagStaggerDuration(Character target, long sender, float duration) => Tagged[target] = duration;
     }
 
+    [HarmonyPatch(typeof(CharacterAnimEvent), nameof(CharacterAnimEvent.CustomFixedUpdate))]
     public static class ModifyStaggerDuration_CharacterAnimEvent_FixedUpdate_Patch
     {
         public static void Prefix(Character ___m_character, ref Animator ___m_animator) { }
