@@ -63,6 +63,7 @@ public class EnemyHud : MonoBehaviour
     public bool TestShow(Character c, bool isVisible)
     {
         float distance = Vector3.Distance(c.transform.position, m_refPoint);
-        return !c.m_hideHud && !c.IsDead() && isVisible && distance < (c.IsBoss() ? m_maxShowDistanceBoss : m_maxShowDistance);
+        // A boss shows its bar at the top of the screen instead, unless told not to hide it.
+        return !(c.IsBoss() && !c.m_dontHideBossHud) && !c.m_hideHud && !c.IsDead() && isVisible && distance < (c.IsBoss() ? m_maxShowDistanceBoss : m_maxShowDistance);
     }
 }
