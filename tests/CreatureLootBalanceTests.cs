@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using EpicLoot;
+using UnityEngine;
+using Xunit;
+
+namespace EpicLootProgressionFix.Tests
+{
+    public class CreatureLootBalanceTests
+    {
+        [Fact]
+        public void OrdinaryCreatureLootKeepsItsShareAndRarityCeiling()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNetScene scene, ObjectDB db, string ceilings, float share) = (ZNetScene.instance, ObjectDB.instance, Plugin.CreatureRarityCeilings.Value, Plugin.OrdinaryMagicLootShare.Value);
+            GameObject prefabs = new GameObject("LootBalancePrefabs"), world = new GameObject("LootBalanceWorld");
+            prefabs.SetActive(false);
+            world.SetActive(false);
+            try
+            {
+                GameObject wolf = new GameObject("LootBalanceWolf"), sword = new GameObject("LootBalanceSword");
+                wolf.transform.SetParent(prefabs.transform);
+                sword.transform.SetParent(prefabs.transform);
+                wolf.AddComponent<Character>();
+                sword.AddComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                world.AddComponent<ZNetScene>().m_prefabs.Add(wolf);
+                world.AddComponent<ObjectDB>().m_items.Add(sword);
+                world.SetActive(true);
+                LootRoller.LootTables["LootBalanceWolf"] = new() { LootTable.Simple("LootBalanceWolf", new[] { new[] { 1f, 1f } },
+                    new[] { new LootDrop { Item = "LootBalanceSword", Rarity = new[] { 1f, 5f, 0f, 0f, 0f, 0f } } }) };
+                List<ItemDrop> Die()
+                {
+                    EpicLootDropsHelper.OnCharacterDeath("LootBalanceWolf", 1, Vector3.zero, false);
+                    List<ItemDrop> drops = new(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+                    drops.RemoveAll(drop => drop.name != "LootBalanceSword(Clone)");
+                    return drops;
+                }
+                // A ceiling of Magic folds the Rare weight into Magic.
+                Plugin.CreatureRarityCeilings.Value = "LootBalanceWolf:Magic";
+                List<ItemDrop> capped = Die();
+                Assert.Equal(ItemRarity.Magic, Assert.Single(capped).m_itemData.GetMagicItem().Rarity);
+                Object.Destroy(capped[0].gameObject);
+                Plugin.CreatureRarityCeilings.Value = "";
+                List<ItemDrop> free = Die();
+                Assert.Equal(ItemRarity.Rare, Assert.Single(free).m_itemData.GetMagicItem().Rarity);
+                Object.Destroy(free[0].gameObject);
+                // With no share kept, an ordinary creature's roll drops nothing.
+                Plugin.OrdinaryMagicLootShare.Value = 0f;
+                Assert.Empty(Die());
+            }
+            finally
+            {
+                LootRoller.LootTables.Remove("LootBalanceWolf");
+                (Plugin.CreatureRarityCeilings.Value, Plugin.OrdinaryMagicLootShare.Value) = (ceilings, share);
+                foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
+                (ZNetScene.instance, ObjectDB.instance) = (scene, db);
+            }
+        }
+    }
+}
