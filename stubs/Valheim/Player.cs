@@ -138,7 +138,7 @@ public class Player : Humanoid
 
     public static bool IsPlayerInRange(Vector3 point, float range)
     {
-        return s_players.Count > 0;
+        return s_players.Exists(player => Vector3.Distance(player.transform.position, point) < range);
     }
 
     public long GetPlayerID()
