@@ -425,7 +425,16 @@ namespace EpicLoot_UnityLib
         {
         }
 
-        public override void DoMainAction() => Cancel();
+        // Enchants the selected item at the chosen rarity.
+        public override void DoMainAction()
+        {
+            var selected = AvailableItems?.GetSingleSelectedItem<InventoryItemListElement>()?.Item1.GetItem();
+            if (selected != null)
+            {
+                selected.SaveMagicItem(new MagicItem { Rarity = _rarity });
+            }
+            Cancel();
+        }
     }
 
     public class AugmentUI : EnchantingTableUIPanelBase
