@@ -452,7 +452,22 @@ namespace EpicLoot_UnityLib
         {
         }
 
-        public override void DoMainAction() => Cancel();
+        // Replaces the selected effect with the first of its augment choices.
+        public override void DoMainAction()
+        {
+            var selected = AvailableItems?.GetSingleSelectedItem<InventoryItemListElement>()?.Item1.GetItem();
+            var magicItem = selected?.GetMagicItem();
+            if (magicItem != null && _augmentIndex >= 0 && _augmentIndex < magicItem.Effects.Count)
+            {
+                var choice = LootRoller.RollAugmentEffects(selected, magicItem, _augmentIndex).FirstOrDefault();
+                if (choice != null)
+                {
+                    magicItem.Effects[_augmentIndex] = choice;
+                    selected.SaveMagicItem(magicItem);
+                }
+            }
+            Cancel();
+        }
     }
 
     public class RuneUI : EnchantingTableUIPanelBase
