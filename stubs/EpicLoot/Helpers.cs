@@ -128,6 +128,7 @@ namespace EpicLoot.Magic.MagicItemEffects
     {
         private static bool skipReload;
 
+        [HarmonyPatch(typeof(Attack), nameof(Attack.UseAmmo))]
         public static class AmmoConservation_Attack_UseAmmo_Patch
         {
             public static void Postfix(Attack __instance, bool __result, ItemDrop.ItemData ammoItem)

@@ -209,8 +209,24 @@ namespace EpicLoot.MagicItemEffects
             Mathf.Min(cap, player.GetTotalActiveMagicEffectValue(effectType, 0.01f));
     }
 
+    [HarmonyPatch(typeof(Attack), nameof(Attack.UseAmmo))]
     public static class UseAmmoTranspilerPatch
     {
+        // The ammunition is taken through CustomRemoveItem, where conservation can keep it.
+        public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            var remove = AccessTools.Method(typeof(Inventory), nameof(Inventory.RemoveItem), new[] { typeof(ItemDrop.ItemData), typeof(int) });
+            foreach (var instruction in instructions)
+            {
+                if (instruction.Calls(remove))
+                {
+                    instruction.opcode = System.Reflection.Emit.OpCodes.Call;
+                    instruction.operand = AccessTools.Method(typeof(UseAmmoTranspilerPatch), nameof(CustomRemoveItem));
+                }
+                yield return instruction;
+            }
+        }
+
         public static bool CustomRemoveItem(Inventory inventory, ItemDrop.ItemData item, int amount) => inventory.RemoveItem(item, amount);
     }
 

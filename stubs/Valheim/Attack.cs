@@ -50,6 +50,24 @@ public class Attack
     public ItemDrop.ItemData m_weapon;
     public float m_time;
     public bool m_attackDone;
+
+    // Takes one piece of the weapon's ammunition from the attacker's inventory.
+    public bool UseAmmo(out ItemDrop.ItemData ammoItem)
+    {
+        ammoItem = null;
+        Inventory inventory = m_character != null ? m_character.GetInventory() : null;
+        if (inventory == null || m_weapon == null || string.IsNullOrEmpty(m_weapon.m_shared.m_ammoType))
+        {
+            return true;
+        }
+        ammoItem = inventory.GetAllItems().Find(item => item.m_shared.m_ammoType == m_weapon.m_shared.m_ammoType && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo);
+        if (ammoItem == null)
+        {
+            return false;
+        }
+        inventory.RemoveItem(ammoItem, 1);
+        return true;
+    }
     public bool m_hitTerrain = true;
     public bool m_loopingAttack;
     public float m_maxYAngle;
