@@ -226,7 +226,10 @@ namespace EpicLoot.Adventure
 
         public static void CreateForBounty(BountyInfo bounty, Vector3 spawnPoint)
         {
-            var spawner = new GameObject("EL_SpawnController").AddComponent<AdventureSpawnController>();
+            var spawnerObject = new GameObject("EL_SpawnController");
+            spawnerObject.transform.position = spawnPoint;
+            spawnerObject.AddComponent<ZNetView>();
+            var spawner = spawnerObject.AddComponent<AdventureSpawnController>();
             spawner.SetBounty(bounty);
         }
 

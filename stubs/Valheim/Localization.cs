@@ -24,6 +24,8 @@ public class Localization
         {
             if (m_instance == null)
             {
+                // The game's localization files, loaded with the game; the stand-in ships none.
+                m_localizationSettings ??= ScriptableObject.CreateInstance<LocalizationSettings>();
                 m_instance = new Localization();
                 m_instance.SetupLanguage("English");
             }
