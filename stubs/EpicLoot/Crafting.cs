@@ -183,7 +183,7 @@ namespace EpicLoot.CraftingV2
 
         public static List<InventoryItemListElement> GetApplyableSetRunesForItem(ItemDrop.ItemData item) => ToList(Items.Where(rune => rune != item && rune.IsMagicSetItem()));
 
-        private static string GetAvailableAugmentEffects(ItemDrop.ItemData item, int augmentindex)
+        internal static string GetAvailableAugmentEffects(ItemDrop.ItemData item, int augmentindex)
         {
             var recipe = new AugmentHelper.AugmentRecipe { EffectIndex = augmentindex };
             var effects = AugmentHelper.GetAvailableAugments(recipe, item, item.GetMagicItem());

@@ -448,8 +448,14 @@ namespace EpicLoot_UnityLib
         {
         }
 
+        // Lists the effects the selected effect may be replaced with.
         public void OnAugmentIndexChanged()
         {
+            var selected = AvailableItems?.GetSingleSelectedItem<InventoryItemListElement>()?.Item1.GetItem();
+            if (selected != null && AvailableEffectsText != null)
+            {
+                AvailableEffectsText.text = EpicLoot.CraftingV2.EnchantingUIController.GetAvailableAugmentEffects(selected, _augmentIndex);
+            }
         }
 
         // Replaces the selected effect with the first of its augment choices.
