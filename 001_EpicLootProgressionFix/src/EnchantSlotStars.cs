@@ -21,7 +21,7 @@ internal static class EnchantSlotStars
         if (!inventoryGrid || !slotRoot || item == null) return;
         // Runes always count as tier 0, so they never create a label, and an existing label is
         // passed 0.
-        int tier = RuneStacks.IsRune(item) ? 0 : item.GetMagicItem().GetBestTier();
+        int tier = RuneStacks.IsRune(item) ? 0 : item.GetMagicItem()?.GetBestTier() ?? 0;
 
         if (!slotRoot.TryGetComponent(out EnchantSlotStarLabel star))
         {

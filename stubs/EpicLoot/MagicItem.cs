@@ -221,7 +221,7 @@ namespace EpicLoot
 
         public static bool IsMagicSetItem(this ItemDrop.ItemData itemData) => !string.IsNullOrEmpty(itemData.GetMagicItem()?.SetID);
 
-        public static bool IsMundaneSetItem(this ItemDrop.ItemData itemData) => false;
+        public static bool IsMundaneSetItem(this ItemDrop.ItemData itemData) => !string.IsNullOrEmpty(itemData.m_shared.m_setName);
 
         public static LegendarySetInfo GetLegendarySetInfo(this ItemDrop.ItemData itemData) =>
             UniqueLegendaryHelper.TryGetLegendarySetInfo(itemData.GetMagicItem()?.SetID, out var info) ? info : null;

@@ -41,6 +41,7 @@ public class ItemDrop : MonoBehaviour, Interactable
             public string m_name = "";
             public string m_description = "";
             public string m_dlc = "";
+            public string m_setName = "";
             public ItemType m_itemType = ItemType.Material;
             public ItemType m_attachOverride;
             public Sprite[] m_icons = new Sprite[0];
