@@ -250,7 +250,7 @@ namespace EpicLoot
 
     public static class PlayerExtensions
     {
-        public static List<ItemDrop.ItemData> GetMagicEquipment(this Player player) => new();
+        public static List<ItemDrop.ItemData> GetMagicEquipment(this Player player) => player.m_inventory?.GetAllItems().Where(item => item.m_equipped && item.IsMagic()).ToList() ?? new();
 
         public static List<MagicItemEffect> GetAllActiveMagicEffects(this Player player, string effectType = null) =>
             player.GetMagicEquipment().SelectMany(item => item.GetMagicItem().GetEffects(effectType)).ToList();

@@ -963,6 +963,7 @@ namespace EpicLoot.MagicItemEffects.Shards
 
     public static class LuckyLoot
     {
+        [HarmonyPatch(typeof(CharacterDrop), nameof(CharacterDrop.GenerateDropList))]
         public static class LuckyLoot_CharacterDrop_GenerateDropList_Patch
         {
             public static void Postfix(CharacterDrop __instance, List<KeyValuePair<GameObject, int>> __result) => MultiplyDropList(__instance, __result, Multiplier(BestNearbyValue(__instance.transform.position)));
