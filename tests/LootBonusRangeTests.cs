@@ -12,17 +12,23 @@ namespace EpicLootProgressionFix.Tests
         {
             _ = StartedPlugin.Plugin;
             float radius = Plugin.LootBonusRadius.Value;
-            GameObject near = new GameObject("RangeNearPlayer"), far = new GameObject("RangeFarPlayer");
+            ZDOMan objects = ZDOMan.instance;
+            GameObject near = new GameObject("RangeNearPlayer", typeof(ZNetView)), far = new GameObject("RangeFarPlayer", typeof(ZNetView));
             try
             {
-                // Two lucky players, 50 m and 150 m from the kill; each carries a different luck.
+                new ZDOMan(64);
+                // Two lucky players, 50 m and 150 m from the kill; each has published a different luck.
                 near.transform.position = new Vector3(50f, 0f, 0f);
                 far.transform.position = new Vector3(0f, 0f, 150f);
-                Player nearPlayer = near.AddComponent<Player>(), farPlayer = far.AddComponent<Player>();
-                EquipmentEffectCache.Store(nearPlayer, MagicEffectType.Luck, 10f);
-                EquipmentEffectCache.Store(farPlayer, MagicEffectType.Luck, 20f);
-                EquipmentEffectCache.Store(nearPlayer, MagicEffectType.LuckyLoot, 1f);
-                EquipmentEffectCache.Store(farPlayer, MagicEffectType.LuckyLoot, 2f);
+                foreach ((GameObject gameObject, int luck) in new[] { (near, 10), (far, 20) })
+                {
+                    ZNetView view = gameObject.GetComponent<ZNetView>();
+                    view.Awake();
+                    Player player = gameObject.AddComponent<Player>();
+                    player.m_nview = view;
+                    view.GetZDO().Set("el-luk", luck);
+                    EquipmentEffectCache.Store(player, MagicEffectType.LuckyLoot, luck / 10);
+                }
                 Plugin.LootBonusRadius.Value = 100f;
                 Assert.Equal(0.1f, LootRoller.GetLuckFactor(Vector3.zero), 4);
                 Assert.Equal(1f, LuckyLoot.BestNearbyValue(Vector3.zero));
@@ -33,8 +39,12 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 Plugin.LootBonusRadius.Value = radius;
-                Object.Destroy(near);
-                Object.Destroy(far);
+                foreach (GameObject gameObject in new[] { near, far })
+                {
+                    if (gameObject.GetComponent<ZNetView>().GetZDO() is ZDO zdo) ZDOExtraData.Release(zdo.m_uid);
+                    Object.Destroy(gameObject);
+                }
+                ZDOMan.instance = objects;
             }
         }
     }

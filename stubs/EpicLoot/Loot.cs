@@ -131,7 +131,8 @@ namespace EpicLoot
         {
             var players = new List<Player>();
             Player.GetPlayersInRange(fromPoint, 100f, players);
-            return players.Sum(player => player.GetTotalActiveMagicEffectValue(MagicEffectType.Luck, 0.01f));
+            // Each player's luck as published in their networked data.
+            return players.Sum(player => player.m_nview != null && player.m_nview.IsValid() ? player.m_nview.GetZDO().GetInt("el-luk") * 0.01f : 0f);
         }
 
         public static Dictionary<ItemRarity, float> GetRarityWeights(float[] rarity, float luckFactor) =>

@@ -398,8 +398,11 @@ namespace EpicLoot.Multiplayer_Player_Patch
 {
     public static class WatchMultiplayerMagicEffects_Player_Patch
     {
+        // Publishes the local player's luck total in their networked data, where other clients read it.
         public static void UpdateRichesAndLuck(Player player)
         {
+            if (player != Player.m_localPlayer || player.m_nview == null || !player.m_nview.IsValid()) return;
+            player.m_nview.GetZDO().Set("el-luk", (int)player.GetTotalActiveMagicEffectValue(MagicEffectType.Luck));
         }
     }
 }
