@@ -161,7 +161,7 @@ namespace EpicLoot.CraftingV2
 
         public static List<InventoryItemListElement> GetAugmentableItems() => MagicItems();
 
-        public static List<InventoryItemListElement> GetDisenchantItems() => MagicItems();
+        public static List<InventoryItemListElement> GetDisenchantItems() => ToList(Items.Concat(TableStorageItems).Where(item => item.IsMagic()));
 
         public static List<InventoryItemListElement> GetRuneModifyableItems() => MagicItems();
 

@@ -482,7 +482,15 @@ namespace EpicLoot_UnityLib
         }
 
         public static List<InventoryItemListElement> GetConversionCost(List<Tuple<ConversionRecipeUnity, int>> selectedRecipes) =>
-            selectedRecipes.SelectMany(entry => entry.Item1.Cost.Select(cost => new InventoryItemListElement { Item = cost.Item })).ToList();
+            selectedRecipes.SelectMany(entry => entry.Item1.Cost.Select(cost => new InventoryItemListElement { Item = Times(cost.Item, entry.Item2) })).ToList();
+
+        // One recipe's cost item, for the selected number of conversions.
+        private static ItemDrop.ItemData Times(ItemDrop.ItemData cost, int quantity)
+        {
+            var item = cost.Clone();
+            item.m_stack = cost.m_stack * quantity;
+            return item;
+        }
 
         public override void DoMainAction()
         {
