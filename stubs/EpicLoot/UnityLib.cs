@@ -234,7 +234,7 @@ namespace EpicLoot_UnityLib
             _elements.Clear();
             foreach (var item in items)
             {
-                var element = new GameObject("Element").AddComponent<MultiSelectItemListElement>();
+                var element = ElementPrefab != null ? Instantiate(ElementPrefab, ListContainer) : new GameObject("Element").AddComponent<MultiSelectItemListElement>();
                 element.transform.SetParent(ListContainer);
                 element.SetItem(item);
                 _elements.Add(element);
