@@ -44,7 +44,7 @@ namespace EpicLoot.ShardStones
 
         private static bool AllowMatchingItemEffect(ShardType shardType) => shardType == ShardType.Rune;
 
-        public static string GetSourcePrefabName(ItemDrop.ItemData item) => item?.m_dropPrefab ? item.m_dropPrefab.name : null;
+        public static string GetSourcePrefabName(ItemDrop.ItemData item) => item == null ? null : item.m_dropPrefab ? item.m_dropPrefab.name : "";
 
         public static bool ResolveSocketedEffect(ItemDrop.ItemData equipment, ItemDrop.ItemData input, out MagicItemEffect effect, out ShardType shardType, out ItemRarity rarity)
         {
