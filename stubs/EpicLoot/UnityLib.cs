@@ -325,7 +325,7 @@ namespace EpicLoot_UnityLib
 
         public void Show(ItemDrop.ItemData item) => gameObject.SetActive(true);
 
-        public void Close() => Destroy(gameObject);
+        public void Close() => gameObject.SetActive(false);
     }
 
     public class EnchantingTableUI : MonoBehaviour
@@ -346,7 +346,8 @@ namespace EpicLoot_UnityLib
 
         public void Update()
         {
-            if (Root != null && Root.activeSelf && SourceTable == null)
+            // The close inputs close the table, as does losing its table.
+            if (Root != null && Root.activeSelf && (SourceTable == null || ZInput.GetButtonDown("JoyButtonB") || ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetKeyDown(KeyCode.Tab)))
             {
                 Hide();
             }
