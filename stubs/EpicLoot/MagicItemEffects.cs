@@ -53,9 +53,9 @@ namespace EpicLoot.MagicItemEffects
 
     public static class ModifyBlock
     {
-        public static float GetMultiplier(Player player, string effectType, ItemDrop.ItemData item) => 1 + player.GetTotalActiveMagicEffectValue(effectType, 0.01f);
+        public static float GetMultiplier(Player player, string effectType, ItemDrop.ItemData item) => player.GetTotalActiveMagicEffectValue(effectType, 0.01f);
 
-        public static float GetBlockPowerValue(Player player, ItemDrop.ItemData item, float originalValue, bool didParry) => originalValue * GetMultiplier(player, MagicEffectType.ModifyBlockPower, item);
+        public static float GetBlockPowerValue(Player player, ItemDrop.ItemData item, float originalValue, bool didParry) => originalValue * (1 + GetMultiplier(player, MagicEffectType.ModifyBlockPower, item));
 
         public static float GetDuelistBlockBonus(Player player, ItemDrop.ItemData item) => player.m_leftItem == null ? player.GetTotalActiveMagicEffectValue(MagicEffectType.Duelist, 0.01f) : 0;
 

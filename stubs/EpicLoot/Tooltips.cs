@@ -69,7 +69,9 @@ namespace EpicLoot
             AddStat("$inventory_damage", damages.GetTotalDamage() + spirit);
         }
 
-        private void GatherBlockArmor() => AddStat("$item_blockarmor", item.m_shared.m_blockPower);
+        // The block armor the local player would have with the item, magic bonuses included.
+        private void GatherBlockArmor() => AddStat("$item_blockarmor", Player.m_localPlayer == null ? item.m_shared.m_blockPower
+            : MagicItemEffects.ModifyBlock.GetBlockPowerValue(Player.m_localPlayer, item, item.m_shared.m_blockPower, false));
 
         private void GatherBlockForceAndParry() => AddStat("$item_blockforce", item.m_shared.m_deflectionForce);
 
