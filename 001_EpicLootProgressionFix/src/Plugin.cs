@@ -778,6 +778,7 @@ namespace EpicLootProgressionFix
             Initialize(typeof(SendWindow), patches => SendWindow.Initialize(patches, Logger));
             Initialize(typeof(KeepLitFires), patches => KeepLitFires.Initialize(patches, Logger));
             Initialize(typeof(EpicLootChestItems), patches => EpicLootChestItems.Initialize(patches));
+            Initialize(typeof(EpicLootServerItems), patches => EpicLootServerItems.Register());
             Initialize(typeof(DeferredChestLoot), patches => DeferredChestLoot.Initialize(patches, Logger));
             Initialize(typeof(ChestSupplySwitch), patches => ChestSupplySwitch.Initialize(patches, Logger));
             Initialize(typeof(AttachedCartMaterials), patches => AttachedCartMaterials.Initialize(patches, Logger));

@@ -281,6 +281,11 @@ namespace EpicLoot_UnityLib
         {
             _item = item;
             _selectedQuantity = 0;
+            // The row's tooltip describes its item.
+            if (Tooltip != null && item?.GetItem() != null)
+            {
+                EpicLoot.CraftingV2.EnchantingUIController.SetItemTooltip(item.GetItem(), Tooltip);
+            }
             Refresh();
         }
 
