@@ -81,6 +81,7 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData
     {
+        public Vector2 scrollDelta { get; set; }
     }
 }
 
@@ -248,8 +249,14 @@ namespace UnityEngine.UI
     {
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
+        public float scrollSensitivity { get; set; } = 1f;
+        // The wheel moves the content: up shows what lies above.
         public virtual void OnScroll(PointerEventData data)
         {
+            if (content != null)
+            {
+                content.anchoredPosition -= new Vector2(0f, data.scrollDelta.y * scrollSensitivity);
+            }
         }
     }
 
