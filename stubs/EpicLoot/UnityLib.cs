@@ -281,7 +281,11 @@ namespace EpicLoot_UnityLib
         {
             _item = item;
             _selectedQuantity = 0;
-            // The row's tooltip describes its item.
+            // The row names its item, and its tooltip describes it.
+            if (ItemName != null && item?.GetItem() != null)
+            {
+                ItemName.text = item.GetItem().m_shared.m_name;
+            }
             if (Tooltip != null && item?.GetItem() != null)
             {
                 EpicLoot.CraftingV2.EnchantingUIController.SetItemTooltip(item.GetItem(), Tooltip);
