@@ -98,7 +98,9 @@ namespace UnityEngine
 
     public sealed class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Direct3D11;
+        // Started with -nographics, as a headless server is, Unity has no graphics device.
+        public static GraphicsDeviceType graphicsDeviceType { get; set; } =
+            System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-nographics") >= 0 ? GraphicsDeviceType.Null : GraphicsDeviceType.Direct3D11;
     }
 
     // No input device: the keys held or pressed this frame are sets that a test fills.
