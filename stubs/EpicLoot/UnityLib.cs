@@ -234,7 +234,7 @@ namespace EpicLoot_UnityLib
             _elements.Clear();
             foreach (var item in items)
             {
-                var element = new GameObject("Element").AddComponent<MultiSelectItemListElement>();
+                var element = ElementPrefab != null ? Instantiate(ElementPrefab, ListContainer) : new GameObject("Element").AddComponent<MultiSelectItemListElement>();
                 element.transform.SetParent(ListContainer);
                 element.SetItem(item);
                 _elements.Add(element);
@@ -281,10 +281,21 @@ namespace EpicLoot_UnityLib
         {
             _item = item;
             _selectedQuantity = 0;
+<<<<<<< HEAD
             var shown = item?.GetItem();
             if (shown != null && ItemName != null)
             {
                 ItemName.text = global::Localization.instance.Localize(shown.GetDecoratedName() ?? shown.m_shared.m_name);
+=======
+            // The row names its item, and its tooltip describes it.
+            if (ItemName != null && item?.GetItem() != null)
+            {
+                ItemName.text = item.GetItem().m_shared.m_name;
+            }
+            if (Tooltip != null && item?.GetItem() != null)
+            {
+                EpicLoot.CraftingV2.EnchantingUIController.SetItemTooltip(item.GetItem(), Tooltip);
+>>>>>>> main
             }
             Refresh();
         }
@@ -330,7 +341,7 @@ namespace EpicLoot_UnityLib
 
         public void Show(ItemDrop.ItemData item) => gameObject.SetActive(true);
 
-        public void Close() => Destroy(gameObject);
+        public void Close() => gameObject.SetActive(false);
     }
 
     public class EnchantingTableUI : MonoBehaviour
@@ -351,7 +362,8 @@ namespace EpicLoot_UnityLib
 
         public void Update()
         {
-            if (Root != null && Root.activeSelf && SourceTable == null)
+            // The close inputs close the table, as does losing its table.
+            if (Root != null && Root.activeSelf && (SourceTable == null || ZInput.GetButtonDown("JoyButtonB") || ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetKeyDown(KeyCode.Tab)))
             {
                 Hide();
             }
@@ -517,7 +529,15 @@ namespace EpicLoot_UnityLib
         }
 
         public static List<InventoryItemListElement> GetConversionCost(List<Tuple<ConversionRecipeUnity, int>> selectedRecipes) =>
-            selectedRecipes.SelectMany(entry => entry.Item1.Cost.Select(cost => new InventoryItemListElement { Item = cost.Item })).ToList();
+            selectedRecipes.SelectMany(entry => entry.Item1.Cost.Select(cost => new InventoryItemListElement { Item = Times(cost.Item, entry.Item2) })).ToList();
+
+        // One recipe's cost item, for the selected number of conversions.
+        private static ItemDrop.ItemData Times(ItemDrop.ItemData cost, int quantity)
+        {
+            var item = cost.Clone();
+            item.m_stack = cost.m_stack * quantity;
+            return item;
+        }
 
         public override void DoMainAction()
         {

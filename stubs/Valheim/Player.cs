@@ -133,7 +133,7 @@ public class Player : Humanoid
 
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
     {
-        players.AddRange(s_players);
+        players.AddRange(s_players.FindAll(player => Vector3.Distance(player.transform.position, point) < range));
     }
 
     public static bool IsPlayerInRange(Vector3 point, float range)
