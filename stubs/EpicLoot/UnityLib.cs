@@ -281,21 +281,15 @@ namespace EpicLoot_UnityLib
         {
             _item = item;
             _selectedQuantity = 0;
-<<<<<<< HEAD
+            // The row names its item, and its tooltip describes it.
             var shown = item?.GetItem();
             if (shown != null && ItemName != null)
             {
                 ItemName.text = global::Localization.instance.Localize(shown.GetDecoratedName() ?? shown.m_shared.m_name);
-=======
-            // The row names its item, and its tooltip describes it.
-            if (ItemName != null && item?.GetItem() != null)
-            {
-                ItemName.text = item.GetItem().m_shared.m_name;
             }
-            if (Tooltip != null && item?.GetItem() != null)
+            if (Tooltip != null && shown != null)
             {
-                EpicLoot.CraftingV2.EnchantingUIController.SetItemTooltip(item.GetItem(), Tooltip);
->>>>>>> main
+                EpicLoot.CraftingV2.EnchantingUIController.SetItemTooltip(shown, Tooltip);
             }
             Refresh();
         }
