@@ -67,5 +67,51 @@ namespace EpicLootProgressionFix.Tests
                 (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer) = (db, scene, objects, local);
             }
         }
+
+        [Fact]
+        public void BountyTargetsCorpseDropsItsExtraCopyWhenItSpawnsItsLoot()
+        {
+            _ = StartedPlugin.Plugin;
+            (ObjectDB db, ZNetScene scene, ZDOMan objects) = (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance);
+            GameObject prefabs = new GameObject("CorpseLootPrefabs"), world = new GameObject("CorpseLootWorld");
+            prefabs.SetActive(false);
+            world.SetActive(false);
+            try
+            {
+                new ZDOMan(64);
+                world.AddComponent<ZNetScene>();
+                GameObject prefab = new GameObject("CorpseLootAxe");
+                prefab.transform.SetParent(prefabs.transform);
+                prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                world.AddComponent<ObjectDB>().m_items.Add(prefab);
+                world.SetActive(true);
+                LootRoller.LootTables["CorpseLootTroll"] = new() { LootTable.Simple("CorpseLootTroll", new[] { new[] { 1f, 1f } }, new[] { new LootDrop { Item = "CorpseLootAxe", Rarity = new[] { 1f } } }) };
+                int Corpse(bool target)
+                {
+                    GameObject creature = new GameObject("CorpseLootTroll"), body = new GameObject("CorpseLootRagdoll");
+                    ZDO zdo = creature.AddComponent<ZNetView>().GetZDO();
+                    if (target) zdo.Set(BountyCreature.IdKey, "CorpseLootHunt");
+                    creature.AddComponent<CharacterDrop>().m_character = creature.AddComponent<Character>();
+                    body.AddComponent<ZNetView>();
+                    Ragdoll ragdoll = body.AddComponent<Ragdoll>();
+                    ragdoll.Setup(Vector3.zero, 0f, 0f, 0f, creature.GetComponent<CharacterDrop>());
+                    Object.Destroy(creature);
+                    ragdoll.SpawnLoot(Vector3.zero);
+                    Object.Destroy(body);
+                    List<ItemDrop> drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => drop.name == "CorpseLootAxe(Clone)").ToList();
+                    int magic = drops.Count(drop => drop.m_itemData.IsMagic());
+                    drops.ForEach(drop => Object.Destroy(drop.gameObject));
+                    return magic;
+                }
+                Assert.Equal(2, Corpse(true));
+                Assert.Equal(1, Corpse(false));
+            }
+            finally
+            {
+                LootRoller.LootTables.Remove("CorpseLootTroll");
+                foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
+                (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance) = (db, scene, objects);
+            }
+        }
     }
 }

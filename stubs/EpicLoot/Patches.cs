@@ -133,17 +133,37 @@ namespace EpicLoot
         }
     }
 
+    // The corpse keeps the dead creature's name and level, for its loot roll.
+    [HarmonyPatch(typeof(Ragdoll), nameof(Ragdoll.Setup))]
     public static class Ragdoll_Setup_Patch
     {
         private static readonly Dictionary<Ragdoll, CharacterDrop> Drops = new();
 
-        public static void Postfix(Ragdoll __instance, CharacterDrop characterDrop) => Drops[__instance] = characterDrop;
+        public static void Postfix(Ragdoll __instance, CharacterDrop characterDrop)
+        {
+            Drops[__instance] = characterDrop;
+            var view = __instance.GetComponent<ZNetView>();
+            var character = characterDrop ? characterDrop.GetComponent<Character>() : null;
+            if (view && view.IsValid() && character)
+            {
+                view.GetZDO().Set("characterName", EpicLoot.GetCharacterCleanName(character));
+                view.GetZDO().Set("level", character.GetLevel());
+            }
+        }
     }
 
+    // The corpse rolls the creature's loot when it spawns its drops.
+    [HarmonyPatch(typeof(Ragdoll), nameof(Ragdoll.SpawnLoot))]
     public static class Ragdoll_SpawnLoot_Patch
     {
         public static void Postfix(Ragdoll __instance)
         {
+            var view = __instance.GetComponent<ZNetView>();
+            var name = view && view.IsValid() ? view.GetZDO().GetString("characterName") : "";
+            if (name.Length > 0)
+            {
+                EpicLootDropsHelper.OnCharacterDeath(name, view.GetZDO().GetInt("level", 1), __instance.GetAverageBodyPosition());
+            }
         }
     }
 

@@ -1,4 +1,5 @@
 // Stand-in for the game (assembly_valheim): a dead character's ragdoll.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Ragdoll : MonoBehaviour
@@ -11,8 +12,20 @@ public class Ragdoll : MonoBehaviour
         SpawnLoot(GetAverageBodyPosition());
     }
 
+    private List<KeyValuePair<GameObject, int>> m_drops;
+
+    // The dead creature's drops stay with the corpse until it spawns its loot.
+    public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop)
+    {
+        m_drops = characterDrop != null && m_dropItems ? characterDrop.GenerateDropList() : null;
+        ZNetView view = GetComponent<ZNetView>();
+        if (view && view.IsValid()) view.GetZDO().Set(ZDOVars.s_drops, m_drops?.Count ?? 0);
+    }
+
     public void SpawnLoot(Vector3 center)
     {
+        if (m_drops != null) CharacterDrop.DropItems(m_drops, center, 0.75f);
+        m_drops = null;
     }
 
     public Vector3 GetAverageBodyPosition()
