@@ -65,7 +65,21 @@ public class CharacterDrop : MonoBehaviour
         return drops;
     }
 
+    // Each drop lands near the center, in stacks no larger than its item allows.
     public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea)
     {
+        foreach (KeyValuePair<GameObject, int> drop in drops)
+        {
+            int left = drop.Value;
+            while (left > 0)
+            {
+                Vector3 offset = new Vector3(Random.Range(-dropArea, dropArea), 0f, Random.Range(-dropArea, dropArea));
+                GameObject spawned = Instantiate(drop.Key, centerPos + offset, Quaternion.identity);
+                ItemDrop item = spawned.GetComponent<ItemDrop>();
+                int stack = item != null ? Mathf.Min(left, Mathf.Max(1, item.m_itemData.m_shared.m_maxStackSize)) : 1;
+                if (item != null) item.m_itemData.m_stack = stack;
+                left -= stack;
+            }
+        }
     }
 }
