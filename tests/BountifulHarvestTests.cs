@@ -35,10 +35,8 @@ namespace EpicLootProgressionFix.Tests
                     return bush;
                 }
                 int Berries() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "HarvestBerries(Clone)");
-                Pickable picked = Pick(player);
-                Assert.Equal(3, Berries());
-                // EpicLoot's own postfix on Interact adds nothing more.
-                BountifulHarvest.Pickable_Interact_Patch.Postfix(picked);
+                // EpicLoot's own postfix on Interact adds nothing more than the one bonus berry.
+                Pick(player);
                 Assert.Equal(3, Berries());
                 // Another character's pick gets no bonus from the local player's gear.
                 Pick(stranger);

@@ -1109,6 +1109,7 @@ namespace EpicLoot.MagicItemEffects.Shards
 
     public static class BountifulHarvest
     {
+        [HarmonyPatch(typeof(Pickable), nameof(Pickable.Interact))]
         public static class Pickable_Interact_Patch
         {
             public static void Postfix(Pickable __instance)
