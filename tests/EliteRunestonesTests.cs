@@ -1,30 +1,61 @@
+using System.Linq;
 using EpicLoot;
 using EpicLoot.Config;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace EpicLootProgressionFix.Tests
 {
     public class EliteRunestonesTests
     {
         [Fact]
-        public void EpicLootsOwnEliteRunestoneTablesStayOut()
+        public void EliteCreatureDropsARunestoneOfItsTierInPlaceOfEpicLootsTables()
         {
             _ = StartedPlugin.Plugin;
             Assert.True(Plugin.Ready);
-            bool drops = ELConfig.EliteRunestoneDrops.Value;
+            (ObjectDB db, ZNetScene scene, ZDOMan objects) = (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance);
+            (bool drops, float chance) = (ELConfig.EliteRunestoneDrops.Value, ELConfig.EliteRunestoneDropChance.Value);
+            GameObject prefabs = new GameObject("ElitePrefabs"), world = new GameObject("EliteWorld");
+            prefabs.SetActive(false);
+            world.SetActive(false);
             try
             {
-                foreach (bool enabled in new[] { true, false })
+                // EpicLoot's own elite tables stay out.
+                EliteRunestoneTables.Refresh();
+                Assert.Empty(LootRoller.GetLootTable("EliteRunestoneMagic"));
+                new ZDOMan(64);
+                world.AddComponent<ZNetScene>();
+                GameObject runestone = new GameObject("RunestoneMagic");
+                runestone.transform.SetParent(prefabs.transform);
+                runestone.AddComponent<ItemDrop>();
+                world.AddComponent<ObjectDB>().m_items.Add(runestone);
+                world.SetActive(true);
+                (ELConfig.EliteRunestoneDrops.Value, ELConfig.EliteRunestoneDropChance.Value) = (true, 1f);
+                foreach (string name in new[] { "EliteDraugr", "Lox" })
+                    LootRoller.LootTables[name] = new() { new LootTable { Object = "Tier3EliteMob", Drops = new[] { new[] { 0f, 1f } }, Loot = new LootDrop[0] } };
+                int Runestones(string name)
                 {
-                    ELConfig.EliteRunestoneDrops.Value = enabled;
-                    EliteRunestoneTables.Refresh();
-                    Assert.Empty(LootRoller.GetLootTable("EliteRunestoneMagic"));
-                    Assert.Empty(LootRoller.GetLootTable("EliteRunestoneMythic"));
+                    GameObject creature = new GameObject(name);
+                    creature.AddComponent<ZNetView>();
+                    creature.AddComponent<CharacterDrop>().m_character = creature.AddComponent<Character>();
+                    creature.GetComponent<CharacterDrop>().OnDeath();
+                    Object.Destroy(creature);
+                    ItemDrop[] found = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => drop.name == "RunestoneMagic(Clone)").ToArray();
+                    foreach (ItemDrop drop in found) Object.Destroy(drop.gameObject);
+                    return found.Length;
                 }
+                Assert.Equal(1, Runestones("EliteDraugr"));
+                // A creature listed as never dropping one gets none.
+                Assert.Equal(0, Runestones("Lox"));
             }
             finally
             {
-                ELConfig.EliteRunestoneDrops.Value = drops;
+                LootRoller.LootTables.Remove("EliteDraugr");
+                LootRoller.LootTables.Remove("Lox");
+                (ELConfig.EliteRunestoneDrops.Value, ELConfig.EliteRunestoneDropChance.Value) = (drops, chance);
+                foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
+                (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance) = (db, scene, objects);
             }
         }
     }

@@ -60,6 +60,8 @@ namespace EpicLootProgressionFix {
           AccessTools.Method(typeof(EliteRunestoneTables), nameof(EliteRunestoneTables.AddTables)),
           prefix: new HarmonyMethod(typeof(EliteRunestones), nameof(ReplaceNativeTables)));
       CreatureLootScope.Patch(patches, typeof(EliteRunestones));
+      patches.Patch(AccessTools.Method(typeof(LootRoller), nameof(LootRoller.RollLootTableAndSpawnObjects)),
+          postfix: new HarmonyMethod(typeof(EliteRunestones), nameof(AfterRoll)));
       patches.Changes.Add(EliteRunestoneTables.Refresh);
       patches.Undo.Add(EliteRunestoneTables.Refresh);
     }
@@ -110,6 +112,9 @@ namespace EpicLootProgressionFix {
     }
 
     private static void EndDeath(bool __state) => allowed = __state;
+
+    private static void AfterRoll(List<LootTable> lootTables, string objectName, Vector3 dropPoint, List<GameObject> __result) =>
+        Append(lootTables, objectName, dropPoint, __result);
 
     internal static string Tier(IEnumerable<LootTable> tables, string creature) {
       string explicitTier;
