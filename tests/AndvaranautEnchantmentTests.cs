@@ -1,4 +1,5 @@
 using EpicLoot;
+using EpicLoot.Adventure;
 using EpicLoot.Adventure.Feature;
 using UnityEngine;
 using Xunit;
@@ -16,7 +17,10 @@ namespace EpicLootProgressionFix.Tests
             Player player = new GameObject("RingPlayer").AddComponent<Player>();
             try
             {
-                world.AddComponent<ObjectDB>();
+                world.SetActive(false);
+                // EpicLoot's ring is among the world's items.
+                world.AddComponent<ObjectDB>().m_items.Add(EpicAssets.AssetBundle.LoadAsset<GameObject>("Andvaranaut"));
+                world.SetActive(true);
                 ItemDrop.ItemData ring = EpicAssets.AssetBundle.LoadAsset<GameObject>("Andvaranaut").GetComponent<ItemDrop>().m_itemData;
                 // The ring asset itself stays plain.
                 Assert.False(ring.IsMagic());
@@ -24,8 +28,17 @@ namespace EpicLootProgressionFix.Tests
                 Assert.True(new SecretStashItemInfo("Andvaranaut", ring.Clone(), new Currencies(), false).Item.HasMagicEffect(MagicEffectType.Andvaranaut));
                 Assert.False(new SecretStashItemInfo("Andvaranaut", ring.Clone(), new Currencies(), true).Item.IsMagic());
                 Assert.False(new SecretStashItemInfo("Wishbone", ring.Clone(), new Currencies(), false).Item.IsMagic());
+                // A ring bought from the trader's stock arrives enchanted; a gambled one stays plain.
+                (player.m_inventory, Player.m_localPlayer) = (new Inventory("Inventory", null, 8, 4), player);
+                MerchantPanel trader = world.AddComponent<MerchantPanel>();
+                foreach (bool gamble in new[] { false, true })
+                {
+                    BuyListElement row = world.AddComponent<BuyListElement>();
+                    row.ItemInfo = new SecretStashItemInfo("Andvaranaut", ring.Clone(), new Currencies(), gamble);
+                    trader.BuyItem(row);
+                }
+                Assert.Equal(new[] { true, false }, player.m_inventory.GetAllItems().ConvertAll(item => item.IsMagic()));
                 // Wearing the enchantment grants the finder; taking it off removes it.
-                Player.m_localPlayer = player;
                 EquipmentEffectCache.Store(player, MagicEffectType.Andvaranaut, 1f);
                 for (int frame = 0; frame < 30; frame++) Frames.Step();
                 Assert.True(player.GetSEMan().HaveStatusEffect(AndvaranautEnchantment.Finder.NameHash()));
@@ -35,6 +48,8 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
+                foreach (ItemDrop drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                    if (drop.name == "Andvaranaut(Clone)") Object.Destroy(drop.gameObject);
                 Object.Destroy(player.gameObject);
                 Object.Destroy(world);
                 (ObjectDB.instance, Player.m_localPlayer) = (db, local);
