@@ -10,7 +10,7 @@ namespace EpicLootProgressionFix.Tests
     public class BountyPlacementTests
     {
         [Fact]
-        public void AcceptedBountyIsPlacedClearOfTheOpenOnes()
+        public void AcceptedBountiesAndTreasureMapsArePlacedClearOfTheOpenOnes()
         {
             _ = StartedPlugin.Plugin;
             (ZNet net, ZNetScene scene, ZDOMan objects, Player local) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer);
@@ -23,8 +23,8 @@ namespace EpicLootProgressionFix.Tests
                 world.AddComponent<ZNet>().m_worldUID = 888;
                 world.AddComponent<ZNetScene>();
                 (player.m_playerID, Player.m_localPlayer) = (6160L, player);
-                // Two meadow cells: one beside the open bounty, one far from it.
-                WorldBiomeIndex.Buckets = new() { [Heightmap.Biome.Meadows] = new WorldBiomeIndex.BiomeBucket { X = new[] { 150f, 1200f }, Z = new[] { 0f, 0f }, Radius = new[] { 150f, 1200f } } };
+                // Meadow cells: one beside the open bounty, two far from it.
+                WorldBiomeIndex.Buckets = new() { [Heightmap.Biome.Meadows] = new WorldBiomeIndex.BiomeBucket { X = new[] { 150f, 1200f, 2400f }, Z = new[] { 0f, 0f, 0f }, Radius = new[] { 150f, 1200f, 2400f } } };
                 player.GetAdventureSaveData().Bounties.Add(new BountyInfo { ID = "PlacementOpen", PlayerID = 6160L, State = BountyState.InProgress, Position = new Vector3(120f, 0f, 0f) });
                 (bool Found, Vector3 Point)? result = null;
                 BountyInfo bounty = new BountyInfo { ID = "PlacementNew", PlayerID = 6160L, Biome = Heightmap.Biome.Meadows, TargetName = "Troll" };
@@ -34,11 +34,19 @@ namespace EpicLootProgressionFix.Tests
                 // The cell beside the open bounty is passed over for the far one.
                 Assert.InRange(Vector3.Distance(result.Value.Point, new Vector3(120f, 0f, 0f)), Plugin.BountySpacing.Value, float.MaxValue);
                 Assert.Equal(BountyState.InProgress, bounty.State);
+                // A treasure map bought next keeps clear of both bounties.
+                (int Price, bool Found, Vector3 Point)? chest = null;
+                player.StartCoroutine(new TreasureMapsAdventureFeature().SpawnTreasureChest(Heightmap.Biome.Meadows, player, 50, (price, found, point) => chest = (price, found, point)));
+                for (int frame = 0; frame < 200 && chest == null; frame++) Frames.Step();
+                Assert.Equal((50, true), (chest?.Price, chest?.Found));
+                foreach (Vector3 open in new[] { new Vector3(120f, 0f, 0f), result.Value.Point })
+                    Assert.InRange(Vector3.Distance(chest.Value.Point, open), Plugin.BountySpacing.Value, float.MaxValue);
             }
             finally
             {
                 foreach (AdventureSpawnController spawner in Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None)) Object.Destroy(spawner.gameObject);
                 player.GetAdventureSaveData().Bounties.Clear();
+                player.GetAdventureSaveData().TreasureMaps.Clear();
                 Object.Destroy(player.gameObject);
                 Object.Destroy(world);
                 WorldBiomeIndex.Buckets = buckets;
