@@ -20,12 +20,13 @@ namespace EpicLootProgressionFix.Tests
         public void BossDropsEnchantedEquipmentEvenFromAMundaneRow()
         {
             _ = StartedPlugin.Plugin;
-            (ZNetScene scene, ObjectDB db, Player local, GatedItemTypeMode mode) = (ZNetScene.instance, ObjectDB.instance, Player.m_localPlayer, EpicLoot.EpicLoot.GatedItemTypeMode);
+            (ZNetScene scene, ObjectDB db, ZDOMan objects, Player local, GatedItemTypeMode mode) = (ZNetScene.instance, ObjectDB.instance, ZDOMan.instance, Player.m_localPlayer, EpicLoot.EpicLoot.GatedItemTypeMode);
             GameObject prefabs = new GameObject("BossLootPrefabs"), world = new GameObject("BossLootWorld");
             prefabs.SetActive(false);
             world.SetActive(false);
             try
             {
+                new ZDOMan(64);
                 (ZNetScene prefabList, ObjectDB items) = (world.AddComponent<ZNetScene>(), world.AddComponent<ObjectDB>());
                 foreach (string name in new[] { "BossLootSword", "Club" })
                 {
@@ -51,6 +52,22 @@ namespace EpicLootProgressionFix.Tests
                     Object.Destroy(creature);
                     return Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(drop => drop.name.EndsWith("(Clone)"));
                 }
+                ItemDrop Corpse(string name)
+                {
+                    GameObject creature = new GameObject(name), body = new GameObject(name + "_ragdoll");
+                    creature.AddComponent<CharacterDrop>().m_character = creature.AddComponent<Character>();
+                    body.AddComponent<ZNetView>();
+                    Ragdoll ragdoll = body.AddComponent<Ragdoll>();
+                    ragdoll.Setup(Vector3.zero, 0f, 0f, 0f, creature.GetComponent<CharacterDrop>());
+                    Object.Destroy(creature);
+                    ragdoll.SpawnLoot(Vector3.zero);
+                    Object.Destroy(body);
+                    return Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(drop => drop.name.EndsWith("(Clone)"));
+                }
+                // A boss that leaves a corpse drops it when the corpse spawns its loot.
+                ItemDrop corpseDrop = Corpse("BossLootTroll");
+                Assert.True(corpseDrop.m_itemData.IsMagic());
+                Object.Destroy(corpseDrop.gameObject);
                 ItemDrop bossDrop = Kill("BossLootTroll");
                 Assert.Equal(("BossLootSword(Clone)", true), (bossDrop.name, bossDrop.m_itemData.IsMagic()));
                 Object.Destroy(bossDrop.gameObject);
@@ -68,7 +85,7 @@ namespace EpicLootProgressionFix.Tests
                 foreach (string name in new[] { "BossLootTroll", "BossLootBoar" }) LootRoller.LootTables.Remove(name);
                 GatedItemTypeHelper.AllItemsWithDetails.Remove("BossLootSword");
                 foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
-                (ZNetScene.instance, ObjectDB.instance, Player.m_localPlayer, EpicLoot.EpicLoot.GatedItemTypeMode) = (scene, db, local, mode);
+                (ZNetScene.instance, ObjectDB.instance, ZDOMan.instance, Player.m_localPlayer, EpicLoot.EpicLoot.GatedItemTypeMode) = (scene, db, objects, local, mode);
             }
         }
     }
