@@ -134,9 +134,12 @@ namespace EpicLoot.CraftingV2
 
         public static readonly List<ItemDrop.ItemData> TableStorageItems = new();
 
+        // The table offers the player's items and the items stored at the table.
+        private static IEnumerable<ItemDrop.ItemData> Offered => Items.Concat(TableStorageItems);
+
         private static List<InventoryItemListElement> ToList(IEnumerable<ItemDrop.ItemData> items) => items.Select(item => new InventoryItemListElement { Item = item }).ToList();
 
-        private static List<InventoryItemListElement> MagicItems() => ToList(Items.Where(item => item.IsMagic()));
+        private static List<InventoryItemListElement> MagicItems() => ToList(Offered.Where(item => item.IsMagic()));
 
         private static bool UpgradesActive(EnchantingFeature feature, out bool enabled) => EnabledUpgrades.TryGetValue(feature, out enabled);
 
@@ -157,7 +160,7 @@ namespace EpicLoot.CraftingV2
 
         public static List<InventoryItemListElement> GetSacrificeItems() => ToList(Items.Concat(TableStorageItems).Where(item => EnchantCostsHelper.GetSacrificeProducts(item)?.Count > 0));
 
-        public static List<InventoryItemListElement> GetEnchantableItems() => ToList(Items.Where(item => EpicLoot.CanBeMagicItem(item) && !item.IsMagic()));
+        public static List<InventoryItemListElement> GetEnchantableItems() => ToList(Offered.Where(item => EpicLoot.CanBeMagicItem(item) && !item.IsMagic()));
 
         public static List<InventoryItemListElement> GetAugmentableItems() => MagicItems();
 
@@ -167,7 +170,7 @@ namespace EpicLoot.CraftingV2
 
         public static List<InventoryItemListElement> GetRuneExtractItems() => MagicItems();
 
-        public static List<InventoryItemListElement> GetRuneSetExtractItems() => ToList(Items.Where(item => item.IsMagicSetItem()));
+        public static List<InventoryItemListElement> GetRuneSetExtractItems() => ToList(Offered.Where(item => item.IsMagicSetItem()));
 
         public static List<InventoryItemListElement> GetRuneEtchItems() => MagicItems();
 
@@ -178,10 +181,10 @@ namespace EpicLoot.CraftingV2
             var magicItem = item.GetMagicItem();
             int index = magicItem.Effects.FindIndex(effect => effect.EffectType == selectedEffect);
             var available = MagicItemEffectDefinitions.GetAvailableEffects(item, magicItem, index, false, false, true);
-            return ToList(Items.Where(rune => rune != item && rune.GetMagicItem()?.Effects.Count == 1 && available.Any(definition => definition.Type == rune.GetMagicItem().Effects[0].EffectType)));
+            return ToList(Offered.Where(rune => rune != item && rune.GetMagicItem()?.Effects.Count == 1 && available.Any(definition => definition.Type == rune.GetMagicItem().Effects[0].EffectType)));
         }
 
-        public static List<InventoryItemListElement> GetApplyableSetRunesForItem(ItemDrop.ItemData item) => ToList(Items.Where(rune => rune != item && rune.IsMagicSetItem()));
+        public static List<InventoryItemListElement> GetApplyableSetRunesForItem(ItemDrop.ItemData item) => ToList(Offered.Where(rune => rune != item && rune.IsMagicSetItem()));
 
         private static string GetAvailableAugmentEffects(ItemDrop.ItemData item, int augmentindex)
         {

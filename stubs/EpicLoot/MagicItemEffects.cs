@@ -88,9 +88,18 @@ namespace EpicLoot.MagicItemEffects
         public static ItemDrop.ItemData.SharedData Clone(ItemDrop.ItemData.SharedData shared) => (ItemDrop.ItemData.SharedData)AccessTools.Method(typeof(object), "MemberwiseClone").Invoke(shared, null);
     }
 
+    [HarmonyPatch(typeof(Skills), nameof(Skills.GetSkillFactor))]
     public static class AddSkillLevel_Skills_GetSkillFactor_Patch
     {
         private static bool _inSkillsAsSkills;
+
+        public static void Postfix(Skills __instance, Skills.SkillType skillType, ref float __result)
+        {
+            if (__instance.m_player != null)
+            {
+                __result += SkillIncrease(__instance.m_player, skillType) / 100f;
+            }
+        }
 
         public static int SkillIncrease(Player player, Skills.SkillType skillType) => (int)player.GetTotalActiveMagicEffectValue("Add" + skillType + "Skill");
     }
@@ -291,6 +300,7 @@ namespace EpicLoot.MagicItemEffects
         private static bool HaveJumpStamina(Player player, float cost) => player.HaveStamina(cost - cost * player.GetEquipmentMovementModifier());
     }
 
+    [HarmonyPatch(typeof(SkillsDialog), nameof(SkillsDialog.Setup))]
     public static class DisplayExtraSkillLevels_SkillsDialog_Setup_Patch
     {
         public static void Postfix(SkillsDialog __instance, Player player)

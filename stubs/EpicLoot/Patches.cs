@@ -9,8 +9,18 @@ using UnityEngine.UI;
 
 namespace EpicLoot
 {
+    [HarmonyPatch(typeof(HotkeyBar), "UpdateIcons")]
     public static class HotkeyBar_UpdateIcons_Patch
     {
+        public static void Postfix(HotkeyBar __instance)
+        {
+            var elements = (System.Collections.IList)AccessTools.Field(typeof(HotkeyBar), "m_elements").GetValue(__instance);
+            foreach (var item in (List<ItemDrop.ItemData>)AccessTools.Field(typeof(HotkeyBar), "m_items").GetValue(__instance))
+            {
+                UpdateIcons(elements[item.m_gridPos.x], item);
+            }
+        }
+
         public static void UpdateIcons(object element, ItemDrop.ItemData itemData)
         {
         }

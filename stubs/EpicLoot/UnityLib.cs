@@ -416,11 +416,15 @@ namespace EpicLoot_UnityLib
         {
         }
 
-        public void RefreshAvailableItems()
-        {
-        }
+        public void RefreshAvailableItems() => AvailableItems?.SetItems(EpicLoot.CraftingV2.EnchantingUIController.GetEnchantableItems());
 
-        public override void DoMainAction() => Cancel();
+        public override void DoMainAction()
+        {
+            var selected = AvailableItems.GetSelectedItems<InventoryItemListElement>().FirstOrDefault()?.Item1.GetItem();
+            selected?.SaveMagicItem(new MagicItem { Rarity = _rarity });
+            Cancel();
+            RefreshAvailableItems();
+        }
     }
 
     public class AugmentUI : EnchantingTableUIPanelBase
@@ -501,11 +505,18 @@ namespace EpicLoot_UnityLib
 
     public class DisenchantUI : EnchantingTableUIPanelBase
     {
-        public void RefreshAvailableItems()
-        {
-        }
+        public void RefreshAvailableItems() => AvailableItems?.SetItems(EpicLoot.CraftingV2.EnchantingUIController.GetDisenchantItems());
 
-        public override void DoMainAction() => Cancel();
+        public override void DoMainAction()
+        {
+            var selected = AvailableItems.GetSingleSelectedItem<InventoryItemListElement>();
+            if (selected != null)
+            {
+                InventoryManagement.Instance.RemoveItem(selected.Item1.GetItem());
+            }
+            Cancel();
+            RefreshAvailableItems();
+        }
     }
 
     public class SacrificeUI : EnchantingTableUIPanelBase

@@ -22,13 +22,17 @@ public class UITooltip : MonoBehaviour
 
     public void OnHoverStart(GameObject go)
     {
-        HideTooltip();
         if (!m_tooltipPrefab || string.IsNullOrEmpty(m_text) && string.IsNullOrEmpty(m_topic))
         {
+            HideTooltip();
             return;
         }
         m_current = this;
-        m_tooltip = Instantiate(m_tooltipPrefab, transform.root);
+        // A window already open is reused for the new text.
+        if (!m_tooltip)
+        {
+            m_tooltip = Instantiate(m_tooltipPrefab, transform.root);
+        }
         UpdateTextElements();
     }
 
