@@ -200,7 +200,11 @@ namespace EpicLoot.CraftingV2
         {
             var magicItem = selectedItem.GetMagicItem();
             var effect = magicItem.Effects[targetEnchant];
+            // An etched rune of the item's rarity, holding the one enchantment.
             var rune = new ItemDrop.ItemData();
+            rune.m_shared.m_name = "$mod_epicloot_etched_rune " + effect.EffectType;
+            rune.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            rune.m_shared.m_ammoType = magicItem.Rarity + "|Runestone";
             rune.SaveMagicItem(new MagicItem { Rarity = magicItem.Rarity, Effects = { new MagicItemEffect(effect.EffectType, effect.EffectValue * powerModifier) } });
             return rune;
         }
@@ -212,6 +216,12 @@ namespace EpicLoot.CraftingV2
             if (reduceRarity && magicItem.Rarity > ItemRarity.Magic)
             {
                 magicItem.Rarity--;
+            }
+            // An item left with no enchantment is no longer magic.
+            if (magicItem.Effects.Count == 0)
+            {
+                item.RemoveMagicItem();
+                return;
             }
             item.SaveMagicItem(magicItem);
         }

@@ -60,7 +60,21 @@ namespace EpicLoot
 
         private void AddStat(string label, float value) => data.Stats.Add(new TooltipStat { Label = label, Value = value });
 
-        private void GatherHeader() => text.AppendLine(item.GetDecoratedName());
+        // Gathers the tooltip's parts in the order they are shown.
+        public ItemTooltipData Gather()
+        {
+            GatherHeader();
+            GatherLegendarySet();
+            return data;
+        }
+
+        // Crafting materials carry their rarity before the "|" of their ammo type, as in "Epic|Runestone".
+        private void GatherHeader()
+        {
+            text.AppendLine(item.GetDecoratedName());
+            string[] type = (item.m_shared.m_ammoType ?? "").Split('|');
+            data.MaterialRarity = type.Length == 2 && System.Enum.TryParse(type[0], out ItemRarity rarity) ? (int)rarity : -1;
+        }
 
         private void GatherDamages()
         {
@@ -81,7 +95,15 @@ namespace EpicLoot
         {
             if (item.IsSetItem())
             {
-                data.Sets.Add(new TooltipSet());
+                // One row for each of the set's bonuses, worth its value at the item's rarity.
+                var set = new TooltipSet();
+                foreach (var bonus in item.GetLegendarySetInfo()?.SetBonuses ?? new List<SetBonusInfo>())
+                {
+                    float value = SetBonusEvaluator.GetBonusValue(bonus, magicItem.Rarity);
+                    var definition = MagicItemEffectDefinitions.Get(bonus.Effect.Type);
+                    set.Bonuses.Add(new TooltipSetBonus { EffectType = bonus.Effect.Type, Value = value, Text = definition == null ? bonus.Effect.Type : MagicItem.GetEffectText(definition, value) });
+                }
+                data.Sets.Add(set);
             }
         }
 
@@ -130,7 +152,20 @@ namespace EpicLoot
 
     public static class ItemBackgroundHelper
     {
-        public static void UpdateIconSetMarker(Image icon, ItemDrop.ItemData item) => icon.enabled = item != null && item.IsSetItem();
+        // The marker is a child image of the icon, made on first use and shown on set items.
+        public static void UpdateIconSetMarker(Image icon, ItemDrop.ItemData item)
+        {
+            var marker = icon.transform.Find("EL_SetItemMarker");
+            if (marker == null)
+            {
+                var created = new GameObject("EL_SetItemMarker");
+                created.AddComponent<RectTransform>();
+                created.transform.SetParent(icon.transform);
+                created.AddComponent<Image>();
+                marker = created.transform;
+            }
+            marker.gameObject.SetActive(item != null && item.IsSetItem());
+        }
     }
 
     public static class TooltipBoxPatches

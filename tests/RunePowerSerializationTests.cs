@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using EpicLoot;
+using EpicLoot.CraftingV2;
+using HarmonyLib;
+using Xunit;
+
+namespace EpicLootProgressionFix.Tests
+{
+    public class RunePowerSerializationTests
+    {
+        private static ItemDrop.ItemData Magic(params MagicItemEffect[] effects)
+        {
+            ItemDrop.ItemData item = new ItemDrop.ItemData();
+            item.SaveMagicItem(new MagicItem { Rarity = ItemRarity.Epic, Effects = new List<MagicItemEffect>(effects) });
+            return item;
+        }
+
+        // A copy of the item as it comes back from a save: the same custom data, read again.
+        private static ItemDrop.ItemData Loaded(ItemDrop.ItemData item) =>
+            new ItemDrop.ItemData { m_shared = item.m_shared, m_customData = new Dictionary<string, string>(item.m_customData) };
+
+        private static MagicItem Etch(ItemDrop.ItemData item, ItemDrop.ItemData rune, int index) =>
+            (MagicItem)AccessTools.Method(typeof(EnchantingUIController), "BuildRuneEtchResult").Invoke(null, new object[] { item, rune, index });
+
+        [Fact]
+        public void ExtractionPowerIsSavedLoadedEtchedAndScalesTempering()
+        {
+            _ = StartedPlugin.Plugin;
+            MagicItemEffectDefinitions.AllDefinitions["PowerTest"] = new MagicItemEffectDefinition
+            {
+                Type = "PowerTest", DisplayText = "+{0} Armor",
+                ValuesPerRarity = new MagicItemEffectDefinition.ValuesPerRarityDef { Epic = new MagicItemEffectDefinition.ValueDef { MinValue = 2, MaxValue = 8, Increment = 1 } }
+            };
+            try
+            {
+                ItemDrop.ItemData source = Magic(new MagicItemEffect("PowerTest", 10));
+                ItemDrop.ItemData rune = (ItemDrop.ItemData)AccessTools.Method(typeof(EnchantingUIController), "BuildEnchantedRune").Invoke(null, new object[] { source, 0, 1.5f });
+                Assert.Contains("\"HighestRuneExtractionPower\":1.5", rune.m_customData[MagicItemComponent.TypeID]);
+
+                ItemDrop.ItemData loaded = Loaded(rune);
+                MagicItemEffect effect = loaded.GetMagicItem().Effects[0];
+                MagicItemEffectDefinition.ValueDef range = TemperData.GetTemperRange(loaded.GetMagicItem(), effect);
+                Assert.Equal((3f, 12f, 1.5f), (range.MinValue, range.MaxValue, range.Increment));
+                Assert.EndsWith("\n\nBest extraction power: 150%", loaded.GetTooltip());
+
+                // Etched over the second enchantment of a piece of gear, the power goes with it into the save and the tempering preview.
+                ItemDrop.ItemData gear = Magic(new MagicItemEffect("PowerOther", 4), new MagicItemEffect("PowerOther", 5));
+                gear.SaveMagicItem(Etch(gear, loaded, 1));
+                Assert.Contains("\"HighestRuneExtractionPower\":1.5", gear.m_customData[MagicItemComponent.TypeID]);
+                ItemDrop.ItemData etched = Loaded(gear);
+                Assert.Equal("+15 Armor [3-12]", new TemperData(etched, "PowerTest").GetTooltip());
+            }
+            finally
+            {
+                MagicItemEffectDefinitions.AllDefinitions.Remove("PowerTest");
+            }
+        }
+
+        [Fact]
+        public void RunesFromBeforeThePowerRecordCountAsExtractedAtTheOldPower()
+        {
+            _ = StartedPlugin.Plugin;
+            MagicItemEffectDefinitions.AllDefinitions["LegacyPowerTest"] = new MagicItemEffectDefinition
+            {
+                Type = "LegacyPowerTest", DisplayText = "+{0} Armor",
+                ValuesPerRarity = new MagicItemEffectDefinition.ValuesPerRarityDef { Epic = new MagicItemEffectDefinition.ValueDef { MinValue = 10, MaxValue = 20, Increment = 1 } }
+            };
+            try
+            {
+                ItemDrop.ItemData rune = RuneIcons.Rune("LegacyPowerTest", 1);
+                Assert.DoesNotContain("HighestRuneExtractionPower", rune.m_customData[MagicItemComponent.TypeID]);
+                Assert.EndsWith("Best extraction power: 110%", Loaded(rune).GetTooltip());
+                ItemDrop.ItemData gear = Magic(new MagicItemEffect("LegacyPowerTest", 12));
+                MagicItem etched = Etch(gear, Loaded(rune), 0);
+                MagicItemEffectDefinition.ValueDef range = TemperData.GetTemperRange(etched, etched.Effects[0]);
+                Assert.Equal((11f, 22f), (range.MinValue, range.MaxValue));
+                // Plain gear has no record: its range is the definition's own.
+                Assert.Equal(20f, TemperData.GetTemperRange(gear.GetMagicItem(), gear.GetMagicItem().Effects[0]).MaxValue);
+            }
+            finally
+            {
+                MagicItemEffectDefinitions.AllDefinitions.Remove("LegacyPowerTest");
+            }
+        }
+    }
+}
