@@ -82,5 +82,45 @@ namespace EpicLootProgressionFix.Tests
                 MagicItemEffectDefinitions.AllDefinitions.Remove("LegacyPowerTest");
             }
         }
+            [Fact]
+        public void SocketedRunesComeBackOutWithTheirPower()
+        {
+            _ = StartedPlugin.Plugin;
+            MagicItemEffectDefinitions.AllDefinitions["SocketPowerTest"] = new MagicItemEffectDefinition
+            {
+                Type = "SocketPowerTest", DisplayText = "+{0} Armor",
+                ValuesPerRarity = new MagicItemEffectDefinition.ValuesPerRarityDef { Epic = new MagicItemEffectDefinition.ValueDef { MinValue = 2, MaxValue = 8, Increment = 1 } }
+            };
+            ObjectDB objects = ObjectDB.instance;
+            UnityEngine.GameObject world = new UnityEngine.GameObject("RuneWorld"), prefab = new UnityEngine.GameObject("EtchedRunestone_Epic");
+            world.SetActive(false);
+            try
+            {
+                ItemDrop.ItemData.SharedData shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared = RuneIcons.Rune("SocketPowerTest", 1).m_shared;
+                world.AddComponent<ObjectDB>().m_items.Add(prefab);
+                world.SetActive(true);
+                ItemDrop.ItemData RuneStone(ItemDrop.ItemData rune) =>
+                    new ItemDrop.ItemData { m_shared = shared, m_dropPrefab = prefab, m_customData = new Dictionary<string, string>(rune.m_customData) };
+                ItemDrop.ItemData extracted = RuneStone((ItemDrop.ItemData)AccessTools.Method(typeof(EnchantingUIController), "BuildEnchantedRune")
+                    .Invoke(null, new object[] { Magic(new MagicItemEffect("SocketPowerTest", 4)), 0, 1.5f }));
+                ItemDrop.ItemData legacy = RuneStone(RuneIcons.Rune("SocketPowerTest", 1));
+
+                foreach ((ItemDrop.ItemData rune, string power) in new[] { (extracted, "150%"), (legacy, "110%") })
+                {
+                    ItemDrop.ItemData gear = Magic();
+                    gear.GetMagicItem().SocketCount = 1;
+                    Assert.True(EpicLoot.ShardStones.ShardSocketManager.AddShard(gear, rune, 0));
+                    ItemDrop.ItemData returned = EpicLoot.ShardStones.ShardSocketManager.RemoveShard(Loaded(gear), 0);
+                    Assert.EndsWith("Best extraction power: " + power, returned.GetTooltip());
+                }
+            }
+            finally
+            {
+                MagicItemEffectDefinitions.AllDefinitions.Remove("SocketPowerTest");
+                UnityEngine.Object.Destroy(prefab);
+                UnityEngine.Object.Destroy(world);
+                ObjectDB.instance = objects;
+            }
+        }
     }
 }

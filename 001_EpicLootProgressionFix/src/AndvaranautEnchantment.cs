@@ -73,7 +73,7 @@ internal static class AndvaranautEnchantment
     {
         private static void Postfix()
         {
-            var ring = EpicAssets.AssetBundle.LoadAsset<UnityEngine.GameObject>(Prefab)?.GetComponent<ItemDrop>()?.m_itemData;
+            var ring = EpicAssets.AssetBundle?.LoadAsset<UnityEngine.GameObject>(Prefab)?.GetComponent<ItemDrop>()?.m_itemData;
             var enchantment = ring?.GetMagicItem();
             var finder = ring?.m_shared.m_equipStatusEffect as SE_CustomFinder;
             if (enchantment == null || !enchantment.HasEffect(MagicEffectType.Andvaranaut)

@@ -45,8 +45,22 @@ namespace EpicLoot
 
         public static string GetSetItemColor() => "#26ffff";
 
+        // The Wishbone becomes magic from the start: its built-in enchantment, and a finder effect of the plug-in's own.
         public static void SetupAndvaranaut()
         {
+            var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("Wishbone") : null;
+            if (prefab == null)
+            {
+                return;
+            }
+            var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            if (!(shared.m_equipStatusEffect is global::EpicLoot.Adventure.SE_CustomFinder))
+            {
+                var finder = ScriptableObject.CreateInstance<global::EpicLoot.Adventure.SE_CustomFinder>();
+                finder.name = "CustomWishboneFinder";
+                shared.m_equipStatusEffect = finder;
+            }
+            MagicItemComponent.VanillaMagic[shared.m_name] = new MagicItem { Rarity = ItemRarity.Epic, Effects = { new MagicItemEffect(MagicEffectType.Wishbone) } };
         }
     }
 

@@ -183,7 +183,11 @@ namespace EpicLoot
 
         public MagicItem Parse(string value) => MagicItem = string.IsNullOrEmpty(value) ? null : JsonConvert.DeserializeObject<MagicItem>(value);
 
-        public static MagicItem VanillaMagicFor(string itemName) => null;
+        // Items that are magic from the start, by item name; each item gets its own copy.
+        public static readonly Dictionary<string, MagicItem> VanillaMagic = new();
+
+        public static MagicItem VanillaMagicFor(string itemName) =>
+            VanillaMagic.TryGetValue(itemName ?? "", out var magic) ? JsonConvert.DeserializeObject<MagicItem>(JsonConvert.SerializeObject(magic)) : null;
     }
 
     public static class ItemDataExtensions
@@ -194,7 +198,16 @@ namespace EpicLoot
 
         public static void RemoveMagicItem(this ItemDrop.ItemData itemData) => MagicItemComponent.For(itemData).SetMagicItem(null);
 
-        public static void InitializeCustomData(this ItemDrop.ItemData itemData) => MagicItemComponent.For(itemData).Load();
+        // A loaded item without magic data takes the magic it has from the start, if any.
+        public static void InitializeCustomData(this ItemDrop.ItemData itemData)
+        {
+            var component = MagicItemComponent.For(itemData);
+            component.Load();
+            if (component.MagicItem == null && MagicItemComponent.VanillaMagicFor(itemData.m_shared.m_name) is MagicItem vanilla)
+            {
+                component.SetMagicItem(vanilla);
+            }
+        }
 
         public static bool IsMagic(this ItemDrop.ItemData itemData) => itemData.GetMagicItem() != null;
 

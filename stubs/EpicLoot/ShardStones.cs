@@ -1,4 +1,5 @@
 // Stand-in for the EpicLoot plug-in: shard stones and item sockets.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -44,12 +45,13 @@ namespace EpicLoot.ShardStones
 
         private static bool AllowMatchingItemEffect(ShardType shardType) => shardType == ShardType.Rune;
 
-        public static string GetSourcePrefabName(ItemDrop.ItemData item) => item?.ToString();
+        // The name of the prefab the stone was made from.
+        public static string GetSourcePrefabName(ItemDrop.ItemData item) => item != null && item.m_dropPrefab ? item.m_dropPrefab.name : "";
 
         public static bool ResolveSocketedEffect(ItemDrop.ItemData equipment, ItemDrop.ItemData input, out MagicItemEffect effect, out ShardType shardType, out ItemRarity rarity)
         {
             effect = null;
-            shardType = Shards.IsShard(input) ? ShardType.Shardstone : ShardType.Unknown;
+            shardType = Shards.IsShard(input) ? ShardType.Shardstone : GetSourcePrefabName(input).StartsWith("EtchedRunestone", StringComparison.Ordinal) ? ShardType.Etched_Rune_Stone : ShardType.Unknown;
             rarity = input == null ? ItemRarity.Magic : input.GetRarity();
             var source = Shards.GetShardEffect(input, shardType);
             if (source == null) return false;
@@ -106,8 +108,16 @@ namespace EpicLoot.ShardStones
         {
             var magic = item.GetMagicItem();
             if (magic == null || !ResolveSocketedEffect(item, shard, out var effect, out var shardType, out var rarity)) return false;
-            while (magic.Sockets.Count <= index) magic.Sockets.Add(null);
-            magic.Sockets[index] = new SocketedEffect(effect, GetSourcePrefabName(shard), rarity) { ShardType = shardType };
+            // A stone put in past the occupied sockets is added after them.
+            var socketed = new SocketedEffect(effect, GetSourcePrefabName(shard), rarity) { ShardType = shardType };
+            if (index < magic.Sockets.Count)
+            {
+                magic.Sockets[index] = socketed;
+            }
+            else
+            {
+                magic.Sockets.Add(socketed);
+            }
             item.SaveMagicItem(magic);
             return true;
         }
@@ -117,7 +127,7 @@ namespace EpicLoot.ShardStones
             var magic = item.GetMagicItem();
             if (magic == null || index < 0 || index >= magic.Sockets.Count) return null;
             var removed = ReconstructShardItem(magic.Sockets[index]);
-            magic.Sockets[index] = null;
+            magic.Sockets.RemoveAt(index);
             item.SaveMagicItem(magic);
             return removed;
         }
@@ -166,6 +176,7 @@ namespace EpicLoot.ShardStones
         {
             _item = item;
             _slots = new Inventory("Sockets", null, 4, 1);
+            SocketsUI.OpenSocketOverlay(item);
         }
 
         public static void Close()
@@ -175,9 +186,8 @@ namespace EpicLoot.ShardStones
             _slots = null;
         }
 
-        public static void SaveSockets()
-        {
-        }
+        // The sockets are saved as the overlay shows them.
+        public static void SaveSockets() => SocketsUI.SaveSockets();
 
         private static void ShowSocketMessage(string message) => Message = message;
 
@@ -196,8 +206,18 @@ namespace EpicLoot.ShardStones
 
         public static void OpenSocketOverlay(ItemDrop.ItemData item)
         {
+            // The stones in the item's sockets are shown one a column, in socket order.
             OpenEquipment = item;
-            OpenInventory = new Inventory("Sockets", null, 4, 1);
+            var magic = item.GetMagicItem();
+            OpenInventory = new Inventory("Sockets", null, Math.Max(1, magic?.SocketCount ?? 0), 1);
+            for (int index = 0; index < (magic?.Sockets.Count ?? 0); index++)
+            {
+                var stone = ShardSocketManager.ReconstructShardItem(magic.Sockets[index]);
+                if (stone != null)
+                {
+                    OpenInventory.AddItem(stone, new Vector2i(index, 0));
+                }
+            }
         }
 
         public static void SaveSockets()
