@@ -122,5 +122,40 @@ namespace EpicLootProgressionFix.Tests
                 ObjectDB.instance = objects;
             }
         }
+            [Fact]
+        public void FailedTemperingCraftingAndSetEtchingKeepTheEffectsPower()
+        {
+            _ = StartedPlugin.Plugin;
+            MagicItemEffectDefinitions.AllDefinitions["CopyPowerTest"] = new MagicItemEffectDefinition
+            {
+                Type = "CopyPowerTest", DisplayText = "+{0} Armor",
+                ValuesPerRarity = new MagicItemEffectDefinition.ValuesPerRarityDef { Epic = new MagicItemEffectDefinition.ValueDef { MinValue = 2, MaxValue = 8, Increment = 1 } }
+            };
+            try
+            {
+                ItemDrop.ItemData rune = (ItemDrop.ItemData)AccessTools.Method(typeof(EnchantingUIController), "BuildEnchantedRune")
+                    .Invoke(null, new object[] { Magic(new MagicItemEffect("CopyPowerTest", 4)), 0, 1.5f });
+                ItemDrop.ItemData gear = Magic(new MagicItemEffect("CopyPowerTest", 2));
+                gear.SaveMagicItem(Etch(gear, Loaded(rune), 0));
+
+                TemperData failed = new TemperData(Loaded(gear), "CopyPowerTest") { probability = 0 };
+                failed.Roll();
+                MagicItem tempered = failed.GetUpdatedMagicItem();
+                Assert.Equal(12f, TemperData.GetTemperRange(tempered, tempered.Effects[0]).MaxValue);
+
+                ItemDrop.ItemData crafted = new ItemDrop.ItemData();
+                global::EpicLoot.Crafting.TransferMagicalEffects.TransferMagicToCraftedItem(Loaded(gear), crafted);
+                Assert.Contains("\"HighestRuneExtractionPower\":1.5", crafted.m_customData[MagicItemComponent.TypeID]);
+
+                ItemDrop.ItemData setRune = Magic();
+                setRune.GetMagicItem().SetID = "Sif";
+                MagicItem joined = (MagicItem)AccessTools.Method(typeof(EnchantingUIController), "BuildSetEtchResult").Invoke(null, new object[] { Loaded(gear), setRune });
+                Assert.Equal(("Sif", 12f), (joined.SetID, TemperData.GetTemperRange(joined, joined.Effects[0]).MaxValue));
+            }
+            finally
+            {
+                MagicItemEffectDefinitions.AllDefinitions.Remove("CopyPowerTest");
+            }
+        }
     }
 }
