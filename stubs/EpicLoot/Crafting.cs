@@ -93,11 +93,21 @@ namespace EpicLoot.Crafting
     public class AugmentChoiceDialog : MonoBehaviour
     {
         private Action<ItemDrop.ItemData, int, MagicItemEffect> _onComplete;
+        private ItemDrop.ItemData _item;
+        private int _effectIndex;
 
         public void Show(ItemDrop.ItemData fromItem, int effectIndex, Action<ItemDrop.ItemData, int, MagicItemEffect> onCompleteCallback)
         {
             _onComplete = onCompleteCallback;
+            (_item, _effectIndex) = (fromItem, effectIndex);
             gameObject.SetActive(true);
+        }
+
+        // The player picks one of the offered effects: the roll completes and the dialog closes.
+        public void OnEffectSelected(MagicItemEffect effect)
+        {
+            _onComplete?.Invoke(_item, _effectIndex, effect);
+            OnClose();
         }
 
         public void OnClose()
