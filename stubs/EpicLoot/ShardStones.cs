@@ -46,12 +46,12 @@ namespace EpicLoot.ShardStones
         private static bool AllowMatchingItemEffect(ShardType shardType) => shardType == ShardType.Rune;
 
         // The name of the prefab the stone was made from.
-        public static string GetSourcePrefabName(ItemDrop.ItemData item) => item != null && item.m_dropPrefab ? item.m_dropPrefab.name : "";
+        public static string GetSourcePrefabName(ItemDrop.ItemData item) => item == null ? null : item.m_dropPrefab ? item.m_dropPrefab.name : "";
 
         public static bool ResolveSocketedEffect(ItemDrop.ItemData equipment, ItemDrop.ItemData input, out MagicItemEffect effect, out ShardType shardType, out ItemRarity rarity)
         {
             effect = null;
-            shardType = Shards.IsShard(input) ? ShardType.Shardstone : GetSourcePrefabName(input).StartsWith("EtchedRunestone", StringComparison.Ordinal) ? ShardType.Etched_Rune_Stone : ShardType.Unknown;
+            shardType = Shards.IsShard(input) ? ShardType.Shardstone : GetSourcePrefabName(input)?.StartsWith("EtchedRunestone", StringComparison.Ordinal) == true ? ShardType.Etched_Rune_Stone : ShardType.Unknown;
             rarity = input == null ? ItemRarity.Magic : input.GetRarity();
             var source = Shards.GetShardEffect(input, shardType);
             if (source == null) return false;

@@ -83,7 +83,9 @@ namespace EpicLoot
             AddStat("$inventory_damage", damages.GetTotalDamage() + spirit);
         }
 
-        private void GatherBlockArmor() => AddStat("$item_blockarmor", item.m_shared.m_blockPower);
+        // The block armor the local player would have with the item, magic bonuses included.
+        private void GatherBlockArmor() => AddStat("$item_blockarmor", Player.m_localPlayer == null ? item.m_shared.m_blockPower
+            : MagicItemEffects.ModifyBlock.GetBlockPowerValue(Player.m_localPlayer, item, item.m_shared.m_blockPower, false));
 
         private void GatherBlockForceAndParry() => AddStat("$item_blockforce", item.m_shared.m_deflectionForce);
 
@@ -155,6 +157,8 @@ namespace EpicLoot
         // The marker is a child image of the icon, made on first use and shown on set items.
         public static void UpdateIconSetMarker(Image icon, ItemDrop.ItemData item)
         {
+            bool setItem = item != null && item.IsSetItem();
+            icon.enabled = setItem;
             var marker = icon.transform.Find("EL_SetItemMarker");
             if (marker == null)
             {
@@ -164,7 +168,7 @@ namespace EpicLoot
                 created.AddComponent<Image>();
                 marker = created.transform;
             }
-            marker.gameObject.SetActive(item != null && item.IsSetItem());
+            marker.gameObject.SetActive(setItem);
         }
     }
 

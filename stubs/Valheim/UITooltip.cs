@@ -27,8 +27,12 @@ public class UITooltip : MonoBehaviour
             HideTooltip();
             return;
         }
+        // Hovering the same tooltip again builds its window afresh; another tooltip's open window is reused for the new text.
+        if (m_current == this)
+        {
+            HideTooltip();
+        }
         m_current = this;
-        // A window already open is reused for the new text.
         if (!m_tooltip)
         {
             m_tooltip = Instantiate(m_tooltipPrefab, transform.root);
