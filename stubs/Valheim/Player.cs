@@ -700,6 +700,11 @@ public class Player : Humanoid
         return m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
     }
 
+    public override float GetSkillLevel(Skills.SkillType skill)
+    {
+        return m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
+    }
+
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
         return GetSkillFactor(skill);
