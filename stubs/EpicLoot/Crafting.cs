@@ -93,11 +93,21 @@ namespace EpicLoot.Crafting
     public class AugmentChoiceDialog : MonoBehaviour
     {
         private Action<ItemDrop.ItemData, int, MagicItemEffect> _onComplete;
+        private ItemDrop.ItemData _item;
+        private int _effectIndex;
 
         public void Show(ItemDrop.ItemData fromItem, int effectIndex, Action<ItemDrop.ItemData, int, MagicItemEffect> onCompleteCallback)
         {
             _onComplete = onCompleteCallback;
+            (_item, _effectIndex) = (fromItem, effectIndex);
             gameObject.SetActive(true);
+        }
+
+        // The player picks one of the offered effects: the roll completes and the dialog closes.
+        public void OnEffectSelected(MagicItemEffect effect)
+        {
+            _onComplete?.Invoke(_item, _effectIndex, effect);
+            OnClose();
         }
 
         public void OnClose()
@@ -134,9 +144,12 @@ namespace EpicLoot.CraftingV2
 
         public static readonly List<ItemDrop.ItemData> TableStorageItems = new();
 
+        // The table offers the player's items and the items stored at the table.
+        private static IEnumerable<ItemDrop.ItemData> Offered => Items.Concat(TableStorageItems);
+
         private static List<InventoryItemListElement> ToList(IEnumerable<ItemDrop.ItemData> items) => items.Select(item => new InventoryItemListElement { Item = item }).ToList();
 
-        private static List<InventoryItemListElement> MagicItems() => ToList(Items.Where(item => item.IsMagic()));
+        private static List<InventoryItemListElement> MagicItems() => ToList(Offered.Where(item => item.IsMagic()));
 
         private static bool UpgradesActive(EnchantingFeature feature, out bool enabled) => EnabledUpgrades.TryGetValue(feature, out enabled);
 
@@ -157,7 +170,7 @@ namespace EpicLoot.CraftingV2
 
         public static List<InventoryItemListElement> GetSacrificeItems() => ToList(Items.Concat(TableStorageItems).Where(item => EnchantCostsHelper.GetSacrificeProducts(item)?.Count > 0));
 
-        public static List<InventoryItemListElement> GetEnchantableItems() => ToList(Items.Where(item => EpicLoot.CanBeMagicItem(item) && !item.IsMagic()));
+        public static List<InventoryItemListElement> GetEnchantableItems() => ToList(Offered.Where(item => EpicLoot.CanBeMagicItem(item) && !item.IsMagic()));
 
         public static List<InventoryItemListElement> GetAugmentableItems() => MagicItems();
 
@@ -167,7 +180,7 @@ namespace EpicLoot.CraftingV2
 
         public static List<InventoryItemListElement> GetRuneExtractItems() => MagicItems();
 
-        public static List<InventoryItemListElement> GetRuneSetExtractItems() => ToList(Items.Where(item => item.IsMagicSetItem()));
+        public static List<InventoryItemListElement> GetRuneSetExtractItems() => ToList(Offered.Where(item => item.IsMagicSetItem()));
 
         public static List<InventoryItemListElement> GetRuneEtchItems() => MagicItems();
 
@@ -178,10 +191,10 @@ namespace EpicLoot.CraftingV2
             var magicItem = item.GetMagicItem();
             int index = magicItem.Effects.FindIndex(effect => effect.EffectType == selectedEffect);
             var available = MagicItemEffectDefinitions.GetAvailableEffects(item, magicItem, index, false, false, true);
-            return ToList(Items.Where(rune => rune != item && rune.GetMagicItem()?.Effects.Count == 1 && available.Any(definition => definition.Type == rune.GetMagicItem().Effects[0].EffectType)));
+            return ToList(Offered.Where(rune => rune != item && rune.GetMagicItem()?.Effects.Count == 1 && available.Any(definition => definition.Type == rune.GetMagicItem().Effects[0].EffectType)));
         }
 
-        public static List<InventoryItemListElement> GetApplyableSetRunesForItem(ItemDrop.ItemData item) => ToList(Items.Where(rune => rune != item && rune.IsMagicSetItem()));
+        public static List<InventoryItemListElement> GetApplyableSetRunesForItem(ItemDrop.ItemData item) => ToList(Offered.Where(rune => rune != item && rune.IsMagicSetItem()));
 
         internal static string GetAvailableAugmentEffects(ItemDrop.ItemData item, int augmentindex)
         {
@@ -201,7 +214,11 @@ namespace EpicLoot.CraftingV2
         {
             var magicItem = selectedItem.GetMagicItem();
             var effect = magicItem.Effects[targetEnchant];
+            // An etched rune of the item's rarity, holding the one enchantment.
             var rune = new ItemDrop.ItemData();
+            rune.m_shared.m_name = "$mod_epicloot_etched_rune " + effect.EffectType;
+            rune.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            rune.m_shared.m_ammoType = magicItem.Rarity + "|Runestone";
             rune.SaveMagicItem(new MagicItem { Rarity = magicItem.Rarity, Effects = { new MagicItemEffect(effect.EffectType, effect.EffectValue * powerModifier) } });
             return rune;
         }
@@ -213,6 +230,12 @@ namespace EpicLoot.CraftingV2
             if (reduceRarity && magicItem.Rarity > ItemRarity.Magic)
             {
                 magicItem.Rarity--;
+            }
+            // An item left with no enchantment is no longer magic.
+            if (magicItem.Effects.Count == 0)
+            {
+                item.RemoveMagicItem();
+                return;
             }
             item.SaveMagicItem(magicItem);
         }

@@ -57,18 +57,31 @@ namespace EpicLoot
 
         public static string GetSetItemColor() => "#26ffff";
 
-        // The Andvaranaut ring carries its enchantment and its finder as its equip effect.
+        // The Andvaranaut ring carries its enchantment and its finder as its equip effect; the Wishbone becomes magic
+        // from the start: its built-in enchantment, and a finder effect of the plug-in's own.
         public static void SetupAndvaranaut()
         {
             var ring = EpicAssets.AssetBundle?.LoadAsset<GameObject>("Andvaranaut")?.GetComponent<ItemDrop>()?.m_itemData;
-            if (ring == null)
+            if (ring != null)
+            {
+                ring.SaveMagicItem(new MagicItem { Rarity = ItemRarity.Legendary, TypeNameOverride = "$mod_epicloot_andvaranaut_type", Effects = { new MagicItemEffect(MagicEffectType.Andvaranaut) } });
+                var ringFinder = ScriptableObject.CreateInstance<Adventure.SE_CustomFinder>();
+                ringFinder.name = "Andvaranaut";
+                ring.m_shared.m_equipStatusEffect = ringFinder;
+            }
+            var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("Wishbone") : null;
+            if (prefab == null)
             {
                 return;
             }
-            ring.SaveMagicItem(new MagicItem { Rarity = ItemRarity.Legendary, TypeNameOverride = "$mod_epicloot_andvaranaut_type", Effects = { new MagicItemEffect(MagicEffectType.Andvaranaut) } });
-            var finder = ScriptableObject.CreateInstance<Adventure.SE_CustomFinder>();
-            finder.name = "Andvaranaut";
-            ring.m_shared.m_equipStatusEffect = finder;
+            var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            if (!(shared.m_equipStatusEffect is global::EpicLoot.Adventure.SE_CustomFinder))
+            {
+                var finder = ScriptableObject.CreateInstance<global::EpicLoot.Adventure.SE_CustomFinder>();
+                finder.name = "CustomWishboneFinder";
+                shared.m_equipStatusEffect = finder;
+            }
+            MagicItemComponent.VanillaMagic[shared.m_name] = new MagicItem { Rarity = ItemRarity.Epic, Effects = { new MagicItemEffect(MagicEffectType.Wishbone) } };
         }
 
         // The world's items are set up when the object database wakes.

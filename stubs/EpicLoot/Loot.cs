@@ -219,19 +219,15 @@ namespace EpicLoot
             // None leaves the choice to the caller's guarantee: the item drops enchanted.
             var dropType = SelectDropType(lootDrop, false, luckFactor);
             var itemName = lootDrop.Item;
-            // A gated item or item type resolves to the item the gating mode allows; null drops nothing.
+            // A gated item or item type resolves to the item the gating mode allows; null drops nothing, with the missing-item error.
             if (GatedItemType.GatedItemTypeHelper.AllItemsWithDetails.ContainsKey(itemName) || GatedItemType.GatedItemTypeHelper.ItemsByTypeAndBoss.ContainsKey(itemName))
             {
                 itemName = GatedItemType.GatedItemTypeHelper.GetGatedItemNameFromItemOrType(itemName, EpicLoot.GetGatedItemTypeMode());
-                if (itemName == null)
-                {
-                    return;
-                }
             }
-            var prefab = ObjectDB.instance.GetItemPrefab(itemName);
+            var prefab = itemName == null ? null : ObjectDB.instance.GetItemPrefab(itemName);
             if (prefab == null)
             {
-                EpicLoot.LogError("Tried to spawn loot (" + itemName + ") for " + objectName + ", but the item does not exist.");
+                EpicLoot.LogError("Tried to spawn loot (" + (itemName ?? lootDrop.Item) + ") for " + objectName + ", but the item does not exist.");
                 return;
             }
             var item = output.Create(prefab, dropPoint, out _);

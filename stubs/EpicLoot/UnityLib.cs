@@ -427,19 +427,15 @@ namespace EpicLoot_UnityLib
         {
         }
 
-        public void RefreshAvailableItems()
-        {
-        }
+        public void RefreshAvailableItems() => AvailableItems?.SetItems(EpicLoot.CraftingV2.EnchantingUIController.GetEnchantableItems());
 
         // Enchants the selected item at the chosen rarity.
         public override void DoMainAction()
         {
             var selected = AvailableItems?.GetSingleSelectedItem<InventoryItemListElement>()?.Item1.GetItem();
-            if (selected != null)
-            {
-                selected.SaveMagicItem(new MagicItem { Rarity = _rarity });
-            }
+            selected?.SaveMagicItem(new MagicItem { Rarity = _rarity });
             Cancel();
+            RefreshAvailableItems();
         }
     }
 
@@ -550,11 +546,18 @@ namespace EpicLoot_UnityLib
 
     public class DisenchantUI : EnchantingTableUIPanelBase
     {
-        public void RefreshAvailableItems()
-        {
-        }
+        public void RefreshAvailableItems() => AvailableItems?.SetItems(EpicLoot.CraftingV2.EnchantingUIController.GetDisenchantItems());
 
-        public override void DoMainAction() => Cancel();
+        public override void DoMainAction()
+        {
+            var selected = AvailableItems.GetSingleSelectedItem<InventoryItemListElement>();
+            if (selected != null)
+            {
+                InventoryManagement.Instance.RemoveItem(selected.Item1.GetItem());
+            }
+            Cancel();
+            RefreshAvailableItems();
+        }
     }
 
     public class SacrificeUI : EnchantingTableUIPanelBase

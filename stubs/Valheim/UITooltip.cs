@@ -22,13 +22,21 @@ public class UITooltip : MonoBehaviour
 
     public void OnHoverStart(GameObject go)
     {
-        HideTooltip();
         if (!m_tooltipPrefab || string.IsNullOrEmpty(m_text) && string.IsNullOrEmpty(m_topic))
         {
+            HideTooltip();
             return;
         }
+        // Hovering the same tooltip again builds its window afresh; another tooltip's open window is reused for the new text.
+        if (m_current == this)
+        {
+            HideTooltip();
+        }
         m_current = this;
-        m_tooltip = Instantiate(m_tooltipPrefab, transform.root);
+        if (!m_tooltip)
+        {
+            m_tooltip = Instantiate(m_tooltipPrefab, transform.root);
+        }
         UpdateTextElements();
     }
 
