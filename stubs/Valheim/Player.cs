@@ -430,7 +430,7 @@ public class Player : Humanoid
 
     public void DamageArmorDurability(HitData hit)
     {
-        List<ItemDrop.ItemData> armor = m_inventory != null ? m_inventory.GetAllItems().FindAll(item => item.m_equipped && item.m_shared.m_useDurability && !item.IsWeapon()) : new List<ItemDrop.ItemData>();
+        List<ItemDrop.ItemData> armor = m_inventory != null ? m_inventory.GetAllItems().FindAll(item => item.m_equipped && !item.IsWeapon()) : new List<ItemDrop.ItemData>();
         if (armor.Count == 0)
         {
             return;
