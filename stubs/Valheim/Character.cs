@@ -129,7 +129,7 @@ public class Character : MonoBehaviour, IDestructible
         float speed = m_running ? m_runSpeed * GetRunSpeedFactor() : m_speed * GetJogSpeedFactor();
         m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
         Vector3 velocity = m_moveDir * speed;
-        m_slipping = IsOnGround() && !m_iceShoes && m_lastGroundNormal.y < 0.9f;
+        m_slipping = !m_iceShoes && m_lastGroundNormal.y < 0.9f;
         float acceleration = m_slipping && !m_iceShoes ? m_acceleration * 0.1f : m_acceleration;
         Vector3 change = velocity - m_currentVel;
         // On ice the velocity changes by at most 20 per step.
@@ -186,6 +186,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ApplyRootMotion(ref Vector3 vel)
     {
+        vel = m_rootMotion;
     }
 
     public void AddRootMotion(Vector3 vel)

@@ -616,6 +616,19 @@ public class Player : Humanoid
     {
         hover = null;
         hoverCreature = null;
+        // The nearest collider on the interact layers along the player's look.
+        Vector3 look = m_lookDir == Vector3.zero ? transform.forward : m_lookDir;
+        float nearest = float.PositiveInfinity;
+        foreach (RaycastHit hit in Physics.RaycastAll(GetEyePoint(), look, 50f, m_interactMask))
+        {
+            if (hit.collider.gameObject == gameObject || hit.distance >= nearest)
+            {
+                continue;
+            }
+            nearest = hit.distance;
+            hover = hit.collider.gameObject;
+            hoverCreature = hit.collider.GetComponentInParent<Character>();
+        }
     }
 
     public Character GetHoverCreature()
@@ -763,6 +776,11 @@ public class Player : Humanoid
     public GameObject GetHoverObject()
     {
         return m_hovering;
+    }
+
+    public override bool InPlaceMode()
+    {
+        return m_buildPieces != null;
     }
 
     public IDoodadController GetDoodadController()

@@ -67,7 +67,6 @@ public class SEMan
             if (resetTime)
             {
                 existing.ResetTime();
-                existing.TriggerStartEffects();
             }
             return existing;
         }
