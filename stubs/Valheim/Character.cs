@@ -378,6 +378,16 @@ public class Character : MonoBehaviour, IDestructible
 
     public void AddPoisonDamage(float damage)
     {
+        if (!IsOwner() || damage <= 0f)
+        {
+            return;
+        }
+        SE_Poison poison = m_seman.GetStatusEffect(SEMan.s_statusEffectPoison) as SE_Poison;
+        if (poison == null)
+        {
+            poison = m_seman.AddStatusEffect(SEMan.s_statusEffectPoison) as SE_Poison;
+        }
+        poison?.AddDamage(damage);
     }
 
     public virtual void Jump(bool force = false)
@@ -597,9 +607,11 @@ public class Character : MonoBehaviour, IDestructible
         return null;
     }
 
+    public HitData.DamageModifiers m_damageModifiers;
+
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
-        return weakspot != null ? weakspot.m_damageModifiers : default;
+        return weakspot != null ? weakspot.m_damageModifiers : m_damageModifiers;
     }
 
     public virtual float GetSkillFactor(Skills.SkillType skill)

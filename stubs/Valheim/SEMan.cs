@@ -70,7 +70,8 @@ public class SEMan
             }
             return existing;
         }
-        return null;
+        StatusEffect prefab = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
+        return prefab == null ? null : AddStatusEffect(prefab, resetTime, itemLevel, skillLevel);
     }
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)

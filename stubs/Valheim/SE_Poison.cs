@@ -14,6 +14,7 @@ public class SE_Poison : StatusEffect
         {
             m_damageLeft = damage;
             m_damagePerHit = damage / 10f;
+            ResetTime();
         }
     }
 

@@ -42,6 +42,7 @@ public class ZRpc
                 case Vector3 value: pkg.Write(value); break;
                 case Quaternion value: pkg.Write(value); break;
                 case ZPackage value: pkg.Write(value); break;
+                case HitData value: value.Serialize(ref pkg); break;
                 default: throw new ArgumentException("Can't serialize " + parameter?.GetType());
             }
         }
@@ -58,9 +59,16 @@ public class ZRpc
                 type == typeof(float) ? pkg.ReadSingle() : type == typeof(double) ? pkg.ReadDouble() : type == typeof(bool) ? pkg.ReadBool() :
                 type == typeof(byte) ? pkg.ReadByte() : type == typeof(string) ? pkg.ReadString() : type == typeof(byte[]) ? pkg.ReadByteArray() :
                 type == typeof(ZDOID) ? pkg.ReadZDOID() : type == typeof(Vector3) ? pkg.ReadVector3() : type == typeof(Quaternion) ? pkg.ReadQuaternion() :
-                type == typeof(ZPackage) ? pkg.ReadPackage() : throw new ArgumentException("Can't deserialize " + type);
+                type == typeof(ZPackage) ? pkg.ReadPackage() : type == typeof(HitData) ? ReadHit(pkg) : throw new ArgumentException("Can't deserialize " + type);
         }
         return values;
+    }
+
+    private static HitData ReadHit(ZPackage pkg)
+    {
+        HitData hit = new HitData();
+        hit.Deserialize(ref pkg);
+        return hit;
     }
 
     public void Invoke(string method, params object[] parameters)
