@@ -488,6 +488,7 @@ namespace EpicLoot.MagicItemEffects
 
     public static class HealthOnEitrUse
     {
+        [HarmonyPatch(typeof(Player), nameof(Player.UseEitr))]
         private static class UseEitr_Patch
         {
             private static void Postfix(Player __instance, float v) => __instance.Heal(v * __instance.GetTotalActiveMagicEffectValue(MagicEffectType.HealthOnEitrUse, 0.01f), true);
@@ -496,6 +497,7 @@ namespace EpicLoot.MagicItemEffects
 
     public static class Kindling
     {
+        [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
         private static class ApplyDamage_Patch
         {
             private static void Postfix(Character __instance, HitData hit)

@@ -395,6 +395,11 @@ public class Player : Humanoid
     {
     }
 
+    public void UseEitr(float v)
+    {
+        m_eitr = Mathf.Max(0f, m_eitr - v);
+    }
+
     public void RPC_UseStamina(long sender, float v)
     {
         m_stamina -= v;
