@@ -12,6 +12,7 @@ public class SE_Stats : StatusEffect
     public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
+    public float m_jumpStaminaUseModifier;
     public GameObject m_pheromoneTarget;
     public bool m_pheromoneFlee;
     public int m_pheromoneMaxInstanceOverride;
@@ -32,5 +33,10 @@ public class SE_Stats : StatusEffect
     public override void ModifyEitrRegen(ref float eitrRegen)
     {
         eitrRegen *= m_eitrRegenMultiplier;
+    }
+
+    public override void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    {
+        staminaUse += baseStaminaUse * m_jumpStaminaUseModifier;
     }
 }
