@@ -42,6 +42,7 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
+                ZDOExtraData.Release(player.GetComponent<ZNetView>().GetZDO().m_uid);
                 Object.Destroy(player.gameObject);
                 Object.Destroy(world);
                 (ZNet.instance, ZDOMan.instance, Player.m_localPlayer) = (net, objects, local);

@@ -38,6 +38,7 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
+                ZDOExtraData.Release(player.GetComponent<ZNetView>().GetZDO().m_uid);
                 (ZNet.instance, ZDOMan.instance, Player.m_localPlayer) = (net, objects, local);
                 Object.Destroy(world);
                 foreach (Character character in new Character[] { player, skeleton, boar })

@@ -45,7 +45,11 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 Plugin.FloatingIceImpactMultiplier.Value = setting;
-                if (ship) Object.Destroy(ship);
+                if (ship)
+                {
+                    ZDOExtraData.Release(ship.GetComponent<ZNetView>().GetZDO().m_uid);
+                    Object.Destroy(ship);
+                }
                 Object.Destroy(world);
                 (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance) = (net, scene, objects, routes);
             }
