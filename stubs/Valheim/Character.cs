@@ -129,7 +129,7 @@ public class Character : MonoBehaviour, IDestructible
         float speed = m_running ? m_runSpeed * GetRunSpeedFactor() : m_speed * GetJogSpeedFactor();
         m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
         Vector3 velocity = m_moveDir * speed;
-        m_slipping = IsOnGround() && !m_iceShoes && m_lastGroundNormal.y < 0.9f;
+        m_slipping = !m_iceShoes && m_lastGroundNormal.y < 0.9f;
         float acceleration = m_slipping && !m_iceShoes ? m_acceleration * 0.1f : m_acceleration;
         Vector3 change = velocity - m_currentVel;
         // On ice the velocity changes by at most 20 per step.
@@ -186,6 +186,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ApplyRootMotion(ref Vector3 vel)
     {
+        vel = m_rootMotion;
     }
 
     public void AddRootMotion(Vector3 vel)
@@ -377,6 +378,16 @@ public class Character : MonoBehaviour, IDestructible
 
     public void AddPoisonDamage(float damage)
     {
+        if (!IsOwner() || damage <= 0f)
+        {
+            return;
+        }
+        SE_Poison poison = m_seman.GetStatusEffect(SEMan.s_statusEffectPoison) as SE_Poison;
+        if (poison == null)
+        {
+            poison = m_seman.AddStatusEffect(SEMan.s_statusEffectPoison) as SE_Poison;
+        }
+        poison?.AddDamage(damage);
     }
 
     public virtual void Jump(bool force = false)
@@ -596,9 +607,11 @@ public class Character : MonoBehaviour, IDestructible
         return null;
     }
 
+    public HitData.DamageModifiers m_damageModifiers;
+
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
-        return weakspot != null ? weakspot.m_damageModifiers : default;
+        return weakspot != null ? weakspot.m_damageModifiers : m_damageModifiers;
     }
 
     public virtual float GetSkillFactor(Skills.SkillType skill)

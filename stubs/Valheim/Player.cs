@@ -395,6 +395,11 @@ public class Player : Humanoid
     {
     }
 
+    public void UseEitr(float v)
+    {
+        m_eitr = Mathf.Max(0f, m_eitr - v);
+    }
+
     public void RPC_UseStamina(long sender, float v)
     {
         m_stamina -= v;
@@ -430,7 +435,7 @@ public class Player : Humanoid
 
     public void DamageArmorDurability(HitData hit)
     {
-        List<ItemDrop.ItemData> armor = m_inventory != null ? m_inventory.GetAllItems().FindAll(item => item.m_equipped && item.m_shared.m_useDurability && !item.IsWeapon()) : new List<ItemDrop.ItemData>();
+        List<ItemDrop.ItemData> armor = m_inventory != null ? m_inventory.GetAllItems().FindAll(item => item.m_equipped && !item.IsWeapon()) : new List<ItemDrop.ItemData>();
         if (armor.Count == 0)
         {
             return;
@@ -616,6 +621,19 @@ public class Player : Humanoid
     {
         hover = null;
         hoverCreature = null;
+        // The nearest collider on the interact layers along the player's look.
+        Vector3 look = m_lookDir == Vector3.zero ? transform.forward : m_lookDir;
+        float nearest = float.PositiveInfinity;
+        foreach (RaycastHit hit in Physics.RaycastAll(GetEyePoint(), look, 50f, m_interactMask))
+        {
+            if (hit.collider.gameObject == gameObject || hit.distance >= nearest)
+            {
+                continue;
+            }
+            nearest = hit.distance;
+            hover = hit.collider.gameObject;
+            hoverCreature = hit.collider.GetComponentInParent<Character>();
+        }
     }
 
     public Character GetHoverCreature()
@@ -768,6 +786,11 @@ public class Player : Humanoid
     public GameObject GetHoverObject()
     {
         return m_hovering;
+    }
+
+    public override bool InPlaceMode()
+    {
+        return m_buildPieces != null;
     }
 
     public IDoodadController GetDoodadController()

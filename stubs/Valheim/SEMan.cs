@@ -67,11 +67,11 @@ public class SEMan
             if (resetTime)
             {
                 existing.ResetTime();
-                existing.TriggerStartEffects();
             }
             return existing;
         }
-        return null;
+        StatusEffect prefab = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
+        return prefab == null ? null : AddStatusEffect(prefab, resetTime, itemLevel, skillLevel);
     }
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
