@@ -79,6 +79,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public virtual void Awake()
     {
+        m_collider = GetComponent<CapsuleCollider>();
         m_seman = new SEMan(this, m_nview);
         s_characters.Add(this);
     }
@@ -156,6 +157,7 @@ public class Character : MonoBehaviour, IDestructible
     {
         float speed = m_swimSpeed;
         ApplyLiquidResistance(ref speed);
+        m_currentVel = m_moveDir * speed;
     }
 
     public float UpdateRotation(float turnSpeed, float dt)
@@ -182,6 +184,12 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ApplyLiquidResistance(ref float speed)
     {
+        // The deeper the liquid, the closer the top speed comes down to the swimming speed.
+        float depth = Mathf.Clamp01((m_liquidLevel - transform.position.y) / m_swimDepth);
+        if (depth > 0f)
+        {
+            speed = Mathf.Min(speed, Mathf.Lerp(m_runSpeed, m_swimSpeed, depth));
+        }
     }
 
     public void ApplyRootMotion(ref Vector3 vel)
@@ -646,7 +654,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public bool IsOnGround()
     {
-        return m_onGround;
+        return m_onGround || m_lastGroundTouch < 0.2f;
     }
 
     public bool IsFlying()

@@ -110,7 +110,17 @@ public class Humanoid : Character
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
-        return go != null;
+        ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+        if (drop == null || m_inventory == null || !drop.CanPickup(autoPickupDelay) || !m_inventory.AddItem(drop.m_itemData))
+        {
+            return false;
+        }
+        if (autoequip && drop.m_itemData.IsEquipable() && !IsItemEquiped(drop.m_itemData))
+        {
+            EquipItem(drop.m_itemData);
+        }
+        ZNetScene.instance.Destroy(go);
+        return true;
     }
 
     public virtual void ClearActionQueue()

@@ -71,7 +71,8 @@ public class SEMan
             }
             return existing;
         }
-        return null;
+        StatusEffect prefab = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
+        return prefab != null ? AddStatusEffect(prefab, resetTime, itemLevel, skillLevel) : null;
     }
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
