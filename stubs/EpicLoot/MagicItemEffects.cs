@@ -396,6 +396,7 @@ namespace EpicLoot.MagicItemEffects
         private static float frostDamage;
     }
 
+    [HarmonyPatch(typeof(CharacterDrop), nameof(CharacterDrop.GenerateDropList))]
     public static class Riches_CharacterDrop_GenerateDropList_Patch
     {
         public static Dictionary<GameObject, int> RichesTable = new();

@@ -133,12 +133,12 @@ public class Player : Humanoid
 
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
     {
-        players.AddRange(s_players);
+        players.AddRange(s_players.FindAll(player => Vector3.Distance(player.transform.position, point) < range));
     }
 
     public static bool IsPlayerInRange(Vector3 point, float range)
     {
-        return s_players.Count > 0;
+        return s_players.Exists(player => Vector3.Distance(player.transform.position, point) < range);
     }
 
     public long GetPlayerID()
@@ -224,11 +224,22 @@ public class Player : Humanoid
 
     public void Save(ZPackage pkg)
     {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> entry in m_customData)
+        {
+            pkg.Write(entry.Key);
+            pkg.Write(entry.Value);
+        }
     }
 
     public void Load(ZPackage pkg)
     {
         m_isLoading = true;
+        m_customData.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            m_customData[pkg.ReadString()] = pkg.ReadString();
+        }
         m_isLoading = false;
     }
 
@@ -252,6 +263,10 @@ public class Player : Humanoid
 
     public void ShowTutorial(string name, bool force = false)
     {
+        if (force || !HaveSeenTutorial(name))
+        {
+            m_shownTutorials.Add(name);
+        }
     }
 
     public void SetSleeping(bool sleep)
