@@ -633,9 +633,11 @@ public class Player : Humanoid
         hoverCreature = null;
     }
 
+    public Character m_hoveringCreature;
+
     public Character GetHoverCreature()
     {
-        return null;
+        return m_hoveringCreature;
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)

@@ -21,6 +21,8 @@ public class Tameable : MonoBehaviour
 
     public void Awake()
     {
+        m_character = GetComponent<Character>();
+        m_nview = GetComponent<ZNetView>();
         InvokeRepeating("TamingUpdate", 3f, 3f);
     }
 
