@@ -239,12 +239,12 @@ public class Character : MonoBehaviour, IDestructible
 
     public bool InLiquidSwimDepth()
     {
-        return false;
+        return m_liquidLevel - transform.position.y > m_swimDepth;
     }
 
     public virtual bool IsSwimming()
     {
-        return false;
+        return m_canSwim && InLiquidSwimDepth();
     }
 
     public virtual bool IsDead()
@@ -407,6 +407,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ForceJump(Vector3 velocity, bool effects = true)
     {
+        m_currentVel += velocity;
     }
 
     public virtual void AttachStop()
@@ -436,7 +437,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        RPC_Damage(0L, hit);
+        RPC_Damage(ZNet.GetUID(), hit);
     }
 
     public void RPC_Damage(long sender, HitData hit)

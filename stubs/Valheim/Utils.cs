@@ -16,6 +16,8 @@ public static class Utils
 
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
 
+    public static long GenerateUID() => System.Random.Shared.NextInt64(1L, long.MaxValue);
+
     public static string GetPrefabName(string name)
     {
         int clone = name.IndexOf("(Clone)");
