@@ -18,6 +18,7 @@ public class SE_Stats : StatusEffect
     public float m_pheromoneSpawnChanceOverride;
     public float m_pheromoneLevelUpMultiplier = 1f;
     public int m_pheromoneSpawnMinLevel;
+    public float m_speedModifier;
 
     public override void ModifyHealthRegen(ref float regenMultiplier)
     {
@@ -32,5 +33,10 @@ public class SE_Stats : StatusEffect
     public override void ModifyEitrRegen(ref float eitrRegen)
     {
         eitrRegen *= m_eitrRegenMultiplier;
+    }
+
+    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
+    {
+        speed += baseSpeed * m_speedModifier;
     }
 }
