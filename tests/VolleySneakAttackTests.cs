@@ -18,8 +18,8 @@ namespace EpicLootProgressionFix.Tests
                 world.AddComponent<ZNetScene>();
                 (archer, friend, deer) = (new GameObject("Archer", typeof(ZNetView)), new GameObject("Friend", typeof(ZNetView)), new GameObject("Deer", typeof(ZNetView)));
                 Player shooter = archer.AddComponent<Player>(), other = friend.AddComponent<Player>();
-                deer.AddComponent<MonsterAI>();
                 Character target = deer.AddComponent<Character>();
+                deer.AddComponent<MonsterAI>();
                 (target.m_health, target.m_maxHealth) = (1000f, 1000f);
                 float Arrow(Player from)
                 {

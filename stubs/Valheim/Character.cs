@@ -44,6 +44,7 @@ public class Character : MonoBehaviour, IDestructible
     public CapsuleCollider m_collider;
     public Animator m_animator;
     public HitData m_lastHit;
+    public HitData.DamageModifiers m_damageModifiers;
     public ZNetView m_nview;
     public ZSyncAnimation m_zanim;
     public SEMan m_seman;
@@ -454,6 +455,7 @@ public class Character : MonoBehaviour, IDestructible
             hit.m_damage.Modify(hit.m_backstabBonus);
         }
         BlockAttack(hit, attacker);
+        m_seman.OnDamaged(hit, attacker);
         hit.ApplyResistance(GetDamageModifiers(GetWeakSpot(hit.m_weakSpot)), out HitData.DamageModifier mod);
         if (this is Player player)
         {
@@ -608,7 +610,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
-        return weakspot != null ? weakspot.m_damageModifiers : default;
+        return weakspot != null ? weakspot.m_damageModifiers : m_damageModifiers;
     }
 
     public virtual float GetSkillFactor(Skills.SkillType skill)

@@ -135,6 +135,14 @@ public class SEMan
         }
     }
 
+    public void OnDamaged(HitData hit, Character attacker)
+    {
+        foreach (StatusEffect effect in m_statusEffects.ToArray())
+        {
+            effect.OnDamaged(hit, attacker);
+        }
+    }
+
     public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
     {
         foreach (StatusEffect effect in m_statusEffects)

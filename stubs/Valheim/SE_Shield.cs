@@ -26,7 +26,7 @@ public class SE_Shield : StatusEffect
         return true;
     }
 
-    public void OnDamaged(HitData hit, Character attacker)
+    public override void OnDamaged(HitData hit, Character attacker)
     {
         float damage = hit.GetTotalDamage();
         m_damage += damage;

@@ -94,6 +94,10 @@ public class StatusEffect : ScriptableObject
     {
     }
 
+    public virtual void OnDamaged(HitData hit, Character attacker)
+    {
+    }
+
     public float GetRemaningTime()
     {
         return m_ttl - m_time;
