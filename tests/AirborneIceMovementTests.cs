@@ -7,7 +7,7 @@ namespace EpicLootProgressionFix.Tests
     {
         private static bool Slipping(Character character, bool onGround)
         {
-            (character.m_onGround, character.m_lastGroundNormal) = (onGround, new Vector3(1f, 1f, 0f).normalized);
+            (character.m_onGround, character.m_lastGroundTouch, character.m_lastGroundNormal) = (onGround, onGround ? 0f : 1f, new Vector3(1f, 1f, 0f).normalized);
             character.UpdateWalking(0.02f);
             return character.m_slipping;
         }

@@ -17,10 +17,11 @@ namespace EpicLootProgressionFix.Tests
         public void AutoMeadDrinksAHealingMeadWhenAHitLeavesHealthLow()
         {
             _ = StartedPlugin.Plugin;
-            (ZNet net, ZDOMan objects, Player local) = (ZNet.instance, ZDOMan.instance, Player.m_localPlayer);
+            (ZNet net, ZDOMan objects, Player local, ObjectDB items) = (ZNet.instance, ZDOMan.instance, Player.m_localPlayer, ObjectDB.instance);
             GameObject world = new GameObject("MeadWorld");
             new ZDOMan(64);
             world.AddComponent<ZNet>();
+            world.AddComponent<ObjectDB>();
             Player player = Player.m_localPlayer = new GameObject("MeadPlayer", typeof(ZNetView)).AddComponent<Player>();
             try
             {
@@ -45,7 +46,7 @@ namespace EpicLootProgressionFix.Tests
                 ZDOExtraData.Release(player.GetComponent<ZNetView>().GetZDO().m_uid);
                 Object.Destroy(player.gameObject);
                 Object.Destroy(world);
-                (ZNet.instance, ZDOMan.instance, Player.m_localPlayer) = (net, objects, local);
+                (ZNet.instance, ZDOMan.instance, Player.m_localPlayer, ObjectDB.instance) = (net, objects, local, items);
             }
         }
     }

@@ -44,6 +44,7 @@ public class Character : MonoBehaviour, IDestructible
     public CapsuleCollider m_collider;
     public Animator m_animator;
     public HitData m_lastHit;
+    public HitData.DamageModifiers m_damageModifiers;
     public ZNetView m_nview;
     public ZSyncAnimation m_zanim;
     public SEMan m_seman;
@@ -79,6 +80,8 @@ public class Character : MonoBehaviour, IDestructible
 
     public virtual void Awake()
     {
+        m_collider = GetComponent<CapsuleCollider>();
+        m_nview = GetComponent<ZNetView>();
         m_seman = new SEMan(this, m_nview);
         s_characters.Add(this);
     }
@@ -156,6 +159,7 @@ public class Character : MonoBehaviour, IDestructible
     {
         float speed = m_swimSpeed;
         ApplyLiquidResistance(ref speed);
+        m_currentVel = m_moveDir * speed;
     }
 
     public float UpdateRotation(float turnSpeed, float dt)
@@ -182,6 +186,12 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ApplyLiquidResistance(ref float speed)
     {
+        // The deeper the liquid, the closer the top speed comes down to the swimming speed.
+        float depth = Mathf.Clamp01((m_liquidLevel - transform.position.y) / m_swimDepth);
+        if (depth > 0f)
+        {
+            speed = Mathf.Min(speed, Mathf.Lerp(m_runSpeed, m_swimSpeed, depth));
+        }
     }
 
     public void ApplyRootMotion(ref Vector3 vel)
@@ -231,12 +241,12 @@ public class Character : MonoBehaviour, IDestructible
 
     public bool InLiquidSwimDepth()
     {
-        return false;
+        return m_liquidLevel - transform.position.y > m_swimDepth;
     }
 
     public virtual bool IsSwimming()
     {
-        return false;
+        return m_canSwim && InLiquidSwimDepth();
     }
 
     public virtual bool IsDead()
@@ -409,6 +419,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ForceJump(Vector3 velocity, bool effects = true)
     {
+        m_currentVel += velocity;
     }
 
     public virtual void AttachStop()
@@ -438,7 +449,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        RPC_Damage(0L, hit);
+        RPC_Damage(ZNet.GetUID(), hit);
     }
 
     public void RPC_Damage(long sender, HitData hit)
@@ -455,6 +466,7 @@ public class Character : MonoBehaviour, IDestructible
             hit.m_damage.Modify(hit.m_backstabBonus);
         }
         BlockAttack(hit, attacker);
+        m_seman.OnDamaged(hit, attacker);
         hit.ApplyResistance(GetDamageModifiers(GetWeakSpot(hit.m_weakSpot)), out HitData.DamageModifier mod);
         if (this is Player player)
         {
@@ -607,8 +619,6 @@ public class Character : MonoBehaviour, IDestructible
         return null;
     }
 
-    public HitData.DamageModifiers m_damageModifiers;
-
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         return weakspot != null ? weakspot.m_damageModifiers : m_damageModifiers;
@@ -659,7 +669,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public bool IsOnGround()
     {
-        return m_onGround;
+        return m_onGround || m_lastGroundTouch < 0.2f;
     }
 
     public bool IsFlying()

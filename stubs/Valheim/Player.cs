@@ -224,11 +224,22 @@ public class Player : Humanoid
 
     public void Save(ZPackage pkg)
     {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> entry in m_customData)
+        {
+            pkg.Write(entry.Key);
+            pkg.Write(entry.Value);
+        }
     }
 
     public void Load(ZPackage pkg)
     {
         m_isLoading = true;
+        m_customData.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            m_customData[pkg.ReadString()] = pkg.ReadString();
+        }
         m_isLoading = false;
     }
 
@@ -252,6 +263,10 @@ public class Player : Humanoid
 
     public void ShowTutorial(string name, bool force = false)
     {
+        if (force || !HaveSeenTutorial(name))
+        {
+            m_shownTutorials.Add(name);
+        }
     }
 
     public void SetSleeping(bool sleep)
@@ -636,9 +651,11 @@ public class Player : Humanoid
         }
     }
 
+    public Character m_hoveringCreature;
+
     public Character GetHoverCreature()
     {
-        return null;
+        return m_hoveringCreature;
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
