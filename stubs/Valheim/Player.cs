@@ -133,12 +133,12 @@ public class Player : Humanoid
 
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
     {
-        players.AddRange(s_players);
+        players.AddRange(s_players.FindAll(player => Vector3.Distance(player.transform.position, point) < range));
     }
 
     public static bool IsPlayerInRange(Vector3 point, float range)
     {
-        return s_players.Count > 0;
+        return s_players.Exists(player => Vector3.Distance(player.transform.position, point) < range);
     }
 
     public long GetPlayerID()
