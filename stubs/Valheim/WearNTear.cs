@@ -49,7 +49,11 @@ public class WearNTear : MonoBehaviour, IDestructible
         {
             return;
         }
-        if (m_burnable && !HaveAshRoof())
+        if (!m_haveAshRoof)
+        {
+            m_haveAshRoof = HaveAshRoof();
+        }
+        if (m_burnable && !m_haveAshRoof)
         {
             m_nview.GetZDO().Set(ZDOVars.s_health, m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - m_health * 0.005f);
         }
