@@ -1,0 +1,50 @@
+using UnityEngine;
+using Xunit;
+
+namespace EpicLootProgressionFix.Tests
+{
+    public class HoverPreviewsTests
+    {
+        [Fact]
+        public void AHoverHintIsReusedUntilAnInventoryChangesOrTheLocalPlayerIsReplaced()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNetScene scene, ZDOMan objects, Player local) = (ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer);
+            GameObject world = new GameObject("HoverWorld"), standObject = new GameObject("HoverStand"), wardObject = new GameObject("HoverWard");
+            Player player = new GameObject("HoverPlayer").AddComponent<Player>(), other = new GameObject("HoverOther").AddComponent<Player>();
+            try
+            {
+                new ZDOMan(64);
+                world.AddComponent<ZNetScene>();
+                (player.m_playerID, other.m_playerID, Player.m_localPlayer) = (55, 56, player);
+                player.m_inventory = new Inventory("Inventory", null, 8, 4) { m_onChanged = () => { } };
+                standObject.AddComponent<ZNetView>();
+                Switch slot = new GameObject("HoverSlot").AddComponent<Switch>();
+                slot.transform.SetParent(standObject.transform);
+                standObject.AddComponent<ArmorStand>().m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = slot });
+                Assert.Contains("Swap equipment", slot.GetHoverText());
+                player.m_inventory.Changed();
+                Assert.Contains("Swap equipment", slot.GetHoverText());
+                // A ward goes up: the hint shown a moment ago is reused...
+                wardObject.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_enabled, true);
+                wardObject.AddComponent<Piece>();
+                wardObject.AddComponent<PrivateArea>();
+                Assert.Contains("Swap equipment", slot.GetHoverText());
+                // ...until an inventory changes.
+                player.m_inventory.Changed();
+                Assert.DoesNotContain("Swap equipment", slot.GetHoverText());
+                // The ward's owner takes over as local player: the cache is dropped.
+                wardObject.GetComponent<Piece>().SetCreator(56);
+                Assert.DoesNotContain("Swap equipment", slot.GetHoverText());
+                other.SetLocalPlayer();
+                Assert.Contains("Swap equipment", slot.GetHoverText());
+            }
+            finally
+            {
+                foreach (GameObject gone in new[] { world, standObject, wardObject, player.gameObject, other.gameObject })
+                    Object.Destroy(gone);
+                (ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer) = (scene, objects, local);
+            }
+        }
+    }
+}
