@@ -52,12 +52,23 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {
-        return item != null && (item == m_rightItem || item == m_leftItem);
+        return item != null && (item == m_rightItem || item == m_leftItem || item == m_helmetItem || item == m_chestItem || item == m_legItem
+            || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem);
     }
 
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        m_rightItem = item;
+        // Armor and accessories go to their own slot, anything else to the right hand.
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Helmet: m_helmetItem = item; break;
+            case ItemDrop.ItemData.ItemType.Chest: m_chestItem = item; break;
+            case ItemDrop.ItemData.ItemType.Legs: m_legItem = item; break;
+            case ItemDrop.ItemData.ItemType.Shoulder: m_shoulderItem = item; break;
+            case ItemDrop.ItemData.ItemType.Utility: m_utilityItem = item; break;
+            case ItemDrop.ItemData.ItemType.Trinket: m_trinketItem = item; break;
+            default: m_rightItem = item; break;
+        }
         return true;
     }
 
@@ -71,6 +82,12 @@ public class Humanoid : Character
         {
             m_leftItem = null;
         }
+        if (item == m_helmetItem) m_helmetItem = null;
+        if (item == m_chestItem) m_chestItem = null;
+        if (item == m_legItem) m_legItem = null;
+        if (item == m_shoulderItem) m_shoulderItem = null;
+        if (item == m_utilityItem) m_utilityItem = null;
+        if (item == m_trinketItem) m_trinketItem = null;
     }
 
     public bool HideHandItems(bool onlyRightHand = false, bool animation = true)
