@@ -72,6 +72,40 @@ namespace EpicLootProgressionFix.Tests
         }
 
         [Fact]
+        public void MaterialsReservedAtLogoutComeBackAtTheNextLogin()
+        {
+            player.m_inventory.AddItem(Item(dust, 10));
+            panel.OnMainButtonClicked();
+            Frames.Step(1f);
+            Assert.Equal(7, Count(dust));
+            // Logging out keeps the reserved dust in the character's data; nothing is converted.
+            Game.instance.Shutdown();
+            Frames.Step();
+            Assert.Equal((7, 0), (Count(dust), Count(essence)));
+            Assert.Single(player.m_customData);
+            // The same character loads again, in a world whose database knows the dust: it comes back and the record goes.
+            ObjectDB items = ObjectDB.instance;
+            Player again = new GameObject("ConversionPlayerAgain").AddComponent<Player>();
+            try
+            {
+                ObjectDB db = world.AddComponent<ObjectDB>();
+                dust.AddComponent<ItemDrop>().m_itemData = Item(dust, 1);
+                db.m_items.Add(dust);
+                db.Awake();
+                (again.m_inventory, again.m_customData, Player.m_localPlayer) = (player.m_inventory, player.m_customData, again);
+                Frames.Step();
+                Frames.Step();
+                Assert.Equal((10, 0), (Count(dust), Count(essence)));
+                Assert.Empty(again.m_customData);
+            }
+            finally
+            {
+                Object.Destroy(again.gameObject);
+                ObjectDB.instance = items;
+            }
+        }
+
+        [Fact]
         public void ConversionThatCannotGoAheadTakesNothing()
         {
             // Two dust of the three it costs: nothing is converted and the two come back.
