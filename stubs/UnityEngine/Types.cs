@@ -506,6 +506,8 @@ namespace UnityEngine
             values[id] = value;
         }
 
+        public int GetInteger(int id) => values.TryGetValue(id, out object v) && v is int i ? i : 0;
+
         public bool HasState(int layerIndex, int stateID) => false;
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;

@@ -3,6 +3,8 @@ using UnityEngine;
 
 public class Door : MonoBehaviour
 {
+    public EffectList m_openEffects = new EffectList();
+    public EffectList m_closeEffects = new EffectList();
     private ZNetView m_nview;
     private Animator m_animator;
     private uint m_lastDataRevision = uint.MaxValue;
@@ -41,6 +43,16 @@ public class Door : MonoBehaviour
             return;
         }
         m_lastDataRevision = m_nview.GetZDO().DataRevision;
-        m_animator.SetInteger(Animator.StringToHash("state"), m_nview.GetZDO().GetInt(ZDOVars.s_state));
+        SetState(m_nview.GetZDO().GetInt(ZDOVars.s_state));
+    }
+
+    private void SetState(int state)
+    {
+        if (m_animator.GetInteger(Animator.StringToHash("state")) == state)
+        {
+            return;
+        }
+        (state == 0 ? m_closeEffects : m_openEffects).Create(transform.position, transform.rotation);
+        m_animator.SetInteger(Animator.StringToHash("state"), state);
     }
 }
