@@ -43,6 +43,13 @@ public class Floating : MonoBehaviour
                 level = Mathf.Max(level, water.GetWaterSurface(p, waveFactor));
             }
         }
+        foreach (LiquidVolume liquid in Object.FindObjectsByType<LiquidVolume>(FindObjectsSortMode.None))
+        {
+            if (type == LiquidType.All || liquid.m_liquidType == type)
+            {
+                level = Mathf.Max(level, liquid.GetSurface(p));
+            }
+        }
         return level;
     }
 }

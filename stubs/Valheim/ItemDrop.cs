@@ -254,6 +254,18 @@ public class ItemDrop : MonoBehaviour, Interactable
             {
                 text.Append("\n$item_durability: " + item.m_durability.ToString("0") + "/" + item.GetMaxDurability(qualityLevel).ToString("0"));
             }
+            if (item.IsWeapon() || item.m_shared.m_itemType == ItemType.Tool)
+            {
+                HitData.DamageTypes damage = item.GetDamage(qualityLevel, worldLevel);
+                foreach ((string type, float value) in new[] { ("damage", damage.m_damage), ("blunt", damage.m_blunt), ("slash", damage.m_slash), ("pierce", damage.m_pierce),
+                    ("fire", damage.m_fire), ("frost", damage.m_frost), ("lightning", damage.m_lightning), ("poison", damage.m_poison), ("spirit", damage.m_spirit) })
+                {
+                    if (value > 0f)
+                    {
+                        text.Append("\n$inventory_" + type + ": <color=orange>" + value.ToString("0") + "</color>");
+                    }
+                }
+            }
             if (item.m_shared.m_blockPower > 0f)
             {
                 float skill = Player.m_localPlayer ? Player.m_localPlayer.GetSkillLevel(item.m_shared.m_skillType) : 0f;
@@ -368,7 +380,12 @@ public class ItemDrop : MonoBehaviour, Interactable
 
     public bool InTar()
     {
-        return false;
+        if (!m_body)
+        {
+            return false;
+        }
+        Vector3 center = m_body.worldCenterOfMass;
+        return center.y < Floating.GetLiquidLevel(center, 1f, LiquidType.Tar);
     }
 
     public bool IsPiece()

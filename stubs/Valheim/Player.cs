@@ -107,6 +107,10 @@ public class Player : Humanoid
     public override void Awake()
     {
         base.Awake();
+        if (!m_skills)
+        {
+            m_skills = GetComponent<Skills>();
+        }
         s_players.Add(this);
     }
 
