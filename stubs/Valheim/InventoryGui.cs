@@ -45,6 +45,7 @@ public class InventoryGui : MonoBehaviour
     private Recipe m_craftRecipe;
     private ItemDrop.ItemData m_craftUpgradeItem;
     private float m_craftTimer = -1f;
+    public GameObject m_dragItemPrefab;
     private GameObject m_dragGo;
     private ItemDrop.ItemData m_dragItem;
     private Inventory m_dragInventory;
@@ -273,6 +274,7 @@ public class InventoryGui : MonoBehaviour
             m_dragItem = item;
             m_dragInventory = grid.GetInventory();
             m_dragAmount = item != null ? item.m_stack : 1;
+            SetupDragItem(item);
             return;
         }
         if (grid.GetInventory().MoveItemToThis(m_dragInventory, m_dragItem, m_dragAmount, pos.x, pos.y))
@@ -281,6 +283,20 @@ public class InventoryGui : MonoBehaviour
         }
         m_dragItem = null;
         m_dragInventory = null;
+        SetupDragItem(null);
+    }
+
+    private void SetupDragItem(ItemDrop.ItemData item)
+    {
+        if (m_dragGo)
+        {
+            Destroy(m_dragGo);
+            m_dragGo = null;
+        }
+        if (item != null && m_dragItemPrefab)
+        {
+            m_dragGo = Instantiate(m_dragItemPrefab, transform);
+        }
     }
 
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
@@ -296,6 +312,11 @@ public class InventoryGui : MonoBehaviour
         if (m_dragGo)
         {
             m_dragGo.SetActive(m_dragItem != null);
+            if (m_dragItem != null)
+            {
+                m_dragGo.transform.Find("icon").GetComponent<Image>().sprite = m_dragItem.GetIcon();
+                m_dragGo.transform.Find("amount").GetComponent<TMP_Text>().text = m_dragAmount > 1 ? m_dragAmount.ToString() : "";
+            }
         }
     }
 

@@ -44,26 +44,24 @@ public class MineRock5 : MonoBehaviour, IDestructible
     public void UpdateSupport()
     {
         float ground = transform.position.y + 0.5f;
-        int pass = 0;
-        bool changed;
-        // A living area is supported on the ground or next to a supported area; at most three passes.
-        do
+        foreach (HitArea area in m_hitAreas)
         {
-            changed = false;
+            area.m_supported = false;
+        }
+        // A living area is supported on the ground or next to a supported area; three passes spread the support.
+        for (int pass = 0; pass < 3; pass++)
+        {
             foreach (HitArea area in m_hitAreas)
             {
-                bool supported = area.m_health > 0f && (area.m_collider == null || area.m_collider.transform.position.y <= ground
-                    || m_hitAreas.Exists(other => other != area && other.m_supported && other.m_collider != null
-                        && Vector3.Distance(other.m_collider.transform.position, area.m_collider.transform.position) < 1.5f));
-                if (supported != area.m_supported)
+                if (area.m_supported || area.m_health <= 0f)
                 {
-                    area.m_supported = supported;
-                    changed = true;
+                    continue;
                 }
+                area.m_supported = area.m_collider == null || area.m_collider.transform.position.y <= ground
+                    || m_hitAreas.Exists(other => other != area && other.m_supported && other.m_collider != null
+                        && Vector3.Distance(other.m_collider.transform.position, area.m_collider.transform.position) < 1.5f);
             }
-            pass++;
         }
-        while (pass < 3 ? changed : false);
     }
 
     public DestructibleType GetDestructibleType()
