@@ -22,6 +22,7 @@ namespace EpicLootProgressionFix.Tests
         {
             _ = StartedPlugin.Plugin;
             MagicItemEffectDefinitions.AllDefinitions["RuneDragTest"] = new MagicItemEffectDefinition { Type = "RuneDragTest", DisplayText = "+{0}% Physical Damage" };
+            InventoryGui shown = InventoryGui.instance;
             GameObject cell = new GameObject("DragCell"), drag = new GameObject("DragIcon"), screen = new GameObject("DragScreen");
             try
             {
@@ -67,6 +68,7 @@ namespace EpicLootProgressionFix.Tests
                 foreach (GameObject gone in new[] { cell, drag, screen })
                     Object.Destroy(gone);
                 MagicItemEffectDefinitions.AllDefinitions.Remove("RuneDragTest");
+                InventoryGui.instance = shown;
             }
         }
     }

@@ -73,6 +73,8 @@ namespace EpicLoot.MagicItemEffects
             if (item.HasMagicEffect(MagicEffectType.Indestructible) && !originalShared.TryGetValue(item, out _))
             {
                 originalShared.Add(item, item.m_shared);
+                item.m_shared = Clone(item.m_shared);
+                item.m_shared.m_useDurability = false;
             }
         }
 
