@@ -252,6 +252,10 @@ public class Player : Humanoid
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = true)
     {
+        if (m_localPlayer == this && MessageHud.instance)
+        {
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        }
     }
 
     public void ShowTutorial(string name, bool force = false)
