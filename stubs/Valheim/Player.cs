@@ -107,6 +107,10 @@ public class Player : Humanoid
     public override void Awake()
     {
         base.Awake();
+        if (!m_skills)
+        {
+            m_skills = GetComponent<Skills>();
+        }
         s_players.Add(this);
     }
 
@@ -259,6 +263,10 @@ public class Player : Humanoid
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = true)
     {
+        if (m_localPlayer == this && MessageHud.instance)
+        {
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        }
     }
 
     public void ShowTutorial(string name, bool force = false)
