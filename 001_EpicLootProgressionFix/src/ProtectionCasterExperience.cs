@@ -443,7 +443,7 @@ internal static class ProtectionCasterExperience {
     /// Records who owned the target at destruction, or 0 when its ZDO is already gone.
     /// </summary>
     private static void Destroying(ZDOID uid) {
-        if (!ZNet.instance.IsServer() || !Applications.TryGetValue(uid, out var awards)) return;
+        if (!ZNet.instance || !ZNet.instance.IsServer() || !Applications.TryGetValue(uid, out var awards)) return;
         long owner = ZDOMan.instance.GetZDO(uid)?.GetOwner() ?? 0;
         foreach (Application state in awards.Values) {
             state.DestroyedOwner = owner; state.Destroyed = Time.realtimeSinceStartup;

@@ -73,7 +73,12 @@ public class EnvMan : MonoBehaviour
 
     private EnvSetup GetEnv(string name) => m_environments.Find(env => env.m_name == name);
 
-    public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt) => m_currentEnv = env;
+    public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
+    {
+        m_currentEnv = env;
+        RenderSettings.fogDensity = env.m_fogDensityDay * dayInt + env.m_fogDensityNight * nightInt +
+            env.m_fogDensityMorning * morningInt + env.m_fogDensityEvening * eveningInt;
+    }
 
     private EnvSetup InterpolateEnvironment(EnvSetup a, EnvSetup b, float i) => i < 0.5f ? a.Clone() : b.Clone();
 

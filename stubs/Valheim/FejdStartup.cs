@@ -11,6 +11,8 @@ public class FejdStartup : MonoBehaviour
     public Button m_csStartButton;
     public TMP_Text m_connectionFailedError;
     public GameObject m_connectionFailedPanel;
+    public GameObject m_playerPrefab;
+    private GameObject m_playerInstance;
 
     public static string ServerPassword { get; private set; }
 
@@ -26,6 +28,8 @@ public class FejdStartup : MonoBehaviour
 
     private void SetupCharacterPreview()
     {
+        if (m_playerInstance) Destroy(m_playerInstance);
+        m_playerInstance = m_playerPrefab ? Instantiate(m_playerPrefab, transform.position, transform.rotation) : null;
     }
 
     public void ShowConnectError(ZNet.ConnectionStatus statusOverride = ZNet.ConnectionStatus.None)

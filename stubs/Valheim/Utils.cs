@@ -8,6 +8,9 @@ public static class Utils
 {
     public static string m_saveDataPath = Path.Combine(Path.GetTempPath(), "valheim-save");
 
+    // A new non-zero id for this session's objects.
+    public static long GenerateUID() => System.Random.Shared.NextInt64(1, long.MaxValue);
+
     public static float DistanceXZ(Vector3 v0, Vector3 v1)
     {
         float x = v1.x - v0.x, z = v1.z - v0.z;

@@ -45,7 +45,7 @@ public class ZDOMan
         m_width = width;
         m_halfWidth = width / 2;
         m_objectsBySector = new List<ZDO>[width * width];
-        s_sessionID = ZNet.GetUID();
+        s_sessionID = Utils.GenerateUID();
     }
 
     public static long GetSessionID() => s_sessionID;
