@@ -302,7 +302,7 @@ namespace EpicLootProgressionFix
             /// </summary>
             private static void Prefix(ZDOID uid)
             {
-                if (!ZNet.instance.IsServer()) { return; }
+                if (!ZNet.instance || !ZNet.instance.IsServer()) { return; }
                 if (Destroyed.Count > 0)
                 {
                     float now = Time.realtimeSinceStartup;

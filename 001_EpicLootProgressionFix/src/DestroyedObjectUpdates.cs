@@ -25,7 +25,7 @@ internal static class DestroyedObjectUpdates
     {
         // Skipping known ids also means the repeat destroy from EndCopies adds nothing to the
         // queue it is enumerating.
-        if (ZNet.instance.IsServer() || destroyed.ContainsKey(uid)) return;
+        if (!ZNet.instance || ZNet.instance.IsServer() || destroyed.ContainsKey(uid)) return;
         destroyed[uid] = Time.time + Window;
         order.Enqueue(uid);
     }

@@ -427,7 +427,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        RPC_Damage(0L, hit);
+        RPC_Damage(ZNet.GetUID(), hit);
     }
 
     public void RPC_Damage(long sender, HitData hit)

@@ -9,7 +9,7 @@ public class Destructible : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        RPC_Damage(0L, hit);
+        RPC_Damage(ZNet.GetUID(), hit);
     }
 
     public void RPC_Damage(long sender, HitData hit)

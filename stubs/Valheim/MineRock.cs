@@ -10,7 +10,7 @@ public class MineRock : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        RPC_Hit(0L, hit, GetAreaIndex(hit.m_hitCollider));
+        RPC_Hit(ZNet.GetUID(), hit, GetAreaIndex(hit.m_hitCollider));
     }
 
     public int GetAreaIndex(Collider area)

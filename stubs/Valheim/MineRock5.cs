@@ -17,7 +17,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        RPC_Damage(0L, hit, GetAreaIndex(hit.m_hitCollider));
+        RPC_Damage(ZNet.GetUID(), hit, GetAreaIndex(hit.m_hitCollider));
     }
 
     public void RPC_Damage(long sender, HitData hit, int hitAreaIndex)

@@ -69,7 +69,7 @@ public class SapCollector : MonoBehaviour, Interactable
             float product = m_nview.GetZDO().GetFloat(ZDOVars.s_product) + 5f;
             if (product > m_secPerUnit && m_root.GetLevel() > 1f)
             {
-                m_root.RPC_Drain(0L, 1f);
+                m_root.RPC_Drain(ZNet.GetUID(), 1f);
                 m_nview.GetZDO().Set(ZDOVars.s_level, GetLevel() + 1);
                 product = 0f;
             }

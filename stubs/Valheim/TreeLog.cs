@@ -11,7 +11,7 @@ public class TreeLog : MonoBehaviour, IDestructible
 
     public DestructibleType GetDestructibleType() => DestructibleType.Tree;
 
-    public void Damage(HitData hit) => RPC_Damage(0L, hit);
+    public void Damage(HitData hit) => RPC_Damage(ZNet.GetUID(), hit);
 
     private void RPC_Damage(long sender, HitData hit)
     {

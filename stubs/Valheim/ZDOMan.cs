@@ -162,7 +162,8 @@ public class ZDOMan
     {
         Vector2s zone = ZoneSystem.GetZone(refPosition);
         m_tempNearObjects.Clear();
-        FindSectorObjects(zone, ZNet.instance.GetSyncedSimulationDistance(), m_tempNearObjects, null);
+        SimulationDistance distance = ZNet.instance.GetSyncedSimulationDistance();
+        FindSectorObjects(zone, new SimulationDistance(distance.NearSimulationDistance, 0, distance.IsClassic), m_tempNearObjects, null);
         foreach (ZDO zdo in m_tempNearObjects)
         {
             if (!zdo.Persistent) continue;
