@@ -21,5 +21,5 @@ public class WaterVolume : MonoBehaviour
     public LiquidType GetLiquidType() => LiquidType.Water;
 
     public float CalcWave(Vector3 worldPos, float depth, float time, float waveFactor, float bigWaveFactor) =>
-        m_useGlobalWind ? Mathf.Sin(worldPos.x * 0.1f + time) * 0.5f * waveFactor : 0f;
+        Mathf.Sin(worldPos.x * 0.1f + time) * 0.5f * waveFactor;
 }
