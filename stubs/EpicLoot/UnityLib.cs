@@ -145,6 +145,8 @@ namespace EpicLoot_UnityLib
 
         private ZDOID TableZDO => (_nview ??= GetComponent<ZNetView>())?.GetZDO()?.m_uid ?? ZDOID.None;
 
+        private void Awake() => _nview = GetComponent<ZNetView>();
+
         public static int GetDefaultFeatureLevel(EnchantingFeature feature) => feature == EnchantingFeature.Sacrifice ? 1 : 0;
 
         public void Update() => ExpireUpgradeRequests();
