@@ -79,6 +79,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public virtual void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
         m_seman = new SEMan(this, m_nview);
         s_characters.Add(this);
     }
