@@ -2,8 +2,16 @@
 using System;
 using System.Collections.Generic;
 
-public class BinarySearchDictionary<TKey, TValue> where TKey : IComparable<TKey>
+public class BinarySearchDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>> where TKey : IComparable<TKey>
 {
+    public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
+    {
+        for (int index = 0; index < m_length; index++)
+            yield return new KeyValuePair<TKey, TValue>(m_keys[index], m_values[index]);
+    }
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
     private TKey[] m_keys = new TKey[4];
     private TValue[] m_values = new TValue[4];
     private ushort m_length;
