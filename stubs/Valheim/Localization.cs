@@ -11,7 +11,7 @@ using UnityEngine.UI;
 public class Localization
 {
     private static Localization m_instance;
-    private static LocalizationSettings m_localizationSettings;
+    private static LocalizationSettings m_localizationSettings = ScriptableObject.CreateInstance<LocalizationSettings>();
     private static readonly Regex s_word = new Regex("\\$([^ (){}\\[\\]+\\-!?/\\\\&%,.:=<>\\n]+)");
     private Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private LRUCache<string> m_cache = new LRUCache<string>();
