@@ -23,8 +23,9 @@ namespace EpicLootProgressionFix.Tests
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             var accept = listener.GetContextAsync();
-            Client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None).Wait(5000);
+            var connect = Client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None);
             server = accept.Result.AcceptWebSocketAsync(null).Result.WebSocket;
+            connect.Wait();
         }
 
         // Sends one text message, split into frames of the given size.

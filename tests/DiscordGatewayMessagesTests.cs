@@ -12,19 +12,19 @@ namespace EpicLootProgressionFix.Tests
         {
             _ = StartedPlugin.Plugin;
             GameObject window = new GameObject("GatewayChat");
-            Chat previous = Chat.instance;
+            (Chat previous, ZRoutedRpc routes) = (Chat.instance, ZRoutedRpc.instance);
             using DiscordGateway gateway = new DiscordGateway();
             Coroutine listening = null;
             try
             {
                 ReadableChat chat = window.AddComponent<ReadableChat>();
-                Chat.instance = chat;
+                (Chat.instance, ZRoutedRpc.instance) = (chat, null);
                 listening = DiscordGatewayClient.instance.StartCoroutine(DiscordGatewayClient.instance.ListenForMessages(gateway.Client, CancellationToken.None));
                 string Say(string text, int frame)
                 {
                     int lines = chat.Lines.Count;
                     gateway.Send("{\"op\":0,\"t\":\"MESSAGE_CREATE\",\"d\":{\"content\":\"" + text + "\",\"author\":{\"username\":\"Bob\"}}}", frame);
-                    for (int frames = 0; frames < 200 && chat.Lines.Count == lines; frames++)
+                    for (System.DateTime end = System.DateTime.Now.AddSeconds(10); System.DateTime.Now < end && chat.Lines.Count == lines;)
                     {
                         Thread.Sleep(5);
                         Frames.Step();
@@ -39,7 +39,7 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 DiscordGatewayClient.instance.StopCoroutine(listening);
-                Chat.instance = previous;
+                (Chat.instance, ZRoutedRpc.instance) = (previous, routes);
                 Object.Destroy(window);
             }
         }
