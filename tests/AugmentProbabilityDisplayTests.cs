@@ -9,14 +9,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class AugmentProbabilityDisplayTests
     {
-        private static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name);
-            child.AddComponent<RectTransform>();
-            child.transform.SetParent(parent.transform);
-            return child.AddComponent<T>();
-        }
-
         [Fact]
         public void AugmentListShowsTheCurrentEffectAndItsReplacementsAtTheTable()
         {
@@ -29,10 +21,10 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 EnchantingTableUI table = screen.AddComponent<EnchantingTableUI>();
-                GameObject body = Child<RectTransform>(screen, "AugmentListBody").gameObject;
+                GameObject body = Ui.Child<RectTransform>(screen, "AugmentListBody").gameObject;
                 AugmentUI panel = body.AddComponent<AugmentUI>();
                 Object.Destroy(panel.GetComponent<AugmentProbabilityRefresh>());
-                panel.AvailableEffectsText = Child<TextMeshProUGUI>(body, "Effects");
+                panel.AvailableEffectsText = Ui.Child<TextMeshProUGUI>(body, "Effects");
                 panel.AvailableItems = list.AddComponent<MultiSelectItemList>();
                 panel.AvailableItems.ListContainer = list.AddComponent<RectTransform>();
                 ItemDrop.ItemData sword = new ItemDrop.ItemData();

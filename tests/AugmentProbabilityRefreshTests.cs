@@ -9,14 +9,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class AugmentProbabilityRefreshTests
     {
-        private static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name);
-            child.AddComponent<RectTransform>();
-            child.transform.SetParent(parent.transform);
-            return child.AddComponent<T>();
-        }
-
         [Fact]
         public void AugmentPanelListsTheChoicesAndActsOnlyOnTheInputsShownAtThePress()
         {
@@ -31,9 +23,9 @@ namespace EpicLootProgressionFix.Tests
             {
                 (player.m_inventory, Player.m_localPlayer) = (new Inventory("Inventory", null, 8, 4), player);
                 screen.AddComponent<EnchantingTableUI>().SourceTable = station.AddComponent<EnchantingTable>();
-                GameObject body = Child<RectTransform>(screen, "AugmentBody").gameObject;
+                GameObject body = Ui.Child<RectTransform>(screen, "AugmentBody").gameObject;
                 AugmentUI panel = body.AddComponent<AugmentUI>();
-                (panel.AvailableEffectsHeader, panel.AvailableEffectsText, panel.AvailableEffectsScrollbar) = (Child<TextMeshProUGUI>(body, "Header"), Child<TextMeshProUGUI>(body, "Effects"), Child<Scrollbar>(body, "Scroll"));
+                (panel.AvailableEffectsHeader, panel.AvailableEffectsText, panel.AvailableEffectsScrollbar) = (Ui.Child<TextMeshProUGUI>(body, "Header"), Ui.Child<TextMeshProUGUI>(body, "Effects"), Ui.Child<Scrollbar>(body, "Scroll"));
                 panel.AvailableItems = list.AddComponent<MultiSelectItemList>();
                 panel.AvailableItems.ListContainer = list.AddComponent<RectTransform>();
                 ItemDrop.ItemData sword = new ItemDrop.ItemData();

@@ -9,14 +9,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class RuneDraggedLabelsTests
     {
-        private static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name);
-            child.AddComponent<RectTransform>();
-            child.transform.SetParent(parent.transform);
-            return child.AddComponent<T>();
-        }
-
         [Fact]
         public void ADraggedRuneShowsItsCodeAndTheDraggedCount()
         {
@@ -29,10 +21,10 @@ namespace EpicLootProgressionFix.Tests
                 // The inventory grid, drawn once, gives the count font.
                 cell.AddComponent<RectTransform>();
                 InventoryElement element = cell.AddComponent<InventoryElement>();
-                (element.m_icon, element.m_amount, element.m_durability) = (Child<Image>(cell, "icon"), Child<TextMeshProUGUI>(cell, "amount"), Child<GuiBar>(cell, "durability"));
+                (element.m_icon, element.m_amount, element.m_durability) = (Ui.Child<Image>(cell, "icon"), Ui.Child<TextMeshProUGUI>(cell, "amount"), Ui.Child<GuiBar>(cell, "durability"));
                 screen.SetActive(false);
                 InventoryGrid grid = screen.AddComponent<InventoryGrid>();
-                (grid.m_elementPrefab, grid.m_gridRoot) = (cell, Child<RectTransform>(screen, "root"));
+                (grid.m_elementPrefab, grid.m_gridRoot) = (cell, Ui.Child<RectTransform>(screen, "root"));
                 Inventory bag = new Inventory("bag", null, 2, 1);
                 ItemDrop.ItemData rune = new ItemDrop.ItemData { m_stack = 3 };
                 (rune.m_shared.m_name, rune.m_shared.m_itemType, rune.m_shared.m_ammoType, rune.m_shared.m_maxStackSize) = ("$mod_epicloot_etched_rune RuneDragTest", ItemDrop.ItemData.ItemType.Tool, "Epic|Runestone", 10);
@@ -41,8 +33,8 @@ namespace EpicLootProgressionFix.Tests
                 bag.GetAllItems().Add(rune);
                 bag.GetAllItems().Add(wood);
                 drag.AddComponent<RectTransform>();
-                Child<Image>(drag, "icon");
-                Child<TextMeshProUGUI>(drag, "amount");
+                Ui.Child<Image>(drag, "icon");
+                Ui.Child<TextMeshProUGUI>(drag, "amount");
                 InventoryGui gui = screen.AddComponent<InventoryGui>();
                 (gui.m_playerGrid, gui.m_dragItemPrefab) = (grid, drag);
                 screen.SetActive(true);

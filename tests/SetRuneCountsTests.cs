@@ -17,13 +17,6 @@ namespace EpicLootProgressionFix.Tests
             return rune;
         }
 
-        private static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent.transform);
-            return child.AddComponent<T>();
-        }
-
         [Fact]
         public void SetRuneRowsTakeOneRuneAndShowUsedOfAvailable()
         {
@@ -39,12 +32,12 @@ namespace EpicLootProgressionFix.Tests
                 player.m_inventory.GetAllItems().AddRange(new[] { wolf, SetRune("RuneCountWolf", 1), bear });
                 // The rune window's list of available runes, whose rows come from the row prefab.
                 MultiSelectItemListElement row = prefab.AddComponent<MultiSelectItemListElement>();
-                row.ItemTotalQuantity = Child<TextMeshProUGUI>(prefab, "Total");
-                row.ItemSelectedQuantity = Child<TextMeshProUGUI>(prefab, "Selected");
+                row.ItemTotalQuantity = Ui.Child<TextMeshProUGUI>(prefab, "Total");
+                row.ItemSelectedQuantity = Ui.Child<TextMeshProUGUI>(prefab, "Selected");
                 RuneUI runes = window.AddComponent<RuneUI>();
-                runes.AvailableRunes = Child<MultiSelectItemList>(window, "AvailableRunes");
+                runes.AvailableRunes = Ui.Child<MultiSelectItemList>(window, "AvailableRunes");
                 runes.AvailableRunes.ElementPrefab = row;
-                runes.AvailableRunes.ListContainer = Child<RectTransform>(runes.AvailableRunes.gameObject, "List");
+                runes.AvailableRunes.ListContainer = Ui.Child<RectTransform>(runes.AvailableRunes.gameObject, "List");
                 runes.AvailableRunes.SetItems(new[] { wolf, bear }.Select(rune => new InventoryItemListElement { Item = rune }));
                 MultiSelectItemListElement[] rows = runes.AvailableRunes.ListContainer.GetComponentsInChildren<MultiSelectItemListElement>();
                 Assert.Equal(new[] { "0 / 4", "0 / 2" }, rows.Select(element => element.ItemTotalQuantity.text));
