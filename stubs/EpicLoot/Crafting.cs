@@ -23,8 +23,15 @@ namespace EpicLoot.Crafting
             return available;
         }
 
+        // Replaces the button's Text label by a TextMeshPro label with the same text.
         public static void ConvertLabelToTmp(Button button)
         {
+            Text label = button.GetComponentInChildren<Text>(true);
+            if (label == null) return;
+            GameObject holder = label.gameObject;
+            string text = label.text;
+            UnityEngine.Object.DestroyImmediate(label);
+            holder.AddComponent<TMPro.TextMeshProUGUI>().text = text;
         }
     }
 

@@ -243,8 +243,11 @@ namespace EpicLoot_UnityLib
             }
         }
 
+        // Scrolls the list so the element sits at its top.
         public void CenterOnItem(MultiSelectItemListElement element)
         {
+            if (element != null && ListContainer != null)
+                ListContainer.anchoredPosition = new Vector2(ListContainer.anchoredPosition.x, -((RectTransform)element.transform).anchoredPosition.y);
         }
 
         public void DeselectAll()

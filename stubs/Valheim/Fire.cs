@@ -3,6 +3,8 @@ using UnityEngine;
 
 public class Fire : MonoBehaviour
 {
+    public HitData.DamageTypes m_damage;
+
     public void Awake()
     {
     }
@@ -13,6 +15,10 @@ public class Fire : MonoBehaviour
 
     public void DoDamage(IDestructible toHit)
     {
+        HitData hit = new HitData();
+        hit.m_damage = m_damage;
+        hit.m_point = transform.position;
+        toHit.Damage(hit);
     }
 
     public void HitTerrain()
