@@ -144,7 +144,7 @@ internal static class QueuedBowCancellation
 
 internal static class QuickStackDragonEggs
 {
-    internal static void Initialize(Harmony harmony)
+    internal static void Initialize(IntegrationPatches harmony)
     {
         if (!PluginIds.TryGet(PluginIds.QuickStack, out PluginInfo plugin)) return;
         harmony.Patch(
