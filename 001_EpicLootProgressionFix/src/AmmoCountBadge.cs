@@ -142,7 +142,7 @@ internal static class AmmoCountBadge
         var text = AccessTools.Method(typeof(int), nameof(int.ToString), Type.EmptyTypes);
         var code = instructions.ToList();
         var matches = Enumerable.Range(0, code.Count - 1)
-            .Where(index => code[index].LoadsField(stack) && code[index + 1].Calls(text)).ToList();
+            .Where(index => code[index].LoadsField(stack, true) && code[index + 1].Calls(text)).ToList();
         if (matches.Count != 1) throw new InvalidOperationException(
             "Ammo Count's count changed.");
         var index = matches[0];

@@ -14,7 +14,7 @@ internal static class ComfortChipRefresh
 
     internal static void Initialize(IntegrationPatches harmony, ManualLogSource log)
     {
-        if (!PluginIds.TryGet("evdano.comfortme", out PluginInfo? comfortMe))
+        if (!PluginIds.TryGet(PluginIds.ComfortMe, out PluginInfo? comfortMe))
         {
             return;
         }

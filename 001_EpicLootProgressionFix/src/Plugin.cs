@@ -796,6 +796,7 @@ namespace EpicLootProgressionFix
             Initialize(typeof(ComfortChipRefresh), patches => ComfortChipRefresh.Initialize(patches, Logger));
             Initialize(typeof(ComfortBuildActions), patches => ComfortBuildActions.Initialize(patches));
             Initialize(typeof(ComfortPlateHiding), patches => ComfortPlateHiding.Initialize(patches, Logger));
+            Initialize(typeof(ComfortBadgeRefresh), patches => ComfortBadgeRefresh.Initialize(harmony, Logger));
             Initialize(typeof(StationCapacity), patches => StationCapacity.Initialize(patches));
             Initialize(typeof(BeehiveQueenBees), patches => BeehiveQueenBees.Initialize(patches, Logger));
             Initialize(typeof(ChestWithdrawal), patches => ChestWithdrawal.Initialize(Logger));
