@@ -291,8 +291,16 @@ namespace EpicLoot.MagicItemEffects
 
     public class IncreaseDrop
     {
+        // One extra item a whole point of the effect, dropped at the given position.
         protected void TryDropExtraItems(Player player, string effectType, Vector3 objPosition)
         {
+            int count = Mathf.FloorToInt(player.GetTotalActiveMagicEffectValue(effectType));
+            for (int i = 0; i < count; i++)
+            {
+                GameObject drop = new GameObject(effectType);
+                drop.transform.position = objPosition;
+                drop.AddComponent<ItemDrop>();
+            }
         }
     }
 
@@ -404,8 +412,16 @@ namespace EpicLoot.MagicItemEffects
         }
     }
 
+    [HarmonyPatch(typeof(MineRock), nameof(MineRock.RPC_Hit))]
     public class IncreaseMiningDrop : IncreaseDrop
     {
+        private static void Postfix(MineRock __instance, HitData hit)
+        {
+            if (hit.GetAttacker() is Player player)
+            {
+                new IncreaseMiningDrop().TryDropExtraItems(player, MagicEffectType.IncreaseMiningDrop, __instance.transform.position);
+            }
+        }
     }
 
     public static class HelsHarvest
