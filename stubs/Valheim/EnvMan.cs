@@ -12,6 +12,9 @@ public class EnvMan : MonoBehaviour
     private bool m_skipTime;
     private double m_skipToTime;
     private Vector3 m_sunDir = Vector3.down;
+    public float m_windTransitionTime = 5f;
+    private float m_windTransitionTimer = -1f;
+    private Vector4 m_oldWind, m_newWind, m_wind = new Vector4(0f, 0f, 1f, 0.5f);
 
     private void Awake() => instance = this;
 
@@ -59,8 +62,22 @@ public class EnvMan : MonoBehaviour
         m_skipTime = false;
     }
 
+    public void SetTargetWind(Vector3 dir, float intensity)
+    {
+        m_oldWind = m_wind;
+        m_newWind = new Vector4(dir.x, dir.y, dir.z, intensity);
+        m_windTransitionTimer = 0f;
+    }
+
+    public float GetWindIntensity() => m_wind.w;
+
     private void UpdateWindTransition(float dt)
     {
+        if (m_windTransitionTimer < 0f) return;
+        m_windTransitionTimer += dt;
+        float t = Mathf.Clamp01(m_windTransitionTimer / m_windTransitionTime);
+        m_wind = new Vector4(Mathf.Lerp(m_oldWind.x, m_newWind.x, t), Mathf.Lerp(m_oldWind.y, m_newWind.y, t), Mathf.Lerp(m_oldWind.z, m_newWind.z, t), Mathf.Lerp(m_oldWind.w, m_newWind.w, t));
+        if (t >= 1f) m_windTransitionTimer = -1f;
     }
 
     private void UpdateTriggers(float oldDayFraction, float newDayFraction, Heightmap.Biome biome, float dt)

@@ -31,6 +31,11 @@ public class SEMan
         return GetStatusEffect(nameHash) != null;
     }
 
+    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value)
+    {
+        return m_statusEffects.Exists(effect => (effect.m_attributes & value) != 0);
+    }
+
     public bool HaveStatusEffectCategory(string cat)
     {
         return cat.Length > 0 && m_statusEffects.Exists(effect => effect.m_category == cat);

@@ -58,7 +58,7 @@ public class Ship : MonoBehaviour, IMonoUpdater
 
     public bool IsWindControllActive()
     {
-        return false;
+        return m_players.Exists(player => player.GetSEMan().HaveStatusAttribute(StatusEffect.StatusAttribute.SailingPower));
     }
 
     public Speed GetSpeedSetting()

@@ -3,6 +3,14 @@ using UnityEngine;
 
 public class StatusEffect : ScriptableObject
 {
+    [System.Flags]
+    public enum StatusAttribute
+    {
+        None = 0,
+        SailingPower = 1
+    }
+
+    public StatusAttribute m_attributes;
     public string m_name = "";
     public string m_category = "";
     public string m_tooltip = "";
