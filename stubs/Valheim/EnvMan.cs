@@ -7,6 +7,7 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
     public long m_dayLengthSec = 1200L;
     public List<EnvSetup> m_environments = new();
+    public List<BiomeEnvSetup> m_biomes = new();
     public float m_smoothDayFraction;
     private EnvSetup m_currentEnv;
     private bool m_skipTime;
@@ -86,7 +87,7 @@ public class EnvMan : MonoBehaviour
 
     private BiomeSector GetBiome() => new BiomeSector { Biome = Player.m_localPlayer ? Heightmap.FindBiome(Player.m_localPlayer.transform.position) : Heightmap.Biome.Meadows };
 
-    public List<EnvEntry> GetAvailableEnvironments(BiomeSector biome) => new();
+    public List<EnvEntry> GetAvailableEnvironments(BiomeSector biome) => new(m_biomes.Find(setup => setup.m_biome == biome.Biome)?.m_environments ?? new());
 
     private EnvSetup GetEnv(string name) => m_environments.Find(env => env.m_name == name);
 
