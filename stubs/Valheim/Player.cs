@@ -311,7 +311,7 @@ public class Player : Humanoid
 
     public bool CheckKeyboardRadialPressed()
     {
-        return false;
+        return ZInput.GetButtonDown("OpenRadial");
     }
 
     public bool CheckRun(Vector3 moveDir, float dt)
