@@ -780,7 +780,7 @@ namespace EpicLoot.MagicItemEffects
 
     public static class Spellsword
     {
-        public static bool IsSpellswordWeapon(ItemDrop.ItemData weapon) => weapon.HasMagicEffect("Spellsword");
+        public static bool IsSpellswordWeapon(ItemDrop.ItemData weapon) => weapon != null && weapon.m_shared.m_skillType == Skills.SkillType.Swords;
     }
 
     public static class EitrWeaving
