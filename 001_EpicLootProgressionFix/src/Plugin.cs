@@ -651,6 +651,7 @@ namespace EpicLootProgressionFix
             Initialize(typeof(PlantingGridSafety), patches => PlantingGridSafety.Initialize(patches));
             Initialize(typeof(QuickStackSingleItems), patches => QuickStackSingleItems.Initialize(patches));
             Initialize(typeof(QuickStackUnload), patches => QuickStackUnload.Initialize(patches));
+            Initialize(typeof(QuickStackDragonEggs), patches => QuickStackDragonEggs.Initialize(patches));
             Initialize(typeof(AutoPickupKey), patches => AutoPickupKey.Initialize(patches, Logger));
             Initialize(typeof(GraveCarryWeight), patches => GraveCarryWeight.Initialize(patches, Logger));
             Initialize(typeof(BulkPickup), patches => BulkPickup.Initialize(patches));
@@ -796,6 +797,7 @@ namespace EpicLootProgressionFix
             Initialize(typeof(ComfortChipRefresh), patches => ComfortChipRefresh.Initialize(patches, Logger));
             Initialize(typeof(ComfortBuildActions), patches => ComfortBuildActions.Initialize(patches));
             Initialize(typeof(ComfortPlateHiding), patches => ComfortPlateHiding.Initialize(patches, Logger));
+            Initialize(typeof(ComfortBadgeRefresh), patches => ComfortBadgeRefresh.Initialize(harmony, Logger));
             Initialize(typeof(StationCapacity), patches => StationCapacity.Initialize(patches));
             Initialize(typeof(BeehiveQueenBees), patches => BeehiveQueenBees.Initialize(patches, Logger));
             Initialize(typeof(ChestWithdrawal), patches => ChestWithdrawal.Initialize(Logger));
