@@ -315,7 +315,7 @@ namespace EpicLoot.MagicItemEffects
                 return false;
             }
             float absorbed = Mathf.Min(damage, player.m_eitr);
-            player.m_eitr -= absorbed;
+            player.UseEitr(absorbed);
             hit.m_damage.Modify((damage - absorbed) / damage);
             return absorbed >= damage;
         }
@@ -719,6 +719,7 @@ namespace EpicLoot.MagicItemEffects
     {
         public static void PauseEitrRegen(Player player)
         {
+            player.m_eitrRegenTimer = player.m_eitrRegenDelay;
         }
 
         public static void Tick(Player player)

@@ -50,6 +50,7 @@ public class Player : Humanoid
     public float m_maxCarryWeight = 300f;
     public float m_maxInteractDistance = 5f;
     public float m_staminaRegenDelay = 1f;
+    public float m_eitrRegenDelay = 1f;
     public float m_staminaRegenTimer;
     private float m_lastCombatTimer = 9999f;
     private Collider[] m_colliders = new Collider[128];
@@ -421,6 +422,7 @@ public class Player : Humanoid
     public void UseEitr(float v)
     {
         m_eitr = Mathf.Max(0f, m_eitr - v);
+        m_eitrRegenTimer = m_eitrRegenDelay;
     }
 
     public void RPC_UseStamina(long sender, float v)
