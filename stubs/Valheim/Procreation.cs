@@ -10,6 +10,7 @@ public class Procreation : MonoBehaviour
 
     public void Awake()
     {
+        m_character = GetComponent<Character>();
     }
 
     public void Procreate()
