@@ -512,7 +512,7 @@ namespace EpicLootProgressionFix
             // The parameter types are spelled out because overloads may exist.
             // SortedDictionary<int,float> is built at runtime to match the plugin's map
             // parameters.
-            LevelRoll = AccessTools.Method(value.GetType("StarLevelSystem.modules.LevelSystem.LevelSelection"), "DetermineLevelRollResult", new[] { typeof(float), typeof(int), map, map, typeof(float), typeof(float), typeof(float), typeof(float), typeof(float) });
+            LevelRoll = AccessTools.Method(value.GetType("StarLevelSystem.modules.LevelSystem.LevelSelection"), "DetermineLevelRollResult", new[] { typeof(float), typeof(int), map, map, typeof(float), typeof(float), typeof(float) });
             // Checking the sixth parameter's name rejects a method with the same types but
             // reordered float arguments.
             if (LevelRoll?.ReturnType != typeof(int) || LevelRoll.GetParameters()[5].Name != "nightBonus") throw new InvalidOperationException("StarLevelSystem's level roll changed.");

@@ -564,6 +564,12 @@ public class Character : MonoBehaviour, IDestructible
         return m_level;
     }
 
+    public void SetLevel(int level)
+    {
+        m_level = level;
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
+    }
+
     public string GetHoverName()
     {
         return m_name;
