@@ -89,3 +89,19 @@ namespace EquipmentAndQuickSlots
         }
     }
 }
+
+namespace EquipmentAndQuickSlots
+{
+    public static class API
+    {
+        // Whether the cell of the player's grid is one of the slots, and which.
+        public static bool IsSlotCell(int x, int y, ref string slotId)
+        {
+            Slots.Slot slot = Slots.GetSlotInGrid(new Vector2i(x, y));
+            if (slot == null)
+                return false;
+            slotId = slot.ID;
+            return true;
+        }
+    }
+}
