@@ -62,6 +62,36 @@ namespace EpicLoot.MagicItemEffects
         public static float GetDuelistDeflectionBonus(Player player, ItemDrop.ItemData item) => player.m_leftItem == null ? player.GetTotalActiveMagicEffectValue(MagicEffectType.Duelist, 0.01f) : 0;
     }
 
+    // While a player blocks, the blocker's power takes the magic block bonuses.
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.BlockAttack))]
+    public static class ModifyBlockPower_Humanoid_BlockAttack_Patch
+    {
+        [ThreadStatic] public static Player Blocker;
+        [ThreadStatic] public static bool DidParry;
+
+        public static void Prefix(Humanoid __instance, out Player __state)
+        {
+            __state = Blocker;
+            Blocker = __instance as Player;
+            DidParry = ModifyParryWindow.IsParry(__instance);
+        }
+
+        public static void Finalizer(Player __state) => Blocker = __state;
+    }
+
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetBlockPower), typeof(int), typeof(float))]
+    public static class ModifyBlockPower_ItemData_GetBlockPower_Patch
+    {
+        public static void Postfix(ItemDrop.ItemData __instance, ref float __result)
+        {
+            Player player = ModifyBlockPower_Humanoid_BlockAttack_Patch.Blocker;
+            if (player != null)
+            {
+                __result = ModifyBlock.GetBlockPowerValue(player, __instance, __result, ModifyBlockPower_Humanoid_BlockAttack_Patch.DidParry);
+            }
+        }
+    }
+
     public static class Indestructible
     {
         private static readonly ConditionalWeakTable<ItemDrop.ItemData, ItemDrop.ItemData.SharedData> originalShared = new();
