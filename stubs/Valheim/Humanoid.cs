@@ -163,7 +163,14 @@ public class Humanoid : Character
 
     public float GetAttackDrawPercentage()
     {
-        return m_attackDrawTime > 0f ? 1f : 0f;
+        // The held draw against the weapon's draw time, which skill shortens to a fifth.
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || !weapon.m_shared.m_attack.m_bowDraw || m_attackDrawTime <= 0f)
+        {
+            return 0f;
+        }
+        float duration = Mathf.Lerp(weapon.m_shared.m_attack.m_drawDurationMin, weapon.m_shared.m_attack.m_drawDurationMin * 0.2f, GetSkillFactor(weapon.m_shared.m_skillType));
+        return duration > 0f ? Mathf.Clamp01(m_attackDrawTime / duration) : 1f;
     }
 
     public float GetAttackSpeedFactorMovement()
