@@ -315,19 +315,21 @@ namespace EpicLoot.Transformation
 
         public void Awake() => _player = GetComponent<Player>();
 
+        // The form is on while its wanted scale is above 0.
         public void Refresh()
         {
-            Active = _player != null && _player.HasActiveMagicEffect(MagicEffectType.Hexen);
+            Active = WantedScale() > 0f;
             Apply();
         }
 
         private void Apply()
         {
             Flying &= Active;
-            transform.localScale = Vector3.one * WantedScale();
+            transform.localScale = Vector3.one * (Active ? WantedScale() : 1f);
         }
 
-        private float WantedScale() => DebugScale ?? (Active ? 0.5f : 1f);
+        // The form's body size, or 0 where the player has no Hexen effect.
+        private float WantedScale() => DebugScale ?? (_player != null && _player.HasActiveMagicEffect(MagicEffectType.Hexen) ? 0.5f : 0f);
 
         private void Dodge(Vector3 direction) => _player.UseStamina(10);
     }
