@@ -7,6 +7,9 @@ namespace EpicLootProgressionFix.Tests
 {
     public class SkillTooltipsTests
     {
+        /// <summary>The sailing plug-in's skill, numbered from its name as it adds it to the game.</summary>
+        private static readonly Skills.SkillType SailingSkill = (Skills.SkillType)System.Math.Abs("Sailing".GetStableHashCode());
+
         [Fact]
         public void SkillRowsExplainTheLevelsBehindTheSkill()
         {
@@ -36,7 +39,10 @@ namespace EpicLootProgressionFix.Tests
                 Skills skills = player.m_skills = player.gameObject.AddComponent<Skills>();
                 skills.m_player = player;
                 skills.GetSkill(Skills.SkillType.Jump).m_level = 20f;
+                // Training swords to level 4 fortifies it to level 2 alongside.
+                skills.RaiseSkill(Skills.SkillType.Swords, 10f);
                 skills.GetSkill(Skills.SkillType.Swords).m_level = 10f;
+                skills.GetSkill(SailingSkill).m_level = 50f;
                 EquipmentEffectCache.Store(player, "AddJumpSkill", 5f);
 
                 dialog.Setup(player);
@@ -51,11 +57,20 @@ namespace EpicLootProgressionFix.Tests
                 swords.OnHoverStart(swords.gameObject);
                 Assert.Contains("Trained level: <color=orange>10</color>", swords.m_text);
                 Assert.DoesNotContain("Enchantment level bonus", swords.m_text);
+                Assert.Contains("Fortified level: <color=orange>2</color>", swords.m_text);
+                Assert.DoesNotContain("Fortified level", jump.m_text);
+                // The sailing plug-in's own skill, at level 50, gets its settings' rows.
+                UITooltip sailing = dialog.m_listRoot.GetChild(2).GetComponentInChildren<UITooltip>();
+                sailing.OnHoverStart(sailing.gameObject);
+                Assert.Contains("New ship health when built: <color=orange>1.25x</color>", sailing.m_text);
+                Assert.Contains("Exploration radius while attached to a ship: <color=orange>1.5x</color>", sailing.m_text);
             }
             finally
             {
                 UITooltip.HideTooltip();
                 EquipmentEffectCache.Reset(player);
+                ((System.Collections.IDictionary)System.Type.GetType("FortifySkillsReborn.FortifySkillData, FortifySkillsReborn")
+                    .GetField("s_FortifySkills").GetValue(null)).Remove(Skills.SkillType.Swords);
                 foreach (GameObject made in new[] { world, row, screen, narrow, wide, cell, player.gameObject })
                     Object.Destroy(made);
                 (ObjectDB.instance, ZNetScene.instance, InventoryGui.instance) = (objects, scene, gui);
