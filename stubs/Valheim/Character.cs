@@ -369,7 +369,8 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Heal(float hp, bool showText = true)
     {
-        m_health = System.Math.Min(m_health + hp, GetMaxHealth());
+        // Healing only raises health, up to the maximum.
+        m_health = System.Math.Max(m_health, System.Math.Min(m_health + hp, GetMaxHealth()));
     }
 
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f)
