@@ -77,7 +77,7 @@ namespace EpicLootProgressionFix
             {
                 var sector = objects[next++];
                 if (sector == null) continue;
-                foreach (var data in sector)
+                foreach (var data in sector.ToArray())
                     if (Marked(data))
                     {
                         data.SetOwner(ZDOMan.GetSessionID());
