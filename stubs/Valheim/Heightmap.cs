@@ -33,6 +33,7 @@ public class Heightmap : MonoBehaviour
     public bool m_isLava;
     public List<float> m_heights = new List<float>();
     private int m_pokes;
+    private int m_paintPokes;
 
     public bool IsDistantLod { get; set; }
 
@@ -75,6 +76,12 @@ public class Heightmap : MonoBehaviour
 
     public void Poke(int delayed, bool paintOnly)
     {
+        // A paint-only refresh redraws the paint and leaves the heights and collision alone.
+        if (paintOnly)
+        {
+            m_paintPokes++;
+            return;
+        }
         m_pokes++;
         if (delayed == 0) Regenerate();
     }
