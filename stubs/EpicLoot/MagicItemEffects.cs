@@ -62,6 +62,36 @@ namespace EpicLoot.MagicItemEffects
         public static float GetDuelistDeflectionBonus(Player player, ItemDrop.ItemData item) => player.m_leftItem == null ? player.GetTotalActiveMagicEffectValue(MagicEffectType.Duelist, 0.01f) : 0;
     }
 
+    // While a player blocks, the blocker's power takes the magic block bonuses.
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.BlockAttack))]
+    public static class ModifyBlockPower_Humanoid_BlockAttack_Patch
+    {
+        [ThreadStatic] public static Player Blocker;
+        [ThreadStatic] public static bool DidParry;
+
+        public static void Prefix(Humanoid __instance, out Player __state)
+        {
+            __state = Blocker;
+            Blocker = __instance as Player;
+            DidParry = ModifyParryWindow.IsParry(__instance);
+        }
+
+        public static void Finalizer(Player __state) => Blocker = __state;
+    }
+
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetBlockPower), typeof(int), typeof(float))]
+    public static class ModifyBlockPower_ItemData_GetBlockPower_Patch
+    {
+        public static void Postfix(ItemDrop.ItemData __instance, ref float __result)
+        {
+            Player player = ModifyBlockPower_Humanoid_BlockAttack_Patch.Blocker;
+            if (player != null)
+            {
+                __result = ModifyBlock.GetBlockPowerValue(player, __instance, __result, ModifyBlockPower_Humanoid_BlockAttack_Patch.DidParry);
+            }
+        }
+    }
+
     public static class Indestructible
     {
         private static readonly ConditionalWeakTable<ItemDrop.ItemData, ItemDrop.ItemData.SharedData> originalShared = new();
@@ -315,7 +345,7 @@ namespace EpicLoot.MagicItemEffects
                 return false;
             }
             float absorbed = Mathf.Min(damage, player.m_eitr);
-            player.m_eitr -= absorbed;
+            player.UseEitr(absorbed);
             hit.m_damage.Modify((damage - absorbed) / damage);
             return absorbed >= damage;
         }
@@ -719,6 +749,7 @@ namespace EpicLoot.MagicItemEffects
     {
         public static void PauseEitrRegen(Player player)
         {
+            player.m_eitrRegenTimer = player.m_eitrRegenDelay;
         }
 
         public static void Tick(Player player)
@@ -796,7 +827,7 @@ namespace EpicLoot.MagicItemEffects
 
     public static class Spellsword
     {
-        public static bool IsSpellswordWeapon(ItemDrop.ItemData weapon) => weapon.HasMagicEffect("Spellsword");
+        public static bool IsSpellswordWeapon(ItemDrop.ItemData weapon) => weapon != null && weapon.m_shared.m_skillType == Skills.SkillType.Swords;
     }
 
     public static class EitrWeaving
