@@ -8,7 +8,7 @@ public class GraphicsSettingsManager
 
     public GraphicsSettingsState CurrentPlayerSettingsRaw => m_currentPlayerSettings;
 
-    public void LoadGraphicsSettingsFromPlayerPrefs() => m_currentPlayerSettings.m_simulationDistance = 4;
+    public void LoadGraphicsSettingsFromPlayerPrefs() => m_currentPlayerSettings.m_simulationDistance = PlatformPrefs.GetInt("SimulationDistance", 4);
 
     public void SetGraphicsSettingsFromPreset(GraphicsModeConfiguration config, ref GraphicsSettingsState state, GraphicsSettingsPreset preset, bool isApplied)
     {
