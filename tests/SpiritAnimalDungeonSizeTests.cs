@@ -10,7 +10,7 @@ namespace EpicLootProgressionFix.Tests
         public void ASpiritRecordedInADungeonForgetsItsSavedSize()
         {
             _ = StartedPlugin.Plugin;
-            ZDOMan objects = ZDOMan.instance;
+            (long session, ZDOMan objects) = (ZDOMan.GetSessionID(), ZDOMan.instance);
             try
             {
                 new ZDOMan(64);
@@ -28,6 +28,7 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
+                HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
                 ZDOMan.instance = objects;
             }
         }

@@ -345,7 +345,8 @@ namespace EpicLoot.MagicItemEffects
                 return false;
             }
             float absorbed = Mathf.Min(damage, player.m_eitr);
-            player.UseEitr(absorbed);
+            player.m_eitr -= absorbed;
+            player.m_eitrRegenTimer = player.m_eitrRegenDelay;
             hit.m_damage.Modify((damage - absorbed) / damage);
             return absorbed >= damage;
         }

@@ -34,6 +34,7 @@ public class SpawnSystem : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_instances.Add(this);
+        InvokeRepeating("UpdateSpawning", 10f, 4f);
     }
 
     private void OnDestroy() => m_instances.Remove(this);
