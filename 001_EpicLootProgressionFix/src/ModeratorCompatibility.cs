@@ -121,7 +121,7 @@ internal static class NightLevelUpChances
 {
     internal static void Initialize(IntegrationPatches harmony)
     {
-        if (!Chainloader.PluginInfos.TryGetValue("modauthor_c.StarLevelSystem", out BepInEx.PluginInfo info)) return;
+        if (!Chainloader.PluginInfos.TryGetValue("MidnightsFX.StarLevelSystem", out BepInEx.PluginInfo info)) return;
         Type age = typeof(SortedDictionary<int, float>);
         MethodInfo roll = AccessTools.Method(info.Instance.GetType().Assembly.GetType("StarLevelSystem.modules.LevelSystem.LevelSelection"),
             "DetermineLevelRollResult", new[] { typeof(float), typeof(int), age, age, typeof(float), typeof(float), typeof(float) });

@@ -89,6 +89,11 @@ public class Localization
         return rows;
     }
 
+    public void AddWord(string key, string value)
+    {
+        m_translations[key] = value;
+    }
+
     public string Translate(string word)
     {
         return m_translations.TryGetValue(word, out string text) ? text : "[" + word + "]";
