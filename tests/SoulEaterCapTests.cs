@@ -35,7 +35,11 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
-                if (body) Object.Destroy(body);
+                if (body)
+                {
+                    ZDOExtraData.Release(body.GetComponent<ZNetView>().GetZDO().m_uid);
+                    Object.DestroyImmediate(body);
+                }
                 (ZDOMan.instance, Plugin.SoulEaterDamageCap.Value) = (objects, cap);
             }
         }

@@ -29,7 +29,11 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
-                if (boar) Object.Destroy(boar);
+                if (boar)
+                {
+                    ZDOExtraData.Release(boar.GetComponent<ZNetView>().GetZDO().m_uid);
+                    Object.DestroyImmediate(boar);
+                }
                 ZDOMan.instance = objects;
             }
         }
