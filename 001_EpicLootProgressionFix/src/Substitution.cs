@@ -80,7 +80,7 @@ internal static class TraderStacking {
     /// the plugin is loaded but lacks the expected type, GetType with throwOnError set throws.
     /// </summary>
     private static Func<Inventory, bool> BindStackLimits() {
-        if (!PluginIds.TryGet("modder.ItemStacksItemWeights", out PluginInfo stacks)) return null;
+        if (!PluginIds.TryGet("shudnal.ItemStacksItemWeights", out PluginInfo stacks)) return null;
         Type implementation = stacks.Instance.GetType().Assembly.GetType("ItemStacksItemWeights.ItemProcessing", true);
         return AccessTools.MethodDelegate<Func<Inventory, bool>>(AccessTools.Method(implementation, "PatchInventory"));
     }

@@ -405,10 +405,12 @@ namespace EpicLoot.MagicItemEffects
             character is Player player ? speed * (1 + player.GetTotalActiveMagicEffectValue(MagicEffectType.ModifyMagicFireRate, 0.01f)) : speed;
     }
 
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetArmor), typeof(int), typeof(float))]
     public static class ModifyArmor_ItemData_GetArmor_Patch
     {
         public static void Postfix(ItemDrop.ItemData __instance, ref float __result)
         {
+            __result *= 1 + (__instance.GetMagicItem()?.GetTotalEffectValue(MagicEffectType.ModifyArmor, 0.01f) ?? 0f);
         }
     }
 

@@ -69,6 +69,7 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Trinket: m_trinketItem = item; break;
             default: m_rightItem = item; break;
         }
+        item.m_equipped = true;
         return true;
     }
 
@@ -88,6 +89,7 @@ public class Humanoid : Character
         if (item == m_shoulderItem) m_shoulderItem = null;
         if (item == m_utilityItem) m_utilityItem = null;
         if (item == m_trinketItem) m_trinketItem = null;
+        if (item != null) item.m_equipped = false;
     }
 
     public bool HideHandItems(bool onlyRightHand = false, bool animation = true)

@@ -53,6 +53,8 @@ public class ItemDrop : MonoBehaviour, Interactable
             public float m_useDurabilityDrain = 1f;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
+            public float m_armor;
+            public float m_armorPerLevel = 1f;
             public float m_upgradeChance;
             public float m_breakChance;
             public float m_equipDuration = 1f;
@@ -150,6 +152,16 @@ public class ItemDrop : MonoBehaviour, Interactable
         public float GetMaxDurability(int quality)
         {
             return m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
+        }
+
+        public float GetArmor()
+        {
+            return GetArmor(m_quality, m_worldLevel);
+        }
+
+        public float GetArmor(int quality, float worldLevel)
+        {
+            return m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
         }
 
         public Sprite GetIcon()
