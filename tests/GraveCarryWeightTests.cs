@@ -1,3 +1,4 @@
+using HarmonyLib;
 using EpicLoot;
 using UnityEngine;
 using Xunit;
@@ -34,7 +35,7 @@ namespace EpicLootProgressionFix.Tests
         public void ReturningCarryEnchantmentsCountWhenTheGraveFits()
         {
             _ = StartedPlugin.Plugin;
-            (ZDOMan objects, Game previousGame, Player local) = (ZDOMan.instance, Game.instance, Player.m_localPlayer);
+            (ZDOMan objects, long session, Game previousGame, Player local) = (ZDOMan.instance, ZDOMan.GetSessionID(), Game.instance, Player.m_localPlayer);
             GameObject world = new GameObject("GraveWorld");
             try
             {
@@ -65,6 +66,7 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 Object.Destroy(world);
+                Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
                 (ZDOMan.instance, Game.instance, Player.m_localPlayer) = (objects, previousGame, local);
             }
         }

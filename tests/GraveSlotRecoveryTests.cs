@@ -10,7 +10,7 @@ namespace EpicLootProgressionFix.Tests
         public void TakingAllPutsGraveItemsBackInTheirCells()
         {
             _ = StartedPlugin.Plugin;
-            (ZDOMan objects, Game previousGame, Player local) = (ZDOMan.instance, Game.instance, Player.m_localPlayer);
+            (ZDOMan objects, long session, Game previousGame, Player local) = (ZDOMan.instance, ZDOMan.GetSessionID(), Game.instance, Player.m_localPlayer);
             GameObject world = new GameObject("GraveSlotWorld");
             try
             {
@@ -42,6 +42,7 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 Object.Destroy(world);
+                Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
                 (ZDOMan.instance, Game.instance, Player.m_localPlayer) = (objects, previousGame, local);
             }
         }

@@ -1,3 +1,4 @@
+using HarmonyLib;
 using StoreAndCraft;
 using UnityEngine;
 using Xunit;
@@ -10,7 +11,7 @@ namespace EpicLootProgressionFix.Tests
         public void TheNearbyCountFollowsTheChestsOncePerFrame()
         {
             _ = StartedPlugin.Plugin;
-            (ZDOMan objects, Player local) = (ZDOMan.instance, Player.m_localPlayer);
+            (ZDOMan objects, long session, Player local) = (ZDOMan.instance, ZDOMan.GetSessionID(), Player.m_localPlayer);
             Player player = new GameObject("CrafterNearChests").AddComponent<Player>();
             GameObject near = null, far = null, late = null;
             Container Chest(GameObject chest, Vector3 at, int wood)
@@ -45,6 +46,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 foreach (GameObject gone in new[] { near, far, late, player.gameObject })
                     if (gone) Object.Destroy(gone);
+                Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
                 (ZDOMan.instance, Player.m_localPlayer) = (objects, local);
                 Frames.Step();
                 NearbyIndex.ForceRescanAt(Vector3.zero, -1f);
