@@ -313,7 +313,17 @@ namespace EpicLoot.Transformation
             return form != null;
         }
 
-        public void Awake() => _player = GetComponent<Player>();
+        // The form's own attacks: a blast, a bolt and a dodge each way.
+        public void Awake()
+        {
+            _player = GetComponent<Player>();
+            _blast = new ItemDrop.ItemData { m_shared = { m_name = "$item_hexen_blast", m_skillType = Skills.SkillType.ElementalMagic } };
+            _bolt = new ItemDrop.ItemData { m_shared = { m_name = "$item_hexen_bolt", m_skillType = Skills.SkillType.ElementalMagic } };
+            _dodgeLeft = new ItemDrop.ItemData { m_shared = { m_name = "$item_hexen_dodge", m_skillType = Skills.SkillType.Dodge } };
+            _dodgeRight = new ItemDrop.ItemData { m_shared = { m_name = "$item_hexen_dodge", m_skillType = Skills.SkillType.Dodge } };
+            _dodgeUp = new ItemDrop.ItemData { m_shared = { m_name = "$item_hexen_dodge", m_skillType = Skills.SkillType.Dodge } };
+            _dodgeDown = new ItemDrop.ItemData { m_shared = { m_name = "$item_hexen_dodge", m_skillType = Skills.SkillType.Dodge } };
+        }
 
         // The form is on while its wanted scale is above 0.
         public void Refresh()
