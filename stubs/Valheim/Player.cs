@@ -22,6 +22,7 @@ public class Player : Humanoid
         public ActionType m_type;
         public ItemDrop.ItemData m_item;
         public float m_duration;
+        public float m_time;
         public string m_progressText = "";
     }
 
@@ -363,18 +364,48 @@ public class Player : Humanoid
         m_actionQueue.Clear();
     }
 
+    // The head action runs once its duration has passed, then a short pause follows.
     public void UpdateActionQueue(float dt)
     {
+        if (m_actionQueuePause > 0f)
+        {
+            m_actionQueuePause -= dt;
+            return;
+        }
+        if (m_actionQueue.Count == 0)
+        {
+            return;
+        }
+        MinorActionData action = m_actionQueue[0];
+        action.m_time += dt;
+        if (action.m_time < action.m_duration)
+        {
+            return;
+        }
+        m_actionQueue.RemoveAt(0);
+        m_actionQueuePause = 0.3f;
+        switch (action.m_type)
+        {
+            case MinorActionData.ActionType.Equip:
+                EquipItem(action.m_item);
+                break;
+            case MinorActionData.ActionType.Unequip:
+                UnequipItem(action.m_item);
+                break;
+            case MinorActionData.ActionType.Reload:
+                SetWeaponLoaded(action.m_item);
+                break;
+        }
     }
 
     public void QueueEquipAction(ItemDrop.ItemData item)
     {
-        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Equip, m_item = item });
+        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Equip, m_item = item, m_duration = item.m_shared.m_equipDuration });
     }
 
     public void QueueUnequipAction(ItemDrop.ItemData item)
     {
-        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Unequip, m_item = item });
+        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Unequip, m_item = item, m_duration = item.m_shared.m_equipDuration });
     }
 
     public void QueueReloadAction()
