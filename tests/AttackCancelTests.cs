@@ -13,6 +13,7 @@ namespace EpicLootProgressionFix.Tests
         {
             _ = StartedPlugin.Plugin;
             (ZDOMan objects, ZRoutedRpc routes, Player local) = (ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer);
+            long session = ZDOMan.GetSessionID();
             new ZDOMan(64);
             new ZRoutedRpc(false);
             Player player = Player.m_localPlayer = new GameObject("CancelPlayer", typeof(ZNetView)).AddComponent<Player>();
@@ -36,6 +37,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 AttackCancel.AttackAllowedAt = 0f;
                 (ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer) = (objects, routes, local);
+                HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
                 Object.Destroy(player.gameObject);
             }
         }

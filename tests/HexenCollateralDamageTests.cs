@@ -10,6 +10,7 @@ namespace EpicLootProgressionFix.Tests
         {
             _ = StartedPlugin.Plugin;
             (ZDOMan objects, ZRoutedRpc routes, ZNetScene scene) = (ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance);
+            long session = ZDOMan.GetSessionID();
             new ZDOMan(64);
             new ZRoutedRpc(false);
             GameObject world = new GameObject("HexenWorld");
@@ -36,6 +37,7 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 (ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance) = (objects, routes, scene);
+                HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
                 Object.Destroy(world);
                 Object.Destroy(wall);
                 Object.Destroy(player.gameObject);
