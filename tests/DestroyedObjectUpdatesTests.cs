@@ -10,6 +10,7 @@ namespace EpicLootProgressionFix.Tests
         {
             ZPackage batch = new ZPackage(), data = new ZPackage();
             zdo.Serialize(data);
+            batch.Write(0);
             batch.Write(zdo.m_uid);
             batch.Write(ownerRevision);
             batch.Write(zdo.DataRevision + 1u);

@@ -196,6 +196,8 @@ public class ZDOMan
         int available = 10240 - queued;
         ZPackage package = new ZPackage();
         ZPackage data = new ZPackage();
+        // No objects of sectors the peer left are listed here.
+        package.Write(0);
         int sent = 0;
         foreach (ZDO zdo in m_objectsByID.Values)
         {
@@ -220,6 +222,12 @@ public class ZDOMan
 
     public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
     {
+        // First the objects the sender no longer has in view, which are dropped here.
+        for (int invalid = pkg.ReadInt(); invalid > 0; invalid--)
+        {
+            ZDO left = GetZDO(pkg.ReadZDOID());
+            if (left != null) RemoveFromSector(left, left.GetSector());
+        }
         for (ZDOID id = pkg.ReadZDOID(); !id.IsNone(); id = pkg.ReadZDOID())
         {
             ushort ownerRevision = pkg.ReadUShort();
