@@ -14,6 +14,7 @@ namespace EpicLootProgressionFix.Tests
             (Player local, EnvMan previous) = (Player.m_localPlayer, EnvMan.instance);
             ZNetView.m_initZDO = new ZDO();
             ZNetView.m_initZDO.Init(new ZDOID(4L, 1u), Vector3.zero);
+            ZNetView.m_initZDO.SetOwner(ZDOMan.GetSessionID());
             GameObject world = new GameObject("RowingWorld"), boat = new GameObject("Karve", typeof(Rigidbody), typeof(ZNetView));
             Ship ship = boat.AddComponent<Ship>();
             Player rower = null;
