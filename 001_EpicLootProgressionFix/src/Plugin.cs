@@ -566,6 +566,7 @@ namespace EpicLootProgressionFix
         try
         {
             Initialize(typeof(DiscordConnectorRecords), patches => DiscordConnectorRecords.Initialize(patches, Logger));
+            DiscordConnectorCheckpoint.Initialize(harmony, Logger);
         }
         catch (Exception exception)
         {
