@@ -7,6 +7,19 @@ namespace EpicLootProgressionFix.Tests
 {
     public class CreatureLootBalanceTests
     {
+        // A wolf whose death drops a one-handed sword, in a scene that knows both; the scene wakes.
+        internal static void AddWolfAndSword(GameObject prefabs, GameObject world, string prefix)
+        {
+            GameObject wolf = new GameObject(prefix + "Wolf"), sword = new GameObject(prefix + "Sword");
+            wolf.transform.SetParent(prefabs.transform);
+            sword.transform.SetParent(prefabs.transform);
+            wolf.AddComponent<Character>();
+            sword.AddComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            world.AddComponent<ZNetScene>().m_prefabs.Add(wolf);
+            world.AddComponent<ObjectDB>().m_items.Add(sword);
+            world.SetActive(true);
+        }
+
         [Fact]
         public void OrdinaryCreatureLootKeepsItsShareAndRarityCeiling()
         {
@@ -17,14 +30,7 @@ namespace EpicLootProgressionFix.Tests
             world.SetActive(false);
             try
             {
-                GameObject wolf = new GameObject("LootBalanceWolf"), sword = new GameObject("LootBalanceSword");
-                wolf.transform.SetParent(prefabs.transform);
-                sword.transform.SetParent(prefabs.transform);
-                wolf.AddComponent<Character>();
-                sword.AddComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-                world.AddComponent<ZNetScene>().m_prefabs.Add(wolf);
-                world.AddComponent<ObjectDB>().m_items.Add(sword);
-                world.SetActive(true);
+                AddWolfAndSword(prefabs, world, "LootBalance");
                 LootRoller.LootTables["LootBalanceWolf"] = new() { LootTable.Simple("LootBalanceWolf", new[] { new[] { 1f, 1f } },
                     new[] { new LootDrop { Item = "LootBalanceSword", Rarity = new[] { 1f, 5f, 0f, 0f, 0f, 0f } } }) };
                 List<ItemDrop> Die()

@@ -17,14 +17,7 @@ namespace EpicLootProgressionFix.Tests
             world.SetActive(false);
             try
             {
-                GameObject wolf = new GameObject("StarRewardWolf"), sword = new GameObject("StarRewardSword");
-                wolf.transform.SetParent(prefabs.transform);
-                sword.transform.SetParent(prefabs.transform);
-                wolf.AddComponent<Character>();
-                sword.AddComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-                world.AddComponent<ZNetScene>().m_prefabs.Add(wolf);
-                world.AddComponent<ObjectDB>().m_items.Add(sword);
-                world.SetActive(true);
+                CreatureLootBalanceTests.AddWolfAndSword(prefabs, world, "StarReward");
                 LootRoller.LootTables["StarRewardWolf"] = new() { LootTable.Simple("StarRewardWolf", new[] { new[] { 1f, 1f } },
                     new[] { new LootDrop { Item = "StarRewardSword", Rarity = new[] { 1f, 0f, 0f, 0f, 0f, 0f } } }) };
                 int Die(int level)

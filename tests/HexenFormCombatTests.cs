@@ -9,19 +9,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class HexenFormCombatTests
     {
-        private static void Press(Player player)
-        {
-            Input.Pressed.Add(Plugin.HexenFormKey.Value);
-            try
-            {
-                player.Update();
-            }
-            finally
-            {
-                Input.Pressed.Remove(Plugin.HexenFormKey.Value);
-            }
-        }
-
         [Fact]
         public void TheFormsBlastGrowsWithTheStaffAndTheStaffBlocksForIt()
         {
@@ -39,7 +26,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 EquipmentEffectCache.Store(player, MagicEffectType.Hexen, 1f);
                 Assert.Equal((10f, blast), (blast.GetDamage().m_fire, player.GetCurrentBlocker()));
-                Press(player);
+                HexenFormToggleTests.Press(player);
                 Assert.Equal((45f, staff), (blast.GetDamage().m_fire, player.GetCurrentBlocker()));
                 staff.m_quality = 1;
                 Assert.Equal(30f, blast.GetDamage().m_fire);

@@ -8,19 +8,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class HexenFormControlsTests
     {
-        private static void Press(Player player)
-        {
-            Input.Pressed.Add(Plugin.HexenFormKey.Value);
-            try
-            {
-                player.Update();
-            }
-            finally
-            {
-                Input.Pressed.Remove(Plugin.HexenFormKey.Value);
-            }
-        }
-
         [Fact]
         public void TheFormKeepsItsStaffInHandAndClearsItsActionOnceOff()
         {
@@ -34,13 +21,13 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 EquipmentEffectCache.Store(player, MagicEffectType.Hexen, 1f);
-                Press(player);
+                HexenFormToggleTests.Press(player);
                 player.m_rightItem = staff;
                 Assert.False(player.HideHandItems(true));
                 Assert.Same(staff, player.m_rightItem);
                 player.m_actionAnimation = "emote_cast";
                 player.m_animator.SetBool("emote_cast", true);
-                Press(player);
+                HexenFormToggleTests.Press(player);
                 Assert.Equal((false, null, false), (form.Active, player.m_actionAnimation, player.m_animator.GetBool("emote_cast")));
                 // Out of the form, hands hide as usual.
                 Assert.True(player.HideHandItems(true));

@@ -8,7 +8,7 @@ namespace EpicLootProgressionFix.Tests
 {
     public class HexenFormToggleTests
     {
-        private static void Press(Player player)
+        internal static void Press(Player player)
         {
             Input.Pressed.Add(Plugin.HexenFormKey.Value);
             try
