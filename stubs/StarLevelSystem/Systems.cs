@@ -16,10 +16,13 @@ namespace StarLevelSystem
     {
         public enum Op { SetLevel, AddModifier }
 
+        /// <summary>Applies a relayed change written as id, operation, payload.</summary>
         public static void Replay(Character character, ZPackage change)
         {
+            change.ReadInt();
             Op op = (Op)change.ReadInt();
-            if (op == Op.SetLevel) character.SetLevel(change.ReadInt());
+            ZPackage payload = change.ReadPackage();
+            if (op == Op.SetLevel) character.SetLevel(payload.ReadInt());
         }
 
         public static void Send(ZNetView view, int id, Op op, ZPackage payload)
@@ -38,7 +41,7 @@ namespace StarLevelSystem
             public static void Postfix(Character __instance)
             {
                 ZNetView view = __instance.GetComponent<ZNetView>();
-                if (view && view.IsValid()) view.Register<ZPackage>("SLS_ApiRelay", (sender, package) => { package.ReadInt(); Replay(__instance, package); });
+                if (view && view.IsValid()) view.Register<ZPackage>("SLS_ApiRelay", (sender, package) => Replay(__instance, package));
             }
         }
     }
