@@ -150,6 +150,55 @@ namespace EpicLoot.MagicItemEffects
                 value = Position;
                 return Spirit != ZDOID.None;
             }
+
+            public int PrefabHash;
+            public string PrefabName;
+            public int Level;
+            public string NameToken;
+            public string TamedName;
+            private readonly List<KeyValuePair<int, float>> _floats = new();
+            private readonly List<KeyValuePair<int, Vector3>> _vec3s = new();
+            private readonly List<KeyValuePair<int, Quaternion>> _quats = new();
+            private readonly List<KeyValuePair<int, int>> _ints = new();
+            private readonly List<KeyValuePair<int, long>> _longs = new();
+            private readonly List<KeyValuePair<int, string>> _strings = new();
+            private readonly List<KeyValuePair<int, byte[]>> _bytes = new();
+
+            // Values that belong to the bound creature alone and are never carried to its spirit.
+            private static HashSet<int> Blocked { get; } = new() { ZDOVars.s_tamedName, ZDOVars.s_health };
+
+            public int Count => _floats.Count + _vec3s.Count + _quats.Count + _ints.Count + _longs.Count + _strings.Count + _bytes.Count;
+
+            // Built against the game's older list-based value read.
+            public static SpiritRecord Capture(Character character)
+            {
+                ZDO zdo = character.GetComponent<ZNetView>().GetZDO();
+                SpiritRecord record = new SpiritRecord { PrefabHash = zdo.GetPrefab(), PrefabName = Utils.GetPrefabName(character.gameObject), Level = character.GetLevel(), NameToken = character.m_name, TamedName = zdo.GetString(ZDOVars.s_tamedName, "") };
+                List<KeyValuePair<int, float>> floats = null;
+                List<KeyValuePair<int, Vector3>> vec3s = null;
+                List<KeyValuePair<int, Quaternion>> quats = null;
+                List<KeyValuePair<int, int>> ints = null;
+                List<KeyValuePair<int, long>> longs = null;
+                List<KeyValuePair<int, string>> strings = null;
+                List<KeyValuePair<int, byte[]>> bytes = null;
+                ZDOConnection connection = null;
+                ZDOExtraData.GetData(zdo.m_uid, ref floats, ref vec3s, ref quats, ref ints, ref longs, ref strings, ref bytes, ref connection);
+                Copy(floats, record._floats, Blocked);
+                Copy(vec3s, record._vec3s, Blocked);
+                Copy(quats, record._quats, Blocked);
+                Copy(ints, record._ints, Blocked);
+                Copy(longs, record._longs, Blocked);
+                Copy(strings, record._strings, Blocked);
+                Copy(bytes, record._bytes, Blocked);
+                return record;
+            }
+
+            private static void Copy<T>(List<KeyValuePair<int, T>> source, List<KeyValuePair<int, T>> target, HashSet<int> skipped)
+            {
+                foreach (KeyValuePair<int, T> pair in source)
+                    if (!skipped.Contains(pair.Key))
+                        target.Add(pair);
+            }
         }
 
         private enum SpiritState
@@ -162,6 +211,7 @@ namespace EpicLoot.MagicItemEffects
         private const string RecordKey = "EpicLoot_SpiritAnimal";
         private static SpiritState _state;
         private static Character _spirit;
+        private static SpiritRecord _record;
         private static float _expireAt;
         private static float _returnAt;
 
@@ -173,7 +223,7 @@ namespace EpicLoot.MagicItemEffects
 
         private static bool CanUseBindKey(Player player) => player != null && !player.IsDead();
 
-        private static Character GetHoveredCreature(Player player) => null;
+        private static Character GetHoveredCreature(Player player) => player.GetHoverCreature();
 
         private static StatusEffect GetReturnIndicator() => null;
 
@@ -195,7 +245,21 @@ namespace EpicLoot.MagicItemEffects
         {
             if (creature != null)
             {
+                _record = SpiritRecord.Capture(creature);
                 player.m_customData[RecordKey] = creature.name;
+            }
+        }
+
+        // The bind key binds the creature the local player looks at.
+        [HarmonyPatch(typeof(Player), nameof(Player.Update))]
+        private static class Player_Update_Patch
+        {
+            private static void Postfix(Player __instance)
+            {
+                if (__instance == Player.m_localPlayer && ELConfig.SpiritAnimalKey != null && ZInput.GetKeyDown(ELConfig.SpiritAnimalKey.Value))
+                {
+                    HandleBindKey(__instance);
+                }
             }
         }
 

@@ -101,6 +101,14 @@ public static class ZDOExtraData
         connection = GetConnection(id);
     }
 
+    // The list-based read of older game versions, which add-ons built against them still call.
+    // This version of the game no longer has it, so such a call fails as a missing method does.
+    [Obsolete("Removed from the game: use the FastIterableKeyValues overload.")]
+    public static void GetData(ZDOID id, ref List<KeyValuePair<int, float>> floats, ref List<KeyValuePair<int, Vector3>> vecs,
+        ref List<KeyValuePair<int, Quaternion>> quats, ref List<KeyValuePair<int, int>> ints, ref List<KeyValuePair<int, long>> longs,
+        ref List<KeyValuePair<int, string>> strings, ref List<KeyValuePair<int, byte[]>> byteArrays, ref ZDOConnection connection) =>
+        throw new MissingMethodException(nameof(ZDOExtraData), nameof(GetData));
+
     public static void Release(ZDOID id)
     {
         s_floats.Remove(id);
