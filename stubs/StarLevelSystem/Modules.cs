@@ -360,5 +360,24 @@ namespace StarLevelSystem.modules.Loot
             if (runner && total > AsyncAbove) runner.StartCoroutine(DropItemsAsync(drops, centerPos, dropArea));
             else DropItemsImmediate(drops, centerPos, dropArea);
         }
+
+        /// <summary>A rock part broken by a hit drops its items through the dispatcher, at the part.</summary>
+        [HarmonyPatch(typeof(MineRock5), nameof(MineRock5.DamageArea))]
+        public static class MineRockDrops
+        {
+            public static void Prefix(MineRock5 __instance, int hitAreaIndex, out bool __state)
+                => __state = hitAreaIndex >= 0 && hitAreaIndex < __instance.m_hitAreas.Count && __instance.m_hitAreas[hitAreaIndex].m_health > 0f;
+
+            public static void Postfix(MineRock5 __instance, int hitAreaIndex, bool __state)
+            {
+                MineRock5.HitArea area = __state ? __instance.m_hitAreas[hitAreaIndex] : null;
+                if (area == null || area.m_health > 0f) return;
+                Dictionary<GameObject, int> counts = new();
+                foreach (GameObject item in __instance.m_dropItems.GetDropList())
+                    counts[item] = counts.TryGetValue(item, out int count) ? count + 1 : 1;
+                Vector3 position = area.m_collider ? area.m_collider.transform.position : __instance.transform.position;
+                DropItemsPreferAsync(position, new List<KeyValuePair<GameObject, int>>(counts), 0.5f, __instance);
+            }
+        }
     }
 }

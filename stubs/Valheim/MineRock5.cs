@@ -12,6 +12,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
     }
 
     public List<HitArea> m_hitAreas = new List<HitArea>();
+    public DropTable m_dropItems = new DropTable();
     public int m_minToolTier;
     public DestructibleType m_destructibleType = DestructibleType.None;
 
