@@ -57,7 +57,7 @@ internal static class TerrainBrushSnow
   internal static void Initialize(IntegrationPatches harmony)
   {
     // Without the plugin nothing is patched and these fields stay null.
-    if (!PluginIds.TryGet("com.dorvitia.treadwell", out PluginInfo plugin))
+    if (!PluginIds.TryGet("com.jstack424.treadwell", out PluginInfo plugin))
     {
       return;
     }
