@@ -855,10 +855,15 @@ namespace EpicLoot.MagicItemEffects
         public static void Prefix(Character ___m_character, ref Animator ___m_animator) { }
     }
 
+    [HarmonyPatch(typeof(Character), nameof(Character.SetMaxHealth))]
     public static class ModifySummonHealth
     {
+        // A tamed summon of the local caster gets the caster's summon health bonus.
         public static void Prefix(Character __instance, ref float health)
         {
+            if (__instance.IsTamed() && __instance.GetComponent<Tameable>() && Player.m_localPlayer
+                && Player.m_localPlayer.HasActiveMagicEffect(MagicEffectType.ModifySummonHealth, out float bonus, 0.01f))
+                health *= 1 + bonus;
         }
     }
 
@@ -1174,7 +1179,7 @@ namespace EpicLoot.MagicItemEffects.Shards
 
         private static void AddToLeastResisted(ref HitData.DamageTypes damage, HitData.DamageModifiers resistances, float amount) => damage.m_blunt += amount;
 
-        private static float Effectiveness(HitData.DamageModifier modifier) => 1;
+        private static float Effectiveness(HitData.DamageModifier modifier) => modifier == HitData.DamageModifier.Immune || modifier == HitData.DamageModifier.Ignore ? 0 : 1;
     }
 
     public static class StrikeCausesLightning
