@@ -509,6 +509,18 @@ namespace EpicLoot_UnityLib
         private bool EtchSelectedRune(ItemDrop.ItemData item) => item != null;
 
         private bool EtchSelectedSetRune(ItemDrop.ItemData item) => item != null;
+
+        // Extracts the enchantment of the selected item into a rune.
+        public override void DoMainAction()
+        {
+            var selected = AvailableItems?.GetSingleSelectedItem<InventoryItemListElement>()?.Item1.GetItem();
+            if (!ExtractSelectedEnchantment(selected))
+            {
+                AbortMainAction("Select an item.", true, selected);
+                return;
+            }
+            Cancel();
+        }
     }
 
     public class ConvertUI : EnchantingTableUIPanelBase
