@@ -92,7 +92,8 @@ namespace EpicLootProgressionFix.Tests
             Assert.Equal(new[] { "issued", "applied" }, lines.Select(line => (string)line["Event"]));
             Assert.Equal((string)lines[0]["Id"], (string)lines[1]["Id"]);
             string receipt = $"valheim.epiclootprogressionfix.refined.{worldId}.RefineSword.2";
-            Assert.Equal(lines[0]["Id"] + "|1", player.m_nview.GetZDO().GetString(receipt));
+            // With ServerCharacters the server confirms the receipt from the character as saved.
+            Assert.Equal(lines[0]["Id"] + "|1", EnchantmentMigration.SavedCharacterValue(Game.instance.m_playerProfile, receipt));
             Assert.DoesNotContain(receipt, player.m_customData.Keys);
             Assert.NotNull(Game.instance.m_playerProfile.m_playerData);
             Assert.False(player.m_inventory.ContainsItem(old));

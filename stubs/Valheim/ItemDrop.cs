@@ -293,46 +293,64 @@ public class ItemDrop : MonoBehaviour, Interactable
             return text.ToString();
         }
 
+        // The stack, the grid position and whether it is equipped; then a byte of flags for the
+        // fields that follow (2 picked up, 4 quality, 8 variant, 16 durability, 32 crafter,
+        // 64 prefab, 128 custom data); then the world level.
         public void Save(ZPackage pkg)
         {
-            pkg.Write(m_dropPrefab ? m_dropPrefab.name : "");
             pkg.Write(m_stack);
+            pkg.Write((byte)m_gridPos.x);
+            pkg.Write((byte)m_gridPos.y);
+            pkg.Write((byte)(m_equipped ? 1 : 0));
+            int flags = (m_pickedUp ? 2 : 0) | 4 | 8 | 16 | (m_crafterID != 0L || !string.IsNullOrEmpty(m_crafterName) ? 32 : 0)
+                | (m_dropPrefab ? 64 : 0) | (m_customData.Count > 0 ? 128 : 0);
+            pkg.Write((byte)flags);
+            pkg.Write((ushort)m_quality);
+            pkg.Write((ushort)m_variant);
             pkg.Write(m_durability);
-            pkg.Write(m_gridPos);
-            pkg.Write(m_equipped);
-            pkg.Write(m_quality);
-            pkg.Write(m_variant);
-            pkg.Write(m_crafterID);
-            pkg.Write(m_crafterName);
-            pkg.Write(m_customData.Count);
-            foreach (KeyValuePair<string, string> entry in m_customData)
+            if ((flags & 32) != 0)
             {
-                pkg.Write(entry.Key);
-                pkg.Write(entry.Value);
+                pkg.Write(m_crafterID);
+                pkg.Write(m_crafterName);
             }
-            pkg.Write(m_worldLevel);
-            pkg.Write(m_pickedUp);
+            if ((flags & 64) != 0)
+            {
+                pkg.Write(m_dropPrefab.name.GetStableHashCode());
+            }
+            if ((flags & 128) != 0)
+            {
+                pkg.Write(m_customData.Count);
+                foreach (KeyValuePair<string, string> entry in m_customData)
+                {
+                    pkg.Write(entry.Key);
+                    pkg.Write(entry.Value);
+                }
+            }
+            pkg.Write((byte)m_worldLevel);
         }
 
         public static int Load(ZPackage pkg, ItemData item, Version.Item version)
         {
-            int prefabHash = pkg.ReadString().GetStableHashCode();
             item.m_stack = pkg.ReadInt();
-            item.m_durability = pkg.ReadSingle();
-            item.m_gridPos = pkg.ReadVector2i();
-            item.m_equipped = pkg.ReadBool();
-            item.m_quality = pkg.ReadInt();
-            item.m_variant = pkg.ReadInt();
-            item.m_crafterID = pkg.ReadLong();
-            item.m_crafterName = pkg.ReadString();
+            item.m_gridPos = new Vector2i(pkg.ReadByte(), pkg.ReadByte());
+            item.m_equipped = pkg.ReadByte() != 0;
+            int flags = pkg.ReadByte();
+            item.m_pickedUp = (flags & 2) != 0;
+            item.m_quality = (flags & 4) != 0 ? pkg.ReadUShort() : 1;
+            item.m_variant = (flags & 8) != 0 ? pkg.ReadUShort() : 0;
+            if ((flags & 16) != 0)
+            {
+                item.m_durability = pkg.ReadSingle();
+            }
+            item.m_crafterID = (flags & 32) != 0 ? pkg.ReadLong() : 0L;
+            item.m_crafterName = (flags & 32) != 0 ? pkg.ReadString() : "";
+            int prefabHash = (flags & 64) != 0 ? pkg.ReadInt() : 0;
             item.m_customData = new Dictionary<string, string>();
-            int entries = pkg.ReadInt();
-            for (int i = 0; i < entries; i++)
+            for (int entries = (flags & 128) != 0 ? pkg.ReadNumItems() : 0; entries > 0; entries--)
             {
                 item.m_customData[pkg.ReadString()] = pkg.ReadString();
             }
-            item.m_worldLevel = pkg.ReadInt();
-            item.m_pickedUp = pkg.ReadBool();
+            item.m_worldLevel = (int)version >= 109 || (int)version == 107 ? pkg.ReadByte() : 0;
             return prefabHash;
         }
     }

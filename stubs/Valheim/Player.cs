@@ -228,23 +228,140 @@ public class Player : Humanoid
         }
     }
 
+    // Character data, version 33: health and stamina, the guardian power, the inventory, what the
+    // player knows, the looks, the foods, the skills, the custom data and the last timers.
     public void Save(ZPackage pkg)
     {
+        pkg.Write(33);
+        pkg.Write(GetMaxHealth());
+        pkg.Write(GetHealth());
+        pkg.Write(m_maxStamina);
+        pkg.Write(m_maxEitr);
+        pkg.Write(m_guardianSE ? m_guardianSE.name : "");
+        pkg.Write(m_guardianPowerCooldown);
+        (m_inventory ?? new Inventory("Inventory", null, 8, 4)).Save(pkg);
+        WriteStrings(pkg, m_knownRecipes);
+        pkg.Write(m_knownStations.Count);
+        foreach (KeyValuePair<string, int> station in m_knownStations)
+        {
+            pkg.Write(station.Key);
+            pkg.Write(station.Value);
+        }
+        WriteStrings(pkg, m_knownMaterial);
+        WriteStrings(pkg, m_shownTutorials);
+        for (int list = 0; list < 3; list++)
+        {
+            pkg.Write(0);
+        }
+        pkg.Write(0);
+        pkg.Write("");
+        pkg.Write("");
+        pkg.Write(Vector3.one);
+        pkg.Write(Vector3.one);
+        pkg.Write(0);
+        pkg.Write(m_foods.Count);
+        foreach (Food food in m_foods)
+        {
+            pkg.Write(food.m_item.m_dropPrefab ? food.m_item.m_dropPrefab.name : food.m_item.m_shared.m_name);
+            pkg.Write(food.m_time);
+        }
+        pkg.Write(2);
+        List<Skills.Skill> skills = m_skills ? m_skills.GetSkillList() : new List<Skills.Skill>();
+        pkg.Write(skills.Count);
+        foreach (Skills.Skill skill in skills)
+        {
+            pkg.Write((int)skill.m_info.m_skill);
+            pkg.Write(skill.m_level);
+            pkg.Write(skill.m_accumulator);
+        }
         pkg.Write(m_customData.Count);
         foreach (KeyValuePair<string, string> entry in m_customData)
         {
             pkg.Write(entry.Key);
             pkg.Write(entry.Value);
         }
+        pkg.Write(GetStamina());
+        pkg.Write(m_eitr);
+        pkg.Write(m_teleportCooldown);
+        pkg.Write(new byte[0]);
     }
 
+    private static void WriteStrings(ZPackage pkg, ICollection<string> strings)
+    {
+        pkg.Write(strings.Count);
+        foreach (string text in strings)
+        {
+            pkg.Write(text);
+        }
+    }
+
+    private static void ReadStrings(ZPackage pkg, ICollection<string> strings)
+    {
+        strings.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            strings.Add(pkg.ReadString());
+        }
+    }
+
+    // Reads what Save writes; data of another version is left unread.
     public void Load(ZPackage pkg)
     {
         m_isLoading = true;
         m_customData.Clear();
-        for (int count = pkg.ReadInt(); count > 0; count--)
+        int version = pkg.ReadInt();
+        if (version == 33 || version == 34)
         {
-            m_customData[pkg.ReadString()] = pkg.ReadString();
+            for (int value = 0; value < 4; value++)
+            {
+                pkg.ReadSingle();
+            }
+            pkg.ReadString();
+            m_guardianPowerCooldown = pkg.ReadSingle();
+            (m_inventory ?? new Inventory("Inventory", null, 8, 4)).Load(pkg);
+            ReadStrings(pkg, m_knownRecipes);
+            m_knownStations.Clear();
+            for (int count = pkg.ReadInt(); count > 0; count--)
+            {
+                m_knownStations[pkg.ReadString()] = pkg.ReadInt();
+            }
+            ReadStrings(pkg, m_knownMaterial);
+            ReadStrings(pkg, m_shownTutorials);
+            for (int list = 0; list < 3; list++)
+            {
+                ReadStrings(pkg, new List<string>());
+            }
+            for (int count = pkg.ReadInt(); count > 0; count--)
+            {
+                pkg.ReadString();
+                pkg.ReadString();
+            }
+            pkg.ReadString();
+            pkg.ReadString();
+            pkg.ReadVector3();
+            pkg.ReadVector3();
+            pkg.ReadInt();
+            for (int count = pkg.ReadInt(); count > 0; count--)
+            {
+                pkg.ReadString();
+                pkg.ReadSingle();
+            }
+            int skillVersion = pkg.ReadInt();
+            for (int count = pkg.ReadInt(); count > 0; count--)
+            {
+                Skills.SkillType type = (Skills.SkillType)pkg.ReadInt();
+                float level = pkg.ReadSingle();
+                float accumulator = skillVersion >= 2 ? pkg.ReadSingle() : 0f;
+                if (m_skills)
+                {
+                    Skills.Skill skill = m_skills.GetSkill(type);
+                    (skill.m_level, skill.m_accumulator) = (level, accumulator);
+                }
+            }
+            for (int count = pkg.ReadInt(); count > 0; count--)
+            {
+                m_customData[pkg.ReadString()] = pkg.ReadString();
+            }
         }
         m_isLoading = false;
     }

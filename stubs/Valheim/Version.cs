@@ -4,6 +4,6 @@ public static class Version
     public enum Item
     {
         Initial = 1,
-        Current
+        Current = 109
     }
 }
