@@ -17,6 +17,8 @@ public class Sadle : MonoBehaviour
     public Character m_character;
     public long m_user;
     public Sprite m_mountIcon;
+    public float m_maxStamina = 100f;
+    private float m_stamina = 100f;
 
     public void FixedUpdate()
     {
@@ -33,9 +35,21 @@ public class Sadle : MonoBehaviour
         m_speed = (Speed)rideSpeed;
     }
 
-    public bool UseStamina(float v)
+    public void UseStamina(float v)
     {
-        return true;
+        m_stamina = Mathf.Max(0f, m_stamina - v);
+    }
+
+    public float GetStamina()
+    {
+        return m_stamina;
+    }
+
+    // The rider's keys become the mount's speed and heading.
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
+    {
+        m_controlDir = lookDir;
+        m_speed = block || moveDir.z <= 0f ? Speed.Stop : run ? Speed.Run : Speed.Walk;
     }
 
     public Character GetCharacter()
