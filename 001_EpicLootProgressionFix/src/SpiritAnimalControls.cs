@@ -20,7 +20,7 @@ internal static class SpiritAnimalControls
     private static void Postfix(ref bool __result)
     {
         // Nothing changes when the key was already unusable or the riding mod isn't loaded.
-        if (!__result || !PluginIds.TryGet("uk.galtezo.valheim.tameridingoverhaul", out BepInEx.PluginInfo plugin)) return;
+        if (!__result || !PluginIds.TryGet(PluginIds.TameRiding, out BepInEx.PluginInfo plugin)) return;
         // The entries are looked up by section and key and cast directly, so they must exist with
         // bool and shortcut types.
         ConfigEntry<bool> enabled = (ConfigEntry<bool>)plugin.Instance.Config[new("Sit", "Enabled")];
