@@ -45,6 +45,7 @@ public class EnemyHud : MonoBehaviour
             {
                 HudData hud = new HudData { m_character = character, m_gui = Instantiate(m_baseHud, m_hudRoot.transform) };
                 hud.m_name = hud.m_gui.GetComponentInChildren<TextMeshProUGUI>();
+                if (hud.m_name) hud.m_name.text = character.GetHoverName();
                 m_huds.Add(character, hud);
             }
         }

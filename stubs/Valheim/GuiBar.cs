@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class GuiBar : MonoBehaviour
 {
-    private RectTransform m_bar;
+    public RectTransform m_bar;
     private float m_width = 100f;
 
     public void SetValue(float value)
