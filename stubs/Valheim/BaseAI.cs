@@ -34,6 +34,7 @@ public class BaseAI : MonoBehaviour
     public virtual void Awake()
     {
         m_character = GetComponent<Character>();
+        m_nview = GetComponent<ZNetView>();
         m_tamable = GetComponent<Tameable>();
         BaseAIInstances.Add(this);
     }
