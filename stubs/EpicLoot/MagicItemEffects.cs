@@ -1084,8 +1084,13 @@ namespace EpicLoot.MagicItemEffects.Shards
 
     public static class ChanceToCritOnHit
     {
+        // A player's crit chance rolls once a hit; a crit deals half again as much.
         public static void ModifyOutgoingHit(Character target, HitData hit, Character attacker)
         {
+            if (attacker is Player player && UnityEngine.Random.value < player.GetTotalActiveMagicEffectValue(MagicEffectType.ChanceToCritOnHit, 0.01f))
+            {
+                hit.m_damage.Modify(1.5f);
+            }
         }
     }
 
@@ -1093,6 +1098,10 @@ namespace EpicLoot.MagicItemEffects.Shards
     {
         public static void ModifyOutgoingHit(Character target, HitData hit, Character attacker)
         {
+            if (attacker is Player player && UnityEngine.Random.value < player.GetTotalActiveMagicEffectValue(MagicEffectType.ChanceDoubleDamage, 0.01f))
+            {
+                hit.m_damage.Modify(2f);
+            }
         }
     }
 
