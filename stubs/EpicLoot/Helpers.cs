@@ -145,6 +145,7 @@ namespace EpicLoot.Magic.MagicItemEffects
 
     public static class AutoMeads
     {
+        [HarmonyLib.HarmonyPatch(typeof(Character), "ApplyDamage")]
         private static class Character_ApplyDamage_Patch
         {
             private static void Prefix(Character __instance, HitData hit)
@@ -158,8 +159,22 @@ namespace EpicLoot.Magic.MagicItemEffects
 
         public static bool HasHealthRegen(ItemDrop.ItemData item) => item.m_shared.m_foodRegen > 0;
 
+        // Drinks ahead of the hit when the health left after it would count as low.
         private static void OnIncomingHit(Player player, HitData hit)
         {
+            if (player != Player.m_localPlayer || !player.HasActiveMagicEffect(MagicEffectType.AutoMead) || player.GetMaxHealth() <= 0f ||
+                (player.GetHealth() - hit.GetTotalDamage()) / player.GetMaxHealth() > ModifyWithLowHealth.GetLowHealthPercentage(player))
+            {
+                return;
+            }
+            Inventory inventory = player.GetInventory();
+            foreach (ItemDrop.ItemData item in inventory.GetAllItemsOfType(ItemDrop.ItemData.ItemType.Consumable, false))
+            {
+                if (HasHealthRegen(item) && !player.GetSEMan().HaveStatusEffect(item.m_shared.m_consumeStatusEffect.NameHash()) && player.ConsumeItem(inventory, item, false))
+                {
+                    return;
+                }
+            }
         }
     }
 
