@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using EpicLoot.MagicItemEffects;
+using EpicLoot.MagicItemEffects.Shards;
 using UnityEngine;
 
 namespace EpicLoot.src.Magic.MagicItemEffects.Helpers
@@ -14,10 +15,22 @@ namespace EpicLoot.src.Magic.MagicItemEffects.Helpers
 
         public static void LastPreDamagePatch(Character character, HitData hit)
         {
+            Wager.ModifyOutgoingHit(character, hit, hit.GetAttacker());
         }
 
         public static void PostDamagePatch(Character character, HitData hit)
         {
+            Wager.OnDamageDealt(character, hit);
+        }
+
+        // Runs the outgoing effects around each hit a character takes.
+        [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+        private static class CharacterDamage
+        {
+            [HarmonyPriority(Priority.Low)]
+            private static void Prefix(Character __instance, HitData hit) => LastPreDamagePatch(__instance, hit);
+
+            private static void Postfix(Character __instance, HitData hit) => PostDamagePatch(__instance, hit);
         }
     }
 

@@ -1013,7 +1013,14 @@ namespace EpicLoot.MagicItemEffects.Shards
         private static HitData stakedHit;
         private static int stakedCoins;
 
-        public static void ModifyOutgoingHit(Character target, HitData hit, Character attacker) => stakedHit = hit;
+        // A player with the effect stakes its value in coins from the purse on the hit.
+        public static void ModifyOutgoingHit(Character target, HitData hit, Character attacker)
+        {
+            if (!(attacker is Player player) || !player.HasActiveMagicEffect(MagicEffectType.Wager, out float stake)) return;
+            if (!global::EpicLoot.General.CoinPurse.Spend(player, (int)stake)) return;
+            stakedHit = hit;
+            stakedCoins = (int)stake;
+        }
 
         public static void OnDamageDealt(Character target, HitData hit)
         {
