@@ -295,6 +295,15 @@ namespace StarLevelSystem.modules.CreatureSetup
             public static void Postfix(Character __instance)
             {
                 if (__instance.IsPlayer()) return;
+                // The owner rolls the level of a creature that has none saved yet.
+                ZNetView view = __instance.GetComponent<ZNetView>();
+                ZDO zdo = view && view.IsValid() ? view.GetZDO() : null;
+                if (zdo != null && zdo.IsOwner() && zdo.GetInt(ZDOVars.s_level, 0) <= 0)
+                {
+                    modules.LevelSystem.LevelSelection.SelectCreatureBiomeSettings(__instance.gameObject, out _, out CreatureSpecificSetting creature, out BiomeSpecificSetting biome, out Heightmap.Biome area);
+                    int level = modules.LevelSystem.LevelSelection.DetermineLevel(__instance, zdo, creature, biome, area, 0, true);
+                    if (level != __instance.GetLevel()) __instance.SetLevel(level);
+                }
                 RunCharacterSetup(__instance, CompositeLazyCache.GetAndSetLocalCache(__instance));
             }
         }
