@@ -37,14 +37,28 @@ namespace EpicLoot.MagicItemEffects
         public static HitData.DamageTypes GetDamageWithMagicEffects(HitData.DamageTypes damage, ItemDrop.ItemData item) => damage;
     }
 
+    [HarmonyPatch]
     public static class MultiShot
     {
         public static bool IsTripleShotActive;
         public static int ShotProjectiles = 1;
 
-        public static bool Attack_OnAttackTrigger_Prefix(Attack __instance) => true;
+        // A player with the triple shot rolls it when the attack triggers...
+        [HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger)), HarmonyPrefix]
+        public static bool Attack_OnAttackTrigger_Prefix(Attack __instance)
+        {
+            IsTripleShotActive = __instance.m_character is Player player && player.HasActiveMagicEffect(MagicEffectType.TripleBowShot);
+            if (IsTripleShotActive) ShotProjectiles = 3;
+            return true;
+        }
 
-        public static bool Attack_FireProjectileBurst_Prefix(Attack __instance) => true;
+        // ...and its burst fires that many projectiles.
+        [HarmonyPatch(typeof(Attack), nameof(Attack.FireProjectileBurst)), HarmonyPrefix]
+        public static bool Attack_FireProjectileBurst_Prefix(Attack __instance)
+        {
+            if (IsTripleShotActive) __instance.m_projectiles = ShotProjectiles;
+            return true;
+        }
 
         public static void ModifyShot(Dictionary<string, float> configuration, float damage)
         {
@@ -381,6 +395,16 @@ namespace EpicLoot.MagicItemEffects
     public static class ModifyMovementSpeed
     {
         public static float GetModifyMovementSpeedAmount(Player player) => player.GetTotalActiveMagicEffectValue(MagicEffectType.ModifyMovementSpeed, 0.01f);
+    }
+
+    // A player's movement speed bonus counts in the equipment movement modifier.
+    [HarmonyPatch(typeof(Character), nameof(Character.GetEquipmentMovementModifier))]
+    public static class ModifyMovementSpeed_Character_GetEquipmentMovementModifier_Patch
+    {
+        public static void Postfix(Character __instance, ref float __result)
+        {
+            if (__instance is Player player) __result += ModifyMovementSpeed.GetModifyMovementSpeedAmount(player);
+        }
     }
 
     public class IncreaseDrop
