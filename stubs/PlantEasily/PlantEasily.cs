@@ -1,6 +1,7 @@
 // Stand-in for the PlantEasily plug-in (advize.PlantEasily): the plug-in and its settings.
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Advize_PlantEasily
@@ -11,6 +12,7 @@ namespace Advize_PlantEasily
         public void Awake()
         {
             ModContext.config = new ModConfig(Config);
+            new Harmony("advize.PlantEasily").PatchAll(typeof(PlantEasily).Assembly);
         }
     }
 

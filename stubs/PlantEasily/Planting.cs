@@ -2,6 +2,7 @@
 // the modifier key input, its key hint and bulk planting.
 using System.Collections;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Advize_PlantEasily
@@ -37,6 +38,7 @@ namespace Advize_PlantEasily
         {
             ExtraGhosts.Clear();
             GhostPlacementStatus.Clear();
+            ValidExtraGhosts.Clear();
             for (int i = 0; i < MaxActiveGhosts; i++)
             {
                 GameObject ghost = new GameObject("ghost");
@@ -96,6 +98,7 @@ namespace Advize_PlantEasily
 
     public static class PlacementPatches
     {
+        [HarmonyPatch(typeof(Player), nameof(Player.TryPlacePiece))]
         public static class PlayerTryPlacePiece
         {
             // With the cultivator's grid, plants every accepted ghost after the player's own piece.
