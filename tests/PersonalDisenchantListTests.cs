@@ -26,6 +26,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 Player player = Player.m_localPlayer = gameObject.AddComponent<Player>();
                 player.m_inventory = new Inventory("Inventory", null, 8, 4);
+                player.Load(new ZPackage(new byte[4])); // a loaded character, whose favorites are known
                 player.m_inventory.AddItem(carried);
                 player.m_inventory.AddItem(new ItemDrop.ItemData());
                 EnchantingUIController.TableStorageItems.Add(stored);

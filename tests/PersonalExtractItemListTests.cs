@@ -15,6 +15,7 @@ namespace EpicLootProgressionFix.Tests
             Player previous = Player.m_localPlayer;
             Player player = Player.m_localPlayer = new GameObject("ExtractPlayer").AddComponent<Player>();
             player.m_inventory = new Inventory("Inventory", null, 8, 4);
+            player.Load(new ZPackage(new byte[4])); // a loaded character, whose favorites are known
             ItemDrop.ItemData carried = new ItemDrop.ItemData(), set = new ItemDrop.ItemData(), stored = new ItemDrop.ItemData();
             carried.SaveMagicItem(new MagicItem { Rarity = ItemRarity.Epic });
             set.SaveMagicItem(new MagicItem { Rarity = ItemRarity.Epic, SetID = "Hel" });

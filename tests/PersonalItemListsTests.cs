@@ -38,6 +38,7 @@ namespace EpicLootProgressionFix.Tests
             Player previous = Player.m_localPlayer;
             Player player = Player.m_localPlayer = new GameObject("ListPlayer").AddComponent<Player>();
             player.m_inventory = new Inventory("Inventory", null, 8, 4);
+            player.Load(new ZPackage(new byte[4])); // a loaded character, whose favorites are known
             ItemDrop.ItemData plain = Item("$plain_carried", false), magic = Item("$magic_carried", true);
             ItemDrop.ItemData storedPlain = Item("$plain_stored", false), storedMagic = Item("$magic_stored", true);
             try
@@ -66,6 +67,7 @@ namespace EpicLootProgressionFix.Tests
             Player previous = Player.m_localPlayer;
             Player player = Player.m_localPlayer = new GameObject("RecheckPlayer").AddComponent<Player>();
             player.m_inventory = new Inventory("Inventory", null, 8, 4);
+            player.Load(new ZPackage(new byte[4])); // a loaded character, whose favorites are known
             ItemDrop.ItemData kept = Item("$enchant_kept", false), gone = Item("$enchant_gone", false);
             ItemDrop.ItemData magic = Item("$disenchant_kept", true), spare = Item("$disenchant_kept", true);
             // The enchant chances display, which holds an enchant until its chances are shown, is off.

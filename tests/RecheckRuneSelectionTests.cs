@@ -15,6 +15,7 @@ namespace EpicLootProgressionFix.Tests
             Player previous = Player.m_localPlayer;
             Player player = Player.m_localPlayer = new GameObject("RunePlayer").AddComponent<Player>();
             player.m_inventory = new Inventory("Inventory", null, 8, 4);
+            player.Load(new ZPackage(new byte[4])); // a loaded character, whose favorites are known
             RuneUI panel = new GameObject("RuneUI").AddComponent<RuneUI>();
             panel.Warning = new GameObject("Warning").AddComponent<TextMeshProUGUI>();
             ItemDrop.ItemData carried = new ItemDrop.ItemData(), dropped = new ItemDrop.ItemData();

@@ -34,6 +34,7 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 Player.m_localPlayer = player;
+                player.Load(new ZPackage(new byte[4])); // a loaded character, whose favorites are known
                 player.m_inventory.AddItem(kept);
                 player.m_inventory.AddItem(dropped);
                 EnchantingUIController.TableStorageItems.Add(stored);

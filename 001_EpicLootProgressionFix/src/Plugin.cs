@@ -652,7 +652,6 @@ namespace EpicLootProgressionFix
             Initialize(typeof(PlantingGridSafety), patches => PlantingGridSafety.Initialize(patches));
             Initialize(typeof(QuickStackSingleItems), patches => QuickStackSingleItems.Initialize(patches));
             Initialize(typeof(QuickStackUnload), patches => QuickStackUnload.Initialize(patches));
-            Initialize(typeof(QuickStackDragonEggs), patches => QuickStackDragonEggs.Initialize(patches));
             Initialize(typeof(AutoPickupKey), patches => AutoPickupKey.Initialize(patches, Logger));
             Initialize(typeof(GraveCarryWeight), patches => GraveCarryWeight.Initialize(patches, Logger));
             Initialize(typeof(BulkPickup), patches => BulkPickup.Initialize(patches));

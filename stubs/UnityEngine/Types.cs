@@ -144,6 +144,7 @@ namespace UnityEngine
         C = 99,
         G = 103,
         N = 110,
+        P = 112,
         T = 116,
         V = 118,
         X = 120,
