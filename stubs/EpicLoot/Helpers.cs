@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using EpicLoot.MagicItemEffects;
+using EpicLoot.MagicItemEffects.Shards;
 using UnityEngine;
 
 namespace EpicLoot.src.Magic.MagicItemEffects.Helpers
@@ -14,10 +15,22 @@ namespace EpicLoot.src.Magic.MagicItemEffects.Helpers
 
         public static void LastPreDamagePatch(Character character, HitData hit)
         {
+            Wager.ModifyOutgoingHit(character, hit, hit.GetAttacker());
         }
 
         public static void PostDamagePatch(Character character, HitData hit)
         {
+            Wager.OnDamageDealt(character, hit);
+        }
+
+        // Runs the outgoing effects around each hit a character takes.
+        [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+        private static class CharacterDamage
+        {
+            [HarmonyPriority(Priority.Low)]
+            private static void Prefix(Character __instance, HitData hit) => LastPreDamagePatch(__instance, hit);
+
+            private static void Postfix(Character __instance, HitData hit) => PostDamagePatch(__instance, hit);
         }
     }
 
@@ -145,6 +158,7 @@ namespace EpicLoot.Magic.MagicItemEffects
 
     public static class AutoMeads
     {
+        [HarmonyLib.HarmonyPatch(typeof(Character), "ApplyDamage")]
         private static class Character_ApplyDamage_Patch
         {
             private static void Prefix(Character __instance, HitData hit)
@@ -158,8 +172,22 @@ namespace EpicLoot.Magic.MagicItemEffects
 
         public static bool HasHealthRegen(ItemDrop.ItemData item) => item.m_shared.m_foodRegen > 0;
 
+        // Drinks ahead of the hit when the health left after it would count as low.
         private static void OnIncomingHit(Player player, HitData hit)
         {
+            if (player != Player.m_localPlayer || !player.HasActiveMagicEffect(MagicEffectType.AutoMead) || player.GetMaxHealth() <= 0f ||
+                (player.GetHealth() - hit.GetTotalDamage()) / player.GetMaxHealth() > ModifyWithLowHealth.GetLowHealthPercentage(player))
+            {
+                return;
+            }
+            Inventory inventory = player.GetInventory();
+            foreach (ItemDrop.ItemData item in inventory.GetAllItemsOfType(ItemDrop.ItemData.ItemType.Consumable, false))
+            {
+                if (HasHealthRegen(item) && !player.GetSEMan().HaveStatusEffect(item.m_shared.m_consumeStatusEffect.NameHash()) && player.ConsumeItem(inventory, item, false))
+                {
+                    return;
+                }
+            }
         }
     }
 
