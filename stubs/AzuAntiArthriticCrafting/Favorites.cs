@@ -41,4 +41,14 @@ namespace AzuAntiArthriticCrafting.RecipeTracking.Favoriting
             return button;
         }
     }
+
+    // The filter row is built when the inventory opens.
+    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]
+    public static class InventoryGui_Show_Patch
+    {
+        public static void Postfix(InventoryGui __instance)
+        {
+            FavoriteManager.BuildRightFilterRow(__instance);
+        }
+    }
 }

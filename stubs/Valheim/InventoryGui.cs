@@ -55,6 +55,10 @@ public class InventoryGui : MonoBehaviour
     {
         instance = this;
         m_animator = GetComponent<Animator>();
+        if (m_craftCancelButton)
+        {
+            m_craftCancelButton.onClick.AddListener(OnCraftCancelPressed);
+        }
         if (m_playerGrid)
         {
             m_playerGrid.m_onSelected = OnSelectedItem;
