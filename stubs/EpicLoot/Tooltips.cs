@@ -145,9 +145,11 @@ namespace EpicLoot
 
     public class TooltipBox : MonoBehaviour
     {
+        // The box's own size, kept within the largest size allowed.
         public bool Fit(Vector2 maxSize, out Vector2 size)
         {
-            size = maxSize;
+            Vector2 wanted = transform is RectTransform rect ? rect.sizeDelta : maxSize;
+            size = new Vector2(Mathf.Min(wanted.x, maxSize.x), Mathf.Min(wanted.y, maxSize.y));
             return true;
         }
     }
