@@ -764,6 +764,17 @@ namespace EpicLoot.MagicItemEffects
 
         public static void ModifyMaxCarryWeight(Player player, SEMan seMan, ref float carryWeight) =>
             carryWeight += RestedComfort * player.GetTotalActiveMagicEffectValue(MagicEffectType.GainMaxCarryWeightFromRested);
+
+        // A rested effect that starts is the one tracked, with the comfort it started at.
+        [HarmonyPatch(typeof(SE_Rested), nameof(SE_Rested.Setup))]
+        public static class SE_Rested_Setup_Patch
+        {
+            public static void Postfix(SE_Rested __instance, Character character)
+            {
+                RestedEffect = __instance;
+                RestedComfort = SE_Rested.CalculateComfortLevel(character as Player);
+            }
+        }
     }
 
     public static class QuickLearner_Skills_RaiseSkill_Patch
