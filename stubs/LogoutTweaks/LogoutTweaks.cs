@@ -18,13 +18,13 @@ namespace LogoutTweaks
             new Harmony("com.orianaventure.mod.LogoutTweaks").PatchAll(typeof(LogoutTweaksPlugin).Assembly);
         }
 
-        // Each effect as its name hash and its elapsed time, joined by semicolons: "hash:time;hash:time".
+        // Each effect that has not run out, as its name hash and its elapsed time, joined by semicolons: "hash:time;hash:time".
         [HarmonyPatch(typeof(Player), nameof(Player.Save))]
         public static class Player_Save_Patch
         {
             public static void Prefix(Player __instance)
             {
-                List<StatusEffect> effects = __instance.GetSEMan().GetStatusEffects();
+                List<StatusEffect> effects = __instance.GetSEMan().GetStatusEffects().Where(effect => !effect.IsDone()).ToList();
                 if (effects.Count == 0)
                 {
                     __instance.m_customData.Remove(DataKey);
