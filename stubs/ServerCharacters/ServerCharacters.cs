@@ -168,6 +168,7 @@ namespace ServerCharacters
                 if (!__instance.IsServer()) return;
                 peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerProfile", Shared.receiveCompressedFromPeer(onReceivedProfile));
                 peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerSignature", Shared.receiveCompressedFromPeer(onReceivedSignature));
+                peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerInventory", Shared.receiveCompressedFromPeer(onReceivedInventory));
                 deriveKey(DateTime.UtcNow.Ticks);
                 string account = Utils.GetPlayerID(peer.m_socket.GetHostName());
                 string save = Directory.Exists(Utils.CharacterSavePath) ? Directory.EnumerateFiles(Utils.CharacterSavePath, account + "_*.fch").FirstOrDefault() : null;
@@ -200,6 +201,16 @@ namespace ServerCharacters
                 PlayerProfile read = new(null, FileHelpers.FileSource.Legacy);
                 if (profileData.Length == 0 || !Shared.LoadPlayerProfileFromBytes(read, profileData)) return;
                 WriteSave(SavePath(peerRpc, read.GetName()), profileData);
+            }
+
+            // Keeps the inventory a client had at logout beside its character's save.
+            public static void onReceivedInventory(ZRpc peerRpc, byte[] inventory)
+            {
+                ZNetPeer peer = ZNet.instance ? ZNet.instance.GetPeers().Find(candidate => candidate.m_rpc == peerRpc) : null;
+                if (peer == null) return;
+                string path = Path.ChangeExtension(SavePath(peerRpc, peer.m_playerName), ".inventory");
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, inventory);
             }
 
             private static string SavePath(ZRpc peerRpc, string name) =>
