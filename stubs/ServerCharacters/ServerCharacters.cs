@@ -39,6 +39,8 @@ namespace ServerCharacters
         public static bool serverCharacter;
         // True while the client takes its first character from the server's template.
         public static bool acquireCharacterFromTemplate;
+        // The key of this connection, that the client's emergency backups are signed with.
+        public static long connectionKey;
 
         // A client's connection to its server: from then on the server keeps its character.
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.OnNewConnection))]
@@ -46,7 +48,9 @@ namespace ServerCharacters
         {
             public static void Postfix(ZNet __instance, ZNetPeer peer)
             {
-                if (!__instance.IsServer() && peer.m_server) serverCharacter = true;
+                if (__instance.IsServer() || !peer.m_server) return;
+                serverCharacter = true;
+                peer.m_rpc.Register<long>("ServerCharacters ConnectionKey", (_, key) => connectionKey = key);
             }
         }
 
@@ -161,19 +165,20 @@ namespace ServerCharacters
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.OnNewConnection))]
         public static class PatchZNetOnNewConnection
         {
-            // On the server: takes the peer's saves and signed backups, and sends it its saved character
-            // (an empty one on its first join).
+            // On the server: sends the peer its saved character (an empty one on its first join), then
+            // takes its saves, signed backups and inventories.
             public static void Postfix(ZNet __instance, ZNetPeer peer)
             {
                 if (!__instance.IsServer()) return;
-                peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerProfile", Shared.receiveCompressedFromPeer(onReceivedProfile));
-                peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerSignature", Shared.receiveCompressedFromPeer(onReceivedSignature));
-                peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerInventory", Shared.receiveCompressedFromPeer(onReceivedInventory));
-                deriveKey(DateTime.UtcNow.Ticks);
+                peer.m_rpc.Invoke("ServerCharacters ConnectionKey", deriveKey(DateTime.UtcNow.Ticks));
                 string account = Utils.GetPlayerID(peer.m_socket.GetHostName());
                 string save = Directory.Exists(Utils.CharacterSavePath) ? Directory.EnumerateFiles(Utils.CharacterSavePath, account + "_*.fch").FirstOrDefault() : null;
                 byte[] profile = save == null ? Array.Empty<byte>() : ReadSave(save);
                 foreach (bool _ in Shared.sendCompressedDataToPeer(peer, "ServerCharacters PlayerProfile", profile)) { }
+                // From then on the client's saves, signed backups and inventories are taken.
+                peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerProfile", Shared.receiveCompressedFromPeer(onReceivedProfile));
+                peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerSignature", Shared.receiveCompressedFromPeer(onReceivedSignature));
+                peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerInventory", Shared.receiveCompressedFromPeer(onReceivedInventory));
             }
 
             // The connection key that the client's emergency backups are signed with.
