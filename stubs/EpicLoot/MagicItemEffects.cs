@@ -855,10 +855,15 @@ namespace EpicLoot.MagicItemEffects
         public static void Prefix(Character ___m_character, ref Animator ___m_animator) { }
     }
 
+    [HarmonyPatch(typeof(Character), nameof(Character.SetMaxHealth))]
     public static class ModifySummonHealth
     {
+        // A tamed summon of the local caster gets the caster's summon health bonus.
         public static void Prefix(Character __instance, ref float health)
         {
+            if (__instance.IsTamed() && __instance.GetComponent<Tameable>() && Player.m_localPlayer
+                && Player.m_localPlayer.HasActiveMagicEffect(MagicEffectType.ModifySummonHealth, out float bonus, 0.01f))
+                health *= 1 + bonus;
         }
     }
 
@@ -1013,7 +1018,14 @@ namespace EpicLoot.MagicItemEffects.Shards
         private static HitData stakedHit;
         private static int stakedCoins;
 
-        public static void ModifyOutgoingHit(Character target, HitData hit, Character attacker) => stakedHit = hit;
+        // A player with the effect stakes its value in coins from the purse on the hit.
+        public static void ModifyOutgoingHit(Character target, HitData hit, Character attacker)
+        {
+            if (!(attacker is Player player) || !player.HasActiveMagicEffect(MagicEffectType.Wager, out float stake)) return;
+            if (!global::EpicLoot.General.CoinPurse.Spend(player, (int)stake)) return;
+            stakedHit = hit;
+            stakedCoins = (int)stake;
+        }
 
         public static void OnDamageDealt(Character target, HitData hit)
         {
@@ -1183,7 +1195,7 @@ namespace EpicLoot.MagicItemEffects.Shards
 
         private static void AddToLeastResisted(ref HitData.DamageTypes damage, HitData.DamageModifiers resistances, float amount) => damage.m_blunt += amount;
 
-        private static float Effectiveness(HitData.DamageModifier modifier) => 1;
+        private static float Effectiveness(HitData.DamageModifier modifier) => modifier == HitData.DamageModifier.Immune || modifier == HitData.DamageModifier.Ignore ? 0 : 1;
     }
 
     public static class StrikeCausesLightning
