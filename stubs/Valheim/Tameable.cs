@@ -41,6 +41,14 @@ public class Tameable : MonoBehaviour
 
     public void UnSummon()
     {
+        if (m_nview && m_nview.IsValid())
+        {
+            m_nview.Destroy();
+        }
+        else
+        {
+            Destroy(gameObject);
+        }
     }
 
     public void UnsummonMaxInstances(int maxInstances)
