@@ -864,11 +864,18 @@ namespace EpicLoot.MagicItemEffects
 
     public static class QuarryMark
     {
+        // The marked hunter's hits deal more, by the effect's percent.
+        [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
+        private static class Character_RPC_Damage_Patch
+        {
+            private static void Prefix(Character __instance, HitData hit) => OnDamageDealt(__instance, hit);
+        }
+
         private static void OnDamageDealt(Character target, HitData hit)
         {
-            if (hit.GetAttacker() is Player player && player.HasActiveMagicEffect(MagicEffectType.QuarryMark, out float value, 0.01f))
+            if (hit.GetAttacker() is Player player && player.HasActiveMagicEffect(MagicEffectType.QuarryMark, out float value, 1f))
             {
-                hit.m_damage.Modify(1 + value);
+                hit.m_damage.Modify(1 + value * 0.01f);
             }
         }
     }
