@@ -574,6 +574,13 @@ public class Player : Humanoid
 
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
     {
+        foreach (Piece.Requirement requirement in requirements)
+        {
+            if (requirement.m_resItem && m_inventory != null)
+            {
+                m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel) * multiplier, itemQuality);
+            }
+        }
     }
 
     public void UpdateKnownRecipesList()
@@ -628,7 +635,7 @@ public class Player : Humanoid
         {
             return;
         }
-        if (PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true) && !NoCostCheat())
+        if (TryPlacePiece(piece) && !NoCostCheat())
         {
             ConsumeResources(piece.m_resources, 0);
         }
@@ -644,7 +651,8 @@ public class Player : Humanoid
 
     public bool TryPlacePiece(Piece piece)
     {
-        return m_placementStatus == PlacementStatus.Valid && PlacePiece(piece, default, default, true);
+        Transform ghost = m_placementGhost != null ? m_placementGhost.transform : null;
+        return m_placementStatus == PlacementStatus.Valid && PlacePiece(piece, ghost != null ? ghost.position : default, ghost != null ? ghost.rotation : default, true);
     }
 
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
