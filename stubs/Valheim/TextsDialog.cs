@@ -21,5 +21,10 @@ public class TextsDialog : MonoBehaviour
     public void UpdateTextsList()
     {
         m_texts.Clear();
+        // The game's own page of the local player's active effects comes first.
+        if (Player.m_localPlayer != null)
+        {
+            m_texts.Add(new TextInfo(Localization.instance.Localize("$inventory_activeeffects"), ""));
+        }
     }
 }
