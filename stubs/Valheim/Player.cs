@@ -691,6 +691,13 @@ public class Player : Humanoid
 
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
     {
+        foreach (Piece.Requirement requirement in requirements)
+        {
+            if (requirement.m_resItem && m_inventory != null)
+            {
+                m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel) * multiplier, itemQuality);
+            }
+        }
     }
 
     public void UpdateKnownRecipesList()
@@ -745,7 +752,7 @@ public class Player : Humanoid
         {
             return;
         }
-        if (PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true) && !NoCostCheat())
+        if (TryPlacePiece(piece) && !NoCostCheat())
         {
             ConsumeResources(piece.m_resources, 0);
         }
@@ -761,7 +768,8 @@ public class Player : Humanoid
 
     public bool TryPlacePiece(Piece piece)
     {
-        return m_placementStatus == PlacementStatus.Valid && PlacePiece(piece, default, default, true);
+        Transform ghost = m_placementGhost != null ? m_placementGhost.transform : null;
+        return m_placementStatus == PlacementStatus.Valid && PlacePiece(piece, ghost != null ? ghost.position : default, ghost != null ? ghost.rotation : default, true);
     }
 
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
