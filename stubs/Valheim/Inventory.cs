@@ -233,6 +233,14 @@ public class Inventory
             }
             occupant.m_stack += amount;
         }
+        else if (amount == item.m_stack)
+        {
+            // The whole item moves into the empty slot.
+            item.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(item);
+            Changed();
+            return true;
+        }
         else
         {
             ItemDrop.ItemData added = item.Clone();
@@ -263,7 +271,6 @@ public class Inventory
         item.m_cheated = cheated;
         item.m_pickedUp = pickedUp;
         item.m_worldLevel = Game.m_worldLevel;
-        item.m_durability = item.GetMaxDurability();
         bool added = position.x >= 0 ? AddItem(item, position) : AddItem(item);
         if (!added && dropIfFull && Player.m_localPlayer)
         {
