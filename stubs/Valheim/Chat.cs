@@ -16,6 +16,18 @@ public class Chat : Terminal
 
     public void SendText(Talker.Type type, string text)
     {
+        Player player = Player.m_localPlayer;
+        if (!player)
+        {
+            return;
+        }
+        // A shout goes out to every player and into the chat window; a normal line is heard only
+        // near the speaker, over its head.
+        if (type == Talker.Type.Shout)
+        {
+            AddString(default, text, type);
+        }
+        AddInworldText(player.gameObject, player.GetPlayerID(), player.transform.position, type, new UserInfo(), text);
     }
 
     public void AddInworldText(GameObject go, long senderID, Vector3 position, Talker.Type type, UserInfo user, string text)

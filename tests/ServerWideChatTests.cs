@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace EpicLootProgressionFix.Tests
+{
+    public class ServerWideChatTests
+    {
+        [Fact]
+        public void EveryLineIsShoutedToAllAndShownAsTyped()
+        {
+            _ = StartedPlugin.Plugin;
+            Player local = Player.m_localPlayer;
+            GameObject window = new GameObject("ChatWindow"), body = new GameObject("Talker");
+            try
+            {
+                Chat chat = window.AddComponent<Chat>();
+                Player.m_localPlayer = body.AddComponent<Player>();
+                List<string> lines = Traverse.Create(chat).Field("m_chatBuffer").GetValue<List<string>>();
+                List<string> overhead = Traverse.Create(chat).Field("m_worldTexts").GetValue<List<string>>();
+                // A normal line reaches the chat window as a shout; neither is upper-cased.
+                chat.SendText(Talker.Type.Normal, "Hello there");
+                chat.SendText(Talker.Type.Shout, "Gather up");
+                Assert.Equal(new[] { "Hello there", "Gather up" }, lines.ConvertAll(line => line.Substring(line.IndexOf(": ") + 2)));
+                Assert.Equal(new[] { "Hello there", "Gather up" }, overhead);
+            }
+            finally
+            {
+                Object.Destroy(window);
+                Object.Destroy(body);
+                Player.m_localPlayer = local;
+            }
+        }
+    }
+}
