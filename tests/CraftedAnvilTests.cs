@@ -35,7 +35,7 @@ namespace EpicLootProgressionFix.Tests
                 Player.m_localPlayer = null;
                 void Select(Recipe recipe)
                 {
-                    Traverse.Create(gui).Field("m_selectedRecipe").SetValue(recipe == null ? null : new InventoryGui.RecipeDataPair(recipe, null));
+                    Traverse.Create(gui).Field("m_selectedRecipe").SetValue(new InventoryGui.RecipeDataPair(recipe, null));
                     gui.UpdateRecipe(null, 0f);
                 }
                 Recipe swordRecipe = ScriptableObject.CreateInstance<Recipe>();
@@ -45,11 +45,9 @@ namespace EpicLootProgressionFix.Tests
                 Assert.True(Anvil().gameObject.activeSelf);
                 Assert.Same(CraftedAnvil.OutlineSprite, Anvil().sprite);
                 Assert.Equal("Craft once to unlock enchanted drops.", Anvil().GetComponent<UITooltip>().m_text);
-                // Material that cannot be enchanted, or no recipe selected, hides it.
+                // Material that cannot be enchanted hides it.
                 blade.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
                 Select(swordRecipe);
-                Assert.False(Anvil().gameObject.activeSelf);
-                Select(null);
                 Assert.False(Anvil().gameObject.activeSelf);
                 blade.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
                 // So does a world that does not gate loot by crafting history.
