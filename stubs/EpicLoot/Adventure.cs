@@ -49,6 +49,18 @@ namespace EpicLoot.Adventure
             Position = package.ReadVector3(),
             TargetName = package.ReadString()
         };
+
+        public ZPackage ToPackage()
+        {
+            ZPackage package = new();
+            package.Write(ID);
+            package.Write(PlayerID);
+            package.Write((int)State);
+            package.Write((int)Biome);
+            package.Write(Position);
+            package.Write(TargetName ?? "");
+            return package;
+        }
     }
 
     public enum TreasureMapState
@@ -98,10 +110,21 @@ namespace EpicLoot.Adventure
     public class BountyTarget : MonoBehaviour
     {
         private BountyInfo _bountyInfo;
+        private bool _isAdd;
 
+        // The bounty is kept on the creature's ZDO, so it stays a bounty creature when loaded again.
         public void Initialize(BountyInfo bounty, string monsterID, bool isAdd)
         {
             _bountyInfo = bounty;
+            _isAdd = isAdd;
+            ZNetView view = GetComponent<ZNetView>();
+            if (view && view.IsValid())
+            {
+                view.GetZDO().Set("BountyID", bounty.ID);
+                view.GetZDO().Set("BountyData", bounty.ToPackage().GetBase64());
+                view.GetZDO().Set("MonsterID", monsterID);
+                view.GetZDO().Set("IsAdd", isAdd);
+            }
             Reinitialize();
         }
 
@@ -110,7 +133,7 @@ namespace EpicLoot.Adventure
             var character = GetComponent<Character>();
             if (character != null)
             {
-                character.m_level = GetTargetLevel(_bountyInfo, false);
+                character.SetLevel(GetTargetLevel(_bountyInfo, _isAdd));
             }
         }
 

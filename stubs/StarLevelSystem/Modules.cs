@@ -15,6 +15,9 @@ namespace StarLevelSystem.modules.LevelSystem
     {
         public static float NightLevelUpBonus = 1.5f;
 
+        /// <summary>The configured level settings of each biome.</summary>
+        public static Dictionary<Heightmap.Biome, BiomeSpecificSetting> BiomeSettings = new();
+
         /// <summary>Each further level is won while the roll stays under that level's chance.</summary>
         public static int DetermineLevelRollResult(float roll, int maxLevel, SortedDictionary<int, float> levelUpChances, SortedDictionary<int, float> distanceBonus, float levelUpMultiplier, float nightBonus, float distanceInfluence)
         {
@@ -42,8 +45,8 @@ namespace StarLevelSystem.modules.LevelSystem
         {
             creatureName = creature ? Utils.GetPrefabName(creature) : "";
             creature_settings = new CreatureSpecificSetting();
-            biome_settings = new BiomeSpecificSetting();
             creature_biome = creature && WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(creature.transform.position) : Heightmap.Biome.None;
+            biome_settings = BiomeSettings.TryGetValue(creature_biome, out BiomeSpecificSetting configured) ? configured : new BiomeSpecificSetting();
         }
     }
 
