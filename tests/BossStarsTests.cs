@@ -12,8 +12,9 @@ namespace EpicLootProgressionFix.Tests
         {
             _ = StartedPlugin.Plugin;
             (ZNet net, ZNetScene scenes, ZDOMan objects, ZRoutedRpc routes, Game game, Player local) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Game.instance, Player.m_localPlayer);
-            GameObject world = new GameObject("StarsWorld"), hero = null, altar = null;
+            GameObject world = new GameObject("StarsWorld"), prefabs = new GameObject("StarsPrefabs"), hero = null, altar = null;
             world.SetActive(false);
+            prefabs.SetActive(false);
             try
             {
                 new ZDOMan(64);
@@ -23,7 +24,7 @@ namespace EpicLootProgressionFix.Tests
                 Game running = world.AddComponent<Game>();
                 foreach (string name in new[] { "Eikthyr", "StarsBoar" })
                 {
-                    Character prefab = WakingScene.Prefab<ZNetView>(world, name).gameObject.AddComponent<Character>();
+                    Character prefab = WakingScene.Prefab<ZNetView>(prefabs, name).gameObject.AddComponent<Character>();
                     (prefab.m_name, prefab.m_boss) = ("$enemy_" + name.ToLower(), name == "Eikthyr");
                     scene.m_prefabs.Add(prefab.gameObject);
                 }
@@ -52,13 +53,13 @@ namespace EpicLootProgressionFix.Tests
                 Assert.Equal(25, hero.GetComponent<ZNetView>().GetZDO().GetInt(BossStars.KillsKey + "Eikthyr"));
                 int[] levels = Enumerable.Range(0, 12).Select(_ => Summon("Eikthyr")).ToArray();
                 Assert.All(levels, level => Assert.InRange(level, 5, 9));
-                Assert.True(levels.Distinct().Count() > 1);
+                Assert.True(levels.Distinct().Count() > 1, string.Join(",", levels));
                 // An ordinary creature from the altar keeps StarLevelSystem's own roll.
                 Assert.Equal(1, Summon("StarsBoar"));
             }
             finally
             {
-                foreach (GameObject gameObject in new[] { hero, altar, world }) if (gameObject) Object.Destroy(gameObject);
+                foreach (GameObject gameObject in new[] { hero, altar, world, prefabs }) if (gameObject) Object.Destroy(gameObject);
                 (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Game.instance, Player.m_localPlayer) = (net, scenes, objects, routes, game, local);
             }
         }

@@ -298,10 +298,10 @@ namespace StarLevelSystem.modules.CreatureSetup
             public static void Postfix(Character __instance)
             {
                 if (__instance.IsPlayer()) return;
-                // The owner rolls the level of a creature that has none saved yet.
+                // The owner rolls the level of a creature that has none saved or given yet.
                 ZNetView view = __instance.GetComponent<ZNetView>();
                 ZDO zdo = view && view.IsValid() ? view.GetZDO() : null;
-                if (zdo != null && zdo.IsOwner() && zdo.GetInt(ZDOVars.s_level, 0) <= 0)
+                if (zdo != null && zdo.IsOwner() && zdo.GetInt(ZDOVars.s_level, 0) <= 0 && __instance.GetLevel() <= 1)
                 {
                     modules.LevelSystem.LevelSelection.SelectCreatureBiomeSettings(__instance.gameObject, out _, out CreatureSpecificSetting creature, out BiomeSpecificSetting biome, out Heightmap.Biome area);
                     int level = modules.LevelSystem.LevelSelection.DetermineLevel(__instance, zdo, creature, biome, area, 0, true);
