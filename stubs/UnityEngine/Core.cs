@@ -402,9 +402,10 @@ namespace UnityEngine
         internal void Remove(Component component)
         {
             if (!components.Remove(component)) return;
-            if (component.awoken && activeInHierarchy)
+            // An awoken component hears OnDestroy even when its object was since made inactive.
+            if (component.awoken)
             {
-                if (component is Behaviour { enabled: true }) Frames.Send(component, "OnDisable");
+                if (activeInHierarchy && component is Behaviour { enabled: true }) Frames.Send(component, "OnDisable");
                 Frames.Send(component, "OnDestroy");
             }
             component.owner = null;
