@@ -402,7 +402,7 @@ namespace UnityEngine
         internal void Remove(Component component)
         {
             if (!components.Remove(component)) return;
-            // As in Unity, a component that woke gets OnDestroy even when its object is inactive by then.
+            // An awoken component hears OnDestroy even when its object was since made inactive.
             if (component.awoken)
             {
                 if (activeInHierarchy && component is Behaviour { enabled: true }) Frames.Send(component, "OnDisable");
