@@ -47,7 +47,11 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 LevelSelection.BiomeSettings.Remove(Heightmap.Biome.Swamp);
-                foreach (GameObject body in bodies) Object.Destroy(body);
+                foreach (GameObject body in bodies)
+                {
+                    Cache.Entries.Remove(body.GetComponent<Character>());
+                    Object.Destroy(body);
+                }
                 (ZDOMan.instance, WorldGenerator.instance) = (objects, generator);
             }
         }

@@ -24,8 +24,16 @@ namespace EpicLootProgressionFix.Tests
             (ZNet net, ZNetScene scenes, ZDOMan objects, Player local) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer);
             GameObject world = new GameObject("ActivityWorld"), hero = null, stranger = null;
             long worldId = 48151623L;
+            string state = Path.Combine(Paths.BepInExRootPath, "item-activity-state");
+            void Forget()
+            {
+                if (Directory.Exists(state))
+                    foreach (string file in Directory.GetFiles(state, worldId + "-*")) File.Delete(file);
+            }
             try
             {
+                // A backlog left by an earlier run would be loaded as this session's.
+                Forget();
                 new ZDOMan(64);
                 world.AddComponent<ZNetScene>();
                 ZNet client = world.AddComponent<ZNet>();
@@ -64,10 +72,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 foreach (GameObject gameObject in new[] { hero, stranger, world }) if (gameObject) Object.Destroy(gameObject);
                 (ZNet.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer) = (net, scenes, objects, local);
-                Frames.Step();
-                string state = Path.Combine(Paths.BepInExRootPath, "item-activity-state");
-                if (Directory.Exists(state))
-                    foreach (string file in Directory.GetFiles(state, worldId + "-*")) File.Delete(file);
+                Forget();
             }
         }
     }

@@ -67,7 +67,11 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
-                if (creature) Object.Destroy(creature);
+                if (creature)
+                {
+                    Cache.Entries.Remove(creature.GetComponent<Character>());
+                    Object.Destroy(creature);
+                }
                 Object.Destroy(world);
                 (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance) = (net, scene, objects, routes);
             }
