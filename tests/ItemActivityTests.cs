@@ -32,7 +32,7 @@ namespace EpicLootProgressionFix.Tests
             }
             try
             {
-                // A backlog left by an earlier run would be loaded as this session's.
+                // A backlog left by an earlier run would be loaded as this character's.
                 Forget();
                 new ZDOMan(64);
                 world.AddComponent<ZNetScene>();
