@@ -31,7 +31,10 @@ namespace EpicLootProgressionFix.Tests
                 }
                 Character Moose(int level)
                 {
+                    // A moose whose level is already saved, as when its zone loads.
                     prefab.GetComponent<Character>().m_level = level;
+                    ZNetView.m_initZDO = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Moose".GetStableHashCode());
+                    ZNetView.m_initZDO.Set(ZDOVars.s_level, level);
                     Character moose = Object.Instantiate(prefab).GetComponent<Character>();
                     made.Add(moose);
                     return moose;
