@@ -335,6 +335,7 @@ namespace EpicLoot.MagicItemEffects
         public static bool CustomRemoveItem(Inventory inventory, ItemDrop.ItemData item, int amount) => inventory.RemoveItem(item, amount);
     }
 
+    [HarmonyPatch(typeof(Skills), nameof(Skills.GetRandomSkillRange))]
     public static class Skills_GetRandomSkillRange_Patch
     {
         public static bool Prefix(Skills __instance, ref float min, ref float max, Skills.SkillType skillType)
