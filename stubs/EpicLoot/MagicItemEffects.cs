@@ -548,8 +548,28 @@ namespace EpicLoot.MagicItemEffects
 
     public static class HelsHarvest
     {
+        // Each player's character answers the raise request sent to it.
+        [HarmonyPatch(typeof(Player), nameof(Player.Awake))]
+        private static class Player_Awake_Patch
+        {
+            private static void Postfix(Player __instance)
+            {
+                ZNetView view = __instance.GetComponent<ZNetView>();
+                if (view != null && view.IsValid())
+                {
+                    view.Register<Vector3, float, int>("el-helraise", (sender, position, heading, level) => Raise(position));
+                }
+            }
+        }
+
+        // Raises a thrall where the creature fell.
         private static void Raise(Vector3 position)
         {
+            GameObject thrall = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("EL_HelThrall") : null;
+            if (thrall != null)
+            {
+                UnityEngine.Object.Instantiate(thrall, position, Quaternion.identity);
+            }
         }
     }
 
