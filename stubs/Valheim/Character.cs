@@ -38,6 +38,7 @@ public class Character : MonoBehaviour, IDestructible
     public Vector3 m_lastGroundNormal;
     public Vector3 m_currentVel;
     public Vector3 m_moveDir;
+    public Vector3 m_pushForce;
     public Vector3 m_lastPos;
     public Vector3 m_lazyPos;
     public Vector3 m_rootMotion;
@@ -495,7 +496,17 @@ public class Character : MonoBehaviour, IDestructible
                 effect.SetAttacker(attacker);
             }
         }
+        ApplyPushback(hit);
         ApplyDamage(hit, true, true, mod);
+    }
+
+    // A hit's push builds up as a force the next motion updates spend.
+    private void ApplyPushback(HitData hit)
+    {
+        if (hit.m_pushForce > 0f)
+        {
+            m_pushForce += hit.m_dir * hit.m_pushForce;
+        }
     }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod)

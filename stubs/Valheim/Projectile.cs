@@ -10,6 +10,7 @@ public class Projectile : MonoBehaviour
     public HitData.DamageTypes m_damage;
     public Skills.SkillType m_skill;
     public float m_aoe;
+    public float m_attackForce;
     public bool m_didHit;
     public ZNetView m_nview;
     public Vector3 m_vel;
@@ -81,7 +82,7 @@ public class Projectile : MonoBehaviour
         IDestructible destructible = FindHitObject(collider)?.GetComponent<IDestructible>();
         if (destructible != null && IsValidTarget(destructible))
         {
-            HitData hit = new HitData { m_damage = m_damage, m_skill = m_skill, m_point = hitPoint, m_ranged = true };
+            HitData hit = new HitData { m_damage = m_damage, m_skill = m_skill, m_point = hitPoint, m_ranged = true, m_pushForce = m_attackForce, m_dir = m_vel.normalized };
             hit.SetAttacker(m_owner);
             destructible.Damage(hit);
             if (m_owner != null)
@@ -112,7 +113,7 @@ public class Projectile : MonoBehaviour
             {
                 continue;
             }
-            HitData hit = new HitData { m_damage = m_damage, m_skill = m_skill, m_point = collider.transform.position, m_ranged = true };
+            HitData hit = new HitData { m_damage = m_damage, m_skill = m_skill, m_point = collider.transform.position, m_ranged = true, m_pushForce = m_attackForce, m_dir = m_vel.normalized };
             hit.SetAttacker(m_owner);
             destructible.Damage(hit);
             didDamage = true;
