@@ -144,10 +144,24 @@ public class MonsterAI : BaseAI
         return false;
     }
 
+    // A creature with food it likes in range asks for the item, walks to it and eats it.
     public bool UpdateConsumeItem(Humanoid humanoid, float dt)
     {
-        m_consumeTarget = FindClosestConsumableItem(m_viewRange);
-        return false;
+        if (m_consumeItems == null || m_consumeItems.Count == 0)
+        {
+            return false;
+        }
+        m_consumeTarget = FindClosestConsumableItem(m_consumeSearchRange);
+        if (m_consumeTarget == null)
+        {
+            return false;
+        }
+        m_consumeTarget.RequestOwn();
+        if (MoveTo(dt, m_consumeTarget.transform.position, m_consumeRange, false) && m_consumeTarget.RemoveOne())
+        {
+            m_consumeTarget = null;
+        }
+        return true;
     }
 
     public ItemDrop FindClosestConsumableItem(float maxRange)
@@ -157,6 +171,13 @@ public class MonsterAI : BaseAI
 
     public bool CanConsume(ItemDrop.ItemData item)
     {
+        foreach (ItemDrop food in m_consumeItems)
+        {
+            if (food != null && food.m_itemData.m_shared.m_name == item.m_shared.m_name)
+            {
+                return true;
+            }
+        }
         return false;
     }
 
