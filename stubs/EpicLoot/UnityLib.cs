@@ -66,19 +66,38 @@ namespace EpicLoot_UnityLib
 
         public int CountItem(ItemDrop.ItemData item) => CountItem(item.m_shared.m_name);
 
-        public int CountItem(string itemName) => GetAllItems().Where(item => item.m_shared.m_name == itemName).Sum(item => item.m_stack);
+        // Containers this close to the player lend their items to the table's costs.
+        public const float StorageRange = 20f;
+
+        // The player's own items first, then those in nearby storage.
+        private static IEnumerable<List<ItemDrop.ItemData>> Stores()
+        {
+            yield return Inventory.GetAllItems();
+            foreach (var container in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
+            {
+                if (Vector3.Distance(container.transform.position, Player.m_localPlayer.transform.position) <= StorageRange && container.GetInventory() != null)
+                {
+                    yield return container.GetInventory().GetAllItems();
+                }
+            }
+        }
+
+        public int CountItem(string itemName) => Stores().SelectMany(items => items).Where(item => item.m_shared.m_name == itemName).Sum(item => item.m_stack);
 
         public int RemoveItem(string itemName, int amount)
         {
             int removed = 0;
-            foreach (var item in GetAllItems().Where(item => item.m_shared.m_name == itemName).ToList())
+            foreach (var items in Stores().ToList())
             {
-                int take = Math.Min(amount - removed, item.m_stack);
-                item.m_stack -= take;
-                removed += take;
-                if (item.m_stack <= 0)
+                foreach (var item in items.Where(item => item.m_shared.m_name == itemName).ToList())
                 {
-                    GetAllItems().Remove(item);
+                    int take = Math.Min(amount - removed, item.m_stack);
+                    item.m_stack -= take;
+                    removed += take;
+                    if (item.m_stack <= 0)
+                    {
+                        items.Remove(item);
+                    }
                 }
             }
             return removed;
