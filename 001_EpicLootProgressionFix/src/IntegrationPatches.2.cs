@@ -30,7 +30,7 @@ namespace EpicLootProgressionFix
 
         internal static void Initialize(IntegrationPatches harmony, ManualLogSource logger)
         {
-            if (!PluginIds.TryGet("renbevia.valheim.jalsalin", out PluginInfo jalsalin)) { return; }
+            if (!PluginIds.TryGet(PluginIds.Jalsalin, out PluginInfo jalsalin)) { return; }
             Type home = jalsalin.Instance.GetType().Assembly.GetType("Jalsalin.Home", true);
             MethodInfo target = AccessTools.PropertyGetter(home, "HomePath");
             // A missing, instance or non-string getter aborts setup before anything is patched or
@@ -98,7 +98,7 @@ namespace EpicLootProgressionFix
 
         internal static void Initialize(IntegrationPatches harmony)
         {
-            if (!PluginIds.TryGet("renbevia.valheim.jalsalin", out PluginInfo jalsalin)) { return; }
+            if (!PluginIds.TryGet(PluginIds.Jalsalin, out PluginInfo jalsalin)) { return; }
             Type doorman = jalsalin.Instance.GetType().Assembly.GetType("Jalsalin.Doorman", true);
             MethodInfo source = AccessTools.Method(doorman, "OnRefused", new[] { typeof(ZRpc), typeof(string) });
             if (source == null) { throw new MissingMemberException("Jalsalin's refusal message changed."); }
