@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EpicLoot.Adventure.Feature;
 using EpicLoot.Crafting;
+using HarmonyLib;
 using UnityEngine;
 
 namespace EpicLoot.Adventure
@@ -150,6 +151,17 @@ namespace EpicLoot.Adventure
         {
             Biome = biome;
             Interval = treasureMapInterval;
+        }
+
+        // A granted opening of a treasure chest marks the local player's map for it as found.
+        [HarmonyPatch(typeof(Container), "RPC_OpenResponse")]
+        public static class Container_RPC_OpenResponse_Patch
+        {
+            public static void Postfix(Container __instance, bool granted)
+            {
+                TreasureMapChest chest = __instance.GetComponent<TreasureMapChest>();
+                if (granted && chest != null && Player.m_localPlayer) Player.m_localPlayer.GetAdventureSaveData().FoundTreasureChest(chest.Interval, chest.Biome);
+            }
         }
     }
 
