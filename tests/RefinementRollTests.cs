@@ -58,6 +58,10 @@ namespace EpicLootProgressionFix.Tests
             (ZNet.instance, Game.instance, ObjectDB.instance, ZDOMan.instance, InventoryGui.instance, Player.m_localPlayer, Utils.m_saveDataPath) = previous;
             if (Directory.Exists(saves))
                 Directory.Delete(saves, true);
+            // The character ServerCharacters kept for this connection.
+            string kept = Path.Combine(BepInEx.Paths.ConfigPath, "ServerCharacters", "refiner-" + worldId + "_.fch");
+            if (File.Exists(kept))
+                File.Delete(kept);
         }
 
         private static GameObject Prefab(string name)
