@@ -72,8 +72,9 @@ namespace QuickStackStore
         public static void DoQuickStack(Player player)
         {
             Inventory inventory = player.GetInventory();
+            UserConfig config = UserConfig.GetPlayerConfig(player.GetPlayerID());
             List<ItemDrop.ItemData> nonTrophies = inventory.GetAllItems()
-                .Where(item => !CompatibilitySupport.IsEquipOrQuickSlot(item.m_gridPos) && ShouldQuickStackItem(item))
+                .Where(item => !CompatibilitySupport.IsEquipOrQuickSlot(item.m_gridPos) && !config.IsItemNameOrSlotFavorited(item) && ShouldQuickStackItem(item))
                 .ToList();
             nonTrophies.Sort((a, b) => -Helper.CompareSlotOrder(a.m_gridPos, b.m_gridPos));
             int moved = 0;
