@@ -17,6 +17,7 @@ namespace EpicLootProgressionFix.Tests
                 ZInput.ButtonDef button = new ZInput().GetButtonDef(QuickStackKey.QuickStackButton);
                 Player player = Player.m_localPlayer = body.AddComponent<Player>();
                 player.m_inventory = new Inventory("Inventory", null, 8, 4);
+                player.Load(new ZPackage(new byte[4]));
                 chestBody.AddComponent<ZNetView>();
                 Inventory chest = chestBody.AddComponent<Container>().GetInventory();
                 ItemDrop.ItemData Wood(int stack)

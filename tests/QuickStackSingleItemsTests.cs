@@ -24,6 +24,7 @@ namespace EpicLootProgressionFix.Tests
                 new ZDOMan(64);
                 Player player = Player.m_localPlayer = body.AddComponent<Player>();
                 player.m_inventory = new Inventory("Inventory", null, 8, 4);
+                player.Load(new ZPackage(new byte[4]));
                 chestBody.AddComponent<ZNetView>();
                 Inventory chest = chestBody.AddComponent<Container>().GetInventory();
                 chest.AddItem(Item("$item_sword_iron", 1));
