@@ -237,13 +237,13 @@ namespace EpicLootProgressionFix
         }
 
         /// <summary>
-        /// Hides the fill hint when the companion says to prevent pulling or when no main key is
+        /// Hides the fill hint without the companion, when it says to prevent pulling or when no main key is
         /// bound. When own is true, the bulk modifier is held as well, so the hint is also hidden
         /// if any fill key equals that modifier.
         /// </summary>
         private static bool ShowFill(bool own, bool mainOnly = false)
         {
-            if (prevented() || fillKey.Value.MainKey == default)
+            if (prevented?.Invoke() != false || fillKey.Value.MainKey == default)
             {
                 return false;
             }
@@ -362,9 +362,9 @@ namespace EpicLootProgressionFix
             internal readonly Player Player = Player.m_localPlayer;
             internal Inventory Bag => Player.GetInventory();
             /// <summary>
-            /// True unless the companion reports that pulling should be prevented.
+            /// True when the companion is loaded and doesn't report that pulling should be prevented.
             /// </summary>
-            internal bool Crafty => !prevented();
+            internal bool Crafty => prevented?.Invoke() == false;
 
             internal void Reset()
             {
