@@ -37,14 +37,28 @@ namespace EpicLoot.MagicItemEffects
         public static HitData.DamageTypes GetDamageWithMagicEffects(HitData.DamageTypes damage, ItemDrop.ItemData item) => damage;
     }
 
+    [HarmonyPatch]
     public static class MultiShot
     {
         public static bool IsTripleShotActive;
         public static int ShotProjectiles = 1;
 
-        public static bool Attack_OnAttackTrigger_Prefix(Attack __instance) => true;
+        // A player with the triple shot rolls it when the attack triggers...
+        [HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger)), HarmonyPrefix]
+        public static bool Attack_OnAttackTrigger_Prefix(Attack __instance)
+        {
+            IsTripleShotActive = __instance.m_character is Player player && player.HasActiveMagicEffect(MagicEffectType.TripleBowShot);
+            if (IsTripleShotActive) ShotProjectiles = 3;
+            return true;
+        }
 
-        public static bool Attack_FireProjectileBurst_Prefix(Attack __instance) => true;
+        // ...and its burst fires that many projectiles.
+        [HarmonyPatch(typeof(Attack), nameof(Attack.FireProjectileBurst)), HarmonyPrefix]
+        public static bool Attack_FireProjectileBurst_Prefix(Attack __instance)
+        {
+            if (IsTripleShotActive) __instance.m_projectiles = ShotProjectiles;
+            return true;
+        }
 
         public static void ModifyShot(Dictionary<string, float> configuration, float damage)
         {
@@ -381,6 +395,16 @@ namespace EpicLoot.MagicItemEffects
     public static class ModifyMovementSpeed
     {
         public static float GetModifyMovementSpeedAmount(Player player) => player.GetTotalActiveMagicEffectValue(MagicEffectType.ModifyMovementSpeed, 0.01f);
+    }
+
+    // A player's movement speed bonus counts in the equipment movement modifier.
+    [HarmonyPatch(typeof(Character), nameof(Character.GetEquipmentMovementModifier))]
+    public static class ModifyMovementSpeed_Character_GetEquipmentMovementModifier_Patch
+    {
+        public static void Postfix(Character __instance, ref float __result)
+        {
+            if (__instance is Player player) __result += ModifyMovementSpeed.GetModifyMovementSpeedAmount(player);
+        }
     }
 
     public class IncreaseDrop
@@ -764,6 +788,17 @@ namespace EpicLoot.MagicItemEffects
 
         public static void ModifyMaxCarryWeight(Player player, SEMan seMan, ref float carryWeight) =>
             carryWeight += RestedComfort * player.GetTotalActiveMagicEffectValue(MagicEffectType.GainMaxCarryWeightFromRested);
+
+        // A rested effect that starts is the one tracked, with the comfort it started at.
+        [HarmonyPatch(typeof(SE_Rested), nameof(SE_Rested.Setup))]
+        public static class SE_Rested_Setup_Patch
+        {
+            public static void Postfix(SE_Rested __instance, Character character)
+            {
+                RestedEffect = __instance;
+                RestedComfort = SE_Rested.CalculateComfortLevel(character as Player);
+            }
+        }
     }
 
     public static class QuickLearner_Skills_RaiseSkill_Patch
@@ -869,11 +904,18 @@ namespace EpicLoot.MagicItemEffects
 
     public static class QuarryMark
     {
+        // The marked hunter's hits deal more, by the effect's percent.
+        [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
+        private static class Character_RPC_Damage_Patch
+        {
+            private static void Prefix(Character __instance, HitData hit) => OnDamageDealt(__instance, hit);
+        }
+
         private static void OnDamageDealt(Character target, HitData hit)
         {
-            if (hit.GetAttacker() is Player player && player.HasActiveMagicEffect(MagicEffectType.QuarryMark, out float value, 0.01f))
+            if (hit.GetAttacker() is Player player && player.HasActiveMagicEffect(MagicEffectType.QuarryMark, out float value, 1f))
             {
-                hit.m_damage.Modify(1 + value);
+                hit.m_damage.Modify(1 + value * 0.01f);
             }
         }
     }
