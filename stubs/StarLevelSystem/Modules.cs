@@ -15,6 +15,9 @@ namespace StarLevelSystem.modules.LevelSystem
     {
         public static float NightLevelUpBonus = 1.5f;
 
+        /// <summary>The configured level settings of each biome.</summary>
+        public static Dictionary<Heightmap.Biome, BiomeSpecificSetting> BiomeSettings = new();
+
         /// <summary>Each further level is won while the roll stays under that level's chance.</summary>
         public static int DetermineLevelRollResult(float roll, int maxLevel, SortedDictionary<int, float> levelUpChances, SortedDictionary<int, float> distanceBonus, float levelUpMultiplier, float nightBonus, float distanceInfluence)
         {
@@ -42,8 +45,8 @@ namespace StarLevelSystem.modules.LevelSystem
         {
             creatureName = creature ? Utils.GetPrefabName(creature) : "";
             creature_settings = new CreatureSpecificSetting();
-            biome_settings = new BiomeSpecificSetting();
             creature_biome = creature && WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(creature.transform.position) : Heightmap.Biome.None;
+            biome_settings = BiomeSettings.TryGetValue(creature_biome, out BiomeSpecificSetting configured) ? configured : new BiomeSpecificSetting();
         }
     }
 
@@ -295,10 +298,10 @@ namespace StarLevelSystem.modules.CreatureSetup
             public static void Postfix(Character __instance)
             {
                 if (__instance.IsPlayer()) return;
-                // The owner rolls the level of a creature that has none saved yet.
+                // The owner rolls the level of a creature that has none saved or given yet.
                 ZNetView view = __instance.GetComponent<ZNetView>();
                 ZDO zdo = view && view.IsValid() ? view.GetZDO() : null;
-                if (zdo != null && zdo.IsOwner() && zdo.GetInt(ZDOVars.s_level, 0) <= 0)
+                if (zdo != null && zdo.IsOwner() && zdo.GetInt(ZDOVars.s_level, 0) <= 0 && __instance.GetLevel() <= 1)
                 {
                     modules.LevelSystem.LevelSelection.SelectCreatureBiomeSettings(__instance.gameObject, out _, out CreatureSpecificSetting creature, out BiomeSpecificSetting biome, out Heightmap.Biome area);
                     int level = modules.LevelSystem.LevelSelection.DetermineLevel(__instance, zdo, creature, biome, area, 0, true);
