@@ -85,7 +85,7 @@ namespace StarLevelSystem.common
 
         public class PlayerRequirements
         {
-            public List<Heightmap.Biome> PlayerCurrentBiome { get; set; } = new();
+            public Heightmap.Biome PlayerCurrentBiome { get; set; }
         }
 
         /// <summary>A number kept on an object's ZDO under a key.</summary>
@@ -249,7 +249,7 @@ namespace StarLevelSystem.Data
 
     public class NemesisChanceChanges
     {
-        public List<NemesisChanceEntry> CreatureOps { get; set; } = new();
+        public Dictionary<string, NemesisChanceEntry> CreatureOps { get; set; } = new();
     }
 
     public class NemesisSettings

@@ -86,7 +86,7 @@ namespace StarLevelSystem.modules.NemesisSystem
         public static void NemesisRandomSpawner(Character character)
         {
             if (!character || ZNetScene.instance == null) return;
-            foreach (NemesisChanceEntry entry in NemesisSystemData.SLE_Nemesis_Settings.ChanceChanges.CreatureOps)
+            foreach (NemesisChanceEntry entry in NemesisSystemData.SLE_Nemesis_Settings.ChanceChanges.CreatureOps.Values)
             {
                 if (!entry.Enabled) continue;
                 List<string> spawns = entry.SpawnConfig;
