@@ -5,9 +5,11 @@ public class TimedDestruction : MonoBehaviour
 {
     public float m_timeout = 1f;
     public bool m_triggerOnAwake;
+    private ZNetView m_nview;
 
     public void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
         if (m_triggerOnAwake)
         {
             Trigger();
@@ -26,5 +28,13 @@ public class TimedDestruction : MonoBehaviour
 
     public void DestroyNow()
     {
+        if (!m_nview)
+        {
+            Object.Destroy(gameObject);
+        }
+        else if (m_nview.IsValid() && m_nview.IsOwner())
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
     }
 }
