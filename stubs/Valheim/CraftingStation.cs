@@ -8,6 +8,8 @@ public class CraftingStation : MonoBehaviour
     public Collider m_effectAreaCollider;
     private float m_updateExtensionTimer;
 
+    private void Update() => m_updateExtensionTimer += Time.deltaTime;
+
     public void GetExtensions()
     {
         if (m_updateExtensionTimer >= 2f)
