@@ -60,6 +60,14 @@ namespace EpicLootProgressionFix.Tests
                 Assert.Empty(ally.GetSEMan().GetStatusEffects());
                 Assert.True(Trained(caster) > 0f);
                 Assert.Equal(0f, Trained(ally));
+                // Taken over by a creature's cast, the shield trains nobody when it breaks.
+                float once = Trained(caster);
+                SE_Shield recast = Shield(ally, caster);
+                recast.SetAttacker(Spawn<Character>("Boar"));
+                recast.m_damage = 80f;
+                ally.GetSEMan().Update(0.1f);
+                Assert.Equal(once, Trained(caster));
+                Assert.Equal(0f, Trained(ally));
 
                 // A client's player shields a boar the host owns: the break is delivered to that client.
                 remote.GetComponent<ZNetView>().GetZDO().SetOwner(7L);
