@@ -896,6 +896,14 @@ public class Player : Humanoid
         return m_comfortLevel;
     }
 
+    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        if (m_skills != null)
+        {
+            m_skills.RaiseSkill(skill, value);
+        }
+    }
+
     public override float GetSkillFactor(Skills.SkillType skill)
     {
         return m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
