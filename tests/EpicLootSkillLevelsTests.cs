@@ -38,6 +38,8 @@ namespace EpicLootProgressionFix.Tests
             }
             finally
             {
+                // The worn bonuses are cached for a second of game time; an equipment change drops them.
+                EquipmentEffectCache.Reset(Player.m_localPlayer);
                 Object.Destroy(mine);
                 Object.Destroy(theirs);
                 Player.m_localPlayer = local;
