@@ -156,6 +156,7 @@ internal static class AttackCancel
         var attack = GameFields.CurrentAttack(player);
         attack.Stop();
         if (!Abandoned.TryGetValue(attack, out _)) Abandoned.Add(attack, Marker);
+        QueuedBowCancellation.Abandon(attack);
         // Clearing the previous attack and both queue timers stops a combo follow-up or a queued
         // attack from starting after the cancel.
         PreviousAttack(player) = null;
