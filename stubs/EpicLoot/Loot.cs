@@ -285,14 +285,13 @@ namespace EpicLoot
 
     public static class PendingChestLoot
     {
-        private static readonly Dictionary<Container, (string Name, List<LootTable> Tables)> Pending = new();
-
+        // A chest is pending while its data carries the flag; its tables are those named after its prefab.
         public static bool TryGetLootTables(Container container, out string objectName, out List<LootTable> lootTables)
         {
-            bool found = Pending.TryGetValue(container, out var pending);
-            objectName = pending.Name;
-            lootTables = pending.Tables;
-            return found;
+            ZNetView view = container.GetComponent<ZNetView>();
+            objectName = container.gameObject.name.Replace("(Clone)", "");
+            lootTables = LootRoller.GetLootTable(objectName);
+            return view && view.GetZDO() != null && view.GetZDO().GetBool("EpicLoot.ChestLootPending") && lootTables.Count > 0;
         }
     }
 }
