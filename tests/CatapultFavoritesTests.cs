@@ -13,25 +13,7 @@ namespace EpicLootProgressionFix.Tests
             GameObject body = new GameObject("FavoritePlayer"), catapultBody = new GameObject("Catapult");
             try
             {
-                Player player = Player.m_localPlayer = body.AddComponent<Player>();
-                player.m_inventory = new Inventory("Inventory", null, 8, 4);
-                player.Load(new ZPackage(new byte[4]));
-                ItemDrop.ItemData Stone()
-                {
-                    ItemDrop.ItemData item = new ItemDrop.ItemData { m_stack = 10 };
-                    (item.m_shared.m_name, item.m_shared.m_maxStackSize) = ("$item_stone", 50);
-                    return item;
-                }
-                ItemDrop.ItemData Resin()
-                {
-                    ItemDrop.ItemData item = new ItemDrop.ItemData { m_stack = 10 };
-                    (item.m_shared.m_name, item.m_shared.m_maxStackSize) = ("$item_resin", 50);
-                    return item;
-                }
-                player.m_inventory.AddItem(Stone(), new Vector2i(0, 0));
-                player.m_inventory.AddItem(Resin(), new Vector2i(1, 0));
-                ItemDrop.ItemData stone = player.m_inventory.GetItemAt(0, 0), resin = player.m_inventory.GetItemAt(1, 0);
-                Assert.True(FavoriteClicks.Toggle(player, new Vector2i(0, 0)));
+                Player player = FavoriteClicks.FavoritedStone(body, out ItemDrop.ItemData stone, out ItemDrop.ItemData resin);
                 Catapult catapult = catapultBody.AddComponent<Catapult>();
                 Assert.False(catapult.OnLoadPointUse(player, stone));
                 Assert.True(catapult.OnLoadPointUse(player, resin));

@@ -22,11 +22,7 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 new ZDOMan(64);
-                Player player = Player.m_localPlayer = body.AddComponent<Player>();
-                player.m_inventory = new Inventory("Inventory", null, 8, 4);
-                player.Load(new ZPackage(new byte[4]));
-                chestBody.AddComponent<ZNetView>();
-                Inventory chest = chestBody.AddComponent<Container>().GetInventory();
+                Inventory chest = QuickStackSingleItemsTests.PlayerAndChest(body, chestBody, out Player player);
                 chest.AddItem(Item("$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 10));
                 chest.AddItem(Item("$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1));
                 player.m_inventory.AddItem(Item("$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 5), new Vector2i(0, 0));

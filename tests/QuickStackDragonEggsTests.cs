@@ -18,11 +18,7 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 new ZDOMan(64);
-                Player player = Player.m_localPlayer = body.AddComponent<Player>();
-                player.m_inventory = new Inventory("Inventory", null, 8, 4);
-                player.Load(new ZPackage(new byte[4]));
-                chestBody.AddComponent<ZNetView>();
-                Inventory chest = chestBody.AddComponent<Container>().GetInventory();
+                Inventory chest = QuickStackSingleItemsTests.PlayerAndChest(body, chestBody, out Player player);
                 ItemDrop.ItemData Egg()
                 {
                     ItemDrop.ItemData egg = new ItemDrop.ItemData();

@@ -15,11 +15,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 new ZDOMan(64);
                 ZInput.ButtonDef button = new ZInput().GetButtonDef(QuickStackKey.QuickStackButton);
-                Player player = Player.m_localPlayer = body.AddComponent<Player>();
-                player.m_inventory = new Inventory("Inventory", null, 8, 4);
-                player.Load(new ZPackage(new byte[4]));
-                chestBody.AddComponent<ZNetView>();
-                Inventory chest = chestBody.AddComponent<Container>().GetInventory();
+                Inventory chest = QuickStackSingleItemsTests.PlayerAndChest(body, chestBody, out Player player);
                 ItemDrop.ItemData Wood(int stack)
                 {
                     ItemDrop.ItemData wood = new ItemDrop.ItemData { m_stack = stack };

@@ -13,6 +13,16 @@ namespace EpicLootProgressionFix.Tests
             return item;
         }
 
+        // A loaded local player and a chest beside it, as Quick Stack finds them.
+        internal static Inventory PlayerAndChest(GameObject body, GameObject chestBody, out Player player)
+        {
+            player = Player.m_localPlayer = body.AddComponent<Player>();
+            player.m_inventory = new Inventory("Inventory", null, 8, 4);
+            player.Load(new ZPackage(new byte[4]));
+            chestBody.AddComponent<ZNetView>();
+            return chestBody.AddComponent<Container>().GetInventory();
+        }
+
         [Fact]
         public void AnUnequippedSingleItemJoinsAChestHoldingOneAndOthersStayWithThePlayer()
         {
@@ -22,11 +32,7 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 new ZDOMan(64);
-                Player player = Player.m_localPlayer = body.AddComponent<Player>();
-                player.m_inventory = new Inventory("Inventory", null, 8, 4);
-                player.Load(new ZPackage(new byte[4]));
-                chestBody.AddComponent<ZNetView>();
-                Inventory chest = chestBody.AddComponent<Container>().GetInventory();
+                Inventory chest = PlayerAndChest(body, chestBody, out Player player);
                 chest.AddItem(Item("$item_sword_iron", 1));
                 chest.AddItem(Item("$item_wood", 50, 10));
                 ItemDrop.ItemData sword = Item("$item_sword_iron", 1), equipped = Item("$item_sword_iron", 1), axe = Item("$item_axe_bronze", 1), wood = Item("$item_wood", 50, 5);
