@@ -35,7 +35,7 @@ public class Fermenter : MonoBehaviour, Interactable
     public string GetHoverText()
     {
         int content = GetContent();
-        return Localization.instance.Localize(m_name + (content == 0 ? " ( $piece_container_empty )" : GetFermentationTime() > m_fermentationDuration ? " ( $piece_fermenter_ready )" : " ( $piece_fermenter_fermenting )"));
+        return Localization.instance.Localize(m_name + (content == 0 ? " ( $piece_container_empty )\n[$KEY_Use] $piece_fermenter_add" : GetFermentationTime() > m_fermentationDuration ? " ( $piece_fermenter_ready )" : " ( $piece_fermenter_fermenting )"));
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
