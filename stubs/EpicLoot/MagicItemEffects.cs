@@ -34,7 +34,14 @@ namespace EpicLoot.MagicItemEffects
 
     public static class ModifyDamage
     {
-        public static HitData.DamageTypes GetDamageWithMagicEffects(HitData.DamageTypes damage, ItemDrop.ItemData item) => damage;
+        // The weapon's damage raised by the ModifyDamage effects of the local player's equipment.
+        public static HitData.DamageTypes GetDamageWithMagicEffects(HitData.DamageTypes damage, ItemDrop.ItemData item)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null || item == null) return damage;
+            damage.Modify(1 + MagicEffectsHelper.GetTotalActiveMagicEffectValueForWeapon(player, item, MagicEffectType.ModifyDamage, 0.01f));
+            return damage;
+        }
     }
 
     [HarmonyPatch]
