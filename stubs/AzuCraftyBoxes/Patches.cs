@@ -111,10 +111,38 @@ namespace AzuCraftyBoxes.Patches
     }
 
     // Finds a cookable item in a nearby chest when the player carries none.
+    [HarmonyPatch(typeof(CookingStation), "FindCookableItem")]
     public static class CookingStationFindCookableItemPatch
     {
         public static ItemDrop.ItemData Item;
         public static IContainer Source;
+
+        public static void Postfix(CookingStation __instance, ref ItemDrop.ItemData __result)
+        {
+            Item = null;
+            Source = null;
+            if (__result != null || MiscFunctions.ShouldPrevent()) return;
+            foreach (CookingStation.ItemConversion conversion in __instance.m_conversion)
+                foreach (IContainer container in Boxes.QueryFrame.Get(__instance, AzuCraftyBoxesPlugin.mRange.Value))
+                {
+                    ItemDrop.ItemData item = container.GetInventory()?.GetItem(conversion.m_from.m_itemData.m_shared.m_name);
+                    if (item == null) continue;
+                    (Item, Source, __result) = (item, container, item);
+                    return;
+                }
+        }
+    }
+
+    // The item found in a chest is taken from that chest when it is cooked.
+    [HarmonyPatch(typeof(CookingStation), "CookItem")]
+    public static class CookingStationCookItemPatch
+    {
+        public static void Postfix(ItemDrop.ItemData item, bool __result)
+        {
+            if (!__result || item != CookingStationFindCookableItemPatch.Item || CookingStationFindCookableItemPatch.Source == null) return;
+            CookingStationFindCookableItemPatch.Source.GetInventory().RemoveItem(item, 1);
+            CookingStationFindCookableItemPatch.Source.Save();
+        }
     }
 
     [HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Destroy))]
