@@ -175,7 +175,14 @@ namespace EpicLoot.ShardStones
         public static void Open(InventoryGui invGui, ItemDrop.ItemData item)
         {
             _item = item;
-            _slots = new Inventory("Sockets", null, 4, 1);
+            var magic = item.GetMagicItem();
+            _slots = new Inventory("Sockets", null, Math.Max(4, magic?.Sockets.Count ?? 0), 1);
+            // The stones in the item's sockets stand one a column, in socket order.
+            for (int index = 0; index < (magic?.Sockets.Count ?? 0); index++)
+            {
+                var stone = ShardSocketManager.ReconstructShardItem(magic.Sockets[index]);
+                if (stone != null) _slots.AddItem(stone, new Vector2i(index, 0));
+            }
             SocketsUI.OpenSocketOverlay(item);
         }
 
