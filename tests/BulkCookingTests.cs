@@ -1,0 +1,68 @@
+using UnityEngine;
+using Xunit;
+
+namespace EpicLootProgressionFix.Tests
+{
+    public class BulkCookingTests
+    {
+        [Fact]
+        public void HoldingTheModifierFillsEmptySlotsOfNearbyCookingStations()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNet net, ZNetScene scene, ZDOMan objects, ZRoutedRpc routes, Player local) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer);
+            long session = ZDOMan.GetSessionID();
+            GameObject world = new GameObject("BulkCookWorld"), raw = new GameObject("RawBulkMeat"), cooked = new GameObject("CookedBulkMeat");
+            GameObject body = new GameObject("piece_cookingstation"), other = new GameObject("piece_cookingstation_iron");
+            try
+            {
+                new ZDOMan(64);
+                new ZRoutedRpc(false);
+                world.AddComponent<ZNetScene>();
+                world.AddComponent<ZNet>().m_netTime = 1000;
+                Player player = Player.m_localPlayer = world.AddComponent<Player>();
+                player.m_playerID = 7;
+                player.m_inventory = new Inventory("Inventory", null, 8, 4);
+                player.Load(new ZPackage(new byte[4]));
+                ItemDrop meat = raw.AddComponent<ItemDrop>();
+                meat.m_itemData.m_shared.m_name = "$item_rawbulkmeat";
+                meat.m_itemData.m_dropPrefab = raw;
+                CookingStation Build(GameObject piece, float x)
+                {
+                    piece.transform.position = new Vector3(x, 0, 0);
+                    piece.AddComponent<ZNetView>();
+                    piece.AddComponent<SphereCollider>();
+                    piece.SetActive(false);
+                    CookingStation built = piece.AddComponent<CookingStation>();
+                    (built.m_slots, built.m_requireFire) = (new[] { new GameObject("Slot").transform, new GameObject("Slot").transform }, false);
+                    foreach (Transform slot in built.m_slots) slot.SetParent(piece.transform);
+                    built.m_conversion.Add(new CookingStation.ItemConversion { m_from = meat, m_to = cooked.AddComponent<ItemDrop>(), m_cookTime = 10f });
+                    piece.SetActive(true);
+                    return built;
+                }
+                CookingStation station = Build(body, 0), beside = Build(other, 2);
+                string Slots(GameObject piece) => piece.GetComponent<ZNetView>().GetZDO().GetString("slot0", "") + "|" + piece.GetComponent<ZNetView>().GetZDO().GetString("slot1", "");
+                ItemDrop.ItemData stack = meat.m_itemData.Clone();
+                stack.m_stack = 3;
+                player.GetInventory().AddItem(stack);
+                // Without the modifier, one use puts one piece on the clicked station.
+                Assert.True(station.OnInteract(player));
+                for (int frame = 0; frame < 3; frame++) Frames.Step(0.1f);
+                Assert.Equal(("RawBulkMeat|", "|"), (Slots(body), Slots(other)));
+                // Holding it, the two pieces left fill the clicked station, then the one beside it.
+                Input.Held.Add(KeyCode.LeftShift);
+                Assert.True(station.OnInteract(player));
+                for (int frame = 0; frame < 5; frame++) Frames.Step(0.1f);
+                Assert.Equal(("RawBulkMeat|RawBulkMeat", "RawBulkMeat|"), (Slots(body), Slots(other)));
+                Assert.Equal(0, player.GetInventory().CountItems("$item_rawbulkmeat"));
+            }
+            finally
+            {
+                Input.Held.Clear();
+                (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer) = (net, scene, objects, routes, local);
+                HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
+                foreach (GameObject gone in new[] { world, raw, cooked, body, other })
+                    Object.Destroy(gone);
+            }
+        }
+    }
+}
