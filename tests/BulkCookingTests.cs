@@ -5,6 +5,20 @@ namespace EpicLootProgressionFix.Tests
 {
     public class BulkCookingTests
     {
+        // A host world with a loaded local player, as the bulk station jobs find it.
+        internal static Player Host(GameObject world)
+        {
+            new ZDOMan(64);
+            new ZRoutedRpc(false);
+            world.AddComponent<ZNetScene>();
+            world.AddComponent<ZNet>().m_netTime = 1000;
+            Player player = Player.m_localPlayer = world.AddComponent<Player>();
+            player.m_playerID = 7;
+            player.m_inventory = new Inventory("Inventory", null, 8, 4);
+            player.Load(new ZPackage(new byte[4]));
+            return player;
+        }
+
         [Fact]
         public void HoldingTheModifierFillsEmptySlotsOfNearbyCookingStations()
         {
@@ -15,14 +29,7 @@ namespace EpicLootProgressionFix.Tests
             GameObject body = new GameObject("piece_cookingstation"), other = new GameObject("piece_cookingstation_iron");
             try
             {
-                new ZDOMan(64);
-                new ZRoutedRpc(false);
-                world.AddComponent<ZNetScene>();
-                world.AddComponent<ZNet>().m_netTime = 1000;
-                Player player = Player.m_localPlayer = world.AddComponent<Player>();
-                player.m_playerID = 7;
-                player.m_inventory = new Inventory("Inventory", null, 8, 4);
-                player.Load(new ZPackage(new byte[4]));
+                Player player = Host(world);
                 ItemDrop meat = raw.AddComponent<ItemDrop>();
                 meat.m_itemData.m_shared.m_name = "$item_rawbulkmeat";
                 meat.m_itemData.m_dropPrefab = raw;

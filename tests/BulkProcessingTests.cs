@@ -14,14 +14,7 @@ namespace EpicLootProgressionFix.Tests
             GameObject world = new GameObject("ProcessWorld"), wood = new GameObject("Wood"), body = new GameObject("smelter"), other = new GameObject("smelter");
             try
             {
-                new ZDOMan(64);
-                new ZRoutedRpc(false);
-                world.AddComponent<ZNetScene>();
-                world.AddComponent<ZNet>().m_netTime = 1000;
-                Player player = Player.m_localPlayer = world.AddComponent<Player>();
-                player.m_playerID = 7;
-                player.m_inventory = new Inventory("Inventory", null, 8, 4);
-                player.Load(new ZPackage(new byte[4]));
+                Player player = BulkCookingTests.Host(world);
                 ItemDrop fuel = wood.AddComponent<ItemDrop>();
                 fuel.m_itemData.m_shared.m_name = "$item_wood";
                 fuel.m_itemData.m_dropPrefab = wood;

@@ -20,18 +20,7 @@ namespace EpicLootProgressionFix.Tests
                 world.AddComponent<ZNetScene>();
                 world.AddComponent<ZNet>();
                 prefabs.SetActive(false);
-                ItemDrop Food(string name)
-                {
-                    GameObject prefab = new GameObject(name);
-                    prefab.transform.SetParent(prefabs.transform);
-                    ItemDrop drop = prefab.AddComponent<ItemDrop>();
-                    (drop.m_itemData.m_shared.m_name, drop.m_itemData.m_shared.m_maxStackSize) = ("$item_" + name.ToLower(), 20);
-                    return drop;
-                }
-                ItemDrop raw = Food("RawMeat"), cooked = Food("CookedMeat");
-                ObjectDB db = world.AddComponent<ObjectDB>();
-                db.m_items.AddRange(new[] { raw.gameObject, cooked.gameObject });
-                db.Awake();
+                ObjectDB db = StationInputPreviewsTests.Meats(world, prefabs, out ItemDrop raw, out ItemDrop cooked);
                 Player player = Player.m_localPlayer = world.AddComponent<Player>();
                 player.m_inventory = new Inventory("Inventory", null, 8, 4);
                 player.Load(new ZPackage(new byte[4]));

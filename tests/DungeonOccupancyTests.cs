@@ -5,14 +5,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class DungeonOccupancyTests
     {
-        private sealed class Line : ISocket
-        {
-            public bool IsConnected() => true;
-            public void Flush() { }
-            public string GetHostName() => "server";
-            public int GetSendQueueSize() => 0;
-        }
-
         [Fact]
         public void ADungeonEntryWaitsForTheServersAnswer()
         {
@@ -28,7 +20,7 @@ namespace EpicLootProgressionFix.Tests
                 Player.m_localPlayer = player;
                 player.m_teleportCooldown = 5f;
                 // One line joins both ends: the server hears the entry request and answers it.
-                ZNetPeer line = new ZNetPeer(new Line(), true) { m_uid = 1L };
+                ZNetPeer line = new ZNetPeer(new OpenLine("server"), true) { m_uid = 1L };
                 server.OnNewConnection(line);
                 client.OnNewConnection(line);
                 Vector3 dungeon = new Vector3(100, 5000, 100), meadow = new Vector3(20, 30, 20);
@@ -39,7 +31,7 @@ namespace EpicLootProgressionFix.Tests
                 Assert.Equal(meadow, player.m_lastPos);
                 // With a server that has not answered, the entry is held, and a second one is refused.
                 client.GetPeers().Remove(line);
-                client.OnNewConnection(new ZNetPeer(new Line(), true) { m_uid = 1L });
+                client.OnNewConnection(new ZNetPeer(new OpenLine("server"), true) { m_uid = 1L });
                 Assert.True(player.TeleportTo(dungeon, Quaternion.identity, false));
                 Assert.False(player.TeleportTo(dungeon + Vector3.right, Quaternion.identity, false));
                 Assert.Equal(meadow, player.m_lastPos);

@@ -5,14 +5,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class GraveDeliveryTests
     {
-        private sealed class Line : ISocket
-        {
-            public bool IsConnected() => true;
-            public void Flush() { }
-            public string GetHostName() => "server";
-            public int GetSendQueueSize() => 0;
-        }
-
         [Fact]
         public void AClientsGraveReachesTheServerWhenMadeAndAgainAtLogout()
         {
@@ -27,7 +19,7 @@ namespace EpicLootProgressionFix.Tests
                 ZNet.instance = world.AddComponent<ZNet>();
                 ZNet.instance.m_isServer = false;
                 // The client's connection to the server: what it sends there lands in the server's objects.
-                ZNetPeer peer = new ZNetPeer(new Line(), true);
+                ZNetPeer peer = new ZNetPeer(new OpenLine("server"), true);
                 client.AddPeer(peer);
                 peer.m_rpc.Register<ZPackage>("ZDOData", server.RPC_ZDOData);
                 Game game = world.AddComponent<Game>();

@@ -5,14 +5,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class IntegrationCompatibilityTests
     {
-        private sealed class Line : ISocket
-        {
-            public bool IsConnected() => true;
-            public void Flush() { }
-            public string GetHostName() => "client";
-            public int GetSendQueueSize() => 0;
-        }
-
         [Fact]
         public void TheServerLetsInOnlyPeersWithMatchingIntegrationsAndPlugins()
         {
@@ -26,7 +18,7 @@ namespace EpicLootProgressionFix.Tests
                 // when it has the same plugins, its plugin report too; then it sends its peer info.
                 ZNetPeer Join(long uid, string capabilities, bool report)
                 {
-                    ZNetPeer peer = new ZNetPeer(new Line(), false);
+                    ZNetPeer peer = new ZNetPeer(new OpenLine("client"), false);
                     server.OnNewConnection(peer);
                     peer.m_rpc.Invoke("ServerHandshake");
                     if (capabilities != null)

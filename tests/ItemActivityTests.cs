@@ -9,14 +9,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class ItemActivityTests
     {
-        private sealed class Line : ISocket
-        {
-            public bool IsConnected() => true;
-            public void Flush() { }
-            public string GetHostName() => "server";
-            public int GetSendQueueSize() => 0;
-        }
-
         [Fact]
         public void TheLocalPlayersPickupsAndUnexplainedGainsAreRecorded()
         {
@@ -38,7 +30,7 @@ namespace EpicLootProgressionFix.Tests
                 world.AddComponent<ZNetScene>();
                 ZNet client = world.AddComponent<ZNet>();
                 (client.m_isServer, client.m_worldUID) = (false, worldId);
-                client.OnNewConnection(new ZNetPeer(new Line(), true) { m_uid = 1L });
+                client.OnNewConnection(new ZNetPeer(new OpenLine("server"), true) { m_uid = 1L });
                 hero = new GameObject("ActivityHero", typeof(ZNetView));
                 Player player = Player.m_localPlayer = hero.AddComponent<Player>();
                 (player.m_playerID, player.m_inventory) = (4242L, new Inventory("Inventory", null, 8, 4));

@@ -6,14 +6,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class ProtectionCasterExperienceTests
     {
-        private sealed class Line : ISocket
-        {
-            public bool IsConnected() => true;
-            public void Flush() { }
-            public string GetHostName() => "client";
-            public int GetSendQueueSize() => 0;
-        }
-
         [Fact]
         public void ABrokenShieldTrainsItsCasterNotTheShieldedOne()
         {
@@ -71,7 +63,7 @@ namespace EpicLootProgressionFix.Tests
 
                 // A client's player shields a boar the host owns: the break is delivered to that client.
                 remote.GetComponent<ZNetView>().GetZDO().SetOwner(7L);
-                ZNetPeer peer = new ZNetPeer(new Line(), false) { m_uid = 7L, m_characterID = remote.GetZDOID() };
+                ZNetPeer peer = new ZNetPeer(new OpenLine("client"), false) { m_uid = 7L, m_characterID = remote.GetZDOID() };
                 host.OnNewConnection(peer);
                 var delivered = new List<ZDOID>();
                 peer.m_rpc.Register<ZPackage>("valheim.epiclootprogressionfix.protection-experience-delivery",

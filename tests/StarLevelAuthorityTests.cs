@@ -9,14 +9,6 @@ namespace EpicLootProgressionFix.Tests
 {
     public class StarLevelAuthorityTests
     {
-        private sealed class Line : ISocket
-        {
-            public bool IsConnected() => true;
-            public void Flush() { }
-            public string GetHostName() => "client";
-            public int GetSendQueueSize() => 0;
-        }
-
         [Fact]
         public void CreatureChangesGoThroughTheServersCheck()
         {
@@ -55,7 +47,7 @@ namespace EpicLootProgressionFix.Tests
                 creature.GetComponent<ZNetView>().InvokeRPC(ZNetView.Everybody, "SLS_SetStat", direct);
                 Assert.Equal(2f, BaseHealth());
                 // A joined player who is no admin may not command a creature's stats.
-                ZNetPeer peer = new ZNetPeer(new Line(), false) { m_uid = 77L };
+                ZNetPeer peer = new ZNetPeer(new OpenLine("client"), false) { m_uid = 77L };
                 server.OnNewConnection(peer);
                 ZPackage envelope = new ZPackage();
                 envelope.Write(creature.GetComponent<ZNetView>().GetZDO().m_uid);

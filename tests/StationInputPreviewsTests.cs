@@ -5,6 +5,24 @@ namespace EpicLootProgressionFix.Tests
 {
     public class StationInputPreviewsTests
     {
+        // The world's item database with raw and cooked meat, their prefabs held inactive.
+        internal static ObjectDB Meats(GameObject world, GameObject prefabs, out ItemDrop raw, out ItemDrop cooked)
+        {
+            ItemDrop Food(string name)
+            {
+                GameObject prefab = new GameObject(name);
+                prefab.transform.SetParent(prefabs.transform);
+                ItemDrop drop = prefab.AddComponent<ItemDrop>();
+                (drop.m_itemData.m_shared.m_name, drop.m_itemData.m_shared.m_maxStackSize) = ("$item_" + name.ToLower(), 20);
+                return drop;
+            }
+            (raw, cooked) = (Food("RawMeat"), Food("CookedMeat"));
+            ObjectDB db = world.AddComponent<ObjectDB>();
+            db.m_items.AddRange(new[] { raw.gameObject, cooked.gameObject });
+            db.Awake();
+            return db;
+        }
+
         [Fact]
         public void ACookingStationsHoverNamesTheFoodToAddWithTheStockInTheBagAndNearbyChests()
         {
@@ -15,18 +33,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 new ZDOMan(64);
                 prefabs.SetActive(false);
-                ItemDrop Food(string name)
-                {
-                    GameObject prefab = new GameObject(name);
-                    prefab.transform.SetParent(prefabs.transform);
-                    ItemDrop drop = prefab.AddComponent<ItemDrop>();
-                    (drop.m_itemData.m_shared.m_name, drop.m_itemData.m_shared.m_maxStackSize) = ("$item_" + name.ToLower(), 20);
-                    return drop;
-                }
-                ItemDrop raw = Food("RawMeat"), cooked = Food("CookedMeat");
-                ObjectDB db = world.AddComponent<ObjectDB>();
-                db.m_items.AddRange(new[] { raw.gameObject, cooked.gameObject });
-                db.Awake();
+                ObjectDB db = Meats(world, prefabs, out ItemDrop raw, out ItemDrop cooked);
                 ItemDrop.ItemData Stack(int count)
                 {
                     ItemDrop.ItemData item = raw.m_itemData.Clone();
