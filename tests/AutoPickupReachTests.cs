@@ -5,14 +5,13 @@ namespace EpicLootProgressionFix.Tests
 {
     public class AutoPickupReachTests
     {
-        // Two fixed steps of auto pickup, the player moving by `step` between them; returns how far the item ends from the player's center.
+        // Two frames of auto pickup, the player moving by `step` between them; returns how far the item ends from the player's center.
         private static float Pull(Player player, GameObject coins, float step)
         {
             (player.transform.position, coins.transform.position) = (Vector3.zero, new Vector3(0f, 1f, 1.5f));
-            player.AutoPickup(0.02f);
             Frames.Step();
             player.transform.position = new Vector3(0f, 0f, step);
-            player.AutoPickup(0.02f);
+            Frames.Step();
             return coins.transform.position.z - step;
         }
 
