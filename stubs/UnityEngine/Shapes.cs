@@ -113,12 +113,18 @@ namespace UnityEngine
             return Bounds().Intersects(other.Bounds());
         }
 
-        // Sweeps a sphere of the given radius (0 for a ray) from origin along direction; one that starts inside finds nothing.
-        internal bool Cast(Collider collider, Vector3 origin, Vector3 direction, float maxDistance, float sweep, out RaycastHit hit)
+        // Sweeps a sphere of the given radius (0 for a ray) from origin along direction; one that starts inside finds nothing,
+        // unless startHits (the *CastAll sweeps): then it is hit at distance 0, at the zero point, facing back along the sweep.
+        internal bool Cast(Collider collider, Vector3 origin, Vector3 direction, float maxDistance, float sweep, out RaycastHit hit, bool startHits = false)
         {
             hit = default;
             direction = direction.normalized;
-            if (direction == Vector3.zero || Distance(origin) <= sweep) return false;
+            if (direction == Vector3.zero) return false;
+            if (Distance(origin) <= sweep)
+            {
+                if (startHits) hit = new RaycastHit { collider = collider, point = Vector3.zero, normal = -direction, distance = 0f };
+                return startHits;
+            }
             float travelled = 0f;
             for (int step = 0; step < 200 && travelled <= maxDistance; step++)
             {
@@ -135,11 +141,11 @@ namespace UnityEngine
             return false;
         }
 
-        internal static RaycastHit[] CastAll(Vector3 origin, Vector3 direction, float maxDistance, float sweep, int layerMask, QueryTriggerInteraction triggers)
+        internal static RaycastHit[] CastAll(Vector3 origin, Vector3 direction, float maxDistance, float sweep, int layerMask, QueryTriggerInteraction triggers, bool startHits = false)
         {
             List<RaycastHit> hits = new();
             foreach ((Collider collider, Shape shape) in Scene(layerMask, triggers))
-                if (shape.Cast(collider, origin, direction, maxDistance, sweep, out RaycastHit hit))
+                if (shape.Cast(collider, origin, direction, maxDistance, sweep, out RaycastHit hit, startHits))
                     hits.Add(hit);
             return hits.OrderBy(hit => hit.distance).ToArray();
         }

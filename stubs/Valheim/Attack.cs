@@ -142,7 +142,7 @@ public class Attack
         GetMeleeAttackDir(out Transform originJoint, out Vector3 attackDir);
         Vector3 origin = originJoint.position + Vector3.up * m_attackHeight;
         s_hitList.Clear();
-        s_hitList.AddRange(Physics.RaycastAll(origin, attackDir, m_attackRange));
+        s_hitList.AddRange(Physics.SphereCastAll(origin, m_attackRayWidth, attackDir, m_attackRange));
         s_hitList.Sort((a, b) => a.distance.CompareTo(b.distance));
         HashSet<Skills.SkillType> skills = new HashSet<Skills.SkillType>();
         foreach (RaycastHit hit in s_hitList)

@@ -36,6 +36,8 @@ public class Character : MonoBehaviour, IDestructible
     public float m_originalMass;
     public Vector3 m_groundTiltNormal;
     public Vector3 m_lastGroundNormal;
+    public Collider m_lastGroundCollider;
+    public Rigidbody m_lastGroundBody;
     public Vector3 m_currentVel;
     public Vector3 m_moveDir;
     public Vector3 m_pushForce;
@@ -225,6 +227,8 @@ public class Character : MonoBehaviour, IDestructible
             {
                 m_groundContact = true;
                 m_lastGroundNormal = contact.normal;
+                m_lastGroundCollider = contact.otherCollider;
+                m_lastGroundBody = contact.otherCollider != null ? contact.otherCollider.attachedRigidbody : null;
                 m_lastGroundTouch = 0f;
             }
         }
@@ -634,7 +638,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public Ship GetStandingOnShip()
     {
-        return null;
+        return IsOnGround() && m_lastGroundBody != null ? m_lastGroundBody.GetComponent<Ship>() : null;
     }
 
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
