@@ -29,6 +29,7 @@ public class ZDOMan
     }
 
     public static ZDOMan instance;
+    public Action<ZDO> m_onZDODestroyed;
     private static long s_sessionID;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new();
     private readonly List<ZDO>[] m_objectsBySector;
@@ -107,6 +108,7 @@ public class ZDOMan
     {
         ZDO zdo = GetZDO(uid);
         if (zdo == null) return;
+        m_onZDODestroyed?.Invoke(zdo);
         RemoveFromSector(zdo, zdo.GetSector());
         m_objectsByID.Remove(uid);
         m_clientChangeQueue.Remove(uid);
