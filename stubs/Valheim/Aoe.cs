@@ -94,6 +94,13 @@ public class Aoe : MonoBehaviour
         }
         HitData hit = new HitData { m_damage = GetDamage(), m_skill = m_skill, m_point = hitPoint };
         hit.SetAttacker(m_owner);
+        Skills skills = m_owner != null ? m_owner.GetSkills() : null;
+        if (skills != null && m_skill != Skills.SkillType.None)
+        {
+            // The owner's skill rolls the area's damage, as an attack's hit does.
+            skills.GetRandomSkillRange(out float min, out float max, m_skill);
+            hit.m_damage.Modify(Random.Range(min, max));
+        }
         Character character = destructible as Character;
         if (character != null && character.IsPlayer() && m_statusEffectIfPlayer.Length > 0)
         {
