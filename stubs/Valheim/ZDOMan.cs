@@ -38,6 +38,7 @@ public class ZDOMan
     private readonly int m_width;
     private readonly int m_halfWidth;
     private uint m_nextUid = 1;
+    public Action<ZDO> m_onZDODestroyed;
 
     public ZDOMan(int width)
     {
@@ -107,6 +108,7 @@ public class ZDOMan
     {
         ZDO zdo = GetZDO(uid);
         if (zdo == null) return;
+        m_onZDODestroyed?.Invoke(zdo);
         RemoveFromSector(zdo, zdo.GetSector());
         m_objectsByID.Remove(uid);
         m_clientChangeQueue.Remove(uid);
