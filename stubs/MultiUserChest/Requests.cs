@@ -128,9 +128,10 @@ namespace MultiUserChest
         {
             SourceID = package.ReadInt();
             Success = package.ReadBool();
-            inventoryPos = new Vector2i(package.ReadInt(), package.ReadInt());
             Amount = package.ReadInt();
             responseItem = ItemPackage.Read(package);
+            // A refusal names no slot: the last flag says whether one follows.
+            inventoryPos = package.ReadBool() ? new Vector2i(package.ReadInt(), package.ReadInt()) : new Vector2i(-1, -1);
         }
 
         public ZPackage WriteToPackage()
@@ -138,10 +139,14 @@ namespace MultiUserChest
             ZPackage package = new ZPackage();
             package.Write(SourceID);
             package.Write(Success);
-            package.Write(inventoryPos.x);
-            package.Write(inventoryPos.y);
             package.Write(Amount);
             ItemPackage.Write(package, responseItem);
+            package.Write(inventoryPos.x >= 0);
+            if (inventoryPos.x >= 0)
+            {
+                package.Write(inventoryPos.x);
+                package.Write(inventoryPos.y);
+            }
             return package;
         }
     }
