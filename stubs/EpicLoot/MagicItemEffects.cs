@@ -113,6 +113,21 @@ namespace EpicLoot.MagicItemEffects
         }
     }
 
+    // The deflection force of an item a player holds takes that player's magic block force bonus,
+    // and the parry bonus while the player parries.
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetDeflectionForce), typeof(int))]
+    public static class ModifyBlockForce_ItemData_GetDeflectionForce_Patch
+    {
+        public static void Postfix(ItemDrop.ItemData __instance, ref float __result)
+        {
+            Player player = __instance.GetPlayerWithEquippedItem();
+            if (player == null) return;
+            float multiplier = ModifyBlock.GetMultiplier(player, MagicEffectType.ModifyBlockForce, __instance);
+            if (ModifyParryWindow.IsParry(player)) multiplier += ModifyBlock.GetMultiplier(player, MagicEffectType.ModifyParry, __instance);
+            __result *= 1f + multiplier;
+        }
+    }
+
     public static class Indestructible
     {
         private static readonly ConditionalWeakTable<ItemDrop.ItemData, ItemDrop.ItemData.SharedData> originalShared = new();

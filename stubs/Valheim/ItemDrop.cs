@@ -283,6 +283,7 @@ public class ItemDrop : MonoBehaviour, Interactable
             {
                 float skill = Player.m_localPlayer ? Player.m_localPlayer.GetSkillLevel(item.m_shared.m_skillType) : 0f;
                 text.Append("\n$item_blockarmor: " + item.GetBlockPower(qualityLevel, skill / 100f).ToString("0"));
+                text.Append("\n$item_blockforce: " + item.GetDeflectionForce(qualityLevel).ToString("0"));
                 text.Append("\n$item_parrybonus: " + item.m_shared.m_timedBlockBonus + "x");
             }
             string status = item.GetStatusEffectTooltip(qualityLevel, 0f);
