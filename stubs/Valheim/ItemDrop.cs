@@ -267,15 +267,23 @@ public class ItemDrop : MonoBehaviour, Interactable
             {
                 text.Append("\n$item_durability: " + item.m_durability.ToString("0") + "/" + item.GetMaxDurability(qualityLevel).ToString("0"));
             }
-            if (item.IsWeapon() || item.m_shared.m_itemType == ItemType.Tool)
+            if (item.IsWeapon() || item.m_shared.m_itemType == ItemType.Tool || item.m_shared.m_itemType == ItemType.Ammo)
             {
                 HitData.DamageTypes damage = item.GetDamage(qualityLevel, worldLevel);
+                // Each value with the range a hit at the local player's skill rolls in.
+                float min = 0f, max = 0f;
+                Skills skills = Player.m_localPlayer ? Player.m_localPlayer.GetSkills() : null;
+                if (skills)
+                {
+                    skills.GetRandomSkillRange(out min, out max, item.m_shared.m_skillType);
+                }
                 foreach ((string type, float value) in new[] { ("damage", damage.m_damage), ("blunt", damage.m_blunt), ("slash", damage.m_slash), ("pierce", damage.m_pierce),
                     ("fire", damage.m_fire), ("frost", damage.m_frost), ("lightning", damage.m_lightning), ("poison", damage.m_poison), ("spirit", damage.m_spirit) })
                 {
                     if (value > 0f)
                     {
-                        text.Append("\n$inventory_" + type + ": <color=orange>" + value.ToString("0") + "</color>");
+                        text.Append("\n$inventory_" + type + ": <color=orange>" + value.ToString("0") + "</color>"
+                            + (skills ? " <color=yellow>(" + Mathf.RoundToInt(value * min) + "-" + Mathf.RoundToInt(value * max) + ") </color>" : ""));
                     }
                 }
             }
