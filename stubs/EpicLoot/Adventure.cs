@@ -292,7 +292,17 @@ namespace EpicLoot.Adventure
             }
         }
 
-        public void SpawnChest(TreasureMapChestInfo treasure) => _treasure = null;
+        // Places the buyer's chest where the spawner stands, then the spawner goes.
+        public void SpawnChest(TreasureMapChestInfo treasure)
+        {
+            _treasure = null;
+            var chestObject = new GameObject("TreasureMapChest_" + treasure.Biome);
+            chestObject.transform.position = transform.position;
+            chestObject.AddComponent<ZNetView>();
+            chestObject.AddComponent<Container>();
+            chestObject.AddComponent<TreasureMapChest>().Setup(treasure.PlayerID, treasure.Biome, treasure.Interval);
+            Destroy(gameObject);
+        }
 
         private IEnumerator DeterminespawnPoint()
         {
@@ -488,7 +498,13 @@ namespace EpicLoot.Adventure.Feature
     {
         public bool CreateTreasureSpawner(Heightmap.Biome biome, Vector3 spawnPoint, AdventureSaveData saveData)
         {
-            saveData.TreasureMaps.Add(new TreasureMapChestInfo { Biome = biome, Position = spawnPoint, PlayerID = Player.m_localPlayer.GetPlayerID() });
+            var treasure = new TreasureMapChestInfo { Biome = biome, Position = spawnPoint, PlayerID = Player.m_localPlayer.GetPlayerID() };
+            saveData.TreasureMaps.Add(treasure);
+            // A spawner at the spot places the chest once its area is there.
+            var spawnerObject = new GameObject("EL_SpawnController");
+            spawnerObject.transform.position = spawnPoint;
+            spawnerObject.AddComponent<ZNetView>();
+            spawnerObject.AddComponent<AdventureSpawnController>().SetTreasure(treasure);
             return true;
         }
 
