@@ -203,8 +203,14 @@ namespace UnityEngine
         public static bool queriesHitBackfaces { get; set; }
         public static bool queriesHitTriggers { get; set; } = true;
 
+        // Hands each body the pose its transform now has, as the physics scene reads it.
         public static void SyncTransforms()
         {
+            foreach (Rigidbody body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+            {
+                body.position = body.transform.position;
+                body.rotation = body.transform.rotation;
+            }
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>
