@@ -1214,6 +1214,31 @@ namespace UnityEngine.AI
 
         public static void RemoveNavMeshData(NavMeshDataInstance handle)
         {
+            Data.Remove(handle.id);
+        }
+
+        private static readonly HashSet<int> Data = new();
+
+        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
+        {
+            Data.Add(++next);
+            return new NavMeshDataInstance { id = next };
+        }
+
+        internal static bool IsDataValid(int id) => Data.Contains(id);
+    }
+
+    // Cuts its box, across the box's full height, out of the navigation mesh while carving.
+    public class NavMeshObstacle : Behaviour
+    {
+        public bool carving { get; set; }
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+
+        public bool Contains(Vector3 point)
+        {
+            Vector3 local = transform.InverseTransformPoint(point) - center;
+            return Mathf.Abs(local.x) <= size.x / 2f && Mathf.Abs(local.z) <= size.z / 2f;
         }
     }
 
@@ -1223,7 +1248,8 @@ namespace UnityEngine.AI
 
     public struct NavMeshDataInstance
     {
-        public bool valid { get; internal set; }
+        internal int id;
+        public bool valid => NavMesh.IsDataValid(id);
     }
 
     public struct NavMeshLinkInstance

@@ -14,7 +14,7 @@ public class BaseAI : MonoBehaviour
     public bool m_alerted;
     public bool m_serpentMovement;
     public bool m_lastFindPathResult;
-    public float m_lastFindPathTime;
+    public float m_lastFindPathTime = -1000f;
     public Vector3 m_lastFindPathTarget;
     public float m_jumpTimer;
     public float m_timeSinceHurt = 99999f;
@@ -188,16 +188,26 @@ public class BaseAI : MonoBehaviour
         return true;
     }
 
+    // A search is asked again only a second after the last one, or five seconds after it while the
+    // target has moved less than a metre; between those the last result stands.
     public bool FindPath(Vector3 target)
     {
+        float elapsed = Time.time - m_lastFindPathTime;
+        if (elapsed < 1f || elapsed < 5f && Vector3.Distance(target, m_lastFindPathTarget) < 1f)
+        {
+            return m_lastFindPathResult;
+        }
         m_lastFindPathTarget = target;
-        m_lastFindPathResult = true;
+        m_lastFindPathTime = Time.time;
+        // With no navigation in the scene the creature heads straight for the target.
+        m_lastFindPathResult = !Pathfinding.instance || Pathfinding.instance.GetPath(transform.position, target, m_path, m_pathAgentType);
         return m_lastFindPathResult;
     }
 
+    // Whether a complete path leads to the target; with no navigation in the scene every target is reached.
     public bool HavePath(Vector3 target)
     {
-        return FindPath(target);
+        return !Pathfinding.instance || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
     }
 
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
@@ -207,16 +217,17 @@ public class BaseAI : MonoBehaviour
             StopMoving();
             return true;
         }
+        // No path to the point: the move is given up, and reported as done.
         if (!FindPath(point))
         {
             StopMoving();
-            return false;
+            return true;
         }
-        Vector3 waypoint = m_path.Count > 0 ? m_path[0] : point;
-        if (m_path.Count > 0 && Utils.DistanceXZ(waypoint, transform.position) < 0.5f)
+        while (m_path.Count > 0 && Utils.DistanceXZ(m_path[0], transform.position) < 0.5f)
         {
             m_path.RemoveAt(0);
         }
+        Vector3 waypoint = m_path.Count > 0 ? m_path[0] : point;
         MoveTowards(waypoint - transform.position, run);
         return false;
     }

@@ -1,4 +1,5 @@
-// Stand-in for the game (assembly_valheim): navigation tiles, agent profiles and path queries; a path is the straight line.
+// Stand-in for the game (assembly_valheim): navigation tiles, agent profiles and path queries; a path is the straight line
+// between two built tiles, and it ends short of a carving NavMeshObstacle that holds its goal.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
@@ -55,7 +56,33 @@ public class Pathfinding : MonoBehaviour
     private void Update()
     {
         TimeoutTiles();
+        UpdateNavMesh();
         DestroyQueuedNavmeshData();
+    }
+
+    // Tiles are built one at a time in the background: a poked tile with no mesh starts building
+    // on one update, and its mesh is in place on the next.
+    private void UpdateNavMesh()
+    {
+        if (m_buildTile != null)
+        {
+            m_buildTile.m_data = new NavMeshData();
+            m_buildTile.m_instance = NavMesh.AddNavMeshData(m_buildTile.m_data);
+            m_buildTile = null;
+            return;
+        }
+        foreach (NavMeshTile tile in m_tiles.Values)
+        {
+            if (tile.m_instance.valid) continue;
+            m_buildTile = tile;
+            return;
+        }
+    }
+
+    private bool IsBuilt(Vector3 point, AgentType agentType)
+    {
+        PokeArea(point, agentType);
+        return m_tiles[GetTile(point, agentType)].m_instance.valid;
     }
 
     private AgentSettings AddAgent(AgentType type, AgentSettings copy = null)
@@ -113,8 +140,23 @@ public class Pathfinding : MonoBehaviour
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireComplete = false, bool cleanup = true, bool cleanGoal = false)
     {
         path.Clear();
+        // Both ends are poked, so that their tiles get built; a search over a tile not built yet fails.
+        bool built = IsBuilt(from, agentType);
+        if (!IsBuilt(to, agentType) || !built) return false;
+        Vector3 end = to;
+        foreach (NavMeshObstacle obstacle in Object.FindObjectsByType<NavMeshObstacle>(FindObjectsSortMode.None))
+        {
+            if (!obstacle.isActiveAndEnabled || !obstacle.carving) continue;
+            if (obstacle.Contains(from)) return false;
+            if (!obstacle.Contains(end)) continue;
+            // The goal is cut out of the mesh: the path ends where the line from the start enters it.
+            if (requireComplete) return false;
+            float along = 1f;
+            while (along > 0f && obstacle.Contains(Vector3.Lerp(from, to, along))) along -= 0.01f;
+            end = Vector3.Lerp(from, to, Mathf.Max(0f, along));
+        }
         path.Add(from);
-        path.Add(to);
+        path.Add(end);
         return true;
     }
 
