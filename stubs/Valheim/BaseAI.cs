@@ -238,9 +238,12 @@ public class BaseAI : MonoBehaviour
         m_character.m_running = run;
     }
 
+    // Runs to a point away from the danger.
     public bool Flee(float dt, Vector3 from)
     {
-        return MoveTo(dt, from, 0f, true);
+        Vector3 away = transform.position - from;
+        away.y = 0f;
+        return MoveTo(dt, transform.position + away.normalized * 25f, 0f, true);
     }
 
     public void Follow(GameObject go, float dt)
