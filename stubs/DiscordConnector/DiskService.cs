@@ -1,16 +1,11 @@
 // Stand-in for the DiscordConnector plug-in: its bundled LiteDB engine's disk service, which appends
-// pages to the log file through a buffered writer and reads a whole file back.
+// pages to the log file through a buffered writer and reads a whole file back (FileOrigin is the
+// engine's own, forwarded with its other public types).
 using System;
 using System.IO;
 
 namespace LiteDB.Engine
 {
-    public enum FileOrigin
-    {
-        Data,
-        Log
-    }
-
     public class DiskService : IDisposable
     {
         private readonly string _dataFile;
