@@ -17,8 +17,8 @@ namespace DiscordConnector
     [BepInPlugin("nwesterhausen.DiscordConnector", "Valheim Discord Connector", "3.2.0")]
     public class Plugin : BaseUnityPlugin
     {
-        internal static PluginConfig StaticConfig;
-        internal static Records.Database StaticDatabase;
+        public static PluginConfig StaticConfig;
+        public static Records.Database StaticDatabase;
 
         public void Awake()
         {

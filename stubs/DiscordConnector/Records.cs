@@ -33,13 +33,13 @@ namespace DiscordConnector.Records
 
     public class Database
     {
-        private readonly LiteDatabase db;
+        public readonly LiteDatabase db;
         public ILiteCollection<SimpleStat> DeathCollection;
 
         public Database(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            db = new LiteDatabase(new ConnectionString { Filename = path, Connection = ConnectionType.Shared });
+            db = new LiteDatabase(new ConnectionString { Filename = path, Connection = ConnectionType.Direct });
             DeathCollection = db.GetCollection<SimpleStat>("deaths");
         }
 
