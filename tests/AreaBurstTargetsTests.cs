@@ -24,6 +24,7 @@ namespace EpicLootProgressionFix.Tests
                 foreach (GameObject creature in creatures) creature.AddComponent<Creature>().SetHealth(10f);
                 creatures[2].transform.position = new Vector3(50f, 0f, 0f);
                 DamageInRadius.DamageEnemiesInRadius(player, Vector3.zero, 5f, new HitData.DamageTypes { m_fire = 15f });
+                Frames.Step();
                 Assert.True(creatures[0] == null && creatures[1] == null);
                 Assert.Equal(10f, creatures[2].GetComponent<Character>().GetHealth());
             }

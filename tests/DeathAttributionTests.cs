@@ -29,11 +29,13 @@ namespace EpicLootProgressionFix.Tests
                 HitData bite = new HitData { m_damage = { m_slash = 150f }, m_hitType = HitData.HitType.EnemyHit };
                 bite.SetAttacker(boar);
                 player.Damage(bite);
+                Frames.Step();
                 Assert.Equal((DeathAttribution.Marker, "Boar".GetStableHashCode(), (int)HitData.HitType.EnemyHit), (heard.Marker, heard.Prefab, heard.Type));
                 Assert.NotEqual(0, heard.Kinds);
                 // A fall names no creature, only how it happened.
                 (player.m_dead, player.m_health) = (false, 100f);
                 player.ApplyDamage(new HitData { m_damage = { m_damage = 200f }, m_hitType = HitData.HitType.Fall }, false, false, default);
+                Frames.Step();
                 Assert.Equal((DeathAttribution.Marker, 0, (int)HitData.HitType.Fall), (heard.Marker, heard.Prefab, heard.Type));
             }
             finally

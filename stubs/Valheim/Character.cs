@@ -498,6 +498,8 @@ public class Character : MonoBehaviour, IDestructible
         }
         ApplyPushback(hit);
         ApplyDamage(hit, true, true, mod);
+        // The hit's poison goes on as damage over time.
+        AddPoisonDamage(hit.m_damage.m_poison);
     }
 
     // A hit's push builds up as a force the next motion updates spend.
@@ -522,7 +524,20 @@ public class Character : MonoBehaviour, IDestructible
         }
         m_lastHit = hit;
         SetHealth(GetHealth() - hit.GetTotalDamage());
-        if (GetHealth() <= 0f)
+    }
+
+    // The owner finds a character whose health ran out on its next fixed update, as the game does.
+    private void FixedUpdate()
+    {
+        if (IsOwner())
+        {
+            CheckDeath();
+        }
+    }
+
+    public void CheckDeath()
+    {
+        if (!IsDead() && GetHealth() <= 0f)
         {
             OnDeath();
         }

@@ -166,6 +166,10 @@ public class Player : Humanoid
 
     public void FixedUpdate()
     {
+        if (IsOwner())
+        {
+            CheckDeath();
+        }
         UpdateStats(0.02f);
         AutoPickup(0.02f);
     }
