@@ -39,6 +39,7 @@ public class ZDOMan
     private readonly int m_width;
     private readonly int m_halfWidth;
     private uint m_nextUid = 1;
+    public Action<ZDO> m_onZDODestroyed;
 
     public ZDOMan(int width)
     {
