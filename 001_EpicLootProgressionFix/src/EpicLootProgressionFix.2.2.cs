@@ -119,6 +119,13 @@ internal static class QueuedBowCancellation
         ClearPending();
     }
 
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack)), HarmonyPostfix]
+    private static void Started(Humanoid __instance, bool __result)
+    {
+        if (__result && __instance is Player player && player == Player.m_localPlayer && BowCycle.IsBow(GameFields.CurrentAttack(player)?.GetWeapon()))
+            Track(player, GameFields.CurrentAttack(player));
+    }
+
     [HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown)), HarmonyPrefix]
     private static void Leaving() => CancelPending();
 

@@ -29,7 +29,6 @@ public class ZDOMan
     }
 
     public static ZDOMan instance;
-    public Action<ZDO> m_onZDODestroyed;
     private static long s_sessionID;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new();
     private readonly List<ZDO>[] m_objectsBySector;
