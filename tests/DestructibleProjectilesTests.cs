@@ -9,11 +9,12 @@ namespace EpicLootProgressionFix.Tests
         public void ArrowsOnAnotherPeersObjectWaitForTheFirstHitsResult()
         {
             _ = StartedPlugin.Plugin;
-            (ZDOMan objects, ZRoutedRpc routes, ZNetScene scene, Player local) = (ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance, Player.m_localPlayer);
+            (ZNet net, ZDOMan objects, ZRoutedRpc routes, ZNetScene scene, Player local) = (ZNet.instance, ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance, Player.m_localPlayer);
             long session = ZDOMan.GetSessionID();
             new ZDOMan(64);
             ZRoutedRpc rpc = new ZRoutedRpc(false);
             GameObject world = new GameObject("ArrowWorld");
+            world.AddComponent<ZNet>();
             world.AddComponent<ZNetScene>();
             Player archer = new GameObject("ArrowArcher").AddComponent<Player>();
             GameObject stones = new GameObject("ArrowStones");
@@ -84,7 +85,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 Player.m_localPlayer = local;
                 foreach (GameObject gameObject in new[] { world, archer.gameObject, stones }) Object.Destroy(gameObject);
-                (ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance) = (objects, routes, scene);
+                (ZNet.instance, ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance) = (net, objects, routes, scene);
                 HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
             }
         }
