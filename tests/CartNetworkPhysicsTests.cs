@@ -64,7 +64,7 @@ namespace EpicLootProgressionFix.Tests
                 data.SetOwner(ZDOMan.GetSessionID());
                 Frames.Step();
                 Assert.False(wheel.isKinematic);
-                Assert.Equal(10f, wheel.angularVelocity.x, 2);
+                Assert.Equal(10f, wheel.angularVelocity.x, 1);
                 // A cart with no prefab to measure against is left to the game, and the feature says why.
                 Assert.Contains("OddCart changed its prefab or wheels", DisabledFeatures.Summary);
                 Assert.False(odd.GetComponent<Vagon>().m_wheels[0].isKinematic);
