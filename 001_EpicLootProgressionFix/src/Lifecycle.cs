@@ -28,7 +28,7 @@ namespace EpicLootProgressionFix
                 throw new InvalidOperationException("Valheim's plant growth checks changed; expected one check time comparison.");
             }
 
-            code[nextCheckLoad + 1].opcode = code[nextCheckLoad + 1].opcode == OpCodes.Ble_Un ? OpCodes.Bge_Un : OpCodes.Bge_Un_S;
+            code[nextCheckLoad + 1].opcode = code[nextCheckLoad + 1].opcode == OpCodes.Ble_Un ? OpCodes.Blt_Un : OpCodes.Blt_Un_S;
             return code;
         }
     }
