@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using EpicLoot;
 using EpicLoot.Adventure;
@@ -11,32 +13,38 @@ namespace EpicLootProgressionFix.Tests
 {
     public class TreasureProgressionTests
     {
-        [Fact]
-        public void APurchasedTreasureChestCarriesWhatItsBuyerHadCraftedAndNoneIsSoldBeforeThatIsKnown()
+        private const string HistoryKey = "valheim.epiclootprogressionfix.treasure-history";
+
+        // A world whose buyer, 42, has crafted the sword and not the axes; EpicLoot gates by crafting history.
+        private static void InBuyersWorld(Action<Game, Player> test)
         {
             _ = StartedPlugin.Plugin;
-            (Game, ObjectDB, ZNetScene, ZDOMan, Player) previous = (Game.instance, ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer);
+            (ZNet, Game, ObjectDB, ZNetScene, ZDOMan, ZRoutedRpc, Player) previous = (ZNet.instance, Game.instance, ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer);
             GatedItemTypeMode mode = EpicLoot.EpicLoot.GatedItemTypeMode;
             GameObject world = new GameObject("TreasureBuyWorld"), body = new GameObject("TreasureBuyer");
-            const string historyKey = "valheim.epiclootprogressionfix.treasure-history";
+            string[] names = { "TreasureSword", "TreasureAxe", "TreasureBattleaxe" };
             try
             {
                 new ZDOMan(64);
+                new ZRoutedRpc(false);
                 world.SetActive(false);
                 ObjectDB objects = world.AddComponent<ObjectDB>();
-                foreach ((string prefab, string name) in new[] { ("TreasureSword", "$item_treasuresword"), ("TreasureAxe", "$item_treasureaxe") })
+                foreach (string name in names)
                 {
-                    GameObject item = new GameObject(prefab);
+                    GameObject item = new GameObject(name);
                     item.transform.SetParent(world.transform);
-                    (item.AddComponent<ItemDrop>().m_itemData.m_shared.m_name, item.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType) = (name, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                    ItemDrop drop = item.AddComponent<ItemDrop>();
+                    (drop.m_itemData.m_shared.m_name, drop.m_itemData.m_shared.m_itemType) = ("$item_" + name.ToLower(), ItemDrop.ItemData.ItemType.OneHandedWeapon);
                     objects.m_items.Add(item);
                     Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-                    (recipe.m_item, recipe.m_amount) = (item.GetComponent<ItemDrop>(), 1);
+                    (recipe.m_item, recipe.m_amount) = (drop, 1);
                     objects.m_recipes.Add(recipe);
-                    GatedItemTypeHelper.AllItemsWithDetails[prefab] = new GatedItemDetails();
+                    GatedItemTypeHelper.AllItemsWithDetails[name] = new GatedItemDetails { Type = "Treasure" + (name == "TreasureSword" ? "Swords" : "Axes"), RequiredBosses = { "TreasureBoss" } };
                 }
+                GatedItemTypeHelper.ItemsByTypeAndBoss["TreasureAxes"] = new Dictionary<string, List<string>> { ["TreasureBoss"] = new() { "TreasureAxe", "TreasureBattleaxe" } };
                 Game game = world.AddComponent<Game>();
                 game.m_playerProfile = new PlayerProfile("buyer") { m_playerID = 42, m_playerData = new byte[] { 1 } };
+                world.AddComponent<ZNet>();
                 world.AddComponent<ZNetScene>();
                 world.SetActive(true);
                 Player player = Player.m_localPlayer = body.AddComponent<Player>();
@@ -44,13 +52,34 @@ namespace EpicLootProgressionFix.Tests
                 player.m_knownMaterial.Add("$item_treasuresword");
                 player.GetAdventureSaveData().TreasureMaps.Clear();
                 EpicLoot.EpicLoot.GatedItemTypeMode = GatedItemTypeMode.CraftingHistory;
+                test(game, player);
+            }
+            finally
+            {
+                EpicLoot.EpicLoot.GatedItemTypeMode = mode;
+                foreach (string name in names) GatedItemTypeHelper.AllItemsWithDetails.Remove(name);
+                GatedItemTypeHelper.ItemsByTypeAndBoss.Remove("TreasureAxes");
+                Player.m_localPlayer?.GetAdventureSaveData().TreasureMaps.Clear();
+                foreach (AdventureSpawnController spawner in Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None)) Object.Destroy(spawner.gameObject);
+                foreach (TreasureMapChest chest in Object.FindObjectsByType<TreasureMapChest>(FindObjectsSortMode.None)) Object.Destroy(chest.gameObject);
+                (ZNet.instance, Game.instance, ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer) = previous;
+                Object.Destroy(world);
+                Object.Destroy(body);
+            }
+        }
+
+        [Fact]
+        public void APurchasedTreasureChestCarriesWhatItsBuyerHadCraftedAndNoneIsSoldBeforeThatIsKnown()
+        {
+            InBuyersWorld((game, player) =>
+            {
                 TreasureMapsAdventureFeature feature = new TreasureMapsAdventureFeature();
                 string[] Bought(Vector3 spot)
                 {
                     Assert.True(feature.CreateTreasureSpawner(Heightmap.Biome.Meadows, spot, player.GetAdventureSaveData()));
                     Frames.Step();
                     TreasureMapChest chest = Object.FindObjectsByType<TreasureMapChest>(FindObjectsSortMode.None).Single(found => found.transform.position == spot);
-                    byte[] history = chest.GetComponent<ZNetView>().GetZDO().GetByteArray(historyKey);
+                    byte[] history = chest.GetComponent<ZNetView>().GetZDO().GetByteArray(HistoryKey);
                     return TreasureProgression.BuyerHistory.Decode(history, 42).Unlocked.OrderBy(item => item).ToArray();
                 }
 
@@ -61,22 +90,37 @@ namespace EpicLootProgressionFix.Tests
 
                 game.SpawnPlayer(Vector3.zero);
                 Assert.Equal(new[] { "TreasureSword" }, Bought(new Vector3(10f, 0f, 0f)));
-                game.m_playerProfile.m_playerStats[0].m_itemCraftStats["$item_treasureaxe"] = 1f;
-                Assert.Equal(new[] { "TreasureAxe", "TreasureSword" }, Bought(new Vector3(20f, 0f, 0f)));
+                game.m_playerProfile.m_playerStats[0].m_itemCraftStats["$item_treasurebattleaxe"] = 1f;
+                Assert.Equal(new[] { "TreasureBattleaxe", "TreasureSword" }, Bought(new Vector3(20f, 0f, 0f)));
                 Assert.Empty(Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None));
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void AnOldUnopenedTreasureSwapsEquipmentItsBuyerHasNotCraftedWhenOpened()
+        {
+            InBuyersWorld((game, player) =>
             {
-                EpicLoot.EpicLoot.GatedItemTypeMode = mode;
-                GatedItemTypeHelper.AllItemsWithDetails.Remove("TreasureSword");
-                GatedItemTypeHelper.AllItemsWithDetails.Remove("TreasureAxe");
-                Player.m_localPlayer?.GetAdventureSaveData().TreasureMaps.Clear();
-                foreach (AdventureSpawnController spawner in Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None)) Object.Destroy(spawner.gameObject);
-                foreach (TreasureMapChest chest in Object.FindObjectsByType<TreasureMapChest>(FindObjectsSortMode.None)) Object.Destroy(chest.gameObject);
-                (Game.instance, ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer) = previous;
-                Object.Destroy(world);
-                Object.Destroy(body);
-            }
+                game.SpawnPlayer(Vector3.zero);
+                game.m_playerProfile.m_playerStats[0].m_itemCraftStats["$item_treasurebattleaxe"] = 1f;
+                string[] Opened(long buyer)
+                {
+                    GameObject chestObject = new GameObject("TreasureMapChest_Meadows");
+                    chestObject.AddComponent<ZNetView>().GetZDO().Set("TreasureMapChest.Biome", "Meadows");
+                    chestObject.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, buyer);
+                    Container chest = chestObject.AddComponent<Container>();
+                    chestObject.AddComponent<TreasureMapChest>();
+                    foreach (string name in new[] { "TreasureSword", "TreasureAxe" })
+                        chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone());
+                    chest.Interact(player, false, false);
+                    return chest.GetInventory().GetAllItems().Select(item => item.m_shared.m_name).OrderBy(name => name).ToArray();
+                }
+
+                // The buyer's own chest swaps the uncrafted axe for the crafted battleaxe of its type.
+                Assert.Equal(new[] { "$item_treasurebattleaxe", "$item_treasuresword" }, Opened(42));
+                // Another character's chest waits for its buyer and keeps what it holds.
+                Assert.Equal(new[] { "$item_treasureaxe", "$item_treasuresword" }, Opened(99));
+            });
         }
     }
 }
