@@ -670,6 +670,7 @@ namespace EpicLootProgressionFix
             Initialize(typeof(EliteRunestones), patches => EliteRunestones.Initialize(patches));
             Initialize(typeof(BossRewardStacks), patches => BossRewardStacks.Initialize(patches));
             Initialize(typeof(ServingTrayStacks), patches => ServingTrayStacks.Initialize(patches));
+            Initialize(typeof(StackInventoryLifetime), patches => StackInventoryLifetime.Initialize(patches));
             Initialize(typeof(RuneStacks), patches => RuneStacks.Initialize(patches));
             Initialize(typeof(PotionBuffRefresh), patches => PotionBuffRefresh.Initialize(patches));
             Initialize(typeof(ChestRequestLifetime), patches => ChestRequestLifetime.Initialize(patches));

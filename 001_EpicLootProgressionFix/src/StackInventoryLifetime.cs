@@ -5,6 +5,7 @@
  * redirects Clear to Reset. The table and the null flag are shared by all the rewritten methods.
  */
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
@@ -24,6 +25,21 @@ internal static class StackInventoryLifetime
     /// flag.
     /// </summary>
     private static bool patchedNull;
+
+    /// <summary>
+    /// Attaches WeakMembership to every patch method of ItemStacksItemWeights that queries or
+    /// clears a List&lt;Inventory&gt;.
+    /// </summary>
+    internal static void Initialize(IntegrationPatches harmony)
+    {
+        if (!PluginIds.TryGet(PluginIds.ItemStacks, out var plugin)) return;
+        var membership = new[] { nameof(List<Inventory>.Contains), nameof(List<Inventory>.Clear) }
+            .Select(name => AccessTools.Method(typeof(List<Inventory>), name)).ToList();
+        foreach (var method in AccessTools.GetTypesFromAssembly(plugin.Instance.GetType().Assembly)
+                     .Where(type => type.IsDefined(typeof(HarmonyPatch), false)).SelectMany(AccessTools.GetDeclaredMethods))
+            if (method.GetMethodBody() != null && PatchProcessor.ReadMethodBody(method).Any(code => membership.Contains(code.Value as MethodInfo)))
+                harmony.Patch(method, transpiler: new HarmonyMethod(typeof(StackInventoryLifetime), nameof(WeakMembership)));
+    }
 
     private static IEnumerable<CodeInstruction> WeakMembership(
         IEnumerable<CodeInstruction> instructions, MethodBase original)

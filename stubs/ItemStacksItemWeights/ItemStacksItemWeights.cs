@@ -1,5 +1,6 @@
 // Stand-in for the ItemStacksItemWeights plug-in: its plug-in class with the stack settings, the
-// item processing that applies them to items and inventories, and the items' default stack sizes.
+// item processing that applies them to items and inventories, and the items' default stack sizes;
+// its patches that apply them to prefabs and, once an inventory, to items shown in a grid.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
@@ -99,6 +100,31 @@ namespace ItemStacksItemWeights
                 if (drop != null)
                     ItemProcessing.PatchItem(drop.m_itemData);
             }
+        }
+    }
+
+    // Items shown in an inventory grid get the stack settings, once for each inventory.
+    [HarmonyPatch(typeof(InventoryGrid), nameof(InventoryGrid.UpdateInventory))]
+    public static class InventoryGrid_UpdateInventory_PatchContainerItems
+    {
+        public static readonly List<Inventory> patchedInventories = new List<Inventory>();
+
+        public static void Prefix(Inventory inventory)
+        {
+            if (patchedInventories.Contains(inventory))
+                return;
+            ItemProcessing.PatchInventory(inventory);
+            patchedInventories.Add(inventory);
+        }
+    }
+
+    // A new object database starts a new game: inventories get the stack settings afresh.
+    [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))]
+    public static class ObjectDB_Awake_ResetPatchedInventories
+    {
+        public static void Postfix()
+        {
+            InventoryGrid_UpdateInventory_PatchContainerItems.patchedInventories.Clear();
         }
     }
 }
