@@ -66,5 +66,67 @@ namespace EpicLootProgressionFix.Tests
                 (ZNet.instance, ZDOMan.instance, ZNetScene.instance, ObjectDB.instance, Player.m_localPlayer) = (net, zdos, scene, db, local);
             }
         }
+
+        [Fact]
+        public void TheServerRelaysAKillOnlyToTheCreditedPlayersConnection()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNet net, ZDOMan zdos, ZNetScene scene, Player local) = (ZNet.instance, ZDOMan.instance, ZNetScene.instance, Player.m_localPlayer);
+            GameObject world = new GameObject("RelayWorld"), prefabs = new GameObject("RelayPrefabs");
+            prefabs.SetActive(false);
+            List<GameObject> made = new List<GameObject>();
+            try
+            {
+                new ZDOMan(64);
+                Player.m_localPlayer = null;
+                world.SetActive(false);
+                world.AddComponent<ZNet>();
+                world.AddComponent<ZNetScene>().m_prefabs.Add(WakingScene.Prefab<Character>(prefabs, "RelayBoar").gameObject);
+                world.SetActive(true);
+                // Two players on their own machines, each behind a connection to this server.
+                List<ZDOID> delivered = new List<ZDOID>();
+                Player Visitor(long id, long session)
+                {
+                    GameObject body = new GameObject("RelayVisitor", typeof(ZNetView));
+                    made.Add(body);
+                    Player player = body.AddComponent<Player>();
+                    player.m_playerID = id;
+                    player.m_nview.GetZDO().Set(ZDOVars.s_playerID, id);
+                    ZNetPeer peer = new ZNetPeer(new OpenLine("visitor" + id), false) { m_uid = session, m_characterID = player.GetZDOID() };
+                    ZNet.instance.OnNewConnection(peer);
+                    peer.m_rpc.Register<ZPackage>("valheim.epiclootprogressionfix.corpse-rot-delivery", (rpc, package) => delivered.Add(package.ReadZDOID()));
+                    return player;
+                }
+                Player hunter = Visitor(501L, 9001L);
+                Visitor(502L, 9002L);
+                ZDOID Kill(Character attacker)
+                {
+                    GameObject body = new GameObject("RelayBoar", typeof(ZNetView));
+                    made.Add(body);
+                    Character boar = body.AddComponent<Character>();
+                    ZDOID id = boar.GetZDOID();
+                    HitData hit = new HitData { m_damage = { m_slash = 20f } };
+                    hit.SetAttacker(attacker);
+                    boar.Damage(hit);
+                    Frames.Step();
+                    return id;
+                }
+                // The boar this server owns dies to the hunter: only the hunter's connection hears of it, once.
+                ZDOID first = Kill(hunter);
+                Assert.Equal(new[] { first }, delivered);
+                // A boar that dies to another creature is credited to nobody.
+                GameObject wolf = new GameObject("RelayWolf");
+                made.Add(wolf);
+                Kill(wolf.AddComponent<Character>());
+                Assert.Equal(new[] { first }, delivered);
+            }
+            finally
+            {
+                if (ZNet.instance) ZNet.instance.Shutdown();
+                foreach (GameObject gameObject in made) Object.Destroy(gameObject);
+                foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
+                (ZNet.instance, ZDOMan.instance, ZNetScene.instance, Player.m_localPlayer) = (net, zdos, scene, local);
+            }
+        }
     }
 }
