@@ -8,7 +8,7 @@ namespace EpicLootProgressionFix.Tests
     public class CorpseRotKillCreditTests
     {
         [Fact]
-        public void APlayersPoisonKillBurstsCorpseRotOnTheCreaturesAround()
+        public void APlayersPoisonOrFireKillBurstsCorpseRotOnTheCreaturesAround()
         {
             _ = StartedPlugin.Plugin;
             (ZNet net, ZDOMan zdos, ZNetScene scene, ObjectDB db, Player local) =
@@ -24,8 +24,9 @@ namespace EpicLootProgressionFix.Tests
                 world.AddComponent<ObjectDB>();
                 world.SetActive(true);
                 SE_Poison poison = ScriptableObject.CreateInstance<SE_Poison>();
-                (poison.name, poison.m_ttl) = ("Poison", 10f);
-                ObjectDB.instance.m_StatusEffects.Add(poison);
+                SE_Burning burning = ScriptableObject.CreateInstance<SE_Burning>();
+                (poison.name, poison.m_ttl, burning.name, burning.m_ttl) = ("Poison", 10f, "Burning", 10f);
+                ObjectDB.instance.m_StatusEffects.AddRange(new StatusEffect[] { poison, burning });
                 GameObject body = new GameObject("RotPlayer", typeof(ZNetView));
                 made.Add(body);
                 Player player = body.AddComponent<Player>();
@@ -42,22 +43,28 @@ namespace EpicLootProgressionFix.Tests
                     creature.SetHealth(health);
                     return creature;
                 }
-                // A poisoned creature dies of its poison ticks; the one beside it shows the burst.
-                float Neighbour(Character attacker, Vector3 at)
+                HitData Hit(Character attacker, float poison, float fire)
+                {
+                    HitData hit = new HitData { m_damage = { m_poison = poison, m_fire = fire } };
+                    hit.SetAttacker(attacker);
+                    return hit;
+                }
+                // A creature dies of its poison or burn ticks; the one beside it shows the burst.
+                float Neighbour(Vector3 at, params HitData[] hits)
                 {
                     Character victim = Creature(12f, at), neighbour = Creature(100f, at + Vector3.right);
-                    HitData hit = new HitData { m_damage = { m_poison = 10f } };
-                    hit.SetAttacker(attacker);
-                    victim.Damage(hit);
+                    foreach (HitData hit in hits) victim.Damage(hit);
                     for (int tick = 0; tick < 3; tick++) victim.GetSEMan().Update(1f);
                     Frames.Step();
                     Assert.True(victim.IsDead());
                     return neighbour.GetHealth();
                 }
                 // The player's poison credits the kill: 3 × 20 poison within 2 m of the corpse.
-                Assert.Equal(40f, Neighbour(player, new Vector3(700f, 0f, 0f)));
+                Assert.Equal(40f, Neighbour(new Vector3(700f, 0f, 0f), Hit(player, 10f, 0f)));
                 // Poison with no attacker credits nobody, so nothing bursts.
-                Assert.Equal(100f, Neighbour(null, new Vector3(720f, 0f, 0f)));
+                Assert.Equal(100f, Neighbour(new Vector3(720f, 0f, 0f), Hit(null, 10f, 0f)));
+                // The player's fire, fed by fire with no attacker, still credits the player.
+                Assert.Equal(40f, Neighbour(new Vector3(740f, 0f, 0f), Hit(player, 0f, 5f), Hit(null, 0f, 5f)));
             }
             finally
             {

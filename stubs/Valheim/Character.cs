@@ -402,6 +402,20 @@ public class Character : MonoBehaviour, IDestructible
         poison?.AddDamage(damage);
     }
 
+    public void AddFireDamage(float damage)
+    {
+        if (!IsOwner() || damage <= 0f)
+        {
+            return;
+        }
+        SE_Burning burning = m_seman.GetStatusEffect(SEMan.s_statusEffectBurning) as SE_Burning;
+        if (burning == null)
+        {
+            burning = m_seman.AddStatusEffect(SEMan.s_statusEffectBurning) as SE_Burning;
+        }
+        burning?.AddFireDamage(damage);
+    }
+
     public virtual void Jump(bool force = false)
     {
         if (!CanMove() || !IsOnGround() && !force || !HaveStamina(m_jumpStaminaUsage))
@@ -498,8 +512,9 @@ public class Character : MonoBehaviour, IDestructible
         }
         ApplyPushback(hit);
         ApplyDamage(hit, true, true, mod);
-        // The hit's poison goes on as damage over time.
+        // The hit's poison and fire go on as damage over time.
         AddPoisonDamage(hit.m_damage.m_poison);
+        AddFireDamage(hit.m_damage.m_fire);
     }
 
     // A hit's push builds up as a force the next motion updates spend.

@@ -6,6 +6,7 @@ public class SEMan
 {
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
+    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
     public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
 
     public Character m_character;
