@@ -21,6 +21,7 @@ namespace EpicLoot.src.Magic.MagicItemEffects.Helpers
         public static void PostDamagePatch(Character character, HitData hit)
         {
             Wager.OnDamageDealt(character, hit);
+            MeteorSummoner.OnDamageDealt(character, hit);
         }
 
         // Runs the outgoing effects around each hit a character takes.

@@ -49,26 +49,45 @@ namespace EpicLoot.MagicItemEffects
     {
         public static bool IsTripleShotActive;
         public static int ShotProjectiles = 1;
+        // The triple shot's settings: the spread of its projectiles, and, where set, the "Damage" each one deals.
+        public static Dictionary<string, float> TripleShotConfiguration = new() { ["Spread"] = 5f };
+        public static float TripleShotDamage = 0.5f;
+        private static Attack _shooting;
+        private static float _multiplierBefore;
 
         // A player with the triple shot rolls it when the attack triggers...
         [HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger)), HarmonyPrefix]
-        public static bool Attack_OnAttackTrigger_Prefix(Attack __instance)
+        public static void Attack_OnAttackTrigger_Prefix(Attack __instance)
         {
             IsTripleShotActive = __instance.m_character is Player player && player.HasActiveMagicEffect(MagicEffectType.TripleBowShot);
             if (IsTripleShotActive) ShotProjectiles = 3;
-            return true;
         }
 
-        // ...and its burst fires that many projectiles.
+        // ...and its burst fires that many projectiles, shaped by the shot's settings for that burst only.
         [HarmonyPatch(typeof(Attack), nameof(Attack.FireProjectileBurst)), HarmonyPrefix]
-        public static bool Attack_FireProjectileBurst_Prefix(Attack __instance)
+        public static void Attack_FireProjectileBurst_Prefix(Attack __instance)
         {
-            if (IsTripleShotActive) __instance.m_projectiles = ShotProjectiles;
-            return true;
+            if (!IsTripleShotActive) return;
+            __instance.m_projectiles = ShotProjectiles;
+            (_shooting, _multiplierBefore) = (__instance, __instance.m_damageMultiplier);
+            ModifyShot(TripleShotConfiguration, TripleShotDamage);
         }
 
+        [HarmonyPatch(typeof(Attack), nameof(Attack.FireProjectileBurst)), HarmonyPostfix]
+        public static void Attack_FireProjectileBurst_Postfix(Attack __instance)
+        {
+            if (_shooting != __instance) return;
+            __instance.m_damageMultiplier = _multiplierBefore;
+            _shooting = null;
+        }
+
+        // Each projectile deals the given share of the attack's damage, and the configured share on top.
         public static void ModifyShot(Dictionary<string, float> configuration, float damage)
         {
+            if (_shooting == null) return;
+            if (configuration.TryGetValue("Spread", out float spread)) _shooting.m_projectileAccuracy = spread;
+            if (configuration.TryGetValue("Damage", out float share)) damage *= share;
+            _shooting.m_damageMultiplier *= damage;
         }
     }
 
@@ -1062,9 +1081,12 @@ namespace EpicLoot.MagicItemEffects.Shards
     public static class MeteorSummoner
     {
         public static int MaxChargeCount = 3;
+        public const string MeteorPrefabName = "EL_Meteor";
+        public static float SpawnHeight = 15f;
+        public static float FallSpeed = 30f;
         private static int _charges;
 
-        private static void OnDamageDealt(Character target, HitData hit)
+        internal static void OnDamageDealt(Character target, HitData hit)
         {
             if (hit.GetAttacker() is Player player && _charges > 0)
             {
@@ -1076,6 +1098,16 @@ namespace EpicLoot.MagicItemEffects.Shards
         {
             _charges--;
             ShowIndicator(player);
+            // A meteor falls from high above the target onto its center and deals the hit's damage as fire.
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(MeteorPrefabName) : null;
+            if (prefab == null || target == null) return;
+            Vector3 center = target.GetCenterPoint();
+            Vector3 start = center + Vector3.up * SpawnHeight;
+            GameObject meteor = UnityEngine.Object.Instantiate(prefab, start, Quaternion.identity);
+            HitData hit = new HitData();
+            hit.m_damage.m_fire = damage;
+            hit.SetAttacker(player);
+            meteor.GetComponent<Projectile>().Setup(player, (center - start).normalized * FallSpeed, -1f, hit, null, null);
         }
 
         private static void ShowIndicator(Player player)

@@ -43,6 +43,7 @@ public class Attack
     public GameObject m_attackProjectile;
     public int m_projectiles = 1;
     public float m_projectileAccuracy = 10f;
+    public float m_projectileVel = 10f;
     public Skills.SkillType m_specialHitSkill;
     public DestructibleType m_skillHitType;
     public GameObject m_spawnOnTrigger;
@@ -215,8 +216,37 @@ public class Attack
         return hit;
     }
 
+    // Fires m_projectiles projectiles along the attacker's aim, each turned by up to m_projectileAccuracy degrees.
     public void FireProjectileBurst()
     {
+        if (m_attackProjectile == null)
+        {
+            return;
+        }
+        Transform origin = GetAttackOrigin();
+        Vector3 position = origin.position + Vector3.up * m_attackHeight;
+        Vector3 aim = m_character.m_lookDir != Vector3.zero ? m_character.m_lookDir.normalized : origin.forward;
+        for (int i = 0; i < m_projectiles; i++)
+        {
+            Vector3 dir = Quaternion.Euler(Random.Range(-m_projectileAccuracy, m_projectileAccuracy), Random.Range(-m_projectileAccuracy, m_projectileAccuracy), 0f) * aim;
+            GameObject spawned = Object.Instantiate(m_attackProjectile, position, Quaternion.identity);
+            HitData hitData = new HitData();
+            if (m_weapon != null)
+            {
+                hitData.m_damage = m_weapon.GetDamage();
+                hitData.m_skill = m_weapon.m_shared.m_skillType;
+            }
+            hitData.SetAttacker(m_character);
+            ModifyDamage(hitData, 1f);
+            if (spawned.TryGetComponent(out Projectile projectile))
+            {
+                projectile.Setup(m_character, dir * m_projectileVel, -1f, hitData, m_weapon, null);
+            }
+            else if (spawned.TryGetComponent(out Aoe aoe))
+            {
+                aoe.Setup(m_character, dir * m_projectileVel, -1f, hitData, m_weapon, null);
+            }
+        }
     }
 
     public void ModifyDamage(HitData hitData, float damageFactor)

@@ -23,8 +23,22 @@ public class Projectile : MonoBehaviour
     {
     }
 
+    // Flies along its velocity; what it meets on the way is hit, and a hit projectile stops.
     public void FixedUpdate()
     {
+        if (m_didHit || m_vel == Vector3.zero)
+        {
+            return;
+        }
+        Vector3 step = m_vel * Time.fixedDeltaTime;
+        if (Physics.Raycast(transform.position, step.normalized, out RaycastHit hit, step.magnitude) && FindHitObject(hit.collider) != m_owner?.gameObject)
+        {
+            OnHit(hit.collider, hit.point, false, hit.normal);
+        }
+        if (!m_didHit)
+        {
+            transform.position += step;
+        }
     }
 
     public void LateUpdate()
