@@ -36,6 +36,8 @@ public class Character : MonoBehaviour, IDestructible
     public float m_originalMass;
     public Vector3 m_groundTiltNormal;
     public Vector3 m_lastGroundNormal;
+    public Collider m_lastGroundCollider;
+    public Rigidbody m_lastGroundBody;
     public Vector3 m_currentVel;
     public Vector3 m_moveDir;
     public Vector3 m_pushForce;
@@ -225,6 +227,8 @@ public class Character : MonoBehaviour, IDestructible
             {
                 m_groundContact = true;
                 m_lastGroundNormal = contact.normal;
+                m_lastGroundCollider = contact.otherCollider;
+                m_lastGroundBody = contact.otherCollider != null ? contact.otherCollider.attachedRigidbody : null;
                 m_lastGroundTouch = 0f;
             }
         }
@@ -498,6 +502,8 @@ public class Character : MonoBehaviour, IDestructible
         }
         ApplyPushback(hit);
         ApplyDamage(hit, true, true, mod);
+        // The hit's poison goes on as damage over time.
+        AddPoisonDamage(hit.m_damage.m_poison);
     }
 
     // A hit's push builds up as a force the next motion updates spend.
@@ -522,7 +528,20 @@ public class Character : MonoBehaviour, IDestructible
         }
         m_lastHit = hit;
         SetHealth(GetHealth() - hit.GetTotalDamage());
-        if (GetHealth() <= 0f)
+    }
+
+    // The owner finds a character whose health ran out on its next fixed update, as the game does.
+    private void FixedUpdate()
+    {
+        if (IsOwner())
+        {
+            CheckDeath();
+        }
+    }
+
+    public void CheckDeath()
+    {
+        if (!IsDead() && GetHealth() <= 0f)
         {
             OnDeath();
         }
@@ -634,7 +653,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public Ship GetStandingOnShip()
     {
-        return null;
+        return IsOnGround() && m_lastGroundBody != null ? m_lastGroundBody.GetComponent<Ship>() : null;
     }
 
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
