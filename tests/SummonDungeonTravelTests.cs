@@ -1,3 +1,4 @@
+using SoftReferenceableAssets;
 using UnityEngine;
 using Xunit;
 
@@ -47,6 +48,67 @@ namespace EpicLootProgressionFix.Tests
                     if (gone) Object.Destroy(gone);
                 Object.Destroy(world);
                 (ZNet.instance, ZNetScene.instance, ZDOMan.instance) = (net, scene, objects);
+            }
+        }
+
+        // A location's two doors: the entrance on the ground and the exit in the raised interior.
+        private static Teleport Doors(Transform root)
+        {
+            Teleport Door(string name, Vector3 at)
+            {
+                GameObject door = new GameObject(name);
+                door.transform.SetParent(root);
+                door.transform.localPosition = at;
+                return door.AddComponent<Teleport>();
+            }
+            Teleport entrance = Door("Entrance", new Vector3(0f, 0f, 5f)), exit = Door("Exit", new Vector3(0f, 5000f, 5f));
+            (entrance.m_targetPoint, exit.m_targetPoint) = (exit, entrance);
+            return entrance;
+        }
+
+        [Fact]
+        public void AHostsDoorUseWaitsUntilTheServerHasPreparedItsFollowers()
+        {
+            _ = StartedPlugin.Plugin;
+            using SpawnScene scene = new SpawnScene();
+            GameObject world = new GameObject("DoorWorld"), proxy = new GameObject("LocationProxy");
+            world.SetActive(false);
+            Character troll = null;
+            try
+            {
+                GameObject crypt = new GameObject("DoorCrypt");
+                crypt.transform.SetParent(world.transform);
+                crypt.AddComponent<Location>();
+                Doors(crypt.transform);
+                ZoneSystem.instance.m_locationProxyPrefab = WakingScene.Prefab<ZNetView>(world, "LocationProxy").gameObject;
+                ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = "DoorCrypt", m_prefab = new SoftReference<GameObject>(crypt) });
+                proxy.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_location, "DoorCrypt".GetStableHashCode());
+                proxy.AddComponent<LocationProxy>();
+                Teleport entrance = Doors(proxy.transform);
+                Player hero = Player.m_localPlayer;
+                (hero.m_playerID, hero.m_playerName, hero.m_teleportCooldown, hero.m_lastPos) = (77L, "Hilda", 5f, Vector3.zero);
+                hero.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, 77L);
+                // Alone, the player goes through at once, one unit in front of the exit.
+                Vector3 inside = new Vector3(0f, 4999f, 6f);
+                Assert.True(entrance.Interact(hero, false, false));
+                Assert.Equal(inside, hero.m_lastPos);
+                // With a tamed troll following, the use is held until the server has prepared it.
+                hero.m_lastPos = Vector3.zero;
+                troll = scene.Spawn(new Vector3(2f, 0f, 2f));
+                troll.m_tamed = true;
+                troll.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tamed, true);
+                troll.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_follow, "Hilda");
+                Assert.True(entrance.Interact(hero, false, false));
+                Assert.Equal(Vector3.zero, hero.m_lastPos);
+                for (int frame = 0; frame < 5; frame++) Frames.Step(0.2f);
+                Assert.Equal(inside, hero.m_lastPos);
+            }
+            finally
+            {
+                ZNet.instance.Shutdown();
+                if (troll) Object.Destroy(troll.gameObject);
+                Object.Destroy(proxy);
+                Object.Destroy(world);
             }
         }
     }

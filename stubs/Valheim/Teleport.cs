@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class Teleport : MonoBehaviour
 {
-    public Transform m_targetPoint;
+    public Teleport m_targetPoint;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -11,7 +11,14 @@ public class Teleport : MonoBehaviour
         {
             return false;
         }
-        character.transform.position = m_targetPoint.position;
+        // The traveler comes out one unit in front of the other door and one unit below its origin.
+        Transform exit = m_targetPoint.transform;
+        Vector3 point = exit.position + exit.forward - exit.up;
+        if (character is Player player)
+        {
+            return player.TeleportTo(point, exit.rotation, false);
+        }
+        character.transform.position = point;
         return true;
     }
 }
