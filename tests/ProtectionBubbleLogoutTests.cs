@@ -24,7 +24,7 @@ namespace EpicLootProgressionFix.Tests
                 profile.SavePlayerData(player);
                 // The next session's player gets it back as it was.
                 Player next = Player.m_localPlayer = after.AddComponent<Player>();
-                next.Load(profile.LoadPlayerDataFromDisk());
+                next.Load(new ZPackage(profile.m_playerData));
                 SE_Shield restored = (SE_Shield)next.GetSEMan().GetStatusEffect(prefab.NameHash());
                 Assert.Equal((600f, 120f, 80f, 12f), (restored.m_ttl, restored.m_time, restored.m_totalAbsorbDamage, restored.m_damage));
                 // A shield that has expired is not saved; nor is one of a dead player.
@@ -32,7 +32,7 @@ namespace EpicLootProgressionFix.Tests
                 profile.SavePlayerData(player);
                 Object.Destroy(after);
                 next = Player.m_localPlayer = (after = new GameObject("BubblePlayer")).AddComponent<Player>();
-                next.Load(profile.LoadPlayerDataFromDisk());
+                next.Load(new ZPackage(profile.m_playerData));
                 Assert.Null(next.GetSEMan().GetStatusEffect(prefab.NameHash()));
             }
             finally

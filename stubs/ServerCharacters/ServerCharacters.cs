@@ -2,6 +2,7 @@
 // the account id and save folder (Utils); the compressed sender, receiver and profile reader
 // (Shared); and the client's flags (ClientSide).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -165,8 +166,8 @@ namespace ServerCharacters
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.OnNewConnection))]
         public static class PatchZNetOnNewConnection
         {
-            // On the server: sends the peer its saved character (an empty one on its first join), then
-            // takes its saves, signed backups and inventories.
+            // On the server: sends the peer its saved character (an empty one on its first join) once the
+            // peer is ready, and takes its saves, signed backups and inventories.
             public static void Postfix(ZNet __instance, ZNetPeer peer)
             {
                 if (!__instance.IsServer()) return;
@@ -174,11 +175,23 @@ namespace ServerCharacters
                 string account = Utils.GetPlayerID(peer.m_socket.GetHostName());
                 string save = Directory.Exists(Utils.CharacterSavePath) ? Directory.EnumerateFiles(Utils.CharacterSavePath, account + "_*.fch").FirstOrDefault() : null;
                 byte[] profile = save == null ? Array.Empty<byte>() : ReadSave(save);
-                foreach (bool _ in Shared.sendCompressedDataToPeer(peer, "ServerCharacters PlayerProfile", profile)) { }
+                __instance.StartCoroutine(SendProfile(__instance, peer, profile));
                 // From then on the client's saves, signed backups and inventories are taken.
                 peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerProfile", Shared.receiveCompressedFromPeer(onReceivedProfile));
                 peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerSignature", Shared.receiveCompressedFromPeer(onReceivedSignature));
                 peer.m_rpc.Register<ZPackage>("ServerCharacters PlayerInventory", Shared.receiveCompressedFromPeer(onReceivedInventory));
+            }
+
+            // Once the peer has sent its info, sends its character, waiting a frame whenever the sender asks to.
+            private static IEnumerator SendProfile(ZNet network, ZNetPeer peer, byte[] profile)
+            {
+                while (!peer.IsReady())
+                {
+                    if (!network || !network.GetPeers().Contains(peer)) yield break;
+                    yield return null;
+                }
+                foreach (bool sent in Shared.sendCompressedDataToPeer(peer, "ServerCharacters PlayerProfile", profile))
+                    if (!sent) yield return null;
             }
 
             // The connection key that the client's emergency backups are signed with.

@@ -8,4 +8,11 @@ public interface ISocket
     string GetHostName();
 
     int GetSendQueueSize();
+
+    // Sends a package to the other end of the connection; a socket with no other end returns false,
+    // and its rpc hands each call to its own handler, one process playing both ends.
+    bool Send(ZPackage pkg) => false;
+
+    // The next package that arrived from the other end, or null.
+    ZPackage Recv() => null;
 }

@@ -27,6 +27,7 @@ public class PlayerProfile
     public FileHelpers.FileSource m_fileSource;
     public string m_playerName = "";
     public long m_playerID;
+    private byte[] m_saved;
 
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     {
@@ -53,7 +54,21 @@ public class PlayerProfile
 
     public bool Save()
     {
-        return m_filename != null;
+        if (m_filename == null) return false;
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_playerName);
+        pkg.Write(m_playerID);
+        pkg.Write(m_worldData.Count);
+        foreach (long world in m_worldData.Keys) pkg.Write(world);
+        pkg.Write(m_playerData ?? new byte[0]);
+        pkg.Write(m_playerStats[0].m_stats.Count);
+        foreach (KeyValuePair<PlayerStatType, float> stat in m_playerStats[0].m_stats)
+        {
+            pkg.Write((int)stat.Key);
+            pkg.Write(stat.Value);
+        }
+        m_saved = pkg.GetArray();
+        return true;
     }
 
     public void SavePlayerData(Player player)
@@ -63,9 +78,10 @@ public class PlayerProfile
         m_playerData = pkg.GetArray();
     }
 
+    // The profile as its last save wrote it (name, id, played worlds, player data, statistics), or null before any save.
     public ZPackage LoadPlayerDataFromDisk()
     {
-        return m_playerData != null ? new ZPackage(m_playerData) : null;
+        return m_saved != null ? new ZPackage(m_saved) : null;
     }
 
     public void IncrementStatItemCraft(string item, float amount, bool cheated)

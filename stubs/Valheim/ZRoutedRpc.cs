@@ -72,10 +72,7 @@ public class ZRoutedRpc
             m_methodHash = methodName.GetStableHashCode()
         };
         ZRpc.Serialize(parameters, ref data.m_parameters);
-        ZPackage pkg = new ZPackage();
-        data.Serialize(pkg);
-        pkg.SetPos(0);
-        RPC_RoutedRPC(null, pkg);
+        HandleRoutedRPC(data);
     }
 
     private void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)

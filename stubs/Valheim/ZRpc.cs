@@ -1,4 +1,5 @@
-// Stand-in for the game (assembly_valheim): remote calls on one connection; an invoked call goes to the handler registered here.
+// Stand-in for the game (assembly_valheim): remote calls on one connection; an invoked call goes over a socket
+// that has another end, and otherwise to the handler registered here.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -73,10 +74,28 @@ public class ZRpc
 
     public void Invoke(string method, params object[] parameters)
     {
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
+        bool here = m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f);
+        if (!here && m_socket == null) return;
         ZPackage pkg = new ZPackage();
         Serialize(parameters, ref pkg);
+        ZPackage wire = new ZPackage();
+        wire.Write(method.GetStableHashCode());
+        wire.Write(pkg);
+        if (m_socket != null && m_socket.Send(wire) || !here) return;
         pkg.SetPos(0);
         f.DynamicInvoke(Deserialize(this, f.Method.GetParameters(), pkg));
+    }
+
+    // Handles the calls that arrived from the other end.
+    public void Update(float dt)
+    {
+        ZPackage wire;
+        while (m_socket != null && m_socket.IsConnected() && (wire = m_socket.Recv()) != null)
+        {
+            wire.SetPos(0);
+            int hash = wire.ReadInt();
+            ZPackage pkg = wire.ReadPackage();
+            if (m_functions.TryGetValue(hash, out Delegate f)) f.DynamicInvoke(Deserialize(this, f.Method.GetParameters(), pkg));
+        }
     }
 }
