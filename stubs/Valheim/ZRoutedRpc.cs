@@ -72,6 +72,7 @@ public class ZRoutedRpc
             m_methodHash = methodName.GetStableHashCode()
         };
         ZRpc.Serialize(parameters, ref data.m_parameters);
+        // A call made here is handled here; RPC_RoutedRPC is what receives one from a peer.
         HandleRoutedRPC(data);
     }
 
