@@ -81,14 +81,14 @@ namespace DiscordConnector.Patches
 {
     internal class ZNetPatches
     {
-        // The server notes a player once the player's peer info arrives.
+        // The server notes a player once the player's peer info has been taken.
         [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
         internal class PeerInfo
         {
             private static void Postfix(ZNet __instance, ZRpc rpc)
             {
                 ZNetPeer peer = __instance.GetPeers().Find(candidate => candidate.m_rpc == rpc);
-                if (__instance.IsServer() && peer != null) Handlers.Join(peer);
+                if (__instance.IsServer() && peer != null && peer.IsReady()) Handlers.Join(peer);
             }
         }
 
