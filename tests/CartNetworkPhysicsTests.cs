@@ -64,7 +64,8 @@ namespace EpicLootProgressionFix.Tests
                 data.SetOwner(ZDOMan.GetSessionID());
                 Frames.Step();
                 Assert.False(wheel.isKinematic);
-                Assert.Equal(10f, wheel.angularVelocity.x, 2);
+                // The spin divides by a step of the float clock, which loses digits as the run's time grows.
+                Assert.InRange(wheel.angularVelocity.x, 9.95f, 10.05f);
                 // A cart with no prefab to measure against is left to the game, and the feature says why.
                 Assert.Contains("OddCart changed its prefab or wheels", DisabledFeatures.Summary);
                 Assert.False(odd.GetComponent<Vagon>().m_wheels[0].isKinematic);
