@@ -479,6 +479,9 @@ public class ItemDrop : MonoBehaviour, Interactable
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner())
         {
             SaveToZDO(m_itemData, m_nview.GetZDO());
+            ZPackage package = new ZPackage();
+            m_itemData.Save(package);
+            m_nview.GetZDO().Set(ZDOVars.s_itemData, package.GetArray());
         }
     }
 

@@ -47,7 +47,12 @@ public static class Utils
     {
         List<T> found = new();
         foreach (T component in go.GetComponentsInChildren<T>(true))
-            if (component.gameObject.activeInHierarchy || component.gameObject == go) found.Add(component);
+        {
+            // The holder above go may be inactive; only go and the objects below it must be active themselves.
+            Transform at = component.transform;
+            while (at != go.transform && at.gameObject.activeSelf) at = at.parent;
+            if (at == go.transform && go.activeSelf && (component is not Behaviour behaviour || behaviour.enabled)) found.Add(component);
+        }
         return found.ToArray();
     }
 

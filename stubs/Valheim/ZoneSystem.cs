@@ -134,8 +134,10 @@ public class ZoneSystem : MonoBehaviour
         RandomSpawn[] randomSpawns = Utils.GetEnabledComponentsInChildren<RandomSpawn>(prefab);
         foreach (RandomSpawn randomSpawn in randomSpawns) randomSpawn.Prepare();
         foreach (DungeonGenerator generator in Utils.GetEnabledComponentsInChildren<DungeonGenerator>(prefab)) generator.Generate(mode);
-        GameObject root = null;
-        foreach (ZNetView view in views)
+        // A visiting client builds only the location's own parts; its network objects come from their saved ZDOs.
+        GameObject root = mode == SpawnMode.Client ? new GameObject(prefab.name) : null;
+        if (root) root.transform.SetPositionAndRotation(pos, rot);
+        foreach (ZNetView view in mode == SpawnMode.Client ? new ZNetView[0] : views)
         {
             // Only the network objects that are active in the prefab are created.
             if (!view.gameObject.activeSelf) continue;
