@@ -77,5 +77,57 @@ namespace EpicLootProgressionFix.Tests
                 Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
             }
         }
+
+        [Fact]
+        public void ASpeedAskedForOnAnotherGamesShipHoldsWhenTheShipComesBack()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZDOMan, Player) previous = (ZDOMan.instance, Player.m_localPlayer);
+            long session = ZDOMan.GetSessionID();
+            GameObject hull = null, body = new GameObject("HelmPilot");
+            try
+            {
+                new ZDOMan(64);
+                hull = new GameObject("HelmReturn", typeof(ZNetView), typeof(Rigidbody), typeof(ZSyncTransform));
+                Ship ship = hull.AddComponent<Ship>();
+                ship.m_shipControlls = hull.AddComponent<ShipControlls>();
+                ship.m_shipControlls.m_ship = ship;
+                ZDO data = hull.GetComponent<ZNetView>().GetZDO();
+                data.SetOwner(5L);
+                ZNetPeer other = new ZNetPeer(new OpenLine("other"), false) { m_uid = 5L };
+                ZDOMan.instance.AddPeer(other);
+                void Arrive(long owner)
+                {
+                    // Game 5 sends the ship's data with the new owner, as its send pass would.
+                    ZPackage package = new ZPackage(), fields = new ZPackage();
+                    data.Serialize(fields);
+                    package.Write(0);
+                    package.Write(data.m_uid);
+                    package.Write((ushort)(data.OwnerRevision + 1));
+                    package.Write(data.DataRevision);
+                    package.Write(owner);
+                    package.Write(data.GetPosition());
+                    package.Write(fields);
+                    package.Write(ZDOID.None);
+                    other.m_rpc.Invoke("ZDOData", package);
+                }
+                // The local player steers game 5's ship and asks twice for more speed: Slow, then Half.
+                Player pilot = Player.m_localPlayer = body.AddComponent<Player>();
+                pilot.m_doodadController = ship.m_shipControlls;
+                ship.Forward();
+                ship.Forward();
+                // The ship comes back to this game, whose setting goes out as Half although game 5 had Stop.
+                Arrive(ZDOMan.GetSessionID());
+                Assert.True(ship.IsOwner());
+                Assert.Equal((int)Ship.Speed.Half, data.GetInt(ZDOVars.s_forward));
+                Assert.Equal(Ship.Speed.Half, ship.GetSpeedSetting());
+            }
+            finally
+            {
+                foreach (GameObject gone in new[] { hull, body }) if (gone) Object.Destroy(gone);
+                (ZDOMan.instance, Player.m_localPlayer) = previous;
+                Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
+            }
+        }
     }
 }

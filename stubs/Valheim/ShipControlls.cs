@@ -1,7 +1,7 @@
 // Stand-in for the game (assembly_valheim): a ship's rudder.
 using UnityEngine;
 
-public class ShipControlls : MonoBehaviour
+public class ShipControlls : MonoBehaviour, IDoodadController
 {
     public Ship m_ship;
     private long m_user;
