@@ -129,5 +129,37 @@ namespace EpicLootProgressionFix.Tests
                 Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
             }
         }
+
+        [Fact]
+        public void TheShipsOwnerRefusesItsStorageToOtherGames()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZDOMan, ZRoutedRpc) previous = (ZDOMan.instance, ZRoutedRpc.instance);
+            long session = ZDOMan.GetSessionID();
+            GameObject hull = null, chest = null;
+            try
+            {
+                new ZDOMan(64);
+                new ZRoutedRpc(false);
+                hull = new GameObject("HelmHold", typeof(ZNetView));
+                hull.AddComponent<Ship>();
+                chest = new GameObject("HelmChest", typeof(ZNetView));
+                long Ask(GameObject storage, long game)
+                {
+                    Container container = storage.GetComponent<Container>() ?? storage.AddComponent<Container>();
+                    Traverse.Create(container).Method("RPC_RequestOpen", game, 7L).GetValue();
+                    return storage.GetComponent<ZNetView>().GetZDO().GetOwner();
+                }
+                // Game 5 is refused the ship's hold, which stays with this game; a chest ashore opens for it.
+                Assert.Equal(ZDOMan.GetSessionID(), Ask(hull, 5L));
+                Assert.Equal(5L, Ask(chest, 5L));
+            }
+            finally
+            {
+                foreach (GameObject gone in new[] { hull, chest }) if (gone) Object.Destroy(gone);
+                (ZDOMan.instance, ZRoutedRpc.instance) = previous;
+                Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
+            }
+        }
     }
 }
