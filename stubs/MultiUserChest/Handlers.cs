@@ -160,6 +160,7 @@ namespace MultiUserChest
 namespace MultiUserChest.Patches
 {
     // Who may open or stack into a chest while another player uses it.
+    [HarmonyLib.HarmonyPatch]
     public static class ContainerPatch
     {
         // A chest is in use when a player other than the asking one holds it open.
@@ -168,11 +169,13 @@ namespace MultiUserChest.Patches
             return container.IsInUse() && container.GetComponent<ZNetView>() != null && container.GetComponent<ZNetView>().GetZDO() != null && container.GetComponent<ZNetView>().GetZDO().GetOwner() != uid;
         }
 
+        [HarmonyLib.HarmonyPatch(typeof(Container), "RPC_RequestOpen"), HarmonyLib.HarmonyPrefix]
         public static bool ContainerRPC_RequestOpenPatch(Container __instance, long uid)
         {
             return !IsContainerInUse(__instance, uid);
         }
 
+        [HarmonyLib.HarmonyPatch(typeof(Container), "RPC_RequestStack"), HarmonyLib.HarmonyPrefix]
         public static bool ContainerRPC_RequestStackPatch(Container __instance, long uid)
         {
             return !IsContainerInUse(__instance, uid);
