@@ -26,9 +26,11 @@ namespace EpicLootProgressionFix.Tests
                 Vector3 dungeon = new Vector3(100, 5000, 100), meadow = new Vector3(20, 30, 20);
                 Assert.True(player.TeleportTo(dungeon, Quaternion.identity, false));
                 Assert.Equal(dungeon, player.m_lastPos);
+                for (int frame = 0; frame < 10; frame++) Frames.Step(0.5f);
                 // A teleport on the surface is not held.
                 Assert.True(player.TeleportTo(meadow, Quaternion.identity, false));
                 Assert.Equal(meadow, player.m_lastPos);
+                for (int frame = 0; frame < 10; frame++) Frames.Step(0.5f);
                 // With a server that has not answered, the entry is held, and a second one is refused.
                 client.GetPeers().Remove(line);
                 client.OnNewConnection(new ZNetPeer(new OpenLine("server"), true) { m_uid = 1L });

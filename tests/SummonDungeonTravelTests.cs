@@ -74,6 +74,7 @@ namespace EpicLootProgressionFix.Tests
             GameObject world = new GameObject("DoorWorld"), proxy = new GameObject("LocationProxy");
             world.SetActive(false);
             Character troll = null;
+            GameObject floor = null;
             try
             {
                 GameObject crypt = new GameObject("DoorCrypt");
@@ -86,27 +87,43 @@ namespace EpicLootProgressionFix.Tests
                 proxy.AddComponent<LocationProxy>();
                 Teleport entrance = Doors(proxy.transform);
                 Player hero = Player.m_localPlayer;
+                hero.gameObject.AddComponent<ZSyncTransform>();
                 (hero.m_playerID, hero.m_playerName, hero.m_teleportCooldown, hero.m_lastPos) = (77L, "Hilda", 5f, Vector3.zero);
                 hero.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, 77L);
-                // Alone, the player goes through at once, one unit in front of the exit.
+                // The interior's floor under the exit.
+                floor = new GameObject("DoorFloor") { layer = LayerMask.NameToLayer("static_solid") };
+                floor.transform.position = new Vector3(0f, 4998.5f, 0f);
+                floor.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+                // Alone, the player goes through at once, one unit in front of the exit, and stands there when the trip ends.
                 Vector3 inside = new Vector3(0f, 4999f, 6f);
                 Assert.True(entrance.Interact(hero, false, false));
                 Assert.Equal(inside, hero.m_lastPos);
-                // With a tamed troll following, the use is held until the server has prepared it.
-                hero.m_lastPos = Vector3.zero;
+                for (int frame = 0; frame < 10; frame++) Frames.Step(0.5f);
+                Assert.Equal(inside, hero.transform.position);
+                // With a tamed troll following, the use is held until the server has prepared it, and a second use meanwhile fails.
+                hero.transform.position = hero.m_lastPos = Vector3.zero;
                 troll = scene.Spawn(new Vector3(2f, 0f, 2f));
                 troll.m_tamed = true;
                 troll.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tamed, true);
                 troll.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_follow, "Hilda");
+                Frames.Step(0.2f);
                 Assert.True(entrance.Interact(hero, false, false));
+                Assert.False(entrance.Interact(hero, false, false));
                 Assert.Equal(Vector3.zero, hero.m_lastPos);
                 for (int frame = 0; frame < 5; frame++) Frames.Step(0.2f);
+                Assert.Equal(inside, hero.m_lastPos);
+                // After arrival the troll is moved in beside the player and the trip ends: a use of the exit starts a new one.
+                for (int frame = 0; frame < 20; frame++) Frames.Step(0.5f);
+                Assert.Equal(inside, hero.transform.position);
+                Assert.True(Vector3.Distance(troll.transform.position, inside) < 12f, troll.transform.position.ToString());
+                Assert.True(entrance.m_targetPoint.Interact(hero, false, false));
                 Assert.Equal(inside, hero.m_lastPos);
             }
             finally
             {
                 ZNet.instance.Shutdown();
                 if (troll) Object.Destroy(troll.gameObject);
+                if (floor) Object.Destroy(floor);
                 Object.Destroy(proxy);
                 Object.Destroy(world);
             }

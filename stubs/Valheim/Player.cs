@@ -158,6 +158,10 @@ public class Player : Humanoid
 
     public void Update()
     {
+        if (IsOwner())
+        {
+            UpdateTeleport(Time.deltaTime);
+        }
         if (TakeInput())
         {
             UpdatePlacement(true, 0.02f);
@@ -830,8 +834,70 @@ public class Player : Humanoid
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
+        // The game refuses a new trip while one is under way or the cooldown has not run out;
+        // the player's update then carries the trip out over the next frames.
+        if (IsTeleporting() || m_teleportCooldown < 2f)
+        {
+            return false;
+        }
         m_lastPos = pos;
+        m_teleporting = true;
+        m_distantTeleport = distantTeleport;
+        m_teleportTimer = 0f;
+        m_teleportCooldown = 0f;
+        m_teleportFromPos = transform.position;
+        m_teleportFromRot = transform.rotation;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
         return true;
+    }
+
+    public bool m_distantTeleport;
+    public float m_teleportTimer;
+    public Vector3 m_teleportFromPos, m_teleportTargetPos;
+    public Quaternion m_teleportFromRot, m_teleportTargetRot;
+
+    // After two seconds the player stands at the target; the trip ends once the area there is
+    // loaded and has a floor, or, for a near trip with no floor, back where it began.
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting)
+        {
+            m_teleportCooldown += dt;
+            return;
+        }
+        m_teleportCooldown = 0f;
+        m_teleportTimer += dt;
+        if (m_teleportTimer <= 2f)
+        {
+            return;
+        }
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        if (m_teleportTimer <= 8f && m_distantTeleport)
+        {
+            return;
+        }
+        // With no world loaded, nothing holds the arrival.
+        if (ZNetScene.instance && ZDOMan.instance != null && !ZNetScene.instance.IsAreaReady(transform.position))
+        {
+            return;
+        }
+        if (!ZoneSystem.instance || ZoneSystem.instance.FindFloor(transform.position, out _))
+        {
+            m_teleportTimer = 0f;
+            m_teleporting = false;
+        }
+        else if (m_teleportTimer > 15f || !m_distantTeleport)
+        {
+            if (!m_distantTeleport)
+            {
+                transform.rotation = m_teleportFromRot;
+                transform.position = m_teleportFromPos;
+            }
+            m_teleportTimer = 0f;
+            m_teleporting = false;
+        }
     }
 
     public string GetPlayerName()
