@@ -115,7 +115,7 @@ namespace EpicLootProgressionFix.Tests
                 // After arrival the troll is moved in beside the player and the trip ends: a use of the exit starts a new one.
                 for (int frame = 0; frame < 20; frame++) Frames.Step(0.5f);
                 Assert.Equal(inside, hero.transform.position);
-                Assert.True(Vector3.Distance(troll.transform.position, inside) < 12f, troll.transform.position.ToString());
+                Assert.True(Vector3.Distance(troll.transform.position, inside) < 4f, troll.transform.position.ToString());
                 Assert.True(entrance.m_targetPoint.Interact(hero, false, false));
                 Assert.Equal(inside, hero.m_lastPos);
             }
