@@ -183,9 +183,11 @@ public class BaseAI : MonoBehaviour
         return false;
     }
 
-    public bool CanMove(Vector3 dir, float distance, float speed)
+    // Whether a sphere of the given radius can travel the distance along dir from the body's centre without meeting a solid.
+    public bool CanMove(Vector3 dir, float checkRadius, float distance)
     {
-        return true;
+        int solids = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
+        return !Physics.SphereCast(m_character.GetCenterPoint(), checkRadius, dir, out _, distance, solids);
     }
 
     // A search is asked again only a second after the last one, or five seconds after it while the

@@ -51,7 +51,8 @@ public class MonsterAI : BaseAI
         {
             return true;
         }
-        if (!HavePath(target) && m_fleeIfHurtWhenTargetCantBeReached && m_timeSinceHurt < 20f)
+        // A flyer needs no walkable path, so only the option's own judgement decides whether it can reach.
+        if ((m_character.IsFlying() || !HavePath(target)) && m_fleeIfHurtWhenTargetCantBeReached && m_timeSinceHurt < 20f)
         {
             Flee(dt, target);
             return true;
