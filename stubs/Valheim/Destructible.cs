@@ -7,6 +7,12 @@ public class Destructible : MonoBehaviour, IDestructible
     public bool m_destroyed;
     public DestructibleType m_destructibleType = DestructibleType.None;
 
+    public void Awake()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view) view.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
+
     public void Damage(HitData hit)
     {
         RPC_Damage(ZNet.GetUID(), hit);

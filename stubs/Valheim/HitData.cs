@@ -190,6 +190,7 @@ public class HitData
         pkg.Write((int)m_hitType);
         pkg.Write((int)m_skill);
         pkg.Write(m_attacker);
+        pkg.Write(m_ranged);
     }
 
     public void Deserialize(ref ZPackage pkg)
@@ -198,6 +199,7 @@ public class HitData
         m_hitType = (HitType)pkg.ReadInt();
         m_skill = (Skills.SkillType)pkg.ReadInt();
         m_attacker = pkg.ReadZDOID();
+        m_ranged = pkg.ReadBool();
     }
 
     public bool CheckToolTier(int minToolTier, bool alwaysAllowTierZero = false)

@@ -39,6 +39,7 @@ public class ZRoutedRpc
     private readonly bool m_server;
     private long m_id;
     private readonly Dictionary<int, Delegate> m_functions = new();
+    private readonly List<ZNetPeer> m_peers = new();
 
     public ZRoutedRpc(bool server)
     {
@@ -46,7 +47,14 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void AddPeer(ZNetPeer peer) => peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
+    public void AddPeer(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
+    }
+
+    // The connected peer with this id, other than this machine itself.
+    private ZNetPeer GetPeer(long uid) => uid == ZNet.GetUID() ? null : m_peers.Find(p => p.m_uid == uid);
 
     private void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = f;
 
@@ -72,6 +80,15 @@ public class ZRoutedRpc
             m_methodHash = methodName.GetStableHashCode()
         };
         ZRpc.Serialize(parameters, ref data.m_parameters);
+        // A call for a connected peer goes out on that peer's line, and is that peer's to handle.
+        ZNetPeer peer = GetPeer(targetPeerID);
+        if (peer != null)
+        {
+            ZPackage wire = new ZPackage();
+            data.Serialize(wire);
+            peer.m_rpc.Invoke("RoutedRPC", wire);
+            return;
+        }
         // A call made here is handled here; RPC_RoutedRPC is what receives one from a peer.
         HandleRoutedRPC(data);
     }
@@ -80,6 +97,7 @@ public class ZRoutedRpc
     {
         RoutedRPCData data = new RoutedRPCData();
         data.Deserialize(pkg);
+        if (GetPeer(data.m_targetPeerID) != null) return;
         HandleRoutedRPC(data);
     }
 
