@@ -26,6 +26,9 @@ namespace EpicLootProgressionFix.Tests
             GameObject caster = new GameObject("MeteorCaster", typeof(ZNetView)), boar = new GameObject("MeteorBoar", typeof(ZNetView));
             GameObject roof = new GameObject("MeteorRoof", typeof(ZNetView)), wall = new GameObject("MeteorWall", typeof(ZNetView));
             GameObject rock = new GameObject("MeteorRock", typeof(ZNetView)), plant = new GameObject("MeteorPlant", typeof(ZNetView)), arrow = null;
+            // A small shield dome stands over the boar.
+            GameObject shield = new GameObject("MeteorShield");
+            shield.AddComponent<ShieldGenerator>().m_radius = 1.5f;
             try
             {
                 Player player = Player.m_localPlayer = caster.AddComponent<Player>();
@@ -74,13 +77,22 @@ namespace EpicLootProgressionFix.Tests
                 bolt.Setup(player, Vector3.down * 30f, -1f, new HitData { m_damage = { m_fire = 10f } }, null, null);
                 for (int frame = 0; frame < 20 && !bolt.m_didHit; frame++) Frames.Step();
                 Assert.True(Health(wall) < 100f);
+                // The meteor went through the dome over the boar; a plain bolt is stopped at it.
+                float boarNow = target.GetHealth();
+                Projectile stopped = new GameObject("MeteorStopped").AddComponent<Projectile>();
+                stopped.transform.SetParent(shield.transform);
+                stopped.transform.position = new Vector3(0f, 5f, 0f);
+                stopped.Setup(player, Vector3.down * 30f, -1f, new HitData { m_damage = { m_pierce = 10f } }, null, null);
+                for (int frame = 0; frame < 20 && !stopped.m_didHit; frame++) Frames.Step();
+                Assert.True(stopped.m_didHit && stopped.transform.position.y > 0.5f);
+                Assert.Equal(boarNow, target.GetHealth());
             }
             finally
             {
                 charges.SetValue(saved);
                 foreach (Projectile flown in Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
                     if (flown.name.StartsWith(MeteorSummoner.MeteorPrefabName) && flown.gameObject != meteor) Object.Destroy(flown.gameObject);
-                foreach (GameObject gameObject in new[] { world, caster, boar, roof, wall, rock, plant, arrow })
+                foreach (GameObject gameObject in new[] { world, caster, boar, roof, wall, rock, plant, arrow, shield })
                     if (gameObject) Object.Destroy(gameObject);
                 (ZNet.instance, ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance, Player.m_localPlayer) = (net, objects, routes, scene, local);
             }

@@ -30,6 +30,12 @@ public class Projectile : MonoBehaviour
         {
             return;
         }
+        if (ShieldGenerator.CheckProjectile(this))
+        {
+            // A shield's dome stops it where it stands.
+            m_didHit = true;
+            return;
+        }
         Vector3 step = m_vel * Time.fixedDeltaTime;
         if (Physics.Raycast(transform.position, step.normalized, out RaycastHit hit, step.magnitude) && FindHitObject(hit.collider) != m_owner?.gameObject)
         {
