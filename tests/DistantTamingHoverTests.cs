@@ -28,7 +28,11 @@ namespace EpicLootProgressionFix.Tests
                 Player player = body.AddComponent<Player>();
                 player.m_hoveringCreature = character;
                 crosshair.UpdateCrosshair(player, 0f);
-                Assert.Equal("$enemy_wolf ( $hud_tameness 0%,  )", crosshair.m_hoverName.text);
+                Assert.Equal("$enemy_wolf ( $hud_tameness 0%, $hud_tameinprogress )", crosshair.m_hoverName.text);
+                // A wild one, whose taming never began, shows none.
+                animal.m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, animal.m_tamingTime);
+                crosshair.UpdateCrosshair(player, 0f);
+                Assert.Equal("", crosshair.m_hoverName.text);
                 // A hovered object keeps its own name.
                 player.m_hovering = chest;
                 crosshair.UpdateCrosshair(player, 0f);

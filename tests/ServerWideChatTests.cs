@@ -17,12 +17,13 @@ namespace EpicLootProgressionFix.Tests
             {
                 Chat chat = window.AddComponent<Chat>();
                 Player.m_localPlayer = body.AddComponent<Player>();
+                Player.m_localPlayer.m_playerID = 76561198000000001L;
                 List<string> lines = Traverse.Create(chat).Field("m_chatBuffer").GetValue<List<string>>();
                 List<string> overhead = Traverse.Create(chat).Field("m_worldTexts").GetValue<List<string>>();
-                // A normal line reaches the chat window as a shout; neither is upper-cased.
+                // A normal line reaches the chat window as a shout, under its sender; neither is upper-cased.
                 chat.SendText(Talker.Type.Normal, "Hello there");
                 chat.SendText(Talker.Type.Shout, "Gather up");
-                Assert.Equal(new[] { "Hello there", "Gather up" }, lines.ConvertAll(line => line.Substring(line.IndexOf(": ") + 2)));
+                Assert.Equal(new[] { "Steam_76561198000000001: Hello there", "Steam_76561198000000001: Gather up" }, lines);
                 Assert.Equal(new[] { "Hello there", "Gather up" }, overhead);
             }
             finally

@@ -21,11 +21,11 @@ namespace EpicLootProgressionFix.Tests
                 animal.m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, animal.m_tamingTime - 1f);
                 // A creature the cache doesn't name keeps its own name.
                 character.m_name = "$enemy_boar";
-                Assert.Equal("$enemy_boar ( $hud_tameness 0%,  )", animal.GetHoverText());
+                Assert.Equal("$enemy_boar ( $hud_tameness 0%, $hud_tameinprogress )", animal.GetHoverText());
                 // Once cached, a modifier's prefix on its name stays out of the species name.
                 LazyCache.GetAndSetLocalCache(character);
                 character.m_name = "$sls_fiery $enemy_boar";
-                Assert.Equal("$enemy_boar ( $hud_tameness 0%,  )", animal.GetHoverText());
+                Assert.Equal("$enemy_boar ( $hud_tameness 0%, $hud_tameinprogress )", animal.GetHoverText());
             }
             finally
             {

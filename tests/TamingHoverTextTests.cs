@@ -31,9 +31,9 @@ namespace EpicLootProgressionFix.Tests
                 Assert.Equal("", crosshair.m_hoverName.text);
                 // Once fed, the progress shows even at zero tameness, up close and 20 m away.
                 animal.m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, animal.m_tamingTime - 1f);
-                Assert.Equal("$enemy_boar ( $hud_tameness 0%,  )", animal.GetHoverText());
+                Assert.Equal("$enemy_boar ( $hud_tameness 0%, $hud_tameinprogress )", animal.GetHoverText());
                 crosshair.UpdateCrosshair(player, 0f);
-                Assert.Equal("$enemy_boar ( $hud_tameness 0%,  )", crosshair.m_hoverName.text);
+                Assert.Equal("$enemy_boar ( $hud_tameness 0%, $hud_tameinprogress )", crosshair.m_hoverName.text);
                 // Beyond the enemy hud's show distance it doesn't.
                 boar.transform.position = new Vector3(40f, 0f, 0f);
                 crosshair.UpdateCrosshair(player, 0f);

@@ -1,5 +1,6 @@
 // Stand-in for the game (assembly_valheim): the chat window.
 using System.Collections.Generic;
+using Splatform;
 using UnityEngine;
 
 public class Chat : Terminal
@@ -21,11 +22,11 @@ public class Chat : Terminal
         {
             return;
         }
-        // A shout goes out to every player and into the chat window; a normal line is heard only
-        // near the speaker, over its head.
+        // A shout goes out to every player and into the chat window, under its sender's platform
+        // user (the player's id on Steam); a normal line is heard only near the speaker, over its head.
         if (type == Talker.Type.Shout)
         {
-            AddString(default, text, type);
+            AddString(new PlatformUserID("Steam", player.GetPlayerID().ToString()), text, type);
         }
         AddInworldText(player.gameObject, player.GetPlayerID(), player.transform.position, type, new UserInfo(), text);
     }

@@ -99,12 +99,21 @@ public class Tameable : MonoBehaviour
 
     public string GetStatusString()
     {
-        return m_character.IsTamed() ? "$hud_tame" : "";
+        // An alerted animal is frightened; otherwise a tame one is happy and one being tamed (its
+        // taming time started running down) shows taming in progress. A wild one has no status.
+        BaseAI ai = m_character.GetBaseAI();
+        if (ai && ai.IsAlerted()) return "$hud_tamefrightened";
+        if (m_character.IsTamed()) return "$hud_tamehappy";
+        bool taming = m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime) < m_tamingTime;
+        return taming ? "$hud_tameinprogress" : "";
     }
 
     public string GetHoverText()
     {
-        return m_character.m_name + " ( " + GetStatusString() + " )";
+        // A tame animal is marked so; one not yet tamed shows its tameness once that is above zero.
+        int tameness = GetTameness();
+        string state = m_character.IsTamed() ? "$hud_tame, " : tameness > 0 ? "$hud_tameness  " + tameness + "%, " : "";
+        return m_character.m_name + " ( " + state + GetStatusString() + " )";
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
