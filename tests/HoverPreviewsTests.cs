@@ -6,7 +6,7 @@ namespace EpicLootProgressionFix.Tests
     public class HoverPreviewsTests
     {
         [Fact]
-        public void AHoverHintIsReusedUntilAnInventoryChangesOrTheLocalPlayerIsReplaced()
+        public void AHoverHintIsReusedUntilAnItemEntersAHumanoidsBagOrTheLocalPlayerIsReplaced()
         {
             _ = StartedPlugin.Plugin;
             (ZNetScene scene, ZDOMan objects, Player local) = (ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer);
@@ -17,21 +17,19 @@ namespace EpicLootProgressionFix.Tests
                 new ZDOMan(64);
                 world.AddComponent<ZNetScene>();
                 (player.m_playerID, other.m_playerID, Player.m_localPlayer) = (55, 56, player);
-                player.m_inventory = new Inventory("Inventory", null, 8, 4) { m_onChanged = () => { } };
                 standObject.AddComponent<ZNetView>();
                 Switch slot = new GameObject("HoverSlot").AddComponent<Switch>();
                 slot.transform.SetParent(standObject.transform);
                 standObject.AddComponent<ArmorStand>().m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = slot });
                 Assert.Contains("Swap equipment", slot.GetHoverText());
-                player.m_inventory.Changed();
-                Assert.Contains("Swap equipment", slot.GetHoverText());
-                // A ward goes up: the hint shown a moment ago is reused...
+                // A ward goes up: the hint shown a moment ago is reused, though a bag nobody listens to changes...
                 wardObject.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_enabled, true);
                 wardObject.AddComponent<Piece>();
                 wardObject.AddComponent<PrivateArea>();
+                new Inventory("Loose", null, 2, 2).AddItem(new ItemDrop.ItemData());
                 Assert.Contains("Swap equipment", slot.GetHoverText());
-                // ...until an inventory changes.
-                player.m_inventory.Changed();
+                // ...until an item lands in the player's own bag.
+                player.GetInventory().AddItem(new ItemDrop.ItemData());
                 Assert.DoesNotContain("Swap equipment", slot.GetHoverText());
                 // The ward's owner takes over as local player: the cache is dropped.
                 wardObject.GetComponent<Piece>().SetCreator(56);

@@ -152,6 +152,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Object.Live.OfType<MonoBehaviour>().Where(b => !b.started && Alive(b)).OrderBy(b => b.GetInstanceID()).ToList())
                 if (Alive(b)) Begin(b);
             foreach (MonoBehaviour b in Running()) Send(b, "FixedUpdate");
+            Physics.Simulate();
             foreach (MonoBehaviour b in Running()) Send(b, "Update");
             foreach (Invocation call in Invokes.Where(i => i.At <= Time.time).ToList())
             {

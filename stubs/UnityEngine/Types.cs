@@ -189,7 +189,8 @@ namespace UnityEngine
         Collide = 2
     }
 
-    // No physics simulation: queries test the scene's colliders (Shapes.cs), ignore pairs are remembered.
+    // No physics simulation: queries test the scene's colliders (Shapes.cs), ignore pairs are remembered, and each
+    // frame step reports the touching pairs to ContactEvent; nothing moves.
     public class Physics
     {
         public delegate void ContactEventDelegate(PhysicsScene scene, NativeArray<ContactPairHeader>.ReadOnly headerArray);
@@ -211,6 +212,27 @@ namespace UnityEngine
                 body.position = body.transform.position;
                 body.rotation = body.transform.rotation;
             }
+        }
+
+        // One physics step: the touching solid colliders, where one of them provides contacts and one moves on its own
+        // body, are reported in a header per pair of bodies.
+        internal static void Simulate()
+        {
+            if (ContactEvent == null) return;
+            List<(Collider collider, Shape shape)> solids = Shape.Scene(-1, QueryTriggerInteraction.Ignore).ToList();
+            List<ContactPair> pairs = new();
+            foreach ((Collider collider, Shape shape) in solids.Where(solid => solid.collider.providesContacts))
+                foreach ((Collider other, Shape otherShape) in solids)
+                {
+                    Rigidbody body = collider.attachedRigidbody, otherBody = other.attachedRigidbody;
+                    if (other != collider && (!other.providesContacts || other.GetInstanceID() > collider.GetInstanceID()) && body != otherBody
+                        && (body is { isKinematic: false } || otherBody is { isKinematic: false }) && !GetIgnoreCollision(collider, other)
+                        && !GetIgnoreLayerCollision(collider.gameObject.layer, other.gameObject.layer) && shape.Overlaps(otherShape))
+                        pairs.Add(new ContactPair { Collider = collider, OtherCollider = other });
+                }
+            if (pairs.Count > 0)
+                ContactEvent(default, new NativeArray<ContactPairHeader>.ReadOnly(pairs.GroupBy(pair => (pair.Collider.attachedRigidbody, pair.OtherCollider.attachedRigidbody))
+                    .Select(bodies => new ContactPairHeader { pairs = bodies.ToArray() }).ToArray()));
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>
@@ -402,7 +424,14 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 position { get; set; }
+        private Vector3? pose;
+
+        // A body that nothing has moved yet sits where its transform was placed.
+        public Vector3 position
+        {
+            get => pose ?? transform.position;
+            set => pose = value;
+        }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }

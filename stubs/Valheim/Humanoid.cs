@@ -21,6 +21,18 @@ public class Humanoid : Character
     public float m_blockTimer = 9999f;
     public ItemDrop m_unarmedWeapon;
 
+    // Every humanoid carries a bag and listens to its changes.
+    public override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_inventory.m_onChanged += OnInventoryChanged;
+    }
+
+    public virtual void OnInventoryChanged()
+    {
+    }
+
     public virtual void Start()
     {
     }

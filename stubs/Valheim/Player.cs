@@ -737,7 +737,7 @@ public class Player : Humanoid
     {
     }
 
-    public void OnInventoryChanged()
+    public override void OnInventoryChanged()
     {
         if (m_isLoading)
         {
