@@ -24,7 +24,8 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 player.m_rightItem = new ItemDrop.ItemData { m_shared = { m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_blockPower = 40f, m_timedBlockBonus = 2f } };
-                player.m_blocking = true;
+                // 200 health keeps the 60 blocked under the stagger limit.
+                (player.m_blocking, player.m_maxHealth) = (true, 200f);
                 EquipmentEffectCache.Store(player, MagicEffectType.ModifyBlockPower, 20f);
                 EquipmentEffectCache.Store(player, MagicEffectType.ModifyParry, 30f);
                 EquipmentEffectCache.Store(player, MagicEffectType.Duelist, 1000f);

@@ -24,12 +24,13 @@ namespace EpicLootProgressionFix.Tests
                 gui.Show(chest);
                 ItemDrop.ItemData Helmet(int x)
                 {
-                    ItemDrop.ItemData helmet = new ItemDrop.ItemData { m_gridPos = new Vector2i(x, 0), m_dropPrefab = helmetPrefab, m_shared = { m_name = "$item_hotbarhelmet", m_itemType = ItemDrop.ItemData.ItemType.Helmet } };
+                    ItemDrop.ItemData helmet = new ItemDrop.ItemData { m_gridPos = new Vector2i(x, 0), m_dropPrefab = helmetPrefab, m_shared = { m_name = "$item_hotbarhelmet", m_itemType = ItemDrop.ItemData.ItemType.Helmet, m_equipDuration = 0f } };
                     chest.GetInventory().GetAllItems().Add(helmet);
                     return helmet;
                 }
                 void RightClick(ItemDrop.ItemData item) => Traverse.Create(gui).Method("OnRightClickItem", new[] { typeof(InventoryGrid), typeof(ItemDrop.ItemData), typeof(Vector2i) }).GetValue(gui.m_containerGrid, item, item.m_gridPos);
-                // The helmet leaves the chest for the first bag cell under the hotbar and is worn.
+                // The helmet, one that goes on at once, leaves the chest for the first bag cell under
+                // the hotbar and is worn.
                 RightClick(Helmet(0));
                 ItemDrop.ItemData worn = player.m_inventory.GetItemAt(0, 1);
                 Assert.True(worn != null && player.IsItemEquiped(worn));

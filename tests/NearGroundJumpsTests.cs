@@ -7,33 +7,41 @@ namespace EpicLootProgressionFix.Tests
     public class NearGroundJumpsTests
     {
         [Fact]
-        public void DoubleJumperTouchingGroundJumpsAsIfGrounded()
+        public void DoubleJumperJustAboveTheGroundJumpsAsIfGrounded()
         {
             _ = StartedPlugin.Plugin;
-            Player local = Player.m_localPlayer;
-            GameObject body = new GameObject("JumpPlayer", typeof(CapsuleCollider));
+            (ZInput input, Player local) = (ZInput.instance, Player.m_localPlayer);
+            GameObject body = new GameObject("JumpPlayer", typeof(CapsuleCollider)), ground = new GameObject("JumpGround", typeof(BoxCollider));
             try
             {
                 Player player = Player.m_localPlayer = body.AddComponent<Player>();
-                // Jumps while airborne for half a second, a second after the last jump.
-                bool Jump(bool touching)
+                PlayerController controller = body.AddComponent<PlayerController>();
+                controller.m_character = player;
+                ZInput.ButtonDef jump = new ZInput().GetButtonDef("Jump");
+                (body.transform.position, ground.transform.localScale) = (new Vector3(500f, 50f, 0f), new Vector3(10f, 1f, 10f));
+                // Presses jump while airborne for half a second, a second after the last jump,
+                // with the ground the given distance below the feet.
+                bool Jump(float height)
                 {
-                    (player.m_onGround, player.m_lastGroundTouch, player.m_jumpTimer, player.m_groundContact) = (false, 0.5f, 1f, touching);
-                    player.Jump();
+                    ground.transform.position = new Vector3(500f, 49.5f - height, 0f);
+                    (player.m_onGround, player.m_lastGroundTouch, player.m_jumpTimer, player.m_groundContact) = (false, 0.5f, 1f, false);
+                    (controller.m_lastJump, jump.m_held, jump.m_pressed) = (false, true, true);
+                    controller.FixedUpdate();
                     Assert.Equal(0.5f, player.m_lastGroundTouch);
                     return player.m_jumpTimer == 0f;
                 }
                 // Without the double-jump effect the hovering player can't jump.
-                Assert.False(Jump(true));
+                Assert.False(Jump(0.6f));
                 EquipmentEffectCache.Store(player, MagicEffectType.DoubleJump, 1f);
-                Assert.True(Jump(true));
-                // Without ground contact (and nothing below) the jump stays the game's.
-                Assert.False(Jump(false));
+                Assert.True(Jump(0.6f));
+                // With the ground 1.5 m down the jump stays the game's.
+                Assert.False(Jump(1.5f));
             }
             finally
             {
                 Object.Destroy(body);
-                Player.m_localPlayer = local;
+                Object.Destroy(ground);
+                (ZInput.instance, Player.m_localPlayer) = (input, local);
             }
         }
     }

@@ -11,7 +11,7 @@ public class Character : MonoBehaviour, IDestructible
         Dverger = 10
     }
 
-    public static int s_groundRayMask;
+    public static int s_groundRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
@@ -387,9 +387,22 @@ public class Character : MonoBehaviour, IDestructible
         return 0f;
     }
 
+    // Stagger damage builds up; once it passes the share of max health the character staggers and
+    // the count starts over.
     public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit)
     {
-        return false;
+        if (m_staggerDamageFactor <= 0f)
+        {
+            return false;
+        }
+        m_staggerDamage += damage;
+        if (m_staggerDamage <= GetMaxHealth() * m_staggerDamageFactor)
+        {
+            return false;
+        }
+        m_staggerDamage = 0f;
+        m_staggering = true;
+        return true;
     }
 
     public void AddPoisonDamage(float damage)
@@ -432,9 +445,14 @@ public class Character : MonoBehaviour, IDestructible
         {
             return;
         }
-        UseStamina(cost);
         m_jumpTimer = 0f;
+        OnJump();
         ForceJump(Vector3.up * m_jumpForce);
+    }
+
+    // Runs as a jump starts; the player pays the jump's stamina in its override.
+    public virtual void OnJump()
+    {
     }
 
     public void ForceJump(Vector3 velocity, bool effects = true)
@@ -708,6 +726,8 @@ public class Character : MonoBehaviour, IDestructible
 
     // The game reads the animator's stagger state; the stand-in holds it here.
     public bool m_staggering;
+    public float m_staggerDamage;
+    public float m_staggerDamageFactor = 0.4f;
 
     public virtual bool IsStaggering()
     {

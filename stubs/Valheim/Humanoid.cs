@@ -196,8 +196,11 @@ public class Humanoid : Character
         HitData.DamageTypes damage = hit.m_damage.Clone();
         damage.ApplyArmor(power);
         float blocked = hit.GetTotalBlockableDamage() - damage.GetTotalBlockableDamage();
-        hit.BlockDamage(blocked);
-        AddStaggerDamage(parry ? 0f : blocked, hit.m_dir, hit);
+        // A block that passes the stagger limit breaks the guard: the hit goes through whole.
+        if (!AddStaggerDamage(parry ? 0f : blocked, hit.m_dir, hit))
+        {
+            hit.BlockDamage(blocked);
+        }
         return true;
     }
 

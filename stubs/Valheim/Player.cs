@@ -81,7 +81,6 @@ public class Player : Humanoid
     public float m_maxAdrenaline;
     public float m_blockStaminaDrain = 10f;
     public float m_perfectBlockStaminaDrain;
-    public float m_staggerDamageFactor = 0.4f;
     public float m_runStaminaDrain = 10f;
     public float m_sneakStaminaDrain = 5f;
     public float m_swimStaminaDrainMinSkill = 5f;
@@ -176,6 +175,11 @@ public class Player : Humanoid
         }
         UpdateStats(0.02f);
         AutoPickup(0.02f);
+        if (IsOwner())
+        {
+            UpdateDodge(0.02f);
+            UpdateActionQueue(0.02f);
+        }
     }
 
     public bool TakeInput()
@@ -430,6 +434,10 @@ public class Player : Humanoid
         m_secondaryAttackHold = secondaryAttackHold;
         m_blocking = block;
         m_running = run;
+        if (dodge)
+        {
+            m_queuedDodgeTimer = 0.5f;
+        }
         if (jump)
         {
             Jump();
@@ -461,7 +469,7 @@ public class Player : Humanoid
         return false;
     }
 
-    public void OnJump()
+    public override void OnJump()
     {
         ClearActionQueue();
         float cost = m_jumpStaminaUsage - m_jumpStaminaUsage * GetEquipmentMovementModifier() + m_jumpStaminaUsage * GetEquipmentJumpStaminaModifier();
@@ -469,9 +477,25 @@ public class Player : Humanoid
         UseStamina(cost * Game.m_moveStaminaRate);
     }
 
+    public float m_queuedDodgeTimer;
+    // The game reads the animator's dodge state; the stand-in counts the roll's time down here.
+    public float m_dodgeTimer;
+
+    // A pressed dodge waits up to half a second for the player to stand on the ground, out of an
+    // attack and with the stamina; the roll then lasts 0.6 s and drops the queued minor actions.
     public void UpdateDodge(float dt)
     {
+        m_queuedDodgeTimer -= dt;
+        m_dodgeTimer -= dt;
+        float stamina = GetDodgeStaminaUse();
+        if (m_queuedDodgeTimer <= 0f || InDodge() || InAttack() || !IsOnGround() || !HaveStamina(stamina))
+        {
+            return;
+        }
+        m_queuedDodgeTimer = 0f;
+        m_dodgeTimer = 0.6f;
         ClearActionQueue();
+        UseStamina(stamina);
     }
 
     public bool IsDodgeInvincible()
@@ -543,8 +567,21 @@ public class Player : Humanoid
         m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Reload, m_item = weapon });
     }
 
+    // Gear that takes time to put on or off goes through the action queue; the rest changes at once.
     public bool ToggleEquipped(ItemDrop.ItemData item)
     {
+        if (item.m_shared.m_equipDuration > 0f)
+        {
+            if (IsItemEquiped(item))
+            {
+                QueueUnequipAction(item);
+            }
+            else
+            {
+                QueueEquipAction(item);
+            }
+            return true;
+        }
         if (IsItemEquiped(item))
         {
             UnequipItem(item);
@@ -1071,7 +1108,7 @@ public class Player : Humanoid
 
     public bool InDodge()
     {
-        return false;
+        return m_dodgeTimer > 0f;
     }
 
     public bool InMinorAction()
