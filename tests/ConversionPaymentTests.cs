@@ -6,27 +6,35 @@ using Object = UnityEngine.Object;
 
 namespace EpicLootProgressionFix.Tests
 {
-    // The local player at an enchanting table with conversion unlocked, its conversion panel
-    // listing one recipe: 3 dust make 1 essence.
-    public class ConversionPaymentTests : IDisposable
+    // The local player at an enchanting table with conversion unlocked, in a world whose database
+    // knows the dust and the essence, its conversion panel listing one recipe: 3 dust make 1 essence.
+    public abstract class ConversionTable : IDisposable
     {
-        private readonly (ZNet, Game, Player, EnchantingTableUI) previous;
-        private readonly GameObject world, prefabs, dust, essence;
-        private readonly Player player;
+        private readonly (ZNet, Game, Player, EnchantingTableUI, ObjectDB) previous;
+        private readonly GameObject world, prefabs;
+        protected readonly GameObject dust, essence;
+        protected readonly Player player;
         private readonly EnchantingTable table;
-        private readonly ConvertUI panel;
-        private readonly MultiSelectItemListElement row;
+        protected readonly ConvertUI panel;
+        protected readonly MultiSelectItemListElement row;
 
-        public ConversionPaymentTests()
+        protected ConversionTable()
         {
             _ = StartedPlugin.Plugin;
-            previous = (ZNet.instance, Game.instance, Player.m_localPlayer, EnchantingTableUI.instance);
+            previous = (ZNet.instance, Game.instance, Player.m_localPlayer, EnchantingTableUI.instance, ObjectDB.instance);
             (world, prefabs, dust, essence) = (new GameObject("ConversionWorld"), new GameObject("ConversionPrefabs"), new GameObject("ConversionDust"), new GameObject("ConversionEssence"));
             prefabs.SetActive(false);
             dust.transform.SetParent(prefabs.transform);
             essence.transform.SetParent(prefabs.transform);
             world.AddComponent<ZNet>();
             world.AddComponent<Game>();
+            ObjectDB db = world.AddComponent<ObjectDB>();
+            foreach (GameObject prefab in new[] { dust, essence })
+            {
+                prefab.AddComponent<ItemDrop>().m_itemData = Item(prefab, 1);
+                db.m_items.Add(prefab);
+            }
+            db.Awake();
             player = new GameObject("ConversionPlayer").AddComponent<Player>();
             (player.m_inventory, Player.m_localPlayer) = (new Inventory("Inventory", null, 8, 4), player);
             EnchantingTable._levels[(ZDOID.None, EnchantingFeature.Convert)] = 1;
@@ -49,25 +57,30 @@ namespace EpicLootProgressionFix.Tests
             EnchantingTable._levels.Remove((ZDOID.None, EnchantingFeature.Convert));
             foreach (GameObject gone in new[] { table.gameObject, panel.gameObject, player.gameObject, world, prefabs })
                 Object.Destroy(gone);
-            (ZNet.instance, Game.instance, Player.m_localPlayer, EnchantingTableUI.instance) = previous;
+            (ZNet.instance, Game.instance, Player.m_localPlayer, EnchantingTableUI.instance, ObjectDB.instance) = previous;
         }
 
-        private static ItemDrop.ItemData Item(GameObject prefab, int stack) =>
+        protected static ItemDrop.ItemData Item(GameObject prefab, int stack) =>
             new ItemDrop.ItemData { m_stack = stack, m_dropPrefab = prefab, m_shared = { m_name = "$item_" + prefab.name, m_maxStackSize = 50 } };
 
-        private int Count(GameObject prefab) => player.m_inventory.CountItems("$item_" + prefab.name);
+        protected int Count(GameObject prefab) => player.m_inventory.CountItems("$item_" + prefab.name);
+    }
 
+    public class ConversionPaymentTests : ConversionTable
+    {
         [Fact]
         public void ConversionRunsOnlyAfterItsMaterialsAreReservedAndSaved()
         {
+            // Two conversions: twice the cost, twice the product.
             player.m_inventory.AddItem(Item(dust, 10));
+            row.SelectQuantity(2, true);
             panel.OnMainButtonClicked();
             Frames.Step(1f);
             // The countdown ended: the cost left the inventory and the character was saved, but nothing was converted yet.
-            Assert.Equal((7, 0), (Count(dust), Count(essence)));
+            Assert.Equal((4, 0), (Count(dust), Count(essence)));
             Assert.NotNull(Game.instance.m_playerProfile.m_playerData);
             Frames.Step();
-            Assert.Equal((7, 1), (Count(dust), Count(essence)));
+            Assert.Equal((4, 2), (Count(dust), Count(essence)));
             Assert.Empty(player.m_customData);
         }
 
@@ -83,15 +96,10 @@ namespace EpicLootProgressionFix.Tests
             Frames.Step();
             Assert.Equal((7, 0), (Count(dust), Count(essence)));
             Assert.Single(player.m_customData);
-            // The same character loads again, in a world whose database knows the dust: it comes back and the record goes.
-            ObjectDB items = ObjectDB.instance;
+            // The same character loads again: the dust comes back and the record goes.
             Player again = new GameObject("ConversionPlayerAgain").AddComponent<Player>();
             try
             {
-                ObjectDB db = world.AddComponent<ObjectDB>();
-                dust.AddComponent<ItemDrop>().m_itemData = Item(dust, 1);
-                db.m_items.Add(dust);
-                db.Awake();
                 (again.m_inventory, again.m_customData, Player.m_localPlayer) = (player.m_inventory, player.m_customData, again);
                 Frames.Step();
                 Frames.Step();
@@ -101,7 +109,6 @@ namespace EpicLootProgressionFix.Tests
             finally
             {
                 Object.Destroy(again.gameObject);
-                ObjectDB.instance = items;
             }
         }
 

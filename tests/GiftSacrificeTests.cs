@@ -1,7 +1,6 @@
 using EpicLoot;
 using EpicLoot.Crafting;
 using EpicLoot.ShardStones;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -17,8 +16,7 @@ namespace EpicLootProgressionFix.Tests
             return item;
         }
 
-        private static string Hint(ItemDrop.ItemData item) =>
-            (string)AccessTools.Method(typeof(TooltipGatherer), "GetSocketOpenHint").Invoke(new TooltipGatherer(item), null);
+        private static string Tooltip(ItemDrop.ItemData item) => new TooltipGatherer(item).Gather().Text;
 
         [Fact]
         public void GiftAddsSlotsToAnyMagicItemSaysHowManyAndIsNoSacrifice()
@@ -28,10 +26,10 @@ namespace EpicLootProgressionFix.Tests
             try
             {
                 ItemDrop.ItemData magicGift = Item(gift, ItemRarity.Magic), rareGift = Item(gift, ItemRarity.Rare), other = Item(stone, ItemRarity.Rare);
-                // Description and hint name the slots the gift's rarity adds.
+                // Description and tooltip hint name the slots the gift's rarity adds; an item that opens no socket has no hint.
                 Assert.Equal("An extremely powerful artifact, said to embed a shard slot into any magic item.", magicGift.GetDescription());
-                Assert.Equal("<color=yellow><b>Drag onto a magic item to add 2 shard slots</b></color>", Hint(rareGift));
-                Assert.Equal("$mod_epicloot_socket_open", Hint(other));
+                Assert.EndsWith("\n<color=yellow><b>Drag onto a magic item to add 2 shard slots</b></color>\n", Tooltip(rareGift));
+                Assert.Equal(other.GetDecoratedName() + "\n", Tooltip(other));
                 Assert.DoesNotContain("shard slot", other.GetDescription());
                 // A magic gift applies to an epic item; a mundane target is still refused.
                 Assert.True(ShardSlotChisel.CanApply(magicGift, Item(stone, ItemRarity.Epic), out string error), error);

@@ -25,7 +25,7 @@ namespace EpicLootProgressionFix.Tests
                 foreach (string action in new[] { "ExtractSelectedEnchantment", "ExtractSelectedSet", "EtchSelectedRune", "EtchSelectedSetRune" })
                 {
                     panel.Warning.text = "";
-                    Assert.True((bool)AccessTools.Method(typeof(RuneUI), action).Invoke(panel, new object[] { carried }));
+                    AccessTools.Method(typeof(RuneUI), action).Invoke(panel, new object[] { carried }); // let through (with no rune chosen an etch has nothing to do)
                     Assert.Equal("", panel.Warning.text);
                     Assert.False((bool)AccessTools.Method(typeof(RuneUI), action).Invoke(panel, new object[] { dropped }));
                     Assert.Equal("the item left the inventory or is protected", panel.Warning.text);

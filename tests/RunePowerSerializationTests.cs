@@ -1,8 +1,12 @@
 using System.Collections.Generic;
 using EpicLoot;
 using EpicLoot.CraftingV2;
+using EpicLoot_UnityLib;
 using HarmonyLib;
+using TMPro;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace EpicLootProgressionFix.Tests
 {
@@ -19,8 +23,44 @@ namespace EpicLootProgressionFix.Tests
         private static ItemDrop.ItemData Loaded(ItemDrop.ItemData item) =>
             new ItemDrop.ItemData { m_shared = item.m_shared, m_customData = new Dictionary<string, string>(item.m_customData) };
 
-        private static MagicItem Etch(ItemDrop.ItemData item, ItemDrop.ItemData rune, int index) =>
-            (MagicItem)AccessTools.Method(typeof(EnchantingUIController), "BuildRuneEtchResult").Invoke(null, new object[] { item, rune, index });
+        // The local player, carrying both, etches the rune onto the gear at the rune dialog: over the enchantment
+        // of that index, or, at -1, into the set rune's set. The rune is used up; the gear's magic is returned.
+        private static MagicItem Etch(ItemDrop.ItemData gear, ItemDrop.ItemData rune, int index)
+        {
+            Player previous = Player.m_localPlayer;
+            GameObject dialog = new GameObject("RuneUI", typeof(RectTransform)), character = new GameObject("EtchPlayer");
+            try
+            {
+                Player player = Player.m_localPlayer = character.AddComponent<Player>();
+                player.m_inventory = new Inventory("Inventory", null, 8, 4);
+                player.m_inventory.GetAllItems().AddRange(new[] { gear, rune });
+                RuneUI runes = dialog.AddComponent<RuneUI>();
+                (runes.AvailableItems, runes.AvailableRunes) = (Chosen(dialog, gear), Chosen(dialog, rune));
+                runes.EnchantmentDropdown = Ui.Child<TMP_Dropdown>(dialog, "Enchantment");
+                runes.EnchantmentDropdown.value = index;
+                runes.SelectMode(index < 0 ? "EtchSet" : "Etch");
+                runes.OnMainButtonClicked();
+                Frames.Step(1f);
+                Assert.Equal(new[] { gear }, player.m_inventory.GetAllItems());
+                return gear.GetMagicItem();
+            }
+            finally
+            {
+                Object.Destroy(dialog);
+                Object.Destroy(character);
+                Player.m_localPlayer = previous;
+            }
+        }
+
+        // A list in the dialog holding the one item, chosen.
+        private static MultiSelectItemList Chosen(GameObject dialog, ItemDrop.ItemData item)
+        {
+            MultiSelectItemList list = Ui.Child<MultiSelectItemList>(dialog, "List");
+            list.ListContainer = Ui.Child<RectTransform>(list.gameObject, "Rows");
+            list.SetItems(new[] { new InventoryItemListElement { Item = item } });
+            list.ListContainer.GetComponentInChildren<MultiSelectItemListElement>().OnClicked();
+            return list;
+        }
 
         [Fact]
         public void ExtractionPowerIsSavedLoadedEtchedAndScalesTempering()
@@ -45,7 +85,7 @@ namespace EpicLootProgressionFix.Tests
 
                 // Etched over the second enchantment of a piece of gear, the power goes with it into the save and the tempering preview.
                 ItemDrop.ItemData gear = Magic(new MagicItemEffect("PowerOther", 4), new MagicItemEffect("PowerOther", 5));
-                gear.SaveMagicItem(Etch(gear, loaded, 1));
+                Etch(gear, loaded, 1);
                 Assert.Contains("\"HighestRuneExtractionPower\":1.5", gear.m_customData[MagicItemComponent.TypeID]);
                 ItemDrop.ItemData etched = Loaded(gear);
                 Assert.Equal("+15 Armor [3-12]", new TemperData(etched, "PowerTest").GetTooltip());
@@ -71,11 +111,11 @@ namespace EpicLootProgressionFix.Tests
                 Assert.DoesNotContain("HighestRuneExtractionPower", rune.m_customData[MagicItemComponent.TypeID]);
                 Assert.EndsWith("Best extraction power: 110%", Loaded(rune).GetTooltip());
                 ItemDrop.ItemData gear = Magic(new MagicItemEffect("LegacyPowerTest", 12));
+                // Plain gear has no record: its range is the definition's own.
+                Assert.Equal(20f, TemperData.GetTemperRange(gear.GetMagicItem(), gear.GetMagicItem().Effects[0]).MaxValue);
                 MagicItem etched = Etch(gear, Loaded(rune), 0);
                 MagicItemEffectDefinition.ValueDef range = TemperData.GetTemperRange(etched, etched.Effects[0]);
                 Assert.Equal((11f, 22f), (range.MinValue, range.MaxValue));
-                // Plain gear has no record: its range is the definition's own.
-                Assert.Equal(20f, TemperData.GetTemperRange(gear.GetMagicItem(), gear.GetMagicItem().Effects[0]).MaxValue);
             }
             finally
             {
@@ -136,7 +176,7 @@ namespace EpicLootProgressionFix.Tests
                 ItemDrop.ItemData rune = (ItemDrop.ItemData)AccessTools.Method(typeof(EnchantingUIController), "BuildEnchantedRune")
                     .Invoke(null, new object[] { Magic(new MagicItemEffect("CopyPowerTest", 4)), 0, 1.5f });
                 ItemDrop.ItemData gear = Magic(new MagicItemEffect("CopyPowerTest", 2));
-                gear.SaveMagicItem(Etch(gear, Loaded(rune), 0));
+                Etch(gear, Loaded(rune), 0);
 
                 TemperData failed = new TemperData(Loaded(gear), "CopyPowerTest") { probability = 0 };
                 failed.Roll();
@@ -149,7 +189,7 @@ namespace EpicLootProgressionFix.Tests
 
                 ItemDrop.ItemData setRune = Magic();
                 setRune.GetMagicItem().SetID = "Sif";
-                MagicItem joined = (MagicItem)AccessTools.Method(typeof(EnchantingUIController), "BuildSetEtchResult").Invoke(null, new object[] { Loaded(gear), setRune });
+                MagicItem joined = Etch(Loaded(gear), setRune, -1);
                 Assert.Equal(("Sif", 12f), (joined.SetID, TemperData.GetTemperRange(joined, joined.Effects[0]).MaxValue));
             }
             finally

@@ -247,7 +247,7 @@ namespace EpicLoot.CraftingV2
             item.SaveMagicItem(magicItem);
         }
 
-        private static MagicItem BuildRuneEtchResult(ItemDrop.ItemData item, ItemDrop.ItemData rune, int effectIndex)
+        internal static MagicItem BuildRuneEtchResult(ItemDrop.ItemData item, ItemDrop.ItemData rune, int effectIndex)
         {
             var magicItem = JsonConvert.DeserializeObject<MagicItem>(JsonConvert.SerializeObject(item.GetMagicItem()));
             var runeEffect = rune.GetMagicItem().Effects[0];
@@ -264,7 +264,7 @@ namespace EpicLoot.CraftingV2
             return magicItem;
         }
 
-        private static MagicItem BuildSetEtchResult(ItemDrop.ItemData item, ItemDrop.ItemData setRune)
+        internal static MagicItem BuildSetEtchResult(ItemDrop.ItemData item, ItemDrop.ItemData setRune)
         {
             var magicItem = JsonConvert.DeserializeObject<MagicItem>(JsonConvert.SerializeObject(item.GetMagicItem()));
             magicItem.SetID = setRune.GetMagicItem()?.SetID;

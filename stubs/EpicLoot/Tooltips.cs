@@ -20,6 +20,7 @@ namespace EpicLoot
         public List<TooltipStat> Stats = new();
         public List<TooltipSet> Sets = new();
         public int MaterialRarity;
+        public string Text;
 
         public TooltipStat GetStat(string label) => Stats.Find(stat => stat.Label == label);
     }
@@ -65,6 +66,8 @@ namespace EpicLoot
         {
             GatherHeader();
             GatherLegendarySet();
+            GatherSockets(magicItem, this);
+            data.Text = text.ToString();
             return data;
         }
 
@@ -109,18 +112,24 @@ namespace EpicLoot
             }
         }
 
-        private void GatherSockets()
+        // Each socket's effect, or the open-socket hint where it is empty; an item that opens sockets
+        // ends with the hint of what it does.
+        private static void GatherSockets(MagicItem magicItem, TooltipGatherer tooltip)
         {
-            for (int index = 0; index < magicItem.Sockets.Count; index++)
+            for (int index = 0; index < (magicItem?.Sockets.Count ?? 0); index++)
             {
                 var effect = magicItem.GetSocketEffect(index);
                 if (effect == null)
                 {
-                    text.AppendLine(GetSocketOpenHint());
+                    tooltip.text.AppendLine(tooltip.GetSocketOpenHint());
                     continue;
                 }
-                text.AppendLine(MagicItem.GetEffectText(effect, magicItem.Rarity, false, null));
-                text.Append(MagicItem.GetEffectDetailBlock(effect, magicItem.Rarity, null, null, "  "));
+                tooltip.text.AppendLine(MagicItem.GetEffectText(effect, magicItem.Rarity, false, null));
+                tooltip.text.Append(MagicItem.GetEffectDetailBlock(effect, magicItem.Rarity, null, null, "  "));
+            }
+            if (tooltip.item.IsShardSlotChisel())
+            {
+                tooltip.text.AppendLine(tooltip.GetSocketOpenHint());
             }
         }
 

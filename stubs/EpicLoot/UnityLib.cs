@@ -506,10 +506,11 @@ namespace EpicLoot_UnityLib
     {
         public MultiSelectItemList AvailableRunes;
         public TMP_Text Warning;
+        public TMP_Dropdown EnchantmentDropdown;
+        private string _mode = "Extract";
 
-        public void SelectMode(object mode)
-        {
-        }
+        // The mode's name: Extract, ExtractSet, Etch or EtchSet.
+        public void SelectMode(object mode) => _mode = mode?.ToString();
 
         private void ExtractModeSelected()
         {
@@ -521,19 +522,44 @@ namespace EpicLoot_UnityLib
             Cancel();
         }
 
+        private ItemDrop.ItemData SelectedRune => AvailableRunes?.GetSingleSelectedItem<InventoryItemListElement>()?.Item1.GetItem();
+
         private bool ExtractSelectedEnchantment(ItemDrop.ItemData item) => item != null;
 
         private bool ExtractSelectedSet(ItemDrop.ItemData item) => item != null;
 
-        private bool EtchSelectedRune(ItemDrop.ItemData item) => item != null;
+        // The selected rune's enchantment takes the place of the item's chosen one; the rune is used up.
+        private bool EtchSelectedRune(ItemDrop.ItemData item)
+        {
+            var rune = SelectedRune;
+            if (item == null || rune == null) return false;
+            item.SaveMagicItem(EpicLoot.CraftingV2.EnchantingUIController.BuildRuneEtchResult(item, rune, EnchantmentDropdown ? EnchantmentDropdown.value : 0));
+            Player.m_localPlayer.GetInventory().RemoveItem(rune, 1);
+            return true;
+        }
 
-        private bool EtchSelectedSetRune(ItemDrop.ItemData item) => item != null;
+        // The item joins the selected set rune's set; the rune is used up.
+        private bool EtchSelectedSetRune(ItemDrop.ItemData item)
+        {
+            var rune = SelectedRune;
+            if (item == null || rune == null) return false;
+            item.SaveMagicItem(EpicLoot.CraftingV2.EnchantingUIController.BuildSetEtchResult(item, rune));
+            Player.m_localPlayer.GetInventory().RemoveItem(rune, 1);
+            return true;
+        }
 
-        // Extracts the enchantment of the selected item into a rune.
+        // Runs the selected mode's action on the selected item.
         public override void DoMainAction()
         {
             var selected = AvailableItems?.GetSingleSelectedItem<InventoryItemListElement>()?.Item1.GetItem();
-            if (!ExtractSelectedEnchantment(selected))
+            bool done = _mode switch
+            {
+                "ExtractSet" => ExtractSelectedSet(selected),
+                "Etch" => EtchSelectedRune(selected),
+                "EtchSet" => EtchSelectedSetRune(selected),
+                _ => ExtractSelectedEnchantment(selected)
+            };
+            if (!done)
             {
                 AbortMainAction("Select an item.", true, selected);
                 return;
@@ -565,16 +591,25 @@ namespace EpicLoot_UnityLib
             return item;
         }
 
+        // Each selected recipe, as many times as selected: refused unless the player carries all of its materials.
         public override void DoMainAction()
         {
             var inventory = InventoryManagement.Instance;
-            foreach (var cost in GetConversionCost(AvailableItems.GetSelectedItems<ConversionRecipeUnity>()))
+            var selected = AvailableItems.GetSelectedItems<ConversionRecipeUnity>();
+            var costs = GetConversionCost(selected);
+            var carried = Player.m_localPlayer.GetInventory();
+            if (costs.GroupBy(cost => cost.Item.m_shared.m_name).Any(cost => carried.CountItems(cost.Key) < cost.Sum(item => item.Item.m_stack)))
+            {
+                Cancel();
+                return;
+            }
+            foreach (var cost in costs)
             {
                 inventory.RemoveItem(cost.Item);
             }
-            foreach (var recipe in AvailableItems.GetSelectedItems<ConversionRecipeUnity>())
+            foreach (var recipe in selected)
             {
-                inventory.GiveItem(recipe.Item1.Product.Item);
+                inventory.GiveItem(Times(recipe.Item1.Product.Item, recipe.Item2));
             }
             Cancel();
         }
