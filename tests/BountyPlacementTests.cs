@@ -13,7 +13,7 @@ namespace EpicLootProgressionFix.Tests
         public void AcceptedBountiesAndTreasureMapsArePlacedClearOfTheOpenOnes()
         {
             _ = StartedPlugin.Plugin;
-            (ZNet net, ZNetScene scene, ZDOMan objects, Player local) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer);
+            (ZNet net, ZNetScene scene, ZDOMan objects, WorldGenerator generator, Player local) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, WorldGenerator.instance, Player.m_localPlayer);
             Dictionary<Heightmap.Biome, WorldBiomeIndex.BiomeBucket> buckets = WorldBiomeIndex.Buckets;
             GameObject world = new GameObject("PlacementWorld");
             Player player = new GameObject("PlacementPlayer").AddComponent<Player>();
@@ -22,35 +22,46 @@ namespace EpicLootProgressionFix.Tests
                 new ZDOMan(64);
                 world.AddComponent<ZNet>().m_worldUID = 888;
                 world.AddComponent<ZNetScene>();
+                WorldGenerator.instance = new WorldGenerator { m_biome = Heightmap.Biome.Meadows };
                 (player.m_playerID, Player.m_localPlayer) = (6160L, player);
-                // Meadow cells: one beside the open bounty, two far from it.
-                WorldBiomeIndex.Buckets = new() { [Heightmap.Biome.Meadows] = new WorldBiomeIndex.BiomeBucket { X = new[] { 150f, 1200f, 2400f }, Z = new[] { 0f, 0f, 0f }, Radius = new[] { 150f, 1200f, 2400f } } };
+                // Meadow cells: one beside the open bounty, three beside another player's chest, one far from both.
+                float[] radii = { 150f, 1100f, 1200f, 1300f, 2400f };
+                WorldBiomeIndex.Buckets = new() { [Heightmap.Biome.Meadows] = new WorldBiomeIndex.BiomeBucket { X = radii, Z = new float[radii.Length], Radius = radii } };
                 player.GetAdventureSaveData().Bounties.Add(new BountyInfo { ID = "PlacementOpen", PlayerID = 6160L, State = BountyState.InProgress, Position = new Vector3(120f, 0f, 0f) });
+                // The other player's map, kept in their own save data, leaves its chest in the world.
+                Assert.True(new TreasureMapsAdventureFeature().CreateTreasureSpawner(Heightmap.Biome.Meadows, new Vector3(1200f, 0f, 0f), new AdventureSaveData()));
+                Frames.Step();
                 (bool Found, Vector3 Point)? result = null;
                 BountyInfo bounty = new BountyInfo { ID = "PlacementNew", PlayerID = 6160L, Biome = Heightmap.Biome.Meadows, TargetName = "Troll" };
                 player.StartCoroutine(new BountiesAdventureFeature().AcceptBounty(player, bounty, (found, point) => result = (found, point)));
                 for (int frame = 0; frame < 200 && result == null; frame++) Frames.Step();
                 Assert.True(result?.Found);
-                // The cell beside the open bounty is passed over for the far one.
-                Assert.InRange(Vector3.Distance(result.Value.Point, new Vector3(120f, 0f, 0f)), Plugin.BountySpacing.Value, float.MaxValue);
+                // The cells beside the open bounty and the chest are passed over for the far one.
+                foreach (Vector3 open in new[] { new Vector3(120f, 0f, 0f), new Vector3(1200f, 0f, 0f) })
+                    Assert.InRange(Vector3.Distance(result.Value.Point, open), Plugin.BountySpacing.Value, float.MaxValue);
                 Assert.Equal(BountyState.InProgress, bounty.State);
-                // A treasure map bought next keeps clear of both bounties.
-                (int Price, bool Found, Vector3 Point)? chest = null;
-                player.StartCoroutine(new TreasureMapsAdventureFeature().SpawnTreasureChest(Heightmap.Biome.Meadows, player, 50, (price, found, point) => chest = (price, found, point)));
-                for (int frame = 0; frame < 200 && chest == null; frame++) Frames.Step();
-                Assert.Equal((50, true), (chest?.Price, chest?.Found));
-                foreach (Vector3 open in new[] { new Vector3(120f, 0f, 0f), result.Value.Point })
-                    Assert.InRange(Vector3.Distance(chest.Value.Point, open), Plugin.BountySpacing.Value, float.MaxValue);
+                // A swamp map has no index cells, so EpicLoot's own search looks through the swamp's band: a meadow world has none
+                // and the sale is refused; a swamp world gives a point in that band.
+                foreach (Heightmap.Biome land in new[] { Heightmap.Biome.Meadows, Heightmap.Biome.Swamp })
+                {
+                    WorldGenerator.instance.m_biome = land;
+                    (int Price, bool Found, Vector3 Point)? chest = null;
+                    player.StartCoroutine(new TreasureMapsAdventureFeature().SpawnTreasureChest(Heightmap.Biome.Swamp, player, 50, (price, found, point) => chest = (price, found, point)));
+                    for (int frame = 0; frame < 200 && chest == null; frame++) Frames.Step();
+                    Assert.Equal(land == Heightmap.Biome.Swamp ? (50, true) : (0, false), (chest?.Price, chest?.Found));
+                    Assert.InRange(new Vector2(chest.Value.Point.x, chest.Value.Point.z).magnitude, land == Heightmap.Biome.Swamp ? 2000f : 0f, 6000f);
+                }
             }
             finally
             {
                 foreach (AdventureSpawnController spawner in Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None)) Object.Destroy(spawner.gameObject);
+                foreach (TreasureMapChest chest in Object.FindObjectsByType<TreasureMapChest>(FindObjectsSortMode.None)) Object.Destroy(chest.gameObject);
                 player.GetAdventureSaveData().Bounties.Clear();
                 player.GetAdventureSaveData().TreasureMaps.Clear();
                 Object.Destroy(player.gameObject);
                 Object.Destroy(world);
                 WorldBiomeIndex.Buckets = buckets;
-                (ZNet.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer) = (net, scene, objects, local);
+                (ZNet.instance, ZNetScene.instance, ZDOMan.instance, WorldGenerator.instance, Player.m_localPlayer) = (net, scene, objects, generator, local);
             }
         }
     }

@@ -42,6 +42,8 @@ namespace EpicLootProgressionFix.Tests
                     GatedItemTypeHelper.AllItemsWithDetails[name] = new GatedItemDetails { Type = "Treasure" + (name == "TreasureSword" ? "Swords" : "Axes"), RequiredBosses = { "TreasureBoss" } };
                 }
                 GatedItemTypeHelper.ItemsByTypeAndBoss["TreasureAxes"] = new Dictionary<string, List<string>> { ["TreasureBoss"] = new() { "TreasureAxe", "TreasureBattleaxe" } };
+                // Meadows treasure drops an axe, gated as above.
+                LootRoller.LootTables["TreasureMapChest_Meadows"] = new() { LootTable.Simple("TreasureMapChest_Meadows", new[] { new[] { 1f, 100f } }, new[] { new LootDrop { Item = "TreasureAxe" } }) };
                 Game game = world.AddComponent<Game>();
                 game.m_playerProfile = new PlayerProfile("buyer") { m_playerID = 42, m_playerData = new byte[] { 1 } };
                 world.AddComponent<ZNet>();
@@ -59,6 +61,7 @@ namespace EpicLootProgressionFix.Tests
                 EpicLoot.EpicLoot.GatedItemTypeMode = mode;
                 foreach (string name in names) GatedItemTypeHelper.AllItemsWithDetails.Remove(name);
                 GatedItemTypeHelper.ItemsByTypeAndBoss.Remove("TreasureAxes");
+                LootRoller.LootTables.Remove("TreasureMapChest_Meadows");
                 Player.m_localPlayer?.GetAdventureSaveData().TreasureMaps.Clear();
                 foreach (AdventureSpawnController spawner in Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None)) Object.Destroy(spawner.gameObject);
                 foreach (TreasureMapChest chest in Object.FindObjectsByType<TreasureMapChest>(FindObjectsSortMode.None)) Object.Destroy(chest.gameObject);
@@ -74,24 +77,39 @@ namespace EpicLootProgressionFix.Tests
             InBuyersWorld((game, player) =>
             {
                 TreasureMapsAdventureFeature feature = new TreasureMapsAdventureFeature();
-                string[] Bought(Vector3 spot)
+                // The chest at a spot: its buyer's history and the loot rolled into it.
+                string Chest(Vector3 spot)
+                {
+                    TreasureMapChest chest = Object.FindObjectsByType<TreasureMapChest>(FindObjectsSortMode.None).SingleOrDefault(found => found.transform.position == spot);
+                    if (chest == null) return null;
+                    byte[] history = chest.GetComponent<ZNetView>().GetZDO().GetByteArray(HistoryKey);
+                    IEnumerable<string> loot = chest.GetComponent<Container>().GetInventory().GetAllItems().Select(item => item.m_shared.m_name);
+                    return string.Join(",", TreasureProgression.BuyerHistory.Decode(history, 42).Unlocked.OrderBy(item => item)) + " / " + string.Join(",", loot);
+                }
+                string Bought(Vector3 spot)
                 {
                     Assert.True(feature.CreateTreasureSpawner(Heightmap.Biome.Meadows, spot, player.GetAdventureSaveData()));
                     Frames.Step();
-                    TreasureMapChest chest = Object.FindObjectsByType<TreasureMapChest>(FindObjectsSortMode.None).Single(found => found.transform.position == spot);
-                    byte[] history = chest.GetComponent<ZNetView>().GetZDO().GetByteArray(HistoryKey);
-                    return TreasureProgression.BuyerHistory.Decode(history, 42).Unlocked.OrderBy(item => item).ToArray();
+                    return Chest(spot);
                 }
 
                 // Before the buyer's crafting history has loaded, the purchase is refused.
                 Assert.False(feature.CreateTreasureSpawner(Heightmap.Biome.Meadows, Vector3.zero, player.GetAdventureSaveData()));
                 Assert.Empty(player.GetAdventureSaveData().TreasureMaps);
                 Assert.Empty(Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None));
+                // A map bought before crafting history gated the loot waits for that history, read from its spawner's data.
+                EpicLoot.EpicLoot.GatedItemTypeMode = GatedItemTypeMode.PlayerMustHaveCraftedItem;
+                Assert.True(feature.CreateTreasureSpawner(Heightmap.Biome.Meadows, new Vector3(30f, 0f, 0f), player.GetAdventureSaveData()));
+                EpicLoot.EpicLoot.GatedItemTypeMode = GatedItemTypeMode.CraftingHistory;
+                Frames.Step();
+                Assert.Null(Chest(new Vector3(30f, 0f, 0f)));
 
                 game.SpawnPlayer(Vector3.zero);
-                Assert.Equal(new[] { "TreasureSword" }, Bought(new Vector3(10f, 0f, 0f)));
+                // The axe its buyer has not crafted is withheld; once the battleaxe is crafted, that drops instead.
+                Assert.Equal("TreasureSword / ", Bought(new Vector3(10f, 0f, 0f)));
+                Assert.Equal("TreasureSword / ", Chest(new Vector3(30f, 0f, 0f)));
                 game.m_playerProfile.m_playerStats[0].m_itemCraftStats["$item_treasurebattleaxe"] = 1f;
-                Assert.Equal(new[] { "TreasureBattleaxe", "TreasureSword" }, Bought(new Vector3(20f, 0f, 0f)));
+                Assert.Equal("TreasureBattleaxe,TreasureSword / $item_treasurebattleaxe", Bought(new Vector3(20f, 0f, 0f)));
                 Assert.Empty(Object.FindObjectsByType<AdventureSpawnController>(FindObjectsSortMode.None));
             });
         }

@@ -170,10 +170,21 @@ namespace EpicLoot.Adventure
         public Heightmap.Biome Biome;
         public int Interval;
 
+        // The chest's data names its biome; its loot is rolled from the biome's treasure table into the chest.
         public void Setup(long playerID, Heightmap.Biome biome, int treasureMapInterval)
         {
             Biome = biome;
             Interval = treasureMapInterval;
+            ZNetView view = GetComponent<ZNetView>();
+            if (view && view.IsValid())
+            {
+                view.GetZDO().Set("TreasureMapChest.Biome", biome.ToString());
+            }
+            foreach (var loot in LootRoller.RollLootTableAndSpawnObjects(LootRoller.GetLootTable("TreasureMapChest_" + biome), 1, name, transform.position))
+            {
+                GetComponent<Container>().GetInventory().AddItem(loot.GetComponent<ItemDrop>().m_itemData);
+                ZNetScene.instance.Destroy(loot);
+            }
         }
 
         // A granted opening of a treasure chest marks the local player's map for it as found.
@@ -270,12 +281,34 @@ namespace EpicLoot.Adventure
 
         public void SetBounty(BountyInfo bounty) => _bounty = bounty;
 
-        public void SetTreasure(TreasureMapChestInfo treasure) => _treasure = treasure;
+        // The treasure is kept on the spawner's data too, where TryReadTreasure reads it back.
+        public void SetTreasure(TreasureMapChestInfo treasure)
+        {
+            _treasure = treasure;
+            ZNetView view = GetComponent<ZNetView>();
+            if (view && view.IsValid())
+            {
+                ZPackage package = new();
+                package.Write(treasure.PlayerID);
+                package.Write(treasure.Interval);
+                package.Write((int)treasure.Biome);
+                package.Write(treasure.Position);
+                package.Write(treasure.MinimapCircleOffset);
+                view.GetZDO().Set("TreasureData", package.GetBase64());
+            }
+        }
 
         private static bool TryReadTreasure(ZDO data, out TreasureMapChestInfo treasure)
         {
-            treasure = null;
-            return false;
+            string saved = data.GetString("TreasureData");
+            if (saved == "")
+            {
+                treasure = null;
+                return false;
+            }
+            ZPackage package = new(saved);
+            treasure = new TreasureMapChestInfo { PlayerID = package.ReadLong(), Interval = package.ReadInt(), Biome = (Heightmap.Biome)package.ReadInt(), Position = package.ReadVector3(), MinimapCircleOffset = package.ReadVector3() };
+            return true;
         }
 
         public void Update()
@@ -292,16 +325,16 @@ namespace EpicLoot.Adventure
             }
         }
 
-        // Places the buyer's chest where the spawner stands, then the spawner goes.
+        // Places the buyer's stone chest where the spawner stands, then the spawner and its data go.
         public void SpawnChest(TreasureMapChestInfo treasure)
         {
             _treasure = null;
-            var chestObject = new GameObject("TreasureMapChest_" + treasure.Biome);
+            var chestObject = new GameObject("loot_chest_stone");
             chestObject.transform.position = transform.position;
             chestObject.AddComponent<ZNetView>();
             chestObject.AddComponent<Container>();
             chestObject.AddComponent<TreasureMapChest>().Setup(treasure.PlayerID, treasure.Biome, treasure.Interval);
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
         }
 
         private IEnumerator DeterminespawnPoint()
@@ -518,16 +551,44 @@ namespace EpicLoot.Adventure.Feature
 
     public static class BountyLocationEarlyCache
     {
+        // How far from the world's centre, in metres, each biome's bounties and treasure are sought.
         public static void GetRadiusBand(Heightmap.Biome biome, out float min, out float max)
         {
-            min = 0;
-            max = 10000;
+            (min, max) = biome switch
+            {
+                Heightmap.Biome.Meadows => (0f, 5000f),
+                Heightmap.Biome.BlackForest => (600f, 6000f),
+                Heightmap.Biome.Swamp => (2000f, 6000f),
+                Heightmap.Biome.Plains => (3000f, 8000f),
+                Heightmap.Biome.Mistlands => (6000f, 10000f),
+                Heightmap.Biome.AshLands or Heightmap.Biome.DeepNorth => (8000f, 10500f),
+                _ => (0f, 10000f)
+            };
         }
 
+        // Walks the biome's band outward, a ring of cells a frame from a random bearing, for a point that the world gives that biome.
         public static IEnumerator TryGetBiomePoint(Heightmap.Biome biome, AdventureSaveData saveData, Action<bool, Vector3> onComplete)
         {
+            GetRadiusBand(biome, out float min, out float max);
+            float step = WorldBiomeIndex.CellSize;
+            for (float radius = Mathf.Max(min, step); radius <= max && WorldGenerator.instance != null; radius += step)
+            {
+                int points = Mathf.CeilToInt(2 * Mathf.PI * radius / step);
+                float bearing = UnityEngine.Random.Range(0f, 2 * Mathf.PI);
+                for (int i = 0; i < points; i++)
+                {
+                    float angle = bearing + i * 2 * Mathf.PI / points;
+                    var point = new Vector3(Mathf.Cos(angle) * radius, 0, Mathf.Sin(angle) * radius);
+                    if (WorldGenerator.instance.GetBiome(point) == biome)
+                    {
+                        point.y = WorldGenerator.instance.GetHeight(point.x, point.z);
+                        onComplete?.Invoke(true, point);
+                        yield break;
+                    }
+                }
+                yield return null;
+            }
             onComplete?.Invoke(false, Vector3.zero);
-            yield break;
         }
     }
 

@@ -113,6 +113,7 @@ namespace EpicLoot
             (item.m_itemData.m_shared.m_name, item.m_itemData.m_shared.m_itemType) = ("$mod_epicloot_assets_andvaranaut", ItemDrop.ItemData.ItemType.Utility);
             var bundle = new Bundle();
             bundle.Add(ring);
+            Common.ItemBatchLoader.Items.Add(ring);
             return bundle;
         }
     }

@@ -473,10 +473,18 @@ namespace EpicLoot.Multiplayer_Player_Patch
 
 namespace Common
 {
+    // EpicLoot's own items, given as its assets are built; once added in batch, each object database that wakes holds them.
     public static class ItemBatchLoader
     {
-        public static void BatchAddItems()
+        public static readonly List<GameObject> Items = new();
+        private static readonly List<GameObject> Added = new();
+
+        public static void BatchAddItems() => Added.AddRange(Items);
+
+        [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))]
+        public static class ObjectDB_Awake_Patch
         {
+            public static void Prefix(ObjectDB __instance) => __instance.m_items.AddRange(Added.FindAll(item => !__instance.m_items.Contains(item)));
         }
     }
 }
