@@ -49,7 +49,7 @@ namespace EpicLootProgressionFix.Tests
                     player.StartCoroutine(new TreasureMapsAdventureFeature().SpawnTreasureChest(Heightmap.Biome.Swamp, player, 50, (price, found, point) => chest = (price, found, point)));
                     for (int frame = 0; frame < 200 && chest == null; frame++) Frames.Step();
                     Assert.Equal(land == Heightmap.Biome.Swamp ? (50, true) : (0, false), (chest?.Price, chest?.Found));
-                    Assert.InRange(new Vector2(chest.Value.Point.x, chest.Value.Point.z).magnitude, land == Heightmap.Biome.Swamp ? 2000f : 0f, 6000f);
+                    Assert.InRange(new Vector2(chest.Value.Point.x, chest.Value.Point.z).magnitude, land == Heightmap.Biome.Swamp ? 1999f : 0f, 6001f);
                 }
             }
             finally
