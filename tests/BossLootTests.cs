@@ -42,30 +42,22 @@ namespace EpicLootProgressionFix.Tests
                 }
                 world.SetActive(true);
                 Player.m_localPlayer = null;
-                ItemDrop Kill(string name)
+                GameObject body = Prefab<ZNetView>(prefabs, "BossLootTroll_ragdoll").gameObject;
+                body.AddComponent<Ragdoll>();
+                // A kill by a blow; a creature that leaves a corpse drops its loot when the corpse's time is up.
+                ItemDrop Kill(string name, bool corpse = false)
                 {
-                    GameObject creature = new GameObject(name);
-                    Character character = creature.AddComponent<Character>();
+                    Character character = new GameObject(name, typeof(ZNetView)).AddComponent<Character>();
                     character.m_boss = name == "BossLootTroll";
-                    creature.AddComponent<CharacterDrop>().m_character = character;
-                    creature.GetComponent<CharacterDrop>().OnDeath();
-                    Object.Destroy(creature);
+                    character.gameObject.AddComponent<CharacterDrop>();
+                    if (corpse) character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
+                    character.Damage(new HitData { m_damage = { m_slash = 20f } });
+                    Frames.Step();
+                    Frames.Step(10f);
+                    Assert.True(character == null);
                     return Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(drop => drop.name.EndsWith("(Clone)"));
                 }
-                ItemDrop Corpse(string name)
-                {
-                    GameObject creature = new GameObject(name), body = new GameObject(name + "_ragdoll");
-                    creature.AddComponent<CharacterDrop>().m_character = creature.AddComponent<Character>();
-                    body.AddComponent<ZNetView>();
-                    Ragdoll ragdoll = body.AddComponent<Ragdoll>();
-                    ragdoll.Setup(Vector3.zero, 0f, 0f, 0f, creature.GetComponent<CharacterDrop>());
-                    Object.Destroy(creature);
-                    ragdoll.SpawnLoot(Vector3.zero);
-                    Object.Destroy(body);
-                    return Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(drop => drop.name.EndsWith("(Clone)"));
-                }
-                // A boss that leaves a corpse drops it when the corpse spawns its loot.
-                ItemDrop corpseDrop = Corpse("BossLootTroll");
+                ItemDrop corpseDrop = Kill("BossLootTroll", true);
                 Assert.True(corpseDrop.m_itemData.IsMagic());
                 Object.Destroy(corpseDrop.gameObject);
                 ItemDrop bossDrop = Kill("BossLootTroll");

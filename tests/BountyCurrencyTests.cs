@@ -8,17 +8,17 @@ namespace EpicLootProgressionFix.Tests
     public class BountyCurrencyTests
     {
         [Fact]
-        public void SlainBountyTargetPaysItsBiomesCoinsAndTokensOnce()
+        public void SlainBountyTargetOrNemesisMinibossPaysItsBiomesCoinsAndTokens()
         {
             _ = StartedPlugin.Plugin;
-            (ObjectDB db, ZNetScene scene, ZDOMan objects) = (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance);
+            (ObjectDB db, ZNetScene scene, ZDOMan objects, WorldGenerator generator) = (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, WorldGenerator.instance);
             GameObject prefabs = new GameObject("BountyPayPrefabs"), world = new GameObject("BountyPayWorld");
             prefabs.SetActive(false);
             world.SetActive(false);
-            GameObject troll = new GameObject("BountyPayTroll"), boar = new GameObject("BountyPayBoar");
             try
             {
                 new ZDOMan(64);
+                WorldGenerator.instance = new WorldGenerator { m_biome = Heightmap.Biome.Mountain };
                 world.AddComponent<ZNetScene>();
                 ObjectDB items = world.AddComponent<ObjectDB>();
                 foreach (string name in new[] { "Coins", "IronBountyToken", "GoldBountyToken" })
@@ -37,31 +37,27 @@ namespace EpicLootProgressionFix.Tests
                 bounty.Write((int)Heightmap.Biome.Swamp);
                 bounty.Write(Vector3.zero);
                 bounty.Write("BountyPayTroll");
-                CharacterDrop Creature(GameObject body)
+                // A kill by a blow, and what it paid.
+                (int, int, int) Kill(string name, System.Action<ZDO> mark)
                 {
-                    body.AddComponent<ZNetView>();
-                    Character character = body.AddComponent<Character>();
-                    CharacterDrop drop = body.AddComponent<CharacterDrop>();
-                    drop.m_character = character;
-                    character.m_dead = true;
-                    return drop;
+                    GameObject body = new GameObject(name, typeof(ZNetView), typeof(CharacterDrop));
+                    mark(body.GetComponent<ZNetView>().GetZDO());
+                    body.AddComponent<Character>().Damage(new HitData { m_damage = { m_slash = 20f } });
+                    Frames.Step();
+                    ItemDrop[] drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => drop.name.EndsWith("(Clone)")).ToArray();
+                    int Paid(string item) => drops.Where(drop => drop.m_itemData.m_shared.m_name == "$item_" + item).Sum(drop => drop.m_itemData.m_stack);
+                    foreach (ItemDrop drop in drops) Object.Destroy(drop.gameObject);
+                    return (Paid("Coins"), Paid("IronBountyToken"), Paid("GoldBountyToken"));
                 }
-                CharacterDrop target = Creature(troll), other = Creature(boar);
-                ZDO zdo = troll.GetComponent<ZNetView>().GetZDO();
-                zdo.Set(BountyCreature.IdKey, "BountyPayHunt");
-                zdo.Set(BountyCreature.DataKey, bounty.GetBase64());
-                int Paid(string name) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => drop.m_itemData.m_shared.m_name == "$item_" + name && drop.name.EndsWith("(Clone)")).Sum(drop => drop.m_itemData.m_stack);
-                target.OnDeath();
-                target.OnDeath();
-                other.OnDeath();
-                Assert.Equal((70, 2, 1), (Paid("Coins"), Paid("IronBountyToken"), Paid("GoldBountyToken")));
+                Assert.Equal((70, 2, 1), Kill("BountyPayTroll", zdo => { zdo.Set(BountyCreature.IdKey, "BountyPayHunt"); zdo.Set(BountyCreature.DataKey, bounty.GetBase64()); }));
+                // A Nemesis miniboss pays by the biome it stands in.
+                Assert.Equal((120, 3, 1), Kill("BountyPayDraugr", zdo => zdo.Set(global::StarLevelSystem.common.DataObjects.SLS_NEMESIS_BOSS, true)));
+                Assert.Equal((0, 0, 0), Kill("BountyPayBoar", zdo => { }));
             }
             finally
             {
-                foreach (ItemDrop drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                    if (drop.name.EndsWith("(Clone)") && drop.m_itemData.m_shared.m_name.Contains("Bounty") || drop.name == "Coins(Clone)") Object.Destroy(drop.gameObject);
-                foreach (GameObject gameObject in new[] { troll, boar, world, prefabs }) Object.Destroy(gameObject);
-                (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance) = (db, scene, objects);
+                foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
+                (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, WorldGenerator.instance) = (db, scene, objects, generator);
             }
         }
     }

@@ -36,24 +36,31 @@ namespace EpicLootProgressionFix.Tests
                 LootDrop axe = new LootDrop { Item = "BountyLootAxe", Rarity = new[] { 1f } }, hide = new LootDrop { Item = "BountyLootHide" };
                 LootRoller.LootTables["BountyLootTroll"] = new() { LootTable.Simple("BountyLootTroll", new[] { new[] { 1f, 1f } }, new[] { axe }) };
                 LootRoller.LootTables["BountyLootBoar"] = new() { LootTable.Simple("BountyLootBoar", new[] { new[] { 1f, 1f } }, new[] { hide, axe }) };
-                List<(string Name, bool Magic)> Kill(string name, bool target)
+                GameObject body = WakingScene.Prefab<ZNetView>(prefabs, "BountyLootTroll_ragdoll").gameObject;
+                body.AddComponent<Ragdoll>();
+                // A kill by a blow; a creature that leaves a corpse drops its loot when the corpse's time is up.
+                List<(string Name, bool Magic)> Kill(string name, bool target, bool corpse = false)
                 {
-                    GameObject creature = new GameObject(name);
-                    ZDO zdo = creature.AddComponent<ZNetView>().GetZDO();
+                    GameObject creature = new GameObject(name, typeof(ZNetView));
+                    ZDO zdo = creature.GetComponent<ZNetView>().GetZDO();
                     zdos.Add(zdo);
                     if (target) zdo.Set(BountyCreature.IdKey, "BountyLootHunt");
                     Character character = creature.AddComponent<Character>();
-                    creature.AddComponent<CharacterDrop>().m_character = character;
-                    creature.GetComponent<CharacterDrop>().OnDeath();
-                    Object.Destroy(creature);
+                    creature.AddComponent<CharacterDrop>();
+                    if (corpse) character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
+                    character.Damage(new HitData { m_damage = { m_slash = 20f } });
+                    Frames.Step();
+                    Frames.Step(10f);
                     List<ItemDrop> drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => drop.name.EndsWith("(Clone)")).ToList();
                     List<(string, bool)> found = drops.Select(drop => (drop.name, drop.m_itemData.IsMagic())).OrderBy(drop => drop.name).ToList();
                     drops.ForEach(drop => Object.Destroy(drop.gameObject));
                     return found;
                 }
-                // An enchanted drop of a bounty target comes with one extra copy.
+                // An enchanted drop of a bounty target comes with one extra copy, also when its corpse drops it.
                 Assert.Equal(new[] { ("BountyLootAxe(Clone)", true), ("BountyLootAxe(Clone)", true) }, Kill("BountyLootTroll", true));
                 Assert.Equal(new[] { ("BountyLootAxe(Clone)", true) }, Kill("BountyLootTroll", false));
+                Assert.Equal(new[] { ("BountyLootAxe(Clone)", true), ("BountyLootAxe(Clone)", true) }, Kill("BountyLootTroll", true, true));
+                Assert.Equal(new[] { ("BountyLootAxe(Clone)", true) }, Kill("BountyLootTroll", false, true));
                 // A target whose roll gave only a hide gets an enchanted item from its equipment rows.
                 Assert.Equal(new[] { ("BountyLootAxe(Clone)", true), ("BountyLootHide(Clone)", false) }, Kill("BountyLootBoar", true));
                 Assert.Equal(new[] { ("BountyLootHide(Clone)", false) }, Kill("BountyLootBoar", false));
@@ -65,52 +72,6 @@ namespace EpicLootProgressionFix.Tests
                 zdos.ForEach(zdo => ZDOExtraData.Release(zdo.m_uid));
                 foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
                 (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer) = (db, scene, objects, local);
-            }
-        }
-
-        [Fact]
-        public void BountyTargetsCorpseDropsItsExtraCopyWhenItSpawnsItsLoot()
-        {
-            _ = StartedPlugin.Plugin;
-            (ObjectDB db, ZNetScene scene, ZDOMan objects) = (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance);
-            GameObject prefabs = new GameObject("CorpseLootPrefabs"), world = new GameObject("CorpseLootWorld");
-            prefabs.SetActive(false);
-            world.SetActive(false);
-            try
-            {
-                new ZDOMan(64);
-                world.AddComponent<ZNetScene>();
-                GameObject prefab = new GameObject("CorpseLootAxe");
-                prefab.transform.SetParent(prefabs.transform);
-                prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-                world.AddComponent<ObjectDB>().m_items.Add(prefab);
-                world.SetActive(true);
-                LootRoller.LootTables["CorpseLootTroll"] = new() { LootTable.Simple("CorpseLootTroll", new[] { new[] { 1f, 1f } }, new[] { new LootDrop { Item = "CorpseLootAxe", Rarity = new[] { 1f } } }) };
-                int Corpse(bool target)
-                {
-                    GameObject creature = new GameObject("CorpseLootTroll"), body = new GameObject("CorpseLootRagdoll");
-                    ZDO zdo = creature.AddComponent<ZNetView>().GetZDO();
-                    if (target) zdo.Set(BountyCreature.IdKey, "CorpseLootHunt");
-                    creature.AddComponent<CharacterDrop>().m_character = creature.AddComponent<Character>();
-                    body.AddComponent<ZNetView>();
-                    Ragdoll ragdoll = body.AddComponent<Ragdoll>();
-                    ragdoll.Setup(Vector3.zero, 0f, 0f, 0f, creature.GetComponent<CharacterDrop>());
-                    Object.Destroy(creature);
-                    ragdoll.SpawnLoot(Vector3.zero);
-                    Object.Destroy(body);
-                    List<ItemDrop> drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => drop.name == "CorpseLootAxe(Clone)").ToList();
-                    int magic = drops.Count(drop => drop.m_itemData.IsMagic());
-                    drops.ForEach(drop => Object.Destroy(drop.gameObject));
-                    return magic;
-                }
-                Assert.Equal(2, Corpse(true));
-                Assert.Equal(1, Corpse(false));
-            }
-            finally
-            {
-                LootRoller.LootTables.Remove("CorpseLootTroll");
-                foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
-                (ObjectDB.instance, ZNetScene.instance, ZDOMan.instance) = (db, scene, objects);
             }
         }
     }

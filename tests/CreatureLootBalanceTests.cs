@@ -24,18 +24,22 @@ namespace EpicLootProgressionFix.Tests
         public void OrdinaryCreatureLootKeepsItsShareAndRarityCeiling()
         {
             _ = StartedPlugin.Plugin;
-            (ZNetScene scene, ObjectDB db, string ceilings, float share) = (ZNetScene.instance, ObjectDB.instance, Plugin.CreatureRarityCeilings.Value, Plugin.OrdinaryMagicLootShare.Value);
+            (ZNetScene scene, ObjectDB db, ZDOMan objects, string ceilings, float share) = (ZNetScene.instance, ObjectDB.instance, ZDOMan.instance, Plugin.CreatureRarityCeilings.Value, Plugin.OrdinaryMagicLootShare.Value);
             GameObject prefabs = new GameObject("LootBalancePrefabs"), world = new GameObject("LootBalanceWorld");
             prefabs.SetActive(false);
             world.SetActive(false);
             try
             {
+                new ZDOMan(64);
                 AddWolfAndSword(prefabs, world, "LootBalance");
                 LootRoller.LootTables["LootBalanceWolf"] = new() { LootTable.Simple("LootBalanceWolf", new[] { new[] { 1f, 1f } },
                     new[] { new LootDrop { Item = "LootBalanceSword", Rarity = new[] { 1f, 5f, 0f, 0f, 0f, 0f } } }) };
+                // A wolf killed by a blow.
                 List<ItemDrop> Die()
                 {
-                    EpicLootDropsHelper.OnCharacterDeath("LootBalanceWolf", 1, Vector3.zero, false);
+                    GameObject wolf = new GameObject("LootBalanceWolf", typeof(ZNetView), typeof(CharacterDrop));
+                    wolf.AddComponent<Character>().Damage(new HitData { m_damage = { m_slash = 20f } });
+                    Frames.Step();
                     List<ItemDrop> drops = new(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
                     drops.RemoveAll(drop => drop.name != "LootBalanceSword(Clone)");
                     return drops;
@@ -58,7 +62,7 @@ namespace EpicLootProgressionFix.Tests
                 LootRoller.LootTables.Remove("LootBalanceWolf");
                 (Plugin.CreatureRarityCeilings.Value, Plugin.OrdinaryMagicLootShare.Value) = (ceilings, share);
                 foreach (GameObject gameObject in new[] { world, prefabs }) Object.Destroy(gameObject);
-                (ZNetScene.instance, ObjectDB.instance) = (scene, db);
+                (ZNetScene.instance, ObjectDB.instance, ZDOMan.instance) = (scene, db, objects);
             }
         }
     }

@@ -34,18 +34,23 @@ namespace EpicLootProgressionFix.Tests
                 (ELConfig.EliteRunestoneDrops.Value, ELConfig.EliteRunestoneDropChance.Value) = (true, 1f);
                 foreach (string name in new[] { "EliteDraugr", "Lox" })
                     LootRoller.LootTables[name] = new() { new LootTable { Object = "Tier3EliteMob", Drops = new[] { new[] { 0f, 1f } }, Loot = new LootDrop[0] } };
-                int Runestones(string name)
+                GameObject body = WakingScene.Prefab<ZNetView>(prefabs, "EliteDraugr_ragdoll").gameObject;
+                body.AddComponent<Ragdoll>();
+                // A kill by a blow; a creature that leaves a corpse drops its loot when the corpse's time is up.
+                int Runestones(string name, bool corpse = false)
                 {
-                    GameObject creature = new GameObject(name);
-                    creature.AddComponent<ZNetView>();
-                    creature.AddComponent<CharacterDrop>().m_character = creature.AddComponent<Character>();
-                    creature.GetComponent<CharacterDrop>().OnDeath();
-                    Object.Destroy(creature);
+                    Character character = new GameObject(name, typeof(ZNetView)).AddComponent<Character>();
+                    character.gameObject.AddComponent<CharacterDrop>();
+                    if (corpse) character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
+                    character.Damage(new HitData { m_damage = { m_slash = 20f } });
+                    Frames.Step();
+                    Frames.Step(10f);
                     ItemDrop[] found = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => drop.name == "RunestoneMagic(Clone)").ToArray();
                     foreach (ItemDrop drop in found) Object.Destroy(drop.gameObject);
                     return found.Length;
                 }
                 Assert.Equal(1, Runestones("EliteDraugr"));
+                Assert.Equal(1, Runestones("EliteDraugr", true));
                 // A creature listed as never dropping one gets none.
                 Assert.Equal(0, Runestones("Lox"));
             }

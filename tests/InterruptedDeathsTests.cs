@@ -1,42 +1,50 @@
+using System;
+using System.IO;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace EpicLootProgressionFix.Tests
 {
     public class InterruptedDeathsTests
     {
+        private static void FailingDropMod() => throw new InvalidOperationException("A drop mod failed.");
+
         [Fact]
-        public void AnOwnedCharacterLeftDeadIsRemoved()
+        public void AKilledCreatureLeavesTheWorldAndOneWhoseDeathStoppedIsRemovedWithAWarning()
         {
             _ = StartedPlugin.Plugin;
-            (ZNet net, ZNetScene scene, ZDOMan objects) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance);
+            (ZNetScene scene, ZDOMan objects, TextWriter console) = (ZNetScene.instance, ZDOMan.instance, System.Console.Out);
             GameObject world = new GameObject("DeathWorld");
-            Character dead = null, wounded = null, foreign = null;
+            Harmony faulty = new Harmony("DeathWorldFault");
+            StringWriter log = new StringWriter();
             try
             {
                 new ZDOMan(64);
-                world.AddComponent<ZNet>();
                 world.AddComponent<ZNetScene>();
-                Character Spawn(string name, float health)
+                System.Console.SetOut(log);
+                // A kill by a blow.
+                bool Gone(string name)
                 {
-                    Character character = new GameObject(name, typeof(ZNetView)).AddComponent<Character>();
-                    (character.m_nview, character.m_health) = (character.GetComponent<ZNetView>(), health);
-                    return character;
+                    Character character = new GameObject(name, typeof(ZNetView), typeof(CharacterDrop)).AddComponent<Character>();
+                    character.Damage(new HitData { m_damage = { m_slash = 20f } });
+                    Frames.Step();
+                    return character == null;
                 }
-                (dead, wounded, foreign) = (Spawn("Boar", 0f), Spawn("Neck", 5f), Spawn("Deer", 0f));
-                foreign.m_nview.GetZDO().SetOwner(77L);
-                dead.OnDeath();
-                wounded.OnDeath();
-                foreign.OnDeath();
-                Assert.True(dead == null);
-                Assert.True(wounded != null && foreign != null);
+                Assert.True(Gone("Boar"));
+                Assert.DoesNotContain("Removed", log.ToString());
+                // Another mod's failing drop patch stops the death before the world removes the creature.
+                faulty.Patch(AccessTools.Method(typeof(CharacterDrop), nameof(CharacterDrop.OnDeath)), postfix: new HarmonyMethod(typeof(InterruptedDeathsTests), nameof(FailingDropMod)));
+                Assert.True(Gone("Neck"), log.ToString());
+                Assert.Contains("Removed Neck at (0.00, 0.00, 0.00): its death stopped before it left the world (InvalidOperationException: A drop mod failed.).", log.ToString());
             }
             finally
             {
-                foreach (Character character in new[] { dead, wounded, foreign })
-                    if (character) Object.Destroy(character.gameObject);
+                System.Console.SetOut(console);
+                faulty.UnpatchSelf();
                 Object.Destroy(world);
-                (ZNet.instance, ZNetScene.instance, ZDOMan.instance) = (net, scene, objects);
+                (ZNetScene.instance, ZDOMan.instance) = (scene, objects);
             }
         }
     }

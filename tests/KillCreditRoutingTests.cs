@@ -11,7 +11,7 @@ namespace EpicLootProgressionFix.Tests
         public void TheServerCreditsItsHostOnlyForAnAttackAndAClientLeavesCreditToTheServer()
         {
             _ = StartedPlugin.Plugin;
-            (ZNet net, ZDOMan objects, Game game) = (ZNet.instance, ZDOMan.instance, Game.instance);
+            (ZNet net, ZDOMan objects, Game game, ZNetScene scene) = (ZNet.instance, ZDOMan.instance, Game.instance, ZNetScene.instance);
             GameObject world = new GameObject("CreditWorld");
             List<GameObject> boars = new();
             try
@@ -19,6 +19,7 @@ namespace EpicLootProgressionFix.Tests
                 new ZDOMan(64);
                 ZNet network = world.AddComponent<ZNet>();
                 Game host = world.AddComponent<Game>();
+                world.AddComponent<ZNetScene>();
                 host.m_playerProfile.m_playerName = "Hostess";
                 Dictionary<string, float> kills = host.m_playerProfile.m_playerStats[0].m_enemyStats[0];
                 // The list of players holds this character, as the game lists it.
@@ -47,7 +48,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 foreach (GameObject gone in boars) Object.Destroy(gone);
                 Object.Destroy(world);
-                (ZNet.instance, ZDOMan.instance, Game.instance) = (net, objects, game);
+                (ZNet.instance, ZDOMan.instance, Game.instance, ZNetScene.instance) = (net, objects, game, scene);
             }
         }
     }

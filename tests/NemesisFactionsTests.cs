@@ -53,6 +53,8 @@ namespace EpicLootProgressionFix.Tests
                 foreach (Character character in made)
                 {
                     CompositeLazyCache.Entries.Remove(character);
+                    // The dead one already left the world.
+                    if (!character) continue;
                     ZDOExtraData.Release(character.m_nview.GetZDO().m_uid);
                     Object.Destroy(character.gameObject);
                 }

@@ -80,6 +80,7 @@ public class Character : MonoBehaviour, IDestructible
     public Vector3 m_lookDir;
     public Character m_rider;
     public GameObject m_visual;
+    public EffectList m_deathEffects = new EffectList();
 
     public virtual void Awake()
     {
@@ -565,19 +566,44 @@ public class Character : MonoBehaviour, IDestructible
     public virtual void OnDeath()
     {
         m_dead = true;
-        if (IsPlayer() || m_nview == null || !m_nview.IsValid() || !ZNet.instance || !Game.instance)
+        if (IsPlayer() || m_nview == null || !m_nview.IsValid())
         {
             return;
         }
-        // Every player in the list is credited with the kill.
-        ZDO zdo = m_nview.GetZDO();
-        KillModifiers modifiers = (KillModifiers)zdo.GetInt(ZDOVars.s_modifiers);
-        int attackers = zdo.GetInt(ZDOVars.s_attackers);
-        bool cheated = m_lastHit != null && m_lastHit.GetAttacker() is Character killer && killer.IsDebugFlying();
-        foreach (ZNet.PlayerInfo player in ZNet.instance.GetPlayerList())
+        if (ZNet.instance && Game.instance)
         {
-            Game.instance.RegisterKill(player.m_characterID.UserID, m_name, BossOrder(), modifiers, attackers, cheated);
+            // Every player in the list is credited with the kill.
+            ZDO zdo = m_nview.GetZDO();
+            KillModifiers modifiers = (KillModifiers)zdo.GetInt(ZDOVars.s_modifiers);
+            int attackers = zdo.GetInt(ZDOVars.s_attackers);
+            bool cheated = m_lastHit != null && m_lastHit.GetAttacker() is Character killer && killer.IsDebugFlying();
+            foreach (ZNet.PlayerInfo player in ZNet.instance.GetPlayerList())
+            {
+                Game.instance.RegisterKill(player.m_characterID.UserID, m_name, BossOrder(), modifiers, attackers, cheated);
+            }
         }
+        if (!m_nview.IsOwner())
+        {
+            return;
+        }
+        // The owner hands the drops to the corpse that the death effects make, or drops them at once;
+        // then the creature leaves the world.
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        bool corpse = false;
+        foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation))
+        {
+            Ragdoll ragdoll = effect.GetComponent<Ragdoll>();
+            if (ragdoll)
+            {
+                ragdoll.Setup(m_currentVel, 0f, 0f, 0f, drop);
+                corpse = true;
+            }
+        }
+        if (!corpse && drop)
+        {
+            drop.OnDeath();
+        }
+        ZNetScene.instance.Destroy(gameObject);
     }
 
     public bool IsPlayer()

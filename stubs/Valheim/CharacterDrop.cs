@@ -20,6 +20,11 @@ public class CharacterDrop : MonoBehaviour
     public bool m_dropsEnabled = true;
     public bool m_cheated;
 
+    public void Start()
+    {
+        m_character = GetComponent<Character>();
+    }
+
     public void OnDeath()
     {
         if (!m_dropsEnabled)

@@ -6,10 +6,18 @@ public class Ragdoll : MonoBehaviour
 {
     public bool m_dropItems = true;
     public GameObject m_lootSpawnJoint;
+    public float m_ttl = 8f;
+
+    // The corpse lies for its time, then spawns its loot and leaves the world.
+    public void Awake()
+    {
+        Invoke(nameof(DestroyNow), m_ttl);
+    }
 
     public void DestroyNow()
     {
         SpawnLoot(GetAverageBodyPosition());
+        ZNetScene.instance.Destroy(gameObject);
     }
 
     private List<KeyValuePair<GameObject, int>> m_drops;
