@@ -136,8 +136,13 @@ namespace EpicLoot
     [HarmonyPatch(typeof(CharacterDrop), nameof(CharacterDrop.OnDeath))]
     public static class CharacterDrop_OnDeath_Patch
     {
+        // A creature whose corpse took its drops rolls its loot from the corpse instead.
         public static void Postfix(CharacterDrop __instance)
         {
+            if (!__instance.m_dropsEnabled)
+            {
+                return;
+            }
             var character = __instance.GetComponent<Character>();
             EpicLootDropsHelper.OnCharacterDeath(EpicLoot.GetCharacterCleanName(character), character.GetLevel(), character.transform.position);
         }

@@ -604,20 +604,19 @@ public class Character : MonoBehaviour, IDestructible
         {
             return;
         }
-        // The owner hands the drops to the corpse that the death effects make, or drops them at once;
-        // then the creature leaves the world.
+        // The owner hands the drops to the corpse that the death effects make, which turns the
+        // creature's own drops off, or drops them at once; then the creature leaves the world.
         CharacterDrop drop = GetComponent<CharacterDrop>();
-        bool corpse = false;
         foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation))
         {
             Ragdoll ragdoll = effect.GetComponent<Ragdoll>();
             if (ragdoll)
             {
                 ragdoll.Setup(m_currentVel, 0f, 0f, 0f, drop);
-                corpse = true;
+                if (drop) drop.m_dropsEnabled = false;
             }
         }
-        if (!corpse && drop)
+        if (drop)
         {
             drop.OnDeath();
         }
