@@ -130,7 +130,7 @@ internal static class GrownPlantCreator
 }
 
 // Tamed animals, other than friendly skeletons and bats, get fixed sight and
-// alert ranges; companions keep their own alert range. This patches the readers
+// alert ranges; followers keep their own alert range. This patches the readers
 // of BaseAI.m_viewRange and MonsterAI.m_alertRange.
 [HarmonyPatch]
 internal static class TamedDetectionRanges
@@ -177,11 +177,11 @@ internal static class TamedDetectionRanges
     TamedAnimal(animal) ? 50f : animal.m_viewRange;
 
   /// <summary>
-  /// Example: a tamed wolf gets 30, while a companion or an untamed monster keeps its own
+  /// Example: a tamed wolf gets 30, while a follower or an untamed monster keeps its own
   /// m_alertRange.
   /// </summary>
   private static float Alert(MonsterAI animal) =>
-    Companions.IsCompanion(GameFields.AiCharacter(animal)) || !TamedAnimal(animal)
+    SummonOwnership.IsFollower(GameFields.AiCharacter(animal)) || !TamedAnimal(animal)
       ? animal.m_alertRange
       : 30f;
 
