@@ -18,6 +18,7 @@ public class Projectile : MonoBehaviour
     public bool m_respawnItemOnHit;
     public ItemDrop.ItemData m_spawnItem;
     public GameObject m_spawnOnHit;
+    public float m_spawnOnHitChance = 1f;
 
     public void Awake()
     {
@@ -62,6 +63,7 @@ public class Projectile : MonoBehaviour
         {
             m_damage = hitData.m_damage;
             m_skill = hitData.m_skill;
+            m_attackForce = hitData.m_pushForce;
         }
     }
 
@@ -121,6 +123,10 @@ public class Projectile : MonoBehaviour
             bool didDamage = false;
             DoAOE(hitPoint, ref hitCharacter, ref didDamage);
         }
+        if (m_spawnOnHit != null && Random.value <= m_spawnOnHitChance)
+        {
+            SpawnOnHit(FindHitObject(collider), collider, normal);
+        }
     }
 
     public void DoAOE(Vector3 hitPoint, ref bool hitCharacter, ref bool didDamage)
@@ -141,7 +147,21 @@ public class Projectile : MonoBehaviour
         }
     }
 
+    // What the projectile bursts into where it hit, fired on by the same owner with the same hit.
     public void SpawnOnHit(GameObject go, Collider collider, Vector3 normal)
     {
+        GameObject spawned = Object.Instantiate(m_spawnOnHit, transform.position, Quaternion.identity);
+        if (spawned.TryGetComponent(out Projectile projectile))
+        {
+            projectile.Setup(m_owner, m_vel, -1f, m_originalHitData, m_weapon, m_ammo);
+        }
+        else if (spawned.TryGetComponent(out Aoe aoe))
+        {
+            aoe.Setup(m_owner, m_vel, -1f, m_originalHitData, m_weapon, m_ammo);
+        }
+        else if (spawned.TryGetComponent(out SpawnAbility ability))
+        {
+            ability.Setup(m_owner, m_vel, -1f, m_originalHitData, m_weapon, m_ammo);
+        }
     }
 }
