@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -6,7 +7,7 @@ namespace EpicLootProgressionFix.Tests
     public class StaffQualityTests
     {
         [Fact]
-        public void IceShardsStaffGainsDamageWithQuality()
+        public void IceShardsDamageAndTheTrollstavLandingGrowWithQuality()
         {
             _ = StartedPlugin.Plugin;
             GameObject ice = new GameObject("StaffIceShards"), fire = new GameObject("StaffFireball");
@@ -23,6 +24,20 @@ namespace EpicLootProgressionFix.Tests
                 Assert.Equal(10f, Frost(ice, 1), 3);
                 // Other staffs keep the game's damage.
                 Assert.Equal(10f, Frost(fire, 4), 3);
+                // The Trollstav's troll lands where it is placed with a blast 5 m wider for each quality level past the first.
+                using SpawnScene scene = new SpawnScene();
+                GameObject summon = ZNetScene.instance.GetPrefab("StaffRedTroll").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile;
+                (summon.GetComponent<SpawnAbility>().m_spawnPrefab, summon.GetComponent<SpawnAbility>().m_aoePrefab) = (new[] { scene.Troll }, ZNetScene.instance.GetPrefab("staff_redtroll_aoe"));
+                float Landing(int quality)
+                {
+                    Object.Instantiate(summon, new Vector3(0f, 0f, 10f), Quaternion.identity).GetComponent<SpawnAbility>().Setup(Player.m_localPlayer, Vector3.zero, -1f, null, new ItemDrop.ItemData { m_quality = quality }, null);
+                    Frames.Step();
+                    Aoe landing = Object.FindObjectsByType<Aoe>(FindObjectsSortMode.None).Single(area => area.name == "staff_redtroll_aoe(Clone)");
+                    Object.Destroy(landing.gameObject);
+                    return landing.m_radius;
+                }
+                Assert.Equal(10f, Landing(1), 3);
+                Assert.Equal(20f, Landing(3), 3);
             }
             finally
             {

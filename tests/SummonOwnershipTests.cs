@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
@@ -6,42 +7,50 @@ namespace EpicLootProgressionFix.Tests
     public class SummonOwnershipTests
     {
         [Fact]
-        public void SpiritSummonsShareOneLimitAndAFollowedSummonRemembersItsSummoner()
+        public void CastSpiritsShareOneLimitACastOrFollowedSummonRemembersItsSummonerAndAPlayerIsNotHeldByTheSharedCap()
         {
             _ = StartedPlugin.Plugin;
-            (ZNet net, ZNetScene scene, ZDOMan objects) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance);
-            GameObject world = new GameObject("SummonWorld"), me = new GameObject("SummonPlayer"), wolf = null, boar = null, skeleton = null;
+            using SpawnScene scene = new SpawnScene();
+            List<Character> made = new List<Character>();
             try
             {
-                new ZDOMan(64);
-                world.AddComponent<ZNet>();
-                world.AddComponent<ZNetScene>();
-                Player player = me.AddComponent<Player>();
+                GameObject world = scene.Troll.transform.parent.gameObject;
+                Player player = Player.m_localPlayer;
                 player.m_playerID = 99L;
-                Tameable Summon(string prefab, string name)
+                Character shaman = scene.Spawn(new Vector3(-20f, 0f, -20f));
+                made.Add(shaman);
+                SpawnAbility summon = WakingScene.Prefab<SpawnAbility>(world, "SummonSpirits");
+                summon.m_levelUpSettings.Add(new SpawnAbility.LevelUpSettings { m_maxSpawns = 1 });
+                summon.m_commandOnSpawn = true;
+                ItemDrop.ItemData staff = new ItemDrop.ItemData { m_dropPrefab = WakingScene.Prefab<ItemDrop>(world, "StaffSpiritCaller").gameObject };
+                Character Cast(Character caster, string prefab, string name)
                 {
-                    GameObject body = new GameObject(prefab, typeof(ZNetView));
-                    Character character = body.AddComponent<Character>();
-                    (character.m_name, character.m_tamed) = (name, true);
-                    body.AddComponent<MonsterAI>();
-                    return body.AddComponent<Tameable>();
+                    GameObject body = Object.Instantiate(scene.Troll, world.transform);
+                    (body.name, body.GetComponent<Character>().m_name, body.GetComponent<Character>().m_tamed) = (prefab, name, true);
+                    body.AddComponent<Tameable>();
+                    summon.m_spawnPrefab = new[] { body };
+                    Object.Instantiate(summon.gameObject, new Vector3(0f, 0f, 10f), Quaternion.identity).GetComponent<SpawnAbility>().Setup(caster, Vector3.zero, -1f, null, staff, null);
+                    Frames.Step();
+                    made.Add(Character.GetAllCharacters().FindLast(character => character.name.StartsWith(prefab)));
+                    return made[made.Count - 1];
                 }
-                Tameable first = Summon("Wolf_spiritcaller", "$enemy_wolf"), second = Summon("Boar_spiritcaller", "$enemy_boar");
-                (wolf, boar) = (first.gameObject, second.gameObject);
-                // A second spirit animal of another kind sends the first one away.
-                second.UnsummonMaxInstances(1);
+                // The player's second spirit animal, of another kind, sends the first one away, and is recorded as the player's.
+                Character wolf = Cast(player, "Wolf_spiritcaller", "$enemy_wolf"), boar = Cast(player, "Boar_spiritcaller", "$enemy_boar");
                 Assert.False(wolf);
-                Assert.True(boar);
-                // A raised skeleton that follows the player is recorded as that player's; a spirit the player doesn't lead is nobody's.
-                skeleton = Summon("Skeleton_Friendly", "$enemy_skeleton").gameObject;
-                skeleton.GetComponent<MonsterAI>().SetFollowTarget(me);
-                Assert.Equal(99L, SummonOwnership.SummonerId(skeleton.GetComponent<Character>()));
-                Assert.Equal(0L, SummonOwnership.SummonerId(boar.GetComponent<Character>()));
+                Assert.Equal(99L, SummonOwnership.SummonerId(boar));
+                // A skeleton a monster raised is nobody's until it follows the player.
+                Character skeleton = Cast(shaman, "Skeleton_Friendly", "$enemy_skeleton");
+                Assert.Equal(0L, SummonOwnership.SummonerId(skeleton));
+                skeleton.GetComponent<MonsterAI>().SetFollowTarget(player.gameObject);
+                Assert.Equal(99L, SummonOwnership.SummonerId(skeleton));
+                // The game's cap of one raised skeleton at a time holds no player back: the player's comes and the older one leaves.
+                summon.m_maxSpawned = 1;
+                Assert.NotSame(skeleton, Cast(player, "Skeleton_Friendly", "$enemy_skeleton"));
+                Assert.False(skeleton);
             }
             finally
             {
-                foreach (GameObject gameObject in new[] { world, me, wolf, boar, skeleton }) if (gameObject) Object.Destroy(gameObject);
-                (ZNet.instance, ZNetScene.instance, ZDOMan.instance) = (net, scene, objects);
+                foreach (Character character in made) if (character) Object.Destroy(character.gameObject);
             }
         }
     }

@@ -7,43 +7,51 @@ namespace EpicLootProgressionFix.Tests
     public class TrollstavSummonsTests
     {
         [Fact]
-        public void ATrollsTrainingGoesToItsCastersBloodMagic()
+        public void ACastTrollIsCappedPerCasterAndItsTrainingGoesToItsCastersBloodMagic()
         {
             _ = StartedPlugin.Plugin;
-            (ZNetScene scenes, ZDOMan objects, Player local) = (ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer);
-            (ZNetScene scene, GameObject world) = WakingScene.Build("crystal_wall_1x1", "piece_bathtub");
-            List<GameObject> made = new List<GameObject> { world };
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            using SpawnScene scene = new SpawnScene();
+            List<Character> trolls = new List<Character>();
             try
             {
-                world.transform.Find("Skeleton_Friendly").GetComponent<Tameable>().m_levelUpFactor = 0.5f;
-                scene.Awake();
-                new ZDOMan(64);
-                GameObject body = new GameObject("Caster");
-                made.Add(body);
-                Player caster = Player.m_localPlayer = body.AddComponent<Player>();
-                (caster.m_playerID, caster.m_skills) = (42L, body.AddComponent<Skills>());
+                new ZRoutedRpc(true);
+                scene.Troll.name = "Troll_Summoned";
+                Player caster = Player.m_localPlayer;
+                (caster.m_playerID, caster.m_skills) = (42L, caster.gameObject.AddComponent<Skills>());
                 Skills.Skill blood = caster.GetSkills().GetSkill(Skills.SkillType.BloodMagic);
-                float Train(string prefab, long summoner, string staff)
+                ItemDrop staff = ZNetScene.instance.GetPrefab("StaffRedTroll").GetComponent<ItemDrop>();
+                GameObject summon = staff.m_itemData.m_shared.m_attack.m_attackProjectile;
+                summon.GetComponent<SpawnAbility>().m_spawnPrefab = new[] { scene.Troll };
+                Character Cast()
                 {
-                    GameObject summon = new GameObject(prefab + "(Clone)", typeof(ZNetView));
-                    made.Add(summon);
-                    ZDO data = summon.GetComponent<ZNetView>().GetZDO();
-                    data.Set("valheim.epiclootprogressionfix.summoner", summoner);
-                    data.Set("valheim.epiclootprogressionfix.summoning-staff", staff);
+                    Object.Instantiate(summon, new Vector3(0f, 0f, 10f), Quaternion.identity).GetComponent<SpawnAbility>()
+                        .Setup(caster, Vector3.zero, -1f, null, new ItemDrop.ItemData { m_dropPrefab = staff.gameObject, m_quality = 1 }, null);
+                    Frames.Step();
+                    trolls.Add(Character.GetAllCharacters().FindLast(troll => troll.name.StartsWith("Troll_Summoned")));
+                    return trolls[trolls.Count - 1];
+                }
+                float Train(Character troll)
+                {
                     float before = blood.m_accumulator;
-                    summon.AddComponent<Character>().RaiseSkill(Skills.SkillType.Unarmed, 1f);
+                    troll.RaiseSkill(Skills.SkillType.Unarmed, 0.5f);
                     return blood.m_accumulator - before;
                 }
-                // The caster's troll passes on half of what it learns; another caster's troll and a skeleton pass nothing here.
-                Assert.Equal(0.5f, Train("Troll_Summoned", 42L, "StaffRedTroll"), 3);
-                Assert.Equal(0f, Train("Troll_Summoned", 77L, "StaffRedTroll"), 3);
-                Assert.Equal(0f, Train("Skeleton_Friendly", 42L, "StaffSkeleton"), 3);
+                // A first-level Trollstav holds one troll: the second cast sends the first, a minute older, away.
+                Character first = Cast();
+                first.GetBaseAI().m_timeSinceSpawned = 60f;
+                Character second = Cast();
+                Assert.False(first);
+                Assert.True(second);
+                // The cast troll passes on what it learns; a troll nobody cast passes nothing.
+                Assert.Equal(0.5f, Train(second), 3);
+                trolls.Add(scene.Spawn(new Vector3(10f, 0f, 10f)));
+                Assert.Equal(0f, Train(trolls[trolls.Count - 1]), 3);
             }
             finally
             {
-                foreach (GameObject gone in made)
-                    Object.Destroy(gone);
-                (ZNetScene.instance, ZDOMan.instance, Player.m_localPlayer) = (scenes, objects, local);
+                foreach (Character troll in trolls) if (troll) Object.Destroy(troll.gameObject);
+                ZRoutedRpc.instance = rpc;
             }
         }
     }

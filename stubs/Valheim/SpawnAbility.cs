@@ -53,6 +53,11 @@ public class SpawnAbility : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             GameObject prefab = m_spawnPrefab[Random.Range(0, m_spawnPrefab.Length)];
+            // No more than m_maxSpawned of one prefab live at once, whoever raised them.
+            if (m_maxSpawned > 0 && Character.GetAllCharacters().FindAll(character => Utils.GetPrefabName(character.gameObject) == prefab.name).Count >= m_maxSpawned)
+            {
+                yield break;
+            }
             Vector2 offset = Random.insideUnitCircle * m_spawnRadius;
             Vector3 position = point + new Vector3(offset.x, 0f, offset.y);
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(position, out float ground, 1000))
@@ -61,23 +66,41 @@ public class SpawnAbility : MonoBehaviour
             }
             position.y += m_spawnGroundOffset;
             GameObject spawned = Object.Instantiate(prefab, position, Quaternion.identity);
-            Aoe aoe = spawned.GetComponent<Aoe>();
-            if (aoe != null)
+            // The caster's limit of these summons: the last level-up step its skill reaches gives it, or the weapon's level.
+            LevelUpSettings reached = m_levelUpSettings.FindLast(setting => m_owner.GetSkillLevel(setting.m_skill) >= setting.m_skillLevel);
+            int maxInstances = reached == null ? 0 : m_setMaxInstancesFromWeaponLevel && m_weapon != null ? m_weapon.m_quality : reached.m_maxSpawns;
+            ZNetView view = spawned.GetComponent<ZNetView>();
+            if (maxInstances > 0 && view != null && view.IsValid())
             {
-                SetupAoe(m_owner, Vector3.zero, aoe);
+                view.GetZDO().Set(ZDOVars.s_maxInstances, maxInstances);
+                Tameable tame = spawned.GetComponent<Tameable>();
+                if (tame != null)
+                {
+                    tame.UnsummonMaxInstances(maxInstances);
+                }
             }
+            SetupAoe(spawned.GetComponent<Character>(), position);
             yield return null;
         }
     }
 
     public bool FindTarget(out Vector3 point)
     {
-        point = default;
+        point = transform.position;
         return m_owner != null;
     }
 
-    public void SetupAoe(Character owner, Vector3 velocity, Aoe aoe)
+    // The area that comes with each spawned object, set up as that object's.
+    public void SetupAoe(Character owner, Vector3 spawnPoint)
     {
-        aoe.Setup(owner, velocity, 0f, null, m_weapon, null);
+        if (m_aoePrefab == null)
+        {
+            return;
+        }
+        Aoe aoe = Object.Instantiate(m_aoePrefab, spawnPoint, Quaternion.identity).GetComponent<Aoe>();
+        if (aoe != null)
+        {
+            aoe.Setup(owner, Vector3.zero, -1f, null, null, null);
+        }
     }
 }
