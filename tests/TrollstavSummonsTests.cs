@@ -25,8 +25,8 @@ namespace EpicLootProgressionFix.Tests
                 summon.GetComponent<SpawnAbility>().m_spawnPrefab = new[] { scene.Troll };
                 Character Cast()
                 {
-                    Object.Instantiate(summon, new Vector3(0f, 0f, 10f), Quaternion.identity).GetComponent<SpawnAbility>()
-                        .Setup(caster, Vector3.zero, -1f, null, new ItemDrop.ItemData { m_dropPrefab = staff.gameObject, m_quality = 1 }, null);
+                    new Attack { m_attackType = Attack.AttackType.Projectile, m_character = caster, m_attackProjectile = summon,
+                        m_weapon = new ItemDrop.ItemData { m_dropPrefab = staff.gameObject, m_quality = 1 } }.OnAttackTrigger();
                     Frames.Step();
                     trolls.Add(Character.GetAllCharacters().FindLast(troll => troll.name.StartsWith("Troll_Summoned")));
                     return trolls[trolls.Count - 1];

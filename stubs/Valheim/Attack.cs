@@ -246,6 +246,10 @@ public class Attack
             {
                 aoe.Setup(m_character, dir * m_projectileVel, -1f, hitData, m_weapon, null);
             }
+            else if (spawned.TryGetComponent(out SpawnAbility spawn))
+            {
+                spawn.Setup(m_character, dir * m_projectileVel, -1f, hitData, m_weapon, null);
+            }
         }
     }
 
