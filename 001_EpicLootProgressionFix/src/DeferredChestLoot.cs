@@ -95,7 +95,7 @@ static class DeferredChestLoot
 
     static void Requesting(ZNetView __instance, string __0)
     {
-        if (__0 != "RequestOpen" && __0 != "RequestTakeAll") return;
+        if (__0 != "RPC_RequestOpen" && __0 != "RPC_RequestTakeAll") return;
         Container container = __instance.GetComponent<Container>();
         if (container && Pending(container, out var data))
         {
@@ -104,7 +104,7 @@ static class DeferredChestLoot
             // answering peer. An answer from another peer, or to the other kind of request,
             // triggers no roll.
             request.Peer = data.GetOwner();
-            request.TakeAll = __0 == "RequestTakeAll";
+            request.TakeAll = __0 == "RPC_RequestTakeAll";
         }
     }
 
@@ -121,7 +121,7 @@ static class DeferredChestLoot
     {
         // Only a granting answer, a single true argument, sent by the owner is recorded, keyed by
         // the receiving peer.
-        if (__1 != "OpenRespons" || __2.Length != 1 || __2[0] is not true || !__instance.IsOwner()) return;
+        if (__1 != "RPC_OpenResponse" || __2.Length != 1 || __2[0] is not true || !__instance.IsOwner()) return;
         Container container = __instance.GetComponent<Container>();
         if (container && Pending(container, out _))
             Grants.GetOrCreateValue(container)[__0] = Time.realtimeSinceStartup;

@@ -238,18 +238,7 @@ public class Attack
             }
             hitData.SetAttacker(m_character);
             ModifyDamage(hitData, 1f);
-            if (spawned.TryGetComponent(out Projectile projectile))
-            {
-                projectile.Setup(m_character, dir * m_projectileVel, -1f, hitData, m_weapon, null);
-            }
-            else if (spawned.TryGetComponent(out Aoe aoe))
-            {
-                aoe.Setup(m_character, dir * m_projectileVel, -1f, hitData, m_weapon, null);
-            }
-            else if (spawned.TryGetComponent(out SpawnAbility spawn))
-            {
-                spawn.Setup(m_character, dir * m_projectileVel, -1f, hitData, m_weapon, null);
-            }
+            Projectile.SetupSpawned(spawned, m_character, dir * m_projectileVel, hitData, m_weapon, null);
         }
     }
 

@@ -24,11 +24,11 @@ public class Container : MonoBehaviour, Interactable
         }
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
-        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
-        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
+        m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
         m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
-        m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
-        m_nview.Register<bool>("TakeAllRespons", RPC_TakeAllResponse);
+        m_nview.Register<long>("RPC_RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
         Load();
     }
 
@@ -77,7 +77,7 @@ public class Container : MonoBehaviour, Interactable
         {
             return false;
         }
-        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
+        m_nview.InvokeRPC("RPC_RequestOpen", player.GetPlayerID());
         return true;
     }
 
@@ -90,7 +90,7 @@ public class Container : MonoBehaviour, Interactable
             {
                 m_nview.GetZDO().SetOwner(uid);
             }
-            m_nview.InvokeRPC(uid, "OpenRespons", granted);
+            m_nview.InvokeRPC(uid, "RPC_OpenResponse", granted);
         }
     }
 
@@ -116,7 +116,7 @@ public class Container : MonoBehaviour, Interactable
             {
                 m_nview.GetZDO().SetOwner(uid);
             }
-            m_nview.InvokeRPC(uid, "TakeAllRespons", granted);
+            m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", granted);
         }
     }
 

@@ -150,18 +150,23 @@ public class Projectile : MonoBehaviour
     // What the projectile bursts into where it hit, fired on by the same owner with the same hit.
     public void SpawnOnHit(GameObject go, Collider collider, Vector3 normal)
     {
-        GameObject spawned = Object.Instantiate(m_spawnOnHit, transform.position, Quaternion.identity);
+        SetupSpawned(Object.Instantiate(m_spawnOnHit, transform.position, Quaternion.identity), m_owner, m_vel, m_originalHitData, m_weapon, m_ammo);
+    }
+
+    // Sets up what a shot or a hit makes, a projectile, an area or a spawn ability, as fired by the owner with the hit.
+    internal static void SetupSpawned(GameObject spawned, Character owner, Vector3 velocity, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
         if (spawned.TryGetComponent(out Projectile projectile))
         {
-            projectile.Setup(m_owner, m_vel, -1f, m_originalHitData, m_weapon, m_ammo);
+            projectile.Setup(owner, velocity, -1f, hitData, item, ammo);
         }
         else if (spawned.TryGetComponent(out Aoe aoe))
         {
-            aoe.Setup(m_owner, m_vel, -1f, m_originalHitData, m_weapon, m_ammo);
+            aoe.Setup(owner, velocity, -1f, hitData, item, ammo);
         }
         else if (spawned.TryGetComponent(out SpawnAbility ability))
         {
-            ability.Setup(m_owner, m_vel, -1f, m_originalHitData, m_weapon, m_ammo);
+            ability.Setup(owner, velocity, -1f, hitData, item, ammo);
         }
     }
 }
