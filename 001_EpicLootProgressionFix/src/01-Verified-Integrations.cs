@@ -416,6 +416,7 @@ namespace EpicLootProgressionFix
                         result[candidate] = value;
                         continue;
                     }
+                    if (map is null) continue;
                     foreach (var item in map)
                         if (string.Equals(item.Key, key, StringComparison.OrdinalIgnoreCase)) result[candidate] = item.Value;
                 }
