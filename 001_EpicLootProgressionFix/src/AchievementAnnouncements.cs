@@ -108,7 +108,7 @@ internal static class AchievementAnnouncements
     private static string English(string text)
     {
         if (!EnglishText.TryTranslate(text, out string translated))
-            throw new InvalidOperationException("Missing English achievement text: " + translated);
+            throw new InvalidOperationException("Missing English achievement text: " + text);
         return PlainText(translated);
     }
 
