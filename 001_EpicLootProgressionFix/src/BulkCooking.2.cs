@@ -75,7 +75,7 @@ internal static class BulkCooking
         {
             return true;
         }
-        if (running || Pending.Count > 0 || PendingCollections.Count > 0)
+        if (running || PlacementWaiting() || PendingCollections.Count > 0)
         {
             __result = false;
             return false;
@@ -91,6 +91,8 @@ internal static class BulkCooking
         return false;
     }
 
+    private static bool PlacementWaiting() => Pending.Values.Any(placement => !placement.TimedOut);
+
     [HarmonyPrefix, HarmonyPatch(typeof(CookingStation), "OnUseItem")]
     private static bool OnUseItem(CookingStation __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
     {
@@ -98,7 +100,7 @@ internal static class BulkCooking
         {
             return true;
         }
-        if (running || Pending.Count > 0 || PendingCollections.Count > 0)
+        if (running || PlacementWaiting() || PendingCollections.Count > 0)
         {
             __result = false;
             return false;
@@ -236,7 +238,7 @@ internal static class BulkCooking
                     }
                     if (!placement.Accepted.HasValue)
                     {
-                        Pending.Remove(placement.Request);
+                        placement.TimedOut = true;
                         player.Message(MessageHud.MessageType.Center, "The cooking station did not confirm placement.");
                         yield break;
                     }
@@ -453,5 +455,6 @@ internal static class BulkCooking
         internal int Request;
         internal bool? Accepted;
         internal bool AwardSkill;
+        internal bool TimedOut;
     }
 }
