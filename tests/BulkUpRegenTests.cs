@@ -17,7 +17,7 @@ namespace EpicLootProgressionFix.Tests
             {
                 Assert.Equal((10f, 0f), (BulkupEffect.GetHealthRegenWithBulkUp(10f), BulkupEffect.GetAdditionalHealthWithBulkUp(100f)));
                 EquipmentEffectCache.Store(player, MagicEffectType.BulkUp, 0.25f);
-                Assert.Equal((9.75f, 25f), (BulkupEffect.GetHealthRegenWithBulkUp(10f), BulkupEffect.GetAdditionalHealthWithBulkUp(100f)));
+                Assert.Equal((7.5f, 25f), (BulkupEffect.GetHealthRegenWithBulkUp(10f), BulkupEffect.GetAdditionalHealthWithBulkUp(100f)));
             }
             finally
             {

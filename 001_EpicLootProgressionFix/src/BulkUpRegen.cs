@@ -15,7 +15,7 @@ static class BulkUpRegen
     private static bool Prefix(float regen, ref float __result)
     {
         __result = Player.m_localPlayer.HasActiveMagicEffect(MagicEffectType.BulkUp, out var factor)
-          ? regen - factor
+          ? regen * (1 - factor)
           : regen;
         // Returning false skips the original method, so callers see only __result; without
         // bulk-up, bonus health is zero.
