@@ -116,6 +116,12 @@ internal static class ChestWithdrawal
     {
         if (ZNet.instance != null && ZNet.instance.IsServer() && Player.m_localPlayer != null)
         {
+            var data = WorldObjectIdentity.Find(withdrawal.ContainerId, withdrawal.ContainerIdentity, withdrawal.ContainerPrefab);
+            if (CharacterCheckpoints.Available && data != null && data.HasOwner() && data.GetOwner() != ZDOMan.GetSessionID())
+            {
+                Accept(withdrawal, "", null);
+                return;
+            }
             var response = Remove(withdrawal);
             if (response is { Length: > 0 } delivered)
                 Delivered?.Invoke(withdrawal.Id, responseConstructor!.Invoke([new ZPackage(Convert.FromBase64String(delivered))]));
@@ -239,11 +245,17 @@ internal static class ChestWithdrawal
         var operation = Read(payload);
         if (operation.Character != character)
             return;
+        Accept(operation, account, rpc);
+    }
+
+    // The hosting player's own withdrawals come with no account and no connection.
+    private static void Accept(Withdrawal operation, string account, ZRpc? rpc)
+    {
         OpenJournal();
         var exists = Journal.TryGetValue(operation.Id, out var existing);
         if (exists)
         {
-            if (existing!.Account != account || existing.Character != character
+            if (existing!.Account != account || existing.Character != operation.Character
                 || existing.ContainerId != operation.ContainerId || existing.Request != operation.Request
                 || existing.Expected != operation.Expected || existing.Payment != operation.Payment
                 || existing.Quality != operation.Quality || existing.ContainerIdentity != operation.ContainerIdentity
@@ -269,7 +281,10 @@ internal static class ChestWithdrawal
         }
         if (existing.Result != null)
         {
-            rpc.Invoke(DeliveryRpc, JsonConvert.SerializeObject(existing));
+            if (rpc == null)
+                Complete(existing, existing.Result, null);
+            else
+                rpc.Invoke(DeliveryRpc, JsonConvert.SerializeObject(existing));
             return;
         }
         var data = WorldObjectIdentity.Find(existing.ContainerId, existing.ContainerIdentity, existing.ContainerPrefab);
@@ -337,6 +352,11 @@ internal static class ChestWithdrawal
                 && CharacterCheckpoints.PrivatePeerIdentity(peer.m_rpc, out var account, out _, out var character)
                 && account == operation.Account && character == operation.Character)
                 peer.m_rpc.Invoke(DeliveryRpc, JsonConvert.SerializeObject(operation));
+        if (operation.Account == "" && Player.m_localPlayer != null
+            && Player.m_localPlayer.GetPlayerID() == operation.Character)
+            Delivered?.Invoke(
+                operation.Id,
+                responseConstructor!.Invoke([new ZPackage(Convert.FromBase64String(operation.Result!))]));
     }
 
     private static string? Remove(Withdrawal operation)
