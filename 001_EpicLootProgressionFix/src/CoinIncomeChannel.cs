@@ -208,7 +208,11 @@ namespace EpicLootProgressionFix
                 // Opened lazily on the first batch, which loads every earlier record so that
                 // replays can be detected.
                 if (journal == null) journal = new CoinIncomeJournal(JournalPath);
-                journal.Append(account, player, batch);
+                // A failed write may leave part of the batch on disk, so the journal is read again
+                // before the next batch, which sets aside an incomplete last line and counts the
+                // complete ones as seen.
+                try { journal.Append(account, player, batch); }
+                catch (IOException) { journal = null; throw; }
                 // Acknowledges every id in the batch, including replays the journal skipped, so
                 // the client clears them all.
                 rpc.Invoke(AckRpc, JsonConvert.SerializeObject(batch.Select(item => item.Id).ToList()));
