@@ -40,8 +40,9 @@ namespace EpicLootProgressionFix.Tests
                 hud.UpdateHuds(player, null, 0f);
                 var huds = (System.Collections.IDictionary)Traverse.Create(hud).Field("m_huds").GetValue();
                 float Timer(MonsterAI ai) => Traverse.Create(huds[ai.GetComponent<Character>()]).Field("m_hoverTimer").GetValue<float>();
-                Assert.Equal(hud.m_hoverShowDuration, Timer(hunter));
-                Assert.Equal(0f, Timer(idle));
+                // The game shows a bar while its hover timer is below the show duration.
+                Assert.Equal(0f, Timer(hunter));
+                Assert.Equal(hud.m_hoverShowDuration, Timer(idle));
             }
             finally
             {

@@ -171,10 +171,10 @@ namespace EpicLootProgressionFix
                 // blocked.
                 bool exposed = pursuing && !Obstructed(viewpoint, character.GetEyePoint()) &&
                                !Obstructed(viewpoint, character.GetCenterPoint());
-                // A visible pursuer gets the full show duration every frame, which keeps its timer
-                // topped up. Every other candidate is set to 0, which clears any time left over
-                // from earlier frames.
-                HoverTimer(hud) = exposed ? __instance.m_hoverShowDuration : 0f;
+                // A visible pursuer gets a zero timer every frame, which keeps its bar shown. Every
+                // other candidate is set to the full show duration, which clears any show time left
+                // over from earlier frames.
+                HoverTimer(hud) = exposed ? 0f : __instance.m_hoverShowDuration;
             }
         }
 
