@@ -45,6 +45,7 @@ internal static class ConfirmedMaterials
         internal bool durable, saving, retained;
         internal int version;
         internal float nextSave;
+        internal Action? pending;
         internal string Id => state.Id;
         internal bool Funded => state.Funded;
         internal IReadOnlyList<ItemDrop.ItemData> Items => items;
@@ -192,7 +193,11 @@ internal static class ConfirmedMaterials
 
     private static void Save(Reservation operation, Action? saved = null)
     {
-        if (operation.saving || Time.realtimeSinceStartup < operation.nextSave) return;
+        if (operation.saving || Time.realtimeSinceStartup < operation.nextSave)
+        {
+            if (saved != null) operation.pending = saved;
+            return;
+        }
         operation.saving = true;
         int version = operation.version;
         operation.nextSave = Time.realtimeSinceStartup + 2f;
@@ -313,6 +318,7 @@ internal static class ConfirmedMaterials
             operation.items.Add(received);
         }
         operation.state.Withdrawal = null;
+        operation.pending = null;
         if (received == null || !ChestWithdrawal.SameItem(expected, received)) operation.Refund();
         Write(operation);
         if (!operation.state.Returning) Advance(operation);
@@ -393,6 +399,12 @@ internal static class ConfirmedMaterials
                 if (changed || !operation.durable) Save(operation);
             }
             return;
+        }
+        if (operation.pending != null && !operation.saving && Time.realtimeSinceStartup >= operation.nextSave)
+        {
+            var pending = operation.pending;
+            operation.pending = null;
+            Save(operation, pending);
         }
         if (!operation.state.Funded) Advance(operation);
     }
