@@ -69,6 +69,8 @@ namespace EpicLootProgressionFix
             internal readonly List<Collider> Colliders = new List<Collider>();
             internal List<double> ShapeKey = new List<double>();
             internal List<double> NextKey = new List<double>();
+            internal Vector3 ShapeOrigin;
+            internal Quaternion ShapePose;
         }
 
         private sealed class Vertices
@@ -184,14 +186,22 @@ namespace EpicLootProgressionFix
                 ShapesUnkept++;
                 return Measure(character);
             }
-            // A hit returns the stored copy without swapping lists; next stays as scratch and is
-            // cleared on the next call.
-            if (cache.Shaped && SameKey(next, cache.ShapeKey)) { ShapesKept++; return cache.Shape; }
+            // A hit under the same rotation returns the stored copy, its Bounds moved with the
+            // creature, without swapping lists; next stays as scratch and is cleared on the next call.
+            if (cache.Shaped && SameKey(next, cache.ShapeKey) && character.transform.rotation.Equals(cache.ShapePose))
+            {
+                ShapesKept++;
+                Size kept = cache.Shape;
+                kept.Bounds.center += character.transform.position - cache.ShapeOrigin;
+                return kept;
+            }
             // Swaps the buffers: the new key becomes current and the old one becomes the scratch
             // list.
             cache.NextKey = cache.ShapeKey;
             cache.ShapeKey = next;
             cache.Shape = Measure(character);
+            cache.ShapeOrigin = character.transform.position;
+            cache.ShapePose = character.transform.rotation;
             cache.Shaped = true;
             ShapesMeasured++;
             return cache.Shape;
