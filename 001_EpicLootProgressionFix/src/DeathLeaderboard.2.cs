@@ -299,7 +299,9 @@ namespace EpicLootProgressionFix
         {
             var local = TimeZoneInfo.ConvertTimeFromUtc(utcNow, warsaw);
             var deadline = DateTime.SpecifyKind(local.Date.AddHours(Plugin.DeathLeaderboardHour.Value), DateTimeKind.Unspecified);
-            if (local < deadline) deadline = deadline.AddDays(-1); return TimeZoneInfo.ConvertTimeToUtc(deadline, warsaw);
+            if (local < deadline) deadline = deadline.AddDays(-1);
+            if (warsaw.IsInvalidTime(deadline)) deadline = deadline.AddHours(1);
+            return TimeZoneInfo.ConvertTimeToUtc(deadline, warsaw);
         }
 
         private static string Compose(object collection, DateTime end)
