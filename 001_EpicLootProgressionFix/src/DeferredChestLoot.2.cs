@@ -187,7 +187,9 @@ namespace EpicLootProgressionFix
                 return;
             }
 
-            var unpacked = new Inventory(index, null, 8, 1);
+            bytes.ReadInt();
+            var unpacked = new Inventory(index, null, 8, Math.Max(1, (int)bytes.ReadUShort()));
+            bytes.SetPos(0);
             unpacked.Load(bytes);
             var loot = unpacked.GetAllItems().ToList();
 
