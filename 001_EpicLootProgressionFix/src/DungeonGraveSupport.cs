@@ -321,6 +321,7 @@ internal sealed class DungeonGraveSupport : MonoBehaviour
         var actualBody = FloatingTerrain.GetBody(this.gameObject);
         if (actualBody && actualBody != this.body)
         {
+            this.Resume();
             this.body = actualBody;
             this.shape = this.body.GetComponentInChildren<Collider>();
         }
