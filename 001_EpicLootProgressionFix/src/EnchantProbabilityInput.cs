@@ -128,9 +128,8 @@ internal sealed class EnchantProbabilityInput
         var ranges = new Dictionary<string, MagicItemEffectDefinition.ValueDef>();
         var branches = new List<EnchantProbabilities.Branch>();
 
-        // Only named, non-generic templates become branches.
-        foreach (var (template, gate) in templates.Where(t => t.Template != null
-                                                              && !UniqueLegendaryHelper.IsGenericLegendary(t.Template)))
+        // Every template entry becomes a branch, including those with no template or a generic one.
+        foreach (var (template, gate) in templates)
         {
             bool named = template != null && !UniqueLegendaryHelper.IsGenericLegendary(template);
             var probe = new MagicItem
