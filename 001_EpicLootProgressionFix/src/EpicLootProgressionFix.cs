@@ -928,9 +928,7 @@ internal static class ShardstoneShortcuts
             // replaced.
             if (socketed != null && Socketable(socketed) && !Equivalent(input, socketed))
             {
-                Place(gui, input, slot, true);
-
-                return true;
+                return Place(gui, input, slot, true);
             }
         }
 
