@@ -95,7 +95,7 @@ internal sealed class FpsCounter : MonoBehaviour
 			label.textWrappingMode = TextWrappingModes.NoWrap;
 			label.raycastTarget = false;
 			label.outlineWidth = 0.25f;
-			label.outlineColor = Color.white;
+			label.outlineColor = Color.black;
 			// Starts hidden; Update enables it after the first full sample.
 			label.enabled = false;
 			instance = text.AddComponent<FpsCounter>();
