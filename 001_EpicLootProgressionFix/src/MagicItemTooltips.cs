@@ -243,7 +243,7 @@ internal static class MagicItemTooltips
         // The eitr entry is also forced when a Spellsword effect is active and not infused, or
         // when conjured arrows report a shot cost.
         AddResource(parts, (burst ? Mathf.Max(0f, eitr) : eitr) *
-            Game.m_eitrRate, "eitr", item.m_shared.m_attack.m_attackEitr != 0 ||
+            Game.m_eitrRate, "eitr", source.m_attackEitr != 0 ||
             spellswordEitrCost || ConjuredArrows.TryGetShotCost(item, out _));
         // Self-placed Hel harm keeps one point, matching Character.Damage.
         float harmCap = Mathf.Max(0f, Mathf.Min(player.GetHealth() - 1f,
