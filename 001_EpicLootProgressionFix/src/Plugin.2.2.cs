@@ -205,9 +205,13 @@ namespace EpicLootProgressionFix
                 ItemDrop.ItemData item = drop.m_itemData.Clone();
                 ItemDrop.LoadFromZDO(item, data);
                 long localUid = data.GetOwner();
-                if (item.m_pickedUp || item.m_crafterID != 0L || (localUid != 0L && localUid != ZDOMan.GetSessionID()))
+                if (item.m_pickedUp || item.m_crafterID != 0L)
                 {
                     return null;
+                }
+                if (localUid != 0L && localUid != ZDOMan.GetSessionID())
+                {
+                    throw new InvalidOperationException("Northern grave spill is owned by another peer; source items remain in the world.");
                 }
 
                 drops.Add(new KeyValuePair<ZDO, ItemDrop.ItemData>(data, item));
