@@ -121,6 +121,7 @@ internal static class CoinIncomeChannel
             if (payload == null || payload.Length > 32 * 1024) throw new InvalidDataException("Invalid currency batch size.");
             if (lastBatch.TryGetValue(rpc, out var last) && Time.realtimeSinceStartup - last < 0.1f) throw new InvalidDataException("Currency batches arrived too quickly.");
             lastBatch[rpc] = Time.realtimeSinceStartup;
+            foreach (var stale in lastBatch.Keys.Where(key => key != rpc && !key.IsConnected()).ToList()) lastBatch.Remove(stale);
             if (!CharacterCheckpoints.PrivatePeerIdentity(rpc, out var account, out var player, out var sender)) throw new InvalidDataException("Currency sender has no authenticated character.");
             var batch = JsonConvert.DeserializeObject<List<CoinIncomeEvent>>(payload, Json);
             if (batch == null || batch.Count == 0 || batch.Count > 24) throw new InvalidDataException("Invalid currency batch.");
