@@ -484,10 +484,13 @@ namespace EpicLootProgressionFix
         // integrations to decide whether the gameplay stage may start.
         PluginIds.Inspect();
         BindConfig();
-        Harmony harmony = new Harmony(Id);
+        // Durable integrations are patched under their own suffixed identifier; the main instance
+        // takes over this variable just before the gameplay stage.
+        Harmony harmony = new Harmony(Id + ".durable");
         // This local helper shadows the method's own name, so every two-argument Initialize call
-        // below registers a type's setup with the shared integrations object and the main Harmony
-        // instance. It reads the integrations field when called, after the next line assigns it.
+        // below registers a type's setup with the shared integrations object and the Harmony
+        // instance that harmony holds at the call. It reads the integrations field when called,
+        // after the next line assigns it.
         void Initialize(Type type, Action<IntegrationPatches> initialize) => integrations.Initialize(type, initialize, harmony);
         integrations = new OptionalIntegrations(Logger);
         try
@@ -626,6 +629,7 @@ namespace EpicLootProgressionFix
         // Any failure reported so far stops here, leaving only the steps already installed and
         // Ready false.
         if (startupError != null) return;
+        harmony = new Harmony(Id);
         try
         {
             // The gameplay setups run in this order and share one guard, so the first exception
@@ -865,8 +869,8 @@ namespace EpicLootProgressionFix
             // Logs the whole exception with its stack trace, while the reported reason carries
             // only the innermost message.
             Logger.LogError(exception);
-            // Removes every patch under the main identifier, including any durable patches applied
-            // through it, but not the patches under the suffixed identifiers.
+            // Removes every patch under the main identifier, which holds only gameplay patches,
+            // but not the durable patches or others under the suffixed identifiers.
             harmony.UnpatchSelf();
         }
     }
