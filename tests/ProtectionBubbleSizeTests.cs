@@ -28,8 +28,8 @@ namespace EpicLootProgressionFix.Tests
                     StatusEffect added = holder.AddComponent<Character>().GetSEMan().AddStatusEffect(shield);
                     return added.m_startEffectInstances[0].transform.localScale.x;
                 }
-                // A quarter-metre holder of a half-metre prefab gets a bubble twice as large.
-                Assert.Equal(2f, Shield(small, 0.25f), 4);
+                // A quarter-metre holder of a half-metre prefab gets a bubble half as large.
+                Assert.Equal(0.5f, Shield(small, 0.25f), 4);
                 Assert.Equal(1f, Shield(usual, 0.5f), 4);
             }
             finally

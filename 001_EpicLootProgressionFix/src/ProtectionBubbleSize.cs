@@ -1,7 +1,7 @@
 /*
  * After a status effect spawns its start visuals, resizes the Staff of Protection bubble on a
  * character whose capsule collider radius differs from its prefab's. Each spawned start effect's
- * local scale is multiplied by the prefab radius divided by the holder's radius.
+ * local scale is multiplied by the holder's radius divided by the prefab radius.
  */
 using HarmonyLib;
 using UnityEngine;
@@ -25,13 +25,13 @@ internal static class ProtectionBubbleSize
 		CapsuleCollider collider = holder.GetComponent<CapsuleCollider>();
 		GameObject prefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(holder.gameObject));
 		CapsuleCollider prefabCollider = prefab ? prefab.GetComponent<CapsuleCollider>() : null;
-		// Skips holders with a zero radius, which would divide by zero, and holders whose radius
-		// is approximately the prefab's.
-		if (!collider || !prefabCollider || collider.radius <= 0f || Mathf.Approximately(collider.radius, prefabCollider.radius))
+		// Skips holders or prefabs with a zero radius, which would divide by zero or hide the bubble,
+		// and holders whose radius is approximately the prefab's.
+		if (!collider || !prefabCollider || collider.radius <= 0f || prefabCollider.radius <= 0f || Mathf.Approximately(collider.radius, prefabCollider.radius))
 			return;
-		// For example, a prefab radius of 0.5 and a holder radius of 0.25 give a scale of 2,
+		// For example, a prefab radius of 0.5 and a holder radius of 1 give a scale of 2,
 		// doubling each start effect's local scale.
-		float scale = prefabCollider.radius / collider.radius;
+		float scale = collider.radius / prefabCollider.radius;
 		foreach (GameObject effect in effects)
 		{
 			if (effect)
