@@ -182,12 +182,17 @@ namespace EpicLootProgressionFix
             var inventory = container.GetInventory();
             var stateBytes = Snapshot(inventory);
             var byteCount = request.GetArray().Length;
-            if (byteCount < stateBytes.Length + 8 || byteCount > stateBytes.Length + 8 + inventory.NrOfItems() * 8)
+            if (byteCount < 4)
             {
                 return;
             }
             // The request starts with the snapshot's length prefix, which must match the owner's snapshot.
             if (request.ReadInt() != stateBytes.Length)
+            {
+                view.InvokeRPC(sender, ResultRpc, false);
+                return;
+            }
+            if (byteCount < stateBytes.Length + 8 || byteCount > stateBytes.Length + 8 + inventory.NrOfItems() * 8)
             {
                 return;
             }
