@@ -51,7 +51,13 @@ namespace EpicLootProgressionFix
 
         [HarmonyPatch(typeof(AugmentChoiceDialog), "OnClose")]
         [HarmonyPrefix]
-        private static bool Close(AugmentChoiceDialog __instance) => __instance != blockedDialog;
+        private static bool Close(AugmentChoiceDialog __instance)
+        {
+            if (__instance != blockedDialog)
+                return true;
+            blockedDialog = null;
+            return false;
+        }
 
         internal static bool Compatible(ItemDrop.ItemData item, MagicItem magic, SocketedEffect? socket)
         {
