@@ -48,8 +48,9 @@ internal static class RerollShardstones
             // sockets before and 2 after reports 2.
             int previousSockets = item?.GetMagicItem()?.Sockets.Count ?? 0;
             blockedDialog = dialog;
-            // On failure, blockedDialog still holds this dialog, so its close is refused and the
-            // player can choose another effect. The native completion is skipped.
+            // On failure, blockedDialog still holds this dialog, so the close that follows the
+            // choice is refused and the player can choose another effect. The native completion is
+            // skipped.
             if (!Apply(item, index, effect, () => complete(item, index, effect))) return;
             blockedDialog = null;
             int returned = previousSockets - item.GetMagicItem().Sockets.Count;
@@ -68,8 +69,11 @@ internal static class RerollShardstones
     private static bool Close(AugmentChoiceDialog __instance)
     {
         // A Harmony prefix that returns false skips the original OnClose, so only the blocked
-        // dialog stays open.
-        return __instance != blockedDialog;
+        // dialog stays open. The block is used up by that one close, so the player can still
+        // close the dialog afterwards.
+        if (__instance != blockedDialog) return true;
+        blockedDialog = null;
+        return false;
     }
 
     private static readonly Action SaveSockets =
