@@ -270,7 +270,7 @@ namespace EpicLootProgressionFix {
             var magic = JsonConvert.DeserializeObject<MagicItem>(value, Converters);
             if (magic == null) return null;
             if (!MagicExtras.TryGetValue(magic, out _) &&
-                !magic.Effects.Any(effect => EffectExtras.TryGetValue(effect, out _)) &&
+                !magic.Effects.Any(effect => effect != null && EffectExtras.TryGetValue(effect, out _)) &&
                 !magic.Sockets.Any(socket => socket?.Effect != null && EffectExtras.TryGetValue(socket.Effect, out _))) return magic;
 
             void Remember(MagicItemEffect? effect, JObject? raw) {
@@ -285,7 +285,7 @@ namespace EpicLootProgressionFix {
             // Effects and socket effects are matched to the JSON arrays by position; a null effect
             // or a non-object entry leaves that effect's extras as they were.
             for (int i = 0; i < magic.Effects.Count; i++) Remember(magic.Effects[i], full["Effects"]?[i] as JObject);
-            for (int i = 0; i < magic.Sockets.Count; i++) Remember(magic.Sockets[i]?.Effect, full["Sockets"]?[i]?["Effect"] as JObject);
+            for (int i = 0; i < magic.Sockets.Count; i++) Remember(magic.Sockets[i]?.Effect, (full["Sockets"]?[i] as JObject)?["Effect"] as JObject);
             return magic;
         }
     }
