@@ -46,6 +46,12 @@ internal static class ShardstoneMigration
 		}
 
 		RerollShardstones.CloseOpenSockets(item);
+		magic = item.GetMagicItem();
+		if (magic == null)
+		{
+			return 0;
+		}
+
 		List<SocketedEffect> invalid = SocketConflicts.Returns(item, magic);
 		if (invalid.Count == 0)
 		{
