@@ -37,7 +37,7 @@ internal static class SkillDamageRange
             return Mathf.Min(factor, 1f);
         }
         float level = skills.GetSkillLevel(skill);
-        return level <= 100f ? factor : factor + (level - 100f) / 100f;
+        return level <= 100f ? factor : Mathf.Min(factor, 1f) + (level - 100f) / 100f;
     }
 
     internal static readonly HashSet<Skills.SkillType> DamageSkills = new HashSet<Skills.SkillType>
