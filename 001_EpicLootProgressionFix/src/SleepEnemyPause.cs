@@ -1840,7 +1840,7 @@ namespace EpicLootProgressionFix
                     if (RandEventSystem.instance)
                         foreach (RandomEvent randomEvent in RandEventSystem.instance.m_events) SpawnKeys(keys, randomEvent.m_spawn, "e_");
                     foreach (AltBiome mapping in overrides)
-                        for (int list = 0; list < overrides.Length; list++) SpawnKeys(keys, mapping.m_spawn, "m" + list);
+                        SpawnKeys(keys, mapping.m_spawn, "m" + Array.IndexOf(overrides, mapping));
                 }
                 if (prefab.GetComponent<CreatureSpawner>() is CreatureSpawner creature)
                 {
