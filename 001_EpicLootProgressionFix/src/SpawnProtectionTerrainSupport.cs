@@ -219,8 +219,9 @@ namespace EpicLootProgressionFix
                 var scale = transform.lossyScale;
                 scale = new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
                 int direction = capsule.direction;
-                float alongScale = scale.y;
-                float uniformScale = Mathf.Max(scale.x, scale.z);
+                float alongScale = direction == 0 ? scale.x : direction == 1 ? scale.y : scale.z;
+                float uniformScale = direction == 0 ? Mathf.Max(scale.y, scale.z)
+                    : direction == 1 ? Mathf.Max(scale.x, scale.z) : Mathf.Max(scale.x, scale.y);
                 shape.Radius = capsule.radius * uniformScale;
                 Vector3 center = transform.TransformPoint(capsule.center);
                 Quaternion rotation = transform.rotation;
@@ -561,7 +562,7 @@ namespace EpicLootProgressionFix
         {
             System.Threading.Interlocked.Increment(ref outstanding);
             pending.Enqueue(job);
-            ready.Set();
+            Signal();
         }
 
         internal bool TryCompleted(out ProtectionGeometryJob job)
@@ -571,7 +572,13 @@ namespace EpicLootProgressionFix
             return true;
         }
 
-        internal void Stop() { stopping = true; ready.Set(); }
+        internal void Stop() { stopping = true; Signal(); }
+
+        private void Signal()
+        {
+            try { ready.Set(); }
+            catch (ObjectDisposedException) { }
+        }
 
         private void Run()
         {
