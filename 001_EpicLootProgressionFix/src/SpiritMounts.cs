@@ -130,6 +130,7 @@ internal static class SpiritMounts
             // Parenting the copy to the prefab root makes instances spawned from the prefab carry
             // it.
             animal.m_saddle.transform.SetParent(prefab.transform, false);
+            animal.m_saddle.gameObject.SetActive(true);
             MakeBare(animal, Trophy(__instance, trophy));
         }
     }
