@@ -52,10 +52,10 @@ namespace EpicLootProgressionFix.Tests
                 chestBody.AddComponent<ZNetView>();
                 chestBody.AddComponent<Container>().GetInventory().AddItem(Stack(5));
                 // The use key would take raw meat from the chest; the stock counts bag and chests.
-                Assert.Contains("] Add food: $item_rawmeat (5)", station.GetHoverText());
+                Assert.Contains("] Cook item: $item_rawmeat (5)", station.GetHoverText());
                 player.m_inventory.AddItem(Stack(2));
                 System.Threading.Thread.Sleep(300); // the hover is refreshed a moment later
-                Assert.Contains("] Add food: $item_rawmeat (7)", station.GetHoverText());
+                Assert.Contains("] Cook item: $item_rawmeat (7)", station.GetHoverText());
             }
             finally
             {

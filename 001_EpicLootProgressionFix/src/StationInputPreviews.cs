@@ -542,7 +542,7 @@ namespace EpicLootProgressionFix
             {
                 return Local(station.m_addItemTooltip).TrimEnd(':') + ":";
             }
-            return "Add food:";
+            return "Cook item:";
         }
 
         /// <summary>
