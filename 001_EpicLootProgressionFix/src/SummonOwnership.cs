@@ -282,6 +282,7 @@ internal static class SummonOwnership
         if (!player || !character || !character.IsTamed() || !notBat && SummonedBats.IsBat(character)) return false;
         ZDO data = GameFields.CharacterView.Invoke(character).GetZDO();
         long id = PlayerId(player);
+        if (id == 0) return false;
         return data.GetLong(RaisedByHash) == id || data.GetLong(SpiritHash) == id || StaffTypes.ContainsKey(data.GetPrefab()) && TryGet(character, out long summoner, out _) && summoner == id;
     }
 
