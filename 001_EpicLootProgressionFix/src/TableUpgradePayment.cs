@@ -189,6 +189,20 @@ namespace EpicLootProgressionFix
                     operation.Outcome = outcome;
                     if (changed) Notify(operation);
                 }
+                else
+                {
+                    ZDO table = WorldObjectIdentity.Find(operation.TableId,
+                        operation.TableIdentity, operation.TablePrefab);
+                    if (table == null || !table.HasOwner() || !CharacterCheckpoints.Available) return;
+                    long owner = table.GetOwner();
+                    if (!File.Exists(PathFor(operation))) Store(operation);
+                    if (!Dispatched.TryGetValue(operation.Id, out HashSet<long> owners))
+                        Dispatched.Add(operation.Id, owners = new HashSet<long>());
+                    owners.Add(owner);
+                    ZNet.instance.GetPeers().Find(peer => peer.IsReady()
+                        && peer.m_uid == owner)?.m_rpc.Invoke(OwnerRpc,
+                            JsonConvert.SerializeObject(operation));
+                }
             }
             else
                 ZNet.instance.GetServerPeer()?.m_rpc.Invoke(RequestRpc,
@@ -359,6 +373,8 @@ namespace EpicLootProgressionFix
                 operation.Outcome = outcome;
                 Store(operation);
             }
+            if (pending != null && !leaving && pending.Upgrade.Id == operation.Id)
+                pending.Upgrade.Outcome = operation.Outcome;
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
                 if (peer.IsReady() && CharacterCheckpoints.PrivatePeerIdentity(peer.m_rpc,
                     out string account, out _, out long character)
@@ -486,8 +502,9 @@ namespace EpicLootProgressionFix
         {
             if (pending == null) return;
             pending.Upgrade.Cancelled = true;
-            Player.m_localPlayer.m_customData[StateKey] =
-                JsonConvert.SerializeObject(pending.Upgrade);
+            if (Player.m_localPlayer != null)
+                Player.m_localPlayer.m_customData[StateKey] =
+                    JsonConvert.SerializeObject(pending.Upgrade);
             leaving = true;
         }
         static void Guard(Action action)
