@@ -427,7 +427,8 @@ internal static class TameRiding
 
     /// <summary>
     /// Scales the ridden character's six speed fields on each call. A field still equal to its last
-    /// applied value is left alone; any other value becomes the new base. For example, a base of 5
+    /// applied value keeps its base and is rescaled with the current multiplier; any other value
+    /// becomes the new base. For example, a base of 5
     /// with multiplier 1.5 is written as 7.5; if the game later sets 6, the next call stores 6 and
     /// writes 9. Returning false skips the add-on's own update.
     /// </summary>
@@ -440,9 +441,8 @@ internal static class TameRiding
         for (int index = 0; index < 6; index++)
         {
             float value = Speed(character, index);
-            if (value == ride.Applied[index]) continue;
-            ride.Original[index] = value;
-            ride.Applied[index] = value * Multiplier(index);
+            if (value != ride.Applied[index]) ride.Original[index] = value;
+            ride.Applied[index] = ride.Original[index] * Multiplier(index);
             SetSpeed(character, index, ride.Applied[index]);
         }
         return false;
