@@ -526,7 +526,8 @@ namespace EpicLootProgressionFix
             foreach (var mod in ((Dictionary<string, Jotunn.Entities.CustomLocalization>)ModLocalizations.GetValue(Jotunn.Managers.LocalizationManager.Instance)).Values)
             {
                 var language = "English";
-                foreach (var item in mod.GetTranslations(ref language)) result[item.Key] = item.Value;
+                if (mod.GetTranslations(ref language) is not Dictionary<string, string> map) continue;
+                foreach (var item in map) result[item.Key] = item.Value;
             }
             return words = result;
         }
