@@ -60,5 +60,27 @@ namespace EpicLootProgressionFix.Tests
                 Object.Destroy(player.gameObject);
             }
         }
+
+        [Fact]
+        public void AFailedChoiceStillLetsThePlayerCloseTheDialog()
+        {
+            _ = StartedPlugin.Plugin;
+            AugmentChoiceDialog dialog = new GameObject("AugmentChoice").AddComponent<AugmentChoiceDialog>();
+            try
+            {
+                ItemDrop.ItemData gear = new ItemDrop.ItemData();
+                gear.SaveMagicItem(new MagicItem { Rarity = ItemRarity.Rare, Effects = { new MagicItemEffect("RerollOld", 1) } });
+                // The item is in no inventory: the choice fails and the dialog stays open, but the player's close goes through.
+                dialog.Show(gear, 0, (item, index, effect) => { });
+                dialog.OnEffectSelected(new MagicItemEffect("RerollClash", 3));
+                Assert.True(dialog.gameObject.activeSelf);
+                dialog.OnClose();
+                Assert.False(dialog.gameObject.activeSelf);
+            }
+            finally
+            {
+                Object.Destroy(dialog.gameObject);
+            }
+        }
     }
 }
