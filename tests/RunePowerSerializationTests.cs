@@ -197,5 +197,18 @@ namespace EpicLootProgressionFix.Tests
                 MagicItemEffectDefinitions.AllDefinitions.Remove("CopyPowerTest");
             }
         }
+
+        [Fact]
+        public void AnItemSavedWithAnEmptyEffectOrSocketEntryStillLoads()
+        {
+            _ = StartedPlugin.Plugin;
+            // An empty effect entry; an empty socket entry beside data another mod saved.
+            foreach (string saved in new[] { "{\"Effects\":[null]}", "{\"OtherModData\":1,\"Sockets\":[null]}" })
+            {
+                ItemDrop.ItemData item = new ItemDrop.ItemData();
+                item.m_customData[MagicItemComponent.TypeID] = saved;
+                Assert.NotNull(item.GetMagicItem());
+            }
+        }
     }
 }
