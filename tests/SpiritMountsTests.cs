@@ -13,12 +13,13 @@ namespace EpicLootProgressionFix.Tests
             return prefab.AddComponent<Tameable>();
         }
 
-        private static (bool Saddled, bool Bare, string Seat) Prepare(bool mooseSaddle)
+        private static (bool Saddled, bool Bare, string Seat, bool Live) Prepare(bool mooseSaddle)
         {
             (ZNetScene scene, ZDOMan objects) = (ZNetScene.instance, ZDOMan.instance);
             GameObject prefabs = new GameObject("SpiritMountPrefabs"), world = new GameObject("SpiritMountWorld");
             prefabs.SetActive(false);
             world.SetActive(false);
+            Tameable spawned = null;
             try
             {
                 new ZDOMan(64);
@@ -33,10 +34,13 @@ namespace EpicLootProgressionFix.Tests
                 Tameable bear = Animal(prefabs, "Bjorn_spiritcaller", "Spine_02");
                 prefabList.m_prefabs.AddRange(new[] { moose.gameObject, wolf.gameObject, bear.gameObject });
                 world.SetActive(true);
-                return (wolf.HaveSaddle(), wolf.m_saddle && !wolf.m_saddleItem, wolf.m_saddle ? wolf.m_saddle.m_attachPoint.parent.name : null);
+                // A wolf spawned from the prepared prefab carries a saddle that wakes with it.
+                spawned = Object.Instantiate(wolf);
+                return (wolf.HaveSaddle(), wolf.m_saddle && !wolf.m_saddleItem, wolf.m_saddle ? wolf.m_saddle.m_attachPoint.parent.name : null, spawned.m_saddle && spawned.m_saddle.isActiveAndEnabled);
             }
             finally
             {
+                if (spawned) Object.Destroy(spawned.gameObject);
                 Object.Destroy(prefabs);
                 Object.Destroy(world);
                 (ZNetScene.instance, ZDOMan.instance) = (scene, objects);
@@ -49,9 +53,9 @@ namespace EpicLootProgressionFix.Tests
             _ = StartedPlugin.Plugin;
             try
             {
-                Assert.Equal((true, true, "Spine1"), Prepare(true));
+                Assert.Equal((true, true, "Spine1", true), Prepare(true));
                 // Without the moose's saddle to copy, no spirit gets one and the feature says why.
-                Assert.Equal((false, false, null), Prepare(false));
+                Assert.Equal((false, false, null, false), Prepare(false));
                 Assert.Contains("the Spirit Moose lost its saddle", DisabledFeatures.Summary);
             }
             finally
