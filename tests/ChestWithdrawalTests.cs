@@ -91,5 +91,70 @@ namespace EpicLootProgressionFix.Tests
                     if (File.Exists(file)) File.Delete(file);
             }
         }
+
+        [Fact]
+        public void TheHostingPlayerWithdrawsFromAChestThatAClientOwns()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNet, Player, ZDOMan, ZNetScene, ObjectDB) previous = (ZNet.instance, Player.m_localPlayer, ZDOMan.instance, ZNetScene.instance, ObjectDB.instance);
+            long session = ZDOMan.GetSessionID(), worldId = DateTime.UtcNow.Ticks;
+            GameObject world = new GameObject("HostWithdrawWorld"), body = new GameObject("HostWithdrawPlayer"), wood = new GameObject("HostWithdrawWood"), chest = null;
+            string journal = Path.Combine(Paths.ConfigPath, "ServerCharacters", "chest-withdrawals", worldId + ".jsonl");
+            (string Id, ItemDrop.ItemData Item) delivered = default;
+            void Deliver(string id, object response) => delivered = (id, ChestWithdrawal.ReceivedItem(response));
+            ChestWithdrawal.Delivered += Deliver;
+            try
+            {
+                ZNet net = world.AddComponent<ZNet>();
+                net.m_worldUID = worldId;
+                new ZDOMan(64);
+                world.AddComponent<ZNetScene>();
+                ItemDrop.ItemData Wood(int stack) => new ItemDrop.ItemData { m_stack = stack, m_dropPrefab = wood, m_shared = { m_name = "$item_wood", m_maxStackSize = 50 } };
+                wood.AddComponent<ItemDrop>().m_itemData = Wood(1);
+                ObjectDB db = world.AddComponent<ObjectDB>();
+                db.m_items.Add(wood);
+                db.Awake();
+                Player.m_localPlayer = body.AddComponent<Player>();
+                Player.m_localPlayer.m_playerID = 78;
+                chest = new GameObject("HostWithdrawChest", typeof(ZNetView));
+                Container container = chest.AddComponent<Container>();
+                container.GetInventory().AddItem(Wood(5));
+                ZDO data = chest.GetComponent<ZNetView>().GetZDO();
+                data.SetOwner(8);
+                // The server's line to the client that owns the chest, and that client's line to the server.
+                (WireLine toServer, WireLine toClient) = WireLine.Pair("Steam_owner");
+                ZNetPeer atServer = new ZNetPeer(toClient, false) { m_uid = 8 }, atOwner = new ZNetPeer(toServer, true) { m_uid = session };
+                net.OnNewConnection(atServer);
+                net.m_isServer = false;
+                net.OnNewConnection(atOwner);
+                net.m_isServer = true;
+                ZPackage request = new ZPackage();
+                request.Write(0);
+                request.Write(Vector2i.zero);
+                request.Write(Vector2i.zero);
+                request.Write(3);
+                request.Write(false);
+                ChestWithdrawal.Withdrawal withdrawal = ChestWithdrawal.Create(data.m_uid, Wood(5), request);
+                ChestWithdrawal.Send(withdrawal);
+                // The owner takes the wood out and answers; the server gives it to its own player.
+                void Play(bool server, long id, ZNetPeer peer)
+                {
+                    (net.m_isServer, _) = (server, HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(id));
+                    peer.m_rpc.Update(0f);
+                }
+                Play(false, 8L, atOwner);
+                Play(true, session, atServer);
+                Assert.Equal((withdrawal.Id, 3), (delivered.Id, delivered.Item?.m_stack ?? 0));
+                Assert.Equal(2, container.GetInventory().CountItems("$item_wood"));
+            }
+            finally
+            {
+                ChestWithdrawal.Delivered -= Deliver;
+                (ZNet.instance, Player.m_localPlayer, ZDOMan.instance, ZNetScene.instance, ObjectDB.instance) = previous;
+                HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
+                foreach (GameObject gone in new[] { world, body, wood, chest }) if (gone) Object.Destroy(gone);
+                if (File.Exists(journal)) File.Delete(journal);
+            }
+        }
     }
 }
