@@ -517,13 +517,18 @@ internal static class QuickStackSorting
     var inventory = container.GetInventory();
     var expected = Snapshot(inventory);
     var received = request.GetArray();
+    if (received.Length < 4) return;
+    // The length is checked before reading the array, then the position rewinds to read the prefix
+    // again as part of ReadByteArray. A snapshot of another length is a chest that changed.
+    if (request.ReadInt() != expected.Length)
+    {
+      view.InvokeRPC(sender, ResultRpc, false);
+      return;
+    }
     // The snapshot's length prefix and the count take 8 bytes, plus 8 per cell pair. A 200-byte
     // snapshot with two favourites gives exactly 224 bytes.
     if (received.Length < expected.Length + 8 ||
         received.Length > expected.Length + 8 + inventory.NrOfItems() * 8) return;
-    // The length is checked before reading the array, then the position rewinds to read the prefix
-    // again as part of ReadByteArray.
-    if (request.ReadInt() != expected.Length) return;
     request.SetPos(0);
     if (!request.ReadByteArray().SequenceEqual(expected))
     {
