@@ -37,7 +37,8 @@ namespace EpicLootProgressionFix
         private static float nextError;
         /// <summary>
         /// Time each server-side connection last sent a batch, used to reject batches that arrive
-        /// less than 0.1 s apart; Tick clears it whenever the network instance changes.
+        /// less than 0.1 s apart; Receive drops closed connections, and Tick clears it whenever the
+        /// network instance changes.
         /// </summary>
         private static readonly Dictionary<ZRpc, float> lastBatch = new Dictionary<ZRpc, float>();
         internal static bool Flushing;
@@ -198,6 +199,8 @@ namespace EpicLootProgressionFix
                 // starts a new 0.1 s wait for that connection.
                 if (lastBatch.TryGetValue(rpc, out float previous) && Time.realtimeSinceStartup - previous < 0.1f) throw new InvalidDataException("Currency batches arrived too quickly.");
                 lastBatch[rpc] = Time.realtimeSinceStartup;
+                // Connections that have closed are forgotten, so the map holds only live senders.
+                foreach (var stale in lastBatch.Keys.Where(key => !ReferenceEquals(key, rpc) && !key.IsConnected()).ToList()) lastBatch.Remove(stale);
                 if (!CharacterCheckpoints.PrivatePeerIdentity(rpc, out string account, out string player, out long authenticated))
                     throw new InvalidDataException("Currency sender has no authenticated character.");
                 var batch = JsonConvert.DeserializeObject<List<CoinIncomeEvent>>(payload, Json);
