@@ -127,7 +127,8 @@ internal static class CoinIncomeChannel
             if (batch == null || batch.Count == 0 || batch.Count > 24) throw new InvalidDataException("Invalid currency batch.");
             foreach (var item in batch) CoinIncomeRules.ValidateIdentity(item, ZNet.instance.GetWorldUID(), sender);
             if (journal == null) journal = new CoinIncomeJournal(JournalPath);
-            foreach (var item in batch) journal.Append(account, player, item);
+            try { foreach (var item in batch) journal.Append(account, player, item); }
+            catch (IOException) { journal = null; throw; }
             rpc.Invoke(AckRpc, JsonConvert.SerializeObject(batch.Select(item => item.Id).ToList()));
         }
         catch (Exception error) { Error(error); }
