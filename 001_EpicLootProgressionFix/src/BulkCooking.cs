@@ -116,7 +116,12 @@ namespace EpicLootProgressionFix {
       }
       return null;
     }
-    internal static bool Busy => running || Pending.Count > 0 || PendingCollections.Count > 0;
+    internal static bool Busy => running || PlacementWaiting() || PendingCollections.Count > 0;
+    /// <summary>
+    /// A placement whose reply timed out stays in Pending for a late reply but no longer holds up
+    /// a new run.
+    /// </summary>
+    private static bool PlacementWaiting() => Pending.Values.Any(placement => !placement.TimedOut);
     /// <summary>
     /// Counts the bag plus the chests of every nearby station that may pull this ingredient.
     /// </summary>
@@ -134,7 +139,7 @@ namespace EpicLootProgressionFix {
       if (nativeCall || user != Player.m_localPlayer || !Supported(__instance) || !BulkPickup.TryGetHarvestRadius(out float radius, false)) return true;
       // While a run or any reply is outstanding, the interaction is swallowed so two runs never
       // overlap.
-      if (running || Pending.Count > 0 || PendingCollections.Count > 0) { __result = false; return false; }
+      if (running || PlacementWaiting() || PendingCollections.Count > 0) { __result = false; return false; }
       // Finished food at the target wins: supply stays null and Run is started in collection mode.
       bool finished = FinishedCount(__instance) > 0; Supply supply = finished ? null : FirstSupply(__instance, (Player)user, radius); bool filtered = false;
       // Asks the game's own FindCookableItem, which does not skip favourites; a hit here with no
@@ -154,7 +159,7 @@ namespace EpicLootProgressionFix {
     static bool OnUseItem(CookingStation __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result) {
       // Items the target cannot cook are left to the game.
       if (nativeCall || user != Player.m_localPlayer || item == null || !Supported(__instance) || !BulkPickup.TryGetHarvestRadius(out float radius, false) || !ItemAllowed(__instance, item.m_dropPrefab.name)) return true;
-      if (running || Pending.Count > 0 || PendingCollections.Count > 0) { __result = false; return false; }
+      if (running || PlacementWaiting() || PendingCollections.Count > 0) { __result = false; return false; }
       __result = true; ((Player)(object)user).StartCoroutine(Run(__instance, (Player)(object)user, radius, item.m_dropPrefab.name, false)); return false;
     }
     /// <summary>
@@ -217,8 +222,8 @@ namespace EpicLootProgressionFix {
           if (!used || current.Request == 0) break;
           float deadline = Time.time + 5F;
           while (current.Accepted == null && Time.time < deadline) yield return null;
-          // On timeout the request is dropped from Pending, so a late reply is ignored.
-          if (current.Accepted == null) { Pending.Remove(current.Request); ((Character)player).Message(MessageHud.MessageType.Center, "The cooking station did not respond."); yield break; }
+          // On timeout the request stays in Pending, so a late refusal still gives the item back.
+          if (current.Accepted == null) { current.TimedOut = true; ((Character)player).Message(MessageHud.MessageType.Center, "The cooking station did not respond."); yield break; }
           // A refused placement moves on to the next station; ReceiveReply has already put the
           // item back.
           if (!current.Accepted.Value) break;
@@ -365,7 +370,7 @@ namespace EpicLootProgressionFix {
     /// <summary>
     /// Accepted stays null until the owner replies.
     /// </summary>
-    private sealed class Placement { internal CookingStation Station; internal Player Player; internal ItemDrop.ItemData Item; internal Inventory Inventory; internal object Chest; internal long Owner; internal int Request; internal bool? Accepted; internal bool AwardSkill; }
+    private sealed class Placement { internal CookingStation Station; internal Player Player; internal ItemDrop.ItemData Item; internal Inventory Inventory; internal object Chest; internal long Owner; internal int Request; internal bool? Accepted; internal bool AwardSkill, TimedOut; }
     private sealed class Collection { internal CookingStation Station; internal Player Player; internal long Owner; internal int Request; internal bool Complete, Empty; }
   }
 }
