@@ -71,5 +71,62 @@ namespace EpicLootProgressionFix.Tests
                     Object.Destroy(gone);
             }
         }
+
+        [Fact]
+        public void ARefusalFromTheStationsOwnerAfterTheWaitStillGivesTheIngredientBack()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNet net, ZNetScene scene, ZDOMan objects, ZRoutedRpc routes, Player local) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer);
+            long session = ZDOMan.GetSessionID();
+            GameObject world = new GameObject("LateCookWorld"), raw = new GameObject("RawLateMeat"), body = new GameObject("piece_cookingstation");
+            try
+            {
+                Player player = Host(world);
+                ItemDrop meat = raw.AddComponent<ItemDrop>();
+                (meat.m_itemData.m_shared.m_name, meat.m_itemData.m_dropPrefab) = ("$item_rawlatemeat", raw);
+                body.AddComponent<ZNetView>();
+                body.SetActive(false);
+                CookingStation station = body.AddComponent<CookingStation>();
+                (station.m_slots, station.m_requireFire) = (new[] { body.transform }, false);
+                station.m_conversion.Add(new CookingStation.ItemConversion { m_from = meat, m_to = meat, m_cookTime = 10f });
+                body.SetActive(true);
+                // The station belongs to another peer, which answers only after the five-second wait.
+                (WireLine toOwner, WireLine atOwner) = WireLine.Pair("owner");
+                ZNetPeer peer = new ZNetPeer(toOwner, false) { m_uid = 99 };
+                ZRoutedRpc.instance.AddPeer(peer);
+                body.GetComponent<ZNetView>().GetZDO().SetOwner(99);
+                ZNet.instance.GetPlayerList().Add(new ZNet.PlayerInfo { m_characterID = new ZDOID(99, 1) });
+                ZRpc owner = new ZRpc(atOwner);
+                owner.Register<ZPackage>("RoutedRPC", (rpc, wire) =>
+                {
+                    ZRoutedRpc.RoutedRPCData asked = new ZRoutedRpc.RoutedRPCData(), answer = new ZRoutedRpc.RoutedRPCData();
+                    asked.Deserialize(wire);
+                    (answer.m_senderPeerID, answer.m_targetPeerID, answer.m_targetZDO) = (99, asked.m_senderPeerID, asked.m_targetZDO);
+                    answer.m_methodHash = "ProgressionFixCookingReply".GetStableHashCode();
+                    answer.m_parameters.Write(asked.m_parameters.ReadInt());
+                    answer.m_parameters.Write(false);
+                    ZPackage reply = new ZPackage();
+                    answer.Serialize(reply);
+                    rpc.Invoke("RoutedRPC", reply);
+                });
+                ItemDrop.ItemData stack = meat.m_itemData.Clone();
+                player.GetInventory().AddItem(stack);
+                Input.Held.Add(KeyCode.LeftShift);
+                Assert.True(station.OnUseItem(player, stack));
+                for (int frame = 0; frame < 6; frame++) Frames.Step(1f);
+                Assert.Equal(0, player.GetInventory().CountItems("$item_rawlatemeat"));
+                owner.Update(0f);
+                peer.m_rpc.Update(0f);
+                Assert.Equal(1, player.GetInventory().CountItems("$item_rawlatemeat"));
+            }
+            finally
+            {
+                Input.Held.Clear();
+                (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZRoutedRpc.instance, Player.m_localPlayer) = (net, scene, objects, routes, local);
+                HarmonyLib.Traverse.Create(typeof(ZDOMan)).Field("s_sessionID").SetValue(session);
+                foreach (GameObject gone in new[] { world, raw, body })
+                    Object.Destroy(gone);
+            }
+        }
     }
 }
