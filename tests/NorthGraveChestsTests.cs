@@ -116,5 +116,52 @@ namespace EpicLootProgressionFix.Tests
                 (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZoneSystem.instance, ObjectDB.instance) = (net, scene, objects, zones, items);
             }
         }
+
+        [Fact]
+        public void AGraveWhoseSpillAnotherPeerOwnsStaysUnrecoveredForALaterLoad()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNet net, ZNetScene scene, ZDOMan objects, ZoneSystem zones, ObjectDB items) = (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZoneSystem.instance, ObjectDB.instance);
+            GameObject holder = new GameObject("OwnedGravePrefabs"), world = new GameObject("OwnedGraveWorld"), ground = new GameObject("OwnedGraveGround");
+            GameObject proxy = null, spill = null;
+            try
+            {
+                holder.SetActive(false);
+                GameObject grave = new GameObject("ShipSetting03"), slot = new GameObject("TreasureChest_deepnorth_village"), chest = new GameObject("TreasureChest_deepnorth_village");
+                GameObject proxyPrefab = new GameObject("LocationProxy"), coins = new GameObject("Coins");
+                foreach (GameObject part in new[] { grave, chest, proxyPrefab, coins }) part.transform.SetParent(holder.transform);
+                slot.transform.SetParent(grave.transform);
+                foreach (GameObject viewed in new[] { slot, chest, proxyPrefab, coins }) viewed.AddComponent<ZNetView>();
+                chest.AddComponent<Container>();
+                proxyPrefab.AddComponent<LocationProxy>();
+                ItemDrop coin = coins.AddComponent<ItemDrop>();
+                (coin.m_itemData.m_dropPrefab, coin.m_itemData.m_shared.m_name) = (coins, "Coins");
+                world.SetActive(false);
+                world.AddComponent<ZNet>().m_netTime = 500.0;
+                world.AddComponent<ZNetScene>().m_prefabs.AddRange(new[] { chest, proxyPrefab });
+                world.AddComponent<ObjectDB>().m_items.Add(coins);
+                world.AddComponent<ZoneSystem>().m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = "ShipSetting03", m_prefab = new SoftReference<GameObject>(grave) });
+                new ZDOMan(64);
+                world.SetActive(true);
+                Vector3 center = new Vector3(300f, 0f, 300f);
+                ground.transform.position = center;
+                ground.AddComponent<Heightmap>().m_width = 64;
+                // The peer whose client loaded the grave owns the item lying on the chest's slot.
+                spill = ItemDrop.DropItem(coin.m_itemData, 0, center, Quaternion.identity).gameObject;
+                spill.GetComponent<ZNetView>().GetZDO().SetOwner(99);
+                ZDO location = ZDOMan.instance.CreateNewZDO(center, "LocationProxy".GetStableHashCode());
+                location.Set(ZDOVars.s_location, "ShipSetting03".GetStableHashCode());
+                proxy = ZNetScene.instance.CreateObject(location);
+                Assert.False(location.GetBool(NorthGraveChests.RecoveryKey));
+                Assert.True(spill.GetComponent<ZNetView>().GetZDO().IsValid());
+            }
+            finally
+            {
+                if (ZNet.instance != net) ZNet.instance.Shutdown();
+                foreach (GameObject gone in new[] { spill, proxy, ground, world, holder })
+                    if (gone) Object.Destroy(gone);
+                (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZoneSystem.instance, ObjectDB.instance) = (net, scene, objects, zones, items);
+            }
+        }
     }
 }
