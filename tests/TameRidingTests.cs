@@ -41,5 +41,32 @@ namespace EpicLootProgressionFix.Tests
                 Object.Destroy(rider);
             }
         }
+
+        [Fact]
+        public void AMultiplierChangedWhileMountedAppliesOnTheNextStep()
+        {
+            _ = StartedPlugin.Plugin;
+            GameObject lox = new GameObject("RidingLox"), rider = new GameObject("RidingViking");
+            Assert.True(StartedPlugin.Plugin.Config.TryGetEntry("Tame riding movement", "MoveSpeedMultiplier", out ConfigEntry<float> shared));
+            try
+            {
+                Character mount = lox.AddComponent<Character>();
+                mount.m_speed = 4f;
+                Sadle saddle = lox.AddComponent<Sadle>();
+                saddle.m_character = mount;
+                mount.m_rider = rider.AddComponent<Player>();
+                shared.Value = 1.5f;
+                saddle.FixedUpdate();
+                shared.Value = 2f;
+                saddle.FixedUpdate();
+                Assert.Equal(8f, mount.m_speed);
+            }
+            finally
+            {
+                shared.Value = (float)shared.DefaultValue;
+                Object.Destroy(lox);
+                Object.Destroy(rider);
+            }
+        }
     }
 }
