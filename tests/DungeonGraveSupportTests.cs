@@ -65,5 +65,29 @@ namespace EpicLootProgressionFix.Tests
                 foreach (GameObject gone in new[] { crypt, fallen, outside, unknown }) Object.Destroy(gone);
             }
         }
+
+        [Fact]
+        public void AHeldGraveThatFloatsOnANewBodyFreesTheOldOneAndHoldsTheNew()
+        {
+            _ = StartedPlugin.Plugin;
+            using SpawnScene scene = new SpawnScene();
+            GameObject held = Grave(new Vector3(5f, 4000f, 5f), null, true);
+            try
+            {
+                Frames.Step();
+                Rigidbody own = held.GetComponent<Rigidbody>();
+                Assert.Equal(RigidbodyConstraints.FreezeAll, own.constraints);
+                GameObject dummy = new GameObject("FloatingBody");
+                dummy.transform.SetParent(held.transform);
+                held.AddComponent<FloatingTerrain>().m_dummyBody = dummy.AddComponent<Rigidbody>();
+                Frames.Step();
+                Assert.Equal((RigidbodyConstraints.None, true), (own.constraints, own.useGravity));
+                Assert.Equal(RigidbodyConstraints.FreezeAll, held.GetComponent<FloatingTerrain>().m_dummyBody.constraints);
+            }
+            finally
+            {
+                Object.Destroy(held);
+            }
+        }
     }
 }
