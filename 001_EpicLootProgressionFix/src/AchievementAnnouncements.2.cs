@@ -83,7 +83,7 @@ namespace EpicLootProgressionFix
         private static string English(string text)
         {
             if (!EnglishText.TryTranslate(text, out string translated))
-                throw new InvalidOperationException("Missing English achievement text: " + translated);
+                throw new InvalidOperationException("Missing English achievement text: " + text);
             return PlainText(translated);
         }
 

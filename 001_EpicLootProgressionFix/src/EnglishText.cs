@@ -92,7 +92,9 @@ namespace EpicLootProgressionFix
                 foreach (string language in languages)
                 {
                     string translationLanguage = language;
-                    foreach (var translation in resource.GetTranslations(ref translationLanguage))
+                    var translations = resource.GetTranslations(ref translationLanguage);
+                    if (translations == null) continue;
+                    foreach (var translation in translations)
                     {
                         if (string.Equals(translation.Key, key, StringComparison.OrdinalIgnoreCase))
                         {
@@ -147,6 +149,7 @@ namespace EpicLootProgressionFix
             {
                 string language = "English";
                 var translations = resource.GetTranslations(ref language);
+                if (translations == null) continue;
                 foreach (var translation in translations)
                 {
                     result[translation.Key] = translation.Value;

@@ -159,8 +159,7 @@ internal static class ShardstoneShortcuts
             ItemDrop.ItemData occupant = sockets.GetItemAt(slot, 0);
             if (occupant is not null && Shards.IsShard(occupant) && !SameStone(input, occupant))
             {
-                Place(gui, input, slot);
-                return true;
+                return Place(gui, input, slot);
             }
         }
         return false;
