@@ -135,53 +135,53 @@ internal static class ChestSearch
     shownRevision = -1;
     keyLeftFrame = -10;
     Cells.Clear();
-    RectTransform rectTransform = gui.m_container;
+    RectTransform container = gui.m_container;
     TMP_Text template = ((Component)gui.m_takeAllButton).GetComponentInChildren<TMP_Text>(true);
-    GameObject gameObject = new GameObject("ProgressionFixChestSearch", new Type[2]
+    GameObject box = new GameObject("ProgressionFixChestSearch", new Type[2]
     {
       typeof(RectTransform),
       typeof(Image)
     });
-    RectTransform component = (RectTransform)gameObject.transform;
-    ((Transform)component).SetParent((Transform)rectTransform, false);
+    RectTransform boxRect = (RectTransform)box.transform;
+    ((Transform)boxRect).SetParent((Transform)container, false);
     // Anchored at the container's top-right corner with a top-left pivot, so the box sits 10 units
     // right of and 10 units below that corner.
-    component.anchorMax = (component.anchorMin = new Vector2(1f, 1f));
-    component.pivot = new Vector2(0f, 1f);
-    component.anchoredPosition = new Vector2(10f, -10f);
-    component.sizeDelta = new Vector2(240f, 36f);
-    Image component2 = gameObject.GetComponent<Image>();
-    Image component3 = ((Component)gui.m_takeAllButton).GetComponent<Image>();
-    if ((bool)(UnityEngine.Object)component3)
+    boxRect.anchorMax = (boxRect.anchorMin = new Vector2(1f, 1f));
+    boxRect.pivot = new Vector2(0f, 1f);
+    boxRect.anchoredPosition = new Vector2(10f, -10f);
+    boxRect.sizeDelta = new Vector2(240f, 36f);
+    Image boxImage = box.GetComponent<Image>();
+    Image takeAllImage = ((Component)gui.m_takeAllButton).GetComponent<Image>();
+    if ((bool)(UnityEngine.Object)takeAllImage)
     {
-      component2.sprite = component3.sprite;
-      component2.type = Image.Type.Sliced;
+      boxImage.sprite = takeAllImage.sprite;
+      boxImage.type = Image.Type.Sliced;
     }
-    ((Graphic)component2).color = new Color(0.6f, 0.6f, 0.6f, 1f);
-    GameObject gameObject2 = new GameObject("Text Area", new Type[2]
+    ((Graphic)boxImage).color = new Color(0.6f, 0.6f, 0.6f, 1f);
+    GameObject textArea = new GameObject("Text Area", new Type[2]
     {
       typeof(RectTransform),
       typeof(RectMask2D)
     });
-    RectTransform areaRect = (RectTransform)gameObject2.transform;
-    ((Transform)areaRect).SetParent((Transform)component, false);
+    RectTransform areaRect = (RectTransform)textArea.transform;
+    ((Transform)areaRect).SetParent((Transform)boxRect, false);
     areaRect.anchorMin = Vector2.zero;
     areaRect.anchorMax = Vector2.one;
     areaRect.offsetMin = new Vector2(10f, 2f);
     // Leaves 34 units on the right so typed text stops short of the clear button.
     areaRect.offsetMax = new Vector2(-34f, -2f);
-    TextMeshProUGUI textMeshProUGUI = Copy("Placeholder", new Color(1f, 1f, 1f, 0.4f));
-    textMeshProUGUI.text = "Search";
-    textMeshProUGUI.fontStyle = FontStyles.Italic;
+    TextMeshProUGUI placeholder = Copy("Placeholder", new Color(1f, 1f, 1f, 0.4f));
+    placeholder.text = "Search";
+    placeholder.fontStyle = FontStyles.Italic;
     TextMeshProUGUI text = Copy("Text", Color.white);
-    field = gameObject.AddComponent<TMP_InputField>();
+    field = box.AddComponent<TMP_InputField>();
     field.textViewport = areaRect;
     field.textComponent = text;
-    field.placeholder = (Graphic)(object)textMeshProUGUI;
+    field.placeholder = (Graphic)(object)placeholder;
     field.lineType = TMP_InputField.LineType.SingleLine;
     field.richText = false;
     field.characterLimit = 40;
-    ((Selectable)field).targetGraphic = (Graphic)component2;
+    ((Selectable)field).targetGraphic = (Graphic)boxImage;
     field.caretColor = Color.white;
     field.customCaretColor = true;
     field.selectionColor = new Color(1f, 1f, 1f, 0.3f);
@@ -214,47 +214,47 @@ internal static class ChestSearch
       typeof(Image),
       typeof(Button)
     });
-    RectTransform component4 = (RectTransform)clear.transform;
-    ((Transform)component4).SetParent((Transform)rectTransform, false);
-    component4.anchorMax = (component4.anchorMin = new Vector2(1f, 1f));
-    component4.pivot = new Vector2(1f, 0.5f);
+    RectTransform clearRect = (RectTransform)clear.transform;
+    ((Transform)clearRect).SetParent((Transform)container, false);
+    clearRect.anchorMax = (clearRect.anchorMin = new Vector2(1f, 1f));
+    clearRect.pivot = new Vector2(1f, 0.5f);
     // Puts the button's right edge 4 units inside the field's right edge and centres it
     // vertically. With the field at (10, -10) and size 240×36, the button lands at (246, -28).
-    component4.anchoredPosition = new Vector2(component.anchoredPosition.x + component.sizeDelta.x - 4f, component.anchoredPosition.y - component.sizeDelta.y / 2f);
-    component4.sizeDelta = new Vector2(26f, 26f);
-    Image component5 = clear.GetComponent<Image>();
-    if ((bool)(UnityEngine.Object)component3)
+    clearRect.anchoredPosition = new Vector2(boxRect.anchoredPosition.x + boxRect.sizeDelta.x - 4f, boxRect.anchoredPosition.y - boxRect.sizeDelta.y / 2f);
+    clearRect.sizeDelta = new Vector2(26f, 26f);
+    Image clearImage = clear.GetComponent<Image>();
+    if ((bool)(UnityEngine.Object)takeAllImage)
     {
-      component5.sprite = component3.sprite;
-      component5.type = Image.Type.Sliced;
-      ((Graphic)component5).color = ((Graphic)component3).color;
+      clearImage.sprite = takeAllImage.sprite;
+      clearImage.type = Image.Type.Sliced;
+      ((Graphic)clearImage).color = ((Graphic)takeAllImage).color;
     }
-    TextMeshProUGUI textMeshProUGUI2 = new GameObject("Text", new Type[1]
+    TextMeshProUGUI clearLabel = new GameObject("Text", new Type[1]
     {
       typeof(RectTransform)
     }).AddComponent<TextMeshProUGUI>();
-    RectTransform rectTransform2 = ((TMP_Text)textMeshProUGUI2).rectTransform;
-    ((Transform)rectTransform2).SetParent((Transform)component4, false);
-    rectTransform2.anchorMin = Vector2.zero;
-    rectTransform2.anchorMax = Vector2.one;
-    rectTransform2.offsetMax = (rectTransform2.offsetMin = Vector2.zero);
-    ((TMP_Text)textMeshProUGUI2).font = template.font;
-    ((TMP_Text)textMeshProUGUI2).fontSharedMaterial = template.fontSharedMaterial;
-    ((TMP_Text)textMeshProUGUI2).fontSize = 18f;
-    ((TMP_Text)textMeshProUGUI2).alignment = TextAlignmentOptions.Center;
-    ((Graphic)textMeshProUGUI2).color = ((Graphic)template).color;
-    ((Graphic)textMeshProUGUI2).raycastTarget = false;
-    ((TMP_Text)textMeshProUGUI2).text = "X";
-    Button component6 = clear.GetComponent<Button>();
-    ((Selectable)component6).targetGraphic = (Graphic)(object)component5;
-    ((Selectable)component6).transition = ((Selectable)gui.m_takeAllButton).transition;
-    ((Selectable)component6).colors = ((Selectable)gui.m_takeAllButton).colors;
-    ((Selectable)component6).spriteState = ((Selectable)gui.m_takeAllButton).spriteState;
-    ((Selectable)component6).navigation = new Navigation
+    RectTransform clearLabelRect = ((TMP_Text)clearLabel).rectTransform;
+    ((Transform)clearLabelRect).SetParent((Transform)clearRect, false);
+    clearLabelRect.anchorMin = Vector2.zero;
+    clearLabelRect.anchorMax = Vector2.one;
+    clearLabelRect.offsetMax = (clearLabelRect.offsetMin = Vector2.zero);
+    ((TMP_Text)clearLabel).font = template.font;
+    ((TMP_Text)clearLabel).fontSharedMaterial = template.fontSharedMaterial;
+    ((TMP_Text)clearLabel).fontSize = 18f;
+    ((TMP_Text)clearLabel).alignment = TextAlignmentOptions.Center;
+    ((Graphic)clearLabel).color = ((Graphic)template).color;
+    ((Graphic)clearLabel).raycastTarget = false;
+    ((TMP_Text)clearLabel).text = "X";
+    Button clearButton = clear.GetComponent<Button>();
+    ((Selectable)clearButton).targetGraphic = (Graphic)(object)clearImage;
+    ((Selectable)clearButton).transition = ((Selectable)gui.m_takeAllButton).transition;
+    ((Selectable)clearButton).colors = ((Selectable)gui.m_takeAllButton).colors;
+    ((Selectable)clearButton).spriteState = ((Selectable)gui.m_takeAllButton).spriteState;
+    ((Selectable)clearButton).navigation = new Navigation
     {
       mode = Navigation.Mode.None
     };
-    ((UnityEvent)component6.onClick).AddListener((UnityAction)delegate
+    ((UnityEvent)clearButton.onClick).AddListener((UnityAction)delegate
     {
       // Setting the text fires onValueChanged. That clears the words through Search and hides this
       // button.
@@ -279,11 +279,11 @@ internal static class ChestSearch
       {
         typeof(RectTransform)
       }).AddComponent<TextMeshProUGUI>();
-      RectTransform rectTransform3 = ((TMP_Text)result).rectTransform;
-      ((Transform)rectTransform3).SetParent((Transform)areaRect, false);
-      rectTransform3.anchorMin = Vector2.zero;
-      rectTransform3.anchorMax = Vector2.one;
-      rectTransform3.offsetMin = (rectTransform3.offsetMax = Vector2.zero);
+      RectTransform textRect = ((TMP_Text)result).rectTransform;
+      ((Transform)textRect).SetParent((Transform)areaRect, false);
+      textRect.anchorMin = Vector2.zero;
+      textRect.anchorMax = Vector2.one;
+      textRect.offsetMin = (textRect.offsetMax = Vector2.zero);
       ((TMP_Text)result).font = template.font;
       ((TMP_Text)result).fontSharedMaterial = template.fontSharedMaterial;
       ((TMP_Text)result).fontSize = 20f;
@@ -425,19 +425,19 @@ internal static class ChestSearch
       ZInput instance = ZInput.instance;
       // A missing ZInput, a null name or an unknown button name counts as not mouse-bound, so such
       // buttons are suppressed while typing.
-      if (instance == null || name == null || !Buttons.Invoke(instance).TryGetValue(name, out var value))
+      if (instance == null || name == null || !Buttons.Invoke(instance).TryGetValue(name, out var button))
       {
         return false;
       }
       // Walks the action's bindings and stops at the first one whose effective path is a mouse
       // control path.
-      ReadOnlyArray<InputBinding>.Enumerator enumerator = value.ButtonAction.bindings.GetEnumerator();
+      ReadOnlyArray<InputBinding>.Enumerator enumerator = button.ButtonAction.bindings.GetEnumerator();
       try
       {
         while (enumerator.MoveNext())
         {
-          InputBinding current = enumerator.Current;
-          if (current.effectivePath != null && current.effectivePath.StartsWith("<Mouse>", StringComparison.Ordinal))
+          InputBinding binding = enumerator.Current;
+          if (binding.effectivePath != null && binding.effectivePath.StartsWith("<Mouse>", StringComparison.Ordinal))
           {
             return true;
           }
@@ -492,10 +492,10 @@ internal static class ChestSearch
   internal static string Fold(string text)
   {
     StringBuilder stringBuilder = new StringBuilder(text.Length);
-    string text2 = text.ToLowerInvariant().Normalize(NormalizationForm.FormD);
-    for (int i = 0; i < text2.Length; i++)
+    string folded = text.ToLowerInvariant().Normalize(NormalizationForm.FormD);
+    for (int i = 0; i < folded.Length; i++)
     {
-      char c = text2[i];
+      char c = folded[i];
       if (char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
       {
         // These letters have no separable mark, so they are mapped by hand. ß and the ligatures
@@ -551,41 +551,41 @@ internal static class ChestSearch
       {
         inventory = null;
       }
-      List<InventoryElement> list = Elements.Invoke(__instance);
-      InventoryElement inventoryElement = ((list.Count > 0) ? list[0] : null);
+      List<InventoryElement> elements = Elements.Invoke(__instance);
+      InventoryElement first = ((elements.Count > 0) ? elements[0] : null);
       // Skips the redraw when nothing that affects the result has changed: the inventory, query,
       // HoverPreviews.Inventories revision, first cell and cell count. A rebuilt cell list changes
       // the first element or the count, and so forces a redraw.
-      if (inventory == shownInventory && query == shownQuery && HoverPreviews.Inventories == shownRevision && (UnityEngine.Object)inventoryElement == (UnityEngine.Object)shownFirst && list.Count == shownElements)
+      if (inventory == shownInventory && query == shownQuery && HoverPreviews.Inventories == shownRevision && (UnityEngine.Object)first == (UnityEngine.Object)shownFirst && elements.Count == shownElements)
       {
         return;
       }
       shownInventory = inventory;
       shownQuery = query;
       shownRevision = HoverPreviews.Inventories;
-      shownFirst = inventoryElement;
-      shownElements = list.Count;
-      Draw(list, inventory);
+      shownFirst = first;
+      shownElements = elements.Count;
+      Draw(elements, inventory);
     }
   }
 
   private static void Draw(List<InventoryElement> elements, Inventory inventory)
   {
     // Filtering applies only when there is an inventory and at least one word.
-    bool flag = inventory != null && words.Length != 0;
-    int num = inventory?.GetWidth() ?? 0;
-    Dictionary<int, bool> dictionary = new Dictionary<int, bool>();
-    if (flag)
+    bool filtering = inventory != null && words.Length != 0;
+    int width = inventory?.GetWidth() ?? 0;
+    Dictionary<int, bool> matches = new Dictionary<int, bool>();
+    if (filtering)
     {
-      foreach (ItemDrop.ItemData allItem in inventory.GetAllItems())
+      foreach (ItemDrop.ItemData item in inventory.GetAllItems())
       {
         // Slot index in row-major order. With width 8, an item at (3, 2) gives 2*8+3 = 19. Cells
         // use the same formula for their lookup.
-        int key = allItem.m_gridPos.y * num + allItem.m_gridPos.x;
+        int slot = item.m_gridPos.y * width + item.m_gridPos.x;
         // When several items report the same slot, the first one decides.
-        if (!dictionary.ContainsKey(key))
+        if (!matches.ContainsKey(slot))
         {
-          dictionary[key] = Matches(allItem);
+          matches[slot] = Matches(item);
         }
       }
     }
@@ -598,52 +598,52 @@ internal static class ChestSearch
     foreach (InventoryElement element in elements)
     {
       Vector2i position = element.Position;
-      bool value = false;
+      bool matched = false;
       // Alpha is 0.25 only for a slot that holds an item which fails the match. Empty slots and
-      // matching slots stay at 1. TryGetValue also sets value, which later drives the outline.
-      float num2 = ((flag && dictionary.TryGetValue(position.y * num + position.x, out value) && !value) ? 0.25f : 1f);
-      bool flag2 = Cells.TryGetValue(element, out var value2);
+      // matching slots stay at 1. TryGetValue also sets matched, which later drives the outline.
+      float alpha = ((filtering && matches.TryGetValue(position.y * width + position.x, out matched) && !matched) ? 0.25f : 1f);
+      bool stored = Cells.TryGetValue(element, out var parts);
       // A cell with no filter and no stored parts already looks normal, so it is skipped.
-      if (!flag2 && !flag)
+      if (!stored && !filtering)
       {
         continue;
       }
-      if (!Lean && !flag2)
+      if (!Lean && !stored)
       {
         Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells = Cells;
         InventoryElement key2 = element;
         (CanvasGroup, GameObject) tuple = (((Component)element).gameObject.AddComponent<CanvasGroup>(), Outline(element));
-        value2 = tuple;
+        parts = tuple;
         cells[key2] = tuple;
       }
       // Adds the CanvasGroup only when the cell actually needs dimming.
-      if ((UnityEngine.Object)value2.Item1 == (UnityEngine.Object)null && num2 != 1f)
+      if ((UnityEngine.Object)parts.Item1 == (UnityEngine.Object)null && alpha != 1f)
       {
         Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells2 = Cells;
         InventoryElement key3 = element;
-        (CanvasGroup, GameObject) tuple = (((Component)element).gameObject.AddComponent<CanvasGroup>(), value2.Item2);
-        value2 = tuple;
+        (CanvasGroup, GameObject) tuple = (((Component)element).gameObject.AddComponent<CanvasGroup>(), parts.Item2);
+        parts = tuple;
         cells2[key3] = tuple;
       }
       // Adds the outline only when the cell actually matches.
-      if ((UnityEngine.Object)value2.Item2 == (UnityEngine.Object)null && value)
+      if ((UnityEngine.Object)parts.Item2 == (UnityEngine.Object)null && matched)
       {
         Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells3 = Cells;
         InventoryElement key4 = element;
-        (CanvasGroup, GameObject) tuple = (value2.Item1, Outline(element));
-        value2 = tuple;
+        (CanvasGroup, GameObject) tuple = (parts.Item1, Outline(element));
+        parts = tuple;
         cells3[key4] = tuple;
       }
       // Writes only when the value differs, so unchanged cells do not mark their canvas dirty.
-      // When the filter is cleared, the alpha becomes 1 and value is false, which restores every
+      // When the filter is cleared, the alpha becomes 1 and matched is false, which restores every
       // stored cell.
-      if ((UnityEngine.Object)value2.Item1 != (UnityEngine.Object)null && !Mathf.Approximately(value2.Item1.alpha, num2))
+      if ((UnityEngine.Object)parts.Item1 != (UnityEngine.Object)null && !Mathf.Approximately(parts.Item1.alpha, alpha))
       {
-        value2.Item1.alpha = num2;
+        parts.Item1.alpha = alpha;
       }
-      if ((UnityEngine.Object)value2.Item2 != (UnityEngine.Object)null && value2.Item2.activeSelf != value)
+      if ((UnityEngine.Object)parts.Item2 != (UnityEngine.Object)null && parts.Item2.activeSelf != matched)
       {
-        value2.Item2.SetActive(value);
+        parts.Item2.SetActive(matched);
       }
     }
   }
@@ -651,60 +651,60 @@ internal static class ChestSearch
   private static GameObject Outline(InventoryElement element)
   {
     // Creates a child stretched over the cell that holds four 3-unit edge strips.
-    GameObject gameObject = new GameObject("ProgressionFixChestSearchMatch", new Type[1]
+    GameObject outline = new GameObject("ProgressionFixChestSearchMatch", new Type[1]
     {
       typeof(RectTransform)
     });
-    RectTransform rectTransform = (RectTransform)gameObject.transform;
-    ((Transform)rectTransform).SetParent(((Component)element).transform, false);
-    rectTransform.anchorMin = Vector2.zero;
-    rectTransform.anchorMax = Vector2.one;
-    rectTransform.offsetMin = (rectTransform.offsetMax = Vector2.zero);
-    (Vector2, Vector2)[] array = new(Vector2, Vector2)[4]
+    RectTransform outlineRect = (RectTransform)outline.transform;
+    ((Transform)outlineRect).SetParent(((Component)element).transform, false);
+    outlineRect.anchorMin = Vector2.zero;
+    outlineRect.anchorMax = Vector2.one;
+    outlineRect.offsetMin = (outlineRect.offsetMax = Vector2.zero);
+    (Vector2, Vector2)[] edges = new(Vector2, Vector2)[4]
     {
       (new Vector2(0f, 0f), new Vector2(1f, 0f)),
       (new Vector2(0f, 1f), new Vector2(1f, 1f)),
       (new Vector2(0f, 0f), new Vector2(0f, 1f)),
       (new Vector2(1f, 0f), new Vector2(1f, 1f))
     };
-    foreach (var (val, val2) in array)
+    foreach (var (from, to) in edges)
     {
       Image image = new GameObject("Edge", new Type[1] { typeof(RectTransform) }).AddComponent<Image>();
-      RectTransform rectTransform2 = ((Graphic)image).rectTransform;
-      ((Transform)rectTransform2).SetParent((Transform)rectTransform, false);
-      rectTransform2.anchorMin = val;
-      rectTransform2.anchorMax = val2;
+      RectTransform edgeRect = ((Graphic)image).rectTransform;
+      ((Transform)edgeRect).SetParent((Transform)outlineRect, false);
+      edgeRect.anchorMin = from;
+      edgeRect.anchorMax = to;
       // An edge whose two anchors share x is vertical and gets width 3. An edge whose anchors
       // share y is horizontal and gets height 3. The other axis stretches with the anchors.
-      rectTransform2.sizeDelta = new Vector2((val.x == val2.x) ? 3f : 0f, (val.y == val2.y) ? 3f : 0f);
+      edgeRect.sizeDelta = new Vector2((from.x == to.x) ? 3f : 0f, (from.y == to.y) ? 3f : 0f);
       // Shifting each strip inward by half its width keeps it inside the cell. The bottom edge
       // gets (0, 1.5), so it covers 0 to 3 above the cell's bottom. The right edge gets (-1.5, 0).
-      rectTransform2.anchoredPosition = new Vector2((val.x == val2.x) ? (((val.x == 0f) ? 1f : (-1f)) * 1.5f) : 0f, (val.y == val2.y) ? (((val.y == 0f) ? 1f : (-1f)) * 1.5f) : 0f);
+      edgeRect.anchoredPosition = new Vector2((from.x == to.x) ? (((from.x == 0f) ? 1f : (-1f)) * 1.5f) : 0f, (from.y == to.y) ? (((from.y == 0f) ? 1f : (-1f)) * 1.5f) : 0f);
       ((Graphic)image).color = OutlineColor;
       ((Graphic)image).raycastTarget = false;
     }
     // Made the last sibling so the outline draws above the cell's own children.
-    gameObject.transform.SetAsLastSibling();
+    outline.transform.SetAsLastSibling();
     // Starts hidden. Draw shows it only on matching cells.
-    gameObject.SetActive(false);
-    return gameObject;
+    outline.SetActive(false);
+    return outline;
   }
 
   private static void Prune(List<InventoryElement> elements)
   {
-    HashSet<InventoryElement> hashSet = new HashSet<InventoryElement>(elements);
-    List<InventoryElement> list = new List<InventoryElement>();
+    HashSet<InventoryElement> live = new HashSet<InventoryElement>(elements);
+    List<InventoryElement> gone = new List<InventoryElement>();
     foreach (InventoryElement key in Cells.Keys)
     {
       // !key uses Unity's destroyed-object check. This removes cells destroyed along with a
       // rebuilt grid as well as cells no longer in the list.
-      if (!key || !hashSet.Contains(key))
+      if (!key || !live.Contains(key))
       {
-        list.Add(key);
+        gone.Add(key);
       }
     }
     // Removal runs after the loop because Cells cannot change while its keys are being walked.
-    foreach (InventoryElement item in list)
+    foreach (InventoryElement item in gone)
     {
       Cells.Remove(item);
     }
@@ -712,13 +712,13 @@ internal static class ChestSearch
 
   private static bool Matches(ItemDrop.ItemData item)
   {
-    string text = Searchable(item);
+    string searchable = Searchable(item);
     string[] array = words;
-    foreach (string value in array)
+    foreach (string word in array)
     {
       // Every word must appear somewhere, in any order, so "sword fire" and "fire sword" match the
       // same items. Ordinal comparison is enough because both sides are already folded.
-      if (text.IndexOf(value, StringComparison.Ordinal) < 0)
+      if (searchable.IndexOf(word, StringComparison.Ordinal) < 0)
       {
         return false;
       }
@@ -729,15 +729,15 @@ internal static class ChestSearch
   internal static string Searchable(ItemDrop.ItemData item)
   {
     StringBuilder stringBuilder = new StringBuilder();
-    Localization instance = Localization.instance;
+    Localization localization = Localization.instance;
     MagicItem magicItem = item.GetMagicItem();
-    string text = instance.Localize(item.m_shared.m_name);
+    string baseName = localization.Localize(item.m_shared.m_name);
     // For magic items, the localized base name is stored without a leading rarity name.
-    stringBuilder.Append(((object)magicItem != null) ? WithoutRarity(text) : text).Append('\n');
+    stringBuilder.Append(((object)magicItem != null) ? WithoutRarity(baseName) : baseName).Append('\n');
     if (magicItem != null)
     {
       // The magic item's display name is added as well, also without its rarity prefix.
-      stringBuilder.Append(WithoutRarity(instance.Localize(item.GetDisplayName()))).Append('\n');
+      stringBuilder.Append(WithoutRarity(localization.Localize(item.GetDisplayName()))).Append('\n');
     }
     // Unidentified magic items expose only their names. Effects and set names are added only for
     // identified magic items or non-magic items.
@@ -757,14 +757,14 @@ internal static class ChestSearch
       LegendarySystem.LegendarySetInfo legendarySetInfo = item.GetLegendarySetInfo();
       if (legendarySetInfo != null)
       {
-        stringBuilder.Append(instance.Localize(legendarySetInfo.Name)).Append('\n');
-        foreach (LegendarySystem.SetBonusInfo setBonuse in legendarySetInfo.SetBonuses)
+        stringBuilder.Append(localization.Localize(legendarySetInfo.Name)).Append('\n');
+        foreach (LegendarySystem.SetBonusInfo setBonus in legendarySetInfo.SetBonuses)
         {
-          MagicItemEffectDefinition val;
-          if ((object)setBonuse?.Effect != null && MagicItemEffectDefinitions.TryGet(setBonuse.Effect.Type, out val))
+          MagicItemEffectDefinition definition;
+          if ((object)setBonus?.Effect != null && MagicItemEffectDefinitions.TryGet(setBonus.Effect.Type, out definition))
           {
             // Format slots are removed, so only the fixed wording of each bonus text can match.
-            stringBuilder.Append(Placeholders.Replace(instance.Localize(val.DisplayText), "")).Append('\n');
+            stringBuilder.Append(Placeholders.Replace(localization.Localize(definition.DisplayText), "")).Append('\n');
           }
         }
       }
@@ -772,7 +772,7 @@ internal static class ChestSearch
       // For mundane set items, the name of the set's status effect is added when it has one.
       if (item.IsMundaneSetItem() && (UnityEngine.Object)setStatusEffect != (UnityEngine.Object)null && !string.IsNullOrEmpty(setStatusEffect.m_name))
       {
-        stringBuilder.Append(instance.Localize(setStatusEffect.m_name)).Append('\n');
+        stringBuilder.Append(localization.Localize(setStatusEffect.m_name)).Append('\n');
       }
     }
     // Entries are separated by newlines, which typed words never contain, so a word cannot match
@@ -785,12 +785,12 @@ internal static class ChestSearch
     ItemRarity[] array = (ItemRarity[])Enum.GetValues(typeof(ItemRarity));
     foreach (ItemRarity rarity in array)
     {
-      string text = Localization.instance.Localize(EpicLoot.EpicLoot.GetRarityDisplayName(rarity));
+      string rarityName = Localization.instance.Localize(EpicLoot.EpicLoot.GetRarityDisplayName(rarity));
       // Skips empty rarity names, ignores case, and the first match in enum order wins. For
       // example, if a rarity's localized name is "Rare", then "Rare Axe" becomes "Axe".
-      if (text.Length > 0 && name.StartsWith(text + " ", StringComparison.OrdinalIgnoreCase))
+      if (rarityName.Length > 0 && name.StartsWith(rarityName + " ", StringComparison.OrdinalIgnoreCase))
       {
-        return name.Substring(text.Length + 1);
+        return name.Substring(rarityName.Length + 1);
       }
     }
     return name;
