@@ -81,7 +81,7 @@ internal static class ChestSearch
     // left the field is held back from the game.
     get
     {
-      return ((UnityEngine.Object)@field != (UnityEngine.Object)null && (@field.isFocused || !(Time.frameCount - keyLeftFrame > 1)));
+      return (@field != null && (@field.isFocused || !(Time.frameCount - keyLeftFrame > 1)));
     }
   }
 
@@ -136,14 +136,14 @@ internal static class ChestSearch
     keyLeftFrame = -10;
     Cells.Clear();
     RectTransform container = gui.m_container;
-    TMP_Text template = ((Component)gui.m_takeAllButton).GetComponentInChildren<TMP_Text>(true);
+    TMP_Text template = gui.m_takeAllButton.GetComponentInChildren<TMP_Text>(true);
     GameObject box = new GameObject("ProgressionFixChestSearch", new Type[2]
     {
       typeof(RectTransform),
       typeof(Image)
     });
     RectTransform boxRect = (RectTransform)box.transform;
-    ((Transform)boxRect).SetParent((Transform)container, false);
+    boxRect.SetParent(container, false);
     // Anchored at the container's top-right corner with a top-left pivot, so the box sits 10 units
     // right of and 10 units below that corner.
     boxRect.anchorMax = (boxRect.anchorMin = new Vector2(1f, 1f));
@@ -151,20 +151,20 @@ internal static class ChestSearch
     boxRect.anchoredPosition = new Vector2(10f, -10f);
     boxRect.sizeDelta = new Vector2(240f, 36f);
     Image boxImage = box.GetComponent<Image>();
-    Image takeAllImage = ((Component)gui.m_takeAllButton).GetComponent<Image>();
-    if ((bool)(UnityEngine.Object)takeAllImage)
+    Image takeAllImage = gui.m_takeAllButton.GetComponent<Image>();
+    if (takeAllImage)
     {
       boxImage.sprite = takeAllImage.sprite;
       boxImage.type = Image.Type.Sliced;
     }
-    ((Graphic)boxImage).color = new Color(0.6f, 0.6f, 0.6f, 1f);
+    boxImage.color = new Color(0.6f, 0.6f, 0.6f, 1f);
     GameObject textArea = new GameObject("Text Area", new Type[2]
     {
       typeof(RectTransform),
       typeof(RectMask2D)
     });
     RectTransform areaRect = (RectTransform)textArea.transform;
-    ((Transform)areaRect).SetParent((Transform)boxRect, false);
+    areaRect.SetParent(boxRect, false);
     areaRect.anchorMin = Vector2.zero;
     areaRect.anchorMax = Vector2.one;
     areaRect.offsetMin = new Vector2(10f, 2f);
@@ -177,29 +177,29 @@ internal static class ChestSearch
     field = box.AddComponent<TMP_InputField>();
     field.textViewport = areaRect;
     field.textComponent = text;
-    field.placeholder = (Graphic)(object)placeholder;
+    field.placeholder = placeholder;
     field.lineType = TMP_InputField.LineType.SingleLine;
     field.richText = false;
     field.characterLimit = 40;
-    ((Selectable)field).targetGraphic = (Graphic)boxImage;
+    field.targetGraphic = boxImage;
     field.caretColor = Color.white;
     field.customCaretColor = true;
     field.selectionColor = new Color(1f, 1f, 1f, 0.3f);
     // Escape keeps the typed text, so the filter stays active after leaving the field.
     field.restoreOriginalTextOnEscape = false;
-    ((Selectable)field).navigation = new Navigation
+    field.navigation = new Navigation
     {
       mode = Navigation.Mode.None
     };
-    ((UnityEvent<string>)(object)field.onValueChanged).AddListener((UnityAction<string>)Search);
-    ((UnityEvent<string>)(object)field.onSubmit).AddListener((UnityAction<string>)delegate
+    field.onValueChanged.AddListener(Search);
+    field.onSubmit.AddListener(delegate
     {
       // Recording the frame keeps Typing true for this frame and the next, so the Enter that
       // submitted is not also read by the game.
       keyLeftFrame = Time.frameCount;
       Unselect();
     });
-    ((UnityEvent<string>)(object)field.onEndEdit).AddListener((UnityAction<string>)delegate
+    field.onEndEdit.AddListener(delegate
     {
       // Only a cancel is handled here. Other ways of ending the edit leave keyLeftFrame unchanged.
       if (field.wasCanceled)
@@ -215,7 +215,7 @@ internal static class ChestSearch
       typeof(Button)
     });
     RectTransform clearRect = (RectTransform)clear.transform;
-    ((Transform)clearRect).SetParent((Transform)container, false);
+    clearRect.SetParent(container, false);
     clearRect.anchorMax = (clearRect.anchorMin = new Vector2(1f, 1f));
     clearRect.pivot = new Vector2(1f, 0.5f);
     // Puts the button's right edge 4 units inside the field's right edge and centres it
@@ -223,50 +223,50 @@ internal static class ChestSearch
     clearRect.anchoredPosition = new Vector2(boxRect.anchoredPosition.x + boxRect.sizeDelta.x - 4f, boxRect.anchoredPosition.y - boxRect.sizeDelta.y / 2f);
     clearRect.sizeDelta = new Vector2(26f, 26f);
     Image clearImage = clear.GetComponent<Image>();
-    if ((bool)(UnityEngine.Object)takeAllImage)
+    if (takeAllImage)
     {
       clearImage.sprite = takeAllImage.sprite;
       clearImage.type = Image.Type.Sliced;
-      ((Graphic)clearImage).color = ((Graphic)takeAllImage).color;
+      clearImage.color = takeAllImage.color;
     }
     TextMeshProUGUI clearLabel = new GameObject("Text", new Type[1]
     {
       typeof(RectTransform)
     }).AddComponent<TextMeshProUGUI>();
-    RectTransform clearLabelRect = ((TMP_Text)clearLabel).rectTransform;
-    ((Transform)clearLabelRect).SetParent((Transform)clearRect, false);
+    RectTransform clearLabelRect = clearLabel.rectTransform;
+    clearLabelRect.SetParent(clearRect, false);
     clearLabelRect.anchorMin = Vector2.zero;
     clearLabelRect.anchorMax = Vector2.one;
     clearLabelRect.offsetMax = (clearLabelRect.offsetMin = Vector2.zero);
-    ((TMP_Text)clearLabel).font = template.font;
-    ((TMP_Text)clearLabel).fontSharedMaterial = template.fontSharedMaterial;
-    ((TMP_Text)clearLabel).fontSize = 18f;
-    ((TMP_Text)clearLabel).alignment = TextAlignmentOptions.Center;
-    ((Graphic)clearLabel).color = ((Graphic)template).color;
-    ((Graphic)clearLabel).raycastTarget = false;
-    ((TMP_Text)clearLabel).text = "X";
+    clearLabel.font = template.font;
+    clearLabel.fontSharedMaterial = template.fontSharedMaterial;
+    clearLabel.fontSize = 18f;
+    clearLabel.alignment = TextAlignmentOptions.Center;
+    clearLabel.color = template.color;
+    clearLabel.raycastTarget = false;
+    clearLabel.text = "X";
     Button clearButton = clear.GetComponent<Button>();
-    ((Selectable)clearButton).targetGraphic = (Graphic)(object)clearImage;
-    ((Selectable)clearButton).transition = ((Selectable)gui.m_takeAllButton).transition;
-    ((Selectable)clearButton).colors = ((Selectable)gui.m_takeAllButton).colors;
-    ((Selectable)clearButton).spriteState = ((Selectable)gui.m_takeAllButton).spriteState;
-    ((Selectable)clearButton).navigation = new Navigation
+    clearButton.targetGraphic = clearImage;
+    clearButton.transition = gui.m_takeAllButton.transition;
+    clearButton.colors = gui.m_takeAllButton.colors;
+    clearButton.spriteState = gui.m_takeAllButton.spriteState;
+    clearButton.navigation = new Navigation
     {
       mode = Navigation.Mode.None
     };
-    ((UnityEvent)clearButton.onClick).AddListener((UnityAction)delegate
+    clearButton.onClick.AddListener(delegate
     {
       // Setting the text fires onValueChanged. That clears the words through Search and hides this
       // button.
       field.text = "";
       EventSystem current = EventSystem.current;
       // Takes the selection off the button so it does not keep focus after a click.
-      if ((bool)(UnityEngine.Object)current && (UnityEngine.Object)current.currentSelectedGameObject == (UnityEngine.Object)clear)
+      if (current && current.currentSelectedGameObject == clear)
       {
         current.SetSelectedGameObject(null);
       }
     });
-    ((UnityEvent<string>)(object)field.onValueChanged).AddListener((UnityAction<string>)delegate (string typed)
+    field.onValueChanged.AddListener(delegate (string typed)
     {
       clear.SetActive((typed.Length > 0));
     });
@@ -279,19 +279,19 @@ internal static class ChestSearch
       {
         typeof(RectTransform)
       }).AddComponent<TextMeshProUGUI>();
-      RectTransform textRect = ((TMP_Text)result).rectTransform;
-      ((Transform)textRect).SetParent((Transform)areaRect, false);
+      RectTransform textRect = result.rectTransform;
+      textRect.SetParent(areaRect, false);
       textRect.anchorMin = Vector2.zero;
       textRect.anchorMax = Vector2.one;
       textRect.offsetMin = (textRect.offsetMax = Vector2.zero);
-      ((TMP_Text)result).font = template.font;
-      ((TMP_Text)result).fontSharedMaterial = template.fontSharedMaterial;
-      ((TMP_Text)result).fontSize = 20f;
-      ((TMP_Text)result).textWrappingMode = TextWrappingModes.NoWrap;
-      ((TMP_Text)result).alignment = TextAlignmentOptions.MidlineLeft;
-      ((Graphic)result).color = color;
-      ((Graphic)result).raycastTarget = false;
-      ((TMP_Text)result).richText = false;
+      result.font = template.font;
+      result.fontSharedMaterial = template.fontSharedMaterial;
+      result.fontSize = 20f;
+      result.textWrappingMode = TextWrappingModes.NoWrap;
+      result.alignment = TextAlignmentOptions.MidlineLeft;
+      result.color = color;
+      result.raycastTarget = false;
+      result.richText = false;
       return result;
     }
   }
@@ -302,7 +302,7 @@ internal static class ChestSearch
     private static void Postfix()
     {
       // Returns early when the field was never created or has been destroyed.
-      if (!(bool)(UnityEngine.Object)field)
+      if (!field)
       {
         return;
       }
@@ -322,7 +322,7 @@ internal static class ChestSearch
   private static void Unselect()
   {
     EventSystem current = EventSystem.current;
-    if ((bool)(UnityEngine.Object)field && (bool)(UnityEngine.Object)current && (UnityEngine.Object)current.currentSelectedGameObject == (UnityEngine.Object)((Component)field).gameObject)
+    if (field && current && current.currentSelectedGameObject == field.gameObject)
     {
       current.SetSelectedGameObject(null);
     }
@@ -539,12 +539,12 @@ internal static class ChestSearch
       InventoryGui instance = InventoryGui.instance;
       // Only the grid that GameFields.ContainerGrid returns is filtered. Every other grid is left
       // alone.
-      if (!(bool)(UnityEngine.Object)instance || (UnityEngine.Object)__instance != (UnityEngine.Object)GameFields.ContainerGrid.Invoke(instance))
+      if (!instance || __instance != GameFields.ContainerGrid.Invoke(instance))
       {
         return;
       }
       Container container = GameFields.CurrentContainer.Invoke(instance);
-      Inventory inventory = ((bool)(UnityEngine.Object)container ? container.GetInventory() : null);
+      Inventory inventory = (container ? container.GetInventory() : null);
       // When the grid shows an inventory other than the open container's, the filter is treated as
       // having no inventory, so matches are never laid over the wrong items.
       if (inventory != null && __instance.GetInventory() != inventory)
@@ -556,7 +556,7 @@ internal static class ChestSearch
       // Skips the redraw when nothing that affects the result has changed: the inventory, query,
       // HoverPreviews.Inventories revision, first cell and cell count. A rebuilt cell list changes
       // the first element or the count, and so forces a redraw.
-      if (inventory == shownInventory && query == shownQuery && HoverPreviews.Inventories == shownRevision && (UnityEngine.Object)first == (UnityEngine.Object)shownFirst && elements.Count == shownElements)
+      if (inventory == shownInventory && query == shownQuery && HoverPreviews.Inventories == shownRevision && first == shownFirst && elements.Count == shownElements)
       {
         return;
       }
@@ -612,21 +612,21 @@ internal static class ChestSearch
       {
         Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells = Cells;
         InventoryElement key2 = element;
-        (CanvasGroup, GameObject) tuple = (((Component)element).gameObject.AddComponent<CanvasGroup>(), Outline(element));
+        (CanvasGroup, GameObject) tuple = (element.gameObject.AddComponent<CanvasGroup>(), Outline(element));
         parts = tuple;
         cells[key2] = tuple;
       }
       // Adds the CanvasGroup only when the cell actually needs dimming.
-      if ((UnityEngine.Object)parts.Item1 == (UnityEngine.Object)null && alpha != 1f)
+      if (parts.Item1 == null && alpha != 1f)
       {
         Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells2 = Cells;
         InventoryElement key3 = element;
-        (CanvasGroup, GameObject) tuple = (((Component)element).gameObject.AddComponent<CanvasGroup>(), parts.Item2);
+        (CanvasGroup, GameObject) tuple = (element.gameObject.AddComponent<CanvasGroup>(), parts.Item2);
         parts = tuple;
         cells2[key3] = tuple;
       }
       // Adds the outline only when the cell actually matches.
-      if ((UnityEngine.Object)parts.Item2 == (UnityEngine.Object)null && matched)
+      if (parts.Item2 == null && matched)
       {
         Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells3 = Cells;
         InventoryElement key4 = element;
@@ -637,11 +637,11 @@ internal static class ChestSearch
       // Writes only when the value differs, so unchanged cells do not mark their canvas dirty.
       // When the filter is cleared, the alpha becomes 1 and matched is false, which restores every
       // stored cell.
-      if ((UnityEngine.Object)parts.Item1 != (UnityEngine.Object)null && !Mathf.Approximately(parts.Item1.alpha, alpha))
+      if (parts.Item1 != null && !Mathf.Approximately(parts.Item1.alpha, alpha))
       {
         parts.Item1.alpha = alpha;
       }
-      if ((UnityEngine.Object)parts.Item2 != (UnityEngine.Object)null && parts.Item2.activeSelf != matched)
+      if (parts.Item2 != null && parts.Item2.activeSelf != matched)
       {
         parts.Item2.SetActive(matched);
       }
@@ -656,7 +656,7 @@ internal static class ChestSearch
       typeof(RectTransform)
     });
     RectTransform outlineRect = (RectTransform)outline.transform;
-    ((Transform)outlineRect).SetParent(((Component)element).transform, false);
+    outlineRect.SetParent(element.transform, false);
     outlineRect.anchorMin = Vector2.zero;
     outlineRect.anchorMax = Vector2.one;
     outlineRect.offsetMin = (outlineRect.offsetMax = Vector2.zero);
@@ -670,8 +670,8 @@ internal static class ChestSearch
     foreach (var (from, to) in edges)
     {
       Image image = new GameObject("Edge", new Type[1] { typeof(RectTransform) }).AddComponent<Image>();
-      RectTransform edgeRect = ((Graphic)image).rectTransform;
-      ((Transform)edgeRect).SetParent((Transform)outlineRect, false);
+      RectTransform edgeRect = image.rectTransform;
+      edgeRect.SetParent(outlineRect, false);
       edgeRect.anchorMin = from;
       edgeRect.anchorMax = to;
       // An edge whose two anchors share x is vertical and gets width 3. An edge whose anchors
@@ -680,8 +680,8 @@ internal static class ChestSearch
       // Shifting each strip inward by half its width keeps it inside the cell. The bottom edge
       // gets (0, 1.5), so it covers 0 to 3 above the cell's bottom. The right edge gets (-1.5, 0).
       edgeRect.anchoredPosition = new Vector2((from.x == to.x) ? (((from.x == 0f) ? 1f : (-1f)) * 1.5f) : 0f, (from.y == to.y) ? (((from.y == 0f) ? 1f : (-1f)) * 1.5f) : 0f);
-      ((Graphic)image).color = OutlineColor;
-      ((Graphic)image).raycastTarget = false;
+      image.color = OutlineColor;
+      image.raycastTarget = false;
     }
     // Made the last sibling so the outline draws above the cell's own children.
     outline.transform.SetAsLastSibling();
@@ -733,7 +733,7 @@ internal static class ChestSearch
     MagicItem magicItem = item.GetMagicItem();
     string baseName = localization.Localize(item.m_shared.m_name);
     // For magic items, the localized base name is stored without a leading rarity name.
-    stringBuilder.Append(((object)magicItem != null) ? WithoutRarity(baseName) : baseName).Append('\n');
+    stringBuilder.Append((magicItem != null) ? WithoutRarity(baseName) : baseName).Append('\n');
     if (magicItem != null)
     {
       // The magic item's display name is added as well, also without its rarity prefix.
@@ -741,7 +741,7 @@ internal static class ChestSearch
     }
     // Unidentified magic items expose only their names. Effects and set names are added only for
     // identified magic items or non-magic items.
-    if ((object)magicItem == null || !magicItem.IsUnidentified)
+    if (magicItem == null || !magicItem.IsUnidentified)
     {
       if (magicItem != null)
       {
@@ -761,7 +761,7 @@ internal static class ChestSearch
         foreach (LegendarySystem.SetBonusInfo setBonus in legendarySetInfo.SetBonuses)
         {
           MagicItemEffectDefinition definition;
-          if ((object)setBonus?.Effect != null && MagicItemEffectDefinitions.TryGet(setBonus.Effect.Type, out definition))
+          if (setBonus?.Effect != null && MagicItemEffectDefinitions.TryGet(setBonus.Effect.Type, out definition))
           {
             // Format slots are removed, so only the fixed wording of each bonus text can match.
             stringBuilder.Append(Placeholders.Replace(localization.Localize(definition.DisplayText), "")).Append('\n');
@@ -770,7 +770,7 @@ internal static class ChestSearch
       }
       StatusEffect setStatusEffect = item.m_shared.m_setStatusEffect;
       // For mundane set items, the name of the set's status effect is added when it has one.
-      if (item.IsMundaneSetItem() && (UnityEngine.Object)setStatusEffect != (UnityEngine.Object)null && !string.IsNullOrEmpty(setStatusEffect.m_name))
+      if (item.IsMundaneSetItem() && setStatusEffect != null && !string.IsNullOrEmpty(setStatusEffect.m_name))
       {
         stringBuilder.Append(localization.Localize(setStatusEffect.m_name)).Append('\n');
       }
