@@ -348,8 +348,7 @@ internal static class ChestSearch
     /// </summary>
     private static IEnumerable<MethodBase> TargetMethods()
     {
-      string[] array = new string[3] { "GetKey", "GetKeyDown", "GetKeyUp" };
-      foreach (string name in array)
+      foreach (string name in new string[3] { "GetKey", "GetKeyDown", "GetKeyUp" })
       {
         yield return AccessTools.Method(typeof(Input), name, new Type[1] { typeof(KeyCode) });
         yield return AccessTools.Method(typeof(ZInput), name, new Type[2]
@@ -610,29 +609,20 @@ internal static class ChestSearch
       }
       if (!Lean && !stored)
       {
-        Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells = Cells;
-        InventoryElement key2 = element;
-        (CanvasGroup, GameObject) tuple = (element.gameObject.AddComponent<CanvasGroup>(), Outline(element));
-        parts = tuple;
-        cells[key2] = tuple;
+        parts = (element.gameObject.AddComponent<CanvasGroup>(), Outline(element));
+        Cells[element] = parts;
       }
       // Adds the CanvasGroup only when the cell actually needs dimming.
       if (parts.Item1 == null && alpha != 1f)
       {
-        Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells2 = Cells;
-        InventoryElement key3 = element;
-        (CanvasGroup, GameObject) tuple = (element.gameObject.AddComponent<CanvasGroup>(), parts.Item2);
-        parts = tuple;
-        cells2[key3] = tuple;
+        parts = (element.gameObject.AddComponent<CanvasGroup>(), parts.Item2);
+        Cells[element] = parts;
       }
       // Adds the outline only when the cell actually matches.
       if (parts.Item2 == null && matched)
       {
-        Dictionary<InventoryElement, (CanvasGroup, GameObject)> cells3 = Cells;
-        InventoryElement key4 = element;
-        (CanvasGroup, GameObject) tuple = (parts.Item1, Outline(element));
-        parts = tuple;
-        cells3[key4] = tuple;
+        parts = (parts.Item1, Outline(element));
+        Cells[element] = parts;
       }
       // Writes only when the value differs, so unchanged cells do not mark their canvas dirty.
       // When the filter is cleared, the alpha becomes 1 and matched is false, which restores every
@@ -713,8 +703,7 @@ internal static class ChestSearch
   private static bool Matches(ItemDrop.ItemData item)
   {
     string searchable = Searchable(item);
-    string[] array = words;
-    foreach (string word in array)
+    foreach (string word in words)
     {
       // Every word must appear somewhere, in any order, so "sword fire" and "fire sword" match the
       // same items. Ordinal comparison is enough because both sides are already folded.
@@ -760,8 +749,7 @@ internal static class ChestSearch
         stringBuilder.Append(localization.Localize(legendarySetInfo.Name)).Append('\n');
         foreach (LegendarySystem.SetBonusInfo setBonus in legendarySetInfo.SetBonuses)
         {
-          MagicItemEffectDefinition definition;
-          if (setBonus?.Effect != null && MagicItemEffectDefinitions.TryGet(setBonus.Effect.Type, out definition))
+          if (setBonus?.Effect != null && MagicItemEffectDefinitions.TryGet(setBonus.Effect.Type, out var definition))
           {
             // Format slots are removed, so only the fixed wording of each bonus text can match.
             stringBuilder.Append(Placeholders.Replace(localization.Localize(definition.DisplayText), "")).Append('\n');
@@ -782,8 +770,7 @@ internal static class ChestSearch
 
   private static string WithoutRarity(string name)
   {
-    ItemRarity[] array = (ItemRarity[])Enum.GetValues(typeof(ItemRarity));
-    foreach (ItemRarity rarity in array)
+    foreach (ItemRarity rarity in (ItemRarity[])Enum.GetValues(typeof(ItemRarity)))
     {
       string rarityName = Localization.instance.Localize(EpicLoot.EpicLoot.GetRarityDisplayName(rarity));
       // Skips empty rarity names, ignores case, and the first match in enum order wins. For
