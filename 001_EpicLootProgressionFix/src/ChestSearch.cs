@@ -137,7 +137,7 @@ internal static class ChestSearch
     Cells.Clear();
     RectTransform container = gui.m_container;
     TMP_Text template = gui.m_takeAllButton.GetComponentInChildren<TMP_Text>(true);
-    GameObject box = new GameObject("ProgressionFixChestSearch", new Type[2]
+    GameObject box = new GameObject(FieldName, new Type[2]
     {
       typeof(RectTransform),
       typeof(Image)
@@ -208,7 +208,7 @@ internal static class ChestSearch
         Unselect();
       }
     });
-    GameObject clear = new GameObject("ProgressionFixChestSearchClear", new Type[3]
+    GameObject clear = new GameObject(ClearName, new Type[3]
     {
       typeof(RectTransform),
       typeof(Image),
@@ -600,7 +600,7 @@ internal static class ChestSearch
       bool matched = false;
       // Alpha is 0.25 only for a slot that holds an item which fails the match. Empty slots and
       // matching slots stay at 1. TryGetValue also sets matched, which later drives the outline.
-      float alpha = ((filtering && matches.TryGetValue(position.y * width + position.x, out matched) && !matched) ? 0.25f : 1f);
+      float alpha = ((filtering && matches.TryGetValue(position.y * width + position.x, out matched) && !matched) ? DimmedAlpha : 1f);
       bool stored = Cells.TryGetValue(element, out var parts);
       // A cell with no filter and no stored parts already looks normal, so it is skipped.
       if (!stored && !filtering)
@@ -641,7 +641,7 @@ internal static class ChestSearch
   private static GameObject Outline(InventoryElement element)
   {
     // Creates a child stretched over the cell that holds four 3-unit edge strips.
-    GameObject outline = new GameObject("ProgressionFixChestSearchMatch", new Type[1]
+    GameObject outline = new GameObject(OutlineName, new Type[1]
     {
       typeof(RectTransform)
     });
@@ -666,7 +666,7 @@ internal static class ChestSearch
       edgeRect.anchorMax = to;
       // An edge whose two anchors share x is vertical and gets width 3. An edge whose anchors
       // share y is horizontal and gets height 3. The other axis stretches with the anchors.
-      edgeRect.sizeDelta = new Vector2((from.x == to.x) ? 3f : 0f, (from.y == to.y) ? 3f : 0f);
+      edgeRect.sizeDelta = new Vector2((from.x == to.x) ? OutlineWidth : 0f, (from.y == to.y) ? OutlineWidth : 0f);
       // Shifting each strip inward by half its width keeps it inside the cell. The bottom edge
       // gets (0, 1.5), so it covers 0 to 3 above the cell's bottom. The right edge gets (-1.5, 0).
       edgeRect.anchoredPosition = new Vector2((from.x == to.x) ? (((from.x == 0f) ? 1f : (-1f)) * 1.5f) : 0f, (from.y == to.y) ? (((from.y == 0f) ? 1f : (-1f)) * 1.5f) : 0f);
