@@ -119,34 +119,33 @@ internal static class PluginIds
 	internal static bool TryGetExact(string id, string version, out PluginInfo plugin) => Chainloader.PluginInfos.TryGetValue(id, out plugin) && plugin.Instance != null && plugin.Metadata.Version == new Version(version);
 
 	/// <summary>
-	/// Maps each plugin id to every version accepted for it. Some keys are literal strings equal to
-	/// the constants above.
+	/// Maps each plugin id to every version accepted for it.
 	/// </summary>
 	private static readonly Dictionary<string, Version[]> TestedVersions = new()
 	{
-		[EpicLoot] = new[] { new Version("0.15.6") },
+		[EpicLoot] = new[] { new Version(EpicLootVersion) },
 		[ServerCharacters] = new[] { new Version("1.4.17") },
 		[QuickStack] = new[] { new Version("1.4.16") },
 		[EquipmentAndQuickSlots] = new[] { new Version("3.2.1") },
 		[DropThat] = new[] { new Version("3.1.7") },
 		[StarLevelSystem] = new[] { new Version("1.32.0"), new Version("1.33.0"), new Version("1.34.0"), new Version("1.35.0") },
-		["RustyMods.DiscordBot"] = new[] { new Version("1.4.11") },
-		["nwesterhausen.DiscordConnector"] = new[] { new Version("3.2.0") },
-		["fedo.hud"] = new[] { new Version("1.1.2") },
-		["ezomic.valheim.jalsalin"] = new[] { new Version("1.4.2") },
-		["Azumatt.AzuAntiArthriticCrafting"] = new[] { new Version("2.1.12") },
-		["Searica.Valheim.SkilledCarryWeight"] = new[] { new Version("1.6.1") },
-		["Searica.Valheim.QuickCart"] = new[] { new Version("1.0.1") },
-		["Azumatt.AzuCraftyBoxes"] = new[] { new Version("1.8.28") },
-		["hardwire99.comfortme"] = new[] { new Version("1.3.1"), new Version("1.4.0") },
-		["aedenthorn.AmmoCount"] = new[] { new Version("0.5.1") },
-		["TastyChickenLegs.NoSmokeStayLit"] = new[] { new Version("2.4.4") },
+		[DiscordBot] = new[] { new Version("1.4.11") },
+		[DiscordConnector] = new[] { new Version("3.2.0") },
+		[FedoHud] = new[] { new Version("1.1.2") },
+		[Jalsalin] = new[] { new Version("1.4.2") },
+		[AaaCrafting] = new[] { new Version("2.1.12") },
+		[SkilledCarryWeight] = new[] { new Version("1.6.1") },
+		[QuickCart] = new[] { new Version("1.0.1") },
+		[AzuCraftyBoxes] = new[] { new Version("1.8.28") },
+		[ComfortMe] = new[] { new Version("1.3.1"), new Version("1.4.0") },
+		[AmmoCount] = new[] { new Version("0.5.1") },
+		[NoSmokeStayLit] = new[] { new Version("2.4.4") },
 		[BetterUi] = new[] { new Version("2.5.14") },
 		[PlantEasily] = new[] { new Version("2.3.1") },
 		[PlantEverything] = new[] { new Version("1.21.4") },
-		["shudnal.ItemStacksItemWeights"] = new[] { new Version("1.1.1") },
-		["org.bepinex.plugins.sailing"] = new[] { new Version("1.1.12") },
-		["digitalroot.betterwisps"] = new[] { new Version("1.0.46") },
+		[ItemStacks] = new[] { new Version("1.1.1") },
+		[Sailing] = new[] { new Version("1.1.12") },
+		[BetterWisps] = new[] { new Version("1.0.46") },
 		[MultiUserChest] = new[] { new Version("0.6.2") },
 		[FortifySkills] = new[] { new Version("1.7.1") },
 		[LogoutTweaks] = new[] { new Version("1.0.0") },
