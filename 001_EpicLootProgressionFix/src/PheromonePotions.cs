@@ -142,7 +142,7 @@ namespace EpicLootProgressionFix
 
             // Both attracting and fleeing pheromones are published, in the SEMan's order; with no
             // pheromone effect the string is empty, which readers treat as none.
-            string hashes = string.Join(",", ((Character)__instance).GetSEMan()
+            string hashes = string.Join(",", __instance.GetSEMan()
                 .GetStatusEffects().OfType<SE_Stats>()
                 .Where(effect => effect.m_pheromoneTarget != null)
                 .Select(effect => effect.NameHash()

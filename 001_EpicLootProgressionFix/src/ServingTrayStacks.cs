@@ -65,7 +65,7 @@ internal static class ServingTrayStacks
             return true;
         }
 
-        ((Character)__instance).Message(MessageHud.MessageType.Center,
+        __instance.Message(MessageHud.MessageType.Center,
             "Make room in the bag to take one serving tray from the stack.");
         // Returning false skips EquipItem, and __result reports the equip as failed.
         __result = false;
