@@ -802,8 +802,8 @@ namespace EpicLootProgressionFix
                     }
                     // Set for non-summon, non-discard entries that have timed out or must appear
                     // at once; only these take the lifted, wider search.
-                    var parensed = !placed && !scope.Summon && !scope.Discard && (entry.TimedOut || scope.AppearAtOnce);
-                    if (parensed)
+                    var widened = !placed && !scope.Summon && !scope.Discard && (entry.TimedOut || scope.AppearAtOnce);
+                    if (widened)
                     {
                         // Lift the origin out of any obstruction, then search
                         // a wider ring around it.
@@ -828,7 +828,7 @@ namespace EpicLootProgressionFix
                     }
                     // Summons always take a best spot when nothing clear was found; entries in the
                     // wide search reach here only if they must appear.
-                    var best = !placed && (scope.Summon || parensed);
+                    var best = !placed && (scope.Summon || widened);
                     if (best)
                     {
                         position = BestSpot(entry, search);

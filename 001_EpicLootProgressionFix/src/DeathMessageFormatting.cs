@@ -41,10 +41,10 @@ static class DeathMessageFormatting
         logger = log;
         var assembly = discordBot.Instance.GetType().Assembly;
 
-        var proxClose = AccessTools.Method(assembly.GetType("DiscordBot.Notices.OnDeath+Player_OnDeath_Patch"), "Prefix")!;
+        var deathNotice = AccessTools.Method(assembly.GetType("DiscordBot.Notices.OnDeath+Player_OnDeath_Patch"), "Prefix")!;
         var quip = AccessTools.Method(assembly.GetType("DiscordBot.DeathQuips"), "GenerateDeathQuip")!;
         var environmental = AccessTools.Method(assembly.GetType("DiscordBot.DeathQuips"), "GenerateEnvironmentalQuip")!;
-        if (proxClose is null || quip is null || environmental is null)
+        if (deathNotice is null || quip is null || environmental is null)
             throw new InvalidOperationException("DiscordBot death-message API changed.");
 
         // StarLevelSystem keeps the creature's untranslated name in its cache.
@@ -54,7 +54,7 @@ static class DeathMessageFormatting
             if (untranslatedNameOf is null) throw new InvalidOperationException("StarLevelSystem's creature names changed.");
         }
 
-        harmony.Patch(proxClose, transpiler: new HarmonyMethod(typeof(DeathMessageFormatting), nameof(UseEnglishCreatureName)));
+        harmony.Patch(deathNotice, transpiler: new HarmonyMethod(typeof(DeathMessageFormatting), nameof(UseEnglishCreatureName)));
         var coloredName = new HarmonyMethod(typeof(DeathMessageFormatting), nameof(ColorPlayerName));
         // Harmony binds the prefix's ref playerName to the patched method's parameter by name, so
         // both quip methods must keep a parameter called playerName.
