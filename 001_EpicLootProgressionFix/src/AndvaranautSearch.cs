@@ -153,14 +153,14 @@ internal static class AndvaranautTracking
             // An unspawned chest falls back to its recorded position plus the minimap circle
             // offset.
             var located = LocateChest(map, playerId, out var spawned) ? spawned
-                : ((Vector3)map.Position + (Vector3)map.MinimapCircleOffset);
+                : (map.Position + map.MinimapCircleOffset);
             Consider(located, position, ref nearest);
         }
         foreach (var bounty in data.GetInProgressBounties())
         {
             if (bounty.Slain) continue;
             var located = LocateBounty(bounty.ID, position, out var spawned) ? spawned
-                : ((Vector3)bounty.Position + (Vector3)bounty.MinimapCircleOffset);
+                : (bounty.Position + bounty.MinimapCircleOffset);
             Consider(located, position, ref nearest);
         }
     }

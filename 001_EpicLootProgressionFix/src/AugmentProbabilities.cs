@@ -62,7 +62,7 @@ internal static class AugmentProbabilities
     /// Decimal division keeps 1230 as exactly 12.30 before formatting in the current culture.
     /// </summary>
     internal static string Format(int hundredths) =>
-        ((decimal)hundredths / 100m).ToString("0.00", CultureInfo.CurrentCulture) + "%";
+        (hundredths / 100m).ToString("0.00", CultureInfo.CurrentCulture) + "%";
 
     internal static int[] Calculate(float[] weights, bool[] removable, int choices) =>
         CalculateCancellable(weights, removable, choices, CancellationToken.None);

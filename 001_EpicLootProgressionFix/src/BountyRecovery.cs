@@ -160,7 +160,7 @@ namespace EpicLootProgressionFix
         var bounty = data.GetBountyInfoByID(id);
         if (bounty == null || bounty.PlayerID != owner || bounty.State != BountyState.Active
           || bounty.Slain) continue;
-        var position = (Vector3) bounty.Position;
+        var position = bounty.Position;
         createSpawner(bounty, position);
         log.LogInfo($"Restored lost bounty {bounty.ID}, {bounty.TargetName}, at " +
           $"({position.x:0}, {position.z:0}); its target appears when someone comes near.");
@@ -184,7 +184,7 @@ namespace EpicLootProgressionFix
     {
       // Bounty IDs must be unique here, since ToDictionary throws on a duplicate key.
       var positions = bounties.ToDictionary(
-        bounty => bounty.ID, bounty => (Vector3) bounty.Position);
+        bounty => bounty.ID, bounty => bounty.Position);
       // A host answers its own query in place, without any RPC.
       if (ZNet.instance.IsServer())
       {

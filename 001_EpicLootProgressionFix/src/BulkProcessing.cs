@@ -343,7 +343,7 @@ namespace EpicLootProgressionFix
                 && !FavoriteProtection.IsFavorite(player, candidate));
             if (item != null) return new Supply { Inventory = bag, Item = item };
             if (inventoryOnly) return null;
-            var chest = ChestSupply(fuel ? station : (Component)player, prefab);
+            var chest = ChestSupply(fuel ? station : player, prefab);
             return chest.Item2 != null ? new Supply { Inventory = chest.Item1, Item = chest.Item2, Chest = chest.Item3 } : null;
         }
 

@@ -38,7 +38,7 @@ namespace EpicLootProgressionFix
             if (!__result)
                 return;
             var player = Player.m_localPlayer;
-            var table = (UnityEngine.Object)player != (UnityEngine.Object)null
+            var table = player != null
                 ? placeModePieces(player)
                 : null;
             // Any other tool's table, a missing table or a missing player hides the panel.

@@ -64,7 +64,7 @@ internal static class WagerRefund
   {
     if (hit == null || !__0) return;
     // This compares references, so only the exact HitData instance that was staked gets measured.
-    if ((object)hit != (object)StakedHit()) return;
+    if (hit != StakedHit()) return;
     measuredHit = hit;
     healthBeforeHit = __0.GetHealth();
   }

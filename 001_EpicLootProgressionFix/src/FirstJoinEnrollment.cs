@@ -215,7 +215,7 @@ internal static partial class FirstJoinEnrollment
       ZPackage profile = FirstJoinEnrollment.ReadProfile!(selected);
       byte[] bytes = profile?.GetArray();
       // A fresh profile with no file name, used only to parse the bytes.
-      PlayerProfile validated = new((string)null, FileHelpers.FileSource.Legacy);
+      PlayerProfile validated = new(null, FileHelpers.FileSource.Legacy);
       // Parsing into a fresh profile checks that the bytes load, that they hold player data, that
       // the player id and name match the selected character, and that this world is in its
       // history.
@@ -243,7 +243,7 @@ internal static partial class FirstJoinEnrollment
       // Eligibility is checked again on arrival, because the upload can come up to 45 seconds
       // after BeforeSend's checks; the account from the socket must also still match the entry.
       if (!Plugin.Ready || !pending.Peer.m_socket.IsConnected() || pending.Peer.m_uid is 0L || FirstJoinEnrollment.accountId!(rpc.GetSocket().GetHostName()) != pending.Account || !FirstJoinEnrollment.IsEnrolled(pending.Account) || FirstJoinEnrollment.HasAccountSave(pending.Account) || File.Exists(FirstJoinEnrollment.InitialCopy(pending.Account))) throw new InvalidOperationException("This account is no longer eligible for a first enrollment.");
-      PlayerProfile profile = new((string)null, FileHelpers.FileSource.Legacy);
+      PlayerProfile profile = new(null, FileHelpers.FileSource.Legacy);
       // The profile's name must equal the name the peer announced, and its history must list the
       // world captured when enrollment started.
       if (data.Length is 0 || !FirstJoinEnrollment.loadProfile!(profile, data) || GameFields.ProfileData(profile) is null || GameFields.ProfileData(profile)!.Length is 0 || FirstJoinEnrollment.forbiddenName!(profile.GetName()) || profile.GetName() != pending.Peer.m_playerName || profile.GetPlayerID() is 0L || !FirstJoinEnrollment.HasHistory(profile, pending.World)) throw new InvalidDataException("Select your existing campaign character; no saved data was replaced.");

@@ -81,7 +81,7 @@ namespace EpicLootProgressionFix
         if (!target || Vector3.Distance(point, target.transform.position) > 2) return;
         var state = Current(ai, target);
         // Attacking, charging or taking off counts as progress, so these never build up a stall.
-        if (character.InAttack() || ai.IsCharging() || TakingOff((BaseAI)ai))
+        if (character.InAttack() || ai.IsCharging() || TakingOff(ai))
         {
           state.LastProgress = Time.time;
           return;
@@ -161,7 +161,7 @@ namespace EpicLootProgressionFix
     {
       var state = Current(ai, target);
       var character = state.Character;
-      if (character.InAttack() || ai.IsCharging() || TakingOff((BaseAI)ai))
+      if (character.InAttack() || ai.IsCharging() || TakingOff(ai))
       {
         state.LastProgress = Time.time;
         state.Unreachable = false;

@@ -33,7 +33,7 @@ internal static class ModSettingsCaption
         // Does nothing unless the plugin with this ID is loaded; the broker type is then read from
         // that plugin's own assembly.
         if (!PluginIds.TryGet("MidnightsFX.StarLevelSystem", out BepInEx.PluginInfo plugin)) return;
-        Type brokerType = ((object)plugin.Instance).GetType().Assembly.GetType("StarLevelSystem.common.QuickConfigBroker", true);
+        Type brokerType = plugin.Instance.GetType().Assembly.GetType("StarLevelSystem.common.QuickConfigBroker", true);
         mainButton = AccessTools.Field(brokerType, "mainMenuButton");
         pauseButton = AccessTools.Field(brokerType, "pauseButton");
         var created = AccessTools.Method(brokerType, "EnsureCornerButton");

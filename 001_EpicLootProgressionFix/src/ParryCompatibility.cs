@@ -19,7 +19,7 @@ namespace EpicLootProgressionFix
         private static void OnlyShieldsThatParry(ref bool __result)
         {
             if (!__result) return;
-            ItemDrop.ItemData shield = BlockedHits.CurrentBlocker((Humanoid)Player.m_localPlayer);
+            ItemDrop.ItemData shield = BlockedHits.CurrentBlocker(Player.m_localPlayer);
             if (shield == null || shield.m_shared.m_timedBlockBonus <= 1f) __result = false;
         }
     }

@@ -73,7 +73,7 @@ namespace EpicLootProgressionFix
                 .ToArray();
             string[] Names()
             {
-                var values = (object[])reader.Collection("System.Collections.Generic.List`1[[System.String,");
+                var values = reader.Collection("System.Collections.Generic.List`1[[System.String,");
                 if (values.Any(value => !(value is string)))
                 {
                     throw new InvalidDataException("Invalid Quick Stack item names.");

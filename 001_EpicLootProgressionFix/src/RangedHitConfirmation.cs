@@ -887,7 +887,7 @@ internal static class RangedHitConfirmation
     /// <summary>
     /// True while any pending shot carries this burst.
     /// </summary>
-    internal static bool Confirming(MeteorTiming.Burst burst) => burst != null && Pending.Values.Any(shot => (object)shot.Burst == burst);
+    internal static bool Confirming(MeteorTiming.Burst burst) => burst != null && Pending.Values.Any(shot => shot.Burst == burst);
 
     /// <summary>
     /// Pins a center point for target while action runs; nested calls restore the outer pin.

@@ -45,14 +45,14 @@ namespace EpicLootProgressionFix
                 string idol;
                 // Recipes match by the item prefab's object name. Disabled recipes, recipes
                 // without an item and items missing from the map are left untouched.
-                if (!recipe.m_enabled || (UnityEngine.Object)recipe.m_item == (UnityEngine.Object)null
+                if (!recipe.m_enabled || recipe.m_item == null
                     || !IdolsByItem.TryGetValue(recipe.m_item.gameObject.name, out idol))
                 {
                     continue;
                 }
 
                 ItemDrop idolItem = __instance.GetItemPrefab(idol)?.GetComponent<ItemDrop>();
-                if ((UnityEngine.Object)idolItem == (UnityEngine.Object)null)
+                if (idolItem == null)
                 {
                     // Throwing here makes database setup fail loudly rather than leave a mapped
                     // recipe without its idol.
@@ -93,7 +93,7 @@ namespace EpicLootProgressionFix
             {
                 // Items whose maximum quality is 1 have no upgrade step, so their recipes are
                 // skipped.
-                if (!recipe.m_enabled || (UnityEngine.Object)recipe.m_item == (UnityEngine.Object)null
+                if (!recipe.m_enabled || recipe.m_item == null
                     || recipe.m_item.m_itemData.m_shared.m_maxQuality <= 1)
                 {
                     continue;
@@ -102,7 +102,7 @@ namespace EpicLootProgressionFix
                 // Whatever item a recipe names as its upgrader resource is treated as an idol here
                 // and gets its description rewritten, whether or not the map above assigned it.
                 ItemDrop idol = recipe.m_resources.FirstOrDefault(resource => resource.m_upgraderResource)?.m_resItem;
-                if ((UnityEngine.Object)idol == (UnityEngine.Object)null)
+                if (idol == null)
                 {
                     continue;
                 }

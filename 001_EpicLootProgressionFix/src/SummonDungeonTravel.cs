@@ -517,7 +517,7 @@ internal static class SummonDungeonTravel
                 if (rpc == peer.m_rpc && peer.IsReady() && rpc.IsConnected() && !peer.m_server) ReceiveRequest(peer, packet);
             });
             foreach (var trip in Trips.Values)
-                foreach (var target in trip.Targets.Where(value => (byte)value.Result == 0 && value.PrepareSent != 0))
+                foreach (var target in trip.Targets.Where(value => value.Result == 0 && value.PrepareSent != 0))
                 {
                     var packet = Packet(Delivery.Prepare);
                     WriteHeld(packet, trip, target);
@@ -556,7 +556,7 @@ internal static class SummonDungeonTravel
                 var targets = new Dictionary<ZDOID, uint>();
                 // Keyed by id, so a repeated creature id keeps only its last revision.
                 for (var i = 0; i < count; i++) targets[packet.ReadZDOID()] = packet.ReadUInt();
-                var actor = peer == null ? GameFields.CharacterView((Character)Player.m_localPlayer)?.GetZDO() : ZDOMan.instance.GetZDO(peer.m_characterID);
+                var actor = peer == null ? GameFields.CharacterView(Player.m_localPlayer)?.GetZDO() : ZDOMan.instance.GetZDO(peer.m_characterID);
                 // The sender must own a living player object with a player id, at a finite
                 // position within the door's reach. The request number is stored only after these
                 // checks pass.
@@ -1166,7 +1166,7 @@ internal static class SummonDungeonTravel
         if (!data.IsOwner() || data.GetLong(SettlingKey) <= ZNet.instance.GetTime().Ticks || __instance.m_unsummonDistance <= 0) return true;
         var follow = __instance.GetComponent<MonsterAI>()?.GetFollowTarget();
         var player = follow ? follow.GetComponent<Player>() : null;
-        var playerData = player ? GameFields.CharacterView((Character)player)?.GetZDO() : null;
+        var playerData = player ? GameFields.CharacterView(player)?.GetZDO() : null;
         return playerData == null || !playerData.HasOwner() || !SummonOwnership.Recorded(data, player.GetPlayerID(), SummonOwnership.StaffFor(data)) ||
             Vector3.Distance(playerData.GetPosition(), __instance.transform.position) > __instance.m_unsummonDistance;
     }

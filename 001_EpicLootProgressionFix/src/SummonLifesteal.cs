@@ -47,7 +47,7 @@ namespace EpicLootProgressionFix
                 return;
             }
             var owner = Player.GetPlayer(summoner);
-            var view = (object)owner != null ? GameFields.CharacterView((Character)owner) : null;
+            var view = (object)owner != null ? GameFields.CharacterView(owner) : null;
             // Receive checks the player ID again, so only the summoner's own client heals.
             if ((object)view != null && view.IsValid())
                 ZRoutedRpc.instance.InvokeRoutedRPC(view.GetZDO().GetOwner(), HealRpc, summoner, damage);

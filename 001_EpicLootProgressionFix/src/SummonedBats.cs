@@ -162,7 +162,7 @@ internal static class SummonedBats
     private static void RetaliateAgainstSummoner(MonsterAI __instance, ref Character? __0)
     {
         if (!IsBat(__0)) return;
-        var summoner = Summoner((Character)__0!);
+        var summoner = Summoner(__0!);
         var bat = __instance.GetComponent<Character>();
         __0 = summoner && !summoner.IsDead() && !summoner.InGhostMode() && !summoner.InDebugFlyMode() && !summoner.m_aiSkipTarget &&
             BaseAI.IsEnemy(bat, summoner) && (bat.transform.position - summoner.transform.position).sqrMagnitude <= PursuitRange * PursuitRange ? summoner : null;

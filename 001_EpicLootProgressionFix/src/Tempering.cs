@@ -127,7 +127,7 @@ internal static class TemperOneOfStack
       // It takes its index from the shared element list, and clicking it selects it unless
       // tempering is in progress.
       GameObject row = UnityEngine.Object.Instantiate(__instance.itemListPrefab,
-        (Transform)__instance.itemListRoot);
+        __instance.itemListRoot);
       row.SetActive(true);
       ItemElement element = row.GetComponent<ItemElement>();
       element.SetItem(__state);
