@@ -170,8 +170,7 @@ internal static class CorpseLootDelivery
         [HarmonyPriority(Priority.Last)]
         private static void Prefix(Ragdoll __instance, bool __runOriginal)
         {
-            var instance = __instance;
-            var view = instance.GetComponent<ZNetView>();
+            var view = __instance.GetComponent<ZNetView>();
             // Only the owner writes the ZDO, so other clients never spawn loot here.
             if (!__runOriginal || !view || !view.IsValid() || !view.IsOwner())
             {
@@ -186,11 +185,11 @@ internal static class CorpseLootDelivery
                 return;
             }
 
-            var joint = instance.m_lootSpawnJoint;
+            var joint = __instance.m_lootSpawnJoint;
             // Loot spawns at the loot joint if one is set, otherwise at the body's average
             // position.
-            Spawn.Invoke(instance, new object[] {
-                joint ? joint.transform.position : instance.GetAverageBodyPosition()
+            Spawn.Invoke(__instance, new object[] {
+                joint ? joint.transform.position : __instance.GetAverageBodyPosition()
             });
         }
     }
