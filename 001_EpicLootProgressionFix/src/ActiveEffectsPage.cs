@@ -6,7 +6,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
-using StatusHud = global::StatusEffect;
 using EpicLoot;
 using EpicLoot.Compendium;
 
@@ -426,7 +425,7 @@ namespace EpicLootProgressionFix
 
         private static void StatusRows(Player player, List<string> rows)
         {
-            var hud = new List<StatusHud>();
+            var hud = new List<StatusEffect>();
             player.GetSEMan().GetHUDStatusEffects(hud);
             foreach (var effect in hud)
             {
