@@ -148,7 +148,7 @@ namespace EpicLootProgressionFix {
       if (!finished && supply == null) {
         // Nothing cookable at all, so the game handles the interaction itself.
         if (!filtered) return true;
-        ((Character)user).Message(MessageHud.MessageType.Center, "Only favorited ingredients are available.");
+        user.Message(MessageHud.MessageType.Center, "Only favorited ingredients are available.");
         __result = false; return false;
       }
       // A null ingredient selects collection mode; only this path awards cooking skill.
@@ -223,7 +223,7 @@ namespace EpicLootProgressionFix {
           float deadline = Time.time + 5F;
           while (current.Accepted == null && Time.time < deadline) yield return null;
           // On timeout the request stays in Pending, so a late refusal still gives the item back.
-          if (current.Accepted == null) { current.TimedOut = true; ((Character)player).Message(MessageHud.MessageType.Center, "The cooking station did not respond."); yield break; }
+          if (current.Accepted == null) { current.TimedOut = true; player.Message(MessageHud.MessageType.Center, "The cooking station did not respond."); yield break; }
           // A refused placement moves on to the next station; ReceiveReply has already put the
           // item back.
           if (!current.Accepted.Value) break;

@@ -135,7 +135,7 @@ static class DeferredChestLoot
             Collect(__instance, "opened", TreasureProgression.Capture(Player.m_localPlayer.GetPlayerID()));
             return;
         }
-        ((MonoBehaviour)__instance).StartCoroutine(WaitForOwner(__instance, __0, Player.m_localPlayer));
+        __instance.StartCoroutine(WaitForOwner(__instance, __0, Player.m_localPlayer));
     }
 
     // Sends the opener's access history to the owner that granted access, then rolls here if this client becomes the

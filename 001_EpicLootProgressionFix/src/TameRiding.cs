@@ -317,7 +317,7 @@ internal static class TameRiding
     {
         if (__instance == Player.m_localPlayer)
         {
-            if (!((Character)__instance).IsRiding())
+            if (!__instance.IsRiding())
             {
                 ridingMove = Vector3.zero;
                 jumpPressed = secondaryPressed = blockPressed = attackPressed = ridingRun = false;
@@ -602,7 +602,7 @@ internal static class TameRiding
         if (!view.IsOwner())
         {
             view.InvokeRPC(SitRpc, sitting);
-            if (showMessage && player) ((Character)player).Message(MessageHud.MessageType.Center,
+            if (showMessage && player) player.Message(MessageHud.MessageType.Center,
                 character.GetHoverName() + ": " + (sitting ? "Stay" : "Stay released"));
             return false;
         }
