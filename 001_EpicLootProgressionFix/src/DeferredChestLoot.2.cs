@@ -188,7 +188,7 @@ namespace EpicLootProgressionFix
             }
 
             bytes.ReadInt();
-            var unpacked = new Inventory(index, null, 8, Math.Max(1, (int)bytes.ReadUShort()));
+            var unpacked = new Inventory(index, null, 8, Math.Max(1, bytes.ReadUShort()));
             bytes.SetPos(0);
             unpacked.Load(bytes);
             var loot = unpacked.GetAllItems().ToList();
