@@ -126,5 +126,74 @@ namespace EpicLootProgressionFix.Tests
                 (ZNet.instance, ZNetScene.instance, ZoneSystem.instance, ZDOMan.instance, WorldGenerator.instance, Player.m_localPlayer) = (net, scene, zones, objects, generator, local);
             }
         }
+
+        [Fact]
+        public void ASurfaceSiteWhoseTerrainRecordCannotBeReadKeepsItsObjects()
+        {
+            _ = StartedPlugin.Plugin;
+            (ZNet net, ZNetScene scene, ZoneSystem zones, ZDOMan objects, WorldGenerator generator, Player local) =
+                (ZNet.instance, ZNetScene.instance, ZoneSystem.instance, ZDOMan.instance, WorldGenerator.instance, Player.m_localPlayer);
+            GameObject world = new GameObject("SurfaceWorld"), prefabs = new GameObject("SurfacePrefabs");
+            prefabs.SetActive(false);
+            Player player = null;
+            GameObject camp = null;
+            try
+            {
+                // A camp on the surface with a log beside its centre.
+                ZDOMan.instance = null;
+                camp = new GameObject("SurfaceCamp", typeof(Location));
+                ZNetView log = WakingScene.Prefab<ZNetView>(camp, "SurfaceLog");
+                log.transform.position = new Vector3(2f, 0f, 0f);
+                new ZDOMan(64);
+                WorldGenerator.instance = new WorldGenerator { m_seed = 1000 };
+                world.SetActive(false);
+                world.AddComponent<ZNet>();
+                world.AddComponent<ZNetScene>().m_prefabs.Add(log.gameObject);
+                ZoneSystem system = world.AddComponent<ZoneSystem>();
+                system.m_locationProxyPrefab = WakingScene.Prefab<ZNetView>(prefabs, "SurfaceProxy").gameObject;
+                world.SetActive(true);
+                player = new GameObject("SurfacePlayer", typeof(ZNetView)).AddComponent<Player>();
+                Player.m_localPlayer = player;
+                Vector3 door = new Vector3(640f, 0f, 640f);
+                ZoneSystem.ZoneLocation location = new ZoneSystem.ZoneLocation { m_prefabName = camp.name, m_prefab = new SoftReference<GameObject>(camp) };
+                system.SpawnLocation(location, 7, door, Quaternion.identity, ZoneSystem.SpawnMode.Full, null, true);
+                HarmonyLib.Traverse.Create(system).Field<HashSet<Vector2s>>("m_generatedZones").Value.Add(ZoneSystem.GetZone(door));
+                LocationResetData.Entries[location.Hash] = new LocationResetData.ResolvedResetEntry { ResetSeconds = 0f };
+                LocationResetControl.Ready = true;
+                // The zone's terrain record holds a vertex grid that is not square.
+                ZPackage record = new ZPackage();
+                record.Write(1);
+                record.Write(1);
+                record.Write(door);
+                record.Write(0f);
+                record.Write(3);
+                ZDOMan.instance.CreateNewZDO(door, "_TerrainCompiler".GetStableHashCode()).Set(ZDOVars.s_TCData, Utils.Compress(record.GetArray()));
+                int Logs()
+                {
+                    List<ZDO> found = new List<ZDO>();
+                    ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(door), new SimulationDistance(0, 0, false), found);
+                    return found.Count(zdo => zdo.IsValid() && zdo.GetPrefab() == log.name.GetStableHashCode());
+                }
+                Assert.Equal(1, Logs());
+                // The player walks through the camp, then far away, and its reset comes due.
+                player.transform.position = door;
+                Frames.Step(1.1f);
+                player.transform.position = door + Vector3.right * 3000f;
+                for (int i = 0; i < 4; i++) Frames.Step(1.1f);
+                // The reset fails on the record and leaves the camp as it was.
+                Assert.Equal(1, Logs());
+            }
+            finally
+            {
+                LocationResetControl.Ready = false;
+                LocationResetData.Entries.Clear();
+                if (ZNet.instance) ZNet.instance.Shutdown();
+                foreach (ZNetView view in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(view => view.name.StartsWith("Surface")))
+                    Object.Destroy(view.gameObject);
+                Object.Destroy(world);
+                foreach (GameObject gameObject in new[] { camp, prefabs }) if (gameObject) Object.Destroy(gameObject);
+                (ZNet.instance, ZNetScene.instance, ZoneSystem.instance, ZDOMan.instance, WorldGenerator.instance, Player.m_localPlayer) = (net, scene, zones, objects, generator, local);
+            }
+        }
     }
 }

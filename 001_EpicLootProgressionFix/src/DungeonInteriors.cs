@@ -1154,9 +1154,9 @@ namespace EpicLootProgressionFix
                 if (confirmed * 2 < current.Created.Count) throw new InvalidOperationException(string.Format("Only {0} of {1} regenerated objects match the saved site; it was left unchanged.", confirmed, current.Created.Count));
                 // Old objects and terrain edits change only after the fresh site has passed both
                 // checks.
+                terrain = ResetTerrain(zone, center, radius);
                 foreach (var old in removal) destroy(old);
                 removed = removal.Count;
-                terrain = ResetTerrain(zone, center, radius);
                 rebuilt = true;
                 return current.Created.Count;
             }
