@@ -66,8 +66,9 @@ public sealed class EnchantingCostCounts : MonoBehaviour
     void StyleCount()
     {
         var count = element.ItemTotalQuantity;
-        // Inactive labels are left unstyled for now; Update calls this again later.
-        if (!count.isActiveAndEnabled) return;
+        // Inactive labels, and labels before an inventory grid has given the font, are left
+        // unstyled for now; Update calls this again later.
+        if (!count.isActiveAndEnabled || RuneIconLabels.FontTemplate == null) return;
         var template = RuneIconLabels.FontTemplate;
         count.font = template.font;
         count.fontSharedMaterial = template.fontSharedMaterial;
