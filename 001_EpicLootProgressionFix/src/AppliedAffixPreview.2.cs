@@ -88,7 +88,7 @@ internal static class AppliedAffixPreview
 
         {
 
-            if (i < upperArguments.Length && Equals(lowerArguments[i], upperArguments[i]) || perValue.Any(shown => i >= shown.Length))
+            if (perValue.Any(shown => i >= shown.Length) || i < upperArguments.Length && Equals(lowerArguments[i], upperArguments[i]) && perValue.All(shown => Equals(shown[i], lowerArguments[i])))
 
             {
 

@@ -41,10 +41,11 @@ namespace EpicLootProgressionFix
             string token = valueToken;
             for (int i = 0; i < shown.Length; i++)
             {
-                // A slot counts as constant when values 1 and 2 give equal results, or when some
-                // per-value result lacks it. For a drop-count effect and the token "1.5-3.2", slot
-                // 0 is 1 at one and 2 at two, so it is rebuilt as "1-3".
-                if (i < atTwo.Length && Equals(atOne[i], atTwo[i]) || perValue.Any(arguments => i >= arguments.Length))
+                // A slot counts as constant when values 1 and 2 and each number in the token give
+                // equal results, or when some per-value result lacks it. For a drop-count effect
+                // and the token "1.5-3.2", slot 0 is 1 at one and 2 at two, so it is rebuilt as
+                // "1-3"; a skill conversion that truncates 1 and 2 to 0 is rebuilt as well.
+                if (perValue.Any(arguments => i >= arguments.Length) || i < atTwo.Length && Equals(atOne[i], atTwo[i]) && perValue.All(arguments => Equals(arguments[i], atOne[i])))
                 {
                     shown[i] = atOne[i];
                 }
