@@ -48,5 +48,36 @@ namespace EpicLootProgressionFix.Tests
                 Object.Destroy(guiObject);
             }
         }
+
+        [Fact]
+        public void AMarkedStoneKeepsItsMarkWhenASocketLeftOfItIsEmptied()
+        {
+            _ = StartedPlugin.Plugin;
+            GameObject guiObject = new GameObject("SocketFavoritesRemovalGui");
+            try
+            {
+                InventoryGui gui = guiObject.AddComponent<InventoryGui>();
+                ItemDrop.ItemData sword = new ItemDrop.ItemData();
+                MagicItem magic = new MagicItem { Rarity = ItemRarity.Epic, SocketCount = 3 };
+                foreach (string effect in new[] { "SocketFavoriteFire", "SocketFavoriteFrost", "SocketFavoritePoison" })
+                    magic.Sockets.Add(new SocketedEffect(new MagicItemEffect(effect, 5), "Shard", ItemRarity.Epic));
+                sword.SaveMagicItem(magic);
+                Inventory Row() => Traverse.Create(typeof(ShardUI)).Field("_slots").GetValue<Inventory>();
+
+                // The player marks the poison stone in the last socket, then takes out the middle one.
+                ShardUI.Open(gui, sword);
+                Row().GetItemAt(2, 0).m_customData[Marker] = "1";
+                ShardUI.Close();
+                Assert.NotNull(ShardSocketManager.RemoveShard(sword, 1));
+                // Reopened, the poison stone keeps its column and its mark.
+                ShardUI.Open(gui, sword);
+                Assert.True(Row().GetItemAt(2, 0).m_customData.ContainsKey(Marker));
+            }
+            finally
+            {
+                if (ShardUI.IsOpen) ShardUI.Close();
+                Object.Destroy(guiObject);
+            }
+        }
     }
 }

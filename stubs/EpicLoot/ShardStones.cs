@@ -175,15 +175,9 @@ namespace EpicLoot.ShardStones
         public static void Open(InventoryGui invGui, ItemDrop.ItemData item)
         {
             _item = item;
-            var magic = item.GetMagicItem();
-            _slots = new Inventory("Sockets", null, Math.Max(4, magic?.Sockets.Count ?? 0), 1);
-            // The stones in the item's sockets stand one a column, in socket order.
-            for (int index = 0; index < (magic?.Sockets.Count ?? 0); index++)
-            {
-                var stone = ShardSocketManager.ReconstructShardItem(magic.Sockets[index]);
-                if (stone != null) _slots.AddItem(stone, new Vector2i(index, 0));
-            }
+            // The slot row is the socket overlay's row.
             SocketsUI.OpenSocketOverlay(item);
+            _slots = SocketsUI.OpenInventory;
         }
 
         public static void Close()
@@ -216,7 +210,7 @@ namespace EpicLoot.ShardStones
             // The stones in the item's sockets are shown one a column, in socket order.
             OpenEquipment = item;
             var magic = item.GetMagicItem();
-            OpenInventory = new Inventory("Sockets", null, Math.Max(1, magic?.SocketCount ?? 0), 1);
+            OpenInventory = new Inventory("Sockets", null, Math.Max(4, Math.Max(magic?.SocketCount ?? 0, magic?.Sockets.Count ?? 0)), 1);
             for (int index = 0; index < (magic?.Sockets.Count ?? 0); index++)
             {
                 var stone = ShardSocketManager.ReconstructShardItem(magic.Sockets[index]);
