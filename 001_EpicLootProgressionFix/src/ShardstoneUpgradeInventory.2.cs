@@ -27,7 +27,7 @@ internal static class ShardstoneUpgradeInventory
         {
             if (panel is ConvertUI convert && convert.isActiveAndEnabled)
             {
-                return GameFields.ConversionMode(convert) == MaterialConversionType.Upgrade;
+                return GameFields.ConversionMode(convert) == MaterialConversionType.ShardstoneUpgrade;
             }
         }
         return false;
@@ -62,13 +62,16 @@ internal static class ShardstoneUpgradeInventory
 
     [HarmonyPatch(typeof(InventoryManagement), nameof(InventoryManagement.RemoveItem), typeof(string), typeof(int))]
     [HarmonyPrefix]
-    private static bool TakeCarried(string __0, int __1)
+    private static bool TakeCarried(string __0, int __1, ref int __result)
     {
         if (!Upgrading() || !Shardstone(__0))
         {
             return true;
         }
-        Player.m_localPlayer.GetInventory().RemoveItem(__0, __1);
+        Inventory inventory = Player.m_localPlayer.GetInventory();
+        int before = inventory.CountItems(__0);
+        inventory.RemoveItem(__0, __1);
+        __result = before - inventory.CountItems(__0);
         return false;
     }
 }
