@@ -66,10 +66,10 @@ public sealed class EnchantingCostCounts : MonoBehaviour
     void StyleCount()
     {
         var count = element.ItemTotalQuantity;
+        var template = RuneIconLabels.FontTemplate;
         // Inactive labels, and labels before an inventory grid has given the font, are left
         // unstyled for now; Update calls this again later.
-        if (!count.isActiveAndEnabled || RuneIconLabels.FontTemplate == null) return;
-        var template = RuneIconLabels.FontTemplate;
+        if (!count.isActiveAndEnabled || template == null) return;
         count.font = template.font;
         count.fontSharedMaterial = template.fontSharedMaterial;
         count.outlineWidth = 0.3f;
