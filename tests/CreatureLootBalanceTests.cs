@@ -53,6 +53,12 @@ namespace EpicLootProgressionFix.Tests
                 List<ItemDrop> free = Die();
                 Assert.Equal(ItemRarity.Rare, Assert.Single(free).m_itemData.GetMagicItem().Rarity);
                 Object.Destroy(free[0].gameObject);
+                // A drop that lists only Magic and Rare weights folds its Rare weight the same way.
+                LootRoller.LootTables["LootBalanceWolf"][0].Loot[0].Rarity = new[] { 1f, 5f };
+                Plugin.CreatureRarityCeilings.Value = "LootBalanceWolf:Magic";
+                List<ItemDrop> listed = Die();
+                Assert.Equal(ItemRarity.Magic, Assert.Single(listed).m_itemData.GetMagicItem().Rarity);
+                Object.Destroy(listed[0].gameObject);
                 // With no share kept, an ordinary creature's roll drops nothing.
                 Plugin.OrdinaryMagicLootShare.Value = 0f;
                 Assert.Empty(Die());

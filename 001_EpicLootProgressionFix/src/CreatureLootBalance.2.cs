@@ -80,11 +80,12 @@ internal static class CreatureLootBalance
         float redirected = 0f;
         foreach (ItemRarity rarity in Rarities.All)
         {
-            if (rarity <= ceiling)
+            if (rarity <= ceiling || !__result.TryGetValue(rarity, out float weight))
                 continue;
-            redirected += __result[rarity];
+            redirected += weight;
             __result[rarity] = 0f;
         }
-        __result[ceiling] += redirected;
+        if (redirected > 0f)
+            __result[ceiling] = __result.TryGetValue(ceiling, out float kept) ? kept + redirected : redirected;
     }
 }

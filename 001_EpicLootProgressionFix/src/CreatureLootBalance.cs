@@ -159,11 +159,11 @@ static class CreatureLootBalance {
     if (creatureName is null || !ceilings!.TryGetValue(creatureName, out var ceiling)) return;
     var above = 0f;
     foreach (var rarity in (ItemRarity[])Enum.GetValues(typeof(ItemRarity))) {
-      if (rarity <= ceiling) continue;
-      above += __result[rarity];
+      if (rarity <= ceiling || !__result.TryGetValue(rarity, out var weight)) continue;
+      above += weight;
       __result[rarity] = 0f;
     }
-    __result[ceiling] += above;
+    if (above > 0f) __result[ceiling] = __result.TryGetValue(ceiling, out var kept) ? kept + above : above;
   }
 }
 
