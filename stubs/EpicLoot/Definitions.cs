@@ -119,8 +119,11 @@ namespace EpicLoot
 
         public string GetConfigLabel(string key) => key;
 
+        // An effect already on the item is refused when it may be taken only once.
         public bool CheckRequirements(ItemDrop.ItemData itemData, MagicItem magicItem, bool lootRoll, bool augmentRoll, bool runeRoll) =>
-            Requirements == null || Requirements.CheckRequirements(itemData, magicItem, Type, false, !lootRoll, false, false);
+            (!augmentRoll || CanBeAugmented) && (!runeRoll || CanBeRunified) && (Requirements == null
+            || (!Requirements.ExclusiveSelf || magicItem.Effects.All(effect => effect.EffectType != Type))
+            && Requirements.CheckRequirements(itemData, magicItem, Type, false, !lootRoll, false, false));
     }
 
     public static class MagicItemEffectDefinitions
@@ -147,9 +150,15 @@ namespace EpicLoot
             bool checklootroll = true, bool checkaugment = false, bool checkruneroll = false)
         {
             var ignored = ignoreEffectIndex >= 0 && ignoreEffectIndex < magicItem.Effects.Count ? magicItem.Effects[ignoreEffectIndex] : null;
-            return AllDefinitions.Values.Where(definition => magicItem.Effects.All(effect => effect == ignored || effect.EffectType != definition.Type)
-                && (!checkaugment || definition.CanBeAugmented) && (!checkruneroll || definition.CanBeRunified)
-                && definition.CheckRequirements(itemData, magicItem, checklootroll, checkaugment, checkruneroll)).ToList();
+            if (ignored != null) magicItem.Effects.RemoveAt(ignoreEffectIndex);
+            try
+            {
+                return AllDefinitions.Values.Where(definition => definition.CheckRequirements(itemData, magicItem, checklootroll, checkaugment, checkruneroll)).ToList();
+            }
+            finally
+            {
+                if (ignored != null) magicItem.Effects.Insert(ignoreEffectIndex, ignored);
+            }
         }
     }
 
